@@ -1,0 +1,48 @@
+namespace FenleZo.Audio
+{
+    public enum ProcSound
+    {
+        FellWood, FellStone,
+        GatherWood, GatherOre, GatherStone,
+        BuildWood, BuildStone, BuildMetal,
+        FenceWood, FenceStone, FenceMetal,
+        RollWood, RollStone, RollMetal,
+        Footstep, Bird, Cricket, Owl,
+        Crackle, Growl, Clash,
+        PadDay, PadNight, FireBed, MonsterDrone,
+        /// <summary>
+        /// Count is the number of sounds and fits arrays sized per sound.
+        /// </summary>
+        Count
+    }
+
+    public enum MatKind { Wood, Stone, Ore, Metal }
+
+    public enum UiSfx { Click, Open }
+
+    public enum BgmTrack
+    {
+        /// <summary>
+        /// None sits at -1, so the tracks from Day0 onward still start at 0 and match index
+        /// positions.
+        /// </summary>
+        None = -1,
+        Day0, Day1, Night, Raid,
+        Count
+    }
+
+    /// <summary>
+    /// Count gives the number of mix buses.
+    /// </summary>
+    public enum Bus { Sfx, Ui, Ambient, Music, Count }
+
+    public enum ClipGroup
+    {
+        GatherWood, GatherOre, Walk, Owl, Thunder,
+        AtkSword, AtkAxe, Boss,
+        WoodDrag, StoneDrag, BuildLoop,
+        Count
+    }
+
+    public enum ClipId { UiClick, Popup, Bonfire, Rain, Count }
+}

@@ -1,0 +1,16 @@
+using FenleZo.Core;
+using FenleZo.Data;
+using FenleZo.World;
+
+namespace FenleZo.Sim
+{
+    public enum QuestGoalKind { Kill, Gather, Craft }
+    public enum QuestNpcKind { Hunter, Gatherer }
+    public enum QuestNpcState { Idle, Stroll, Observe }
+    /// <summary>
+    /// None is the zero value, so an unset field or a default struct reads as None.
+    /// </summary>
+    public enum ActType { None, Gather, Pickup, Explore, Hunt, Deposit, PenPut, Fish }
+
+    public enum MonsterKind { Slime, Skeleton, Orc, SkeletonArcher, OrcArcher, OrcMage, Troll, SplitSlime, SkeletonShaman, Bug, Rat, Scorpion, Raider }
+}
