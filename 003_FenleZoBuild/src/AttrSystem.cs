@@ -17,6 +17,9 @@ namespace FenleZo.Build
         Bleed,
         Corrode,
         Shock,
+        // Sim's names for the same attributes (by their effect in Sim.ApplyWeaponAttr).
+        Heat = Fire, Flame = Fire, Wind = Ice, Aura = Lightning, Thunder = Lightning, Force = Bomb, Earth = Bomb,
+        Toxic = Bleed, Dark = Arcane,
     }
 
     /// <summary>

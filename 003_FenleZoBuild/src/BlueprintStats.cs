@@ -103,7 +103,7 @@ namespace FenleZo.Build
                 var attrAcc = new Dictionary<AttrKind, float>(); int impurities = 0;
                 foreach (var v in bp.Voxels)
                 {
-                    var st = Core.Materials.MatStatOf(v.Mat)!;
+                    var st = Materials.MatStatOf(v.Mat)!;
                     atk += st.Atk * cv; dur += st.Dur * cv; hp += (st.Hp ?? 0) * cv; def += (st.Def ?? 0) * cv;
                     crit += (st.Crit ?? 0) * cv; spd += (st.AtkSpd ?? 0) * cv;
                     cdm += (st.CritDmg ?? 0) * cv; lif += (st.Lifesteal ?? 0) * cv; ms += (st.MoveSpd ?? 0) * cv;
@@ -112,7 +112,7 @@ namespace FenleZo.Build
                     // not scaled by voxel volume.
                     if (st.ExecHp.HasValue) exh = Unity.Mathematics.math.max(exh, st.ExecHp.Value); // 처형 역치는 최대값
                     if (st.Undying) undy = true; if (st.Nemesis) nemesis = true;
-                    weight += Core.Materials.MatWeight(v.Mat) * cv;
+                    weight += Materials.MatWeight(v.Mat) * cv;
                     // 불순물 재료만 속성 강도를 누적한다.
                     if (st.Impurity)
                     {
@@ -136,7 +136,7 @@ namespace FenleZo.Build
                     {
                         // Plank and dirt attack is added again on top of the main loop, so with
                         // BOW_SYNERGY 2.2 each such voxel counts 3.2 times its attack.
-                        if (v.Mat == "plank" || v.Mat == "dirt") chassisBase += Core.Materials.MatStatOf(v.Mat)!.Atk * cv;
+                        if (v.Mat == "plank" || v.Mat == "dirt") chassisBase += Materials.MatStatOf(v.Mat)!.Atk * cv;
                         else if (v.Mat == "motor" || v.Mat == "engine") drive = true;
                         else if (v.Mat == "feeder") loader = true;
                     }
@@ -218,7 +218,7 @@ namespace FenleZo.Build
             var resists = new Dictionary<AttrKind, float>();
             foreach (var v in bp.Voxels)
             {
-                var s = Core.Materials.MatStatOf(v.Mat)!;
+                var s = Materials.MatStatOf(v.Mat)!;
                 // Durability adds a little defence too, at 0.03 per point, so materials with no
                 // Def value still give some.
                 def += ((s.Def ?? 0) + s.Dur * 0.03f) * cvx;
@@ -253,9 +253,9 @@ namespace FenleZo.Build
             int imp = 0; bool hasMud = false, hasIron = false;
             foreach (var v in bp.Voxels)
             {
-                if (Core.Materials.MatStatOf(v.Mat)!.Impurity) imp++;
+                if (Materials.MatStatOf(v.Mat)!.Impurity) imp++;
                 if (v.Mat == "cement" || v.Mat == "dirt") hasMud = true;
-                if (Core.Materials.IronKeys.Contains(v.Mat)) hasIron = true; // 광물 교차 시너지
+                if (Materials.IronKeys.Contains(v.Mat)) hasIron = true; // 광물 교차 시너지
             }
             int n = bp.Voxels.Count > 0 ? bp.Voxels.Count : 1;
             float vsB = bp.Vscale > 0 ? bp.Vscale.Value : 1, cvB = vsB * vsB * vsB;
@@ -277,7 +277,7 @@ namespace FenleZo.Build
             if (BlueprintExt.IsPartsBlueprint(bp)) return Parts.BuildingFlammabilityOfParts(bp.Parts);
             if (bp.Voxels == null || bp.Voxels.Count == 0) return 0;
             float t = 0;
-            foreach (var v in bp.Voxels) t += Core.Materials.MatFlammability(v.Mat);
+            foreach (var v in bp.Voxels) t += Materials.MatFlammability(v.Mat);
             // The average ignores Vscale, so every voxel weighs the same whatever its size.
             return t / bp.Voxels.Count;
         }
@@ -320,7 +320,7 @@ namespace FenleZo.Build
                     if (p.Mat == "mount") continue;
                     // Parts mass is material weight × part volume × the gear stat unit; mounts add
                     // nothing on either path.
-                    mass += Core.Materials.MatWeight(p.Mat) * Parts.PartVolume(p) * Parts.PARTS_GEAR_STAT_UNIT;
+                    mass += Materials.MatWeight(p.Mat) * Parts.PartVolume(p) * Parts.PARTS_GEAR_STAT_UNIT;
                 }
                 return (float)mass;
             }
@@ -331,7 +331,7 @@ namespace FenleZo.Build
             {
                 var v = bp.Voxels[i];
                 if (v.Mat == "mount") continue;
-                mass += Core.Materials.MatWeight(v.Mat) * cv;
+                mass += Materials.MatWeight(v.Mat) * cv;
             }
             return (float)mass;
         }

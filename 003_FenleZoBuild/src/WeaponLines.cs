@@ -11,6 +11,8 @@ namespace FenleZo.Build
         Bow,
         Dagger,
         Staff,
+        // Names the data side uses for the same four lines.
+        Melee = Sword, Ranged = Bow, Assassin = Dagger, Magic = Staff,
     }
 
     public struct WeaponLineDef
@@ -30,6 +32,7 @@ namespace FenleZo.Build
         Chop,
         Mine,
         Dig,
+        Wood = Chop,
     }
 
     public struct WeaponRoleDef

@@ -9,24 +9,49 @@ namespace FenleZo.Core
     public enum ItemCategory { Material, Weapon, Armor, Consumable, Placeable, Fragment }
     public enum Rarity { Common, Uncommon, Rare, Epic, Legendary, Relic }
     public enum EquipSlotType { Weapon, OffHand, Head, Body, Gloves, Boots, Accessory1, Accessory2 }
-    public enum BiomeType { Grassland, Forest, Desert, Tundra, Volcanic, Swamp, Ruins, Water }
+    // Sim's and UI's names for the world generator's biomes are aliases (same values); WorldGen makes only
+    // the first eight. Cave2 is a marker no surface tile has.
+    public enum BiomeType
+    {
+        Grassland, Forest, Desert, Tundra, Volcanic, Swamp, Ruins, Water, BreadLand, Sapwood, GlassDune, IceRidge, Caldera, Fungalis, BaseCamp,
+        Cave2,
+        Ocean = Water, Sea = Water, Coast = Water, Grass = Grassland, Snow = Tundra, Taiga = Tundra, Mountain = Volcanic, Beach = Desert,
+        Meadow = Grassland, Plains = Grassland, Ancient = Ruins, AncientRuins = Ruins,
+    }
     public enum ChunkState { Unloaded, Generating, Active, Cached }
     /// <summary>
     /// The trailing comma adds no member, so T1 to T4 are 0 to 3.
     /// </summary>
-    public enum MonsterTier { T1, T2, T3, T4, }                                    // T1~T4
+    public enum MonsterTier { T1, T2, T3, T4, Normal = T1, }                                    // T1~T4
     public enum SkillType { Active, Passive }                                      // 액티브/패시브만
     public enum FragmentType { Generic, Melee, Ranged, Assassin, Magic }           // Generic=베이스, 그 외=전용 분류
 
     // 무기 열(마스터리)
-    public enum WeaponLine { Melee, Ranged, Assassin, Magic }
+    // 카탈로그·스킬 클래스가 쓰는 이름은 네 열의 별칭(같은 값).
+    public enum WeaponLine
+    {
+        Melee, Ranged, Assassin, Magic,
+        Sword = Melee, MeleeOneHand = Melee, Bow = Ranged, Dagger = Assassin, MeleeOffXAxis = Assassin,
+        Staff = Magic, MeleeWand = Magic,
+        // Sim's names: Laser/Weathercraft/Wand are the cast (magic) line; Heavy/Defense are melee.
+        // Sim.TotalMasteryLevel sums Sword+Axe+Mace+Bow as the four lines, so Axe and Mace stand for
+        // the other two.
+        Laser = Magic, Weathercraft = Magic, Wand = Magic, Heavy = Melee, Defense = Melee, Axe = Assassin, Mace = Magic,
+    }
 
     // 기반 4능력치
-    public enum StatType { STR, VIT, INT, AGI }
+    public enum StatType { STR, VIT, INT, AGI, DEX = AGI, Con = VIT }
 
     public enum AIOrder { Aggressive, Defensive, Gather, Explore, Hold, FollowBeacon }
     public enum ArmorMaterial { Cloth, Leather, Plate }
-    public enum ResourceNodeType { Tree, Rock, OreVein, OilBlock }                 // 채집 노드 4종
+    public enum ResourceNodeType                                                    // 채집 노드 4종
+    {
+        Tree, Rock, OreVein, OilBlock,
+        // Sim's names for the same kinds; Bush and TallGrass are non-gatherable plants.
+        Bush, TallGrass,
+        Stone = Rock, Stone0 = Rock, Ore = OreVein, Mineral = OreVein, Iron = OreVein, IronRock = OreVein,
+        Oil = OilBlock, OilDrill = OilBlock, Grass0 = TallGrass,
+    }
 
     public enum HitShape { ForwardArc, Line, Projectile, SelfCircle }
     public enum PortType { In, Out }
@@ -37,7 +62,13 @@ namespace FenleZo.Core
     // 전역 설정: 그림자 품질
     public enum RFShadowQuality { Off, Low, High }
 
-    public enum SfxType { Gather, Build, Fence, Fell }
+    // The audio plays four sound families; the other names are the events that use them.
+    public enum SfxType
+    {
+        Gather, Build, Fence, Fell,
+        Hit = Gather, Tree = Fell, Break = Fell, NodeBreak = Fell, Burn = Fell,
+        Construct = Build, Lay = Build, Place = Build, PlaceFence = Fence,
+    }
 }
 
 namespace FenleZo.Core

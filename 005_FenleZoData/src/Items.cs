@@ -74,7 +74,7 @@ namespace FenleZo.Data
         public int Qty;
         public string Icon;
 
-        public CatalogRecipeInput(string item, int qty, string icon)
+        public CatalogRecipeInput(string item, int qty, string icon = "")
         {
             Item = item;
             Qty = qty;

@@ -1,0 +1,23 @@
+// Stand-in for Unity.Collections' job-safety attributes (markers only; nothing checks them here).
+using System;
+
+namespace Unity.Collections
+{
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Parameter)]
+    public sealed class ReadOnlyAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class WriteOnlyAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class DeallocateOnJobCompletionAttribute : Attribute { }
+}
+
+namespace Unity.Collections.LowLevel.Unsafe
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableParallelForRestrictionAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
+}

@@ -1,0 +1,243 @@
+// Stand-in for Unity's coroutines and yield instructions (run by the player loop after Update, at fixed steps and at the end of the frame).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class YieldInstruction { }
+
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal MonoBehaviour m_Owner;
+        internal IEnumerator m_Root;
+        internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
+        internal object m_Wait;
+        internal float m_WaitUntil;
+        internal int m_WaitFrame;
+        internal bool m_Done;
+        internal Coroutine() { }
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float m_Seconds;
+        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    public sealed class WaitForFixedUpdate : YieldInstruction { }
+
+    /// <summary>A yield that keeps the coroutine waiting while keepWaiting is true (checked each frame).</summary>
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+        public object Current => null;
+        public bool MoveNext() { return keepWaiting; }
+        public virtual void Reset() { }
+    }
+
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        float m_End = -1f;
+        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (m_End < 0f) m_End = Time.realtimeSinceStartup + waitTime;
+                if (Time.realtimeSinceStartup < m_End) return true;
+                m_End = -1f;
+                return false;
+            }
+        }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        readonly Func<bool> m_Predicate;
+        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
+        public override bool keepWaiting => !m_Predicate();
+    }
+
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        readonly Func<bool> m_Predicate;
+        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
+        public override bool keepWaiting => m_Predicate();
+    }
+
+    /// <summary>The scheduler behind StartCoroutine and Invoke (stand-in only).</summary>
+    internal static class Coroutines
+    {
+        internal enum Phase { Update, FixedUpdate, EndOfFrame }
+
+        static readonly List<Coroutine> s_Running = new List<Coroutine>();
+        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
+
+        sealed class InvokeEntry
+        {
+            public MonoBehaviour Owner;
+            public string Method;
+            public float Due;
+            public float Repeat;
+            public bool Cancelled;
+        }
+
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
+        {
+            var co = new Coroutine { m_Owner = owner, m_Root = routine };
+            co.m_Stack.Push(routine);
+            s_Running.Add(co);
+            Step(co);
+            return co;
+        }
+
+        /// <summary>Runs the coroutine until its next yield that waits.</summary>
+        static void Step(Coroutine co)
+        {
+            co.m_Wait = null;
+            while (!co.m_Done)
+            {
+                IEnumerator top = co.m_Stack.Peek();
+                bool moved;
+                try { moved = top.MoveNext(); }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    Finish(co);
+                    return;
+                }
+                if (co.m_Done) return; // stopped from inside
+                if (!moved)
+                {
+                    co.m_Stack.Pop();
+                    if (co.m_Stack.Count == 0) { Finish(co); return; }
+                    continue;
+                }
+                object cur = top.Current;
+                if (cur is CustomYieldInstruction cy)
+                {
+                    if (!cy.keepWaiting) continue;
+                    co.m_Wait = cy;
+                    co.m_WaitFrame = Time.frameCount;
+                    return;
+                }
+                if (cur is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
+                co.m_Wait = cur;
+                co.m_WaitFrame = Time.frameCount;
+                if (cur is WaitForSeconds w) co.m_WaitUntil = Time.time + w.m_Seconds;
+                return;
+            }
+        }
+
+        static void Finish(Coroutine co)
+        {
+            co.m_Done = true;
+            co.m_Stack.Clear();
+            s_Running.Remove(co);
+        }
+
+        static bool Ready(Coroutine co, Phase phase)
+        {
+            object w = co.m_Wait;
+            switch (w)
+            {
+                case WaitForEndOfFrame _: return phase == Phase.EndOfFrame;
+                case WaitForFixedUpdate _: return phase == Phase.FixedUpdate;
+            }
+            if (phase != Phase.Update) return false;
+            // A wait begun in this frame's Update pass ends in a later frame.
+            if (co.m_WaitFrame >= Time.frameCount && !(w is Coroutine) && !(w is AsyncOperation)) return false;
+            switch (w)
+            {
+                case null: return true;
+                case WaitForSeconds _: return Time.time >= co.m_WaitUntil;
+                case Coroutine other: return other.m_Done;
+                case AsyncOperation op: return op.isDone;
+                case CustomYieldInstruction c: return !c.keepWaiting;
+                default: return true;
+            }
+        }
+
+        /// <summary>Resumes the coroutines whose wait is over at this point of the frame.</summary>
+        internal static void Run(Phase phase)
+        {
+            foreach (Coroutine co in s_Running.ToArray())
+            {
+                if (co.m_Done) continue;
+                MonoBehaviour o = co.m_Owner;
+                if (!Object.IsAlive(o) || o.m_GameObject == null || !o.m_GameObject.activeInHierarchy) { Finish(co); continue; }
+                if (Ready(co, phase)) Step(co);
+            }
+        }
+
+        internal static void Stop(MonoBehaviour owner, Coroutine co)
+        {
+            if (co.m_Owner == owner && !co.m_Done) Finish(co);
+        }
+
+        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
+        {
+            foreach (Coroutine co in s_Running.ToArray())
+                if (co.m_Owner == owner && co.m_Root == routine) Finish(co);
+        }
+
+        internal static void StopByName(MonoBehaviour owner, string methodName)
+        {
+            foreach (Coroutine co in s_Running.ToArray())
+                if (co.m_Owner == owner && co.m_Root.GetType().Name.Contains("<" + methodName + ">")) Finish(co);
+        }
+
+        internal static void StopAll(MonoBehaviour owner)
+        {
+            foreach (Coroutine co in s_Running.ToArray())
+                if (ReferenceEquals(co.m_Owner, owner)) Finish(co);
+        }
+
+        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
+        {
+            s_Invokes.Add(new InvokeEntry { Owner = owner, Method = method, Due = Time.time + Mathf.Max(0f, time), Repeat = repeat });
+        }
+
+        internal static void CancelInvoke(MonoBehaviour owner, string method)
+        {
+            foreach (InvokeEntry e in s_Invokes)
+                if (ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) e.Cancelled = true;
+            s_Invokes.RemoveAll(e => e.Cancelled);
+        }
+
+        internal static bool IsInvoking(MonoBehaviour owner, string method)
+        {
+            foreach (InvokeEntry e in s_Invokes)
+                if (!e.Cancelled && ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) return true;
+            return false;
+        }
+
+        /// <summary>Calls the Invoke/InvokeRepeating methods that are due.</summary>
+        internal static void RunInvokes()
+        {
+            foreach (InvokeEntry e in s_Invokes.ToArray())
+            {
+                if (e.Cancelled) continue;
+                if (!Object.IsAlive(e.Owner)) { e.Cancelled = true; continue; }
+                if (Time.time < e.Due) continue;
+                if (e.Repeat > 0f) e.Due += e.Repeat; else e.Cancelled = true;
+                MethodInfo m = e.Owner.GetType().GetMethod(e.Method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                if (m == null) { Debug.LogError("Trying to Invoke method: " + e.Owner.GetType().Name + "." + e.Method + " couldn't be called."); continue; }
+                try { m.Invoke(e.Owner, null); }
+                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
+            }
+            s_Invokes.RemoveAll(e => e.Cancelled);
+        }
+
+        internal static void ForgetOwner(MonoBehaviour owner)
+        {
+            StopAll(owner);
+            CancelInvoke(owner, null);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for Unity's MeshRenderer (its bounds come from the MeshFilter beside it).
+namespace UnityEngine
+{
+    public class MeshRenderer : Renderer
+    {
+        public Mesh additionalVertexStreams { get; set; }
+
+        public override Bounds localBounds
+        {
+            get
+            {
+                var filter = GetComponent<MeshFilter>();
+                return filter != null && filter.sharedMesh != null ? filter.sharedMesh.bounds : default(Bounds);
+            }
+            set { }
+        }
+    }
+}

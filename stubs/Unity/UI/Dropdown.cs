@@ -1,0 +1,69 @@
+// Stand-in for Unity's uGUI Dropdown (an option list and the chosen index; a change calls onValueChanged).
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine.UI
+{
+    public class Dropdown : Selectable
+    {
+        public class OptionData
+        {
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public OptionData(Sprite image) { this.image = image; }
+            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
+
+            public string text { get; set; }
+            public Sprite image { get; set; }
+        }
+
+        public class DropdownEvent : UnityEvent<int> { }
+
+        private List<OptionData> optionList = new List<OptionData>();
+        private int v;
+
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+
+        public List<OptionData> options
+        {
+            get { return optionList; }
+            set { optionList = value; }
+        }
+
+        /// <summary>Held within the options; an unchanged value or an empty list calls no listener.</summary>
+        public int value
+        {
+            get { return v; }
+            set { Set(value, true); }
+        }
+
+        public void SetValueWithoutNotify(int input) { Set(input, false); }
+
+        private void Set(int input, bool sendCallback)
+        {
+            if (input == v || optionList.Count == 0) return;
+            v = Mathf.Clamp(input, 0, optionList.Count - 1);
+            if (sendCallback) onValueChanged.Invoke(v);
+        }
+
+        public void AddOptions(List<OptionData> newOptions) { optionList.AddRange(newOptions); }
+
+        public void AddOptions(List<string> newOptions)
+        {
+            foreach (var text in newOptions) optionList.Add(new OptionData(text));
+        }
+
+        public void AddOptions(List<Sprite> newOptions)
+        {
+            foreach (var image in newOptions) optionList.Add(new OptionData(image));
+        }
+
+        public void ClearOptions()
+        {
+            optionList.Clear();
+            v = 0;
+        }
+
+        public void RefreshShownValue() { }
+    }
+}

@@ -1,0 +1,243 @@
+// Stand-in for the engine side of UI Toolkit: the hook the player loop calls each frame, and helpers a host uses to find, click and type.
+//
+// How a host drives the UI (the player's "click TEXT", "type TEXT" and "ui" commands):
+//   * Each frame, after the MonoBehaviour Updates, call UIElementsHost.Tick(nowMs) with the time in
+//     milliseconds since start. It runs due schedule.Execute items, lays out every panel (sending
+//     GeometryChangedEvent) and runs generateVisualContent where a repaint is due.
+//   * UIElementsHost.Panels / Roots are the live panels (one per PanelSettings in use) and their root
+//     elements; UIDocument.liveDocuments are the documents in them.
+//   * FindClickable(text) returns the first shown, enabled Button or element with click/pointer
+//     callbacks whose text (or a shown descendant's text) is that text; Click(element) sends it a
+//     left-button PointerDown and PointerUp (the panel adds the ClickEvent; a Button's Clickable runs
+//     clicked). Button.clickable.Invoke(null) runs a button's actions directly.
+//   * Type(text) focuses the focused or first shown TextField, sets its value (a ChangeEvent follows)
+//     and sends a Return KeyDownEvent; SendKey sends one key to the focused element.
+//   * Dump(writer) prints the shown tree: type, name, text, value, layout, [disabled].
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace UnityEngine.UIElements
+{
+    public static class UIElementsHost
+    {
+        /// <summary>Runs one UI frame: scheduled items, layout and GeometryChangedEvent, generateVisualContent.</summary>
+        public static void Tick(long nowMs)
+        {
+            ScheduledItem.TickAll(nowMs);
+            foreach (var p in BaseVisualElementPanel.s_Panels.ToArray())
+            {
+                try { p.Update(); }
+                catch (Exception ex) { Debug.LogException(ex); }
+            }
+        }
+
+        /// <summary>Live panels, the one drawn on top first: by PanelSettings.sortingOrder, then by the
+        /// highest sortingOrder of the UIDocuments in it, then newest first.</summary>
+        public static IReadOnlyList<IPanel> Panels
+        {
+            get
+            {
+                var list = new List<BaseVisualElementPanel>(BaseVisualElementPanel.s_Panels);
+                list.Reverse();
+                return list.OrderByDescending(p => p.settings != null ? p.settings.sortingOrder : 0f)
+                    .ThenByDescending(DocumentOrder).ToArray();
+            }
+        }
+
+        private static float DocumentOrder(BaseVisualElementPanel p)
+        {
+            float best = float.MinValue;
+            foreach (var d in UIDocument.liveDocuments)
+                if (d.panelSettings != null && d.panelSettings.HasPanel && d.panelSettings.panel == p) best = Math.Max(best, d.sortingOrder);
+            return best;
+        }
+
+        public static IEnumerable<VisualElement> Roots
+        {
+            get { foreach (var p in Panels) yield return p.visualTree; }
+        }
+
+        /// <summary>True if the element and all its parents are displayed and visible.</summary>
+        public static bool IsShown(VisualElement e)
+        {
+            if (e == null || e.panel == null) return false;
+            for (var p = e; p != null; p = p.hierarchy.parent)
+                if (p.resolvedStyle.display == DisplayStyle.None) return false;
+            return e.resolvedStyle.visibility == Visibility.Visible;
+        }
+
+        /// <summary>The element's own text: a field's value, a text element's text without rich-text tags, else "".</summary>
+        public static string TextOf(VisualElement e)
+        {
+            if (e is TextField tf) return tf.value ?? string.Empty;
+            if (e is TextElement te) return StripTags(te.text).Trim();
+            return string.Empty;
+        }
+
+        public static bool IsClickable(VisualElement e)
+        {
+            return e is Button || e.HasCallback<ClickEvent>() || e.HasCallback<PointerDownEvent>() || e.HasCallback<PointerUpEvent>() || e.HasCallback<MouseDownEvent>();
+        }
+
+        /// <summary>Shown, enabled, clickable elements whose text (or a shown descendant's) matches, in tree order, top panel first.
+        /// Exact matches come before case-insensitive substring matches.</summary>
+        public static List<VisualElement> FindAllClickable(string text)
+        {
+            var exact = new List<VisualElement>();
+            var partial = new List<VisualElement>();
+            string want = (text ?? string.Empty).Trim();
+            foreach (var root in Roots) Collect(root, want, exact, partial);
+            exact.AddRange(partial);
+            return exact;
+        }
+
+        public static VisualElement FindClickable(string text)
+        {
+            var all = FindAllClickable(text);
+            return all.Count > 0 ? all[0] : null;
+        }
+
+        private static void Collect(VisualElement e, string want, List<VisualElement> exact, List<VisualElement> partial)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None) return;
+            if (IsClickable(e) && e.enabledInHierarchy && e.resolvedStyle.visibility == Visibility.Visible)
+            {
+                int m = MatchIn(e, want);
+                if (m == 2) exact.Add(e); else if (m == 1) partial.Add(e);
+            }
+            for (int i = 0; i < e.hierarchy.childCount; i++) Collect(e.hierarchy[i], want, exact, partial);
+        }
+
+        // 2 = exact text, 1 = contains (ignoring case), 0 = none.
+        private static int MatchIn(VisualElement e, string want)
+        {
+            if (e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.visibility != Visibility.Visible) return 0;
+            string own = TextOf(e);
+            int best = 0;
+            if (own.Length > 0)
+            {
+                if (own == want) return 2;
+                if (want.Length > 0 && own.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0) best = 1;
+            }
+            for (int i = 0; i < e.hierarchy.childCount; i++)
+            {
+                int m = MatchIn(e.hierarchy[i], want);
+                if (m == 2) return 2;
+                if (m > best) best = m;
+            }
+            return best;
+        }
+
+        private static Event MouseEvent(EventType type, Vector2 at)
+        {
+            return new Event { type = type, mousePosition = at, button = 0, clickCount = 1 };
+        }
+
+        /// <summary>Sends a left-button press and release to the element at its centre. False if it is not in a panel or disabled.</summary>
+        public static bool Click(VisualElement e)
+        {
+            if (e == null || e.panel == null || !e.enabledInHierarchy) return false;
+            var wb = e.worldBound;
+            var at = wb.center;
+            using (var down = PointerDownEvent.GetPooled(MouseEvent(EventType.MouseDown, at))) { down.target = e; e.SendEvent(down); }
+            using (var up = PointerUpEvent.GetPooled(MouseEvent(EventType.MouseUp, at))) { up.target = e; e.SendEvent(up); }
+            return true;
+        }
+
+        /// <summary>Clicks the first clickable element with this text; false if none is found.</summary>
+        public static bool Click(string text)
+        {
+            return Click(FindClickable(text));
+        }
+
+        private static Focusable Focused()
+        {
+            foreach (var p in Panels)
+                if (p.focusController.focusedElement != null) return p.focusController.focusedElement;
+            return null;
+        }
+
+        /// <summary>Types into the focused text field, else the first shown one: sets its value and, if submit, sends Return.</summary>
+        public static bool Type(string text, bool submit = true)
+        {
+            var field = (Focused() as VisualElement)?.GetFirstAncestorOfType<TextField>() ?? Focused() as TextField;
+            if (field == null)
+                foreach (var root in Roots)
+                {
+                    foreach (var f in root.Query<TextField>().ToList())
+                        if (IsShown(f) && f.enabledInHierarchy && !f.isReadOnly) { field = f; break; }
+                    if (field != null) break;
+                }
+            return Type(field, text, submit);
+        }
+
+        public static bool Type(TextField field, string text, bool submit = true)
+        {
+            if (field == null || field.panel == null || !field.enabledInHierarchy || field.isReadOnly) return false;
+            field.Focus();
+            text = text ?? string.Empty;
+            if (field.maxLength >= 0 && text.Length > field.maxLength) text = text.Substring(0, field.maxLength);
+            field.value = text;
+            if (submit) SendKey(KeyCode.Return, '\n');
+            return true;
+        }
+
+        /// <summary>Sends a KeyDownEvent then a KeyUpEvent to the focused element, or to the top panel's root if none has focus.</summary>
+        public static void SendKey(KeyCode key, char character = '\0', EventModifiers modifiers = EventModifiers.None)
+        {
+            VisualElement target = Focused() as VisualElement;
+            if (target == null)
+                foreach (var p in Panels) { target = p.visualTree; break; }
+            if (target == null) return;
+            using (var down = KeyDownEvent.GetPooled(character, key, modifiers)) { down.target = target; target.SendEvent(down); }
+            using (var up = KeyUpEvent.GetPooled(character, key, modifiers)) { up.target = target; target.SendEvent(up); }
+        }
+
+        /// <summary>Prints the shown element tree of every panel (or every element if shownOnly is false).</summary>
+        public static void Dump(TextWriter w, bool shownOnly = true)
+        {
+            foreach (var p in Panels) DumpElement(w, p.visualTree, 0, shownOnly);
+        }
+
+        private static void DumpElement(TextWriter w, VisualElement e, int depth, bool shownOnly)
+        {
+            bool hidden = e.resolvedStyle.display == DisplayStyle.None || e.style.visibility == Visibility.Hidden;
+            if (hidden && shownOnly) return;
+            var sb = new StringBuilder();
+            sb.Append(' ', depth * 2).Append(e.GetType().Name);
+            if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
+            string text = TextOf(e);
+            if (text.Length > 0) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
+            if (e is Slider sl) sb.Append(" value=").Append(sl.value.ToString(CultureInfo.InvariantCulture));
+            if (IsClickable(e)) sb.Append(" [clickable]");
+            if (!e.enabledInHierarchy) sb.Append(" [disabled]");
+            if (hidden) sb.Append(" [hidden]");
+            var r = e.layout;
+            sb.Append(string.Format(CultureInfo.InvariantCulture, " ({0:0},{1:0} {2:0}x{3:0})", e.worldBound.x, e.worldBound.y, r.width, r.height));
+            w.WriteLine(sb.ToString());
+            // A text field's inner input repeats its value; the field line already shows it.
+            if (e is TextField) return;
+            for (int i = 0; i < e.hierarchy.childCount; i++) DumpElement(w, e.hierarchy[i], depth + 1, shownOnly);
+        }
+
+        private static string StripTags(string s)
+        {
+            if (string.IsNullOrEmpty(s) || s.IndexOf('<') < 0) return s ?? string.Empty;
+            var sb = new StringBuilder(s.Length);
+            int i = 0;
+            while (i < s.Length)
+            {
+                int close = s[i] == '<' ? s.IndexOf('>', i) : -1;
+                // Only well-formed tags like <b> or <color=#fff> are dropped; a lone '<' stays.
+                if (close > i && close - i < 40 && s.IndexOf('<', i + 1, close - i - 1) < 0) { i = close + 1; continue; }
+                sb.Append(s[i]);
+                i++;
+            }
+            return sb.ToString();
+        }
+    }
+}
