@@ -181,7 +181,7 @@ namespace FenleZo.Audio
 
         /// <summary>Public one-shot UI cues for menus and buttons that play
         /// directly instead of queueing Core.Events.</summary>
-        public static void PlayUi(UiSfx kind)
+        public static void PlayUi(UiSfx kind = UiSfx.Click)
         {
             if (Instance != null) Instance.Ui(kind);
         }
@@ -461,7 +461,7 @@ namespace FenleZo.Audio
         private void Fell(MatKind kind, float mul, bool pos, float x, float y)
         {
             // Tree fall for wood, stone fall otherwise.
-            PlayProc(kind == MatKind.Wood ? ProcSound.TreeFall : ProcSound.StoneFall,
+            PlayProc(kind == MatKind.Wood ? ProcSound.FellWood : ProcSound.FellStone,
                      Bus.Sfx, mul, 0.95f * mul, 0f, 1f, pos, x, y);
         }
 
@@ -713,7 +713,7 @@ namespace FenleZo.Audio
             else if (night) { desired = BgmTrack.Night; desiredLoop = true; }
             else if (_bgmTrack == BgmTrack.None || _bgmTrack == BgmTrack.Day1)
             { desired = _bgmTrack; desiredLoop = false; }
-            else { desired = _bgmDayIdx % 2 == 0 ? BgmTrack.Day1 : BgmTrack.Day2; desiredLoop = false; }
+            else { desired = _bgmDayIdx % 2 == 0 ? BgmTrack.Day0 : BgmTrack.Day1; desiredLoop = false; }
 
             if (desired != _bgmTrack) StartBgm(desired, desiredLoop);
         }

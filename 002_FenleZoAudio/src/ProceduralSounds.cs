@@ -18,7 +18,13 @@ namespace FenleZo.Audio
 
     public enum MatKind { Wood, Stone, Ore, Metal }
 
-    public enum UiSfx { Click, Open }
+    // Ui() plays the popup for Open and the click for any other cue; the opening cues share Open.
+    public enum UiSfx
+    {
+        Click, Open,
+        Button, Toggle, Close, Confirm, Craft,
+        OpenPage = Open, OpenWindow = Open, Popup = Open,
+    }
 
     public enum BgmTrack
     {

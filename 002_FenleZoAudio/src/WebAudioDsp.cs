@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using FenleZo.Core;
 
@@ -43,8 +44,9 @@ namespace FenleZo.Audio
         public const int TABLE_LEN = 4096;
 
         // ---- PeriodicWave tables (cached: one per (type, partial count)) ----
-        private static readonly Dictionary<int, float[]> _tables =
-            new Dictionary<int, float[]>(16);
+        // Concurrent: the bake tasks (main batch and pads) build tables at the same time.
+        private static readonly ConcurrentDictionary<int, float[]> _tables =
+            new ConcurrentDictionary<int, float[]>(4, 16);
 
         public static void ClearTableCache() { _tables.Clear(); }
 

@@ -12,6 +12,7 @@ namespace FenleZo.Build
         Vehicle,
         Weapon,
         Armor,
+        Boat = Ship, Mount = Vehicle,
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ namespace FenleZo.Core
         // Sim's names: Laser/Weathercraft/Wand are the cast (magic) line; Heavy/Defense are melee.
         // Sim.TotalMasteryLevel sums Sword+Axe+Mace+Bow as the four lines, so Axe and Mace stand for
         // the other two.
-        Laser = Magic, Weathercraft = Magic, Wand = Magic, Heavy = Melee, Defense = Melee, Axe = Assassin, Mace = Magic,
+        Laser = Magic, Weathercraft = Magic, Wand = Magic, Heavy = Melee, Defense = Melee, Axe = Assassin, Mace = Magic, Cross = Assassin,
     }
 
     // 기반 4능력치
@@ -67,7 +67,7 @@ namespace FenleZo.Core
     {
         Gather, Build, Fence, Fell,
         Hit = Gather, Tree = Fell, Break = Fell, NodeBreak = Fell, Burn = Fell,
-        Construct = Build, Lay = Build, Place = Build, PlaceFence = Fence,
+        Construct = Build, Place = Build, Lay = Fence, PlaceFence = Fence,
     }
 }
 

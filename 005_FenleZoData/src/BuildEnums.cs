@@ -12,7 +12,7 @@ namespace FenleZo.Data
     public enum SkillClass { Warrior = 0, Paladin = 1, Rogue = 2, Hunter = 3, Mage = 4, Str = Warrior, Vital = Paladin, Agi = Rogue, Conn = Hunter, Magic = Mage }
 
     /// <summary>자원 타입(design §A.3).</summary>
-    public enum ResourceType { Rage = 0, Energy = 1, Mana = 2, Focus = Energy }
+    public enum ResourceType { Rage = 0, Energy = 1, Mana = 2, Focus = Energy, Blood = Rage, Stamina = Energy, Aether = Mana }
 
     /// <summary>범위 도형(설계 §2.1 shape).</summary>
     public enum DamageShape { Single = 0, Arc = 1, Aoe = 2, HpScale = 3 }
@@ -37,5 +37,5 @@ namespace FenleZo.Data
 
     /// <summary>도구의 채집 역할(나무/돌/광석/땅/낚시).<br/>
     /// 빌더의 <c>WeaponLineKind</c> 와는 별개 — 줄은 *공격 방식* 이고 역할은 *채집* 이다.</summary>
-    public enum ToolRole { Combat = 0, Chop = 1, Mine = 2, Dig = 3, Fish = 4, None = Combat, Ranged = Combat, Axe = Chop, Hatchet = Chop, Pick = Mine, Pickaxe = Mine, Shovel = Dig }
+    public enum ToolRole { Combat = 0, Chop = 1, Mine = 2, Dig = 3, Fish = 4, None = Combat, Ranged = Combat, Axe = Chop, Hatchet = Chop, Pick = Mine, Pickaxe = Mine, Shovel = Dig, Mining = Mine, Sickle = Dig, Fishing = Fish }
 }

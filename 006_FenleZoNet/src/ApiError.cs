@@ -44,7 +44,7 @@ namespace FenleZo.Net
             if (status == 401) kind = ApiErrorKind.Unauthorized;
             else if (status == 403) kind = ApiErrorKind.Forbidden;
             else if (status == 404) kind = ApiErrorKind.NotFound;
-            else if (status >= 500) kind = ApiErrorKind.ServerError;
+            else if (status >= 500) kind = ApiErrorKind.Server;
             return new ApiError(kind, status, message, raw);
         }
     }

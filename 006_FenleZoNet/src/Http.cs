@@ -40,8 +40,8 @@ namespace FenleZo.Net
         internal const string CT_JSON = "application/json";
 
         internal static ApiHandle Get(string path, bool auth,
-            Action<string> onOk, Action<ApiError> onErr, int timeoutSec = 15, int retries = 2)
-            => Send("GET", path, null, auth, onOk, onErr, timeoutSec, retries);
+            Action<string> onOk, Action<ApiError> onError, int timeoutSec = 15, int maxRetry = 2)
+            => Send("GET", path, null, auth, onOk, onError, timeoutSec, maxRetry);
 
         internal static ApiHandle Post(string path, string json, bool auth,
             Action<string> onOk, Action<ApiError> onErr, int timeoutSec = 15)

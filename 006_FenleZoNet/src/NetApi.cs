@@ -20,6 +20,7 @@ namespace FenleZo.Net
         Server,
         Parse,
         Cancelled,
+        NameTaken,
     }
 
     public static class MpProtocol
@@ -55,8 +56,7 @@ namespace FenleZo.Net
         void Close();
     }
 
-    public enum NetRole { Solo, Host, Guest }
-    public enum PlayNetMode { Online, Offline }
+    public enum NetRole { Solo, Host, Guest, None = Solo, Client = Guest }
 
     public static class TradeOfferStatus
     {

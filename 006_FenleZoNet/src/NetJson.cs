@@ -61,7 +61,7 @@ namespace FenleZo.Net
         }
 
         /// <summary>파싱 실패 또는 null 이면 fallback.</summary>
-        public static T DeserializeOr<T>(string json, T fallback)
+        public static T DeserializeOr<T>(string json, T fallback = default(T))
         {
             T r; string _;
             // A literal "null" body parses without error but yields null, so that case also falls

@@ -109,7 +109,7 @@ namespace FenleZo.Sim
         // 티어별 능력치 배율
         public static readonly float[] TIER_MULT = { 1f, 1.5f, 2.1f, 3f };
         // 몬스터 종류별 표시명
-        public static readonly string[] MONSTER_KIND_KO = { "슬라임", "해골 전사", "오크 전사", "해골 궁수", "오크 궁수", "오크 마법사", "트롤", "분열 슬라임", "해골 주술사", "동굴 벌레", "동굴 쥐", "전갈", "습격자" };
+        public static readonly string[] MONSTER_KIND_KO = { "슬라임", "해골 전사", "오크 전사", "해골 궁수", "오크 궁수", "오크 마법사", "트롤", "분열 슬라임", "해골 주술사", "동굴 벌레", "동굴 쥐", "전갈", "습격자", "유령" };
         // 종족별 기본값 — HP/공격/방어/속도/사거리/어그로 거리/공격 간격
         public static readonly KindStat[] MONSTER_KINDS =
         {
@@ -126,6 +126,7 @@ namespace FenleZo.Sim
             new KindStat { Hp = 18, Atk = 5, Def = 1, Speed = 4.6f, Range = 0.9f, Aggro = 7.5f, Interval = 0.90f, Ranged = false },
             new KindStat { Hp = 30, Atk = 9, Def = 3, Speed = 3.4f, Range = 1.10f, Aggro = 6.5f, Interval = 1.10f, Ranged = false },
             new KindStat { Hp = 34, Atk = 10, Def = 4, Speed = 3.2f, Range = 1.25f, Aggro = 7.0f, Interval = MONSTER_EAT_RANGE, Ranged = false },
+            new KindStat { Hp = 22, Atk = 8, Def = 0, Speed = 3.9f, Range = 1.10f, Aggro = 7.5f, Interval = 1.00f, Ranged = false },   // 유령 (리치가 부른다)
         };
         public static readonly BossKind[] BOSS_KINDS = { BossKind.SlimeKing, BossKind.BoneLord, BossKind.OrcWarlord, BossKind.Lich, BossKind.AncientGiant };
         // 보스 정의 — 종류별 이름·기반 종족·배율·색·스킬
@@ -176,7 +177,7 @@ namespace FenleZo.Sim
                 WeaponPlus = 0, EquipAtk = 0, EquipDef = 0, EquipHp = 0, EquippedArmor = "", EquipResist = new(), EquipName = "",
                 EquippedWeapon = null,
                 WeaponDur = 0, WeaponDurMax = 0, WeaponDurKey = "",
-                EquipSlots = new QuickItem[]{null,null,null,null,null,null},
+                EquipSlots = new QuickItem[]{default,default,default,default,default,default},
                 SkillUnlocked = new(), SkillCd = new(),
                 SkillBinds = new string?[4],
                 WeaponSkillCd = 0, WeaponGlow = 0,

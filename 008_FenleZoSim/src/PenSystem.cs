@@ -15,6 +15,10 @@ namespace FenleZo.Sim
 
     public class PenOccupancy
     {
+        /// <summary>
+        /// default(AnimalSpecies) is Chicken, so without the nullable an unset species could not be
+        /// told apart from Chicken.
+        /// </summary>
         public AnimalSpecies? Species;
         public int Total;
     }

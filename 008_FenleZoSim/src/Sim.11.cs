@@ -392,7 +392,7 @@ namespace FenleZo.Sim
                 {
                     var wo = Workers[w];
                     if (wo.State == WorkerState.Down || !Near(wo.X, wo.Y, r2)) continue;
-                    rate += wo.Apt == WorkerApt.Builder ? 1.8f : 1f;
+                    rate += wo.Apt == Aptitude.Build ? 1.8f : 1f;
                 }
                 // The player gets a reach 0.6 larger than the workers'.
                 if (!player.Dead && Near(player.X, player.Y, (rr + 0.6f) * (rr + 0.6f))) rate += SAP_PLANT_RANGE;

@@ -42,7 +42,7 @@ namespace FenleZo.Sim
         // ===== 제작 (7-13 완료분의 공용 진입점) =====
 
         /// <summary>body.ts craftHostRefOf — 식별자 슬립(kind/id 또는 buildingRef)만. 객체 해석은 로컬 월드의 몫이다(resolveCraftHost).</summary>
-        public CraftHostRef CraftHostRefOf(FenleZo.Build.ICraftHost host, String hostType)
+        public CraftHostRef CraftHostRefOf(ICraftHost host, String hostType)
         {
             // Only a "campfire" host is addressed by base Id. Every other host type is addressed
             // by grid position, so the cast to Building has to match hostType.
@@ -348,7 +348,7 @@ namespace FenleZo.Sim
             // An empty or all-kept bag never triggers a deposit.
             if (n <= 0) return false;
             // The threshold drops from 40 to 8 only for a Steady player whose focus is Rest.
-            Int32 th = p.Trait == Trait.Steady && p.LifeFocus == LifeFocus.Rest ? 8 : 40;
+            Int32 th = p.Trait == Trait.Steady && p.LifeFocus == Focus.Rest ? 8 : 40;
             return n >= th;
         }
 

@@ -3,9 +3,9 @@ using FenleZo.Core;
 using FenleZo.Data;
 using FenleZo.Build;
 using FenleZo.World;
-using Monster = FenleZo.Core.Monster;
-using WorkerNpc = FenleZo.Core.WorkerNpc;
-using Character = FenleZo.Core.Character;
+using Monster = FenleZo.Sim.Monster;
+using WorkerNpc = FenleZo.Sim.WorkerNpc;
+using Character = FenleZo.Sim.Character;
 using float2 = Unity.Mathematics.float2;
 
 namespace FenleZo.Sim {

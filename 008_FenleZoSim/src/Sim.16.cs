@@ -833,7 +833,7 @@ namespace FenleZo.Sim
                 p.Underwater = false;
                 return;
             }
-            int hH = WorldGen.HeightAt(WorldSeed, p.X, p.Y);
+            int hH = (int)WorldGen.HeightAt(WorldSeed, p.X, p.Y);
             // Each height unit below 3 gives 0.125 of sea depth, and the limit shrinks by 0.62
             // plus a fixed margin. Example: at height -5, depth is 1.0 and maxDive is 0.38 minus
             // the margin, floored at 0.

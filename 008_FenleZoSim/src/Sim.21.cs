@@ -17,7 +17,7 @@ namespace FenleZo.Sim {
         }
         /// <summary>일꾼은 더 이상 무료로 생성되지 않는다.</summary>
         private void SpawnWorkersIfNeeded() { }
-        public WorkerNpc MakeWorker(WorkerSpec spec, bool hired, int salary, float days, Aptitude? apt = null) {
+        public WorkerNpc MakeWorker(WorkerSpec spec, bool hired, int salary = 0, float days = 0f, Aptitude? apt = null) {
             var h = WorkerHome();
             // Spawn point lies on a ring around the home base, 2 to 2 + SAP_PLANT_RANGE units out,
             // at a random angle that also becomes the initial facing.

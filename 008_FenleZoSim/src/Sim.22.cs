@@ -433,7 +433,7 @@ namespace FenleZo.Sim
         {
             get
             {
-                if (Time.CurrentPhase != DayPhase.Dawn) return 0f;
+                if (Time.CurrentPhase != Phase.Dawn) return 0f;
                 float elapsedDays = Time.DayFloat - LastRainDayFloat;
                 // Mist shows only within 0.7 days after rain. It fades in a straight line with the
                 // time since rain and is scaled by how far the sun has risen.

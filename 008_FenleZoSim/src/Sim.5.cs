@@ -248,7 +248,7 @@ namespace FenleZo.Sim
             // 장비 속성 저항 감쇄 (PvE 피격)
             if (element != null)
             {
-                p.EquipResist.TryGetValue(element.Value.ToKey(), out float res);
+                p.EquipResist.TryGetValue(AttrKindUtil.ToKey(element.Value), out float res);
                 if (res > 0f)
                 {
                     // Resistance scales the hit, then rounds it, and never goes below 0. For

@@ -111,7 +111,7 @@ namespace FenleZo.Sim
                 });
             }
         }
-        private void ApplyMonsterDamage(Monster m, float rawAtk, SkillVisual? skill, FixedDamage? fixedDmg)
+        private void ApplyMonsterDamage(Monster m, float rawAtk, SkillVisual? skill = null, FixedDamage? fixedDmg = null)
         {
             Character pl = Player;
             float weak = pl.WeakenTimer > 0 ? 0.8f : 1;
@@ -205,13 +205,13 @@ namespace FenleZo.Sim
             {
                 Character p = Players[i];
                 if (p.Dead || p.InWater || p.Underground) continue;
-                _trails.Walk(p.Px, p.Py, p.X, p.Y);
+                _trails.Walk(p.Px, p.Py, p.X, p.Y, TRAIL_W_PLAYER);
             }
             for (int i2 = 0; i2 < Workers.Count; i2++)
             {
                 WorkerNpc w = Workers[i2];
                 if (w.Resting) continue;
-                _trails.Walk(w.Px, w.Py, w.X, w.Y);
+                _trails.Walk(w.Px, w.Py, w.X, w.Y, TRAIL_W_WORKER);
             }
             if (TrailAnimalWeight > 0) for (int i3 = 0; i3 < Animals.Count; i3++) { Animal an = Animals[i3]; _trails.Walk(an.Px, an.Py, an.X, an.Y, TrailAnimalWeight); }
             _trailSweepAcc += dt;

@@ -315,7 +315,7 @@ namespace FenleZo.Sim
                 // sweeps and tesla.
                 for (int v = 0; v < bp.Voxels.Count; v++) if (bp.Voxels[v].Mat == "feeder") { alchemy = true; break; }
                 if (alchemy) { UpdateTurret(b, bp, dt); continue; }   // Item Feeder → turret
-                float s = bp.Vscale.VoxelCellWorld(), half = ((bp.Grid ?? 12) - 1) * 0.5f;
+                float s = VoxelScale.VoxelCellWorld(bp.Vscale), half = ((bp.Grid ?? 12) - 1) * 0.5f;
                 // Facing is normalized into 0–3 even for negative values, e.g. −1 → 3 → 270°.
                 float th = (b.Facing % 4 + 4) % 4 * UnityEngine.Mathf.PI / 2f, cosF = UnityEngine.Mathf.Cos(th), sinF = Mathf.Sin(th);
                 if (b.BombCd > 0f) b.BombCd -= dt;

@@ -463,7 +463,7 @@ namespace FenleZo.Sim {
       if (NetActionSink != null) { NetActionSink(new NetAction { A = NetActionKind.Eat, Key = key, Quick = quick }); return true; }
       return _eatFood(key, quick);
     }
-    bool _eatFood(string? key, int? quick) {
+    bool _eatFood(string? key, int? quick = null) {
       // A null key is looked up as the empty string, and any key not in the food table fails
       // before any item is consumed.
       if (!Food.FOOD.TryGetValue(key ?? "", out var f)) return false;

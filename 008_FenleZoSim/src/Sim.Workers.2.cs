@@ -64,7 +64,7 @@ namespace FenleZo.Sim
             {
                 // Farmland keys pack tile coordinates; UnKey2 recovers them so distances can be
                 // taken from the worker.
-                Vec.UnKey2(kv.Key, ref tx, ref ty);
+                Vec.UnKey2(kv.Key, out tx, out ty);
                 float fx = tx, fy = ty;
                 var ent = kv.Value;
                 float d = (fx - w.X) * (fx - w.X) + (fy - w.Y) * (fy - w.Y);

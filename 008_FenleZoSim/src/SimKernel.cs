@@ -10,7 +10,7 @@ namespace FenleZo.Sim
     /// <summary>
     /// None is the zero value, so an unset field or a default struct reads as None.
     /// </summary>
-    public enum ActType { None, Gather, Pickup, Explore, Hunt, Deposit, PenPut, Fish }
+    public enum ActType { None, Gather, Pickup, Explore, Hunt, Deposit, PenPut, Fish, Harvest = Gather, Fetch = Pickup, Store = Deposit, PenCorral = PenPut }
 
-    public enum MonsterKind { Slime, Skeleton, Orc, SkeletonArcher, OrcArcher, OrcMage, Troll, SplitSlime, SkeletonShaman, Bug, Rat, Scorpion, Raider }
+    public enum MonsterKind { Slime, Skeleton, Orc, SkeletonArcher, OrcArcher, OrcMage, Troll, SplitSlime, SkeletonShaman, Bug, Rat, Scorpion, Raider, Ghost }
 }

@@ -20,12 +20,10 @@ namespace FenleZo.Sim
         public float Life;
     }
 
-    public enum ActivityPeriod { Diurnal, Nocturnal, Crepuscular, Cathemeral }
-    public enum AnimStateKey { Idle, Move, Eat }
     public enum AnimalDiet { Herbivore, Carnivore }
-    public enum AnimalSex { M, F }
-    public enum AnimalSpecies { Chicken, Duck, Pig, Cow, Wolf, Cat, Deer, Boar, Fox, Bear, Tiger, Lion }
-    public enum AnimalStage { Egg, Baby, Adult }
+    public enum AnimalSex { M, F, Male = M, Female = F }
+    public enum AnimalSpecies { Chicken, Duck, Pig, Cow, Wolf, Cat, Deer, Boar, Fox, Bear, Tiger, Lion, Goat, BabyGoat, Rabbit, BabyRabbit, Alpaca, Llama, Rooster = Chicken }
+    public enum AnimalStage { Egg, Baby, Adult, Dead, Hatchling = Baby }
     public enum AnimalState { Idle, Wander, Flee, Pregnant, Hunt, Courting }
     public enum Aptitude { Build, Combat, Gather, Farm, Life }
 
@@ -45,8 +43,6 @@ namespace FenleZo.Sim
         public bool Seasonless;
     }
 
-    public enum CaptureOrderResult { Ok, Full, Weak, Invalid }
-    public enum CaptureResult { Ok, Full, Invalid }
 
     public struct CaveExitState
     {
@@ -154,7 +150,7 @@ namespace FenleZo.Sim
     }
 
     public enum FloatKind { Dmg, Crit, Skill, Xp, Heal, Buff, Dot }
-    public enum Focus { Gather, Farm, Ranch, Hold, Chase, Relentless, Defend, Sweep, WideHunt }
+    public enum Focus { Gather, Farm, Ranch, Hold, Chase, Relentless, Defend, Sweep, WideHunt, Survive, Rest, Forage = Gather, Livestock = Ranch, Passive = Hold, Nearby = Chase, Far = Relentless, Guard = Defend, Around = Sweep, Global = WideHunt, AggressiveGuard = Defend }
 
     public struct Footprint
     {
@@ -171,7 +167,7 @@ namespace FenleZo.Sim
         public float Max;
     }
 
-    public enum Gender { M, F }
+    public enum Gender { M, F, Male = M, Female = F }
 
     public struct GoalStatusItem
     {
@@ -196,7 +192,7 @@ namespace FenleZo.Sim
         public int T;
     }
 
-    public enum HuntPolicy { Off, Safe, All }
+    public enum HuntPolicy { Off, Safe, All, Auto = Off }
 
     public interface ICraftHost
     {
@@ -290,18 +286,7 @@ namespace FenleZo.Sim
     public enum PathKind { Dirt, Stone, Gravel, Trail }
     public enum PathPaint { None, Dirt, Stone, Gravel }
 
-    public struct PenOccupancy
-    {
-        /// <summary>
-        /// default(AnimalSpecies) is Chicken, so without the nullable an unset species could not be
-        /// told apart from Chicken.
-        /// </summary>
-        public AnimalSpecies? Species;
-        public int Total;
-    }
-
     public enum Personality { Cheerful, Shy, Friendly, Grumpy, Curious }
-    public enum Phase { Dawn, Day, Dusk, Night }
 
     public struct PhysBody
     {
@@ -321,8 +306,8 @@ namespace FenleZo.Sim
     }
 
     public enum PlaceActionMode { Manual, Blueprint, Line }
-    public enum PlantingKind { Tree, FruitTree }
-    public enum ProjKind { Arrow, Bolt }
+    public enum PlantingKind { Tree, FruitTree, Sapling = Tree, Fruit = FruitTree }
+    public enum ProjKind { Arrow, Bolt, Lightning, Axe, Grenade }
 
     public struct QueuedCmd
     {
@@ -362,9 +347,9 @@ namespace FenleZo.Sim
         public int Price;
     }
 
-    public enum RivalDisposition { Neutral, Friendly, Hostile }
+    public enum RivalDisposition { Neutral, Friendly, Hostile, Allied = Friendly }
     public enum RivalPersonState { Wander, Pause }
-    public enum RivalRelation { Neutral, Ally, War }
+    public enum RivalRelation { Neutral, Ally, War, Friendly = Ally }
 
     public struct RivalRelationEntry
     {
@@ -430,10 +415,10 @@ namespace FenleZo.Sim
     }
 
     public enum SocState { Wander, Pause, Chat }
-    public enum TraderState { Incoming, Trading, Leaving }
-    public enum Trait { Peace, Counter, Aggro }
+    public enum TraderState { Incoming, Trading, Leaving, Arriving = Incoming, Departing = Leaving }
+    public enum Trait { Peace, Counter, Aggro, Passive = Peace, Farmer = Peace, Pet = Peace, Diligent = Peace, Steadfast = Counter, Steady = Counter, Brave = Aggro, Peaceful = Peace, Aggressive = Counter, Monster = Aggro, Builder = Aggro }
     public enum UpgradeId { Weapon, Pick, Axe }
-    public enum UpgradeResult { Ok, Fail, Drop, Max, No }
+    public enum UpgradeResult { Ok, Fail, Drop, Max, No, Success = Ok, Dropped = Drop }
 
     public struct VehicleSpec
     {
@@ -448,9 +433,9 @@ namespace FenleZo.Sim
     /// <summary>
     /// None is member zero, so a default or unassigned command reads as None.
     /// </summary>
-    public enum WorkerCommand { None, Rally, Home, Rest }
-    public enum WorkerJob { Auto, Wood, Stone, Ore }
-    public enum WorkerSpec { Logging, Mining, Quarry }
-    public enum WorkerState { Idle, ToNode, Gather, ToHome, Down }
-    public enum WorldEventKind { None, HarvestFestival, MonsterHorde }
+    public enum WorkerCommand { None, Rally, Home, Rest, Collect = Rally, Return = Home }
+    public enum WorkerJob { Auto, Wood, Stone, Ore, All = Auto }
+    public enum WorkerSpec { Logging, Mining, Quarry, Woodcutting = Logging }
+    public enum WorkerState { Idle, ToNode, Gather, ToHome, Down, Fleeing }
+    public enum WorldEventKind { None, HarvestFestival, MonsterHorde, Calm = None }
 }

@@ -8,10 +8,10 @@ namespace FenleZo.Sim
     public static class MonsterKindUtil
     {
         /// <summary>
-        /// Must match the number of MonsterKind keys handled below, currently thirteen; add a kind
+        /// Must match the number of MonsterKind keys handled below, currently fourteen; add a kind
         /// to ToKey, Parse and this count together.
         /// </summary>
-        public const int COUNT = 13;
+        public const int COUNT = 14;
 
         /// <summary>
         /// Unknown kinds save as "slime", so an unmapped new kind reloads as Slime.
@@ -31,6 +31,7 @@ namespace FenleZo.Sim
             MonsterKind.Rat => "rat",
             MonsterKind.Scorpion => "scorpion",
             MonsterKind.Raider => "raider",
+            MonsterKind.Ghost => "ghost",
             _ => "slime",
         };
 
@@ -52,6 +53,7 @@ namespace FenleZo.Sim
             "rat" => MonsterKind.Rat,
             "scorpion" => MonsterKind.Scorpion,
             "raider" => MonsterKind.Raider,
+            "ghost" => MonsterKind.Ghost,
             _ => MonsterKind.Slime,
         };
     }

@@ -54,5 +54,6 @@ namespace UnityEngine
         public override bool Equals(object other) { return other is Bounds b && Equals(b); }
         public override int GetHashCode() { return HashCode.Combine(m_Center, m_Extents); }
         public override string ToString() { return "Center: " + m_Center + ", Extents: " + m_Extents; }
+        public string ToString(string format) { return "Center: " + m_Center.ToString(format) + ", Extents: " + m_Extents.ToString(format); }
     }
 }

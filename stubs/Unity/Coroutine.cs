@@ -173,6 +173,17 @@ namespace UnityEngine
                 if (!Object.IsAlive(o) || o.m_GameObject == null || !o.m_GameObject.activeInHierarchy) { Finish(co); continue; }
                 if (Ready(co, phase)) Step(co);
             }
+            // A coroutine waiting on one that ended in this pass goes on in the same frame, as in Unity.
+            for (bool more = phase == Phase.Update; more;)
+            {
+                more = false;
+                foreach (Coroutine co in s_Running.ToArray())
+                    if (!co.m_Done && co.m_Wait is Coroutine other && other.m_Done && Object.IsAlive(co.m_Owner))
+                    {
+                        Step(co);
+                        more = true;
+                    }
+            }
         }
 
         internal static void Stop(MonoBehaviour owner, Coroutine co)

@@ -16,5 +16,12 @@ namespace UnityEngine
 
         /// <summary>No pointer reaches the immediate-mode GUI here, so a button is never pressed.</summary>
         public static bool Button(Rect position, string text) => false;
+
+        public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+
+        /// <summary>No pointer scrolls here, so the position comes back as given.</summary>
+        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
+
+        public static void EndScrollView() { }
     }
 }

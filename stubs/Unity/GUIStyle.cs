@@ -17,17 +17,20 @@ namespace UnityEngine
             fontSize = other.fontSize;
             alignment = other.alignment;
             wordWrap = other.wordWrap;
+            richText = other.richText;
             normal.textColor = other.normal.textColor;
         }
 
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
         public GUIStyleState normal { get; set; } = new GUIStyleState();
     }
 
     public sealed class GUISkin
     {
         public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle box { get; set; } = new GUIStyle();
     }
 }

@@ -79,7 +79,7 @@ namespace UnityEngine
                     if (f.IsInitOnly || f.IsLiteral) continue;
                     if (!engine)
                     {
-                        if (f.IsNotSerialized) continue;
+                        if ((f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
                         if (!f.IsPublic && !Attribute.IsDefined(f, typeof(SerializeField))) continue;
                         if (!UnitySerializes(f.FieldType)) continue;
                     }

@@ -48,6 +48,9 @@ namespace UnityEngine
         public Texture GetTexture(string name) { return Get<Texture>(name, null); }
         public Texture GetTexture(int nameID) { return GetTexture(N(nameID)); }
 
+        public void SetBuffer(string name, GraphicsBuffer value) { values[name] = value; }
+        public void SetBuffer(int nameID, GraphicsBuffer value) { SetBuffer(N(nameID), value); }
+
         public void SetFloatArray(string name, float[] values) { this.values[name] = (float[])values?.Clone(); }
         public void SetFloatArray(int nameID, float[] values) { SetFloatArray(N(nameID), values); }
         public void SetFloatArray(string name, List<float> values) { this.values[name] = values?.ToArray(); }

@@ -299,6 +299,115 @@ namespace UnityEngine
 
         public SubMeshDescriptor GetSubMesh(int index) { return subMeshes[index]; }
 
+        // ---------- vertex/index buffer API: raw structs decoded into the channels above ----------
+
+        private VertexAttributeDescriptor[] vertexLayout = new VertexAttributeDescriptor[0];
+
+        /// <summary>Sets the vertex count and layout; channels in the layout start zeroed, others empty.</summary>
+        public void SetVertexBufferParams(int vertexCount, params VertexAttributeDescriptor[] attributes)
+        {
+            vertexLayout = (VertexAttributeDescriptor[])(attributes ?? new VertexAttributeDescriptor[0]).Clone();
+            verts = new Vector3[vertexCount];
+            norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0]; weights = new BoneWeight[0];
+            for (int i = 0; i < uvs.Length; i++) uvs[i] = new Vector4[0];
+            foreach (var a in vertexLayout)
+            {
+                if (a.attribute == VertexAttribute.Normal) norms = new Vector3[vertexCount];
+                else if (a.attribute == VertexAttribute.Tangent) tans = new Vector4[vertexCount];
+                else if (a.attribute == VertexAttribute.Color) cols = new Color[vertexCount];
+                else if (a.attribute >= VertexAttribute.TexCoord0 && a.attribute <= VertexAttribute.TexCoord7) uvs[a.attribute - VertexAttribute.TexCoord0] = new Vector4[vertexCount];
+            }
+        }
+
+        public void SetVertexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+        {
+            DecodeVertices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan().Slice(dataStart, count)), meshBufferStart, count, stream);
+        }
+
+        public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+        {
+            DecodeVertices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(new Span<T>(data, dataStart, count)), meshBufferStart, count, stream);
+        }
+
+        private void DecodeVertices(ReadOnlySpan<byte> bytes, int first, int count, int stream)
+        {
+            int stride = 0;
+            foreach (var a in vertexLayout) if (a.stream == stream) stride += a.dimension * a.FormatSize;
+            if (stride == 0) return;
+            if (first < 0 || first + count > verts.Length) throw new ArgumentException("SetVertexBufferData: the range is outside the vertex buffer.");
+            var v = new float[4];
+            for (int i = 0; i < count && (i + 1) * stride <= bytes.Length; i++)
+            {
+                int o = i * stride, vi = first + i;
+                foreach (var a in vertexLayout)
+                {
+                    if (a.stream != stream) continue;
+                    int size = a.FormatSize;
+                    v[0] = v[1] = v[2] = 0f; v[3] = a.attribute == VertexAttribute.Color ? 1f : 0f;
+                    for (int c = 0; c < a.dimension && c < 4; c++) v[c] = ReadComponent(bytes.Slice(o + c * size, size), a.format);
+                    o += a.dimension * size;
+                    switch (a.attribute)
+                    {
+                        case VertexAttribute.Position: verts[vi] = new Vector3(v[0], v[1], v[2]); break;
+                        case VertexAttribute.Normal: norms[vi] = new Vector3(v[0], v[1], v[2]); break;
+                        case VertexAttribute.Tangent: tans[vi] = new Vector4(v[0], v[1], v[2], v[3]); break;
+                        case VertexAttribute.Color: cols[vi] = new Color(v[0], v[1], v[2], v[3]); break;
+                        default:
+                            if (a.attribute >= VertexAttribute.TexCoord0 && a.attribute <= VertexAttribute.TexCoord7)
+                                uvs[a.attribute - VertexAttribute.TexCoord0][vi] = new Vector4(v[0], v[1], v[2], v[3]);
+                            break;
+                    }
+                }
+            }
+        }
+
+        private static float ReadComponent(ReadOnlySpan<byte> b, VertexAttributeFormat f)
+        {
+            switch (f)
+            {
+                case VertexAttributeFormat.Float32: return BitConverter.ToSingle(b);
+                case VertexAttributeFormat.Float16: return (float)BitConverter.ToHalf(b);
+                case VertexAttributeFormat.UNorm8: return b[0] / 255f;
+                case VertexAttributeFormat.SNorm8: return Math.Max(-1f, (sbyte)b[0] / 127f);
+                case VertexAttributeFormat.UNorm16: return BitConverter.ToUInt16(b) / 65535f;
+                case VertexAttributeFormat.SNorm16: return Math.Max(-1f, BitConverter.ToInt16(b) / 32767f);
+                case VertexAttributeFormat.UInt8: return b[0];
+                case VertexAttributeFormat.SInt8: return (sbyte)b[0];
+                case VertexAttributeFormat.UInt16: return BitConverter.ToUInt16(b);
+                case VertexAttributeFormat.SInt16: return BitConverter.ToInt16(b);
+                case VertexAttributeFormat.UInt32: return BitConverter.ToUInt32(b);
+                default: return BitConverter.ToInt32(b);
+            }
+        }
+
+        /// <summary>Sizes the index buffer (zeroed); submesh ranges past its end are emptied.</summary>
+        public void SetIndexBufferParams(int indexCount, IndexFormat format)
+        {
+            indexFormat = format;
+            indexBuffer.Clear();
+            indexBuffer.AddRange(new int[Math.Max(0, indexCount)]);
+            for (int i = 0; i < subMeshes.Count; i++)
+                if (subMeshes[i].indexStart + subMeshes[i].indexCount > indexBuffer.Count) subMeshes[i] = new SubMeshDescriptor(0, 0);
+        }
+
+        public void SetIndexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+        {
+            DecodeIndices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan().Slice(dataStart, count)), meshBufferStart, count);
+        }
+
+        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
+        {
+            DecodeIndices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(new Span<T>(data, dataStart, count)), meshBufferStart, count);
+        }
+
+        private void DecodeIndices(ReadOnlySpan<byte> bytes, int first, int count)
+        {
+            if (first < 0 || first + count > indexBuffer.Count) throw new ArgumentException("SetIndexBufferData: the range is outside the index buffer.");
+            int size = indexFormat == IndexFormat.UInt32 ? 4 : 2;
+            for (int i = 0; i < count && (i + 1) * size <= bytes.Length; i++)
+                indexBuffer[first + i] = size == 4 ? BitConverter.ToInt32(bytes.Slice(i * 4, 4)) : BitConverter.ToUInt16(bytes.Slice(i * 2, 2));
+        }
+
         #endregion
 
         #region Blend shapes

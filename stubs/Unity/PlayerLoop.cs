@@ -2,7 +2,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Reflection;
+using System.Threading;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -23,6 +25,45 @@ namespace UnityEngine
         /// <summary>Run once a frame before FixedUpdate/Update (input devices hook here).</summary>
         public static event Action beforeUpdate;
 
+        /// <summary>
+        /// Like Unity's UnitySynchronizationContext: work posted to the main thread (an await's
+        /// continuation) runs in the next frame, after Update. The host installs it on its thread.
+        /// </summary>
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            internal readonly ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>> Queue = new ConcurrentQueue<KeyValuePair<SendOrPostCallback, object>>();
+            internal int ThreadId;
+            public override void Post(SendOrPostCallback d, object state) { Queue.Enqueue(new KeyValuePair<SendOrPostCallback, object>(d, state)); }
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (Thread.CurrentThread.ManagedThreadId == ThreadId) { d(state); return; }
+                using (var done = new ManualResetEventSlim())
+                {
+                    Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                    done.Wait();
+                }
+            }
+            public override SynchronizationContext CreateCopy() { return this; }
+            internal void Run()
+            {
+                int n = Queue.Count; // what is posted while running waits for the next frame
+                while (n-- > 0 && Queue.TryDequeue(out var w))
+                {
+                    try { w.Key(w.Value); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+        }
+
+        static MainThreadContext s_Context;
+
+        /// <summary>Makes the calling thread the main thread: its SynchronizationContext runs posted work each frame.</summary>
+        public static void InstallMainThreadContext()
+        {
+            s_Context = new MainThreadContext { ThreadId = Thread.CurrentThread.ManagedThreadId };
+            SynchronizationContext.SetSynchronizationContext(s_Context);
+        }
+
         static readonly List<GameObject> s_GameObjects = new List<GameObject>();
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         static readonly List<Object> s_PendingDestroy = new List<Object>();
@@ -36,7 +77,7 @@ namespace UnityEngine
         internal static void Unregister(GameObject go) { s_GameObjects.Remove(go); }
         internal static IEnumerable<GameObject> AllGameObjects() { return s_GameObjects.ToArray(); }
 
-        /// <summary>Live objects of a type, in creation order (components, GameObjects).</summary>
+        /// <summary>Live objects of a type, in creation order (components, GameObjects; not DontSave ones).</summary>
         internal static IEnumerable<Object> FindObjects(Type type, bool includeInactive)
         {
             bool wantGo = type.IsAssignableFrom(typeof(GameObject));
@@ -44,6 +85,7 @@ namespace UnityEngine
             {
                 if (go.m_Destroyed) continue;
                 if (!includeInactive && !go.activeInHierarchy) continue;
+                if ((go.hideFlags & HideFlags.DontSaveInBuild) != 0) continue; // Unity's finds skip DontSave objects
                 if (wantGo && type == typeof(GameObject)) { yield return go; continue; }
                 foreach (Component c in go.m_Components.ToArray())
                     if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
@@ -301,6 +343,7 @@ namespace UnityEngine
 
             SendAll(m => m.Update);
             Coroutines.RunInvokes();
+            s_Context?.Run();
             Coroutines.Run(Coroutines.Phase.Update);
             SendAll(m => m.LateUpdate);
 
@@ -327,8 +370,10 @@ namespace UnityEngine
         /// <summary>Destroys the root objects of a scene that is unloaded (used by SceneManager).</summary>
         internal static void DestroyScene(Scene scene)
         {
+            // DontSave objects are in no scene file, so unloading one leaves them alone (as in Unity).
             foreach (GameObject go in s_GameObjects.ToArray())
-                if (!go.m_Destroyed && go.transform.m_Parent == null && go.m_Scene == scene) DestroyGameObject(go);
+                if (!go.m_Destroyed && go.transform.m_Parent == null && go.m_Scene == scene
+                    && (go.hideFlags & HideFlags.DontSaveInBuild) == 0) DestroyGameObject(go);
         }
 
         internal static GameObject[] RootsOf(Scene scene)

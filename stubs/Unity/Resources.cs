@@ -1,24 +1,37 @@
-// Stand-in for Unity's Resources (no assets ship, so every load finds nothing).
+// Stand-in for Unity's Resources (no assets ship, so every load finds nothing unless the host or a test added one).
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public static class Resources
     {
-        public static Object Load(string path) { return null; }
-        public static Object Load(string path, Type systemTypeInstance) { return null; }
-        public static T Load<T>(string path) where T : Object { return null; }
+        static readonly Dictionary<string, Object> s_Assets = new Dictionary<string, Object>();
+
+        /// <summary>Not a Unity API: puts an asset where a Resources folder would hold it (null removes it).</summary>
+        public static void Add(string path, Object asset) { lock (s_Assets) { if (asset == null) s_Assets.Remove(path); else s_Assets[path] = asset; } }
+
+        static Object Find(string path, Type type)
+        {
+            Object a;
+            lock (s_Assets) s_Assets.TryGetValue(path ?? "", out a);
+            return a != null && (type == null || type.IsInstanceOfType(a)) ? a : null;
+        }
+
+        public static Object Load(string path) { return Find(path, null); }
+        public static Object Load(string path, Type systemTypeInstance) { return Find(path, systemTypeInstance); }
+        public static T Load<T>(string path) where T : Object { return Find(path, typeof(T)) as T; }
 
         public static Object[] LoadAll(string path) { return new Object[0]; }
         public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
 
-        /// <summary>Done at once, with no asset.</summary>
+        /// <summary>Done at once, with the asset Add put at the path, if any.</summary>
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
         public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
 
         public static ResourceRequest LoadAsync(string path, Type type)
         {
-            var r = new ResourceRequest();
+            var r = new ResourceRequest { asset = Find(path, type) };
             r.SetDone();
             return r;
         }
@@ -35,6 +48,6 @@ namespace UnityEngine
 
     public class ResourceRequest : AsyncOperation
     {
-        public Object asset => null;
+        public Object asset { get; internal set; }
     }
 }

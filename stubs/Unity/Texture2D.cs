@@ -116,7 +116,33 @@ namespace UnityEngine
             return Reinitialize(width, height);
         }
 
-        public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+        private Func<byte[]> rawView;
+
+        /// <summary>The pixels as raw bytes (the layout LoadRawTextureData reads); writes take effect at the next Apply.</summary>
+        public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct
+        {
+            int bpp = format == TextureFormat.R8 || format == TextureFormat.Alpha8 ? 1 : format == TextureFormat.RG16 ? 2 : 4;
+            var bytes = new byte[pixels.Length * bpp];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                Color32 c = pixels[i];
+                int o = i * bpp;
+                if (bpp == 1) bytes[o] = format == TextureFormat.Alpha8 ? c.a : c.r;
+                else if (bpp == 2) { bytes[o] = c.r; bytes[o + 1] = c.g; }
+                else if (format == TextureFormat.ARGB32) { bytes[o] = c.a; bytes[o + 1] = c.r; bytes[o + 2] = c.g; bytes[o + 3] = c.b; }
+                else { bytes[o] = c.r; bytes[o + 1] = c.g; bytes[o + 2] = c.b; bytes[o + 3] = c.a; }
+            }
+            T[] view = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(bytes).ToArray();
+            rawView = () => System.Runtime.InteropServices.MemoryMarshal.AsBytes(new Span<T>(view)).ToArray();
+            return new Unity.Collections.NativeArray<T>(view, 0, view.Length);
+        }
+
+        public void Apply() { Apply(true); }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
+        {
+            if (rawView == null) return;
+            LoadRawTextureData(rawView());
+            rawView = null;
+        }
     }
 }

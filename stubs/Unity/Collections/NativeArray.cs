@@ -59,8 +59,6 @@ namespace Unity.Collections
         public JobHandle Dispose(JobHandle inputDeps) { Dispose(); return default(JobHandle); }
 
         public Span<T> AsSpan() { return new Span<T>(m_Array, m_Offset, m_Length); }
-        internal T[] Backing => m_Array;
-        internal int Offset => m_Offset;
 
         public void CopyFrom(T[] array) { Array.Copy(array, 0, m_Array, m_Offset, m_Length); }
         public void CopyFrom(NativeArray<T> array) { Array.Copy(array.m_Array, array.m_Offset, m_Array, m_Offset, m_Length); }

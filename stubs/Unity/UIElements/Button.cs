@@ -116,6 +116,5 @@ namespace UnityEngine.UIElements
     public class RepeatButton : TextElement
     {
         public RepeatButton() { }
-        public RepeatButton(Action clickEvent, long delay, long interval) { }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.UIElements.IStyle (an element's inline style; every value set is kept, nothing is drawn).
-using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
@@ -72,21 +71,26 @@ namespace UnityEngine.UIElements
     /// assigning keyword Null clears it again. Setting a value marks the owner's layout dirty.</summary>
     internal sealed class InlineStyle : IStyle
     {
+        private const int Count = 61;
+
         private readonly VisualElement m_Owner;
-        private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
+        // One boxed value per property, by index; null until the first property is set.
+        private object[] m_Values;
 
         internal InlineStyle(VisualElement owner) { m_Owner = owner; }
 
-        internal IEnumerable<KeyValuePair<string, object>> SetValues { get { return m_Values; } }
-
-        private T Get<T>(string name, T unset) { return m_Values.TryGetValue(name, out var v) ? (T)v : unset; }
-
-        private void Set<T>(string name, T value, StyleKeyword keyword)
+        private T Get<T>(int index, T unset)
         {
-            if (keyword == StyleKeyword.Null) m_Values.Remove(name); else m_Values[name] = value;
-            m_Owner.OnStyleChanged(name);
+            var v = m_Values != null ? m_Values[index] : null;
+            return v != null ? (T)v : unset;
         }
 
+        private void Set<T>(int index, string name, T value, StyleKeyword keyword)
+        {
+            if (keyword == StyleKeyword.Null) { if (m_Values != null) m_Values[index] = null; }
+            else (m_Values ??= new object[Count])[index] = value;
+            m_Owner.OnStyleChanged(name);
+        }
         private static readonly StyleEnum<Align> s_NullAlignItems = new StyleEnum<Align>(StyleKeyword.Null);
         private static readonly StyleEnum<Align> s_NullAlignSelf = new StyleEnum<Align>(StyleKeyword.Null);
         private static readonly StyleColor s_NullBackgroundColor = new StyleColor(StyleKeyword.Null);
@@ -149,66 +153,66 @@ namespace UnityEngine.UIElements
         private static readonly StyleEnum<Visibility> s_NullVisibility = new StyleEnum<Visibility>(StyleKeyword.Null);
         private static readonly StyleEnum<WhiteSpace> s_NullWhiteSpace = new StyleEnum<WhiteSpace>(StyleKeyword.Null);
 
-        public StyleEnum<Align> alignItems { get { return Get(nameof(alignItems), s_NullAlignItems); } set { Set(nameof(alignItems), value, value.keyword); } }
-        public StyleEnum<Align> alignSelf { get { return Get(nameof(alignSelf), s_NullAlignSelf); } set { Set(nameof(alignSelf), value, value.keyword); } }
-        public StyleColor backgroundColor { get { return Get(nameof(backgroundColor), s_NullBackgroundColor); } set { Set(nameof(backgroundColor), value, value.keyword); } }
-        public StyleBackground backgroundImage { get { return Get(nameof(backgroundImage), s_NullBackgroundImage); } set { Set(nameof(backgroundImage), value, value.keyword); } }
-        public StyleColor borderBottomColor { get { return Get(nameof(borderBottomColor), s_NullBorderBottomColor); } set { Set(nameof(borderBottomColor), value, value.keyword); } }
-        public StyleColor borderLeftColor { get { return Get(nameof(borderLeftColor), s_NullBorderLeftColor); } set { Set(nameof(borderLeftColor), value, value.keyword); } }
-        public StyleColor borderRightColor { get { return Get(nameof(borderRightColor), s_NullBorderRightColor); } set { Set(nameof(borderRightColor), value, value.keyword); } }
-        public StyleColor borderTopColor { get { return Get(nameof(borderTopColor), s_NullBorderTopColor); } set { Set(nameof(borderTopColor), value, value.keyword); } }
-        public StyleLength borderBottomLeftRadius { get { return Get(nameof(borderBottomLeftRadius), s_NullBorderBottomLeftRadius); } set { Set(nameof(borderBottomLeftRadius), value, value.keyword); } }
-        public StyleLength borderBottomRightRadius { get { return Get(nameof(borderBottomRightRadius), s_NullBorderBottomRightRadius); } set { Set(nameof(borderBottomRightRadius), value, value.keyword); } }
-        public StyleLength borderTopLeftRadius { get { return Get(nameof(borderTopLeftRadius), s_NullBorderTopLeftRadius); } set { Set(nameof(borderTopLeftRadius), value, value.keyword); } }
-        public StyleLength borderTopRightRadius { get { return Get(nameof(borderTopRightRadius), s_NullBorderTopRightRadius); } set { Set(nameof(borderTopRightRadius), value, value.keyword); } }
-        public StyleFloat borderBottomWidth { get { return Get(nameof(borderBottomWidth), s_NullBorderBottomWidth); } set { Set(nameof(borderBottomWidth), value, value.keyword); } }
-        public StyleFloat borderLeftWidth { get { return Get(nameof(borderLeftWidth), s_NullBorderLeftWidth); } set { Set(nameof(borderLeftWidth), value, value.keyword); } }
-        public StyleFloat borderRightWidth { get { return Get(nameof(borderRightWidth), s_NullBorderRightWidth); } set { Set(nameof(borderRightWidth), value, value.keyword); } }
-        public StyleFloat borderTopWidth { get { return Get(nameof(borderTopWidth), s_NullBorderTopWidth); } set { Set(nameof(borderTopWidth), value, value.keyword); } }
-        public StyleLength bottom { get { return Get(nameof(bottom), s_NullBottom); } set { Set(nameof(bottom), value, value.keyword); } }
-        public StyleLength left { get { return Get(nameof(left), s_NullLeft); } set { Set(nameof(left), value, value.keyword); } }
-        public StyleLength right { get { return Get(nameof(right), s_NullRight); } set { Set(nameof(right), value, value.keyword); } }
-        public StyleLength top { get { return Get(nameof(top), s_NullTop); } set { Set(nameof(top), value, value.keyword); } }
-        public StyleColor color { get { return Get(nameof(color), s_NullColor); } set { Set(nameof(color), value, value.keyword); } }
-        public StyleEnum<DisplayStyle> display { get { return Get(nameof(display), s_NullDisplay); } set { Set(nameof(display), value, value.keyword); } }
-        public StyleLength flexBasis { get { return Get(nameof(flexBasis), s_NullFlexBasis); } set { Set(nameof(flexBasis), value, value.keyword); } }
-        public StyleEnum<FlexDirection> flexDirection { get { return Get(nameof(flexDirection), s_NullFlexDirection); } set { Set(nameof(flexDirection), value, value.keyword); } }
-        public StyleFloat flexGrow { get { return Get(nameof(flexGrow), s_NullFlexGrow); } set { Set(nameof(flexGrow), value, value.keyword); } }
-        public StyleFloat flexShrink { get { return Get(nameof(flexShrink), s_NullFlexShrink); } set { Set(nameof(flexShrink), value, value.keyword); } }
-        public StyleEnum<Wrap> flexWrap { get { return Get(nameof(flexWrap), s_NullFlexWrap); } set { Set(nameof(flexWrap), value, value.keyword); } }
-        public StyleLength fontSize { get { return Get(nameof(fontSize), s_NullFontSize); } set { Set(nameof(fontSize), value, value.keyword); } }
-        public StyleLength letterSpacing { get { return Get(nameof(letterSpacing), s_NullLetterSpacing); } set { Set(nameof(letterSpacing), value, value.keyword); } }
-        public StyleLength width { get { return Get(nameof(width), s_NullWidth); } set { Set(nameof(width), value, value.keyword); } }
-        public StyleLength height { get { return Get(nameof(height), s_NullHeight); } set { Set(nameof(height), value, value.keyword); } }
-        public StyleLength maxWidth { get { return Get(nameof(maxWidth), s_NullMaxWidth); } set { Set(nameof(maxWidth), value, value.keyword); } }
-        public StyleLength maxHeight { get { return Get(nameof(maxHeight), s_NullMaxHeight); } set { Set(nameof(maxHeight), value, value.keyword); } }
-        public StyleLength minWidth { get { return Get(nameof(minWidth), s_NullMinWidth); } set { Set(nameof(minWidth), value, value.keyword); } }
-        public StyleLength minHeight { get { return Get(nameof(minHeight), s_NullMinHeight); } set { Set(nameof(minHeight), value, value.keyword); } }
-        public StyleEnum<Justify> justifyContent { get { return Get(nameof(justifyContent), s_NullJustifyContent); } set { Set(nameof(justifyContent), value, value.keyword); } }
-        public StyleLength marginBottom { get { return Get(nameof(marginBottom), s_NullMarginBottom); } set { Set(nameof(marginBottom), value, value.keyword); } }
-        public StyleLength marginLeft { get { return Get(nameof(marginLeft), s_NullMarginLeft); } set { Set(nameof(marginLeft), value, value.keyword); } }
-        public StyleLength marginRight { get { return Get(nameof(marginRight), s_NullMarginRight); } set { Set(nameof(marginRight), value, value.keyword); } }
-        public StyleLength marginTop { get { return Get(nameof(marginTop), s_NullMarginTop); } set { Set(nameof(marginTop), value, value.keyword); } }
-        public StyleLength paddingBottom { get { return Get(nameof(paddingBottom), s_NullPaddingBottom); } set { Set(nameof(paddingBottom), value, value.keyword); } }
-        public StyleLength paddingLeft { get { return Get(nameof(paddingLeft), s_NullPaddingLeft); } set { Set(nameof(paddingLeft), value, value.keyword); } }
-        public StyleLength paddingRight { get { return Get(nameof(paddingRight), s_NullPaddingRight); } set { Set(nameof(paddingRight), value, value.keyword); } }
-        public StyleLength paddingTop { get { return Get(nameof(paddingTop), s_NullPaddingTop); } set { Set(nameof(paddingTop), value, value.keyword); } }
-        public StyleFloat opacity { get { return Get(nameof(opacity), s_NullOpacity); } set { Set(nameof(opacity), value, value.keyword); } }
-        public StyleEnum<Overflow> overflow { get { return Get(nameof(overflow), s_NullOverflow); } set { Set(nameof(overflow), value, value.keyword); } }
-        public StyleEnum<Position> position { get { return Get(nameof(position), s_NullPosition); } set { Set(nameof(position), value, value.keyword); } }
-        public StyleRotate rotate { get { return Get(nameof(rotate), s_NullRotate); } set { Set(nameof(rotate), value, value.keyword); } }
-        public StyleScale scale { get { return Get(nameof(scale), s_NullScale); } set { Set(nameof(scale), value, value.keyword); } }
-        public StyleTranslate translate { get { return Get(nameof(translate), s_NullTranslate); } set { Set(nameof(translate), value, value.keyword); } }
-        public StyleTransformOrigin transformOrigin { get { return Get(nameof(transformOrigin), s_NullTransformOrigin); } set { Set(nameof(transformOrigin), value, value.keyword); } }
-        public StyleTextShadow textShadow { get { return Get(nameof(textShadow), s_NullTextShadow); } set { Set(nameof(textShadow), value, value.keyword); } }
-        public StyleColor unityBackgroundImageTintColor { get { return Get(nameof(unityBackgroundImageTintColor), s_NullUnityBackgroundImageTintColor); } set { Set(nameof(unityBackgroundImageTintColor), value, value.keyword); } }
-        public StyleFont unityFont { get { return Get(nameof(unityFont), s_NullUnityFont); } set { Set(nameof(unityFont), value, value.keyword); } }
-        public StyleFontDefinition unityFontDefinition { get { return Get(nameof(unityFontDefinition), s_NullUnityFontDefinition); } set { Set(nameof(unityFontDefinition), value, value.keyword); } }
-        public StyleEnum<FontStyle> unityFontStyleAndWeight { get { return Get(nameof(unityFontStyleAndWeight), s_NullUnityFontStyleAndWeight); } set { Set(nameof(unityFontStyleAndWeight), value, value.keyword); } }
-        public StyleEnum<TextAnchor> unityTextAlign { get { return Get(nameof(unityTextAlign), s_NullUnityTextAlign); } set { Set(nameof(unityTextAlign), value, value.keyword); } }
-        public StyleColor unityTextOutlineColor { get { return Get(nameof(unityTextOutlineColor), s_NullUnityTextOutlineColor); } set { Set(nameof(unityTextOutlineColor), value, value.keyword); } }
-        public StyleFloat unityTextOutlineWidth { get { return Get(nameof(unityTextOutlineWidth), s_NullUnityTextOutlineWidth); } set { Set(nameof(unityTextOutlineWidth), value, value.keyword); } }
-        public StyleEnum<Visibility> visibility { get { return Get(nameof(visibility), s_NullVisibility); } set { Set(nameof(visibility), value, value.keyword); } }
-        public StyleEnum<WhiteSpace> whiteSpace { get { return Get(nameof(whiteSpace), s_NullWhiteSpace); } set { Set(nameof(whiteSpace), value, value.keyword); } }
+        public StyleEnum<Align> alignItems { get { return Get(0, s_NullAlignItems); } set { Set(0, nameof(alignItems), value, value.keyword); } }
+        public StyleEnum<Align> alignSelf { get { return Get(1, s_NullAlignSelf); } set { Set(1, nameof(alignSelf), value, value.keyword); } }
+        public StyleColor backgroundColor { get { return Get(2, s_NullBackgroundColor); } set { Set(2, nameof(backgroundColor), value, value.keyword); } }
+        public StyleBackground backgroundImage { get { return Get(3, s_NullBackgroundImage); } set { Set(3, nameof(backgroundImage), value, value.keyword); } }
+        public StyleColor borderBottomColor { get { return Get(4, s_NullBorderBottomColor); } set { Set(4, nameof(borderBottomColor), value, value.keyword); } }
+        public StyleColor borderLeftColor { get { return Get(5, s_NullBorderLeftColor); } set { Set(5, nameof(borderLeftColor), value, value.keyword); } }
+        public StyleColor borderRightColor { get { return Get(6, s_NullBorderRightColor); } set { Set(6, nameof(borderRightColor), value, value.keyword); } }
+        public StyleColor borderTopColor { get { return Get(7, s_NullBorderTopColor); } set { Set(7, nameof(borderTopColor), value, value.keyword); } }
+        public StyleLength borderBottomLeftRadius { get { return Get(8, s_NullBorderBottomLeftRadius); } set { Set(8, nameof(borderBottomLeftRadius), value, value.keyword); } }
+        public StyleLength borderBottomRightRadius { get { return Get(9, s_NullBorderBottomRightRadius); } set { Set(9, nameof(borderBottomRightRadius), value, value.keyword); } }
+        public StyleLength borderTopLeftRadius { get { return Get(10, s_NullBorderTopLeftRadius); } set { Set(10, nameof(borderTopLeftRadius), value, value.keyword); } }
+        public StyleLength borderTopRightRadius { get { return Get(11, s_NullBorderTopRightRadius); } set { Set(11, nameof(borderTopRightRadius), value, value.keyword); } }
+        public StyleFloat borderBottomWidth { get { return Get(12, s_NullBorderBottomWidth); } set { Set(12, nameof(borderBottomWidth), value, value.keyword); } }
+        public StyleFloat borderLeftWidth { get { return Get(13, s_NullBorderLeftWidth); } set { Set(13, nameof(borderLeftWidth), value, value.keyword); } }
+        public StyleFloat borderRightWidth { get { return Get(14, s_NullBorderRightWidth); } set { Set(14, nameof(borderRightWidth), value, value.keyword); } }
+        public StyleFloat borderTopWidth { get { return Get(15, s_NullBorderTopWidth); } set { Set(15, nameof(borderTopWidth), value, value.keyword); } }
+        public StyleLength bottom { get { return Get(16, s_NullBottom); } set { Set(16, nameof(bottom), value, value.keyword); } }
+        public StyleLength left { get { return Get(17, s_NullLeft); } set { Set(17, nameof(left), value, value.keyword); } }
+        public StyleLength right { get { return Get(18, s_NullRight); } set { Set(18, nameof(right), value, value.keyword); } }
+        public StyleLength top { get { return Get(19, s_NullTop); } set { Set(19, nameof(top), value, value.keyword); } }
+        public StyleColor color { get { return Get(20, s_NullColor); } set { Set(20, nameof(color), value, value.keyword); } }
+        public StyleEnum<DisplayStyle> display { get { return Get(21, s_NullDisplay); } set { Set(21, nameof(display), value, value.keyword); } }
+        public StyleLength flexBasis { get { return Get(22, s_NullFlexBasis); } set { Set(22, nameof(flexBasis), value, value.keyword); } }
+        public StyleEnum<FlexDirection> flexDirection { get { return Get(23, s_NullFlexDirection); } set { Set(23, nameof(flexDirection), value, value.keyword); } }
+        public StyleFloat flexGrow { get { return Get(24, s_NullFlexGrow); } set { Set(24, nameof(flexGrow), value, value.keyword); } }
+        public StyleFloat flexShrink { get { return Get(25, s_NullFlexShrink); } set { Set(25, nameof(flexShrink), value, value.keyword); } }
+        public StyleEnum<Wrap> flexWrap { get { return Get(26, s_NullFlexWrap); } set { Set(26, nameof(flexWrap), value, value.keyword); } }
+        public StyleLength fontSize { get { return Get(27, s_NullFontSize); } set { Set(27, nameof(fontSize), value, value.keyword); } }
+        public StyleLength letterSpacing { get { return Get(28, s_NullLetterSpacing); } set { Set(28, nameof(letterSpacing), value, value.keyword); } }
+        public StyleLength width { get { return Get(29, s_NullWidth); } set { Set(29, nameof(width), value, value.keyword); } }
+        public StyleLength height { get { return Get(30, s_NullHeight); } set { Set(30, nameof(height), value, value.keyword); } }
+        public StyleLength maxWidth { get { return Get(31, s_NullMaxWidth); } set { Set(31, nameof(maxWidth), value, value.keyword); } }
+        public StyleLength maxHeight { get { return Get(32, s_NullMaxHeight); } set { Set(32, nameof(maxHeight), value, value.keyword); } }
+        public StyleLength minWidth { get { return Get(33, s_NullMinWidth); } set { Set(33, nameof(minWidth), value, value.keyword); } }
+        public StyleLength minHeight { get { return Get(34, s_NullMinHeight); } set { Set(34, nameof(minHeight), value, value.keyword); } }
+        public StyleEnum<Justify> justifyContent { get { return Get(35, s_NullJustifyContent); } set { Set(35, nameof(justifyContent), value, value.keyword); } }
+        public StyleLength marginBottom { get { return Get(36, s_NullMarginBottom); } set { Set(36, nameof(marginBottom), value, value.keyword); } }
+        public StyleLength marginLeft { get { return Get(37, s_NullMarginLeft); } set { Set(37, nameof(marginLeft), value, value.keyword); } }
+        public StyleLength marginRight { get { return Get(38, s_NullMarginRight); } set { Set(38, nameof(marginRight), value, value.keyword); } }
+        public StyleLength marginTop { get { return Get(39, s_NullMarginTop); } set { Set(39, nameof(marginTop), value, value.keyword); } }
+        public StyleLength paddingBottom { get { return Get(40, s_NullPaddingBottom); } set { Set(40, nameof(paddingBottom), value, value.keyword); } }
+        public StyleLength paddingLeft { get { return Get(41, s_NullPaddingLeft); } set { Set(41, nameof(paddingLeft), value, value.keyword); } }
+        public StyleLength paddingRight { get { return Get(42, s_NullPaddingRight); } set { Set(42, nameof(paddingRight), value, value.keyword); } }
+        public StyleLength paddingTop { get { return Get(43, s_NullPaddingTop); } set { Set(43, nameof(paddingTop), value, value.keyword); } }
+        public StyleFloat opacity { get { return Get(44, s_NullOpacity); } set { Set(44, nameof(opacity), value, value.keyword); } }
+        public StyleEnum<Overflow> overflow { get { return Get(45, s_NullOverflow); } set { Set(45, nameof(overflow), value, value.keyword); } }
+        public StyleEnum<Position> position { get { return Get(46, s_NullPosition); } set { Set(46, nameof(position), value, value.keyword); } }
+        public StyleRotate rotate { get { return Get(47, s_NullRotate); } set { Set(47, nameof(rotate), value, value.keyword); } }
+        public StyleScale scale { get { return Get(48, s_NullScale); } set { Set(48, nameof(scale), value, value.keyword); } }
+        public StyleTranslate translate { get { return Get(49, s_NullTranslate); } set { Set(49, nameof(translate), value, value.keyword); } }
+        public StyleTransformOrigin transformOrigin { get { return Get(50, s_NullTransformOrigin); } set { Set(50, nameof(transformOrigin), value, value.keyword); } }
+        public StyleTextShadow textShadow { get { return Get(51, s_NullTextShadow); } set { Set(51, nameof(textShadow), value, value.keyword); } }
+        public StyleColor unityBackgroundImageTintColor { get { return Get(52, s_NullUnityBackgroundImageTintColor); } set { Set(52, nameof(unityBackgroundImageTintColor), value, value.keyword); } }
+        public StyleFont unityFont { get { return Get(53, s_NullUnityFont); } set { Set(53, nameof(unityFont), value, value.keyword); } }
+        public StyleFontDefinition unityFontDefinition { get { return Get(54, s_NullUnityFontDefinition); } set { Set(54, nameof(unityFontDefinition), value, value.keyword); } }
+        public StyleEnum<FontStyle> unityFontStyleAndWeight { get { return Get(55, s_NullUnityFontStyleAndWeight); } set { Set(55, nameof(unityFontStyleAndWeight), value, value.keyword); } }
+        public StyleEnum<TextAnchor> unityTextAlign { get { return Get(56, s_NullUnityTextAlign); } set { Set(56, nameof(unityTextAlign), value, value.keyword); } }
+        public StyleColor unityTextOutlineColor { get { return Get(57, s_NullUnityTextOutlineColor); } set { Set(57, nameof(unityTextOutlineColor), value, value.keyword); } }
+        public StyleFloat unityTextOutlineWidth { get { return Get(58, s_NullUnityTextOutlineWidth); } set { Set(58, nameof(unityTextOutlineWidth), value, value.keyword); } }
+        public StyleEnum<Visibility> visibility { get { return Get(59, s_NullVisibility); } set { Set(59, nameof(visibility), value, value.keyword); } }
+        public StyleEnum<WhiteSpace> whiteSpace { get { return Get(60, s_NullWhiteSpace); } set { Set(60, nameof(whiteSpace), value, value.keyword); } }
     }
 }

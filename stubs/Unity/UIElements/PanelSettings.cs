@@ -41,8 +41,10 @@ namespace UnityEngine.UIElements
 
         internal bool HasPanel { get { return m_Panel != null; } }
 
-        private void OnDestroy()
+        // Destroying the settings ends their panel: it is no longer ticked or listed.
+        internal override void DestroyInternal()
         {
+            base.DestroyInternal();
             m_Panel?.Dispose();
             m_Panel = null;
         }

@@ -88,6 +88,7 @@ namespace UnityEngine.UIElements
             if (!m_Active) return;
             m_Active = false;
             s_Active.Remove(this);
+            element?.m_DetachedItems?.Remove(this);
         }
 
         public void ExecuteLater(long delayMs)
@@ -125,7 +126,14 @@ namespace UnityEngine.UIElements
         /// <summary>Runs the item if it is due.</summary>
         internal void Tick(long now)
         {
-            if (!m_Active || element == null || element.panel == null) return;
+            if (!m_Active || element == null) return;
+            if (element.panel == null)
+            {
+                // Parked on the element until it is in a panel again (see VisualElement.SetPanel).
+                s_Active.Remove(this);
+                (element.m_DetachedItems ??= new List<ScheduledItem>()).Add(this);
+                return;
+            }
             if (now < m_DueMs) return;
             if (m_Until != null && m_Until()) { Pause(); return; }
             if (m_Duration >= 0 && now - m_StartMs > m_Duration + m_Delay) { Pause(); return; }

@@ -12,7 +12,7 @@
 //     clicked). Button.clickable.Invoke(null) runs a button's actions directly.
 //   * Type(text) focuses the focused or first shown TextField, sets its value (a ChangeEvent follows)
 //     and sends a Return KeyDownEvent; SendKey sends one key to the focused element.
-//   * Dump(writer) prints the shown tree: type, name, text, value, layout, [disabled].
+//   * Dump(writer) prints the shown tree of each document, topmost first: type, #name, "text", flags, rect.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -197,10 +197,15 @@ namespace UnityEngine.UIElements
             using (var up = KeyUpEvent.GetPooled(character, key, modifiers)) { up.target = target; target.SendEvent(up); }
         }
 
-        /// <summary>Prints the shown element tree of every panel (or every element if shownOnly is false).</summary>
+        /// <summary>Prints the shown element tree (or every element if shownOnly is false): each document's root,
+        /// topmost first, then its descendants indented.</summary>
         public static void Dump(TextWriter w, bool shownOnly = true)
         {
-            foreach (var p in Panels) DumpElement(w, p.visualTree, 0, shownOnly);
+            foreach (var p in Panels)
+            {
+                var tree = p.visualTree;
+                for (int i = tree.hierarchy.childCount - 1; i >= 0; i--) DumpElement(w, tree.hierarchy[i], 0, shownOnly);
+            }
         }
 
         private static void DumpElement(TextWriter w, VisualElement e, int depth, bool shownOnly)

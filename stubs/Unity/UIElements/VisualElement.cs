@@ -20,6 +20,8 @@ namespace UnityEngine.UIElements
         private string m_Name = string.Empty;
         private Action<MeshGenerationContext> m_GenerateVisualContent;
         internal bool m_RepaintDirty = true;
+        // Scheduled items waiting for this element to be in a panel again.
+        internal List<ScheduledItem> m_DetachedItems;
 
         public VisualElement()
         {
@@ -34,7 +36,6 @@ namespace UnityEngine.UIElements
         public object userData { get; set; }
         public string tooltip { get; set; } = string.Empty;
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
-        public string viewDataKey { get; set; }
 
         // ---- hierarchy ----
 
@@ -196,6 +197,11 @@ namespace UnityEngine.UIElements
             }
             m_Panel = p;
             m_RepaintDirty = true;
+            if (p != null && m_DetachedItems != null && m_DetachedItems.Count > 0)
+            {
+                ScheduledItem.s_Active.AddRange(m_DetachedItems);
+                m_DetachedItems.Clear();
+            }
             if (p != null)
             {
                 using (var e = AttachToPanelEvent.GetPooled(old, p)) { e.target = this; SendEvent(e); }
@@ -209,7 +215,6 @@ namespace UnityEngine.UIElements
 
         public IStyle style { get { return m_Style; } }
         public IResolvedStyle resolvedStyle { get { return m_Resolved; } }
-        internal InlineStyle inlineStyle { get { return m_Style; } }
 
         // Properties that change only how an element is painted, not where it is.
         private static readonly HashSet<string> s_PaintOnly = new HashSet<string>

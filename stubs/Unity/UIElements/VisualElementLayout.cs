@@ -13,6 +13,12 @@ namespace UnityEngine.UIElements
         // Set by ScrollView: the content is shifted by the scroll offset and never shrinks to its viewport.
         internal Vector2 m_ScrollShift;
         internal bool m_NoShrink;
+        // Measure cache for one layout pass: two slots, as an element is usually measured once with an
+        // unknown height basis (while its parent is measured) and once with the parent's final height.
+        internal int m_MeasurePass, m_MeasurePass2;
+        internal float m_MeasureBasisW, m_MeasureBasisH, m_MeasureBasisW2, m_MeasureBasisH2;
+        internal Vector2 m_MeasureResult, m_MeasureResult2;
+        internal bool m_HiddenZeroed;
 
         /// <summary>Position and size relative to the parent, from the last layout pass.</summary>
         public Rect layout { get { return m_Layout; } }
@@ -56,15 +62,22 @@ namespace UnityEngine.UIElements
             float tx = t.x.unit == LengthUnit.Percent ? t.x.value * m_Layout.width / 100f : t.x.value;
             float ty = t.y.unit == LengthUnit.Percent ? t.y.value * m_Layout.height / 100f : t.y.value;
             m_WorldOrigin = new Vector2(parentOrigin.x + m_Layout.x + tx - m_ScrollShift.x, parentOrigin.y + m_Layout.y + ty - m_ScrollShift.y);
-            for (int i = 0; i < m_Children.Count; i++) m_Children[i].SetWorldOrigin(m_WorldOrigin);
+            for (int i = 0; i < m_Children.Count; i++)
+            {
+                // Hidden subtrees have no size, so their positions are left alone.
+                if (!m_Children[i].m_HiddenZeroed) m_Children[i].SetWorldOrigin(m_WorldOrigin);
+            }
         }
     }
 
     /// <summary>The layout pass: Measure gives an element's border-box size, Arrange places its children.</summary>
     internal static class LayoutEngine
     {
+        private static int s_Pass;
+
         public static void Run(VisualElement root, float width, float height, List<KeyValuePair<VisualElement, Rect>> changed)
         {
+            s_Pass++;
             Arrange(root, new Rect(0f, 0f, width, height), changed);
             root.SetWorldOrigin(Vector2.zero);
         }
@@ -103,6 +116,25 @@ namespace UnityEngine.UIElements
 
         /// <summary>Border-box size the element wants, given its parent's content size for percentages.</summary>
         public static Vector2 Measure(VisualElement e, float basisW, float basisH)
+        {
+            if (e.m_MeasurePass == s_Pass && Same(e.m_MeasureBasisW, basisW) && Same(e.m_MeasureBasisH, basisH)) return e.m_MeasureResult;
+            if (e.m_MeasurePass2 == s_Pass && Same(e.m_MeasureBasisW2, basisW) && Same(e.m_MeasureBasisH2, basisH)) return e.m_MeasureResult2;
+            var result = MeasureUncached(e, basisW, basisH);
+            // The older slot moves down.
+            e.m_MeasurePass2 = e.m_MeasurePass;
+            e.m_MeasureBasisW2 = e.m_MeasureBasisW;
+            e.m_MeasureBasisH2 = e.m_MeasureBasisH;
+            e.m_MeasureResult2 = e.m_MeasureResult;
+            e.m_MeasurePass = s_Pass;
+            e.m_MeasureBasisW = basisW;
+            e.m_MeasureBasisH = basisH;
+            e.m_MeasureResult = result;
+            return result;
+        }
+
+        private static bool Same(float a, float b) { return a == b || (float.IsNaN(a) && float.IsNaN(b)); }
+
+        private static Vector2 MeasureUncached(VisualElement e, float basisW, float basisH)
         {
             if (!Shown(e)) return Vector2.zero;
             var s = e.style;
@@ -177,10 +209,14 @@ namespace UnityEngine.UIElements
                 var c = e.hierarchy[i];
                 if (!Shown(c))
                 {
+                    // A subtree already zeroed stays so; children added to it since start at zero.
+                    if (c.layout == new Rect(0f, 0f, 0f, 0f) && c.m_HiddenZeroed) continue;
                     c.SetLayoutResult(new Rect(0f, 0f, 0f, 0f), changed);
                     HideAll(c, changed);
+                    c.m_HiddenZeroed = true;
                     continue;
                 }
+                c.m_HiddenZeroed = false;
                 if (IsAbsolute(c)) { ArrangeAbsolute(e, c, r, row, alignItems, justify, changed); continue; }
                 var cs = c.style;
                 var it = new Item { E = c };
@@ -337,25 +373,28 @@ namespace UnityEngine.UIElements
         public static Vector2 MeasureText(string text, float fontSize, float letterSpacing, bool wrap, float maxWidth)
         {
             if (string.IsNullOrEmpty(text)) return new Vector2(0f, 0f);
-            float lineH = fontSize * 1.3f, widest = 0f;
+            float lineH = fontSize * 1.3f, widest = 0f, w = 0f;
             int lines = 0;
-            foreach (var raw in text.Split('\n'))
+            bool tag = false;
+            for (int i = 0; i <= text.Length; i++)
             {
-                float w = 0f;
-                bool tag = false;
-                foreach (char ch in raw)
+                char ch = i < text.Length ? text[i] : '\n';
+                if (ch == '\n')
                 {
-                    if (ch == '<') { tag = true; continue; }
-                    if (tag) { if (ch == '>') tag = false; continue; }
-                    w += (ch >= 0x2E80 ? fontSize : fontSize * 0.55f) + letterSpacing;
+                    if (wrap && !float.IsNaN(maxWidth) && maxWidth > 0f && w > maxWidth)
+                    {
+                        lines += (int)Math.Ceiling(w / maxWidth);
+                        w = maxWidth;
+                    }
+                    else lines++;
+                    widest = Math.Max(widest, w);
+                    w = 0f;
+                    tag = false;
+                    continue;
                 }
-                if (wrap && !float.IsNaN(maxWidth) && maxWidth > 0f && w > maxWidth)
-                {
-                    lines += (int)Math.Ceiling(w / maxWidth);
-                    w = maxWidth;
-                }
-                else lines++;
-                widest = Math.Max(widest, w);
+                if (ch == '<') { tag = true; continue; }
+                if (tag) { if (ch == '>') tag = false; continue; }
+                w += (ch >= 0x2E80 ? fontSize : fontSize * 0.55f) + letterSpacing;
             }
             return new Vector2(widest, lines * lineH);
         }

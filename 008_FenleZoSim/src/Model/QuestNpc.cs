@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using FenleZo.Core;
+
+namespace FenleZo.Sim
+{
+    /// <summary>
+    /// A quest-giver NPC. The native sim does not run the server's quest-NPC system (Sim.19 saves
+    /// an empty list), so it holds no state yet.
+    /// </summary>
+    public class QuestNpc { }
+}

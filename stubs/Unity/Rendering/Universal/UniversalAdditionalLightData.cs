@@ -1,0 +1,10 @@
+// Stand-in for URP's UniversalAdditionalLightData (per-light URP settings kept as set).
+namespace UnityEngine.Rendering.Universal
+{
+    public class UniversalAdditionalLightData : MonoBehaviour
+    {
+        public bool usePipelineSettings { get; set; } = true;
+        public int additionalLightsShadowResolutionTier { get; set; } = 2;
+        public uint renderingLayers { get; set; } = 1u;
+    }
+}
