@@ -972,7 +972,7 @@ namespace Beldato.PolyActors
             }
         }
 
-        public void RemoveOutfit(PartCategory category, bool resolve)
+        public void RemoveOutfit(PartCategory category, bool resolve = true)
         {
             if (!equippedOutfits.TryGetValue(category, out var existing) || existing == null)
                 return;

@@ -60,6 +60,7 @@ namespace Beldato.PolyActors
     [Flags]
     public enum PartType
     {
+        NONE = 1 << 0, // on the unused bit, so HasFlag(NONE) is not true for every part
         Head = 1 << 1,
         HeadCover = 1 << 2,
         Face = 1 << 3,

@@ -13,6 +13,8 @@ namespace FenleZo.Build
         Weapon,
         Armor,
         Boat = Ship, Mount = Vehicle,
+        // Builder3D's names: a loose part doc starts as a building; adding a grip makes it a weapon.
+        Part = Building, Grip = Weapon,
     }
 
     /// <summary>

@@ -13,6 +13,8 @@ namespace FenleZo.Build
         Staff,
         // Names the data side uses for the same four lines.
         Melee = Sword, Ranged = Bow, Assassin = Dagger, Magic = Staff,
+        // Builder3D's names for the default line.
+        None = Sword, SingleMelee = Sword,
     }
 
     public struct WeaponLineDef
@@ -33,6 +35,8 @@ namespace FenleZo.Build
         Mine,
         Dig,
         Wood = Chop,
+        // Builder3D's names for the default (combat) role.
+        None = Combat, Primary = Combat, AoeCleave = Combat,
     }
 
     public struct WeaponRoleDef

@@ -17,6 +17,11 @@ namespace FenleZo.Core
         Cave2,
         Ocean = Water, Sea = Water, Coast = Water, Grass = Grassland, Snow = Tundra, Taiga = Tundra, Mountain = Volcanic, Beach = Desert,
         Meadow = Grassland, Plains = Grassland, Ancient = Ruins, AncientRuins = Ruins,
+        // Render's palette names (distinct per biome, since its switches list them side by side).
+        Field = Grassland, GinsengField = Forest, Temperate = Forest, Wetlands = Swamp,
+        Frontier = Forest, Ashlands = Desert, Snowy = Tundra, Magma = Volcanic, Haunted = Swamp, Deadlands = Ruins,
+        FlowerField = Grassland, NorthWoods = Forest, GoldenGrassland = Desert, BorealForest = Tundra,
+        BarePlains = Volcanic, MysticForest = Swamp, MagicalForest = Ruins,
     }
     public enum ChunkState { Unloaded, Generating, Active, Cached }
     /// <summary>
@@ -37,6 +42,8 @@ namespace FenleZo.Core
         // Sim.TotalMasteryLevel sums Sword+Axe+Mace+Bow as the four lines, so Axe and Mace stand for
         // the other two.
         Laser = Magic, Weathercraft = Magic, Wand = Magic, Heavy = Melee, Defense = Melee, Axe = Assassin, Mace = Magic, Cross = Assassin,
+        // A blunt line no catalogue weapon uses yet (Render draws and slashes it apart from swords).
+        Blunt = 4,
     }
 
     // 기반 4능력치
@@ -51,6 +58,8 @@ namespace FenleZo.Core
         Bush, TallGrass,
         Stone = Rock, Stone0 = Rock, Ore = OreVein, Mineral = OreVein, Iron = OreVein, IronRock = OreVein,
         Oil = OilBlock, OilDrill = OilBlock, Grass0 = TallGrass,
+        Mine = OreVein, Tuft = TallGrass,   // PlacementPick's column heights
+        Boulders = OilBlock,   // NodeViews draws the oil blocks as tinted cubes
     }
 
     public enum HitShape { ForwardArc, Line, Projectile, SelfCircle }

@@ -58,7 +58,7 @@ namespace FenleZo.Render
         public const string PN_TURN = "turn";
         public const string PN_TS = "locoTs";
 
-        public enum Stance { None, Sword, Great, Bow }
+        public enum Stance { None, Sword, Great, Bow, Unarmed = None, Light = Sword, Heavy = Great, Magic = Bow }
 
         // 무장별 이동 스테이트 해시.
         public static int StanceHash(Stance s)

@@ -339,5 +339,17 @@ namespace FenleZo.Render
         /// 0..1 progress for the hold-ring.
         /// </summary>
         public float HoldProgress { get; private set; }
+
+        /// <summary>
+        /// WorldHotkeys reports F every frame. Holding counts only on a node target; progress is
+        /// the share of the node's HP already worked off.
+        /// </summary>
+        public void SetHold(bool held)
+        {
+            _holding = held && _targetId >= 0;
+            var root = GameRoot.I;
+            var node = _holding && root != null && root.Sim != null ? root.Sim.NodeById(_targetId) : null;
+            HoldProgress = node != null && node.MaxHp > 0f ? Mathf.Clamp01(1f - node.Hp / node.MaxHp) : 0f;
+        }
     }
 }

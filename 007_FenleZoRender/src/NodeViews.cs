@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FenleZo.Core;
 using FenleZo.Data;
 using FenleZo.Sim;
+using FenleZo.World;
 using UnityEngine;
 
 namespace FenleZo.Render

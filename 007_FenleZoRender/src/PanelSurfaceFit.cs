@@ -18,7 +18,7 @@ namespace FenleZo.Render
 
         public static void Fit(List<PlacementPick.Column> cols, int seed, bool underground,
             ref Vector3 pos, ref Quaternion rot, float halfW, float halfH,
-            float ownerGx, float ownerGy, bool skipOwner)
+            float ownerGx, float ownerGy, bool skipOwner = true)
         {
             Vector3 rightW = rot * Vector3.right;
             float floor = float.NegativeInfinity;

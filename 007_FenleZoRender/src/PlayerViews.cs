@@ -227,7 +227,7 @@ namespace FenleZo.Render
                     {
                         // A held tool forces the light combo even on two-handed weapons; any other
                         // gathering is always heavy.
-                        bool heavy = gather || (twoHanded && c.GatherTool != GatherTool.Tool);
+                        bool heavy = gather || (twoHanded && c.GatherTool == GatherTool.None);
                         rig.PlayCombo(heavy, heavy ? 0.62f : 0.5f);
                     }
                 }

@@ -393,7 +393,7 @@ namespace FenleZo.Render
                 _mesh = new Mesh { name = "rf-weapon" };
                 _mesh.MarkDynamic();
             }
-            g.ToMesh(_mesh, calcUVs: true, calcColor: true);
+            g.ToMesh(_mesh);   // MeshBuf writes its colours whenever it has them
             _mf.sharedMesh = _mesh;
         }
 
@@ -424,7 +424,7 @@ namespace FenleZo.Render
 
         static MeshBuf FromParts(List<Part> parts)
         {
-            var g = PartMesh.BuildPartsModelGeometry(parts, idle: "solid");
+            var g = PartMesh.BuildPartsModelGeometry(parts, mode: "solid");
             if (g == null || g.VertCount == 0) return null;
             g.EnsureColor();
             var mount = Parts.PartsWeaponMount(parts);

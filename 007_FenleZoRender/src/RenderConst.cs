@@ -18,7 +18,7 @@ namespace FenleZo.Render
         public const int MAX_HEIGHT = 42;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static Vector3 TileToWorld(float tx, float ty, float h)
+        public static Vector3 TileToWorld(float tx, float ty, float h = 0f)
             => new(tx * TILE_UNIT, h * HEIGHT_UNIT, ty * TILE_UNIT);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

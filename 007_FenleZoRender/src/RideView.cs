@@ -268,7 +268,7 @@ namespace FenleZo.Render
             {
                 Part pt = parts[i];
                 if (!Standable(pt)) continue;
-                double3 h = pt.ObbHalf();
+                double3 h = Parts.ObbHalf(pt);
                 // A part whose center lies outside its own half-extent is off to the side of the
                 // model's center, such as a fender.
                 if (System.Math.Abs(pt.P.x) > h.x || System.Math.Abs(pt.P.z) > h.z) continue;          // 옆면(흙받이)도 면이 아니다

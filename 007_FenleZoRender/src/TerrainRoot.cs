@@ -201,7 +201,7 @@ namespace FenleZo.Render
 
             // Stops an in-progress build of this chunk, so Finish never shows a chunk that has
             // been unloaded.
-            if (_builder.State != TerrainChunkBuilder.BuildState.Idle && _builder.Cx == cx && _builder.Cy == cy)
+            if (_builder.State != TerrainChunkBuilder.Phase.Idle && _builder.Cx == cx && _builder.Cy == cy)
                 _builder.Abort();
         }
 
@@ -243,14 +243,14 @@ namespace FenleZo.Render
             _sw.Restart();
 
             // Only one chunk builds at a time; the next one starts only when the builder is idle.
-            if (_builder.State == TerrainChunkBuilder.BuildState.Idle && _queue.Count > 0)
+            if (_builder.State == TerrainChunkBuilder.Phase.Idle && _queue.Count > 0)
             {
                 long k = PopNearest();
                 int cx = (int)(k >> 32), cy = (int)(uint)k;
                 _queued.Remove(k);
                 _builder.Begin(_seed, cx, cy);
             }
-            if (_builder.State == TerrainChunkBuilder.BuildState.Idle) return;
+            if (_builder.State == TerrainChunkBuilder.Phase.Idle) return;
 
             // The larger boot budget applies while fewer than BootChunkCount chunks are active.
             // That includes the period after RebuildAllChunks empties _active.

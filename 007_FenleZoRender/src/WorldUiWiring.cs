@@ -179,7 +179,7 @@ namespace FenleZo.Render
                 // between 1.5 and 6 tiles away are candidates.
                 if (d2 < 2.25f || d2 > 36f) continue;
                 nCand++;
-                if (SimDefs.CachedBiomeAt(seed, tx, ty) == BiomeType.ocean) { nWater++; continue; } // 물
+                if (SimDefs.CachedBiomeAt(seed, tx, ty) == BiomeType.Ocean) { nWater++; continue; } // 물
                 float h0 = SimDefs.CachedHeightAt(seed, tx, ty);
                 // The slope is the sum of the absolute height differences to the four neighbours;
                 // for example neighbours at +1, -0.5, 0 and +1 give dh = 2.5, which passes the
@@ -279,9 +279,9 @@ namespace FenleZo.Render
             if (farm != null)
                 craft.OnOpenFarmMenu = b => farm.Open(GameRoot.I.Sim, b);
             // 편집기 런처 단일 소유(Builder3DLauncher).
-            craft.OnOpenBuilder = Builder3DLauncher.OpenBuilder;
+            craft.OnOpenBuilder = () => Builder3DLauncher.OpenBuilder();
             var systemMenu = ui.Get<SystemMenuPanel>();
-            if (systemMenu != null) systemMenu.OnOpenBuilder = Builder3DLauncher.OpenBuilder;
+            if (systemMenu != null) systemMenu.OnOpenBuilder = () => Builder3DLauncher.OpenBuilder();
             if (basep != null) basep.ScreenPosOf = WorldToPanel;
             if (farm != null) farm.ScreenPosOf = WorldToPanel;
             var bcp = ui.Get<BuildingControlPanel>();

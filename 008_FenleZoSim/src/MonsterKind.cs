@@ -5,7 +5,7 @@ using FenleZo.World;
 
 namespace FenleZo.Sim
 {
-    public enum MonsterRank { Normal, Elite, Boss }
+    public enum MonsterRank { Normal, Elite, Boss, Miniboss = Boss }
     public enum BossSkill { SplitSwarm, AcidPool, SummonDead, BoneStorm, FrenzyCharge, WarCry, ArcaneBarrage, NecroShield, EarthSlam, Enrage }
 
     public enum BossKind { SlimeKing, BoneLord, OrcWarlord, Lich, AncientGiant }

@@ -12,5 +12,9 @@ namespace FenleZo.Sim
     /// </summary>
     public enum ActType { None, Gather, Pickup, Explore, Hunt, Deposit, PenPut, Fish, Harvest = Gather, Fetch = Pickup, Store = Deposit, PenCorral = PenPut }
 
-    public enum MonsterKind { Slime, Skeleton, Orc, SkeletonArcher, OrcArcher, OrcMage, Troll, SplitSlime, SkeletonShaman, Bug, Rat, Scorpion, Raider, Ghost }
+    public enum MonsterKind { Slime, Skeleton, Orc, SkeletonArcher, OrcArcher, OrcMage, Troll, SplitSlime, SkeletonShaman, Bug, Rat, Scorpion, Raider, Ghost,
+        // Render's names: aliases where a Sim kind fits, new kinds (never spawned yet) after Ghost.
+        Normal = Slime, PrismaticSlime = SplitSlime, OrcAxe = OrcArcher, Boss = Troll, BossOgre = Troll, Kiter = OrcMage,
+        Goblin = Orc, GoblinShaman = OrcMage,
+        BouncingSkull = Ghost + 1, Zombie, IceSlug, BlackDog, Scarecrow, FireElemental, Player, Militia }
 }

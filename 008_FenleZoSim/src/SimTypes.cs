@@ -22,9 +22,9 @@ namespace FenleZo.Sim
 
     public enum AnimalDiet { Herbivore, Carnivore }
     public enum AnimalSex { M, F, Male = M, Female = F }
-    public enum AnimalSpecies { Chicken, Duck, Pig, Cow, Wolf, Cat, Deer, Boar, Fox, Bear, Tiger, Lion, Goat, BabyGoat, Rabbit, BabyRabbit, Alpaca, Llama, Rooster = Chicken }
-    public enum AnimalStage { Egg, Baby, Adult, Dead, Hatchling = Baby }
-    public enum AnimalState { Idle, Wander, Flee, Pregnant, Hunt, Courting }
+    public enum AnimalSpecies { Chicken, Duck, Pig, Cow, Wolf, Cat, Deer, Boar, Fox, Bear, Tiger, Lion, Goat, BabyGoat, Rabbit, BabyRabbit, Alpaca, Llama, Rooster = Chicken, Hen = Chicken, Goose = Duck }
+    public enum AnimalStage { Egg, Baby, Adult, Dead, Hatchling = Baby, Child = Baby }
+    public enum AnimalState { Idle, Wander, Flee, Pregnant, Hunt, Courting, Attack = Hunt }
     public enum Aptitude { Build, Combat, Gather, Farm, Life }
 
     public struct BaseSiegeInfo
@@ -110,7 +110,7 @@ namespace FenleZo.Sim
         public int Count;
     }
 
-    public enum EquipSlotId { MainHand, OffHand, Axe, Pick, Shovel, Armor }
+    public enum EquipSlotId { MainHand, OffHand, Axe, Pick, Shovel, Armor, Weapon = MainHand, ToolAxe = Axe, ToolPick = Pick, ToolHoe = Shovel }
 
     public struct FactionsProgress
     {
@@ -119,7 +119,7 @@ namespace FenleZo.Sim
         public bool Done;
     }
 
-    public enum FarmPaint { None, Till, Clear }
+    public enum FarmPaint { None, Till, Clear, Dirt = Clear }
 
     public struct FarmPlotSave
     {
@@ -429,7 +429,7 @@ namespace FenleZo.Sim
         public float AngDrag;
     }
 
-    public enum WeatherKind { Clear, Rain, Snow, Fog, Storm }
+    public enum WeatherKind { Clear, Rain, Snow, Fog, Storm, Hail, Overcast, Cloudy, FairPressure }
     /// <summary>
     /// None is member zero, so a default or unassigned command reads as None.
     /// </summary>

@@ -87,7 +87,7 @@ namespace FenleZo.UI
                 s.Time.style.right = 0f;
                 s.Time.style.bottom = 0f;
                 s.Time.style.unityTextAlign = TextAnchor.MiddleCenter;
-                s.Time.style.backgroundColor = Theme.Rgba(0f, 0f, 0f, 0.55f);
+                s.Time.style.backgroundColor = Theme.Rgba(0, 0, 0, 0.55f);
                 s.Time.pickingMode = PickingMode.Ignore;
                 s.E.Add(s.Time);
 

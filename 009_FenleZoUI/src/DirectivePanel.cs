@@ -64,7 +64,7 @@ namespace FenleZo.UI
             _win = new VisualElement { name = "directive-win" };
             _win.style.display = DisplayStyle.None;
             _win.style.alignSelf = Align.Center;
-            Widgets.Window(_win, dense: true);
+            Widgets.Window(_win, ticks: true);
             Root.Add(_win);
 
             Widgets.HeaderBar(_win, "행동 지침", out _);

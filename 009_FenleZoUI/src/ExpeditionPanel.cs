@@ -73,7 +73,7 @@ namespace FenleZo.UI
             _win = new VisualElement { name = "expedition-win" };
             _win.style.display = DisplayStyle.None;
             _win.style.alignSelf = Align.Center;
-            Widgets.Window(_win, dense: true);
+            Widgets.Window(_win, ticks: true);
             Root.Add(_win);
 
             Widgets.HeaderBar(_win, "던전 원정", out _);

@@ -57,7 +57,7 @@ namespace FenleZo.UI
             card.style.maxWidth = Length.Percent(96f);
             card.style.maxHeight = Length.Percent(88f);
             Theme.Padding(card, 10f, 10f);
-            Widgets.Window(card, withAccent: true);
+            Widgets.Window(card, ticks: true);
             _scrim.Add(card);
             var col = card.contentContainer;
 
@@ -163,7 +163,7 @@ namespace FenleZo.UI
                 row.E.Add(prog);
 
                 // Bar width:pct%; color is set on state changes.
-                row.Fill = Widgets.Track(row.E, Theme.Orange, h: 5f);
+                row.Fill = Widgets.Track(row.E, Theme.Orange, height: 5f);
                 _list.Add(row.E);
                 _rows.Add(row);
             }

@@ -96,7 +96,7 @@ namespace FenleZo.UI
             panel.style.maxWidth = Length.Percent(96);
             panel.style.maxHeight = Length.Percent(88);
             Theme.Padding(panel, 10, 10);
-            Widgets.Window(panel, closable: true);
+            Widgets.Window(panel, ticks: true);
             _scrim.Add(panel);
 
             var content = panel.contentContainer;

@@ -68,7 +68,7 @@ namespace FenleZo.UI
             box.style.maxWidth = Length.Percent(94f);
             box.style.maxHeight = Length.Percent(86f);
             Theme.Padding(box, 9f, 9f);
-            Widgets.Window(box, strong: true);
+            Widgets.Window(box, ticks: true);
             _scrim.Add(box);
 
             var head = new VisualElement();

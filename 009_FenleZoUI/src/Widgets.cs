@@ -65,7 +65,7 @@ namespace FenleZo.UI
         }
 
         /// <summary>面板标题（左侧 accent 细条 + titleBg + 大写字距）。</summary>
-        public static Label Title(string text)
+        public static Label Title(string text = "")
         {
             var l = new Label(text);
             Theme.Solid(l, Theme.TitleBg, 0f);

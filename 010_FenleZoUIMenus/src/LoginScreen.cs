@@ -16,7 +16,7 @@ namespace FenleZo.UI.Menus
         private Label _err, _head;
         private Button _submit, _toggle;
 
-        public LoginScreen(string message) { _message = message; }
+        public LoginScreen(string message = null) { _message = message; }
         public override void Build(VisualElement col)
         {
             _head = MenuStyle.Head(_signup ? "회원가입" : "로그인");

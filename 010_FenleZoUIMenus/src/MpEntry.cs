@@ -138,7 +138,7 @@ namespace FenleZo.UI.Menus
             if (_runtime != null) _runtime.Dispose();
             _runtime = null;
             Sim.Sim sim = SimBridge.Sim;
-            if (sim != null) sim.Role = Sim.NetRole.Offline;
+            if (sim != null) sim.Role = Sim.NetRole.Solo;
             _net = null;
             _transport = null;
         }
@@ -148,8 +148,8 @@ namespace FenleZo.UI.Menus
             switch (r)
             {
                 case NetRole.Host: return Sim.NetRole.Host;
-                case NetRole.Client: return Sim.NetRole.Client;
-                default: return Sim.NetRole.Offline;
+                case NetRole.Client: return Sim.NetRole.Guest;
+                default: return Sim.NetRole.Solo;
             }
         }
 
@@ -166,16 +166,16 @@ namespace FenleZo.UI.Menus
             if (SkinRegistry.GetBlueprint("starter_sword") != null
                 && WeaponItems.WEAPON_ITEMS.TryGetValue(swKey, out wi))
             {
-                p.SetEquip(EquipSlotId.Weapon, new QuickItem(swKey, 1));
+                p.SetEquip(EquipSlotId.MainHand, new QuickItem(swKey, 1));
                 p.EquippedWeapon = swKey;
                 // A weapon with no maximum durability gets zero for both maximum and current
                 // durability.
                 float dur = wi.DurMax.HasValue ? wi.DurMax.Value : 0f;
                 p.WeaponDurKey = swKey; p.WeaponDurMax = dur; p.WeaponDur = dur;
             }
-            PutTool(p, "starter_axe", EquipSlotId.Tool2);
-            PutTool(p, "starter_pick", EquipSlotId.Tool3);
-            PutTool(p, "starter_shovel", EquipSlotId.Tool4);
+            PutTool(p, "starter_axe", EquipSlotId.Axe);
+            PutTool(p, "starter_pick", EquipSlotId.Pick);
+            PutTool(p, "starter_shovel", EquipSlotId.Shovel);
             // Stats are derived last, after every slot has been filled.
             p.ActiveSlot = 0;
             Progression.DeriveStats(p);

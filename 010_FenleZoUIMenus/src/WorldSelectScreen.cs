@@ -18,7 +18,7 @@ namespace FenleZo.UI.Menus
 		Label _err;
 		bool _busy;
 
-		public WorldSelectScreen(CharListPrefetch prefetch) { _prefetch = prefetch; }
+		public WorldSelectScreen(CharListPrefetch prefetch = null) { _prefetch = prefetch; }
 
 		public override void Build(VisualElement col)
 		{
@@ -85,7 +85,7 @@ namespace FenleZo.UI.Menus
 			if (hasActive)
 			{
 				var a = active;
-				var card = new MenuStyle.WorldCard(a.Nickname, a.Level, a.Days, a.Gold, "현재 월드",
+				var card = new MenuStyle.WorldCard(a.Nickname, a.Level, a.Days, (long)a.Gold, "현재 월드",
 					EnterActive, () => AskDelete(a.Nickname, true, 0));
 				wlist.Add(card.Root);
 			}
@@ -94,7 +94,7 @@ namespace FenleZo.UI.Menus
 				var s = slots[i];
 				int idx = s.Idx;
 				string nm = s.Nickname;
-				var card = new MenuStyle.WorldCard(nm, s.Level, s.Days, s.Gold, null,
+				var card = new MenuStyle.WorldCard(nm, s.Level, s.Days, (long)s.Gold, null,
 					() => SwitchTo(idx), () => AskDelete(nm, false, idx));
 				wlist.Add(card.Root);
 			}

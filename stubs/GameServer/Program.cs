@@ -8,7 +8,7 @@
 // It binds 127.0.0.1 only; --port 0 picks a free port. Once listening it prints
 //   GameServer listening on http://127.0.0.1:PORT
 // The game reaches it with `-server http://127.0.0.1:PORT`; AutoUpdater's fixed manifest host is
-// sent here by the Unity stand-in's FENLEZO_HOST_MAP (see README-section.md).
+// sent here by the Unity stand-in's FENLEZO_HOST_MAP (see the README).
 using System;
 using System.Linq;
 using System.Net;

@@ -44,7 +44,7 @@ namespace GameServer
                 {
                     var a = email == null ? null : State.ByEmail(email);
                     if (a == null || !State.Hash(password, a.Salt).AsSpan().SequenceEqual(a.PassHash))
-                        return Http.Err(401, "이메일 또는 비밀번호가 올바르지 않습니다.");
+                        return Http.Err(400, "이메일 또는 비밀번호가 올바르지 않습니다.");
                     return Http.Ok(AuthReply(a));
                 }
             });

@@ -12,6 +12,7 @@ namespace UnityEngine
         internal bool m_Started;
         internal bool m_OnEnableSent;
         internal int m_Order;
+        internal System.Collections.Generic.Dictionary<MethodInfo, Delegate> m_Messages;
 
         public bool useGUILayout { get; set; } = true;
 

@@ -125,7 +125,22 @@ namespace UnityEngine
         static object Send(MonoBehaviour mb, MethodInfo method)
         {
             if (method == null) return null;
-            try { return method.Invoke(mb, null); }
+            // A bound delegate per behaviour and message: faster than Invoke, and its exceptions
+            // carry only the game's own stack.
+            if (mb.m_Messages == null) mb.m_Messages = new Dictionary<MethodInfo, Delegate>();
+            if (!mb.m_Messages.TryGetValue(method, out Delegate d))
+            {
+                Type dt = method.ReturnType == typeof(void) ? typeof(Action)
+                    : method.ReturnType == typeof(IEnumerator) ? typeof(Func<IEnumerator>) : null;
+                d = dt == null ? null : Delegate.CreateDelegate(dt, mb, method, false);
+                mb.m_Messages[method] = d;
+            }
+            try
+            {
+                if (d is Action a) { a(); return null; }
+                if (d is Func<IEnumerator> f) return f();
+                return method.Invoke(mb, null);
+            }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             catch (Exception e) { Debug.LogException(e); }
             return null;

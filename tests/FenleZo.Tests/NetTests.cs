@@ -387,7 +387,7 @@ namespace FenleZo.Tests
         }
 
         [Fact]
-        public void WrongPassword_BecomesAnUnauthorizedApiError_AndKeepsNoToken()
+        public void WrongPassword_BecomesABadRequestApiError_WithTheServersMessage_AndKeepsNoToken()
         {
             string email = NewEmail();
             Ok<AuthResult>((ok, err) => Api.Signup(email, "right-pw", ok, err), "signup");
@@ -399,11 +399,12 @@ namespace FenleZo.Tests
             {
                 ApiError e = Fails<AuthResult>((ok, err) => Api.Login(email, "wrong-pw", ok, err), "login");
 
-                Assert.Equal(ApiErrorKind.Unauthorized, e.Kind);
-                Assert.Equal(401, e.Status);
-                Assert.True(e.NeedsLogin);
-                Assert.False(string.IsNullOrEmpty(e.Message));
-                Assert.Equal(1, unauthorized);
+                // A refused login is not an expired session: the menu shows the server's message
+                // on the login screen, and nothing raises OnUnauthorized.
+                Assert.Equal(ApiErrorKind.BadRequest, e.Kind);
+                Assert.Equal(400, e.Status);
+                Assert.Equal("이메일 또는 비밀번호가 올바르지 않습니다.", e.Message);
+                Assert.Equal(0, unauthorized);
                 Assert.False(AuthSession.IsLoggedIn);
             }
             finally { AuthSession.OnUnauthorized -= count; }

@@ -117,7 +117,7 @@ namespace FenleZo.Render.Builder3D
             if (commit){ Select(pv); RefreshBom(); RebuildJoints(); PushHistory(); }
             return pv;
         }
-        void AddMassInternal(string matKey, Vector3? at, float baseY=0f)
+        void AddMassInternal(string matKey, Vector3? at=null, float baseY=0f)
         { _activeMat = matKey; var (kind,size) = DefaultShape(matKey); AddPart(kind, at, size, matKey, baseY); }
         void SetSelShapeInternal(string kind){ if (_sel==null || IsFixed(_sel)) return; _sel.Kind=kind; RebuildPartMesh(_sel); ApplyPartMaterial(_sel,true); RefreshBom(); RebuildJoints(); PushHistory(); }
         public bool CanSwapMaterial(string matKey) => !string.IsNullOrEmpty(matKey) && !SWAP_BLOCKED.Contains(matKey) && !PartOnly(matKey);
@@ -149,7 +149,7 @@ namespace FenleZo.Render.Builder3D
         /// <summary>
         /// Only one grip may exist, so any existing grip is removed before adding.
         /// </summary>
-        void AddGripInternal(Vector3? at){ var old=_meshes.Find(m=>m.Mat=="mount"); if (old!=null) RemovePartView(old);
+        void AddGripInternal(Vector3? at=null){ var old=_meshes.Find(m=>m.Mat=="mount"); if (old!=null) RemovePartView(old);
             var size=new double3(0.24,0.24,0.30); int id=NextId(); var pv=new PartView(_modelRoot,"grip"+id){Kind="box",Mat="mount",Size=size,Id=id};
             RebuildPartMesh(pv); pv.Tr.position = at!=null? new Vector3(at.Value.x,0.6f,at.Value.z) : new Vector3(_orbitTarget.x,0.7f,_orbitTarget.z);
             _meshes.Add(pv); ApplyPartMaterial(pv,false); _docKind=BlueprintKind.Grip; Select(pv); RefreshBom(); PushHistory(); }

@@ -139,7 +139,7 @@ public sealed partial class Builder3DEditor : IBuilder3DHost, IUIWindow
 			pv.Tr.SetPositionAndRotation(new Vector3((float)p.P.x, (float)p.P.y, (float)p.P.z), PartView.QuatFromXyzRad(p.Rot));
 			pv.EulerRad = p.Rot;
 			this._meshes.Add(pv);
-			ApplyPartMaterial(pv, forShading: false);
+			ApplyPartMaterial(pv, selected: false);
 		}
 		// Derived geometry is rebuilt after all views exist: the parts list, joints and wall holes
 		// are computed from the full part set.

@@ -28,7 +28,6 @@ namespace FenleZo.Render.Builder3D
         private Vector2 _panLast;
         private Vector2? _marqStart;
         private bool _marqActive, _marqShift;
-        struct ObjDrag { public Vector3 G0; public Dictionary<PartView, Vector3> Base; public bool Active; public Vector2 S; }
         private ObjDrag? _objDrag;
         private Builder3DRunner _runner;
         private Vector2 _lockOrigin;
@@ -102,7 +101,6 @@ namespace FenleZo.Render.Builder3D
         private Vector3 _groupCentroid;
         private Dictionary<PartView, GroupBase> _groupBase;
         private Vector3? _groupSize0;
-        struct CascKid { public Transform Tr; public Vector3 LP; public Quaternion LR; }
         private Vector3 _cascAnchor;
         private Quaternion _cascAnchorQ;
         private List<CascKid> _cascKids;

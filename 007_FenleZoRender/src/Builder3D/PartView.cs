@@ -47,7 +47,7 @@ namespace FenleZo.Render.Builder3D {
         }
 
         /// <summary>Bakes the given buffer into the part mesh, keeping vertex colors.</summary>
-        public void Bake(MeshBuf buf) { Buf = buf; buf.ToMesh(Mesh, keepVertexColors: true, markDynamic: true); }
+        public void Bake(MeshBuf buf) { Buf = buf; buf.ToMesh(Mesh); Mesh.MarkDynamic(); }
 
         /// <summary>Composes rotations of e.x, e.y, e.z radians about the right, up and forward axes
         /// (multiplied in that order).</summary>

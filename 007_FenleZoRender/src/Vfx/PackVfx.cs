@@ -24,7 +24,7 @@ namespace FenleZo.Render.Vfx
         const float SLASH_BASE_2H = 0.42f;
         const float STAB_BASE = 0.40f;
 
-        public enum SlashKind { OneHand, TwoHand, Stab }
+        public enum SlashKind { OneHand, TwoHand, Stab, Cut = OneHand, Cleave = TwoHand, Crush = TwoHand }
 
         // Slash sizes are tuned for a character of this height; the base size is
         // multiplied by the player's target height relative to it.

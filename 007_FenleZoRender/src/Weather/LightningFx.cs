@@ -107,7 +107,7 @@ namespace FenleZo.Render.Weather
             if (!_lastSeedValid) return;
             // Tile coordinates are scaled to world units here, while StrikeNow uses the camera
             // centre already in world units.
-            Strike(tx * RenderConst.TILE_SIZE, ty * RenderConst.TILE_SIZE, _seed);
+            Strike(tx * RenderConst.TILE_UNIT, ty * RenderConst.TILE_UNIT, _seed);
         }
 
         private void Strike(float sx, float sz, int seed)
@@ -139,7 +139,7 @@ namespace FenleZo.Render.Weather
             if (cam == null) return 30f;
             Vector3 c = cam.transform.position;
             float dx = sx - c.x, dz = sz - c.z;
-            return Mathf.Sqrt(dx * dx + dz * dz) / RenderConst.TILE_SIZE;
+            return Mathf.Sqrt(dx * dx + dz * dz) / RenderConst.TILE_UNIT;
         }
 
         private void PlaceFlashQuad()

@@ -40,11 +40,13 @@ namespace UnityEngine.SceneManagement
             Application.SceneExists = n => BuildIndexOf(n) >= 0;
         }
 
-        /// <summary>Not a Unity API: the host names a scene of the build and what it holds (run when it loads).</summary>
+        /// <summary>Not a Unity API: the host names a scene of the build and what it holds (run when it
+        /// loads); with no contents the scene is empty.</summary>
         public static void RegisterBuildScene(string name, Action<Scene> contents = null)
         {
             if (BuildIndexOf(name) < 0) s_BuildScenes.Add(name);
             if (contents != null) s_Contents[name] = contents;
+            else s_Contents.Remove(name);
         }
 
         internal static Scene DontDestroyOnLoadScene
