@@ -32,13 +32,6 @@ namespace FenleZo.Core
             [BiomeType.Swamp]     = D(BiomeType.Swamp, "늪지", 0x3C4A2A, 0x5E6E3A),
             [BiomeType.Ruins]     = D(BiomeType.Ruins, "고대 유적", 0x6A6A58, 0x9A9A80),
             [BiomeType.Water]     = D(BiomeType.Water, "물", 0x1E4E7A, 0x3E7EAE, true),
-            [BiomeType.BreadLand] = D(BiomeType.BreadLand, "황금 들판", 0x9A8A3A, 0xD8C060),
-            [BiomeType.Sapwood]   = D(BiomeType.Sapwood, "수액 숲", 0x3A5A2E, 0x6A8E46),
-            [BiomeType.GlassDune] = D(BiomeType.GlassDune, "유리 사구", 0xB8B09A, 0xE8E4D4, true),
-            [BiomeType.IceRidge]  = D(BiomeType.IceRidge, "빙정 능선", 0x8AA4BC, 0xD4E6F4, true),
-            [BiomeType.Caldera]   = D(BiomeType.Caldera, "칼데라", 0x2A2220, 0x5A3A2E, true),
-            [BiomeType.Fungalis]  = D(BiomeType.Fungalis, "포자 숲", 0x4A3A5A, 0x7A6A8E),
-            [BiomeType.BaseCamp]  = D(BiomeType.BaseCamp, "베이스캠프", 0x5A6A3A, 0x8A9A5A),
         };
 
         /// <summary>Every BiomeType has an entry; an unknown value gives Grassland's.</summary>

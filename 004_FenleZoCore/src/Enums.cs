@@ -13,8 +13,11 @@ namespace FenleZo.Core
     // the first eight. Cave2 is a marker no surface tile has.
     public enum BiomeType
     {
-        Grassland, Forest, Desert, Tundra, Volcanic, Swamp, Ruins, Water, BreadLand, Sapwood, GlassDune, IceRidge, Caldera, Fungalis, BaseCamp,
+        Grassland, Forest, Desert, Tundra, Volcanic, Swamp, Ruins, Water,
         Cave2,
+        // Data's specialty table (Biomes.SPECIALTY) names the same eight biomes in the same order.
+        BreadLand = Grassland, Sapwood = Forest, GlassDune = Desert, IceRidge = Tundra, Caldera = Volcanic, Fungalis = Swamp,
+        BaseCamp = Water,
         Ocean = Water, Sea = Water, Coast = Water, Grass = Grassland, Snow = Tundra, Taiga = Tundra, Mountain = Volcanic, Beach = Desert,
         Meadow = Grassland, Plains = Grassland, Ancient = Ruins, AncientRuins = Ruins,
         // Render's palette names (distinct per biome, since its switches list them side by side).

@@ -166,7 +166,7 @@ namespace FenleZo.UI
         public override void Tick(Sim.Sim sim, float dt) { }
 
         // ---- data ----
-        private static readonly BiomeType[] BIOME_ORDER = { BiomeType.BreadLand, BiomeType.Sapwood, BiomeType.GlassDune, BiomeType.IceRidge, BiomeType.Caldera, BiomeType.Fungalis, BiomeType.Ruins };
+        private static readonly BiomeType[] BIOME_ORDER = { BiomeType.Meadow, BiomeType.Forest, BiomeType.Desert, BiomeType.Snow, BiomeType.Volcanic, BiomeType.Swamp, BiomeType.Ancient };
         private static readonly string[] BIOME_NAME = { "초원", "숲", "사막", "설원", "화산", "늪지", "고대 유적" };
 
         private sealed class SpecRow

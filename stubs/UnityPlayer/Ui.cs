@@ -15,7 +15,7 @@ namespace UnityPlayer
             UIElementsHost.Dump(m_Out);
         }
 
-        /// <summary>The first shown, enabled Button or clickable element with this text gets a left press and release.</summary>
+        /// <summary>The innermost shown, enabled Button or clickable element with this text (UIElementsHost.FindClickable) gets a left press and release.</summary>
         bool Click(string text)
         {
             VisualElement target = UIElementsHost.FindClickable(text);

@@ -444,8 +444,11 @@ namespace FenleZo.Tests
             foreach (BiomeType b in Enum.GetValues(typeof(BiomeType)))
                 Assert.False(string.IsNullOrEmpty(BiomeDefs.Get(b).Name));
             Assert.Same(BiomeDefs.Get(BiomeType.Desert), Biomes.Def(BiomeType.Desert));
-            Assert.Equal("spec_glass", Biomes.SPECIALTY[BiomeType.GlassDune].Key);
-            Assert.Equal("", Biomes.SPECIALTY[BiomeType.BaseCamp].Key);
+            // The specialty table names the world's biomes under its own names: every biome the
+            // world generator makes has an entry, so a base anywhere has a specialty.
+            for (var b = BiomeType.Grassland; b <= BiomeType.Water; b++) Assert.True(Biomes.SPECIALTY.ContainsKey(b), b.ToString());
+            Assert.Equal("spec_glass", Biomes.SPECIALTY[BiomeType.Desert].Key);
+            Assert.Equal("", Biomes.SPECIALTY[BiomeType.Water].Key);
         }
     }
 }

@@ -137,17 +137,9 @@ namespace FenleZo.Tests
             return w.ToString();
         }
 
-        static int Depth(VisualElement e) { int d = 0; for (var p = e; p != null; p = p.hierarchy.parent) d++; return d; }
-
-        /// <summary>A clickable element with this very text, else the innermost one showing it (a scrim
-        /// holds every text of its window), else the innermost partial match.</summary>
         void Click(string text)
         {
-            var all = UIElementsHost.FindAllClickable(text);
-            var e = all.FirstOrDefault(c => UIElementsHost.TextOf(c) == text)
-                ?? all.Where(c => c.Query<VisualElement>().ToList().Any(x => UIElementsHost.IsShown(x) && UIElementsHost.TextOf(x) == text))
-                    .OrderByDescending(Depth).FirstOrDefault()
-                ?? all.OrderByDescending(Depth).FirstOrDefault();
+            VisualElement e = UIElementsHost.FindClickable(text);
             Assert.True(e != null, "nothing to click named \"" + text + "\"\n" + Tree());
             Assert.True(UIElementsHost.Click(e), "could not click \"" + text + "\"");
             PlayerLoop.RunFrame();

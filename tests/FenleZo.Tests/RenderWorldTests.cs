@@ -76,9 +76,16 @@ namespace FenleZo.Tests
                 FreshWorld = true,
             });
             // The host runs each hook once per process; another test class may already have.
-            if (TerrainRoot.I == null) RunHooks(RuntimeInitializeLoadType.BeforeSceneLoad);
             bool after = FollowCamera.I == null;
-            SceneManager.LoadScene("10_Game");
+            if (TerrainRoot.I == null)
+            {
+                // As the host boots: the scene is begun first, so what BeforeSceneLoad makes
+                // (~TerrainRoot) lives in it and goes with it, not on into the next world.
+                Scene first = SceneManager.BeginLoad("10_Game");
+                RunHooks(RuntimeInitializeLoadType.BeforeSceneLoad);
+                SceneManager.FinishLoad(first);
+            }
+            else SceneManager.LoadScene("10_Game");
             PlayerLoop.RunFrame();
             if (after) RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
             RunFrames(() => GameRoot.I != null && GameRoot.I.Ready, "GameRoot ready");

@@ -136,7 +136,6 @@ namespace FenleZo.Tests
         {
             var sim = SimWithBase(new Dictionary<string, int> { ["wood"] = 100, ["stone"] = 100 });
             var b = sim.Base.Bases[0];
-            b.Biome = (int)FenleZo.Core.BiomeType.Sapwood;
             var inv = sim.Player.Inventory;
             var spec = sim.Base.SpecialtyOf(b);
             var cost = sim.Base.GetUpgradeCost(b);

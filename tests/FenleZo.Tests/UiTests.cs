@@ -95,24 +95,9 @@ namespace FenleZo.Tests
             return w.ToString();
         }
 
-        static int Depth(VisualElement e) { int d = 0; for (var p = e; p != null; p = p.hierarchy.parent) d++; return d; }
-
-        static bool HasText(VisualElement e, string text) =>
-            e.Query<VisualElement>().ToList().Any(c => UIElementsHost.IsShown(c) && UIElementsHost.TextOf(c) == text);
-
-        /// <summary>The innermost clickable element showing this text: a window's scrim also has a
-        /// press callback and holds every text of the window, but pressing it closes the window.</summary>
-        static VisualElement Find(string text)
-        {
-            var all = UIElementsHost.FindAllClickable(text);
-            var exact = all.Where(e => HasText(e, text)).ToList();
-            var pool = exact.Count > 0 ? exact : all;
-            return pool.OrderByDescending(Depth).FirstOrDefault();
-        }
-
         void Click(string text)
         {
-            VisualElement e = Find(text);
+            VisualElement e = UIElementsHost.FindClickable(text);
             Assert.True(e != null, "nothing to click named \"" + text + "\"\n" + Tree());
             Assert.True(UIElementsHost.Click(e), "could not click \"" + text + "\"");
             PlayerLoop.RunFrame();
@@ -199,7 +184,7 @@ namespace FenleZo.Tests
             // The first tab (base) lists the campfire with its cost; storage and anvil are placed
             // from their seed blueprints instead.
             string campfire = ControlDefs.PLACE_LABEL["campfire"];
-            VisualElement entry = Find(campfire);
+            VisualElement entry = UIElementsHost.FindClickable(campfire);
             Assert.True(entry != null, Tree());
             Assert.Contains(ControlDefs.ResIcon("wood") + "4", ShownTexts(entry));
 
@@ -341,9 +326,6 @@ namespace FenleZo.Tests
             _sim.Player.Gold = Sim.Sim.HIRE_COST + 10;
             Assert.True(_sim.HireWorker(WorkerSpec.Logging, viaTrader: false));
             Sim.Base camp = _sim.Base.Bases[0];
-            // Biomes.SPECIALTY is keyed by the specialty biomes only (as in SimBaseTests); a base
-            // on a plain world biome has none and BaseSystem.SpecialtyOf throws for it.
-            camp.Biome = (int)BiomeType.Sapwood;
             int worker = _sim.Workers[0].Id;
 
             var opens = new (string, Action, Func<bool>)[]

@@ -6,8 +6,9 @@
 //     GeometryChangedEvent) and runs generateVisualContent where a repaint is due.
 //   * UIElementsHost.Panels / Roots are the live panels (one per PanelSettings in use) and their root
 //     elements; UIDocument.liveDocuments are the documents in them.
-//   * FindClickable(text) returns the first shown, enabled Button or element with click/pointer
-//     callbacks whose text (or a shown descendant's text) is that text; Click(element) sends it a
+//   * FindClickable(text) returns the innermost shown, enabled Button or element with click/pointer
+//     callbacks whose text (or a shown descendant's text) is that text (else contains it, ignoring
+//     case), top panel first; Click(element) sends it a
 //     left-button PointerDown and PointerUp (the panel adds the ClickEvent; a Button's Clickable runs
 //     clicked). Button.clickable.Invoke(null) runs a button's actions directly.
 //   * Type(text) focuses the focused or first shown TextField, sets its value (a ChangeEvent follows)
@@ -95,10 +96,26 @@ namespace UnityEngine.UIElements
             return exact;
         }
 
+        /// <summary>The innermost match: of the exact matches (else the partial ones), the first in tree order,
+        /// top panel first, with no other such match inside it. A window's scrim that has a press callback
+        /// and holds all of the window's text then loses to the button inside it.</summary>
         public static VisualElement FindClickable(string text)
         {
-            var all = FindAllClickable(text);
-            return all.Count > 0 ? all[0] : null;
+            var exact = new List<VisualElement>();
+            var partial = new List<VisualElement>();
+            string want = (text ?? string.Empty).Trim();
+            foreach (var root in Roots) Collect(root, want, exact, partial);
+            var pool = exact.Count > 0 ? exact : partial;
+            foreach (var e in pool)
+                if (!pool.Any(inner => inner != e && IsInside(inner, e))) return e;
+            return null;
+        }
+
+        private static bool IsInside(VisualElement e, VisualElement ancestor)
+        {
+            for (var p = e.hierarchy.parent; p != null; p = p.hierarchy.parent)
+                if (p == ancestor) return true;
+            return false;
         }
 
         private static void Collect(VisualElement e, string want, List<VisualElement> exact, List<VisualElement> partial)
@@ -148,7 +165,7 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        /// <summary>Clicks the first clickable element with this text; false if none is found.</summary>
+        /// <summary>Clicks the innermost clickable element with this text (see FindClickable); false if none is found.</summary>
         public static bool Click(string text)
         {
             return Click(FindClickable(text));
