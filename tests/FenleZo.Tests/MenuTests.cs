@@ -13,6 +13,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
+using static FenleZo.Tests.Drive;
 
 namespace FenleZo.Tests
 {
@@ -72,26 +73,6 @@ namespace FenleZo.Tests
             SceneManager.FinishLoad(boot);
             RunFrames(() => MenuRoot.I != null && MenuRoot.I.Current != null, "first menu screen");
             return MenuRoot.I;
-        }
-
-        protected static void RunFrames(Func<bool> done, string what, int timeoutMs = 30_000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("menu never reached: " + what + "\n" + Tree());
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
-        }
-
-        protected static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
-
-        protected static string Tree()
-        {
-            var w = new StringWriter();
-            UIElementsHost.Dump(w);
-            return w.ToString();
         }
 
         protected static void Click(string text)

@@ -10,6 +10,7 @@ using FenleZo.Net.Save;
 using FenleZo.Sim;
 using UnityEngine;
 using Xunit;
+using static FenleZo.Tests.Drive;
 using NetRole = FenleZo.Net.NetRole;
 
 namespace FenleZo.Tests
@@ -105,18 +106,6 @@ namespace FenleZo.Tests
             LocalStore.InvalidateCache();
             Environment.SetEnvironmentVariable("FENLEZO_DATA", _oldData);
             try { Directory.Delete(_data, true); } catch (IOException) { }
-        }
-
-        /// <summary>Runs frames until done() holds; background work (HTTP, sockets) gets a moment between frames.</summary>
-        protected static void RunFrames(Func<bool> done, string what, int timeoutMs = 30_000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("no answer: " + what);
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
         }
 
         /// <summary>Calls an API method and drives frames until it answers; fails the test on an error.</summary>

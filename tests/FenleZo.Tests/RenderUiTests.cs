@@ -16,6 +16,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
 using Xunit;
+using static FenleZo.Tests.Drive;
 
 namespace FenleZo.Tests
 {
@@ -108,34 +109,6 @@ namespace FenleZo.Tests
         }
 
         // ---------- driving ----------
-
-        static void RunFrames(Func<bool> done, string what, int timeoutMs = 60_000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("never reached: " + what);
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
-        }
-
-        static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
-
-        static void Press(Key key)
-        {
-            Keyboard.current.SetKey(key, true);
-            PlayerLoop.RunFrame();
-            Keyboard.current.SetKey(key, false);
-            PlayerLoop.RunFrame();
-        }
-
-        static string Tree()
-        {
-            var w = new StringWriter();
-            UIElementsHost.Dump(w);
-            return w.ToString();
-        }
 
         void Click(string text)
         {

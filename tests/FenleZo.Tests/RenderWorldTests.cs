@@ -13,6 +13,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static FenleZo.Tests.Drive;
 
 namespace FenleZo.Tests
 {
@@ -101,8 +102,6 @@ namespace FenleZo.Tests
             }
             Assert.True(done(), "timed out waiting for " + what);
         }
-
-        static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
 
         [Fact]
         public void NewWorld_GameScene_ReachesReady_LoadsChunksAroundThePlayer_AndTicks()

@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
+using static FenleZo.Tests.Drive;
 
 namespace FenleZo.Tests
 {
@@ -77,23 +78,6 @@ namespace FenleZo.Tests
         }
 
         // ---------- driving ----------
-
-        static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
-
-        static void Press(Key key)
-        {
-            Keyboard.current.SetKey(key, true);
-            PlayerLoop.RunFrame();
-            Keyboard.current.SetKey(key, false);
-            PlayerLoop.RunFrame();
-        }
-
-        static string Tree()
-        {
-            var w = new StringWriter();
-            UIElementsHost.Dump(w);
-            return w.ToString();
-        }
 
         void Click(string text)
         {

@@ -1,0 +1,43 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+namespace FenleZo.Tests
+{
+    /// <summary>Drives the stand-in's player loop the way the player host does: frames, keys, the UI tree.</summary>
+    public static class Drive
+    {
+        /// <summary>Runs frames until done() holds; background work (HTTP, sockets) gets a moment between frames.</summary>
+        public static void RunFrames(Func<bool> done, string what, int timeoutMs = 60_000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (sw.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("never reached: " + what + "\n" + Tree());
+                PlayerLoop.RunFrame();
+                Thread.Sleep(1);
+            }
+        }
+
+        public static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }
+
+        public static void Press(Key key)
+        {
+            Keyboard.current.SetKey(key, true);
+            PlayerLoop.RunFrame();
+            Keyboard.current.SetKey(key, false);
+            PlayerLoop.RunFrame();
+        }
+
+        public static string Tree()
+        {
+            var w = new StringWriter();
+            UIElementsHost.Dump(w);
+            return w.ToString();
+        }
+    }
+}
