@@ -5,6 +5,7 @@ using System.Threading;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
+using Xunit;
 
 namespace FenleZo.Tests
 {
@@ -30,6 +31,15 @@ namespace FenleZo.Tests
             Keyboard.current.SetKey(key, true);
             PlayerLoop.RunFrame();
             Keyboard.current.SetKey(key, false);
+            PlayerLoop.RunFrame();
+        }
+
+        /// <summary>Clicks the element the player's `click TEXT` would, then runs one frame.</summary>
+        public static void Click(string text)
+        {
+            VisualElement e = UIElementsHost.FindClickable(text);
+            Assert.True(e != null, "nothing to click named \"" + text + "\"\n" + Tree());
+            Assert.True(UIElementsHost.Click(e), "could not click \"" + text + "\"");
             PlayerLoop.RunFrame();
         }
 

@@ -75,14 +75,6 @@ namespace FenleZo.Tests
             return MenuRoot.I;
         }
 
-        protected static void Click(string text)
-        {
-            VisualElement e = UIElementsHost.FindClickable(text);
-            Assert.True(e != null, "nothing to click named \"" + text + "\"\n" + Tree());
-            Assert.True(UIElementsHost.Click(e), "could not click \"" + text + "\"");
-            PlayerLoop.RunFrame();
-        }
-
         /// <summary>Shown texts of the current screen's column (labels, buttons, fields).</summary>
         protected static List<string> ColumnTexts()
         {

@@ -81,10 +81,7 @@ namespace FenleZo.Tests
 
         void Click(string text)
         {
-            VisualElement e = UIElementsHost.FindClickable(text);
-            Assert.True(e != null, "nothing to click named \"" + text + "\"\n" + Tree());
-            Assert.True(UIElementsHost.Click(e), "could not click \"" + text + "\"");
-            PlayerLoop.RunFrame();
+            Drive.Click(text);
             NoErrors();
         }
 
