@@ -1,7 +1,8 @@
 // Stand-in for the game server's multiplayer relay (FenleZo.Net's WebSocketTransport): rooms made by
-// a host and joined by code, whose members' messages are passed on unchanged.
+// a host and joined by code, whose members' messages are passed on unchanged. Codes are 4 characters,
+// what the game's join field (MpRoomModal) takes.
 //
-//   connect  ws://HOST/mp?role=host&name=N          -> {"ctrl":"created","pid":0,"code":"ABCDE"}
+//   connect  ws://HOST/mp?role=host&name=N          -> {"ctrl":"created","pid":0,"code":"ABCD"}
 //            ws://HOST/mp?role=guest&name=N&room=C  -> {"ctrl":"joined","pid":1..,"code":"C"}
 //                                                      or {"ctrl":"reject","reason":"no-room"|"full"|"bad-role"}
 //   client sends {"to":PID|"all","msg":{...}}; the targets get {"from":SENDER_PID,"msg":{...}}
@@ -156,7 +157,7 @@ namespace GameServer
         static string NewCode()
         {
             string code;
-            do code = new string(Enumerable.Range(0, 5).Select(_ => CodeChars[Random.Shared.Next(CodeChars.Length)]).ToArray());
+            do code = new string(Enumerable.Range(0, 4).Select(_ => CodeChars[Random.Shared.Next(CodeChars.Length)]).ToArray());
             while (All.ContainsKey(code));
             return code;
         }

@@ -9,6 +9,7 @@ using FenleZo.Net;
 using FenleZo.Net.Save;
 using FenleZo.Sim;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 using static FenleZo.Tests.Drive;
 using NetRole = FenleZo.Net.NetRole;
@@ -601,8 +602,18 @@ namespace FenleZo.Tests
             var hostNet = new MpSession(NetRole.Host, host.Pid, host.Transport);
             var hostRt = new MpRuntime(hostSim, hostNet);
 
-            WebSocketTransport.Connect(NetRole.Guest, "Guesty", host.Code.ToLowerInvariant(), r => guest = r, e => error = e);
+            // The guest types the code into the game's join field (MpRoomModal), as MpEntry wires it.
+            var doc = new GameObject("MpModal").AddComponent<UIDocument>();
+            doc.panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
+            var modal = FenleZo.UI.Menus.MpRoomModal.Open(doc.rootVisualElement, new FenleZo.UI.Menus.MpRoomOptions
+            {
+                JoinRoom = (code, ok, fail) => WebSocketTransport.Connect(NetRole.Client, "Guesty", code, r => { guest = r; ok(); }, e => { error = e; fail(e); }),
+            });
+            UIElementsHost.Type(doc.rootVisualElement.Q<TextField>(), host.Code.ToLowerInvariant(), submit: false);
+            Click("입장");
             RunFrames(() => guest != null || error != null, "guest connect");
+            modal.Close();
+            UnityEngine.Object.Destroy(doc.gameObject);
             Assert.Null(error);
             Assert.Equal(1, guest.Pid);
             var guestNet = new MpSession(NetRole.Guest, guest.Pid, guest.Transport);
