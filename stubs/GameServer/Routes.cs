@@ -250,9 +250,8 @@ namespace GameServer
             // No market moves here: every multiplier is 1 (an empty map).
             app.MapGet("/api/market", () => Http.Ok(new { prices = new Dictionary<string, float>(), updatedAt = State.StartedAt }));
 
-            // ---- update manifest (AutoUpdater's MANIFEST_URL via FENLEZO_HOST_MAP, and /api/version) ----
+            // ---- update manifest (AutoUpdater's MANIFEST_URL via FENLEZO_HOST_MAP) ----
             app.MapGet("/downloads/unity-latest.json", () => Http.Ok(Manifest()));
-            app.MapGet("/api/version", () => Http.Ok(Manifest()));
         }
 
         /// <summary>Names the current build; no file is offered for download.</summary>
