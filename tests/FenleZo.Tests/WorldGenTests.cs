@@ -41,6 +41,24 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void EveryNewWorld_HasWaterWithinTheCharactersReachOfItsStart()
+        {
+            for (int i = 0; i < 30; i++)
+            {
+                int seed = 1 + i * 66_666_667;
+                FenleZo.Render.GameRoot.FindLivableStart(seed, out float hx, out float hy, out _);
+                var sim = new Sim.Sim(seed);
+                int sx = MathJs.RoundI(hx), sy = MathJs.RoundI(hy);
+                bool found = false;
+                // The 49x49 square the character searches for water (WATER_SEEK_R = 24).
+                for (int y = sy - 24; y <= sy + 24 && !found; y++)
+                    for (int x = sx - 24; x <= sx + 24 && !found; x++)
+                        found = sim.HasWaterAt(x, y);
+                Assert.True(found, $"seed {seed}: no water within 24 tiles of the start ({hx}, {hy})");
+            }
+        }
+
+        [Fact]
         public void Water_IsWhereTheTileLiesUnderTheSea_AndStreamsStayWadeable()
         {
             int streams = 0;

@@ -19,6 +19,8 @@ namespace FenleZo.World
     /// shallow water through the land. Cave systems sit under the land, one at most per
     /// CAVE_CELL square, each with a surface entrance, tunnels and a stair ("switch") tile at the
     /// end of its longest tunnel. Every function is a pure function of the seed and position.
+    /// A pond as deep as the streams lies a short walk from the origin, where a new game starts,
+    /// so the character finds water within its reach.
     /// </summary>
     public static class WorldGen
     {
@@ -28,7 +30,10 @@ namespace FenleZo.World
 
         const uint SALT_CONT = 11u, SALT_HILL = 23u, SALT_RIDGE = 37u, SALT_TEMP = 41u, SALT_MOIST = 53u,
                    SALT_VOLC = 67u, SALT_RUIN = 79u, SALT_STREAM = 83u, SALT_EDGE = 97u, SALT_CAVE = 131u,
-                   SALT_NODE = 149u, SALT_ORE = 163u;
+                   SALT_NODE = 149u, SALT_ORE = 163u, SALT_POND = 173u;
+
+        const double POND_DIST = 14.0;       // the home pond's centre lies this far from the origin
+        const double POND_R = 3.0;           // radius of its flat bed
 
         // ---- caves ----
         const int CAVE_CELL = 160;           // at most one cave system per 160x160-tile cell
@@ -97,11 +102,24 @@ namespace FenleZo.World
             return k * (1 - SmoothStep(SEA_LEVEL + 16, SEA_LEVEL + 24, baseH)) * SmoothStep(20, 40, Math.Sqrt(x * x + y * y));
         }
 
+        /// <summary>
+        /// 0 off the home pond, rising to 1 over its bed. The pond sits in a seed-chosen direction
+        /// from the origin; its bank widens with the ground's height, so it climbs no more than
+        /// about 8 layers a tile and the character can walk back out.
+        /// </summary>
+        static double HomePond(int seed, double x, double y, double baseH)
+        {
+            double a = Rand(seed, 0, 0, SALT_POND) * Math.PI * 2;
+            double dx = x - Math.Cos(a) * POND_DIST, dy = y - Math.Sin(a) * POND_DIST;
+            double bank = Math.Max(4.0, (baseH - STREAM_LEVEL) / 5.0);
+            return 1 - SmoothStep(POND_R, POND_R + bank, Math.Sqrt(dx * dx + dy * dy));
+        }
+
         static double SurfaceHeight(int seed, double x, double y, out double baseH)
         {
             baseH = BaseHeight(seed, x, y);
             double h = baseH;
-            double k = StreamCarve(seed, x, y, baseH);
+            double k = Math.Max(StreamCarve(seed, x, y, baseH), HomePond(seed, x, y, baseH));
             if (k > 0) h = h + (Math.Min(h, STREAM_LEVEL) - h) * k;
             return h;
         }
