@@ -84,8 +84,9 @@ namespace FenleZo.Render {
 
         static CharacterCreatePanel ResolvePanel() {
             if (MenuRoot.I != null && MenuRoot.I.ModalLayer != null) {
-                // The panel is built once and reused on later openings.
-                if (_menuPanel == null) { _menuPanel = new CharacterCreatePanel(); _menuPanel.Build(MenuRoot.I.ModalLayer); }
+                // The panel is built once per menu and reused on later openings; a menu built anew
+                // (back from a game) gets its own, as the old one went with the old menu.
+                if (_menuPanel == null || _menuPanel.Root.parent != MenuRoot.I.ModalLayer) { _menuPanel?.Dispose(); _menuPanel = new CharacterCreatePanel(); _menuPanel.Build(MenuRoot.I.ModalLayer); }
                 return _menuPanel;
             }
             return UIRoot.I != null ? UIRoot.I.Get<CharacterCreatePanel>() : null;
