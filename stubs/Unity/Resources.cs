@@ -1,4 +1,4 @@
-// Stand-in for Unity's Resources (no assets ship, so every load finds nothing unless the host or a test added one).
+// Stand-in for Unity's Resources: loads what the host or a test put at a path (no asset files ship).
 using System;
 using System.Collections.Generic;
 
@@ -22,8 +22,18 @@ namespace UnityEngine
         public static Object Load(string path, Type systemTypeInstance) { return Find(path, systemTypeInstance); }
         public static T Load<T>(string path) where T : Object { return Find(path, typeof(T)) as T; }
 
-        public static Object[] LoadAll(string path) { return new Object[0]; }
-        public static T[] LoadAll<T>(string path) where T : Object { return new T[0]; }
+        /// <summary>Every asset of the type in the folder and its subfolders ("" is the whole Resources folder), in path order.</summary>
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            string folder = (path ?? "").Trim('/');
+            var found = new List<KeyValuePair<string, Object>>();
+            lock (s_Assets)
+                foreach (var kv in s_Assets)
+                    if ((folder.Length == 0 || kv.Key == folder || kv.Key.StartsWith(folder + "/", StringComparison.Ordinal))
+                        && kv.Value is T) found.Add(kv);
+            found.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
+            return found.ConvertAll(kv => (T)kv.Value).ToArray();
+        }
 
         /// <summary>Done at once, with the asset Add put at the path, if any.</summary>
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }

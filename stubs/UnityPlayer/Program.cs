@@ -31,6 +31,7 @@ namespace UnityPlayer
             Console.WriteLine("[Player] assemblies: " + (game.Count == 0 ? "(none)" : string.Join(", ", game.Select(a => a.GetName().Name))));
 
             RegisterScenes(game);
+            PolyActorsArt.Install();
             Boot(game);
 
             var host = new Commands(Console.Out);

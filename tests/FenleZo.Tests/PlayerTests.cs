@@ -90,6 +90,7 @@ namespace FenleZo.Tests
         {
             const string script =
                 "wait 5\nclick 오프라인으로 하기\nclick 시작하기\nwait 5\n" +
+                "type 탐신\nclick 이 캐릭터로 시작 →\n" +   // the look editor comes first
                 "type 테스트월드\nclick 다음\nclick 다음\nui\nclick 월드 생성\nwait 10\nui\nquit\n";
 
             var (code, output) = RunPlayer(script);
