@@ -77,6 +77,7 @@ namespace FenleZo.Audio
 
         // zoom + perf state
         private float _zoom01;
+        private bool _placing;   // sim.Placing at the last tick — placement feedback skips the zoom gate
         private float _envT;
         private float _fireProx, _monProx, _combatProx;
         private float _cracklT, _growlT = 1.5f, _clashT = 0.3f;
@@ -228,12 +229,13 @@ namespace FenleZo.Audio
             // Maps zoom linearly onto 0..1 across ZOOM_MIN..ZOOM_MAX, e.g. zoom 2.25 gives (2.25 -
             // 0.5) / 3.5 = 0.5; values outside the range clamp to 0 or 1.
             _zoom01 = Mathf.Clamp01((zoom - ZOOM_MIN) / (ZOOM_MAX - ZOOM_MIN));
+            _placing = sim != null && sim.Placing;
             // With no simulation, only the bus faders move. The SFX bus target is 0, so it fades
             // out, and world loops keep their last gains.
             if (sim == null) { UpdateBuses(dt, 0f); ApplyPersistentVolumes(); return; }
             // While placing, SFX stay at full level whatever the zoom, so placement feedback is
             // audible when zoomed in.
-            float zoomVol = sim.Placing ? 1f : SfxZoomVol(); // placing exempt
+            float zoomVol = _placing ? 1f : SfxZoomVol(); // placing exempt
             UpdateBuses(dt, zoomVol);
             // While muted, world updates are skipped entirely. The master bus is still ramping
             // toward 0, so the loops fade out instead of cutting off.
@@ -411,7 +413,7 @@ namespace FenleZo.Audio
         private void OnSfx(SfxEvent e)
         {
             if (Muted) return;
-            float zoomVol = SfxZoomVol();
+            float zoomVol = _placing ? 1f : SfxZoomVol();
             if (zoomVol <= 0) return;
             float mul = 1f;
             bool pos = e.HasPos;

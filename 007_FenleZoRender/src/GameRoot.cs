@@ -114,7 +114,13 @@ namespace FenleZo.Render
                     // 새(이름으로 생성) 캐릭터는 신규 시작 적용 — 첫 거점이 생긴 세이브는 건너뜀.
                     if (!FenleZo.Net.Save.SaveService.Session.HadSavedBase) SetupNewGame();
                 }
-                else SetupNewGame();
+                else
+                {
+                    // 새 월드는 LoadInto를 건너뛰므로 월드 생성에서 고른 난이도·월드 크기를 여기서 싣는다.
+                    Sim.Difficulty = DifficultyUtil.Parse(entry.Difficulty);
+                    if (entry.WorldChunkRadius != 0) FenleZo.Net.Save.SaveService.Session.WorldChunkRadius = entry.WorldChunkRadius;
+                    SetupNewGame();
+                }
                 // 신규/이어하기 전부 같은 계약(이이름 A9) — 핸들과 챕터 표식은
                 // 전역 상태라 "신규 시작 + 이어하기"를 떠돌면 새것이 먼 곳
                 // 캐릭터를 가리킨다. 이어하기도 이 줄을 거쳐 Touch가 최근

@@ -75,6 +75,7 @@ namespace FenleZo.Render
             var prompt = InteractPrompt.I;
             // Sent every frame, so releasing F clears the hold on the next frame.
             if (prompt != null) prompt.SetHold(kb.fKey.isPressed); // F 홀드 — InteractPrompt 진행 링
+            if (prompt != null && kb.fKey.wasPressedThisFrame) prompt.TriggerGather(); // F — 프롬프트 대상 채집 명령
 
             // LMB 홀드(조준 공격) — 상호작용 모드 / UI 위 / 배치 모드에서는 해제
             if (Mouse.current != null)

@@ -505,7 +505,7 @@ namespace FenleZo.Render
             var sim = gr.Sim;
             if (sim == null || sim.Player == null) return;
             var prompt = InteractPrompt.I;
-            // When the prompt already has a target, this handler does nothing.
+            // A prompt target (resource node) got its gather order from WorldHotkeys on the press.
             if (prompt == null || prompt.HasTarget) return;
             InteractTarget aim = prompt.Aim;
             // Ctrl+F tries a forced hunt first; if that does not succeed, the normal interaction

@@ -85,14 +85,15 @@ namespace FenleZo.UI.Menus
 
         /// <summary>
         /// 한 번 발화해 캐시에 넣어 둔다 — 이후 <see cref="Take"/> 가 같은 핸들을 돌려준다.
-        /// 오프라인이거나 로그인 전이면 아무것도 하지 않고, 이미 살아 있는 핸들이 있으면 그대로 둔다.
+        /// 오프라인이거나 로그인 전이면 아무것도 하지 않고, 아직 받는 중인 핸들이 있으면 그대로 둔다.
         /// </summary>
         public static void Prime()
         {
             if (NetMode.IsOffline) return;
             if (!AuthSession.IsLoggedIn) return;
-            // A live primer is reused even if its TTL has run out; only Take checks the age.
-            if (_primed != null && !_primed.Cancelled) return;   // 아직 살아 있는 핸들은 그대로 쓴다
+            // A primer still in flight is kept; a finished one (as when the menu comes back from the
+            // game) is fetched again, so the list is the account's list as it is now.
+            if (_primed != null && !_primed.Cancelled && !_primed.Done) return;   // 아직 받는 중인 핸들은 그대로 쓴다
             _primed = Start();
             // Unscaled real time is used, so a paused or slowed timeScale does not stretch the
             // TTL.

@@ -122,7 +122,7 @@ namespace FenleZo.Tests
         }
 
         /// <summary>Left click at a screen point, one frame down and one up, as the host does.</summary>
-        static void ClickAt(Vector2 screen)
+        internal static void ClickAt(Vector2 screen)
         {
             Mouse.current.SetPosition(screen);
             PlayerLoop.RunFrame();
@@ -157,7 +157,7 @@ namespace FenleZo.Tests
         }
 
         /// <summary>Screen point of a tile's ground under the placement camera.</summary>
-        static Vector2 ScreenOfTile(float tx, float ty)
+        internal static Vector2 ScreenOfTile(float tx, float ty)
         {
             var cam = FollowCamera.I.Cam;
             Vector3 wp = RenderConst.TileToWorld(tx, ty);
