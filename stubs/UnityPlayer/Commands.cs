@@ -1,5 +1,6 @@
 // Stand-in for the Unity player's input: one stdin command a line, run between frames.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using UnityEngine;
@@ -8,8 +9,8 @@ using UnityEngine.InputSystem;
 namespace UnityPlayer
 {
     /// <summary>
-    /// click TEXT, type TEXT, key NAME, hold NAME N, mouse X Y, lclick X Y, wait N, ui, quit.
-    /// Blank lines and lines starting with # are skipped.
+    /// click TEXT, type TEXT, key NAME, hold NAME N, mouse AT, lclick AT, rclick AT, drag AT > AT, scroll N,
+    /// wait N, ui, quit (AT: X Y, #NAME or TEXT). Blank lines and lines starting with # are skipped.
     /// </summary>
     public sealed partial class Commands
     {
@@ -58,20 +59,23 @@ namespace UnityPlayer
                         return true;
                     }
                     case "mouse":
-                        if (TryPoint(arg, out Vector2 at)) { Mouse.current.SetPosition(at); Frames(1); }
-                        else Error("mouse X Y");
+                        if (TryAt(arg, out Vector2 at)) { Mouse.current.SetPosition(at); Frames(1); }
                         return true;
                     case "lclick":
-                        if (TryPoint(arg, out Vector2 p2))
-                        {
-                            Mouse.current.SetPosition(p2);
-                            Mouse.current.SetButton(0, true);
-                            Frames(1);
-                            Mouse.current.SetButton(0, false);
-                            Frames(1);
-                        }
-                        else Error("lclick X Y");
+                    case "rclick":
+                        Press(cmd == "rclick" ? 1 : 0, arg);
                         return true;
+                    case "drag":
+                        Drag(arg);
+                        return true;
+                    case "scroll":
+                    {
+                        int n = ParseInt(arg, 0);
+                        // One notch (120, positive away from the user) a frame.
+                        for (int i = 0; i < Math.Abs(n); i++) { Mouse.current.AddScroll(new Vector2(0f, Math.Sign(n) * 120f)); Frames(1); }
+                        if (n == 0) Error("scroll N");
+                        return true;
+                    }
                     case "ui":
                         PrintUi();
                         return true;
@@ -82,7 +86,7 @@ namespace UnityPlayer
                         if (Type(arg)) Frames(1);
                         return true;
                     default:
-                        Error("unknown command '" + cmd + "' (click, type, key, hold, mouse, lclick, wait, ui, quit)");
+                        Error("unknown command '" + cmd + "' (click, type, key, hold, mouse, lclick, rclick, drag, scroll, wait, ui, quit)");
                         return true;
                 }
             }
@@ -134,15 +138,91 @@ namespace UnityPlayer
             return Enum.TryParse(name, true, out key) && key != Key.None && (int)key < Keyboard.KeyCount;
         }
 
-        /// <summary>Holds a key for n frames, then lets go (released in the next frame).</summary>
+        /// <summary>Holds a key, or keys joined by + (ctrl+f), for n frames, then lets go (released in the next frame).</summary>
         void Hold(string name, int frames)
         {
-            if (!TryKey(name, out Key key)) { Error("unknown key '" + name + "'"); return; }
-            Keyboard.current.SetKey(key, true);
-            SendKeyToFocusedUi(key);
+            var keys = new List<Key>();
+            foreach (string n in name.Split('+'))
+            {
+                if (!TryKey(n, out Key k)) { Error("unknown key '" + n + "'"); return; }
+                keys.Add(k);
+            }
+            foreach (Key k in keys) Keyboard.current.SetKey(k, true);
+            SendKeyToFocusedUi(keys[keys.Count - 1]);
             Frames(frames);
-            Keyboard.current.SetKey(key, false);
+            foreach (Key k in keys) Keyboard.current.SetKey(k, false);
             Frames(1);
+        }
+
+        /// <summary>Leading words of a pointer command: ctrl, shift, alt (keys held around it) and right, middle (the button).</summary>
+        static List<Key> TakeWords(ref string arg, ref int button)
+        {
+            var mods = new List<Key>();
+            for (int sp = arg.IndexOf(' '); sp > 0; sp = arg.IndexOf(' '))
+            {
+                string w = arg.Substring(0, sp).ToLowerInvariant();
+                if (w == "right") button = 1;
+                else if (w == "middle") button = 2;
+                else if ((w == "ctrl" || w == "shift" || w == "alt") && TryKey(w, out Key k)) mods.Add(k);
+                else break;
+                arg = arg.Substring(sp + 1).TrimStart();
+            }
+            return mods;
+        }
+
+        void SetKeys(List<Key> keys, bool down)
+        {
+            foreach (Key k in keys) Keyboard.current.SetKey(k, down);
+            if (!down && keys.Count > 0) Frames(1);
+        }
+
+        /// <summary>Moves there (one frame, so the press is no drag), holds the button one frame, lets go (one frame).</summary>
+        void Press(int button, string arg)
+        {
+            List<Key> mods = TakeWords(ref arg, ref button);
+            if (!TryAt(arg, out Vector2 at)) return;
+            SetKeys(mods, true);
+            Mouse.current.SetPosition(at);
+            Frames(1);
+            Mouse.current.SetButton(button, true);
+            Frames(1);
+            Mouse.current.SetButton(button, false);
+            Frames(1);
+            SetKeys(mods, false);
+        }
+
+        /// <summary>
+        /// drag X1 Y1 X2 Y2 [X3 Y3 ...] [N], or drag AT > AT [> AT ...]: a press at the first point,
+        /// moves along each leg in N frames (10), a release at the last. Each point is looked up when
+        /// its leg starts.
+        /// </summary>
+        void Drag(string arg)
+        {
+            int button = 0, steps = 10;
+            List<Key> mods = TakeWords(ref arg, ref button);
+            var points = new List<string>(arg.Split('>', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
+            if (points.Count == 1)
+            {
+                string[] n = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (n.Length % 2 == 1) steps = Math.Max(1, ParseInt(n[n.Length - 1], steps));
+                points.Clear();
+                for (int i = 0; i + 1 < n.Length; i += 2) points.Add(n[i] + " " + n[i + 1]);
+            }
+            if (points.Count < 2) { Error("drag X1 Y1 X2 Y2 [... N] or drag AT > AT"); return; }
+            if (!TryAt(points[0], out Vector2 from)) return;
+            SetKeys(mods, true);
+            Mouse.current.SetPosition(from);
+            Frames(1);
+            Mouse.current.SetButton(button, true);
+            Frames(1);
+            for (int leg = 1; leg < points.Count && TryAt(points[leg], out Vector2 to); leg++)
+            {
+                for (int i = 1; i <= steps; i++) { Mouse.current.SetPosition(Vector2.Lerp(from, to, (float)i / steps)); Frames(1); }
+                from = to;
+            }
+            Mouse.current.SetButton(button, false);
+            Frames(1);
+            SetKeys(mods, false);
         }
     }
 }

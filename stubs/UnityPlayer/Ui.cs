@@ -1,4 +1,4 @@
-// Stand-in for the player's pointer and keyboard reaching the UI: the ui, click and type commands, through UIElementsHost.
+// Stand-in for the player's pointer and keyboard reaching the UI: the ui, click and type commands and where the mouse points, through UIElementsHost.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -25,6 +25,16 @@ namespace UnityPlayer
                 return false;
             }
             return true;
+        }
+
+        /// <summary>A point on screen: X Y (pixels, origin bottom-left), else the centre of the shown element FindShown gives for #NAME or TEXT.</summary>
+        bool TryAt(string arg, out Vector2 at)
+        {
+            if (TryPoint(arg, out at)) return true;
+            VisualElement e = UIElementsHost.FindShown(arg);
+            if (e != null && UIElementsHost.ScreenPoint(e, out at)) return true;
+            Error(e == null ? "no shown element \"" + arg + "\" (or X Y)" : "\"" + arg + "\" is not on screen");
+            return false;
         }
 
         static TextField FocusedField()

@@ -43,6 +43,43 @@ namespace FenleZo.Tests
             PlayerLoop.RunFrame();
         }
 
+        /// <summary>Where the player's mouse commands point for #NAME or TEXT: the shown element's centre on screen.</summary>
+        public static Vector2 At(string what)
+        {
+            VisualElement e = UIElementsHost.FindShown(what);
+            Assert.True(e != null, "nothing shown as \"" + what + "\"\n" + Tree());
+            Assert.True(UIElementsHost.ScreenPoint(e, out Vector2 p), "\"" + what + "\" is not on screen");
+            return p;
+        }
+
+        public static void MouseTo(Vector2 at)
+        {
+            Mouse.current.SetPosition(at);
+            PlayerLoop.RunFrame();
+        }
+
+        /// <summary>As the player's lclick/rclick: moves there, presses the button a frame, lets go.</summary>
+        public static void PointerClick(int button, Vector2 at)
+        {
+            MouseTo(at);
+            Mouse.current.SetButton(button, true);
+            PlayerLoop.RunFrame();
+            Mouse.current.SetButton(button, false);
+            PlayerLoop.RunFrame();
+        }
+
+        /// <summary>As the player's drag: a left press at the first point, 10 frames a leg, a release at the last.</summary>
+        public static void MouseDrag(params Vector2[] points)
+        {
+            MouseTo(points[0]);
+            Mouse.current.SetButton(0, true);
+            PlayerLoop.RunFrame();
+            for (int leg = 1; leg < points.Length; leg++)
+                for (int i = 1; i <= 10; i++) MouseTo(Vector2.Lerp(points[leg - 1], points[leg], i / 10f));
+            Mouse.current.SetButton(0, false);
+            PlayerLoop.RunFrame();
+        }
+
         public static string Tree()
         {
             var w = new StringWriter();

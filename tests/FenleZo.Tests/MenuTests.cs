@@ -189,7 +189,10 @@ namespace FenleZo.Tests
             Click("성능");
             Click("켬");
             Slider sfx = MenuRoot.I.Column.Query<Slider>().First();   // 효과음 comes before 배경음
-            sfx.value = 30f;
+            // Dragged from its middle (50) to 30: the 14 px dragger's centre travels the width less its own.
+            Assert.True(UIElementsHost.ScreenPoint(sfx, out Vector2 mid));
+            MouseDrag(mid, mid - new Vector2(0.2f * (sfx.worldBound.width - 14f), 0f));
+            Assert.Equal(30f, sfx.value, 3);
             Click("← 뒤로");
             Assert.IsType<FrontScreen>(MenuRoot.I.Current);
             Assert.True(File.Exists(Path.Combine(Data, "settings.json")));

@@ -244,6 +244,75 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void FenceBrush_ADragAroundTheCamp_DrawsAClosedLoop()
+        {
+            Press(Key.B);
+            Click("모닥불");
+            Frames(60);
+            var p = _sim.Player;
+            float cx = Mathf.Round(p.X) + 2f, cy = Mathf.Round(p.Y);
+            ClickAt(ScreenOfTile(cx, cy));
+            Click("🪵 울타리");
+            Click("나무 울타리");
+            Vector2 a = ScreenOfTile(cx - 2f, cy - 2f);
+            MouseDrag(a, ScreenOfTile(cx + 2f, cy - 2f), ScreenOfTile(cx + 2f, cy + 2f), ScreenOfTile(cx - 2f, cy + 2f), a);
+            NoErrors();
+
+            var fence = _sim.Base.Buildings.Single(b => b.Type == "fence_wood");
+            Assert.True(fence.Path.Count >= 5, "only " + fence.Path.Count + " points: " + _sim.Notice);
+            Assert.Equal(fence.Path[0].X, fence.Path[fence.Path.Count - 1].X);
+            Assert.Equal(fence.Path[0].Y, fence.Path[fence.Path.Count - 1].Y);
+            // The dock keeps its last tab; the camp tab goes back for the tests after this one.
+            Click("🏕 거점");
+        }
+
+        /// <summary>The first shown line of the tooltip: the item's name.</summary>
+        static string TipTitle()
+        {
+            return Tip.I != null && Tip.I.Visible
+                ? Tip.I.Root.Query<TextElement>().ToList().Where(UIElementsHost.IsShown).Select(t => t.text).FirstOrDefault(t => !string.IsNullOrEmpty(t))
+                : null;
+        }
+
+        [Fact]
+        public void Bag_ThroughTheMouse_HoverNamesItems_DragEquips_RightClickQuickSlots()
+        {
+            var p = _sim.Player;
+            string axe = p.GetEquip(EquipSlotId.Axe).Key;
+            Assert.False(string.IsNullOrEmpty(axe));
+            Press(Key.I);
+            Frames(2);
+            Assert.True(UIRoot.I.Get<InventoryPanel>().IsOpen);
+
+            // A right click on the axe's row takes it off, into the bag.
+            PointerClick(1, At(ItemMeta.Of(axe).N));
+            Assert.True(p.GetEquip(EquipSlotId.Axe).IsEmpty);
+
+            // Hovering a bag cell names its item.
+            string CellOf(string key)
+            {
+                for (int i = 0; i < p.Inventory.Count; i++)
+                {
+                    MouseTo(At("#inventory-cell-" + i));
+                    if (TipTitle() == ItemMeta.Of(key).N) return "#inventory-cell-" + i;
+                }
+                return null;
+            }
+            string axeCell = CellOf(axe);
+            Assert.True(axeCell != null, "no bag cell's tooltip names the axe\n" + Tree());
+
+            // Dragged onto its equipment row, it is worn again.
+            MouseDrag(At(axeCell), At("도끼·나무 베기"));
+            Assert.Equal(axe, p.GetEquip(EquipSlotId.Axe).Key);
+
+            // A right click on the wood's cell puts the wood on the quick bar.
+            Assert.DoesNotContain(p.Quickslots, q => q.Key == "wood");
+            PointerClick(1, At(CellOf("wood")));
+            Assert.Contains(p.Quickslots, q => q.Key == "wood");
+            NoErrors();
+        }
+
+        [Fact]
         public void Builder3D_OpensFromTheSystemMenu_AndSavesABlueprint()
         {
             Press(Key.Escape);

@@ -181,6 +181,22 @@ namespace FenleZo.Tests
             Assert.Equal(Vector2.zero, cam.ObserveOffset);
         }
 
+        // PlayerInput reads the wheel through its "<Mouse>/scroll/y" action: a notch a zoom step.
+        [Fact]
+        public void MouseWheel_ZoomsTheFollowCamera()
+        {
+            StartNewWorld(778);
+            Frames(10);
+            FollowCamera cam = FollowCamera.I;
+            float z0 = cam.Zoom;
+            Mouse.current.AddScroll(new Vector2(0f, -120f));
+            Frames(1);
+            Assert.True(cam.Zoom < z0, "zoom " + z0 + " -> " + cam.Zoom);
+            Mouse.current.AddScroll(new Vector2(0f, 120f));
+            Frames(1);
+            Assert.Equal(z0, cam.Zoom, 3);
+        }
+
         [Fact]
         public void Paused_NoTicksAdvance()
         {

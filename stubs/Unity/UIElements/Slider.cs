@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UIElements.Slider and BaseSlider<T> (a clamped value with Unity's inner tracker/dragger elements).
+// Stand-in for UnityEngine.UIElements.Slider and BaseSlider<T> (a clamped value with Unity's inner tracker/dragger elements; a horizontal Slider follows a pointer dragged on it).
 using System;
 
 namespace UnityEngine.UIElements
@@ -73,6 +73,29 @@ namespace UnityEngine.UIElements
             : base(label, start, end, direction, pageSize)
         {
             AddToClassList(ussClassName);
+            // Unity's ClampedDragger on the drag container: a left press puts the dragger's centre
+            // under the pointer (pageSize 0) and, while the pointer is captured, moves keep it there.
+            var drag = visualInput;
+            drag.RegisterCallback<PointerDownEvent>(e =>
+            {
+                if (e.button != 0) return;
+                drag.CapturePointer(e.pointerId);
+                ValueAt(e.position.x);
+                e.StopPropagation();
+            });
+            drag.RegisterCallback<PointerMoveEvent>(e => { if (drag.HasPointerCapture(e.pointerId)) ValueAt(e.position.x); });
+            drag.RegisterCallback<PointerUpEvent>(e => { if (drag.HasPointerCapture(e.pointerId)) drag.ReleasePointer(e.pointerId); });
+        }
+
+        // The value for a pointer at panel x: the dragger's travel is the container's width less its own.
+        private void ValueAt(float x)
+        {
+            Rect box = visualInput.worldBound;
+            VisualElement dragger = visualInput.Q("unity-dragger");
+            float w = dragger != null ? dragger.layout.width : 0f;
+            if (box.width - w <= 0f) return;
+            float t = Mathf.Clamp01((x - box.x - w * 0.5f) / (box.width - w));
+            value = lowValue + (highValue - lowValue) * t;
         }
     }
 }

@@ -2,8 +2,10 @@
 //
 // How a host drives the UI (the player's "click TEXT", "type TEXT" and "ui" commands):
 //   * Each frame, after the MonoBehaviour Updates, call UIElementsHost.Tick(nowMs) with the time in
-//     milliseconds since start. It runs due schedule.Execute items, lays out every panel (sending
-//     GeometryChangedEvent) and runs generateVisualContent where a repaint is due.
+//     milliseconds since start. It sends the mouse's pointer events (PointerInput), runs due
+//     schedule.Execute items, lays out every panel (sending GeometryChangedEvent) and runs
+//     generateVisualContent where a repaint is due.
+//   * FindShown(text or #name) and ScreenPoint(element) tell a host where to put the mouse.
 //   * UIElementsHost.Panels / Roots are the live panels (one per PanelSettings in use) and their root
 //     elements; UIDocument.liveDocuments are the documents in them.
 //   * FindClickable(text) returns the innermost shown, enabled Button or element with click/pointer
@@ -25,9 +27,11 @@ namespace UnityEngine.UIElements
 {
     public static class UIElementsHost
     {
-        /// <summary>Runs one UI frame: scheduled items, layout and GeometryChangedEvent, generateVisualContent.</summary>
+        /// <summary>Runs one UI frame: the mouse's pointer events, scheduled items, layout and GeometryChangedEvent, generateVisualContent.</summary>
         public static void Tick(long nowMs)
         {
+            try { PointerInput.Pump(); }
+            catch (Exception ex) { Debug.LogException(ex); }
             ScheduledItem.TickAll(nowMs);
             foreach (var p in BaseVisualElementPanel.s_Panels.ToArray())
             {
@@ -147,6 +151,75 @@ namespace UnityEngine.UIElements
                 if (m > best) best = m;
             }
             return best;
+        }
+
+        /// <summary>The first shown element named NAME ("#NAME"), else the first whose own text is TEXT, else contains it (ignoring case); top panel first.</summary>
+        public static VisualElement FindShown(string text)
+        {
+            string want = (text ?? string.Empty).Trim();
+            VisualElement partial = null;
+            foreach (var root in Roots)
+                foreach (var e in root.Query<VisualElement>().ToList())
+                {
+                    if (!IsShown(e)) continue;
+                    if (want.Length > 1 && want[0] == '#') { if (e.name == want.Substring(1)) return e; continue; }
+                    string own = TextOf(e);
+                    if (own.Length == 0 || want.Length == 0) continue;
+                    if (own == want) return e;
+                    if (partial == null && own.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0) partial = e;
+                }
+            return partial;
+        }
+
+        /// <summary>
+        /// Where the element's centre shows on screen (pixels, origin bottom-left). A screen panel
+        /// maps by its scale; a panel drawn into a render texture maps through the first enabled
+        /// mesh renderer whose material shows that texture (its mesh UVs, then Camera.main).
+        /// </summary>
+        public static bool ScreenPoint(VisualElement e, out Vector2 screen)
+        {
+            screen = default(Vector2);
+            var p = e?.elementPanel;
+            if (p == null) return false;
+            Vector2 c = e.worldBound.center;
+            float s = p.scale;
+            var rt = p.settings != null ? p.settings.targetTexture : null;
+            if (rt == null) { screen = new Vector2(c.x * s, Screen.height - c.y * s); return true; }
+            var uv = new Vector2(c.x * s / rt.width, 1f - c.y * s / rt.height);
+            Camera cam = Camera.main;
+            if (cam == null) return false;
+            foreach (var r in UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None))
+            {
+                Mesh mesh = r.enabled && r.sharedMaterial != null && r.sharedMaterial.mainTexture == rt ? r.GetComponent<MeshFilter>()?.sharedMesh : null;
+                if (mesh == null || !UvToLocal(mesh, uv, out Vector3 local)) continue;
+                Vector3 sp = cam.WorldToScreenPoint(r.transform.TransformPoint(local));
+                if (sp.z <= 0f) continue;
+                screen = new Vector2(sp.x, sp.y);
+                return true;
+            }
+            return false;
+        }
+
+        // The mesh point whose UV is uv: the triangle holding it in UV space, by barycentric weights.
+        private static bool UvToLocal(Mesh mesh, Vector2 uv, out Vector3 local)
+        {
+            local = default(Vector3);
+            Vector2[] uvs = mesh.uv;
+            Vector3[] vs = mesh.vertices;
+            int[] tris = mesh.triangles;
+            if (uvs.Length != vs.Length) return false;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector2 a = uvs[tris[i]], b = uvs[tris[i + 1]], c = uvs[tris[i + 2]];
+                float d = (b.x - a.x) * (c.y - a.y) - (c.x - a.x) * (b.y - a.y);
+                if (Math.Abs(d) < 1e-12f) continue;
+                float v = ((uv.x - a.x) * (c.y - a.y) - (c.x - a.x) * (uv.y - a.y)) / d;
+                float w = ((b.x - a.x) * (uv.y - a.y) - (uv.x - a.x) * (b.y - a.y)) / d;
+                if (v < -1e-4f || w < -1e-4f || v + w > 1.0001f) continue;
+                local = vs[tris[i]] * (1f - v - w) + vs[tris[i + 1]] * v + vs[tris[i + 2]] * w;
+                return true;
+            }
+            return false;
         }
 
         private static Event MouseEvent(EventType type, Vector2 at)
