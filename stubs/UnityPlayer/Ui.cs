@@ -15,10 +15,10 @@ namespace UnityPlayer
             UIElementsHost.Dump(m_Out);
         }
 
-        /// <summary>The innermost shown, enabled Button or clickable element with this text (UIElementsHost.FindClickable), or the one at X Y (ClickableAt), gets a left press and release.</summary>
+        /// <summary>The innermost shown, enabled Button or clickable element with this text (UIElementsHost.FindClickable) gets a left press and release.</summary>
         bool Click(string text)
         {
-            VisualElement target = TryPoint(text, out Vector2 at) ? ClickableAt(at) : UIElementsHost.FindClickable(text);
+            VisualElement target = UIElementsHost.FindClickable(text);
             if (target == null || !UIElementsHost.Click(target))
             {
                 Error("no visible, enabled element with text \"" + text + "\"");
