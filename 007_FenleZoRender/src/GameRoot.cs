@@ -243,6 +243,7 @@ namespace FenleZo.Render
             p.X = p.Px = sx;
             p.Y = p.Py = sy;
             Sim.Base.SetHome(hx, hy, (int)hb);
+            Sim.Base.SeedStarterBuildings(hx, hy);   // 출발지 옆 작업대·가공소 — 같은 종류가 있으면 다시 두지 않음
             Debug.Log($"[GameRoot] 신규 시작 위치: 플레이어({sx:F0},{sy:F0}) 거점예정({hx:F0},{hy:F0}) 바이옴={hb}");
         }
 

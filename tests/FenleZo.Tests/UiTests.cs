@@ -184,7 +184,7 @@ namespace FenleZo.Tests
         public void CraftMenu_OnAnAnvil_CraftsARecipe()
         {
             var inv = _sim.Player.Inventory;
-            inv["wood"] = 40; inv["stone"] = 40; inv["ingot_T1"] = 4;
+            inv["wood"] = 40; inv["stone"] = 40; inv["ingot_T1"] = 4; inv["plank"] = 6; inv["stick"] = 2;
             PlaceCampfire();
             _sim.PlaceType = "workbench"; _sim.SetPlaceHover(12f, 10f);
             Assert.True(_sim.PlaceBuilding());
@@ -194,7 +194,7 @@ namespace FenleZo.Tests
             Building anvil = _sim.Base.Buildings.Single(b => b.Type == "anvil");
             for (int i = 0; i < 400 && !BaseDefs.IsBuilt(anvil); i++) _sim.Update(DT);
             Assert.True(BaseDefs.IsBuilt(anvil), "the anvil was never finished");
-            int wood0 = Count(inv, "wood"), axes0 = Count(inv, "axe_wood");
+            int plank0 = Count(inv, "plank"), axes0 = Count(inv, "axe_wood");
 
             // Clicking a building in the world opens its craft menu (WorldInteract calls Open).
             var craft = _ui.Get<CraftMenuPanel>();
@@ -213,7 +213,7 @@ namespace FenleZo.Tests
             Assert.True(UIElementsHost.Click(axe));
             Frames(1);
 
-            Assert.Equal(wood0 - 3, Count(inv, "wood"));
+            Assert.Equal(plank0 - 3, Count(inv, "plank"));
             Assert.Single(anvil.Jobs);
 
             // The job runs on the Sim's clock; the finished axe is collected from the menu.

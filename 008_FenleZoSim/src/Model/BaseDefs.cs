@@ -16,7 +16,7 @@ namespace FenleZo.Sim
 
         public static readonly Dictionary<string, ManualDef> MANUAL_DEFS = new Dictionary<string, ManualDef>
         {
-            ["workbench"] = new ManualDef { Name = "제작대", Cost = C("wood", 6), Zone = true, Hp = 80f },
+            ["workbench"] = new ManualDef { Name = "제작대", Cost = C("wood", 10), Zone = true, Hp = 80f },
             ["campfire"] = new ManualDef { Name = "모닥불", Cost = C("wood", 4, "stone", 2) },
             ["anvil"] = new ManualDef { Name = "대장간", Cost = C("stone", 8, "ingot_T1", 2), NeedWorkbench = true, Zone = true, Hp = 120f },
             ["house_s"] = new ManualDef { Name = "오두막", Cost = C("wood", 10), Zone = true, Hp = 100f },

@@ -10,15 +10,15 @@ namespace FenleZo.Sim
     {
         static readonly Dictionary<string, int> VALUE = new Dictionary<string, int>
         {
-            ["wood"] = 2, ["stone"] = 2, ["stick"] = 1, ["fiber"] = 1, ["plank"] = 5, ["paper"] = 4,
-            ["rope"] = 6, ["cloth"] = 8, ["hide"] = 6, ["leather"] = 10, ["flint"] = 3, ["bone"] = 3,
-            ["clay"] = 2, ["sand"] = 1, ["brick"] = 5, ["stone_plate"] = 7, ["cement"] = 6,
+            ["wood"] = 2, ["stone"] = 2, ["stick"] = 1, ["plank"] = 5, ["paper"] = 4,
+            ["rope"] = 6, ["cloth"] = 8, ["hide"] = 6, ["flint"] = 3, ["bone"] = 3,
+            ["brick"] = 5, ["stone_plate"] = 7, ["cement"] = 6,
             ["iron_plate"] = 24, ["copper_wire"] = 9, ["motor"] = 70, ["crude_oil"] = 12,
             ["jelly"] = 4, ["food_crop"] = 3, ["egg"] = 3,
         };
 
         /// <summary>TRADER가 늘 한 가지씩 내놓는 희귀품 후보.</summary>
-        public static readonly string[] TRADER_OFFER_POOL = { "ingot_T3", "ore_T4", "motor", "iron_plate", "copper_wire", "crude_oil", "leather", "fish_huge" };
+        public static readonly string[] TRADER_OFFER_POOL = { "ingot_T3", "ore_T4", "motor", "iron_plate", "copper_wire", "crude_oil", "fish_huge" };
 
         /// <summary>
         /// 기준 시세(정수, 모르면 0). 광석은 티어가 오를수록 비싸지고 주괴는 광석의 2.5배,

@@ -61,28 +61,31 @@ namespace FenleZo.Sim
         {
             new MatCraft("wood", "plank", 2, "판자", I("wood", 2)),
             new MatCraft("wood", "stick", 4, "막대", I("wood", 1)),
-            new MatCraft("wood", "paper", 2, "종이", I("plank", 1)),
-            new MatCraft("stone", "stone_plate", 1, "석판", I("stone", 3)),
-            new MatCraft("stone", "brick", 2, "벽돌", I("stone", 2, "clay", 1)),
-            new MatCraft("stone", "cement", 2, "시멘트", I("stone", 2, "sand", 1)),
+            new MatCraft("wood", "timber", 1, "목재 빔", I("wood", 2)),
+            new MatCraft("stone", "stone_plate", 1, "돌판", I("stone", 3)),
+            new MatCraft("stone", "brick", 2, "벽돌", I("stone", 2, "water", 1)),
+            new MatCraft("stone", "cement", 2, "시멘트", I("stone", 3, "water", 1)),
+            new MatCraft("stone", "plaster", 2, "회벽", I("stone", 1, "water", 1)),
+            new MatCraft("stone", "glass", 2, "유리", I("spec_glass", 1)),
             new MatCraft("metal", "ingot_T1", 1, "구리 주괴", I("ore_T1", 2)),
             new MatCraft("metal", "ingot_T2", 1, "철 주괴", I("ore_T2", 2)),
-            new MatCraft("metal", "iron_plate", 1, "철판", I("ingot_T2", 2)),
+            new MatCraft("metal", "iron_plate", 1, "철판", I("ore_T2", 2)),
             new MatCraft("metal", "copper_wire", 2, "구리선", I("ingot_T1", 1)),
-            new MatCraft("metal", "motor", 1, "모터", I("iron_plate", 2, "copper_wire", 3)),
-            new MatCraft("fabric", "rope", 1, "밧줄", I("fiber", 3)),
-            new MatCraft("fabric", "cloth", 1, "천", I("fiber", 4)),
-            new MatCraft("fabric", "leather", 1, "가죽", I("hide", 2)),
+            new MatCraft("metal", "nail", 4, "못", I("ingot_T2", 1)),
+            new MatCraft("metal", "motor", 1, "모터", I("copper_wire", 3, "magnet", 1, "iron_plate", 2)),
+            new MatCraft("fabric", "rope", 1, "밧줄", I("hide", 1)),
+            new MatCraft("fabric", "cloth", 1, "천", I("hide", 1)),
             new MatCraft("trade", "gold", 5, "골드", I("ingot_T1", 1)),
         };
 
         static readonly Dictionary<string, string> ICON = new Dictionary<string, string>
         {
             ["wood"] = "🪵", ["plank"] = "🟫", ["stick"] = "🥢", ["paper"] = "📜", ["stone"] = "🪨",
-            ["stone_plate"] = "⬜", ["brick"] = "🧱", ["cement"] = "🩶", ["clay"] = "🟤", ["sand"] = "🏖️",
+            ["stone_plate"] = "⬜", ["brick"] = "🧱", ["cement"] = "🩶", ["timber"] = "🪵", ["plaster"] = "🏠",
+            ["glass"] = "🪟", ["spec_glass"] = "🏖️", ["water"] = "💧", ["nail"] = "📌", ["magnet"] = "🧲",
             ["ore_T1"] = "🥉", ["ore_T2"] = "🥈", ["ingot_T1"] = "🟧", ["ingot_T2"] = "⬛", ["iron_plate"] = "🔲",
-            ["copper_wire"] = "🧵", ["motor"] = "⚙️", ["fiber"] = "🌾", ["rope"] = "🪢", ["cloth"] = "🧶",
-            ["hide"] = "🦴", ["leather"] = "👜", ["gold"] = "🪙",
+            ["copper_wire"] = "🧵", ["motor"] = "⚙️", ["rope"] = "🪢", ["cloth"] = "🧶",
+            ["hide"] = "🦴", ["gold"] = "🪙",
         };
 
         /// <summary>재료 아이콘(모르면 📦).</summary>

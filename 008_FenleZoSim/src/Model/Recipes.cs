@@ -15,7 +15,7 @@ namespace FenleZo.Sim
         public float Time;
     }
 
-    /// <summary>시설 종류별 레시피표. 모닥불=요리, 대장간=도구·장비(아이템 카탈로그 포함).</summary>
+    /// <summary>시설 종류별 레시피표. 모닥불=요리, 작업대=빵, 종이 공방=종이, 대장간=도구·장비(아이템 카탈로그 포함).</summary>
     public static class Recipes
     {
         static Recipe R(string id, string name, int qty, float time, params object[] inputs)
@@ -29,13 +29,15 @@ namespace FenleZo.Sim
         {
             var list = new List<Recipe>
             {
-                R("axe_wood", "나무 도끼", 1, 6f, "wood", 3, "stone", 1),
-                R("pick_wood", "나무 곡괭이", 1, 6f, "wood", 3, "stone", 1),
-                R("axe_stone", "돌 도끼", 1, 8f, "wood", 2, "stone", 4),
-                R("pick_stone", "돌 곡괭이", 1, 8f, "wood", 2, "stone", 4),
-                R("leather_armor", "가죽 갑옷", 1, 12f, "hide", 4, "rope", 1),
+                R("axe_starter", "간이 도끼", 1, 5f, "wood", 6),
+                R("axe_wood", "나무 도끼", 1, 6f, "plank", 3, "stick", 1),
+                R("pick_wood", "나무 곡괭이", 1, 6f, "plank", 3, "stick", 1),
+                R("axe_stone", "돌 도끼", 1, 8f, "stick", 2, "stone", 4),
+                R("pick_stone", "돌 곡괭이", 1, 8f, "stick", 2, "stone", 4),
+                R("leather_armor", "가죽 갑옷", 1, 12f, "cloth", 4, "rope", 1),
                 R("copper_armor", "구리 갑옷", 1, 16f, "ingot_T1", 6, "hide", 2),
             };
+            list[0].Result = new CatalogRecipeResult("axe_wood", 1);   // 첫 도끼(CraftMenuPanel 안내) — 나무 6개로 나무 도끼
             foreach (var cr in ItemCatalog.CATALOG_RECIPES)
             {
                 var r = new Recipe { Id = cr.Id, Name = cr.Name, Result = cr.Result != null ? new CatalogRecipeResult(cr.Result.Item, cr.Result.Qty) : new CatalogRecipeResult(cr.Id, 1) };
@@ -54,8 +56,12 @@ namespace FenleZo.Sim
                 R("fried_egg", "달걀 프라이", 1, 4f, "egg", 1),
                 R("jam", "베리잼", 1, 6f, "berry", 3),
                 R("stew", "야채 스튜", 1, 8f, "food_crop", 3),
-                R("bread", "빵", 1, 6f, "food_crop", 3),
+                R("fruit_pie", "과일 파이", 1, 8f, "fruit", 2, "crop_wheat", 2),
+                R("fruit_salad", "과일 샐러드", 1, 6f, "fruit", 2, "crop_cabbage", 2),
+                R("rice_ball", "주먹밥", 1, 6f, "crop_rice", 2),
             },
+            ["workbench"] = new List<Recipe> { R("bread", "빵", 1, 6f, "food_crop", 3) },
+            ["paper_mill"] = new List<Recipe> { R("paper", "종이", 2, 6f, "wood", 1, "water", 1) },
             ["anvil"] = Anvil(),
         };
 

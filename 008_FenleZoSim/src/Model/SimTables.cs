@@ -93,14 +93,14 @@ namespace FenleZo.Sim
             RIVAL_RAID_KINDS = new[] { MonsterKind.Raider, MonsterKind.Raider, MonsterKind.OrcArcher };
 
             // Sim.18 rival trade: goods a rival shelter always sells and buys, and their labels.
-            RIVAL_SELL_KEYS = new[] { "rope", "cloth", "leather", "iron_plate" };
+            RIVAL_SELL_KEYS = new[] { "rope", "cloth", "iron_plate" };
             RIVAL_BUY_KEYS = new[] { "wood", "stone", "plank", "meat", "hide" };
             TRADE_LABEL_M = new Dictionary<string, TradeLabel>
             {
                 ["wood"] = new TradeLabel("나무", "🪵"), ["stone"] = new TradeLabel("돌", "🪨"),
                 ["plank"] = new TradeLabel("판자", "🪵"), ["meat"] = new TradeLabel("고기", "🍖"),
                 ["hide"] = new TradeLabel("가죽", "🟫"), ["rope"] = new TradeLabel("밧줄", "🪢"),
-                ["cloth"] = new TradeLabel("천", "🧵"), ["leather"] = new TradeLabel("무두질 가죽", "🟤"),
+                ["cloth"] = new TradeLabel("천", "🧵"),
                 ["iron_plate"] = new TradeLabel("철판", "🔩"),
             };
 
