@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -40,6 +42,16 @@ namespace FenleZo.Tests
             VisualElement e = UIElementsHost.FindClickable(text);
             Assert.True(e != null, "nothing to click named \"" + text + "\"\n" + Tree());
             Assert.True(UIElementsHost.Click(e), "could not click \"" + text + "\"");
+            PlayerLoop.RunFrame();
+        }
+
+        /// <summary>The root objects standing now; <see cref="DestroyNew"/> later removes every root made since (the boot hooks' too).</summary>
+        public static HashSet<GameObject> Roots() => new HashSet<GameObject>(
+            UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(g => g.transform.parent == null));
+
+        public static void DestroyNew(HashSet<GameObject> had)
+        {
+            foreach (GameObject g in Roots()) if (!had.Contains(g)) UnityEngine.Object.Destroy(g);
             PlayerLoop.RunFrame();
         }
 

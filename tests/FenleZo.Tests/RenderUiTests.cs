@@ -27,12 +27,13 @@ namespace FenleZo.Tests
     /// <summary>
     /// Starts the game scene once, as the player host does: 10_Game (GameRoot), then the Render and UI
     /// parts' AfterSceneLoad bootstraps (cameras, placement, wiring, hotkeys, UIRoot). Those roots
-    /// outlive scenes; at the end UIRoot goes, so later UI tests make their own.
+    /// outlive scenes; at the end they go, so later tests make their own.
     /// </summary>
     public sealed class RenderUiBoot : IDisposable
     {
         readonly string _data = Path.Combine(Path.GetTempPath(), "fz-renderui-" + Guid.NewGuid().ToString("N"));
         readonly string _oldData = Environment.GetEnvironmentVariable("FENLEZO_DATA");
+        readonly HashSet<GameObject> _had = Roots();
 
         public RenderUiBoot()
         {
@@ -57,9 +58,7 @@ namespace FenleZo.Tests
 
         public void Dispose()
         {
-            if (UIRoot.I != null) UnityEngine.Object.Destroy(UIRoot.I.gameObject);
-            if (GameRoot.I != null) UnityEngine.Object.Destroy(GameRoot.I.gameObject);
-            PlayerLoop.RunFrame();
+            DestroyNew(_had);
             SimBridge.Reset();
             Environment.SetEnvironmentVariable("FENLEZO_DATA", _oldData);
             try { Directory.Delete(_data, true); } catch (IOException) { }

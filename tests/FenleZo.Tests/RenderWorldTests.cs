@@ -31,6 +31,7 @@ namespace FenleZo.Tests
     {
         readonly string _data = Path.Combine(Path.GetTempPath(), "fz-render-" + Guid.NewGuid().ToString("N"));
         readonly string _oldData = Environment.GetEnvironmentVariable("FENLEZO_DATA");
+        readonly HashSet<GameObject> _had = Roots();
 
         public RenderWorldTests()
         {
@@ -43,11 +44,11 @@ namespace FenleZo.Tests
         {
             Keyboard.current.SetKey(Key.W, false);
             Keyboard.current.SetKey(Key.Space, false);
-            // Back to an empty scene: GameRoot and the scene's roots go with 10_Game.
+            // Back to an empty scene: GameRoot and the scene's roots go with 10_Game, the hooks' roots after it.
             SceneManager.RegisterBuildScene("99_Empty");
             SceneManager.LoadScene("99_Empty");
             PlayerLoop.RunFrame();
-            PlayerLoop.RunFrame();
+            DestroyNew(_had);
             GameRoot.SimPaused = false;
             MenuHandoff.Clear();
             Settings.Init(null);
@@ -76,8 +77,6 @@ namespace FenleZo.Tests
                 Nickname = "Tester",
                 FreshWorld = true,
             });
-            // The host runs each hook once per process; another test class may already have.
-            bool after = FollowCamera.I == null;
             if (TerrainRoot.I == null)
             {
                 // As the host boots: the scene is begun first, so what BeforeSceneLoad makes
@@ -88,7 +87,7 @@ namespace FenleZo.Tests
             }
             else SceneManager.LoadScene("10_Game");
             PlayerLoop.RunFrame();
-            if (after) RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
+            RunHooks(RuntimeInitializeLoadType.AfterSceneLoad);
             RunFrames(() => GameRoot.I != null && GameRoot.I.Ready, "GameRoot ready");
             return GameRoot.I;
         }

@@ -59,7 +59,6 @@ namespace FenleZo.Render.Weather
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Bootstrap()
         {
-            if (I != null) return;   // already made (a second bootstrap would only be destroyed again)
             var go = new GameObject("WeatherRoot (FenleZo)");
             DontDestroyOnLoad(go);
             go.AddComponent<WeatherRoot>();
