@@ -3,7 +3,7 @@ using System;
 namespace FenleZo.Core
 {
     // 전역 설정 값 묶음. JsonUtility 로 저장되므로 공개 필드만 쓴다.
-    // 기본값: 소리 켬, 그래픽 High 급(렌더·시야·풀 배율 1), DOF 켬, 해상도 0×0 = 자동, 전체화면.
+    // 기본값: 소리 켬, 그래픽 High 프리셋 값(렌더 1, 시야 1.25, 풀 1.2), DOF 켬, 해상도 0×0 = 자동, 전체화면.
     [Serializable]
     public class SettingsData
     {
@@ -23,8 +23,8 @@ namespace FenleZo.Core
         public bool DofEnabled = true;
         public float DofStrength = 1f;
         public float RenderScale = 1f;
-        public float ViewDistance = 1f;
-        public float GrassDensity = 1f;
+        public float ViewDistance = 1.25f;
+        public float GrassDensity = 1.2f;
         public RFShadowQuality Shadows = RFShadowQuality.High;
 
         public int ScreenW = 0;                    // 0×0 = 자동(현재 해상도)

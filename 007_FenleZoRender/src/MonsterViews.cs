@@ -240,6 +240,7 @@ namespace FenleZo.Render
                 case MonsterKind.BouncingSkull: c = new Color(0.85f, 0.85f, 0.8f); break;
                 case MonsterKind.Zombie: c = new Color(0.35f, 0.55f, 0.25f); break;
                 case MonsterKind.Skeleton: c = new Color(0.75f, 0.8f, 0.7f); break;
+                case MonsterKind.Slime: c = new Color(0.45f, 0.6f, 0.3f); break;
                 case MonsterKind.Ghost: c = new Color(0.4f, 0.3f, 0.65f); break;
                 case MonsterKind.Goblin: c = new Color(0.45f, 0.35f, 0.25f); break;
                 // Prismatic: bright pink

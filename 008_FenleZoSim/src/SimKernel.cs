@@ -14,7 +14,7 @@ namespace FenleZo.Sim
 
     public enum MonsterKind { Slime, Skeleton, Orc, SkeletonArcher, OrcArcher, OrcMage, Troll, SplitSlime, SkeletonShaman, Bug, Rat, Scorpion, Raider, Ghost,
         // Render's names: aliases where a Sim kind fits, new kinds (never spawned yet) after Ghost.
-        Normal = Slime, PrismaticSlime = SplitSlime, OrcAxe = OrcArcher, Boss = Troll, BossOgre = Troll, Kiter = OrcMage,
+        PrismaticSlime = SplitSlime, OrcAxe = OrcArcher, Boss = Troll, BossOgre = Troll, Kiter = OrcMage,
         Goblin = Orc, GoblinShaman = OrcMage,
-        BouncingSkull = Ghost + 1, Zombie, IceSlug, BlackDog, Scarecrow, FireElemental, Player, Militia }
+        BouncingSkull = Ghost + 1, Zombie, IceSlug, BlackDog, Scarecrow, FireElemental, Player, Militia, Normal }
 }

@@ -22,7 +22,7 @@ namespace FenleZo.Sim
 
     public enum AnimalDiet { Herbivore, Carnivore }
     public enum AnimalSex { M, F, Male = M, Female = F }
-    public enum AnimalSpecies { Chicken, Duck, Pig, Cow, Wolf, Cat, Deer, Boar, Fox, Bear, Tiger, Lion, Goat, BabyGoat, Rabbit, BabyRabbit, Alpaca, Llama, Rooster = Chicken, Hen = Chicken, Goose = Duck }
+    public enum AnimalSpecies { Chicken, Duck, Pig, Cow, Wolf, Cat, Deer, Boar, Fox, Bear, Tiger, Lion, Goat, Rabbit, Alpaca, Llama, BabyGoat = Goat, BabyRabbit = Rabbit, Rooster = Chicken, Hen = Chicken, Goose = Duck }
     public enum AnimalStage { Egg, Baby, Adult, Dead, Hatchling = Baby, Child = Baby }
     public enum AnimalState { Idle, Wander, Flee, Pregnant, Hunt, Courting, Attack = Hunt }
     public enum Aptitude { Build, Combat, Gather, Farm, Life }
