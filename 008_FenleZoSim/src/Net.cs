@@ -1,5 +1,4 @@
 using FenleZo.Core;
-// using FenleZo.Voxel; -- no such namespace ships: declaring one would hide FenleZo.Build.Voxel from FenleZo.* code
 using FenleZo.Data;
 using FenleZo.World;
 

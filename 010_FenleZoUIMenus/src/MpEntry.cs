@@ -166,7 +166,7 @@ namespace FenleZo.UI.Menus
             if (SkinRegistry.GetBlueprint("starter_sword") != null
                 && WeaponItems.WEAPON_ITEMS.TryGetValue(swKey, out wi))
             {
-                p.SetEquip(EquipSlotId.MainHand, new QuickItem(swKey, 1));
+                p.SetEquip(EquipSlotId.Weapon, new QuickItem(swKey, 1));
                 p.EquippedWeapon = swKey;
                 // A weapon with no maximum durability gets zero for both maximum and current
                 // durability.
