@@ -39,8 +39,6 @@ namespace FenleZo.Render
         Mesh _mesh;
         int _seed = int.MinValue;
 
-        public int CellCount => _cells.Count;
-
         static long Key(int cx, int cy) => ((long)cx << 32) ^ (uint)cy;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]

@@ -1,28 +1,10 @@
-using FenleZo.Core;
-
 namespace FenleZo.Render
 {
     /// <summary>
-    /// Controller/phone vibration switch. Follows Settings.Current.Haptic; this build has no
-    /// vibration device, so a pulse is only counted.
+    /// Controller/phone vibration. This build has no vibration device, so there is nothing to set up.
     /// </summary>
     public static class Haptics
     {
-        static bool _inited;
-
-        public static bool Enabled { get; private set; }
-
-        public static void Init()
-        {
-            Enabled = Settings.Current == null || Settings.Current.Haptic;
-            if (_inited) return;
-            _inited = true;
-            Events.On<SettingsChanged>(OnSettings);
-        }
-
-        static void OnSettings(SettingsChanged e)
-        {
-            if (e.Key == nameof(SettingsData.Haptic)) Enabled = Settings.Current.Haptic;
-        }
+        public static void Init() { }
     }
 }

@@ -23,7 +23,6 @@ namespace FenleZo.Render
         Material _mat;
         Mesh _quad;
 
-        public int PatchCount => _spots.Count;
         /// <summary>Shore segments (one a water tile on the shoreline) found by the last scan.</summary>
         public int SegmentCount => _spots.Count;
 

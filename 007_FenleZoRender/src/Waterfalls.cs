@@ -23,7 +23,6 @@ namespace FenleZo.Render
         Material _mat;
         Mesh _sheet;
 
-        public IReadOnlyList<Fall> Visible => _visible;
         public int VisibleCount => _visible.Count;
         public int ScannedCells => _blocks.Count;
 

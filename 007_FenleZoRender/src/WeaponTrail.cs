@@ -22,8 +22,6 @@ namespace FenleZo.Render
         MeshRenderer _mr;
         static Material _mat;
 
-        public int SampleCount => _count;
-
         public void Tick(Transform parent, Transform weapon, float len, bool on, float glow, int glowHex)
         {
             float dt = Time.deltaTime;

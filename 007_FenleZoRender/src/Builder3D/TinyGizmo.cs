@@ -44,7 +44,6 @@ namespace FenleZo.Render.Builder3D
         public bool AltDown { get; private set; }
         public GizmoMode Mode { get; private set; } = GizmoMode.Object;
         public bool Dragging => _op != GizmoOp.None;
-        public bool Attached => _target != null;
 
         public TinyGizmo(Camera cam, Transform root)
         {
