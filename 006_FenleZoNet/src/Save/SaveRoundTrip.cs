@@ -55,8 +55,8 @@ namespace FenleZo.Net.Save
             ["character.harvested"] = "재생 만료를 실시간(Date.now)으로 판정 — 두 캡처 사이 경과분이 정상적으로 빠질 수 있다",
             ["character.caught"] = "남은 보관 초가 int 로 절삭(임시 상태라 무해)",
             ["character.workers[*].fc"] = "빈 포커스는 로드 시 MakeWorker 가 채운다(손실 아닌 보충, 1회 후 고정)",
-            ["savedAtMs"] = "capture time: each Capture stamps the clock, so the two captures differ",
-            ["character.timeT"] = "TimeOfDay.SetTime wraps the tick with float modulo (9.000004 loads as 9)",
+            ["savedAtMs"] = "캡처 시각 — Capture 마다 현재 시각을 찍으므로 두 캡처가 늘 다르다",
+            ["character.timeT"] = "TimeOfDay.SetTime 이 틱을 float 나머지로 감싼다(9.000004 가 9 로 로드)",
         };
 
         /// <summary>

@@ -1,5 +1,5 @@
-// Builder3DEditor.7.cs imports FenleZo.UI.Hud; the HUD classes it once held live in FenleZo.UI
-// (009), and the editor uses none of them, so the namespace is only declared here.
+// FenleZo.UI.Hud, imported by Builder3DEditor.7.cs; the HUD classes are in FenleZo.UI and the
+// editor uses none of them.
 namespace FenleZo.UI.Hud
 {
 }

@@ -1,6 +1,5 @@
-// Builder3DEditor.7.cs imports FenleZo.UI.Uitk; the UI Toolkit helpers it once held live in
-// FenleZo.UI (009: Theme, Widgets, UIFonts), and the editor uses none of them, so the namespace is
-// only declared here.
+// FenleZo.UI.Uitk, imported by Builder3DEditor.7.cs; the UI Toolkit helpers (Theme, Widgets,
+// UIFonts) are in FenleZo.UI and the editor uses none of them.
 namespace FenleZo.UI.Uitk
 {
 }

@@ -1,5 +1,4 @@
-// FenleZo.Items: the items namespace that Sim.9 imports. No type of it is used by the first
-// commit, so it is declared empty here to keep that using valid.
+// FenleZo.Items: the items namespace that Sim.9 imports; Sim uses none of its types.
 namespace FenleZo.Items
 {
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FenleZo.Core;
 
 namespace FenleZo.Sim
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace FenleZo.Core
 {
     /// <summary>Shared combat timings and float-text colours (Sim.5 imports it with using static).</summary>

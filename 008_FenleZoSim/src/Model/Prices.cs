@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FenleZo.Core;
 using FenleZo.Data;
 
 namespace FenleZo.Sim

@@ -1,11 +1,10 @@
-using System;
 using System.Collections.Generic;
 using FenleZo.Core;
 
 namespace FenleZo.Sim
 {
-    // The data tables that Sim.cs declares as static readonly fields without a value. Each is
-    // filled once here, from what its users read (comments name the user).
+    // The data tables that Sim.cs declares as static readonly fields; the comment above each
+    // names its user.
     public partial class Sim
     {
         static Sim()
