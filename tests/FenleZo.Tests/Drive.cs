@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -77,6 +79,16 @@ namespace FenleZo.Tests
             for (int leg = 1; leg < points.Length; leg++)
                 for (int i = 1; i <= 10; i++) MouseTo(Vector2.Lerp(points[leg - 1], points[leg], i / 10f));
             Mouse.current.SetButton(0, false);
+            PlayerLoop.RunFrame();
+        }
+
+        /// <summary>The root objects standing now; <see cref="DestroyNew"/> later removes every root made since (the boot hooks' too).</summary>
+        public static HashSet<GameObject> Roots() => new HashSet<GameObject>(
+            UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(g => g.transform.parent == null));
+
+        public static void DestroyNew(HashSet<GameObject> had)
+        {
+            foreach (GameObject g in Roots()) if (!had.Contains(g)) UnityEngine.Object.Destroy(g);
             PlayerLoop.RunFrame();
         }
 
