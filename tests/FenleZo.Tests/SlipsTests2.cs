@@ -118,6 +118,7 @@ namespace FenleZo.Tests
             NetMode.ResetForTests();
             NetMode.GoOnline();
             MenuHandoff.Clear();
+            MenuHandoff.CharacterCreateHook = null;   // the look editor is another job's (MenuTests)
             try
             {
                 string email = "s" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
