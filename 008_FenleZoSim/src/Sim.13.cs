@@ -116,6 +116,7 @@ namespace FenleZo.Sim {
             // as "".
             if (saved != null && saved.DurKey == (key ?? "")) { p.WeaponDurKey = saved.DurKey; p.WeaponDurMax = saved.DurMax; p.WeaponDur = saved.Dur; } else { p.WeaponDurKey = key ?? ""; p.WeaponDurMax = max; float cached; p.WeaponDur = _toolDurCache.TryGetValue(key ?? "", out cached) ? cached : max; }
             Progression.DeriveStats(p);
+            ApplyPassives();
             // Deriving stats again may lower MaxHp, for example when a weapon bonus is removed, so
             // current Hp is clamped to match.
             if (p.Hp > p.MaxHp) p.Hp = p.MaxHp;
@@ -213,6 +214,7 @@ namespace FenleZo.Sim {
             Character p = Player;
             if (slot == EquipSlotId.MainHand) {
                 QuickItem prev = p.GetEquip(EquipSlotId.MainHand);
+                RestoreGatherWeapon();   // a borrowed gathering tool goes back first, so this equip stands
                 ApplyWeaponKey(prev.IsEmpty ? null : prev.Key);
             } else if (slot == EquipSlotId.Armor) {
                 QuickItem prev = p.GetEquip(EquipSlotId.Armor);
@@ -228,6 +230,7 @@ namespace FenleZo.Sim {
                     p.EquipName = g.Name;
                 }
                 Progression.DeriveStats(p);
+                ApplyPassives();
                 if (p.Hp > p.MaxHp) p.Hp = p.MaxHp;
             }
         }

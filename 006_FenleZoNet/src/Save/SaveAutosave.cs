@@ -86,6 +86,7 @@ namespace FenleZo.Net.Save
             if (_hooked) return;
             _hooked = true;
             ApiRunner.OnUpdate += Tick;
+            _ = ApiRunner.I; // ensure runner exists
             Application.quitting += OnQuitting;
             Application.focusChanged += OnFocusChanged;
         }

@@ -140,7 +140,7 @@ namespace FenleZo.Render.Builder3D
 
         PartView SpawnPart(string kind, Vector3 p, double3 s, string mat)
         { return AddPart(kind, p, s, mat, baseY:(float)(p.y - s.y*0.5), commit:false); }
-        public void MakeBuilding(){ _docKind=BlueprintKind.Vehicle; float cx=_orbitTarget.x, cz=_orbitTarget.z;
+        public void MakeBuilding(){ _docKind=BlueprintKind.Building; float cx=_orbitTarget.x, cz=_orbitTarget.z;
             SpawnPart("box", new Vector3(cx, 1.20f, cz+1.5f), new double3(4.0,2.4f,0.28f), "plaster");
             SpawnPart("box", new Vector3(cx, 1.20f, cz-1.5f), new double3(4.0,2.4f,0.28f), "plaster");
             SpawnPart("box", new Vector3(cx-2.0f, 1.20f, cz), new double3(0.28f,2.4f,3.0), "plaster");
