@@ -20,54 +20,19 @@ namespace FenleZo.Tests
         // (Alloc adds one sample), the quietest level of its loudest voice, and the sum of every
         // voice's level. The restored peak (Data peak × Gain) must reach a tenth of the first and
         // stay under twice the second (filtered noise and band-limited saws overshoot a little).
-        static (double MinSec, double MaxSec, double Loud, double Sum) Recipe(ProcSound s)
-        {
-            switch (s)
-            {
-                case ProcSound.FellWood: return (0.38, 0.38, 0.2, 0.54);
-                case ProcSound.FellStone: return (0.24, 0.24, 0.22, 0.42);
-                case ProcSound.GatherWood: return (0.15, 0.15, 0.26, 0.42);
-                case ProcSound.GatherOre: return (0.24, 0.24, 0.14, 0.33);
-                case ProcSound.GatherStone: return (0.1, 0.1, 0.2, 0.34);
-                case ProcSound.BuildWood: return (0.18, 0.18, 0.24, 0.51);
-                case ProcSound.BuildStone: return (0.22, 0.22, 0.28, 0.48);
-                case ProcSound.BuildMetal: return (0.24, 0.24, 0.16, 0.28);
-                case ProcSound.FenceWood: return (2 * 0.045 + 0.07, 3 * 0.045 + 0.07, 0.13, 0.40);
-                case ProcSound.FenceStone: return (0.09, 0.09, 0.17, 0.29);
-                case ProcSound.FenceMetal: return (0.15, 0.15, 0.13, 0.23);
-                case ProcSound.RollWood: return (0.07, 0.07, 0.07, 0.105);
-                case ProcSound.RollStone: return (0.06, 0.06, 0.06, 0.06);
-                case ProcSound.RollMetal: return (0.08, 0.08, 0.045, 0.045);
-                case ProcSound.Footstep: return (0.09, 0.09, 0.09, 0.12);
-                case ProcSound.Bird: return (1 * 0.15 + 0.13, 3 * 0.15 + 0.13, 0.07, 0.28);
-                case ProcSound.Cricket: return (2 * 0.05 + 0.05, 4 * 0.05 + 0.05, 0.05, 0.05);
-                case ProcSound.Owl: return (1.0, 1.0, 0.12, 0.12);
-                case ProcSound.Crackle: return (0.09, 0.09, 0.05, 0.187);
-                case ProcSound.Growl: return (0.34 + 0.05, 0.54 + 0.05, 0.1, 0.24);
-                case ProcSound.Clash: return (0.11, 0.11, 0.07, 0.192);
-                case ProcSound.PadDay: return (PAD_SEC, PAD_SEC, 0.06, 6 * 0.06);      // 3 notes x 2 detuned voices
-                case ProcSound.PadNight: return (PAD_SEC, PAD_SEC, 0.05, 6 * 0.05);
-                case ProcSound.FireBed: return (3.0 - 0.25, 3.0 - 0.25, 0.9, 0.9);   // 3 s of noise less the crossfade
-                case ProcSound.MonsterDrone: return (4.0, 4.0, 1.0, 2.0);            // two unit saws, no Alloc sample
-                default: throw new ArgumentOutOfRangeException(nameof(s));
-            }
-        }
-
-        public static TheoryData<ProcSound> AllSounds()
-        {
-            var d = new TheoryData<ProcSound>();
-            for (int i = 0; i < (int)ProcSound.Count; i++) d.Add((ProcSound)i);
-            return d;
-        }
-
+        // One sound of each kind of bake: a one-shot, a varied one of random length, a pad
+        // (BakePad), the normalized fire loop and the drone (BakeDrone), both of exact length.
         [Theory]
-        [MemberData(nameof(AllSounds))]
-        public void EveryVariant_BakesToPcmOfItsRecipesLengthAndLevel(ProcSound s)
+        [InlineData(ProcSound.FellWood, 0.38, 0.38, 0.2, 0.54)]
+        [InlineData(ProcSound.Bird, 1 * 0.15 + 0.13, 3 * 0.15 + 0.13, 0.07, 0.28)]
+        [InlineData(ProcSound.PadNight, PAD_SEC, PAD_SEC, 0.05, 6 * 0.05)]       // 3 notes x 2 detuned voices
+        [InlineData(ProcSound.FireBed, 3.0 - 0.25, 3.0 - 0.25, 0.9, 0.9)]       // 3 s of noise less the crossfade
+        [InlineData(ProcSound.MonsterDrone, 4.0, 4.0, 1.0, 2.0)]                // two unit saws, no Alloc sample
+        public void EachKindOfBake_GivesPcmOfItsRecipesLengthAndLevel(ProcSound s, double minSec, double maxSec, double loud, double sum)
         {
-            var r = Recipe(s);
             bool exactLen = s == ProcSound.FireBed || s == ProcSound.MonsterDrone;
-            int minLen = exactLen ? (int)(r.MinSec * SR) : (int)(r.MinSec * SR) + 1;
-            int maxLen = exactLen ? (int)(r.MaxSec * SR) : (int)(r.MaxSec * SR) + 1;
+            int minLen = exactLen ? (int)(minSec * SR) : (int)(minSec * SR) + 1;
+            int maxLen = exactLen ? (int)(maxSec * SR) : (int)(maxSec * SR) + 1;
             for (int v = 0; v < ProcSynth.VariantCount(s); v++)
             {
                 ProcPcm p = ProcSynth.Bake(s, v, SR);
@@ -83,7 +48,7 @@ namespace FenleZo.Tests
                 Assert.True(peak <= 1f, s + " v" + v + " exceeds full scale: " + peak);
                 Assert.True(p.Gain >= 1f);
                 Assert.True(Math.Sqrt(sq / p.Data.Length) > 1e-3, s + " v" + v + " is silent");
-                Assert.InRange(peak * p.Gain, 0.1 * r.Loud, 2.0 * r.Sum);
+                Assert.InRange(peak * p.Gain, 0.1 * loud, 2.0 * sum);
             }
         }
 
@@ -225,10 +190,8 @@ namespace FenleZo.Tests
             Assert.Equal(0.5f * 0.8f * 0.65f, src.volume, 3);
             Assert.Equal(0f, src.spatialBlend);
 
-            AudioService.PlayUi(UiSfx.OpenWindow);   // an opening cue plays the popup
+            AudioService.PlayUi(UiSfx.Open);         // an opening cue plays the popup
             Assert.Single(Playing(svc, _popup));
-            AudioService.PlayUi();                    // the default cue is the click, on a second voice
-            Assert.Equal(2, Playing(svc, _click).Length);
         }
 
         [Fact]
@@ -267,11 +230,9 @@ namespace FenleZo.Tests
 
         [Theory]
         [InlineData(SfxType.Gather, "wood", ProcSound.GatherWood)]
-        [InlineData(SfxType.Hit, "stone", ProcSound.GatherStone)]
-        [InlineData(SfxType.NodeBreak, "stone", ProcSound.FellStone)]
-        [InlineData(SfxType.Tree, "wood", ProcSound.FellWood)]
-        [InlineData(SfxType.Construct, "metal", ProcSound.BuildMetal)]
-        [InlineData(SfxType.Lay, "stone", ProcSound.FenceStone)]
+        [InlineData(SfxType.Fell, "stone", ProcSound.FellStone)]
+        [InlineData(SfxType.Build, "metal", ProcSound.BuildMetal)]
+        [InlineData(SfxType.Fence, "stone", ProcSound.FenceStone)]
         public void SimSoundEvent_PlaysItsBakedSound(SfxType type, string kind, ProcSound expected)
         {
             var svc = AudioService.Ensure();

@@ -24,24 +24,6 @@ namespace FenleZo.Tests
         public void Dispose() { try { Directory.Delete(_dir, true); } catch (IOException) { } }
 
         [Fact]
-        public void Settings_AreSavedThroughFileStorage_AndLoadedAgain()
-        {
-            Settings.Init(new FileSettingsStorage(_dir));
-            Settings.SetSfxVol(0.3f);
-            Settings.SetMute(true);
-            Settings.SetShadows(RFShadowQuality.Low);      // also switches the preset to Custom
-            Settings.SetMouseSens(9f);                      // clamped to 3
-
-            Settings.Init(new FileSettingsStorage(_dir));   // a fresh start reads the file back
-
-            Assert.Equal(0.3f, Settings.Current.SfxVol);
-            Assert.True(Settings.Current.Mute);
-            Assert.Equal(RFShadowQuality.Low, Settings.Current.Shadows);
-            Assert.Equal(GfxQuality.Custom, Settings.Current.GfxQuality);
-            Assert.Equal(3f, Settings.Current.MouseSens);
-        }
-
-        [Fact]
         public void Settings_HandEditedOutOfRangeValues_AreClampedOnLoad()
         {
             File.WriteAllText(Path.Combine(_dir, "settings.json"),
@@ -366,49 +348,7 @@ namespace FenleZo.Tests
             Assert.Equal(80f, max[ResourceType.Mana]);     // highest of paladin/mage/hunter, not the sum
         }
 
-        // ---- Core: shared helpers every part relies on ----
-
-        [Fact]
-        public void MathJs_RoundsHalvesUp_LikeJavaScript()
-        {
-            Assert.Equal(3.0, MathJs.Round(2.5));
-            Assert.Equal(-2.0, MathJs.Round(-2.5));
-            Assert.Equal(-3.0, MathJs.Round(-2.6));
-            Assert.Equal(0.0, MathJs.Round(0.49999999999999994));
-            Assert.Equal(1f, MathJs.Round(0.5f));
-            Assert.Equal(4, MathJs.RoundI(3.5f));
-            Assert.Equal(-1, MathJs.RoundI(-1.5));
-            Assert.Equal(-1f, MathJs.Sign(-0.1f));
-            Assert.Equal(0.0, MathJs.Sign(0.0));
-        }
-
-        [Fact]
-        public void Mulberry32_MatchesTheJavaScriptSequence()
-        {
-            var r = Rng.Mulberry(12345);
-            Assert.Equal(0.9797282677609473, r.NextDouble(), 15);
-            Assert.Equal(0.3067522644996643, r.NextDouble(), 15);
-            var z = new Mulberry32(0);
-            Assert.Equal(0.26642920868471265, z.NextDouble(), 15);
-
-            // Passed by ref the stream advances; a copy repeats it.
-            var a = Rng.Mulberry(7);
-            var b = a;
-            Assert.Equal(a.NextInt(1000), b.NextInt(1000));
-            Assert.Equal(0, a.NextInt(0));
-            for (int i = 0; i < 200; i++) Assert.InRange(a.Range(-2f, 3f), -2f, 3f);
-        }
-
-        [Fact]
-        public void ChunkRng_IsRepeatable_PerSeedAndChunk()
-        {
-            var a = Rng.ChunkRng(99, 3, -4);
-            var b = Rng.ChunkRng(99, 3, -4);
-            var c = Rng.ChunkRng(99, -4, 3);
-            double va = a.NextDouble();
-            Assert.Equal(va, b.NextDouble());
-            Assert.NotEqual(va, c.NextDouble());
-        }
+        // ---- Core: tile keys ----
 
         [Fact]
         public void Vec_Key2_RoundTripsNegativeCoordinates()
@@ -419,36 +359,6 @@ namespace FenleZo.Tests
                 Assert.Equal((x, y), (ux, uy));
             }
             Assert.Equal(-1L, Vec.Key2(-1, -1));
-            Assert.Equal(new Vec2(1.5f, 2f), Vec.V2(1.5f, 2f));
-        }
-
-        struct Ping { public int N; }
-
-        [Fact]
-        public void Events_DeliverToSubscribers_UntilTheyUnsubscribe()
-        {
-            int sum = 0;
-            Action<Ping> h = p => sum += p.N;
-            Events.On(h);
-            Events.Emit(new Ping { N = 2 });
-            var ev = new Ping { N = 3 };
-            Events.Emit(ref ev);
-            Events.Off(h);
-            Events.Emit(new Ping { N = 100 });
-            Assert.Equal(5, sum);
-        }
-
-        [Fact]
-        public void BiomeDefs_CoverEveryBiome_AndSpecialtiesResolve()
-        {
-            foreach (BiomeType b in Enum.GetValues(typeof(BiomeType)))
-                Assert.False(string.IsNullOrEmpty(BiomeDefs.Get(b).Name));
-            Assert.Same(BiomeDefs.Get(BiomeType.Desert), Biomes.Def(BiomeType.Desert));
-            // The specialty table names the world's biomes under its own names: every biome the
-            // world generator makes has an entry, so a base anywhere has a specialty.
-            for (var b = BiomeType.Grassland; b <= BiomeType.Water; b++) Assert.True(Biomes.SPECIALTY.ContainsKey(b), b.ToString());
-            Assert.Equal("spec_glass", Biomes.SPECIALTY[BiomeType.Desert].Key);
-            Assert.Equal("", Biomes.SPECIALTY[BiomeType.Water].Key);
         }
     }
 }

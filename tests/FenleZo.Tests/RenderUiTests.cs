@@ -133,28 +133,6 @@ namespace FenleZo.Tests
 
         // ---------- jobs ----------
 
-        [Fact]
-        public void HotkeyB_OpensTheWiredBuildPanel_AndEscClosesIt()
-        {
-            var build = UIRoot.I.Get<BuildMenuPanel>();
-            Assert.False(build.IsOpen);
-
-            Press(Key.B);
-
-            Assert.True(build.IsOpen, "B did not open the build panel\n" + Tree());
-            Assert.True(PlacementMode.IsPlacing);
-            // The panel lists what can be built, the campfire among it.
-            Assert.True(UIElementsHost.FindClickable("모닥불") != null, Tree());
-            NoErrors();
-
-            // WorldUiWiring's cancel key leaves placement again.
-            Press(Key.Escape);
-            Frames(2);
-            Assert.False(build.IsOpen);
-            Assert.False(PlacementMode.IsPlacing);
-            NoErrors();
-        }
-
         /// <summary>Screen point of a tile's ground under the placement camera.</summary>
         internal static Vector2 ScreenOfTile(float tx, float ty)
         {

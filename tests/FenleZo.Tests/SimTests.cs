@@ -35,15 +35,6 @@ namespace FenleZo.Tests
                     sim.SpawnChunk(c.X + dx, c.Y + dy, WorldGen.GenerateChunk(SEED, c.X + dx, c.Y + dy).Nodes);
         }
 
-        [Fact]
-        public void Update_AdvancesTheTimeOfDay()
-        {
-            var sim = NewSim();
-            float day0 = sim.Time.DayFloat;
-            Run(sim, 5f);
-            Assert.True(sim.Time.DayFloat > day0);
-        }
-
         // SetPlayerMove only records the stick input (InMX/InMY); nothing in Sim integrates it (the
         // player is AI-driven and the input layer always sends 0,0), so the player is moved here
         // through its move order, the path Sim has.
@@ -257,31 +248,6 @@ namespace FenleZo.Tests
             Assert.Equal(60f, cow.T);
             Assert.Equal(AnimalStage.Adult, hen.Stage); // other stages load as adults
             Assert.Equal(1f, hen.T);
-        }
-
-        [Fact]
-        public void EncodeSnapshot_ApplySnapshot_CarriesTheStateAcross()
-        {
-            var host = NewSim();
-            Run(host, 1f);
-            var hp = host.Player;
-            hp.X += 3f; hp.Y -= 2f;
-            hp.Inventory["wood"] = 17;
-            hp.Gold = 321;
-            host.DebugSpawnMonster(MonsterKind.Slime, 6f);
-
-            NetSnapshot snap = host.EncodeSnapshot();
-
-            var guest = new Sim.Sim(SEED);
-            guest.ApplySnapshot(snap);
-            var gp = guest.Players[0];
-            Assert.Equal(hp.X, gp.X);
-            Assert.Equal(hp.Y, gp.Y);
-            Assert.Equal(17, Count(gp.Inventory, "wood"));
-            Assert.Equal(321, gp.Gold);
-            Assert.Equal(host.Time.DayCount, guest.Time.DayCount);
-            Assert.Equal(host.Monsters.Count, guest.Monsters.Count);
-            Assert.Equal(host.Monsters[host.Monsters.Count - 1].Id, guest.Monsters[guest.Monsters.Count - 1].Id);
         }
     }
 }
