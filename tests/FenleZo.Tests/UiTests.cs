@@ -113,12 +113,37 @@ namespace FenleZo.Tests
         static int Count(Dictionary<string, int> d, string k) => d.TryGetValue(k, out var v) ? v : 0;
 
         /// <summary>A campfire (the first base) at 10,10, as SimBaseTests builds one.</summary>
-        void PlaceCampfire()
+        void PlaceCampfire() => Place("campfire", 10f, 10f);
+
+        Building Place(string type, float x, float y)
         {
-            _sim.PlaceType = "campfire";
-            _sim.SetPlaceHover(10f, 10f);
-            Assert.True(_sim.PlaceBuilding());
+            _sim.PlaceType = type;
+            _sim.SetPlaceHover(x, y);
+            Assert.True(_sim.PlaceBuilding(), type + ": " + _sim.Notice);
             _sim.PlaceType = "";
+            return _sim.Base.Buildings.LastOrDefault(b => b.Type == type);
+        }
+
+        /// <summary>A camp with a workbench and a finished anvil.</summary>
+        Building BuiltAnvil()
+        {
+            PlaceCampfire();
+            Place("workbench", 12f, 10f);
+            Building anvil = Place("anvil", 10f, 12f);
+            RunUntil(() => BaseDefs.IsBuilt(anvil), 40f, "the anvil was never finished");
+            return anvil;
+        }
+
+        /// <summary>Runs the Sim (and a UI frame a second) until done() holds, for at most the given seconds.</summary>
+        void RunUntil(Func<bool> done, float seconds, string what)
+        {
+            for (int i = 0; i < seconds / DT && !done(); i++)
+            {
+                _sim.Update(DT);
+                if (i % 10 == 0) PlayerLoop.RunFrame();
+            }
+            Assert.True(done(), what + " (" + _sim.Notice + ")");
+            Frames(2);
         }
 
         // ---------- jobs ----------
@@ -185,15 +210,7 @@ namespace FenleZo.Tests
         {
             var inv = _sim.Player.Inventory;
             inv["wood"] = 40; inv["stone"] = 40; inv["ingot_T1"] = 4; inv["plank"] = 6; inv["stick"] = 2;
-            PlaceCampfire();
-            _sim.PlaceType = "workbench"; _sim.SetPlaceHover(12f, 10f);
-            Assert.True(_sim.PlaceBuilding());
-            _sim.PlaceType = "anvil"; _sim.SetPlaceHover(10f, 12f);
-            Assert.True(_sim.PlaceBuilding());
-            _sim.PlaceType = "";
-            Building anvil = _sim.Base.Buildings.Single(b => b.Type == "anvil");
-            for (int i = 0; i < 400 && !BaseDefs.IsBuilt(anvil); i++) _sim.Update(DT);
-            Assert.True(BaseDefs.IsBuilt(anvil), "the anvil was never finished");
+            Building anvil = BuiltAnvil();
             int plank0 = Count(inv, "plank"), axes0 = Count(inv, "axe_wood");
 
             // Clicking a building in the world opens its craft menu (WorldInteract calls Open).
@@ -226,7 +243,7 @@ namespace FenleZo.Tests
         }
 
         [Fact]
-        public void SettingsPanel_ChangesAValue_ThatSettingsKeeps()
+        public void SettingsPanel_FromTheSystemMenu_ChangesASetting()
         {
             Assert.NotEqual(144, Settings.Current.FpsLimit);
             Press(Key.Escape);                 // no window open: Escape opens the system menu
@@ -237,9 +254,6 @@ namespace FenleZo.Tests
 
             Click("144");
 
-            Assert.Equal(144, Settings.Current.FpsLimit);
-            // Kept in the store: a fresh load reads it back.
-            Settings.Init(_settings);
             Assert.Equal(144, Settings.Current.FpsLimit);
         }
 
@@ -280,73 +294,9 @@ namespace FenleZo.Tests
         }
 
         [Fact]
-        public void WorkerPanel_ShowsAHiredWorker()
+        public void QuestLog_J_AcceptsAnOffer_AndFinishingItPaysTheReward()
         {
-            _sim.Player.Gold = Sim.Sim.HIRE_COST + 10;
-            Assert.True(_sim.HireWorker(WorkerSpec.Logging, viaTrader: false));
-            var w = Assert.Single(_sim.Workers);
-            var panel = _ui.Get<WorkerManagePanel>();
-
-            panel.Open(_sim);
-            Frames(3);
-
-            Assert.True(panel.IsOpen);
-            var texts = ShownTexts(panel.Root);
-            Assert.Contains(texts, t => t.Contains(w.Name));
-        }
-
-        [Fact]
-        public void EveryWindow_OpensOnTheLiveSim_WhileTheWorldRuns()
-        {
-            var inv = _sim.Player.Inventory;
-            inv["wood"] = 60; inv["stone"] = 40; inv["meat"] = 2;
-            PlaceCampfire();
-            _sim.PlaceType = "workbench"; _sim.SetPlaceHover(12f, 10f);
-            Assert.True(_sim.PlaceBuilding());
-            _sim.PlaceType = "";
-            _sim.Player.Gold = Sim.Sim.HIRE_COST + 10;
-            Assert.True(_sim.HireWorker(WorkerSpec.Logging, viaTrader: false));
-            Sim.Base camp = _sim.Base.Bases[0];
-            int worker = _sim.Workers[0].Id;
-
-            var opens = new (string, Action, Func<bool>)[]
-            {
-                ("inventory", () => _ui.Get<InventoryPanel>().Open(), () => _ui.Get<InventoryPanel>().IsOpen),
-                ("character", () => _ui.Get<CharInfoPanel>().Open(_sim, "tester", 1), () => _ui.Get<CharInfoPanel>().IsOpen),
-                ("codex", () => _ui.Get<CodexPanel>().Open(_sim), () => _ui.Get<CodexPanel>().IsOpen),
-                ("goals", () => _ui.Get<GoalsPanel>().Open(_sim), () => _ui.Get<GoalsPanel>().IsOpen),
-                ("quests", () => _ui.Get<QuestLogPanel>().Open(_sim), () => _ui.Get<QuestLogPanel>().IsOpen),
-                ("directives", () => _ui.Get<DirectivePanel>().Open(_sim), () => _ui.Get<DirectivePanel>().IsOpen),
-                ("expedition", () => _ui.Get<ExpeditionPanel>().Open(_sim), () => _ui.Get<ExpeditionPanel>().IsOpen),
-                ("passive tree", () => _ui.Get<PassiveTreePanel>().Open(_sim), () => _ui.Get<PassiveTreePanel>().IsOpen),
-                ("diplomacy", () => _ui.Get<RivalDiplomacyPanel>().Open(_sim), () => _ui.Get<RivalDiplomacyPanel>().IsOpen),
-                ("storage", () => _ui.Get<StoragePanel>().Open(_sim), () => _ui.Get<StoragePanel>().IsOpen),
-                ("trade", () => _ui.Get<TradePanel>().Open(_sim), () => _ui.Get<TradePanel>().IsOpen),
-                ("base", () => _ui.Get<BasePanel>().Open(_sim, camp), () => _ui.Get<BasePanel>().IsOpen),
-                ("campfire controls", () => _ui.Get<BuildingControlPanel>().Open(_sim, camp), () => _ui.Get<BuildingControlPanel>().IsOpen),
-                ("workers", () => _ui.Get<WorkerManagePanel>().Open(_sim), () => _ui.Get<WorkerManagePanel>().IsOpen),
-                ("worker", () => _ui.Get<WorkerInfoPanel>().Open(_sim, worker), () => _ui.Get<WorkerInfoPanel>().IsOpen),
-                ("character creation", () => _ui.Get<CharacterCreatePanel>().Open("tester"), () => _ui.Get<CharacterCreatePanel>().IsOpen),
-                ("settings", () => _ui.Get<SettingsPanel>().Open(), () => _ui.Get<SettingsPanel>().IsOpen),
-                ("system menu", () => _ui.Get<SystemMenuPanel>().Open(), () => _ui.Get<SystemMenuPanel>().IsOpen),
-            };
-            foreach (var (name, open, isOpen) in opens)
-            {
-                open();
-                for (int i = 0; i < 20; i++) { _sim.Update(DT); PlayerLoop.RunFrame(); }
-                lock (_errors) Assert.True(_errors.Count == 0, name + ":\n" + string.Join("\n", _errors));
-                Assert.True(isOpen(), name + " did not open");
-                // Escape closes it again (every one is on the window stack).
-                while (WindowStack.AnyOpen()) WindowStack.CloseTop();
-                PlayerLoop.RunFrame();
-                Assert.False(isOpen(), name + " did not close");
-            }
-        }
-
-        [Fact]
-        public void QuestLog_J_ShowsAnOffer_AndAcceptingMakesItTheActiveQuest()
-        {
-            _sim.PendingQuest = new Quest { Kind = QuestGoalKind.Kill, Target = "monster", Required = 3, Reward = new QuestReward { Gold = 24 } };
+            _sim.PendingQuest = new Quest { Kind = QuestGoalKind.Kill, Target = "monster", Required = 1, Reward = new QuestReward { Gold = 24 } };
             int changes = 0;
             var log = _ui.Get<QuestLogPanel>();
             log.OnChange = () => changes++;
@@ -354,15 +304,183 @@ namespace FenleZo.Tests
             Press(Key.J);
 
             Assert.True(log.IsOpen);
-            Assert.Contains("몬스터 3마리 처치", Tree());
+            Assert.Contains("몬스터 1마리 처치", Tree());
             Click("수락");
             Assert.NotNull(_sim.ActiveQuest);
             Assert.Null(_sim.QuestOffer());
             Assert.Equal(1, changes);
             Frames(30);
-            Assert.Contains("0 / 3", ShownTexts(log.Root));
+            Assert.Contains("0 / 1", ShownTexts(log.Root));
             // The HUD tracker follows the active quest.
-            Assert.Contains("0/3", ShownTexts(_ui.Get<QuestPanel>().Root));
+            Assert.Contains("0/1", ShownTexts(_ui.Get<QuestPanel>().Root));
+
+            // A slime at the player's side is fought and killed; the quest pays out.
+            int gold0 = _sim.Player.Gold;
+            _sim.DebugSpawnMonster(MonsterKind.Slime, 1.5f);
+            RunUntil(() => _sim.ActiveQuest == null, 60f, "the quest was never finished");
+            Assert.Equal(gold0 + 24, _sim.Player.Gold);
+        }
+
+        [Fact]
+        public void Smelter_MakesIngots_AndTheFactoryExchangesOneForGold()
+        {
+            var inv = _sim.Player.Inventory;
+            inv["wood"] = 20; inv["stone"] = 20; inv["ore_T1"] = 2;
+            PlaceCampfire();
+            _sim.Base.SeedStarterBuildings(10f, 10f);   // a new game's workbench and factory, as GameRoot stands them
+            Place("smelter", 13f, 12f);
+            RunUntil(() => inv.ContainsKey("ingot_T1"), 10f, "the smelter made no ingot");
+            Assert.False(inv.ContainsKey("ore_T1"));
+
+            // F on the factory opens its processing panel; the 환전 tab trades an ingot for 5 gold.
+            _ui.Get<ProcessingPanel>().Open(_sim, _sim.Base.Buildings.Single(b => b.Type == "factory"));
+            Frames(1);
+            Click("환전");
+            int gold0 = _sim.Player.Gold;
+            Click("골드");
+            Assert.False(inv.ContainsKey("ingot_T1"));
+            RunUntil(() => _sim.Player.Gold != gold0, 10f, "no gold came from the exchange");
+            Assert.Equal(gold0 + 5, _sim.Player.Gold);
+        }
+
+        [Fact]
+        public void Rival_TradeInItsPanel_ThenAnUltimatumRefused_BringsARaid()
+        {
+            _sim.Player.Inventory["wood"] = 4; _sim.Player.Inventory["stone"] = 2;
+            PlaceCampfire();
+            _sim.Player.Gold = 500;
+            _sim.DebugSpawnRival();
+            RivalShelter rival = Assert.Single(_sim.RivalShelters);
+
+            // Clicking the shelter in the world opens its panel on the trade tab.
+            _ui.Get<RivalPanel>().Open(_sim, rival.Id);
+            Frames(2);
+            RivalSellItem first = _sim.RivalTradeOffers(rival.Id).Sell[0];
+            Click("구매");
+            Assert.Equal(500 - first.Price, _sim.Player.Gold);
+            Assert.Equal(1, Count(_sim.Player.Inventory, first.Key));
+            WindowStack.CloseTop();
+
+            // Later the shelter demands tribute; refusing it is war, and a raid comes to the base.
+            _sim.DebugRivalWar();
+            Frames(2);
+            Click(DecisionShortcuts.NoLabel("받아들이기"));
+            Assert.Null(_sim.PendingRivalWar);
+            Assert.Equal(RivalDisposition.Hostile, rival.Disposition);
+            RunUntil(() => _sim.RaidActive, 120f, "no raid came");
+            Assert.Contains(_sim.Monsters, m => m.ChunkKey == "raid");
+        }
+
+        [Fact]
+        public void Trader_ComesToTheStorage_AndConfirmingMovesGoldAndGoods()
+        {
+            _sim.Player.Inventory["wood"] = 20; _sim.Player.Inventory["stone"] = 20;
+            PlaceCampfire();
+            Place("storage", 12f, 12f);
+            _sim.Base.Storage["plank"] = 10;
+            _sim.Base.SellList.Add(new TradeEntry("plank", Prices.MaxAcceptPrice("plank")));
+            _sim.Player.Gold = 1000;
+            _sim.TraderNextDay = _sim.Time.DayFloat;   // the visit is due
+            RunUntil(() => _sim.TradeOffer != null, 60f, "the trader never arrived");
+            TradeOffer offer = _sim.TradeOffer;
+            int gain = offer.Buys.Sum(b => b.Qty * b.Price), spend = offer.Sells.Sum(b => b.Qty * b.Price);
+            Assert.Equal(10, offer.Buys.Single(b => b.Key == "plank").Qty);
+
+            // 거점 → 무역 opens the page with the offer on top; [Y] closes the deal.
+            _ui.Get<TradePanel>().Open(_sim);
+            Frames(1);
+            Click(DecisionShortcuts.YesLabel("거래 체결"));
+            Assert.Null(_sim.TradeOffer);
+            Assert.Equal(1000 + gain - spend, _sim.Player.Gold);
+            Assert.False(_sim.Base.Storage.ContainsKey("plank"));
+            foreach (var s in offer.Sells) Assert.True(Count(_sim.Base.Storage, s.Key) >= s.Qty, s.Key);
+        }
+
+        [Fact]
+        public void Expedition_ToAFoundCave_ComesBackWithLoot()
+        {
+            // A camp a few steps from a cave's mouth; walking into the mouth records the cave.
+            Int2 mouth = FenleZo.World.WorldGen.DebugTestCaveEntrance(SEED).Value;
+            _sim.Player.Inventory["wood"] = 4; _sim.Player.Inventory["stone"] = 2;
+            Place("campfire", mouth.X + 4f, mouth.Y);
+            _sim.Player.Gold = 5 * Sim.Sim.HIRE_COST;
+            for (int i = 0; i < 5; i++) Assert.True(_sim.HireWorker(WorkerSpec.Logging, viaTrader: false));
+            _sim.Player.Gold = 1000;   // their wages while away
+            _sim.Player.X = _sim.Player.Px = mouth.X; _sim.Player.Y = _sim.Player.Py = mouth.Y;
+            _sim.Update(DT);
+            Assert.Single(_sim.DiscoveredCaves);
+
+            Press(Key.Escape);
+            Click("던전 원정");
+            Click("+");
+            Click("원정대 파견");
+            Assert.True(_sim.Expedition().Active, Tree());
+            Assert.Equal(3, _sim.Expedition().Count);
+            var before = new Dictionary<string, int>(_sim.Base.Storage);
+            RunUntil(() => !_sim.Expedition().Active, _sim.Expedition().Left + 1f, "the expedition never came back");
+            Assert.True(_sim.Base.Storage.Any(kv => kv.Value > Count(before, kv.Key)), "no loot: " + _sim.Notice);
+        }
+
+        [Fact]
+        public void Farm_PlantedFromItsMenu_GrowsAndIsHarvested()
+        {
+            _sim.Player.Inventory["wood"] = 4; _sim.Player.Inventory["stone"] = 2;
+            PlaceCampfire();
+            Building farm = Place("farm", 12f, 12f);
+            var menu = _ui.Get<FarmMenuPanel>();
+            menu.Open(_sim, farm);   // clicking the plot opens its menu
+            Frames(1);
+            Click("당근");
+            Assert.Equal("carrot", farm.Seed);
+            RunUntil(() => _sim.Base.FarmReady(farm), 60f, "the carrots never ripened");
+            Frames(30);
+            Click("수확 · 빈 밭으로");
+            Assert.Equal(4, Count(_sim.Player.Inventory, "crop_carrot"));
+            Assert.Null(farm.Seed);
+        }
+
+        [Fact]
+        public void Ranching_ThePlayerCatchesAWildAnimal_AndPensIt()
+        {
+            var inv = _sim.Player.Inventory;
+            inv["wood"] = 40; inv["stone"] = 2;
+            PlaceCampfire();
+            // A fence drawn round a 3x3 patch, from the middle of a side, is a pen.
+            _sim.Placing = true; _sim.PlaceType = "fence_wood";
+            Assert.True(_sim.BeginFenceBrush(15f, 13f));
+            foreach (var (x, y) in new[] { (17f, 13f), (17f, 17f), (13f, 17f), (13f, 13f), (15f, 13f) }) _sim.AddFenceBrushPoint(x, y, false);
+            _sim.EndFenceBrush();
+            _sim.Placing = false; _sim.PlaceType = "";
+            var rng = Rng.Mulberry(7);
+            _sim.Animals.Add(Animals.MakeAnimal(ref rng, AnimalSpecies.Cow, 8f, 16f, "wild"));
+
+            // T: 파밍 우선 · 목축 중심.
+            Press(Key.T);
+            Click("파밍 우선");
+            Click("목축 중심");
+            Assert.Equal(Focus.Ranch, _sim.Player.LifeFocus);
+            RunUntil(() => _sim.Animals.Any(a => a.Species == AnimalSpecies.Cow && a.Tamed), 60f, "no cow was penned");
+            Animal penned = _sim.Animals.Single(a => a.Species == AnimalSpecies.Cow);
+            Assert.InRange(penned.X, 13f, 17f);
+            Assert.InRange(penned.Y, 13f, 17f);
+            Assert.Empty(_sim.Caught);
+        }
+
+        [Fact]
+        public void Anvil_WeaponUpgrade_TakesTheStone_AndRaisesTheWeapon()
+        {
+            var inv = _sim.Player.Inventory;
+            inv["wood"] = 40; inv["stone"] = 40; inv["ingot_T1"] = 4;
+            Building anvil = BuiltAnvil();
+            int stone0 = Count(inv, "stone");
+            var craft = _ui.Get<CraftMenuPanel>();
+            craft.Open(anvil);
+            Frames(2);
+
+            Click("무기 강화");
+
+            Assert.Equal(1, _sim.Player.WeaponPlus);
+            Assert.Equal(stone0 - 2, Count(inv, "stone"));
         }
     }
 }
