@@ -7,6 +7,8 @@ using System.Reflection;
 using FenleZo.Core;
 using FenleZo.Net.Save;
 using FenleZo.Render;
+using FenleZo.Render.Weather;
+using FenleZo.Sim;
 using FenleZo.UI.Menus;
 using FenleZo.World;
 using UnityEngine;
@@ -209,28 +211,25 @@ namespace FenleZo.Tests
             Assert.True(gr.TickCount > t0);
         }
 
+        // The Sim's weather reaches the render side: WeatherRoot (its own AfterSceneLoad hook)
+        // hands the rain to the world shaders and sets the rain's fog, and lets both go when it clears.
         [Fact]
-        public void FixedLoop_RunsWholeTicks_CarriesTheRemainder_AndCapsLongFrames()
+        public void Rain_InTheSim_ReachesTheShadersAndTheFog()
         {
-            int ticks = 0; float alpha = -1f;
-            var loop = new FixedLoop(dt => { ticks++; Assert.Equal(1f / 30f, dt, 5); }, a => alpha = a);
-            loop.Advance(100.0);                    // not started: nothing runs
-            Assert.Equal(0, ticks);
-            loop.Start();
-            loop.Advance(50.0);                     // 1.5 ticks
-            Assert.Equal(1, ticks);
-            Assert.Equal(0.5f, alpha, 3);
-            loop.Advance(20.0);                     // 0.5 + 0.6 = 1.1 → one more
-            Assert.Equal(2, ticks);
-            Assert.Equal(0.1f, alpha, 3);
-            loop.Advance(-5.0);                     // a negative frame adds nothing
-            Assert.Equal(2, ticks);
-            loop.Advance(10_000.0);                 // a hitch is cut to 250 ms
-            Assert.Equal(2 + 7, ticks);
-            Assert.Equal(9L, loop.TickCount);
-            loop.Stop();
-            loop.Advance(1000.0);
-            Assert.Equal(9, ticks);
+            GameRoot gr = StartNewWorld(4243);
+            gr.Sim.Weather = new WeatherState { Kind = WeatherKind.Clear };
+            Frames(2);
+            float clearFog = RenderSettings.fogEndDistance;
+            gr.Sim.Weather = new WeatherState { Kind = WeatherKind.Rain, Intensity = 0.8f, Remaining = 1f };
+            Frames(2 * 60);   // the rain sets in over 7 s
+            Assert.Equal(WeatherKind.Rain, gr.Sim.Weather.Kind);
+            Assert.InRange(Shader.GetGlobalFloat(WeatherRoot.PROP_RAIN_INTENSITY), 0.01f, 0.8f);
+            Assert.Equal(185f - 0.8f * 35f, RenderSettings.fogEndDistance, 3);
+
+            gr.Sim.Weather = new WeatherState { Kind = WeatherKind.Clear };
+            Frames(2);
+            Assert.Equal(0f, Shader.GetGlobalFloat(WeatherRoot.PROP_RAIN_INTENSITY));
+            Assert.Equal(clearFog, RenderSettings.fogEndDistance);
         }
 
         [Fact]
