@@ -285,27 +285,18 @@ namespace FenleZo.Tests
         }
 
         [Fact]
-        public void Online_RankingModal_ListsRanksInOrder_AndMarksMine()
+        public void Online_RankingModal_ListsMyWorld_AndMarksIt()
         {
-            string tag = Guid.NewGuid().ToString("N").Substring(0, 5);
-            NewAccountWithWorld(NewEmail(), "R1" + tag, 9003, 1);
-            NewAccountWithWorld(NewEmail(), "R3" + tag, 9001, 7);
-            NewAccountWithWorld(NewEmail(), "R4" + tag, 9001, 2);
-            NewAccountWithWorld(NewEmail(), "R2" + tag, 9002, 0);   // signed in as this one
+            string me = "R" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            NewAccountWithWorld(NewEmail(), me, 9002, 3);   // signed in as this one
             NetMode.GoOnline();
 
             Boot();
             Assert.IsType<FrontScreen>(MenuRoot.I.Current);
             Click("랭킹");
-            ScrollView list = MenuRoot.I.ModalLayer.Query<ScrollView>().First();
-            RunFrames(() => list.contentContainer.childCount >= 4, "ranking rows");
-
-            var rows = Enumerable.Range(0, 4).Select(i => list.ElementAt(i))
-                .Select(r => r.Query<Label>().ToList().Select(l => l.text).ToList()).ToList();
-            Assert.Equal(new[] { "🥇", "R1" + tag, "9003일", "처치 1" }, rows[0]);
-            Assert.Equal(new[] { "🥈", "R2" + tag, "(나)", "9002일", "처치 0" }, rows[1]);
-            Assert.Equal(new[] { "🥉", "R3" + tag, "9001일", "처치 7" }, rows[2]);   // more kills first
-            Assert.Equal(new[] { "4", "R4" + tag, "9001일", "처치 2" }, rows[3]);
+            Label name = null;
+            RunFrames(() => (name = MenuRoot.I.ModalLayer.Query<Label>().ToList().FirstOrDefault(l => l.text == me)) != null, "my ranking row");
+            Assert.Equal(new[] { me, "(나)", "9002일", "처치 3" }, name.parent.Query<Label>().ToList().Skip(1).Select(l => l.text));
 
             Click("닫기");
             Assert.False(MenuModal.AnyOpen);

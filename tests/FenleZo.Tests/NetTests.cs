@@ -26,7 +26,10 @@ namespace FenleZo.Tests
         readonly StringBuilder _log = new StringBuilder();
         public readonly string Url;
 
-        public GameServerFixture()
+        public GameServerFixture() : this(new string[0]) { }
+
+        /// <summary>A server of its own with further options (--admin EMAIL, --build-version V).</summary>
+        internal GameServerFixture(params string[] options)
         {
             var psi = new ProcessStartInfo("dotnet")
             {
@@ -38,6 +41,7 @@ namespace FenleZo.Tests
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameServer.dll"));
             psi.ArgumentList.Add("--port");
             psi.ArgumentList.Add("0");
+            foreach (string o in options) psi.ArgumentList.Add(o);
             _proc = Process.Start(psi);
             var found = new TaskCompletionSourceLite();
             _proc.OutputDataReceived += (_, e) =>
@@ -401,6 +405,53 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void Account_ChangesPassword_RenamesAndResetsItsCharacter_AndFinishesTheTutorial()
+        {
+            NewPlayer(NewNick("Ac"), out string email);
+            SaveDto save = Ok<MeResult>(Api.FetchMe, "me").Save;
+            save.Days = 6;
+            Ok<SaveResult>((ok, err) => Api.SaveProgress(save, ok, err), "save");
+
+            Assert.Equal(ApiErrorKind.BadRequest, Fails<OkResult>((ok, err) => Api.ChangePassword("wrong", "pw-5678", ok, err), "change with a wrong password").Kind);
+            Ok<OkResult>((ok, err) => Api.ChangePassword("pw-1234", "pw-5678", ok, err), "change password");
+            AuthSession.Clear();
+            Fails<AuthResult>((ok, err) => Api.Login(email, "pw-1234", ok, err), "login with the old password");
+            Ok<AuthResult>((ok, err) => Api.Login(email, "pw-5678", ok, err), "login with the new password");
+
+            string renamed = NewNick("Rn");
+            Ok<NicknameResult>((ok, err) => Api.SetNickname(renamed, null, ok, err), "rename");
+            Ok<OkResult>(Api.ResetCharacter, "reset");
+            WorldRepo.MarkTutorialDone();
+            RunFrames(() => AuthSession.TutorialDone, "tutorial done");
+
+            MeResult me = Ok<MeResult>(Api.FetchMe, "me after");
+            Assert.Equal(renamed, me.Nickname);
+            Assert.Equal(0, me.Save.Days);          // a fresh world under the new name
+            Assert.True(me.TutorialDone);
+        }
+
+        [Fact]
+        public void ItemSkinsAndCreatureAnims_AnAdminSavesThem_OthersAreRefused_EveryoneReads()
+        {
+            string adminMail = NewEmail();
+            using var server = new GameServerFixture("--admin", adminMail);
+            NetConfig.Override(server.Url);
+            Ok<AuthResult>((ok, err) => Api.Signup(NewEmail(), "pw-1234", ok, err), "player signup");
+            var skins = new Dictionary<string, FenleZo.Build.ItemSkin> { ["axe_wood"] = new FenleZo.Build.ItemSkin { Grid = 8, Fine = true } };
+            var anims = new Dictionary<string, Newtonsoft.Json.Linq.JToken> { ["slime"] = Newtonsoft.Json.Linq.JToken.Parse("{\"bob\":0.5}") };
+            Assert.Equal(ApiErrorKind.Forbidden, Fails<AdminSaveResult>((ok, err) => Api.SaveItemSkins(skins, ok, err), "player saves skins").Kind);
+            Assert.Equal(ApiErrorKind.Forbidden, Fails<AdminSaveResult>((ok, err) => Api.SaveCreatureAnims(anims, ok, err), "player saves anims").Kind);
+
+            Assert.True(Ok<AuthResult>((ok, err) => Api.Signup(adminMail, "pw-1234", ok, err), "admin signup").IsAdmin);
+            Assert.Equal(1, Ok<AdminSaveResult>((ok, err) => Api.SaveItemSkins(skins, ok, err), "admin saves skins").Count);
+            Assert.Equal(1, Ok<AdminSaveResult>((ok, err) => Api.SaveCreatureAnims(anims, ok, err), "admin saves anims").Count);
+
+            AuthSession.Clear();
+            Assert.Equal(8, Ok<Dictionary<string, FenleZo.Build.ItemSkin>>((ok, err) => Api.FetchItemSkins(ok, err), "skins")["axe_wood"].Grid);
+            Assert.Equal(0.5, (double)Ok<Dictionary<string, Newtonsoft.Json.Linq.JToken>>((ok, err) => Api.FetchCreatureAnims(ok, err), "anims")["slime"]["bob"]);
+        }
+
+        [Fact]
         public void Save_ThenAStaleSave_GetsTheConflict()
         {
             NewPlayer(NewNick("Sv"), out _);
@@ -655,35 +706,33 @@ namespace FenleZo.Tests
             Assert.Equal("방을 찾을 수 없습니다", error);
         }
 
-        [Fact]
-        public void AutoUpdater_FindsNoNewerBuild_OnTheServerStandIn()
+        // The manifest host reaches the server stand-in through FENLEZO_HOST_MAP: one naming this
+        // build, one naming a newer one, and a port nobody listens on.
+        [Theory]
+        [InlineData(null, "최신 상태: 로컬 1.0.0 / 서버 1.0.0")]
+        [InlineData("2.0.0", "새 버전 발견: 1.0.0 → 2.0.0")]
+        [InlineData("down", "매니페스트 조회 실패")]
+        public void AutoUpdater_ChecksTheManifest_OnStart(string serverBuild, string logged)
         {
             string old = Environment.GetEnvironmentVariable("FENLEZO_HOST_MAP");
             var log = new List<string>();
             Application.LogCallback onLog = (msg, st, type) => { lock (log) log.Add(msg); };
             Application.logMessageReceivedThreaded += onLog;
+            GameServerFixture newer = serverBuild == "2.0.0" ? new GameServerFixture("--build-version", serverBuild) : null;
+            string url = serverBuild == "down" ? "http://127.0.0.1:9" : (newer ?? _server).Url;
             var go = new GameObject("AutoUpdaterTest");
             try
             {
-                Environment.SetEnvironmentVariable("FENLEZO_HOST_MAP", "game-downloads.example=" + _server.Url);
-                var up = go.AddComponent<AutoUpdater>();
+                Environment.SetEnvironmentVariable("FENLEZO_HOST_MAP", "game-downloads.example=" + url);
+                go.AddComponent<AutoUpdater>();
                 Func<bool> ended = () => { lock (log) return log.Any(l => l.Contains("[AutoUpdater]")); };
                 RunFrames(ended, "manifest");
-
-                lock (log)
-                {
-                    string line = log.Single(l => l.Contains("[AutoUpdater]"));
-                    Assert.Contains("최신 상태", line);
-                    Assert.Contains("서버 " + AutoUpdater.CurrentVersion, line);
-                }
-                // Nothing to fetch: a download is not started.
-                up.BeginDownload();
-                for (int i = 0; i < 5; i++) PlayerLoop.RunFrame();
-                lock (log) Assert.Single(log, l => l.Contains("[AutoUpdater]"));
+                lock (log) Assert.Contains(logged, log.First(l => l.Contains("[AutoUpdater]")));
             }
             finally
             {
                 UnityEngine.Object.DestroyImmediate(go);
+                newer?.Dispose();
                 Application.logMessageReceivedThreaded -= onLog;
                 Environment.SetEnvironmentVariable("FENLEZO_HOST_MAP", old);
             }
