@@ -48,10 +48,15 @@ namespace FenleZo.Sim
             {
                 Building f = Base.Buildings[i];
                 if (!BaseDefs.IsFence(f.Type)) continue;
-                int fgx = MathJs.RoundI(f.Gx), fgy = MathJs.RoundI(f.Gy);
-                for (int d = 0; d < 4; d++)
+                // A path fence starts a fill beside every tile it covers, not only its first point
+                // (a loop drawn from a corner has no inside neighbour there).
+                var fenceTiles = new List<Vec2>();
+                if (f.Path != null && f.Path.Count > 0) BaseDefs.FenceSamplePathInto(fenceTiles, f.Type, f.Path, 2f);
+                else fenceTiles.Add(new Vec2(f.Gx, f.Gy));
+                for (int d = 0; d < 4 * fenceTiles.Count; d++)
                 {
-                    int ox = fgx + SimDefs.DIRS8[d].X, oy = fgy + SimDefs.DIRS8[d].Y;
+                    int fgx = MathJs.RoundI(fenceTiles[d / 4].X), fgy = MathJs.RoundI(fenceTiles[d / 4].Y);
+                    int ox = fgx + SimDefs.DIRS8[d % 4].X, oy = fgy + SimDefs.DIRS8[d % 4].Y;
                     // A tile already claimed by an earlier fill is skipped, so each enclosed area
                     // is collected once even though many fence pieces touch it.
                     if (Base.IsFenceBlocking(ox, oy) || seenTile.Contains(TileKey(ox, oy))) continue;

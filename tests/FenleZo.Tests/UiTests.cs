@@ -445,10 +445,10 @@ namespace FenleZo.Tests
             var inv = _sim.Player.Inventory;
             inv["wood"] = 40; inv["stone"] = 2;
             PlaceCampfire();
-            // A fence drawn round a 3x3 patch, from the middle of a side, is a pen.
+            // A fence drawn round a 3x3 patch, from a corner, is a pen.
             _sim.Placing = true; _sim.PlaceType = "fence_wood";
-            Assert.True(_sim.BeginFenceBrush(15f, 13f));
-            foreach (var (x, y) in new[] { (17f, 13f), (17f, 17f), (13f, 17f), (13f, 13f), (15f, 13f) }) _sim.AddFenceBrushPoint(x, y, false);
+            Assert.True(_sim.BeginFenceBrush(13f, 13f));
+            foreach (var (x, y) in new[] { (17f, 13f), (17f, 17f), (13f, 17f), (13f, 13f) }) _sim.AddFenceBrushPoint(x, y, false);
             _sim.EndFenceBrush();
             _sim.Placing = false; _sim.PlaceType = "";
             var rng = Rng.Mulberry(7);
