@@ -1,7 +1,7 @@
 // Stand-in for Unity's Cursor and CursorLockMode (lock state and visibility kept as set; no OS cursor).
 namespace UnityEngine
 {
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {

@@ -9,13 +9,7 @@ namespace UnityEngine
         MouseUp = 1,
         MouseMove = 2,
         MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
         ScrollWheel = 6,
-        Repaint = 7,
-        Layout = 8,
-        Used = 12,
-        Ignore = 11,
     }
 
     [Flags]
@@ -26,9 +20,6 @@ namespace UnityEngine
         Control = 2,
         Alt = 4,
         Command = 8,
-        Numeric = 16,
-        CapsLock = 32,
-        FunctionKey = 64,
     }
 
     public sealed class Event
@@ -39,12 +30,5 @@ namespace UnityEngine
         public int button { get; set; }
         public int clickCount { get; set; }
         public EventModifiers modifiers { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-
-        public bool shift { get { return (modifiers & EventModifiers.Shift) != 0; } }
-        public bool control { get { return (modifiers & EventModifiers.Control) != 0; } }
-        public bool alt { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool command { get { return (modifiers & EventModifiers.Command) != 0; } }
     }
 }

@@ -40,17 +40,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static bool GetKey(KeyCode key) { ButtonControl c = Control(key); return c != null && c.isPressed; }
         public static bool GetKeyDown(KeyCode key) { ButtonControl c = Control(key); return c != null && c.wasPressedThisFrame; }
-        public static bool GetKeyUp(KeyCode key) { ButtonControl c = Control(key); return c != null && c.wasReleasedThisFrame; }
-
-        public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
-
-        public static Vector3 mousePosition { get { Vector2 p = Mouse.current.position.ReadValue(); return new Vector3(p.x, p.y, 0f); } }
-        public static Vector2 mouseScrollDelta => Mouse.current.scroll.ReadValue();
-        public static bool anyKey => Keyboard.current.anyKey.isPressed;
-        public static bool anyKeyDown => Keyboard.current.anyKey.wasPressedThisFrame;
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value = 0, Button = 1, PassThrough = 2 }
+    public enum InputActionType { Value = 0, Button = 1 }
 
     public class InputAction : IDisposable
     {
@@ -35,23 +35,11 @@ namespace UnityEngine.InputSystem
         public void Disable() { enabled = false; }
         public void Dispose() { enabled = false; }
 
-        public BindingSyntax AddBinding(string path, string interactions = null, string processors = null, string groups = null)
-        {
-            m_Bindings.Add(new Binding { Path = path });
-            return new BindingSyntax(this);
-        }
-
         public CompositeSyntax AddCompositeBinding(string composite, string interactions = null, string processors = null)
         {
             var b = new Binding { Composite = composite };
             m_Bindings.Add(b);
             return new CompositeSyntax(this, b);
-        }
-
-        public struct BindingSyntax
-        {
-            readonly InputAction m_Action;
-            internal BindingSyntax(InputAction action) { m_Action = action; }
         }
 
         public struct CompositeSyntax
@@ -106,8 +94,6 @@ namespace UnityEngine.InputSystem
             return default(TValue);
         }
 
-        public object ReadValueAsObject() { return enabled ? (object)ReadValue<Vector2>() : null; }
-
         IEnumerable<ButtonControl> Buttons()
         {
             foreach (Binding b in m_Bindings)
@@ -135,13 +121,6 @@ namespace UnityEngine.InputSystem
             return false;
         }
 
-        public bool WasReleasedThisFrame()
-        {
-            if (!enabled) return false;
-            foreach (ButtonControl b in Buttons()) if (b.wasReleasedThisFrame) return true;
-            return false;
-        }
-
         /// <summary>True in the frame a bound button goes down.</summary>
         public bool triggered => WasPressedThisFrame();
     }
@@ -154,7 +133,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public bool enabled { get; private set; }
-        public IReadOnlyList<InputAction> actions => m_Actions;
 
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null,
                                      string interactions = null, string processors = null, string groups = null, string expectedControlType = null)
@@ -164,16 +142,6 @@ namespace UnityEngine.InputSystem
             if (enabled) a.Enable();
             return a;
         }
-
-        public InputAction FindAction(string nameOrId, bool throwIfNotFound = false)
-        {
-            foreach (InputAction a in m_Actions)
-                if (string.Equals(a.name, nameOrId, StringComparison.OrdinalIgnoreCase)) return a;
-            if (throwIfNotFound) throw new ArgumentException("No action '" + nameOrId + "' in map '" + name + "'");
-            return null;
-        }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public void Enable() { enabled = true; foreach (InputAction a in m_Actions) a.Enable(); }
         public void Disable() { enabled = false; foreach (InputAction a in m_Actions) a.Disable(); }

@@ -14,7 +14,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string name { get; }
-        public string displayName => name;
         public InputDevice device { get; }
         public string path => device == null || device == this ? "/" + name : "/" + device.name + "/" + name;
 
@@ -33,7 +32,6 @@ namespace UnityEngine.InputSystem
     {
         protected InputControl(InputDevice device, string name) : base(device, name) { }
         public abstract TValue ReadValue();
-        public TValue value => ReadValue();
         public override object ReadValueAsObject() { return ReadValue(); }
     }
 
@@ -43,9 +41,6 @@ namespace UnityEngine.InputSystem
 
         public InputDevice(string name) : base(null, name) { }
 
-        public bool added => true;
-        public bool enabled => true;
-        public IReadOnlyList<InputControl> allControls => m_Controls;
         public override object ReadValueAsObject() { return null; }
 
         /// <summary>Finds a control by its path below the device ("space", "scroll/y").</summary>
@@ -75,8 +70,6 @@ namespace UnityEngine.InputSystem
             s_Hooked = true;
             PlayerLoop.beforeUpdate += Update;
         }
-
-        internal static IEnumerable<InputDevice> All => s_All;
 
         static void Update()
         {

@@ -47,9 +47,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl backButton { get; }
         public DeltaControl scroll { get; }
 
-        /// <summary>Moves the pointer; the next frame sees the new position and the delta.</summary>
-        public void WarpCursorPosition(Vector2 position) { SetPosition(position); }
-
         /// <summary>Not Unity API: the host moves the pointer (screen pixels, origin bottom-left).</summary>
         public void SetPosition(Vector2 p) { position.Set(p); m_Moved = true; }
 

@@ -258,17 +258,6 @@ namespace UnityEngine.UIElements
             e.modifiers = modifiers;
             return e;
         }
-
-        public static T GetPooled(Event systemEvent)
-        {
-            T e = GetPooled();
-            if (systemEvent == null) return e;
-            e.imguiEvent = systemEvent;
-            e.character = systemEvent.character;
-            e.keyCode = systemEvent.keyCode;
-            e.modifiers = systemEvent.modifiers;
-            return e;
-        }
     }
 
     public sealed class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }

@@ -20,7 +20,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public ButtonControl(InputDevice device, string name) : base(device, name) { }
 
-        public float pressPoint => 0.5f;
         public bool isPressed => m_Now;
         public bool wasPressedThisFrame => m_Now && !m_Before;
         public bool wasReleasedThisFrame => !m_Now && m_Before;
