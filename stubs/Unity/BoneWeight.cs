@@ -22,7 +22,5 @@ namespace UnityEngine
 
         public override bool Equals(object other) { return other is BoneWeight b && Equals(b); }
         public override int GetHashCode() { return HashCode.Combine(boneIndex0, boneIndex1, boneIndex2, boneIndex3, weight0, weight1, weight2, weight3); }
-        public static bool operator ==(BoneWeight a, BoneWeight b) { return a.Equals(b); }
-        public static bool operator !=(BoneWeight a, BoneWeight b) { return !a.Equals(b); }
     }
 }

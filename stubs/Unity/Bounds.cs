@@ -48,8 +48,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool operator ==(Bounds a, Bounds b) { return a.center == b.center && a.extents == b.extents; }
-        public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
         public bool Equals(Bounds o) { return m_Center.Equals(o.m_Center) && m_Extents.Equals(o.m_Extents); }
         public override bool Equals(object other) { return other is Bounds b && Equals(b); }
         public override int GetHashCode() { return HashCode.Combine(m_Center, m_Extents); }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Plane (normal and distance; ray casts and side tests).
+// Stand-in for Unity's Plane (normal and distance; ray casts).
 using System;
 
 namespace UnityEngine
@@ -17,9 +17,6 @@ namespace UnityEngine
 
         public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
-
-        public float GetDistanceToPoint(Vector3 point) { return Vector3.Dot(m_Normal, point) + m_Distance; }
-        public bool GetSide(Vector3 point) { return GetDistanceToPoint(point) > 0f; }
 
         public bool Raycast(Ray ray, out float enter)
         {

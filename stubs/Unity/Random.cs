@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         private static System.Random s_rng = new System.Random();
 
-        public static void InitState(int seed) { s_rng = new System.Random(seed); }
-
         /// <summary>Uniform in [0, 1].</summary>
         public static float value { get { return (float)s_rng.NextDouble(); } }
 

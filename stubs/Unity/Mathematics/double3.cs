@@ -1,4 +1,4 @@
-// Stand-in for Unity's double3 (Unity.Mathematics: 3 doubles, component-wise operators).
+// Stand-in for Unity's double3 (Unity.Mathematics: 3 doubles, component-wise addition).
 using System;
 
 namespace Unity.Mathematics
@@ -10,23 +10,10 @@ namespace Unity.Mathematics
         public double z;
 
         public double3(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
-        public double3(double v) { x = v; y = v; z = v; }
 
         public static readonly double3 zero;
 
         public static double3 operator +(double3 a, double3 b) { return new double3(a.x + b.x, a.y + b.y, a.z + b.z); }
-        public static double3 operator +(double3 a, double b) { return new double3(a.x + b, a.y + b, a.z + b); }
-        public static double3 operator +(double a, double3 b) { return new double3(a + b.x, a + b.y, a + b.z); }
-        public static double3 operator -(double3 a, double3 b) { return new double3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static double3 operator -(double3 a, double b) { return new double3(a.x - b, a.y - b, a.z - b); }
-        public static double3 operator -(double a, double3 b) { return new double3(a - b.x, a - b.y, a - b.z); }
-        public static double3 operator *(double3 a, double3 b) { return new double3(a.x * b.x, a.y * b.y, a.z * b.z); }
-        public static double3 operator *(double3 a, double b) { return new double3(a.x * b, a.y * b, a.z * b); }
-        public static double3 operator *(double a, double3 b) { return new double3(a * b.x, a * b.y, a * b.z); }
-        public static double3 operator /(double3 a, double3 b) { return new double3(a.x / b.x, a.y / b.y, a.z / b.z); }
-        public static double3 operator /(double3 a, double b) { return new double3(a.x / b, a.y / b, a.z / b); }
-        public static double3 operator /(double a, double3 b) { return new double3(a / b.x, a / b.y, a / b.z); }
-        public static double3 operator -(double3 a) { return new double3(-a.x, -a.y, -a.z); }
 
         public bool Equals(double3 o) { return x == o.x && y == o.y && z == o.z; }
         public override bool Equals(object o) { return o is double3 v && Equals(v); }

@@ -12,28 +12,15 @@ namespace Unity.Mathematics
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public float3(float v) { x = v; y = v; z = v; }
 
-        public static readonly float3 zero;
-
         public static float3 operator +(float3 a, float3 b) { return new float3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static float3 operator +(float3 a, float b) { return new float3(a.x + b, a.y + b, a.z + b); }
-        public static float3 operator +(float a, float3 b) { return new float3(a + b.x, a + b.y, a + b.z); }
         public static float3 operator -(float3 a, float3 b) { return new float3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static float3 operator -(float3 a, float b) { return new float3(a.x - b, a.y - b, a.z - b); }
-        public static float3 operator -(float a, float3 b) { return new float3(a - b.x, a - b.y, a - b.z); }
-        public static float3 operator *(float3 a, float3 b) { return new float3(a.x * b.x, a.y * b.y, a.z * b.z); }
         public static float3 operator *(float3 a, float b) { return new float3(a.x * b, a.y * b, a.z * b); }
-        public static float3 operator *(float a, float3 b) { return new float3(a * b.x, a * b.y, a * b.z); }
-        public static float3 operator /(float3 a, float3 b) { return new float3(a.x / b.x, a.y / b.y, a.z / b.z); }
         public static float3 operator /(float3 a, float b) { return new float3(a.x / b, a.y / b, a.z / b); }
-        public static float3 operator /(float a, float3 b) { return new float3(a / b.x, a / b.y, a / b.z); }
-        public static float3 operator -(float3 a) { return new float3(-a.x, -a.y, -a.z); }
 
         public bool Equals(float3 o) { return x == o.x && y == o.y && z == o.z; }
         public override bool Equals(object o) { return o is float3 v && Equals(v); }
         public override int GetHashCode() { return HashCode.Combine(x, y, z); }
         public override string ToString() { return string.Format(System.Globalization.CultureInfo.InvariantCulture, "float3({0}, {1}, {2})", x, y, z); }
-
-        public static implicit operator UnityEngine.Vector3(float3 v) { return new UnityEngine.Vector3(v.x, v.y, v.z); }
-        public static implicit operator float3(UnityEngine.Vector3 v) { return new float3(v.x, v.y, v.z); }
     }
 }
