@@ -16,11 +16,7 @@ namespace UnityEngine
         public float value { get; set; }
         public float inTangent { get; set; }
         public float outTangent { get; set; }
-        public float inWeight { get; set; }
-        public float outWeight { get; set; }
     }
-
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
 
     public class AnimationCurve
     {
@@ -34,25 +30,6 @@ namespace UnityEngine
             get { return m_Keys.ToArray(); }
             set { m_Keys.Clear(); if (value != null) m_Keys.AddRange(value); m_Keys.Sort((a, b) => a.time.CompareTo(b.time)); }
         }
-
-        public int length => m_Keys.Count;
-        public Keyframe this[int index] => m_Keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
-
-        public int AddKey(float time, float value) { return AddKey(new Keyframe(time, value)); }
-
-        public int AddKey(Keyframe key)
-        {
-            for (int i = 0; i < m_Keys.Count; i++) if (m_Keys[i].time == key.time) return -1;
-            int idx = 0;
-            while (idx < m_Keys.Count && m_Keys[idx].time < key.time) idx++;
-            m_Keys.Insert(idx, key);
-            return idx;
-        }
-
-        public void MoveKey(int index, Keyframe key) { m_Keys.RemoveAt(index); AddKey(key); }
-        public void RemoveKey(int index) { m_Keys.RemoveAt(index); }
 
         public float Evaluate(float time)
         {
@@ -81,11 +58,6 @@ namespace UnityEngine
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
     }
 }

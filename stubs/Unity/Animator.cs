@@ -4,9 +4,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1 }
 
     public struct AnimatorStateInfo
     {
@@ -14,26 +12,13 @@ namespace UnityEngine
         internal float time;
 
         public int fullPathHash { get { return hash; } }
-        public int shortNameHash { get { return hash; } }
-        public int nameHash { get { return hash; } }
         public float normalizedTime { get { return time; } }
-        public float length { get { return 1f; } }
-        public float speed { get { return 1f; } }
-        public bool loop { get { return false; } }
-
-        public bool IsName(string name) { return hash != 0 && Animator.StringToHash(name) == hash; }
     }
-
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public class AnimatorControllerParameter
     {
         public string name { get; set; }
         public int nameHash { get { return Animator.StringToHash(name); } }
-        public AnimatorControllerParameterType type { get; set; }
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
 
     public class Animator : Behaviour
@@ -48,16 +33,11 @@ namespace UnityEngine
         public Avatar avatar { get; set; }
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.AlwaysAnimate;
-        public AnimatorUpdateMode updateMode { get; set; } = AnimatorUpdateMode.Normal;
         public float speed { get; set; } = 1f;
-        public bool keepAnimatorStateOnDisable { get; set; }
         public bool isHuman { get { return avatar != null && avatar.isHuman; } }
-        public bool isInitialized { get { return runtimeAnimatorController != null; } }
-        public bool hasBoundPlayables { get { return runtimeAnimatorController != null; } }
 
         /// <summary>The controller's parameters; no controller asset ships, so there are none.</summary>
         public AnimatorControllerParameter[] parameters { get { return new AnimatorControllerParameter[0]; } }
-        public int parameterCount { get { return 0; } }
 
         /// <summary>With no controller asset, the layers are those that have been used.</summary>
         public int layerCount { get { return layerWeights.Count; } }
@@ -84,12 +64,7 @@ namespace UnityEngine
             }
         }
 
-        public void SetFloat(string name, float value) { floats[StringToHash(name)] = value; }
         public void SetFloat(int id, float value) { floats[id] = value; }
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) { SetFloat(name, value); }
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) { SetFloat(id, value); }
-        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
-        public float GetFloat(int id) { return floats.TryGetValue(id, out var v) ? v : 0f; }
 
         public void SetInteger(string name, int value) { ints[StringToHash(name)] = value; }
         public void SetInteger(int id, int value) { ints[id] = value; }
@@ -97,26 +72,15 @@ namespace UnityEngine
         public int GetInteger(int id) { return ints.TryGetValue(id, out var v) ? v : 0; }
 
         public void SetBool(string name, bool value) { bools[StringToHash(name)] = value; }
-        public void SetBool(int id, bool value) { bools[id] = value; }
-        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
-        public bool GetBool(int id) { return bools.TryGetValue(id, out var v) && v; }
 
         /// <summary>A trigger stays set until reset (no transition consumes it here).</summary>
         public void SetTrigger(string name) { SetBool(name, true); }
-        public void SetTrigger(int id) { SetBool(id, true); }
-        public void ResetTrigger(string name) { SetBool(name, false); }
-        public void ResetTrigger(int id) { SetBool(id, false); }
 
         public void SetLayerWeight(int layerIndex, float weight)
         {
             if (layerIndex < 0) return;
             Layer(layerIndex);
             layerWeights[layerIndex] = weight;
-        }
-
-        public float GetLayerWeight(int layerIndex)
-        {
-            return layerIndex >= 0 && layerIndex < layerWeights.Count ? layerWeights[layerIndex] : 0f;
         }
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) { Play(StringToHash(stateName), layer, normalizedTime); }
@@ -130,12 +94,6 @@ namespace UnityEngine
             layerStates[layer] = new AnimatorStateInfo { hash = stateNameHash, time = t };
         }
 
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) { Play(stateName, layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : 0f); }
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity) { Play(stateNameHash, layer, float.IsNegativeInfinity(fixedTime) ? fixedTime : 0f); }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { Play(stateName, layer, normalizedTimeOffset); }
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) { Play(stateHashName, layer, normalizedTimeOffset); }
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) { Play(stateName, layer, 0f); }
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f) { Play(stateHashName, layer, 0f); }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -143,8 +101,6 @@ namespace UnityEngine
             return layerIndex >= 0 && layerIndex < layerStates.Count ? layerStates[layerIndex] : default(AnimatorStateInfo);
         }
 
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) { return default(AnimatorStateInfo); }
-        public bool IsInTransition(int layerIndex) { return false; }
         public bool HasState(int layerIndex, int stateID) { return runtimeAnimatorController != null; }
 
         /// <summary>Parameters and states go back to their defaults, as after a rebind in Unity.</summary>

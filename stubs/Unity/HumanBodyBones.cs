@@ -3,15 +3,11 @@ namespace UnityEngine
 {
     public enum HumanBodyBones
     {
-        Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
-        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
-        UpperChest = 54, LastBone = 55
+        Spine = 7, Chest, Head = 10,
+        LeftHand = 17, RightHand,
+        RightIndexProximal = 42,
+        RightMiddleProximal = 45,
+        RightLittleProximal = 51,
+        UpperChest = 54
     }
 }

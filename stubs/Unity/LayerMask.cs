@@ -1,10 +1,8 @@
-// Stand-in for Unity's LayerMask (a 32-bit layer mask; layer names are Unity's built-in ones, as no project settings ship).
+// Stand-in for Unity's LayerMask (layer names and indices; the names are Unity's built-in ones, as no project settings ship).
 namespace UnityEngine
 {
     public struct LayerMask
     {
-        private int m_Mask;
-
         private static readonly string[] s_Names = new string[32];
 
         static LayerMask()
@@ -15,11 +13,6 @@ namespace UnityEngine
             s_Names[4] = "Water";
             s_Names[5] = "UI";
         }
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
 
         /// <summary>The layer's name, or "" when the layer is unnamed.</summary>
         public static string LayerToName(int layer)
@@ -32,13 +25,6 @@ namespace UnityEngine
         {
             for (int i = 0; i < 32; i++) if (s_Names[i] != null && s_Names[i] == layerName) return i;
             return -1;
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) mask |= 1 << l; }
-            return mask;
         }
     }
 }

@@ -17,16 +17,8 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_Min = m_Max = constant; m_Mult = 1f; }
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_Min = min; m_Max = max; m_Mult = 1f; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { m_Mode = ParticleSystemCurveMode.Curve; m_Mult = multiplier; m_CurveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { m_Mode = ParticleSystemCurveMode.TwoCurves; m_Mult = multiplier; m_CurveMin = min; m_CurveMax = max; }
 
-            public ParticleSystemCurveMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public float constant { get { return m_Max; } set { m_Max = value; } }
-            public float constantMin { get { return m_Min; } set { m_Min = value; } }
             public float constantMax { get { return m_Max; } set { m_Max = value; } }
-            public float curveMultiplier { get { return m_Mult; } set { m_Mult = value; } }
-            public AnimationCurve curve { get { return m_CurveMax; } set { m_CurveMax = value; } }
-            public AnimationCurve curveMin { get { return m_CurveMin; } set { m_CurveMin = value; } }
-            public AnimationCurve curveMax { get { return m_CurveMax; } set { m_CurveMax = value; } }
 
             /// <summary>The value at normalised time t, lerp between the two bounds by lerpFactor.</summary>
             public float Evaluate(float time, float lerpFactor = 1f)
@@ -49,23 +41,11 @@ namespace UnityEngine
         {
             private ParticleSystemGradientMode m_Mode;
             private Color m_Min, m_Max;
-            private Gradient m_GradientMin, m_GradientMax;
 
             public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_Min = m_Max = color; }
             public MinMaxGradient(Color min, Color max) : this() { m_Mode = ParticleSystemGradientMode.TwoColors; m_Min = min; m_Max = max; }
-            public MinMaxGradient(Gradient gradient) : this() { m_Mode = ParticleSystemGradientMode.Gradient; m_GradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { m_Mode = ParticleSystemGradientMode.TwoGradients; m_GradientMin = min; m_GradientMax = max; }
-
-            public ParticleSystemGradientMode mode { get { return m_Mode; } set { m_Mode = value; } }
-            public Color color { get { return m_Max; } set { m_Max = value; } }
-            public Color colorMin { get { return m_Min; } set { m_Min = value; } }
-            public Color colorMax { get { return m_Max; } set { m_Max = value; } }
-            public Gradient gradient { get { return m_GradientMax; } set { m_GradientMax = value; } }
-            public Gradient gradientMin { get { return m_GradientMin; } set { m_GradientMin = value; } }
-            public Gradient gradientMax { get { return m_GradientMax; } set { m_GradientMax = value; } }
 
             public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
-            public static implicit operator MinMaxGradient(Gradient gradient) { return new MinMaxGradient(gradient); }
         }
 
         public struct EmitParams
@@ -78,41 +58,27 @@ namespace UnityEngine
             public Vector3 position { get { return m_Position; } set { m_Position = value; hasPosition = true; } }
             public Vector3 velocity { get { return m_Velocity; } set { m_Velocity = value; hasVelocity = true; } }
             public float startSize { get { return m_Size; } set { m_Size = value; hasSize = true; } }
-            public Vector3 startSize3D { get { return new Vector3(m_Size, m_Size, m_Size); } set { m_Size = value.x; hasSize = true; } }
             public float startLifetime { get { return m_Lifetime; } set { m_Lifetime = value; hasLifetime = true; } }
             public Color32 startColor { get { return m_Color; } set { m_Color = value; hasColor = true; } }
             public Vector3 rotation3D { get; set; }
             public Vector3 angularVelocity3D { get; set; }
-            public float angularVelocity { get; set; }
-            public float rotation { get; set; }
-            public uint randomSeed { get; set; }
-            public bool applyShapeToPosition { get; set; }
-
-            public void ResetPosition() { hasPosition = false; }
-            public void ResetVelocity() { hasVelocity = false; }
-            public void ResetStartSize() { hasSize = false; }
-            public void ResetStartLifetime() { hasLifetime = false; }
-            public void ResetStartColor() { hasColor = false; }
         }
 
         internal sealed class MainData
         {
             public float duration = 5f;
             public bool loop = true;
-            public bool prewarm;
             public bool playOnAwake = true;
             public MinMaxCurve startDelay = 0f;
             public MinMaxCurve startLifetime = 5f;
             public MinMaxCurve startSpeed = 5f;
             public MinMaxCurve startSize = 1f;
-            public bool startSize3D;
             public MinMaxCurve startRotation = 0f;
             public bool startRotation3D;
             public MinMaxGradient startColor = Color.white;
             public MinMaxCurve gravityModifier = 0f;
             public ParticleSystemSimulationSpace simulationSpace;
             public float simulationSpeed = 1f;
-            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
             public ParticleSystemCullingMode cullingMode;
         }
@@ -121,21 +87,14 @@ namespace UnityEngine
         {
             public bool enabled;
             public float rateOverTime = 10f;
-            public float rateOverDistance;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public Vector3 position, rotation, scale = Vector3.one;
-            public float radius = 1f, angle = 25f, arc = 360f;
+            public Vector3 scale = Vector3.one;
             public MinMaxCurve x = 0f, y = 0f, z = 0f, size = 1f, strength = 1f;
             public ParticleSystemSimulationSpace space;
             public ParticleSystemNoiseQuality quality = ParticleSystemNoiseQuality.High;
             public float frequency = 0.5f;
             public MinMaxCurve scrollSpeed = 0f;
             public bool damping = true;
-            public int octaveCount = 1;
-            public MinMaxGradient color = Color.white;
-            public float ratio = 1f;
-            public MinMaxCurve lifetime = 1f;
-            public MinMaxCurve dampen = 0f, bounce = 1f;
         }
 
         private readonly MainData m_Main = new MainData();
@@ -147,7 +106,6 @@ namespace UnityEngine
         private readonly ModuleData m_Lights = new ModuleData();
         private readonly ModuleData m_Trails = new ModuleData();
         private readonly ModuleData m_SizeOverLifetime = new ModuleData();
-        private readonly ModuleData m_ColorOverLifetime = new ModuleData();
 
         public struct MainModule
         {
@@ -155,20 +113,17 @@ namespace UnityEngine
             internal MainModule(MainData d) { this.d = d; }
             public float duration { get { return d.duration; } set { d.duration = value; } }
             public bool loop { get { return d.loop; } set { d.loop = value; } }
-            public bool prewarm { get { return d.prewarm; } set { d.prewarm = value; } }
             public bool playOnAwake { get { return d.playOnAwake; } set { d.playOnAwake = value; } }
             public MinMaxCurve startDelay { get { return d.startDelay; } set { d.startDelay = value; } }
             public MinMaxCurve startLifetime { get { return d.startLifetime; } set { d.startLifetime = value; } }
             public MinMaxCurve startSpeed { get { return d.startSpeed; } set { d.startSpeed = value; } }
             public MinMaxCurve startSize { get { return d.startSize; } set { d.startSize = value; } }
-            public bool startSize3D { get { return d.startSize3D; } set { d.startSize3D = value; } }
             public MinMaxCurve startRotation { get { return d.startRotation; } set { d.startRotation = value; } }
             public bool startRotation3D { get { return d.startRotation3D; } set { d.startRotation3D = value; } }
             public MinMaxGradient startColor { get { return d.startColor; } set { d.startColor = value; } }
             public MinMaxCurve gravityModifier { get { return d.gravityModifier; } set { d.gravityModifier = value; } }
             public ParticleSystemSimulationSpace simulationSpace { get { return d.simulationSpace; } set { d.simulationSpace = value; } }
             public float simulationSpeed { get { return d.simulationSpeed; } set { d.simulationSpeed = value; } }
-            public ParticleSystemScalingMode scalingMode { get { return d.scalingMode; } set { d.scalingMode = value; } }
             public int maxParticles { get { return d.maxParticles; } set { d.maxParticles = value; } }
             public ParticleSystemCullingMode cullingMode { get { return d.cullingMode; } set { d.cullingMode = value; } }
         }
@@ -179,8 +134,6 @@ namespace UnityEngine
             internal EmissionModule(ModuleData d) { this.d = d; }
             public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
             public MinMaxCurve rateOverTime { get { return d.rateOverTime; } set { d.rateOverTime = value.constantMax; } }
-            public float rateOverTimeMultiplier { get { return d.rateOverTime; } set { d.rateOverTime = value; } }
-            public MinMaxCurve rateOverDistance { get { return d.rateOverDistance; } set { d.rateOverDistance = value.constantMax; } }
         }
 
         public struct ShapeModule
@@ -189,12 +142,7 @@ namespace UnityEngine
             internal ShapeModule(ModuleData d) { this.d = d; }
             public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
             public ParticleSystemShapeType shapeType { get { return d.shapeType; } set { d.shapeType = value; } }
-            public Vector3 position { get { return d.position; } set { d.position = value; } }
-            public Vector3 rotation { get { return d.rotation; } set { d.rotation = value; } }
             public Vector3 scale { get { return d.scale; } set { d.scale = value; } }
-            public float radius { get { return d.radius; } set { d.radius = value; } }
-            public float angle { get { return d.angle; } set { d.angle = value; } }
-            public float arc { get { return d.arc; } set { d.arc = value; } }
         }
 
         public struct VelocityOverLifetimeModule
@@ -218,7 +166,6 @@ namespace UnityEngine
             public float frequency { get { return d.frequency; } set { d.frequency = value; } }
             public MinMaxCurve scrollSpeed { get { return d.scrollSpeed; } set { d.scrollSpeed = value; } }
             public bool damping { get { return d.damping; } set { d.damping = value; } }
-            public int octaveCount { get { return d.octaveCount; } set { d.octaveCount = value; } }
         }
 
         public struct CollisionModule
@@ -226,8 +173,6 @@ namespace UnityEngine
             private readonly ModuleData d;
             internal CollisionModule(ModuleData d) { this.d = d; }
             public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
-            public MinMaxCurve dampen { get { return d.dampen; } set { d.dampen = value; } }
-            public MinMaxCurve bounce { get { return d.bounce; } set { d.bounce = value; } }
         }
 
         public struct LightsModule
@@ -235,7 +180,6 @@ namespace UnityEngine
             private readonly ModuleData d;
             internal LightsModule(ModuleData d) { this.d = d; }
             public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
-            public float ratio { get { return d.ratio; } set { d.ratio = value; } }
         }
 
         public struct TrailModule
@@ -243,8 +187,6 @@ namespace UnityEngine
             private readonly ModuleData d;
             internal TrailModule(ModuleData d) { this.d = d; }
             public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
-            public float ratio { get { return d.ratio; } set { d.ratio = value; } }
-            public MinMaxCurve lifetime { get { return d.lifetime; } set { d.lifetime = value; } }
         }
 
         public struct SizeOverLifetimeModule
@@ -253,14 +195,6 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ModuleData d) { this.d = d; }
             public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
             public MinMaxCurve size { get { return d.size; } set { d.size = value; } }
-        }
-
-        public struct ColorOverLifetimeModule
-        {
-            private readonly ModuleData d;
-            internal ColorOverLifetimeModule(ModuleData d) { this.d = d; }
-            public bool enabled { get { return d.enabled; } set { d.enabled = value; } }
-            public MinMaxGradient color { get { return d.color; } set { d.color = value; } }
         }
 
         public MainModule main => new MainModule(m_Main);
@@ -272,7 +206,6 @@ namespace UnityEngine
         public LightsModule lights => new LightsModule(m_Lights);
         public TrailModule trails => new TrailModule(m_Trails);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(m_SizeOverLifetime);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(m_ColorOverLifetime);
 
         // ---------- playback ----------
 
@@ -280,12 +213,6 @@ namespace UnityEngine
         private float m_StartTime;
         /// <summary>Death times (Time.time) of the particles made by Emit.</summary>
         private readonly List<float> m_Deaths = new List<float>();
-
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Emitting;
-        public bool isStopped => !m_Playing && !m_Paused;
-        public bool isPaused => m_Paused;
-        public float time => m_Playing ? Time.time - m_StartTime : 0f;
 
         /// <summary>Emit'd particles whose lifetime has not yet passed.</summary>
         public int particleCount
@@ -314,8 +241,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
-        public void Stop(bool withChildren) { Stop(withChildren, ParticleSystemStopBehavior.StopEmitting); }
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren))
@@ -325,23 +250,9 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() { Pause(true); }
-        public void Pause(bool withChildren)
-        {
-            foreach (var ps in Systems(withChildren)) { ps.m_Playing = false; ps.m_Paused = true; }
-        }
-
-        public void Clear() { Clear(true); }
         public void Clear(bool withChildren)
         {
             foreach (var ps in Systems(withChildren)) ps.m_Deaths.Clear();
-        }
-
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { }
-
-        public void Emit(int count)
-        {
-            for (int i = 0; i < count; i++) Add(m_Main.startLifetime.Evaluate(0f, Random.value));
         }
 
         public void Emit(EmitParams emitParams, int count)
@@ -365,11 +276,5 @@ namespace UnityEngine
         public Mesh mesh { get; set; }
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public float cameraVelocityScale { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public float sortingFudge { get; set; }
-        public Material trailMaterial { get; set; }
-        public bool enableGPUInstancing { get; set; } = true;
     }
 }

@@ -1,28 +1,12 @@
-// Stand-in for Unity's Physics, SimulationMode, QueryTriggerInteraction and RaycastHit (settings and the layer-collision matrix are kept; Simulate solves nothing and queries hit nothing).
+// Stand-in for Unity's Physics and SimulationMode (settings and the layer-collision matrix are kept; Simulate solves nothing).
 using System;
 
 namespace UnityEngine
 {
-    public enum SimulationMode { FixedUpdate = 0, Update = 1, Script = 2 }
-
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-
-    public struct RaycastHit
-    {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    }
+    public enum SimulationMode { FixedUpdate = 0, Script = 2 }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
-
         /// <summary>Bit b of row a set means layers a and b ignore each other.</summary>
         private static readonly uint[] s_Ignore = new uint[32];
 
@@ -45,25 +29,9 @@ namespace UnityEngine
             else { s_Ignore[layer1] &= ~(1u << layer2); s_Ignore[layer2] &= ~(1u << layer1); }
         }
 
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return (s_Ignore[layer1] & (1u << layer2)) != 0; }
-
         /// <summary>No solver runs here: bodies keep the poses and velocities they were given.</summary>
         public static void Simulate(float step) { }
 
         public static void SyncTransforms() { }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { return false; }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default(RaycastHit);
-            return false;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default(RaycastHit);
-            return false;
-        }
     }
 }

@@ -1,11 +1,9 @@
 // Stand-in for URP's UniversalAdditionalCameraData, its enums and Camera.GetUniversalAdditionalCameraData (settings kept; each camera has one renderer that queues passes).
 namespace UnityEngine.Rendering.Universal
 {
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
+    public enum CameraRenderType { Base = 0 }
 
-    public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
-
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2, TemporalAntiAliasing = 3 }
+    public enum CameraOverrideOption { Off = 0, UsePipelineSettings = 2 }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
@@ -16,13 +14,6 @@ namespace UnityEngine.Rendering.Universal
         public bool renderShadows { get; set; } = true;
         public CameraOverrideOption requiresColorOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
         public CameraOverrideOption requiresDepthOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
-        public bool requiresColorTexture { get; set; }
-        public bool requiresDepthTexture { get; set; }
-        public AntialiasingMode antialiasing { get; set; } = AntialiasingMode.None;
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
-        public LayerMask volumeLayerMask { get; set; } = 1;
-        public Transform volumeTrigger { get; set; }
 
         public ScriptableRenderer scriptableRenderer => m_Renderer;
     }
