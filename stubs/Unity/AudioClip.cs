@@ -3,8 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-
     public sealed class AudioClip : Object
     {
         public delegate void PCMReaderCallback(float[] data);
@@ -18,18 +16,10 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             return Create(name, lengthSamples, channels, frequency, stream, null, null);
-        }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
-        {
-            return Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
         }
 
         /// <summary>A reader callback, when given, fills the whole clip once at creation.</summary>
@@ -65,8 +55,5 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) data[i] = m_Data[(start + i) % m_Data.Length];
             return true;
         }
-
-        public bool LoadAudioData() { return true; }
-        public bool UnloadAudioData() { return true; }
     }
 }
