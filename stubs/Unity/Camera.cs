@@ -4,12 +4,10 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     [Flags]
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
-
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    public enum DepthTextureMode { None = 0 }
 
     public class Camera : Behaviour
     {
@@ -43,8 +41,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera current => null;
-
         public static Camera[] allCameras
         {
             get
@@ -72,9 +68,7 @@ namespace UnityEngine
         public bool allowMSAA { get; set; } = true;
         public bool useOcclusionCulling { get; set; } = true;
         public DepthTextureMode depthTextureMode { get; set; }
-        public CameraType cameraType { get; set; } = CameraType.Game;
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
 
         /// <summary>Normalised viewport rect on the target.</summary>
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
@@ -90,8 +84,6 @@ namespace UnityEngine
 
         public int pixelWidth => Math.Max(1, (int)Math.Round(pixelRect.width));
         public int pixelHeight => Math.Max(1, (int)Math.Round(pixelRect.height));
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
 
         /// <summary>Width over height of the pixel rect until set; ResetAspect goes back to that.</summary>
         public float aspect
@@ -99,8 +91,6 @@ namespace UnityEngine
             get { return m_Aspect > 0f ? m_Aspect : (float)pixelWidth / pixelHeight; }
             set { m_Aspect = value; }
         }
-
-        public void ResetAspect() { m_Aspect = -1f; }
 
         /// <summary>The camera's world-to-view matrix (right-handed: looks down -Z), from its transform unless set.</summary>
         public Matrix4x4 worldToCameraMatrix
@@ -134,9 +124,6 @@ namespace UnityEngine
             }
             set { m_Projection = value; m_CustomProjection = true; }
         }
-
-        public Matrix4x4 nonJitteredProjectionMatrix { get { return projectionMatrix; } set { projectionMatrix = value; } }
-        public Matrix4x4 cullingMatrix => projectionMatrix * worldToCameraMatrix;
 
         public void ResetProjectionMatrix() { m_CustomProjection = false; }
 
@@ -191,11 +178,6 @@ namespace UnityEngine
             Vector3 eye = cameraToWorldMatrix.GetPosition();
             if (Math.Abs(along) < 1e-8f) return eye + viewFwd * position.z;
             return eye + dir * (position.z / along);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-        {
-            return ViewportToWorldPoint(ScreenToViewportPoint(position));
         }
 
         public Ray ViewportPointToRay(Vector3 pos)

@@ -4,7 +4,5 @@ namespace UnityEngine
     public static class GL
     {
         public static bool invertCulling { get; set; }
-        public static bool sRGBWrite { get; set; }
-        public static void Flush() { }
     }
 }

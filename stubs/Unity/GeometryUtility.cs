@@ -1,25 +1,11 @@
-// Stand-in for Unity's GeometryUtility (frustum planes from a camera's view-projection, and box tests, computed for real).
+// Stand-in for Unity's GeometryUtility (frustum planes from a camera's view-projection, computed for real).
 namespace UnityEngine
 {
     public static class GeometryUtility
     {
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
-            return planes;
-        }
-
         public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {
             CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
-        }
-
-        public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(worldToProjectionMatrix, planes);
-            return planes;
         }
 
         /// <summary>Left, right, bottom, top, near, far; normals point into the frustum.</summary>
@@ -43,19 +29,6 @@ namespace UnityEngine
             float len = n.magnitude;
             if (len < 1e-20f) return new Plane(Vector3.up, 0f);
             return new Plane(n / len, p.w / len);
-        }
-
-        /// <summary>True when the box is not wholly behind any plane.</summary>
-        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
-        {
-            Vector3 c = bounds.center, e = bounds.extents;
-            foreach (var pl in planes)
-            {
-                Vector3 n = pl.normal;
-                float r = e.x * System.Math.Abs(n.x) + e.y * System.Math.Abs(n.y) + e.z * System.Math.Abs(n.z);
-                if (Vector3.Dot(n, c) + pl.distance + r < 0f) return false;
-            }
-            return true;
         }
     }
 }

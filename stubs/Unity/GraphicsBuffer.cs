@@ -11,8 +11,7 @@ namespace UnityEngine
         [Flags]
         public enum Target
         {
-            Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32,
-            Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512
+            Structured = 16
         }
 
         private byte[] data;
@@ -30,28 +29,9 @@ namespace UnityEngine
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public string name { get; set; }
 
-        public bool IsValid() { return data != null; }
         public void Release() { data = null; }
         public void Dispose() { Release(); }
-
-        public void SetData(Array data) { SetData(data, 0, 0, data.Length); }
-
-        /// <summary>Copies count elements, starting at managedBufferStartIndex, to element graphicsBufferStartIndex.</summary>
-        public void SetData(Array data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count)
-        {
-            var h = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try
-            {
-                int elem = Marshal.SizeOf(data.GetType().GetElementType());
-                CheckRange(graphicsBufferStartIndex * elem, count * elem);
-                Marshal.Copy(h.AddrOfPinnedObject() + managedBufferStartIndex * elem, this.data, graphicsBufferStartIndex * elem, count * elem);
-            }
-            finally { h.Free(); }
-        }
-
-        public void SetData<T>(T[] data) where T : struct { SetData(data, 0, 0, data.Length); }
 
         public void SetData<T>(T[] data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct
         {
@@ -59,21 +39,6 @@ namespace UnityEngine
             if (count == 0) return;
             CheckRange(graphicsBufferStartIndex * (src.Length / count), src.Length);
             src.CopyTo(new Span<byte>(this.data, graphicsBufferStartIndex * (src.Length / count), src.Length));
-        }
-
-        public void SetData<T>(List<T> data) where T : struct { SetData(data.ToArray()); }
-        public void SetData<T>(List<T> data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct { SetData(data.ToArray(), managedBufferStartIndex, graphicsBufferStartIndex, count); }
-        public void SetData<T>(NativeArray<T> data) where T : struct { SetData(data.ToArray()); }
-        public void SetData<T>(NativeArray<T> data, int nativeBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct { SetData(data.ToArray(), nativeBufferStartIndex, graphicsBufferStartIndex, count); }
-
-        public void GetData<T>(T[] data) where T : struct { GetData(data, 0, 0, data.Length); }
-
-        public void GetData<T>(T[] data, int managedBufferStartIndex, int computeBufferStartIndex, int count) where T : struct
-        {
-            if (this.data == null) throw new ObjectDisposedException("GraphicsBuffer");
-            var dst = MemoryMarshal.AsBytes(new Span<T>(data, managedBufferStartIndex, count));
-            if (count == 0) return;
-            new ReadOnlySpan<byte>(this.data, computeBufferStartIndex * (dst.Length / count), dst.Length).CopyTo(dst);
         }
 
         private void CheckRange(int byteStart, int byteCount)

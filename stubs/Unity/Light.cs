@@ -1,11 +1,11 @@
 // Stand-in for Unity's Light, LightType, LightShadows and LightRenderMode (settings kept as set; nothing is lit).
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
+    public enum LightType { Directional = 1, Point = 2 }
 
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
 
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    public enum LightRenderMode { Auto = 0, ForcePixel = 1 }
 
     public class Light : Behaviour
     {
@@ -13,11 +13,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
-        public float bounceIntensity { get; set; } = 1f;
-        public bool useColorTemperature { get; set; }
-        public float colorTemperature { get; set; } = 6570f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; } = 0.05f;
@@ -25,6 +20,5 @@ namespace UnityEngine
         public float shadowNearPlane { get; set; } = 0.2f;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
         public int cullingMask { get; set; } = -1;
-        public uint renderingLayerMask { get; set; } = 1u;
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
         public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
 
         /// <summary>-1 means "from the shader" (2000 here), as in Unity.</summary>
         public int renderQueue
@@ -41,35 +40,10 @@ namespace UnityEngine
             set { queue = value; }
         }
 
-        /// <summary>The main colour lives in both the built-in (_Color) and URP (_BaseColor) names.</summary>
-        public Color color
-        {
-            get { return HasProperty("_BaseColor") ? GetColor("_BaseColor") : GetColor("_Color"); }
-            set { SetColor("_Color", value); SetColor("_BaseColor", value); }
-        }
-
         public Texture mainTexture
         {
             get { return GetTexture(HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex"); }
             set { SetTexture("_MainTex", value); SetTexture("_BaseMap", value); }
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale("_MainTex"); }
-            set { SetTextureScale("_MainTex", value); SetTextureScale("_BaseMap", value); }
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get { return GetTextureOffset("_MainTex"); }
-            set { SetTextureOffset("_MainTex", value); SetTextureOffset("_BaseMap", value); }
-        }
-
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(keywords).ToArray(); }
-            set { keywords.Clear(); if (value != null) foreach (var k in value) keywords.Add(k); }
         }
 
         private static string N(int nameID) { return Shader.IDToName(nameID); }
@@ -80,28 +54,13 @@ namespace UnityEngine
                 || matrices.ContainsKey(propertyName) || floatArrays.ContainsKey(propertyName) || vectorArrays.ContainsKey(propertyName);
         }
         public bool HasProperty(int nameID) { return HasProperty(N(nameID)); }
-        public bool HasFloat(string propertyName) { return floats.ContainsKey(propertyName); }
-        public bool HasFloat(int nameID) { return HasFloat(N(nameID)); }
-        public bool HasColor(string propertyName) { return vectors.ContainsKey(propertyName); }
-        public bool HasColor(int nameID) { return HasColor(N(nameID)); }
-        public bool HasVector(string propertyName) { return vectors.ContainsKey(propertyName); }
-        public bool HasVector(int nameID) { return HasVector(N(nameID)); }
-        public bool HasTexture(string propertyName) { return textures.ContainsKey(propertyName); }
-        public bool HasTexture(int nameID) { return HasTexture(N(nameID)); }
 
         public void SetFloat(string propertyName, float value) { floats[propertyName] = value; }
         public void SetFloat(int nameID, float value) { SetFloat(N(nameID), value); }
         public float GetFloat(string propertyName) { return floats.TryGetValue(propertyName, out var v) ? v : 0f; }
         public float GetFloat(int nameID) { return GetFloat(N(nameID)); }
 
-        public void SetInt(string propertyName, int value) { SetFloat(propertyName, value); }
         public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
-        public int GetInt(string propertyName) { return (int)GetFloat(propertyName); }
-        public int GetInt(int nameID) { return (int)GetFloat(nameID); }
-        public void SetInteger(string propertyName, int value) { SetFloat(propertyName, value); }
-        public void SetInteger(int nameID, int value) { SetFloat(nameID, value); }
-        public int GetInteger(string propertyName) { return (int)GetFloat(propertyName); }
-        public int GetInteger(int nameID) { return (int)GetFloat(nameID); }
 
         public void SetColor(string propertyName, Color value) { vectors[propertyName] = value; }
         public void SetColor(int nameID, Color value) { SetColor(N(nameID), value); }
@@ -110,27 +69,6 @@ namespace UnityEngine
 
         public void SetVector(string propertyName, Vector4 value) { vectors[propertyName] = value; }
         public void SetVector(int nameID, Vector4 value) { SetVector(N(nameID), value); }
-        public Vector4 GetVector(string propertyName) { return vectors.TryGetValue(propertyName, out var v) ? v : Vector4.zero; }
-        public Vector4 GetVector(int nameID) { return GetVector(N(nameID)); }
-
-        public void SetMatrix(string propertyName, Matrix4x4 value) { matrices[propertyName] = value; }
-        public void SetMatrix(int nameID, Matrix4x4 value) { SetMatrix(N(nameID), value); }
-        public Matrix4x4 GetMatrix(string propertyName) { return matrices.TryGetValue(propertyName, out var v) ? v : Matrix4x4.identity; }
-        public Matrix4x4 GetMatrix(int nameID) { return GetMatrix(N(nameID)); }
-
-        public void SetFloatArray(string propertyName, float[] values) { floatArrays[propertyName] = (float[])values?.Clone(); }
-        public void SetFloatArray(int nameID, float[] values) { SetFloatArray(N(nameID), values); }
-        public void SetFloatArray(string propertyName, List<float> values) { floatArrays[propertyName] = values?.ToArray(); }
-        public void SetFloatArray(int nameID, List<float> values) { SetFloatArray(N(nameID), values); }
-        public float[] GetFloatArray(string propertyName) { return floatArrays.TryGetValue(propertyName, out var v) ? (float[])v?.Clone() : null; }
-        public float[] GetFloatArray(int nameID) { return GetFloatArray(N(nameID)); }
-
-        public void SetVectorArray(string propertyName, Vector4[] values) { vectorArrays[propertyName] = (Vector4[])values?.Clone(); }
-        public void SetVectorArray(int nameID, Vector4[] values) { SetVectorArray(N(nameID), values); }
-        public void SetVectorArray(string propertyName, List<Vector4> values) { vectorArrays[propertyName] = values?.ToArray(); }
-        public void SetVectorArray(int nameID, List<Vector4> values) { SetVectorArray(N(nameID), values); }
-        public Vector4[] GetVectorArray(string propertyName) { return vectorArrays.TryGetValue(propertyName, out var v) ? (Vector4[])v?.Clone() : null; }
-        public Vector4[] GetVectorArray(int nameID) { return GetVectorArray(N(nameID)); }
 
         public void SetTexture(string propertyName, Texture value) { textures[propertyName] = value; }
         public void SetTexture(int nameID, Texture value) { SetTexture(N(nameID), value); }
@@ -149,11 +87,6 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
-
-        public void SetOverrideTag(string tag, string val) { tags[tag] = val; }
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") { return tags.TryGetValue(tag, out var v) ? v : defaultValue; }
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
 
         /// <summary>Takes over every value, texture and keyword of the other material.</summary>
         public void CopyPropertiesFromMaterial(Material mat)

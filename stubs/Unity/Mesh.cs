@@ -41,7 +41,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public bool isReadable { get; private set; } = true;
         public int vertexCount { get { return verts.Length; } }
-        public int blendShapeCount { get { return blendShapes.Count; } }
 
         #region Vertex channels
 
@@ -70,12 +69,6 @@ namespace UnityEngine
             set { norms = Channel(value, "normals") ?? norms; }
         }
 
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])tans.Clone(); }
-            set { tans = Channel(value, "tangents") ?? tans; }
-        }
-
         public Color[] colors
         {
             get { return (Color[])cols.Clone(); }
@@ -91,7 +84,6 @@ namespace UnityEngine
         public Vector2[] uv { get { return GetUV2(0); } set { SetUV(0, ToV4(value)); } }
         public Vector2[] uv2 { get { return GetUV2(1); } set { SetUV(1, ToV4(value)); } }
         public Vector2[] uv3 { get { return GetUV2(2); } set { SetUV(2, ToV4(value)); } }
-        public Vector2[] uv4 { get { return GetUV2(3); } set { SetUV(3, ToV4(value)); } }
 
         public BoneWeight[] boneWeights
         {
@@ -107,36 +99,17 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices?.ToArray(); }
         public void SetVertices(Vector3[] inVertices) { vertices = inVertices; }
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(verts); }
 
         public void SetNormals(List<Vector3> inNormals) { normals = inNormals?.ToArray(); }
         public void SetNormals(Vector3[] inNormals) { normals = inNormals; }
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(norms); }
-
-        public void SetTangents(List<Vector4> inTangents) { tangents = inTangents?.ToArray(); }
-        public void SetTangents(Vector4[] inTangents) { tangents = inTangents; }
 
         public void SetColors(List<Color> inColors) { colors = inColors?.ToArray(); }
-        public void SetColors(Color[] inColors) { colors = inColors; }
         public void SetColors(List<Color32> inColors) { colors32 = inColors?.ToArray(); }
-        public void SetColors(Color32[] inColors) { colors32 = inColors; }
-        public void GetColors(List<Color> list) { list.Clear(); list.AddRange(cols); }
 
         public void SetUVs(int channel, List<Vector2> inUVs) { SetUV(channel, ToV4(inUVs?.ToArray())); }
         public void SetUVs(int channel, Vector2[] inUVs) { SetUV(channel, ToV4(inUVs)); }
         public void SetUVs(int channel, List<Vector3> inUVs) { SetUV(channel, inUVs == null ? null : inUVs.ConvertAll(v => (Vector4)v).ToArray()); }
-        public void SetUVs(int channel, Vector3[] inUVs) { SetUV(channel, inUVs == null ? null : Array.ConvertAll(inUVs, v => (Vector4)v)); }
         public void SetUVs(int channel, List<Vector4> inUVs) { SetUV(channel, inUVs?.ToArray()); }
-        public void SetUVs(int channel, Vector4[] inUVs) { SetUV(channel, inUVs); }
-
-        public void GetUVs(int channel, List<Vector2> list) { list.Clear(); list.AddRange(GetUV2(channel)); }
-        public void GetUVs(int channel, List<Vector3> list) { list.Clear(); foreach (var v in uvs[channel]) list.Add(v); }
-        public void GetUVs(int channel, List<Vector4> list) { list.Clear(); list.AddRange(uvs[channel]); }
-
-        public void SetBoneWeights(BoneWeight[] inWeights) { boneWeights = inWeights; }
-        public void GetBoneWeights(List<BoneWeight> list) { list.Clear(); list.AddRange(weights); }
-        public void GetBindposes(List<Matrix4x4> list) { list.Clear(); list.AddRange(binds); }
-        public void SetBindposes(List<Matrix4x4> poses) { bindposes = poses?.ToArray(); }
 
         private void SetUV(int channel, Vector4[] data)
         {
@@ -224,11 +197,6 @@ namespace UnityEngine
             SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         }
 
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
-        }
-
         /// <summary>Replaces one submesh's range in the shared index buffer; later ranges move along.</summary>
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
@@ -269,8 +237,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh) { return GetIndices(submesh); }
-
         public int[] GetIndices(int submesh)
         {
             var s = subMeshes[submesh];
@@ -279,13 +245,7 @@ namespace UnityEngine
             return result;
         }
 
-        public void GetTriangles(List<int> list, int submesh) { list.Clear(); list.AddRange(GetIndices(submesh)); }
-        public void GetIndices(List<int> list, int submesh) { list.Clear(); list.AddRange(GetIndices(submesh)); }
-
         public uint GetIndexCount(int submesh) { return (uint)subMeshes[submesh].indexCount; }
-        public uint GetIndexStart(int submesh) { return (uint)subMeshes[submesh].indexStart; }
-        public uint GetBaseVertex(int submesh) { return (uint)subMeshes[submesh].baseVertex; }
-        public MeshTopology GetTopology(int submesh) { return subMeshes[submesh].topology; }
 
         /// <summary>Points a submesh at a range of the existing index buffer.</summary>
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
@@ -296,8 +256,6 @@ namespace UnityEngine
                 throw new ArgumentException("SubMesh index range is out of bounds of the index buffer.");
             subMeshes[index] = desc;
         }
-
-        public SubMeshDescriptor GetSubMesh(int index) { return subMeshes[index]; }
 
         // ---------- vertex/index buffer API: raw structs decoded into the channels above ----------
 
@@ -322,11 +280,6 @@ namespace UnityEngine
         public void SetVertexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
         {
             DecodeVertices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan().Slice(dataStart, count)), meshBufferStart, count, stream);
-        }
-
-        public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-        {
-            DecodeVertices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(new Span<T>(data, dataStart, count)), meshBufferStart, count, stream);
         }
 
         private void DecodeVertices(ReadOnlySpan<byte> bytes, int first, int count, int stream)
@@ -395,11 +348,6 @@ namespace UnityEngine
             DecodeIndices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan().Slice(dataStart, count)), meshBufferStart, count);
         }
 
-        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
-        {
-            DecodeIndices(System.Runtime.InteropServices.MemoryMarshal.AsBytes(new Span<T>(data, dataStart, count)), meshBufferStart, count);
-        }
-
         private void DecodeIndices(ReadOnlySpan<byte> bytes, int first, int count)
         {
             if (first < 0 || first + count > indexBuffer.Count) throw new ArgumentException("SetIndexBufferData: the range is outside the index buffer.");
@@ -418,10 +366,6 @@ namespace UnityEngine
                 if (blendShapes[i].name == blendShapeName) return i;
             return -1;
         }
-
-        public string GetBlendShapeName(int shapeIndex) { return blendShapes[shapeIndex].name; }
-        public int GetBlendShapeFrameCount(int shapeIndex) { return blendShapes[shapeIndex].frames.Count; }
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) { return blendShapes[shapeIndex].frames[frameIndex].weight; }
 
         /// <summary>A frame for an existing name is added to that shape, and its weight must be higher than the last.</summary>
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
@@ -467,8 +411,6 @@ namespace UnityEngine
             if (from == null) Array.Clear(to, 0, to.Length);
             else Array.Copy(from, to, Math.Min(from.Length, to.Length));
         }
-
-        public void ClearBlendShapes() { blendShapes.Clear(); }
 
         /// <summary>Vertices with the given shape weights (0..100 per shape) added, for BakeMesh.</summary>
         internal Vector3[] BlendedVertices(IList<float> shapeWeights)
@@ -542,14 +484,6 @@ namespace UnityEngine
             }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             norms = n;
-        }
-
-        /// <summary>A full copy (for MeshFilter.mesh).</summary>
-        internal Mesh Duplicate()
-        {
-            var copy = new Mesh { name = name };
-            CopyInto(copy, verts, true);
-            return copy;
         }
 
         /// <summary>Copies the mesh with its vertices moved by the blend shape weights (for SkinnedMeshRenderer.BakeMesh).</summary>

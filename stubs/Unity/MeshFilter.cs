@@ -11,17 +11,5 @@ namespace UnityEngine
             get { return shared; }
             set { shared = value; owned = false; }
         }
-
-        /// <summary>This filter's own copy of the shared mesh, made on first use (or a new empty mesh), as in Unity.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared == null) { shared = new Mesh(); owned = true; }
-                else if (!owned) { shared = shared.Duplicate(); owned = true; }
-                return shared;
-            }
-            set { shared = value; owned = true; }
-        }
     }
 }

@@ -3,8 +3,6 @@ namespace UnityEngine
 {
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
-
         public override Bounds localBounds
         {
             get

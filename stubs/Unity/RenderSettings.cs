@@ -3,14 +3,13 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
 
     public static class RenderSettings
     {
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; } = 0f;
         public static float fogEndDistance { get; set; } = 300f;
         public static AmbientMode ambientMode { get; set; } = AmbientMode.Skybox;

@@ -7,7 +7,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] mats = new Material[0];
-        private readonly HashSet<Material> instances = new HashSet<Material>();
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -15,11 +14,8 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public int sortingOrder { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
 
         /// <summary>A copy of the slots; changing it changes nothing until it is assigned back.</summary>
         public Material[] sharedMaterials
@@ -39,44 +35,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>This renderer's own copy of the first slot, made on first use as in Unity.</summary>
-        public Material material
-        {
-            get
-            {
-                if (mats.Length == 0 || mats[0] == null) return null;
-                mats[0] = Instance(mats[0]);
-                return mats[0];
-            }
-            set { sharedMaterial = value; }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < mats.Length; i++)
-                    if (mats[i] != null) mats[i] = Instance(mats[i]);
-                return (Material[])mats.Clone();
-            }
-            set { sharedMaterials = value; }
-        }
-
-        private Material Instance(Material shared)
-        {
-            if (instances.Contains(shared)) return shared;
-            var copy = new Material(shared) { name = shared.name + " (Instance)" };
-            instances.Add(copy);
-            return copy;
-        }
-
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(mats); }
         public void SetSharedMaterials(List<Material> materials) { mats = materials.ToArray(); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetMaterials(List<Material> materials) { mats = materials.ToArray(); }
 
         private readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
-        private readonly Dictionary<int, MaterialPropertyBlock> slotBlocks = new Dictionary<int, MaterialPropertyBlock>();
 
         /// <summary>The renderer keeps a copy; null clears it.</summary>
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -84,20 +46,7 @@ namespace UnityEngine
             if (properties == null) block.Clear(); else block.CopyFrom(properties);
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            if (!slotBlocks.TryGetValue(materialIndex, out var b)) slotBlocks[materialIndex] = b = new MaterialPropertyBlock();
-            if (properties == null) b.Clear(); else b.CopyFrom(properties);
-        }
-
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(block); }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
-        {
-            if (slotBlocks.TryGetValue(materialIndex, out var b)) dest.CopyFrom(b); else dest.Clear();
-        }
-
-        public bool HasPropertyBlock() { return !block.isEmpty || slotBlocks.Count > 0; }
 
         /// <summary>The box in the renderer's own space; subclasses take it from their mesh.</summary>
         public virtual Bounds localBounds { get; set; }

@@ -7,8 +7,6 @@ namespace UnityEngine
 
         public RenderingLayerMask(uint value) { this.value = value; }
 
-        public static RenderingLayerMask defaultRenderingLayerMask => new RenderingLayerMask(1u);
-
         public static implicit operator uint(RenderingLayerMask mask) { return mask.value; }
         public static implicit operator RenderingLayerMask(uint value) { return new RenderingLayerMask(value); }
     }

@@ -15,8 +15,6 @@ namespace UnityEngine
 
         private Shader(string shaderName) { name = shaderName; }
 
-        public bool isSupported { get { return true; } }
-
         /// <summary>No shader files ship, so every name finds the same handle for that name.</summary>
         public static Shader Find(string shaderName)
         {
@@ -52,35 +50,16 @@ namespace UnityEngine
             lock (ids) return id >= 1 && id <= names.Count ? names[id - 1] : "#" + id;
         }
 
-        public static void SetGlobalFloat(string propertyName, float value) { SetGlobalFloat(PropertyToID(propertyName), value); }
         public static void SetGlobalFloat(int nameID, float value) { globalFloats[nameID] = value; }
-        public static float GetGlobalFloat(string propertyName) { return GetGlobalFloat(PropertyToID(propertyName)); }
         public static float GetGlobalFloat(int nameID) { return globalFloats.TryGetValue(nameID, out var v) ? v : 0f; }
 
-        public static void SetGlobalInt(string propertyName, int value) { SetGlobalFloat(propertyName, value); }
-        public static void SetGlobalInt(int nameID, int value) { SetGlobalFloat(nameID, value); }
-
-        public static void SetGlobalVector(string propertyName, Vector4 value) { SetGlobalVector(PropertyToID(propertyName), value); }
         public static void SetGlobalVector(int nameID, Vector4 value) { globalVectors[nameID] = value; }
-        public static Vector4 GetGlobalVector(string propertyName) { return GetGlobalVector(PropertyToID(propertyName)); }
         public static Vector4 GetGlobalVector(int nameID) { return globalVectors.TryGetValue(nameID, out var v) ? v : Vector4.zero; }
 
-        public static void SetGlobalColor(string propertyName, Color value) { SetGlobalVector(propertyName, value); }
         public static void SetGlobalColor(int nameID, Color value) { SetGlobalVector(nameID, value); }
-        public static Color GetGlobalColor(string propertyName) { return GetGlobalVector(propertyName); }
-        public static Color GetGlobalColor(int nameID) { return GetGlobalVector(nameID); }
 
-        public static void SetGlobalTexture(string propertyName, Texture value) { SetGlobalTexture(PropertyToID(propertyName), value); }
         public static void SetGlobalTexture(int nameID, Texture value) { globalTextures[nameID] = value; }
-        public static Texture GetGlobalTexture(string propertyName) { return GetGlobalTexture(PropertyToID(propertyName)); }
-        public static Texture GetGlobalTexture(int nameID) { return globalTextures.TryGetValue(nameID, out var v) ? v : null; }
 
-        public static void SetGlobalVectorArray(string propertyName, Vector4[] values) { SetGlobalVectorArray(PropertyToID(propertyName), values); }
         public static void SetGlobalVectorArray(int nameID, Vector4[] values) { globalVectorArrays[nameID] = (Vector4[])values?.Clone(); }
-        public static void SetGlobalVectorArray(int nameID, List<Vector4> values) { globalVectorArrays[nameID] = values?.ToArray(); }
-        public static Vector4[] GetGlobalVectorArray(int nameID) { return globalVectorArrays.TryGetValue(nameID, out var v) ? (Vector4[])v?.Clone() : null; }
-
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
     }
 }

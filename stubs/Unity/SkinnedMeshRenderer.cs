@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-
     public class SkinnedMeshRenderer : Renderer
     {
         private Transform[] boneArray = new Transform[0];
@@ -14,9 +12,6 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public SkinQuality quality { get; set; } = SkinQuality.Auto;
-        public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
 
         /// <summary>A copy of the bone slots; assign the array back to change them.</summary>
         public Transform[] bones
@@ -40,11 +35,6 @@ namespace UnityEngine
             if (index < 0) return;
             while (shapeWeights.Count <= index) shapeWeights.Add(0f);
             shapeWeights[index] = value;
-        }
-
-        public float GetBlendShapeWeight(int index)
-        {
-            return index >= 0 && index < shapeWeights.Count ? shapeWeights[index] : 0f;
         }
 
         public void BakeMesh(Mesh mesh) { BakeMesh(mesh, false); }

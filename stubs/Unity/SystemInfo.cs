@@ -6,12 +6,5 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static CopyTextureSupport copyTextureSupport => CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
-        public static bool supportsInstancing => true;
-        public static bool supportsComputeShaders => true;
-        public static int processorCount => System.Environment.ProcessorCount;
-        public static string deviceModel => "Stand-in";
-        public static string graphicsDeviceName => "Stand-in";
-        public static int systemMemorySize => 8192;
-        public static int graphicsMemorySize => 2048;
     }
 }

@@ -7,9 +7,7 @@ namespace UnityEngine
     {
         private Color[] pixels;
         private readonly bool mipChain;
-        private static Texture2D white, black;
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        private static Texture2D white;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
@@ -23,10 +21,8 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; private set; }
-        public override int mipmapCount { get { return mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) : 1; } }
 
         public static Texture2D whiteTexture { get { return white ?? (white = Filled(Color.white, "white")); } }
-        public static Texture2D blackTexture { get { return black ?? (black = Filled(Color.black, "black")); } }
 
         private static Texture2D Filled(Color c, string n)
         {
@@ -58,25 +54,11 @@ namespace UnityEngine
             return pixels[y * width + x];
         }
 
-        public Color GetPixelBilinear(float u, float v)
-        {
-            return GetPixel(Mathf.FloorToInt(u * width), Mathf.FloorToInt(v * height));
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels: array size does not match the texture.");
             Array.Copy(colors, pixels, pixels.Length);
         }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
-
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -100,20 +82,6 @@ namespace UnityEngine
                 else if (format == TextureFormat.ARGB32) pixels[i] = new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]);
                 else pixels[i] = new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
             }
-        }
-
-        public bool Reinitialize(int width, int height)
-        {
-            base.width = width;
-            base.height = height;
-            pixels = new Color[Math.Max(0, width * height)];
-            return true;
-        }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            this.format = format;
-            return Reinitialize(width, height);
         }
 
         private Func<byte[]> rawView;

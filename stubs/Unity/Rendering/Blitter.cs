@@ -6,6 +6,5 @@ namespace UnityEngine.Rendering
     public static class Blitter
     {
         public static void BlitTexture(RasterCommandBuffer cmd, TextureHandle source, Vector4 scaleBias, Material material, int pass) { }
-        public static void BlitTexture(RasterCommandBuffer cmd, TextureHandle source, Vector4 scaleBias, float mipLevel, bool bilinear) { }
     }
 }

@@ -14,15 +14,6 @@ namespace UnityEngine.Rendering
             return (T)o;
         }
 
-        public T Create<T>() where T : class, new()
-        {
-            var o = new T();
-            items[typeof(T)] = o;
-            return o;
-        }
-
-        public bool Contains<T>() where T : class { return items.ContainsKey(typeof(T)); }
-
         public void Dispose() { items.Clear(); }
     }
 }

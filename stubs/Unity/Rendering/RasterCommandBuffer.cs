@@ -9,7 +9,5 @@ namespace UnityEngine.Rendering
         public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
         public void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int submeshIndex = 0, int shaderPass = -1, MaterialPropertyBlock properties = null) { }
         public void DrawRenderer(Renderer renderer, Material material, int submeshIndex = 0, int shaderPass = -1) { }
-        public void SetGlobalFloat(int nameID, float value) { }
-        public void SetGlobalVector(int nameID, Vector4 value) { }
     }
 }

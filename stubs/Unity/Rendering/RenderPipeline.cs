@@ -17,13 +17,11 @@ namespace UnityEngine.Rendering
 
     public struct ScriptableRenderContext
     {
-        public void Submit() { }
     }
 
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
     }
 
     public static class GraphicsSettings

@@ -8,7 +8,6 @@ namespace UnityEngine.Rendering
     {
         Default = 0,
         DontValidateIndices = 1,
-        DontResetBoneBounds = 2,
         DontNotifyMeshUsers = 4,
         DontRecalculateBounds = 8
     }

@@ -18,10 +18,6 @@ namespace UnityEngine.Rendering
         public VolumeParameter(T value, bool overrideState = false) { m_Value = value; this.overrideState = overrideState; }
 
         public virtual T value { get { return m_Value; } set { m_Value = value; } }
-
-        public void Override(T x) { overrideState = true; value = x; }
-
-        public static implicit operator T(VolumeParameter<T> prop) { return prop.m_Value; }
     }
 
     public class BoolParameter : VolumeParameter<bool>
@@ -62,18 +58,12 @@ namespace UnityEngine.Rendering
 
     public class ColorParameter : VolumeParameter<Color>
     {
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public class Vector2Parameter : VolumeParameter<Vector2>
     {
         public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState) { }
-    }
-
-    public class TextureParameter : VolumeParameter<Texture>
-    {
-        public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     /// <summary>One effect's settings in a profile; its parameters are its VolumeParameter fields.</summary>
@@ -117,18 +107,6 @@ namespace UnityEngine.Rendering
             foreach (var c in components) if (c is T) return true;
             return false;
         }
-
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            foreach (var c in components) if (c is T t) { component = t; return true; }
-            component = null;
-            return false;
-        }
-
-        public void Remove<T>() where T : VolumeComponent
-        {
-            components.RemoveAll(c => c is T);
-        }
     }
 
     public class Volume : MonoBehaviour
@@ -136,26 +114,6 @@ namespace UnityEngine.Rendering
         public bool isGlobal { get; set; } = true;
         public float priority { get; set; }
         public float weight { get; set; } = 1f;
-        public float blendDistance { get; set; }
         public VolumeProfile sharedProfile { get; set; }
-
-        /// <summary>The volume's own profile: a copy of the shared one, made on first use.</summary>
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (m_Profile == null)
-                {
-                    m_Profile = ScriptableObject.CreateInstance<VolumeProfile>();
-                    if (sharedProfile != null) m_Profile.components.AddRange(sharedProfile.components);
-                }
-                return m_Profile;
-            }
-            set { m_Profile = value; }
-        }
-
-        private VolumeProfile m_Profile;
-
-        public bool HasInstantiatedProfile() { return m_Profile != null; }
     }
 }

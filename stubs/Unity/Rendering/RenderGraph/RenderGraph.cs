@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace UnityEngine.Rendering.RenderGraphModule
 {
     [Flags]
-    public enum AccessFlags { None = 0, Read = 1, Write = 2, Discard = 4, WriteAll = Write | Discard, ReadWrite = Read | Write }
+    public enum AccessFlags { Read = 1, Write = 2, ReadWrite = Read | Write }
 
     public delegate void BaseRenderFunc<PassData, ContextType>(PassData data, ContextType renderGraphContext) where PassData : class, new();
 
@@ -17,8 +17,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
         internal TextureHandle(RenderGraph graph, int id) { m_Graph = graph; m_Id = id; }
 
-        public static TextureHandle nullHandle => default(TextureHandle);
-
         public bool IsValid() { return m_Id > 0 && m_Graph != null; }
 
         /// <summary>No GPU texture stands behind a handle here.</summary>
@@ -27,25 +25,12 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
     public struct TextureDesc
     {
-        public TextureDesc(int width, int height) : this()
-        {
-            this.width = width;
-            this.height = height;
-            msaaSamples = MSAASamples.None;
-            clearBuffer = true;
-        }
-
         public string name;
         public int width;
         public int height;
         public DepthBits depthBufferBits;
         public MSAASamples msaaSamples;
         public bool clearBuffer;
-        public Color clearColor;
-        public FilterMode filterMode;
-        public TextureWrapMode wrapMode;
-        public bool useMipMap;
-        public bool enableRandomWrite;
     }
 
     public class RasterGraphContext
@@ -58,7 +43,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
     {
         void UseTexture(in TextureHandle input, AccessFlags flags = AccessFlags.Read);
         void AllowPassCulling(bool value);
-        void AllowGlobalStateModification(bool value);
     }
 
     public interface IRasterRenderGraphBuilder : IBaseRenderGraphBuilder
@@ -73,18 +57,12 @@ namespace UnityEngine.Rendering.RenderGraphModule
         private readonly List<TextureDesc> textures = new List<TextureDesc> { default(TextureDesc) };
         private readonly List<string> passes = new List<string>();
 
-        public string name { get; }
-
-        public RenderGraph(string name = "RenderGraph") { this.name = name; }
-
         /// <summary>Adds a texture to the graph (cameras' targets come in this way too).</summary>
         public TextureHandle CreateTexture(TextureDesc desc)
         {
             textures.Add(desc);
             return new TextureHandle(this, textures.Count - 1);
         }
-
-        public TextureHandle CreateTexture(TextureHandle texture) { return CreateTexture(GetTextureDesc(texture)); }
 
         public TextureDesc GetTextureDesc(TextureHandle texture)
         {
@@ -103,7 +81,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
         {
             public void UseTexture(in TextureHandle input, AccessFlags flags = AccessFlags.Read) { }
             public void AllowPassCulling(bool value) { }
-            public void AllowGlobalStateModification(bool value) { }
             public void SetRenderAttachment(TextureHandle tex, int index, AccessFlags flags = AccessFlags.Write) { }
             public void SetRenderAttachmentDepth(TextureHandle tex, AccessFlags flags = AccessFlags.Write) { }
             public void SetRenderFunc<PassData>(BaseRenderFunc<PassData, RasterGraphContext> renderFunc) where PassData : class, new() { }

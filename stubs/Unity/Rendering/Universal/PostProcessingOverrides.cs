@@ -5,7 +5,7 @@ namespace UnityEngine.Rendering.Universal
 {
     public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2 }
 
-    public enum DepthOfFieldMode { Off = 0, Gaussian = 1, Bokeh = 2 }
+    public enum DepthOfFieldMode { Off = 0, Bokeh = 2 }
 
     public sealed class TonemappingModeParameter : VolumeParameter<TonemappingMode>
     {

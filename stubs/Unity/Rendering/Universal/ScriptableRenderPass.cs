@@ -7,35 +7,20 @@ namespace UnityEngine.Rendering.Universal
 {
     public enum RenderPassEvent
     {
-        BeforeRendering = 0,
-        BeforeRenderingShadows = 50,
-        AfterRenderingShadows = 100,
-        BeforeRenderingPrePasses = 150,
-        AfterRenderingPrePasses = 200,
-        BeforeRenderingGbuffer = 210,
-        AfterRenderingGbuffer = 220,
-        BeforeRenderingDeferredLights = 230,
-        AfterRenderingDeferredLights = 240,
-        BeforeRenderingOpaques = 250,
         AfterRenderingOpaques = 300,
-        BeforeRenderingSkybox = 350,
-        AfterRenderingSkybox = 400,
         BeforeRenderingTransparents = 450,
-        AfterRenderingTransparents = 500,
         BeforeRenderingPostProcessing = 550,
-        AfterRenderingPostProcessing = 600,
-        AfterRendering = 1000
+        AfterRenderingPostProcessing = 600
     }
 
     [Flags]
-    public enum ScriptableRenderPassInput { None = 0, Depth = 1, Normal = 2, Color = 4, Motion = 8 }
+    public enum ScriptableRenderPassInput { Depth = 1, Color = 4 }
 
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
         public bool requiresIntermediateTexture { get; set; }
         public ScriptableRenderPassInput input { get; private set; }
-        protected internal string passName { get; set; }
 
         public void ConfigureInput(ScriptableRenderPassInput passInput) { input = passInput; }
 

@@ -4,7 +4,5 @@ namespace UnityEngine.Rendering.Universal
     public class UniversalAdditionalLightData : MonoBehaviour
     {
         public bool usePipelineSettings { get; set; } = true;
-        public int additionalLightsShadowResolutionTier { get; set; } = 2;
-        public uint renderingLayers { get; set; } = 1u;
     }
 }

@@ -9,9 +9,6 @@ namespace UnityEngine.Rendering.Universal
         public float shadowDistance { get; set; } = 50f;
         public ColorGradingMode colorGradingMode { get; set; } = ColorGradingMode.LowDynamicRange;
         public bool supportsCameraOpaqueTexture { get; set; }
-        public bool supportsCameraDepthTexture { get; set; }
-        public bool supportsHDR { get; set; } = true;
-        public int msaaSampleCount { get; set; } = 1;
     }
 
     public sealed class UniversalRenderPipeline : RenderPipeline
@@ -20,10 +17,6 @@ namespace UnityEngine.Rendering.Universal
         public class SingleCameraRequest
         {
             public RenderTexture destination;
-            public int mipLevel;
-            public int slice;
         }
-
-        public static UniversalRenderPipelineAsset asset => GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
     }
 }

@@ -9,9 +9,7 @@ namespace UnityEngine.Rendering.Universal
         public TextureHandle activeColorTexture { get; set; }
         public TextureHandle activeDepthTexture { get; set; }
         public TextureHandle cameraColor { get; set; }
-        public TextureHandle cameraDepth { get; set; }
         public TextureHandle cameraOpaqueTexture { get; set; }
         public TextureHandle cameraDepthTexture { get; set; }
-        public TextureHandle backBufferColor { get; set; }
     }
 }
