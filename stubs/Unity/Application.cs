@@ -8,9 +8,7 @@ namespace UnityEngine
     {
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
     }
 
     public static class Application
@@ -88,9 +86,6 @@ namespace UnityEngine
             return SceneExists != null && SceneExists(levelName);
         }
         internal static Func<string, bool> SceneExists;
-
-        /// <summary>For the host: tells listeners the window gained or lost focus.</summary>
-        public static void SetFocus(bool focused) { focusChanged?.Invoke(focused); }
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {

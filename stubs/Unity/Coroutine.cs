@@ -23,7 +23,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -39,53 +38,12 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_End = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_End < 0f) m_End = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < m_End) return true;
-                m_End = -1f;
-                return false;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
-    /// <summary>The scheduler behind StartCoroutine and Invoke (stand-in only).</summary>
+    /// <summary>The scheduler behind StartCoroutine (stand-in only).</summary>
     internal static class Coroutines
     {
         internal enum Phase { Update, FixedUpdate, EndOfFrame }
 
         static readonly List<Coroutine> s_Running = new List<Coroutine>();
-        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
-
-        sealed class InvokeEntry
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public float Due;
-            public float Repeat;
-            public bool Cancelled;
-        }
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
@@ -186,69 +144,15 @@ namespace UnityEngine
             }
         }
 
-        internal static void Stop(MonoBehaviour owner, Coroutine co)
-        {
-            if (co.m_Owner == owner && !co.m_Done) Finish(co);
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Running.ToArray())
-                if (co.m_Owner == owner && co.m_Root == routine) Finish(co);
-        }
-
-        internal static void StopByName(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine co in s_Running.ToArray())
-                if (co.m_Owner == owner && co.m_Root.GetType().Name.Contains("<" + methodName + ">")) Finish(co);
-        }
-
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_Running.ToArray())
                 if (ReferenceEquals(co.m_Owner, owner)) Finish(co);
         }
 
-        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { Owner = owner, Method = method, Due = Time.time + Mathf.Max(0f, time), Repeat = repeat });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in s_Invokes)
-                if (ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) e.Cancelled = true;
-            s_Invokes.RemoveAll(e => e.Cancelled);
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in s_Invokes)
-                if (!e.Cancelled && ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) return true;
-            return false;
-        }
-
-        /// <summary>Calls the Invoke/InvokeRepeating methods that are due.</summary>
-        internal static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_Invokes.ToArray())
-            {
-                if (e.Cancelled) continue;
-                if (!Object.IsAlive(e.Owner)) { e.Cancelled = true; continue; }
-                if (Time.time < e.Due) continue;
-                if (e.Repeat > 0f) e.Due += e.Repeat; else e.Cancelled = true;
-                MethodInfo m = e.Owner.GetType().GetMethod(e.Method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                if (m == null) { Debug.LogError("Trying to Invoke method: " + e.Owner.GetType().Name + "." + e.Method + " couldn't be called."); continue; }
-                try { m.Invoke(e.Owner, null); }
-                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
-            }
-            s_Invokes.RemoveAll(e => e.Cancelled);
-        }
-
         internal static void ForgetOwner(MonoBehaviour owner)
         {
             StopAll(owner);
-            CancelInvoke(owner, null);
         }
     }
 }

@@ -30,11 +30,9 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool CompareTag(string tag) { return this.tag == tag; }
 
         public Scene scene => m_Transform.root.gameObject.m_Scene;
@@ -79,8 +77,7 @@ namespace UnityEngine
                     }
             }
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
+                if (rc.m_Type0 != null && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             Component comp = Component.Create(componentType, this);
             m_Components.Add(comp);
             PlayerLoop.OnComponentAdded(comp);
@@ -96,49 +93,10 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c is T t) results.Add(t);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var l = new List<Component>();
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) l.Add(c);
-            return l.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (T t in EnumerateInChildren<T>(m_Transform, includeInactive)) return t;
             return default(T);
-        }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            foreach (Component c in EnumerateInChildren<Component>(m_Transform, includeInactive))
-                if (type.IsInstanceOfType(c)) return c;
-            return null;
         }
 
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
@@ -148,15 +106,11 @@ namespace UnityEngine
             return new List<T>(EnumerateInChildren<T>(m_Transform, includeInactive)).ToArray();
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
-
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
             results.AddRange(EnumerateInChildren<T>(m_Transform, includeInactive));
         }
-
-        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
 
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -167,18 +121,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return default(T);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                foreach (Component c in t.gameObject.m_Components)
-                    if (!c.m_Destroyed && c is T x) l.Add(x);
-            }
-            return l.ToArray();
         }
 
         static IEnumerable<T> EnumerateInChildren<T>(Transform t, bool includeInactive)
@@ -213,21 +155,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject go in PlayerLoop.AllGameObjects())
-                if (go.activeInHierarchy && go.tag == tag) return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (GameObject go in PlayerLoop.AllGameObjects())
-                if (go.activeInHierarchy && go.tag == tag) l.Add(go);
-            return l.ToArray();
         }
 
         /// <summary>A GameObject with the shape's shared mesh and a renderer (no collider: there is no physics here).</summary>

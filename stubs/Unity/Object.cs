@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() { return m_InstanceId; }
-
         public override int GetHashCode() { return m_InstanceId; }
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && !IsAlive(this); }
         public override string ToString() { return name + " (" + GetType().FullName + ")"; }
@@ -73,15 +71,9 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent, false); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Instantiate((Object)original, position, rotation, parent); }
 
         public static Object Instantiate(Object original) { return Clone(original, null, false, null, null); }
-        public static Object Instantiate(Object original, Transform parent) { return Clone(original, parent, false, null, null); }
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) { return Clone(original, parent, instantiateInWorldSpace, null, null); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Clone(original, null, true, position, rotation); }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) { return Clone(original, parent, true, position, rotation); }
 
         static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -112,7 +104,6 @@ namespace UnityEngine
 
         public static T FindAnyObjectByType<T>() where T : Object { return (T)FindAnyObjectByType(typeof(T), FindObjectsInactive.Exclude); }
         public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return (T)FindAnyObjectByType(typeof(T), findObjectsInactive); }
-        public static Object FindAnyObjectByType(Type type) { return FindAnyObjectByType(type, FindObjectsInactive.Exclude); }
         public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive)
         {
             foreach (Object o in PlayerLoop.FindObjects(type, findObjectsInactive == FindObjectsInactive.Include)) return o;
@@ -120,11 +111,6 @@ namespace UnityEngine
         }
 
         public static T FindFirstObjectByType<T>() where T : Object { return FindAnyObjectByType<T>(); }
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return FindAnyObjectByType<T>(findObjectsInactive); }
-        public static Object FindFirstObjectByType(Type type) { return FindAnyObjectByType(type); }
-
-        public static T FindObjectOfType<T>() where T : Object { return FindAnyObjectByType<T>(); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return FindAnyObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude); }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode); }
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
@@ -133,18 +119,9 @@ namespace UnityEngine
             foreach (Object o in PlayerLoop.FindObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) list.Add((T)o);
             return list.ToArray();
         }
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) { return FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode); }
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-        {
-            return new List<Object>(PlayerLoop.FindObjects(type, findObjectsInactive == FindObjectsInactive.Include)).ToArray();
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsSortMode.None); }
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None); }
     }
 
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 }

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// Not a Unity API: the frame driver that stubs/UnityPlayer calls. One RunFrame is one Unity
-    /// frame: scene loads asked for last frame, input, FixedUpdate steps, Start, Update, Invoke and
+    /// frame: scene loads asked for last frame, input, FixedUpdate steps, Start, Update and
     /// coroutines, LateUpdate, end-of-frame coroutines, then destruction.
     /// </summary>
     public static class PlayerLoop
@@ -68,7 +68,6 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         static readonly List<Object> s_PendingDestroy = new List<Object>();
         static readonly List<KeyValuePair<double, Object>> s_TimedDestroy = new List<KeyValuePair<double, Object>>();
-        static int s_Seq;
         static bool s_SortDirty;
 
         // ---------- registry ----------
@@ -357,7 +356,6 @@ namespace UnityEngine
             }
 
             SendAll(m => m.Update);
-            Coroutines.RunInvokes();
             s_Context?.Run();
             Coroutines.Run(Coroutines.Phase.Update);
             SendAll(m => m.LateUpdate);
@@ -389,14 +387,6 @@ namespace UnityEngine
             foreach (GameObject go in s_GameObjects.ToArray())
                 if (!go.m_Destroyed && go.transform.m_Parent == null && go.m_Scene == scene
                     && (go.hideFlags & HideFlags.DontSaveInBuild) == 0) DestroyGameObject(go);
-        }
-
-        internal static GameObject[] RootsOf(Scene scene)
-        {
-            var l = new List<GameObject>();
-            foreach (GameObject go in s_GameObjects)
-                if (!go.m_Destroyed && go.transform.m_Parent == null && go.m_Scene == scene) l.Add(go);
-            return l.ToArray();
         }
     }
 }

@@ -18,8 +18,6 @@ namespace UnityEngine
             return a != null && (type == null || type.IsInstanceOfType(a)) ? a : null;
         }
 
-        public static Object Load(string path) { return Find(path, null); }
-        public static Object Load(string path, Type systemTypeInstance) { return Find(path, systemTypeInstance); }
         public static T Load<T>(string path) where T : Object { return Find(path, typeof(T)) as T; }
 
         /// <summary>Every asset of the type in the folder and its subfolders ("" is the whole Resources folder), in path order.</summary>
@@ -37,7 +35,6 @@ namespace UnityEngine
 
         /// <summary>Done at once, with the asset Add put at the path, if any.</summary>
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { return LoadAsync(path, typeof(T)); }
-        public static ResourceRequest LoadAsync(string path) { return LoadAsync(path, typeof(Object)); }
 
         public static ResourceRequest LoadAsync(string path, Type type)
         {
@@ -45,15 +42,6 @@ namespace UnityEngine
             r.SetDone();
             return r;
         }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.SetDone();
-            return op;
-        }
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 
     public class ResourceRequest : AsyncOperation

@@ -8,28 +8,18 @@ namespace UnityEngine
         internal static double s_Time;
         internal static double s_UnscaledTime;
         internal static double s_FixedTime;
-        internal static double s_LevelLoadTime;
         internal static bool s_InFixed;
 
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledDeltaTime => s_InFixed ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static float time => s_InFixed ? (float)s_FixedTime : (float)s_Time;
-        public static double timeAsDouble => s_InFixed ? s_FixedTime : s_Time;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => timeScale > 0f ? fixedDeltaTime / timeScale : fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => s_InFixed;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
 
         /// <summary>Simulated, not the wall clock: the unscaled time the player has run.</summary>
         public static float realtimeSinceStartup => (float)s_UnscaledTime;
-        public static double realtimeSinceStartupAsDouble => s_UnscaledTime;
     }
 }

@@ -8,16 +8,8 @@ namespace Unity.Collections
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class WriteOnlyAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class DeallocateOnJobCompletionAttribute : Attribute { }
 }
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class NativeDisableParallelForRestrictionAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class NativeDisableContainerSafetyRestrictionAttribute : Attribute { }
 }

@@ -6,7 +6,7 @@ using Unity.Jobs;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Persistent = 4 }
 
     public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
 
@@ -24,14 +24,6 @@ namespace Unity.Collections
             m_Length = length;
         }
 
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            if (array == null) throw new ArgumentNullException(nameof(array));
-            m_Array = (T[])array.Clone();
-            m_Offset = 0;
-            m_Length = array.Length;
-        }
-
         /// <summary>Wraps an existing array without copying (writes reach it).</summary>
         internal NativeArray(T[] array, int offset, int length)
         {
@@ -41,7 +33,6 @@ namespace Unity.Collections
         }
 
         public bool IsCreated => m_Array != null;
-        public int Length => m_Length;
 
         public T this[int index]
         {
@@ -56,29 +47,8 @@ namespace Unity.Collections
         }
 
         public void Dispose() { m_Array = null; m_Length = 0; }
-        public JobHandle Dispose(JobHandle inputDeps) { Dispose(); return default(JobHandle); }
 
         public Span<T> AsSpan() { return new Span<T>(m_Array, m_Offset, m_Length); }
-
-        public void CopyFrom(T[] array) { Array.Copy(array, 0, m_Array, m_Offset, m_Length); }
-        public void CopyFrom(NativeArray<T> array) { Array.Copy(array.m_Array, array.m_Offset, m_Array, m_Offset, m_Length); }
-        public void CopyTo(T[] array) { Array.Copy(m_Array, m_Offset, array, 0, m_Length); }
-        public void CopyTo(NativeArray<T> array) { Array.Copy(m_Array, m_Offset, array.m_Array, array.m_Offset, m_Length); }
-        public T[] ToArray() { var a = new T[m_Length]; CopyTo(a); return a; }
-
-        public NativeArray<T> GetSubArray(int start, int length)
-        {
-            if (start < 0 || length < 0 || start + length > m_Length) throw new ArgumentOutOfRangeException(nameof(start));
-            return new NativeArray<T>(m_Array, m_Offset + start, length);
-        }
-
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst) { Array.Copy(src.m_Array, src.m_Offset, dst.m_Array, dst.m_Offset, src.m_Length); }
-        public static void Copy(T[] src, NativeArray<T> dst) { Array.Copy(src, 0, dst.m_Array, dst.m_Offset, src.Length); }
-        public static void Copy(NativeArray<T> src, T[] dst) { Array.Copy(src.m_Array, src.m_Offset, dst, 0, src.m_Length); }
-        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
-        {
-            Array.Copy(src.m_Array, src.m_Offset + srcIndex, dst.m_Array, dst.m_Offset + dstIndex, length);
-        }
 
         public IEnumerator<T> GetEnumerator() { for (int i = 0; i < m_Length; i++) yield return m_Array[m_Offset + i]; }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

@@ -9,7 +9,6 @@ namespace UnityEngine.EventSystems
         public bool pointerOverGameObject;
 
         public bool IsPointerOverGameObject() { return pointerOverGameObject; }
-        public bool IsPointerOverGameObject(int pointerId) { return pointerOverGameObject; }
 
         private void OnEnable()
         {

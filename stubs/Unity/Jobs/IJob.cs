@@ -1,4 +1,4 @@
-// Stand-in for Unity.Jobs' IJob and IJobParallelFor (Schedule and Run execute the job at once on the calling thread).
+// Stand-in for Unity.Jobs' IJob and IJobParallelFor (Schedule executes the job at once on the calling thread).
 namespace Unity.Jobs
 {
     public interface IJob
@@ -18,8 +18,6 @@ namespace Unity.Jobs
             jobData.Execute();
             return default(JobHandle);
         }
-
-        public static void Run<T>(this T jobData) where T : struct, IJob { jobData.Execute(); }
     }
 
     public static class IJobParallelForExtensions
@@ -28,11 +26,6 @@ namespace Unity.Jobs
         {
             for (int i = 0; i < arrayLength; i++) jobData.Execute(i);
             return default(JobHandle);
-        }
-
-        public static void Run<T>(this T jobData, int arrayLength) where T : struct, IJobParallelFor
-        {
-            for (int i = 0; i < arrayLength; i++) jobData.Execute(i);
         }
     }
 }

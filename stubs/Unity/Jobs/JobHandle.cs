@@ -7,9 +7,6 @@ namespace Unity.Jobs
         public void Complete() { }
 
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) { return default(JobHandle); }
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) { return default(JobHandle); }
         public static void ScheduleBatchedJobs() { }
-        public static void CompleteAll(ref JobHandle job0, ref JobHandle job1) { }
-        public static bool CheckFenceIsDependencyOrDidSyncFence(JobHandle jobHandle, JobHandle dependsOn) { return true; }
     }
 }

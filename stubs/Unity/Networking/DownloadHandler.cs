@@ -12,10 +12,8 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         public string text => GetText();
-        public byte[] data => GetData();
 
         protected virtual string GetText() => null;
-        protected virtual byte[] GetData() => null;
 
         internal virtual void Begin(long? contentLength) { }
         internal virtual void Receive(byte[] buffer, int count) { }
@@ -30,8 +28,6 @@ namespace UnityEngine.Networking
     {
         readonly MemoryStream _buf = new MemoryStream();
         readonly object _lock = new object();
-
-        protected override byte[] GetData() { lock (_lock) return _buf.ToArray(); }
 
         protected override string GetText()
         {

@@ -1,10 +1,7 @@
-// Stand-in for Unity's Profiler (UnityEngine.Profiling: samples are markers that record nothing).
+// Stand-in for Unity's Profiler (UnityEngine.Profiling). No game part calls it, but Render's Clouds3D imports the namespace, so one empty type keeps it.
 namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static void BeginSample(string name) { }
-        public static void BeginSample(string name, Object targetObject) { }
-        public static void EndSample() { }
     }
 }

@@ -63,8 +63,6 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static string NameOf(int handle) { return s_Scenes.TryGetValue(handle, out SceneInfo i) ? i.Name : null; }
-        internal static int BuildIndexOf(int handle) { return s_Scenes.TryGetValue(handle, out SceneInfo i) ? i.BuildIndex : -1; }
-        internal static bool IsLoaded(int handle) { return s_Scenes.TryGetValue(handle, out SceneInfo i) && i.Loaded; }
 
         static int BuildIndexOf(string name)
         {
@@ -73,68 +71,13 @@ namespace UnityEngine.SceneManagement
             return -1;
         }
 
-        public static int sceneCount => s_LoadedOrder.Count;
-        public static int sceneCountInBuildSettings => s_BuildScenes.Count;
-
         public static Scene GetActiveScene() { return s_Active; }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded || scene == s_DontDestroy) return false;
-            Scene old = s_Active;
-            s_Active = scene;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index) { return new Scene(s_LoadedOrder[index]); }
-
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (int h in s_LoadedOrder)
-                if (string.Equals(NameOf(h), name, StringComparison.OrdinalIgnoreCase)) return new Scene(h);
-            return default(Scene);
-        }
-
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (int h in s_LoadedOrder)
-                if (BuildIndexOf(h) == buildIndex) return new Scene(h);
-            return default(Scene);
-        }
-
-        public static Scene CreateScene(string sceneName)
-        {
-            var s = new Scene(s_NextHandle++);
-            s_Scenes[s.m_Handle] = new SceneInfo { Name = sceneName, BuildIndex = -1, Loaded = true };
-            s_LoadedOrder.Add(s.m_Handle);
-            return s;
-        }
 
         // ---------- loading ----------
 
         /// <summary>Loads at the start of the next frame, as Unity does.</summary>
         public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
         public static void LoadScene(string sceneName, LoadSceneMode mode) { Queue(sceneName, mode); }
-        public static void LoadScene(int sceneBuildIndex) { LoadScene(sceneBuildIndex, LoadSceneMode.Single); }
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) { Queue(NameAt(sceneBuildIndex), mode); }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return Queue(sceneName, mode); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) { return LoadSceneAsync(sceneBuildIndex, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) { return Queue(NameAt(sceneBuildIndex), mode); }
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            var op = new AsyncOperation();
-            if (scene.isLoaded) Unload(scene);
-            op.SetDone();
-            return op;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) { return UnloadSceneAsync(GetSceneByName(sceneName)); }
-
-        static string NameAt(int index) { return index >= 0 && index < s_BuildScenes.Count ? s_BuildScenes[index] : "#" + index; }
 
         static AsyncOperation Queue(string name, LoadSceneMode mode)
         {
@@ -201,7 +144,6 @@ namespace UnityEngine.SceneManagement
                 catch (Exception e) { Debug.LogException(e); }
                 if (mode == LoadSceneMode.Additive) s_Active = prevActive;
             }
-            Time.s_LevelLoadTime = Time.s_Time;
             sceneLoaded?.Invoke(s, mode);
         }
 

@@ -10,11 +10,8 @@ namespace UnityEngine.UI
         {
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
 
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         public class DropdownEvent : UnityEvent<int> { }
@@ -37,8 +34,6 @@ namespace UnityEngine.UI
             set { Set(value, true); }
         }
 
-        public void SetValueWithoutNotify(int input) { Set(input, false); }
-
         private void Set(int input, bool sendCallback)
         {
             if (input == v || optionList.Count == 0) return;
@@ -46,16 +41,9 @@ namespace UnityEngine.UI
             if (sendCallback) onValueChanged.Invoke(v);
         }
 
-        public void AddOptions(List<OptionData> newOptions) { optionList.AddRange(newOptions); }
-
         public void AddOptions(List<string> newOptions)
         {
             foreach (var text in newOptions) optionList.Add(new OptionData(text));
-        }
-
-        public void AddOptions(List<Sprite> newOptions)
-        {
-            foreach (var image in newOptions) optionList.Add(new OptionData(image));
         }
 
         public void ClearOptions()
@@ -63,7 +51,5 @@ namespace UnityEngine.UI
             optionList.Clear();
             v = 0;
         }
-
-        public void RefreshShownValue() { }
     }
 }

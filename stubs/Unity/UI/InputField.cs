@@ -6,12 +6,10 @@ namespace UnityEngine.UI
     public class InputField : Selectable
     {
         public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
 
         private string t = "";
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 
         public string text
         {
@@ -24,7 +22,5 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(t);
             }
         }
-
-        public void SetTextWithoutNotify(string input) { t = input ?? ""; }
     }
 }

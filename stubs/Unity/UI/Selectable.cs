@@ -1,10 +1,9 @@
-// Stand-in for Unity's uGUI Selectable (base of the controls; keeps interactable).
+// Stand-in for Unity's uGUI Selectable (base of the controls).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public class Selectable : UIBehaviour
     {
-        public bool interactable { get; set; } = true;
     }
 }

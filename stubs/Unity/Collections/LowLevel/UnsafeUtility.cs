@@ -1,9 +1,8 @@
-// Stand-in for Unity.Collections.LowLevel.Unsafe's UnsafeUtility (struct sizes; plain managed code).
+// Stand-in for Unity.Collections.LowLevel.Unsafe's UnsafeUtility. No game part calls it, but Render's RenderExtras imports the namespace, so one empty type keeps it.
 
 namespace Unity.Collections.LowLevel.Unsafe
 {
     public static class UnsafeUtility
     {
-        public static int SizeOf<T>() where T : struct { return System.Runtime.CompilerServices.Unsafe.SizeOf<T>(); }
     }
 }
