@@ -16,12 +16,6 @@ namespace UnityEngine.UIElements
             if (control is CallbackEventHandler h) { h.RegisterCallback(callback); return true; }
             return false;
         }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is CallbackEventHandler h) { h.UnregisterCallback(callback); return true; }
-            return false;
-        }
     }
 
     public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>

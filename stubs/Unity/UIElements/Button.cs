@@ -12,12 +12,9 @@ namespace UnityEngine.UIElements
         private int m_PointerId = -1;
 
         public Clickable(Action handler) { if (handler != null) clicked += handler; }
-        public Clickable(Action<EventBase> handler) { if (handler != null) clickedWithEventInfo += handler; }
 
         public event Action clicked;
         public event Action<EventBase> clickedWithEventInfo;
-
-        public bool active { get { return m_Active; } }
 
         public VisualElement target
         {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
     public interface IEventHandler
     {
@@ -19,8 +18,6 @@ namespace UnityEngine.UIElements
         {
             public Type EventType;
             public Delegate Callback;
-            public bool HasArgs;
-            public object Args;
             public TrickleDown Phase;
             public Action<EventBase> Invoke;
         }
@@ -30,34 +27,20 @@ namespace UnityEngine.UIElements
         public void RegisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
         {
             if (callback == null) throw new ArgumentException("callback parameter is null");
-            if (Find(typeof(TEventType), callback, false, useTrickleDown) != null) return;
+            if (Find(typeof(TEventType), callback, useTrickleDown) != null) return;
             Add(new Registration { EventType = typeof(TEventType), Callback = callback, Phase = useTrickleDown, Invoke = e => callback((TEventType)e) });
-        }
-
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            if (callback == null) throw new ArgumentException("callback parameter is null");
-            var r = Find(typeof(TEventType), callback, true, useTrickleDown);
-            // Registering the same callback again only replaces its user args, as in Unity.
-            if (r != null) { r.Args = userArgs; r.Invoke = e => callback((TEventType)e, userArgs); return; }
-            Add(new Registration { EventType = typeof(TEventType), Callback = callback, HasArgs = true, Args = userArgs, Phase = useTrickleDown, Invoke = e => callback((TEventType)e, userArgs) });
         }
 
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
         {
-            Remove(Find(typeof(TEventType), callback, false, useTrickleDown));
+            Remove(Find(typeof(TEventType), callback, useTrickleDown));
         }
 
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-        {
-            Remove(Find(typeof(TEventType), callback, true, useTrickleDown));
-        }
-
-        private Registration Find(Type type, Delegate callback, bool hasArgs, TrickleDown phase)
+        private Registration Find(Type type, Delegate callback, TrickleDown phase)
         {
             if (m_Callbacks == null || callback == null) return null;
             foreach (var r in m_Callbacks)
-                if (r.EventType == type && r.HasArgs == hasArgs && r.Phase == phase && r.Callback.Equals(callback)) return r;
+                if (r.EventType == type && r.Phase == phase && r.Callback.Equals(callback)) return r;
             return null;
         }
 

@@ -6,12 +6,8 @@ namespace UnityEngine.UIElements
 {
     public abstract class EventBase : IDisposable
     {
-        private static long s_NextTypeId;
-        internal static long RegisterEventType() { return ++s_NextTypeId; }
-
         protected EventBase() { Init(); }
 
-        public abstract long eventTypeId { get; }
         public long timestamp { get; private set; }
         public bool bubbles { get; protected set; }
         public bool tricklesDown { get; protected set; }
@@ -26,8 +22,6 @@ namespace UnityEngine.UIElements
         public Vector2 originalMousePosition { get; protected set; }
 
         public void StopPropagation() { isPropagationStopped = true; }
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() { isDefaultPrevented = true; }
 
         protected virtual void Init()
         {
@@ -49,11 +43,6 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        private static readonly long s_TypeId = RegisterEventType();
-
-        public static long TypeId() { return s_TypeId; }
-        public override long eventTypeId { get { return s_TypeId; } }
-
         /// <summary>Returns a fresh event (this stand-in keeps no pool).</summary>
         public static T GetPooled() { return new T(); }
     }

@@ -5,18 +5,12 @@ namespace UnityEngine.UIElements
 {
     public static class PointerId
     {
-        public static readonly int maxPointers = 32;
-        public static readonly int invalidPointerId = -1;
         public static readonly int mousePointerId = 0;
-        public static readonly int touchPointerIdBase = 1;
     }
 
     public static class PointerType
     {
         public static readonly string mouse = "mouse";
-        public static readonly string touch = "touch";
-        public static readonly string pen = "pen";
-        public static readonly string unknown = "";
     }
 
     public interface IPointerEvent
@@ -33,10 +27,6 @@ namespace UnityEngine.UIElements
         int clickCount { get; }
         EventModifiers modifiers { get; }
         bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
     }
 
     public interface IMouseEvent
@@ -48,11 +38,6 @@ namespace UnityEngine.UIElements
         int clickCount { get; }
         int button { get; }
         int pressedButtons { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
     }
 
     public interface IKeyboardEvent
@@ -60,11 +45,6 @@ namespace UnityEngine.UIElements
         EventModifiers modifiers { get; }
         char character { get; }
         KeyCode keyCode { get; }
-        bool shiftKey { get; }
-        bool ctrlKey { get; }
-        bool commandKey { get; }
-        bool altKey { get; }
-        bool actionKey { get; }
     }
 
     internal interface IPointerEventInternal
@@ -87,10 +67,6 @@ namespace UnityEngine.UIElements
         public float pressure { get; protected set; }
         public EventModifiers modifiers { get; protected set; }
         public bool shiftKey { get { return (modifiers & EventModifiers.Shift) != 0; } }
-        public bool ctrlKey { get { return (modifiers & EventModifiers.Control) != 0; } }
-        public bool commandKey { get { return (modifiers & EventModifiers.Command) != 0; } }
-        public bool altKey { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool actionKey { get { return ctrlKey || commandKey; } }
 
         protected override void Init()
         {
@@ -179,11 +155,6 @@ namespace UnityEngine.UIElements
         public int clickCount { get; protected set; }
         public int button { get; protected set; }
         public int pressedButtons { get; protected set; }
-        public bool shiftKey { get { return (modifiers & EventModifiers.Shift) != 0; } }
-        public bool ctrlKey { get { return (modifiers & EventModifiers.Control) != 0; } }
-        public bool commandKey { get { return (modifiers & EventModifiers.Command) != 0; } }
-        public bool altKey { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool actionKey { get { return ctrlKey || commandKey; } }
 
         protected override void Init()
         {
@@ -234,11 +205,6 @@ namespace UnityEngine.UIElements
         public EventModifiers modifiers { get; protected set; }
         public char character { get; protected set; }
         public KeyCode keyCode { get; protected set; }
-        public bool shiftKey { get { return (modifiers & EventModifiers.Shift) != 0; } }
-        public bool ctrlKey { get { return (modifiers & EventModifiers.Control) != 0; } }
-        public bool commandKey { get { return (modifiers & EventModifiers.Command) != 0; } }
-        public bool altKey { get { return (modifiers & EventModifiers.Alt) != 0; } }
-        public bool actionKey { get { return ctrlKey || commandKey; } }
 
         protected override void Init()
         {

@@ -56,7 +56,6 @@ namespace UnityEngine.UIElements
         StyleTranslate translate { get; set; }
         StyleTransformOrigin transformOrigin { get; set; }
         StyleTextShadow textShadow { get; set; }
-        StyleColor unityBackgroundImageTintColor { get; set; }
         StyleFont unityFont { get; set; }
         StyleFontDefinition unityFontDefinition { get; set; }
         StyleEnum<FontStyle> unityFontStyleAndWeight { get; set; }
@@ -143,7 +142,6 @@ namespace UnityEngine.UIElements
         private static readonly StyleTranslate s_NullTranslate = new StyleTranslate(StyleKeyword.Null);
         private static readonly StyleTransformOrigin s_NullTransformOrigin = new StyleTransformOrigin(StyleKeyword.Null);
         private static readonly StyleTextShadow s_NullTextShadow = new StyleTextShadow(StyleKeyword.Null);
-        private static readonly StyleColor s_NullUnityBackgroundImageTintColor = new StyleColor(StyleKeyword.Null);
         private static readonly StyleFont s_NullUnityFont = new StyleFont(StyleKeyword.Null);
         private static readonly StyleFontDefinition s_NullUnityFontDefinition = new StyleFontDefinition(StyleKeyword.Null);
         private static readonly StyleEnum<FontStyle> s_NullUnityFontStyleAndWeight = new StyleEnum<FontStyle>(StyleKeyword.Null);
@@ -205,7 +203,6 @@ namespace UnityEngine.UIElements
         public StyleTranslate translate { get { return Get(49, s_NullTranslate); } set { Set(49, nameof(translate), value, value.keyword); } }
         public StyleTransformOrigin transformOrigin { get { return Get(50, s_NullTransformOrigin); } set { Set(50, nameof(transformOrigin), value, value.keyword); } }
         public StyleTextShadow textShadow { get { return Get(51, s_NullTextShadow); } set { Set(51, nameof(textShadow), value, value.keyword); } }
-        public StyleColor unityBackgroundImageTintColor { get { return Get(52, s_NullUnityBackgroundImageTintColor); } set { Set(52, nameof(unityBackgroundImageTintColor), value, value.keyword); } }
         public StyleFont unityFont { get { return Get(53, s_NullUnityFont); } set { Set(53, nameof(unityFont), value, value.keyword); } }
         public StyleFontDefinition unityFontDefinition { get { return Get(54, s_NullUnityFontDefinition); } set { Set(54, nameof(unityFontDefinition), value, value.keyword); } }
         public StyleEnum<FontStyle> unityFontStyleAndWeight { get { return Get(55, s_NullUnityFontStyleAndWeight); } set { Set(55, nameof(unityFontStyleAndWeight), value, value.keyword); } }

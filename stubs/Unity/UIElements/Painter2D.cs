@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum ArcDirection { Clockwise, CounterClockwise }
-    public enum FillRule { NonZero, OddEven }
+    public enum ArcDirection { Clockwise }
+    public enum FillRule { NonZero }
     public enum LineCap { Butt, Round }
 
     public class Painter2D : IDisposable

@@ -5,14 +5,9 @@ namespace UnityEngine.UIElements
     {
         float width { get; }
         float height { get; }
-        float left { get; }
-        float top { get; }
         DisplayStyle display { get; }
         Visibility visibility { get; }
         WhiteSpace whiteSpace { get; }
-        float opacity { get; }
-        Color color { get; }
-        Color backgroundColor { get; }
         float fontSize { get; }
         FlexDirection flexDirection { get; }
         Translate translate { get; }
@@ -31,12 +26,8 @@ namespace UnityEngine.UIElements
 
         public float width { get { return m_Owner.layout.width; } }
         public float height { get { return m_Owner.layout.height; } }
-        public float left { get { return m_Owner.layout.x; } }
-        public float top { get { return m_Owner.layout.y; } }
 
         public DisplayStyle display { get { var v = S.display; return v.keyword == StyleKeyword.Undefined ? v.value : DisplayStyle.Flex; } }
-        public float opacity { get { var v = S.opacity; return v.keyword == StyleKeyword.Undefined ? v.value : 1f; } }
-        public Color backgroundColor { get { var v = S.backgroundColor; return v.keyword == StyleKeyword.Undefined ? v.value : Color.clear; } }
         public FlexDirection flexDirection { get { var v = S.flexDirection; return v.keyword == StyleKeyword.Undefined ? v.value : FlexDirection.Column; } }
         public Translate translate { get { var v = S.translate; return v.keyword == StyleKeyword.Undefined ? v.value : Translate.None(); } }
 
@@ -64,19 +55,6 @@ namespace UnityEngine.UIElements
                     if (v.keyword == StyleKeyword.Undefined) return v.value;
                 }
                 return WhiteSpace.Normal;
-            }
-        }
-
-        public Color color
-        {
-            get
-            {
-                for (var e = m_Owner; e != null; e = e.hierarchy.parent)
-                {
-                    var v = e.style.color;
-                    if (v.keyword == StyleKeyword.Undefined) return v.value;
-                }
-                return Color.black;
             }
         }
 

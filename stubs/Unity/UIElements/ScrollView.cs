@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine.UIElements
 {
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical, Horizontal }
 
     public class Scroller : VisualElement
     {
@@ -22,9 +22,6 @@ namespace UnityEngine.UIElements
         public Slider slider { get; private set; }
         public RepeatButton lowButton { get; private set; }
         public RepeatButton highButton { get; private set; }
-        public float value { get { return slider.value; } set { slider.value = value; } }
-        public float lowValue { get { return slider.lowValue; } set { slider.lowValue = value; } }
-        public float highValue { get { return slider.highValue; } set { slider.highValue = value; } }
     }
 
     public class ScrollView : VisualElement

@@ -27,7 +27,6 @@ namespace UnityEngine.UIElements
 
         public SliderDirection direction { get; set; }
         public float pageSize { get; set; }
-        public bool inverted { get; set; }
 
         public TValueType lowValue
         {

@@ -17,8 +17,6 @@ namespace UnityEngine.UIElements
         public LengthUnit unit { get { return m_Unit; } set { m_Unit = value; } }
 
         public static Length Percent(float value) { return new Length(value, LengthUnit.Percent); }
-        public static Length Pixels(float value) { return new Length(value, LengthUnit.Pixel); }
-        public static Length Auto() { return new Length { m_Auto = true }; }
         public bool IsAuto() { return m_Auto; }
 
         public static implicit operator Length(float value) { return new Length(value); }
@@ -45,8 +43,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleLength(float v) { return new StyleLength(v); }
         public static implicit operator StyleLength(Length v) { return new StyleLength(v); }
         public static implicit operator StyleLength(StyleKeyword k) { return new StyleLength(k); }
-        public static bool operator ==(StyleLength a, StyleLength b) { return a.Equals(b); }
-        public static bool operator !=(StyleLength a, StyleLength b) { return !a.Equals(b); }
         public bool Equals(StyleLength o) { return m_Keyword == o.m_Keyword && m_Value == o.m_Value; }
         public override bool Equals(object obj) { return obj is StyleLength s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -65,9 +61,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleFloat(float v) { return new StyleFloat(v); }
-        public static implicit operator StyleFloat(StyleKeyword k) { return new StyleFloat(k); }
-        public static bool operator ==(StyleFloat a, StyleFloat b) { return a.Equals(b); }
-        public static bool operator !=(StyleFloat a, StyleFloat b) { return !a.Equals(b); }
         public bool Equals(StyleFloat o) { return m_Keyword == o.m_Keyword && m_Value == o.m_Value; }
         public override bool Equals(object obj) { return obj is StyleFloat s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -86,7 +79,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleColor(Color v) { return new StyleColor(v); }
-        public static implicit operator StyleColor(StyleKeyword k) { return new StyleColor(k); }
         public static bool operator ==(StyleColor a, StyleColor b) { return a.Equals(b); }
         public static bool operator !=(StyleColor a, StyleColor b) { return !a.Equals(b); }
         public bool Equals(StyleColor o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
@@ -107,7 +99,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleEnum<T>(T v) { return new StyleEnum<T>(v); }
-        public static implicit operator StyleEnum<T>(StyleKeyword k) { return new StyleEnum<T>(k); }
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) { return a.Equals(b); }
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) { return !a.Equals(b); }
         public bool Equals(StyleEnum<T> o) { return m_Keyword == o.m_Keyword && EqualityComparer<T>.Default.Equals(m_Value, o.m_Value); }
@@ -124,7 +115,6 @@ namespace UnityEngine.UIElements
         public RenderTexture renderTexture { get; set; }
 
         public static Background FromTexture2D(Texture2D t) { return new Background { texture = t }; }
-        public static Background FromSprite(Sprite s) { return new Background { sprite = s }; }
         public static Background FromRenderTexture(RenderTexture rt) { return new Background { renderTexture = rt }; }
 
         public bool Equals(Background o) { return ReferenceEquals(texture, o.texture) && ReferenceEquals(sprite, o.sprite) && ReferenceEquals(renderTexture, o.renderTexture); }
@@ -139,17 +129,11 @@ namespace UnityEngine.UIElements
 
         public StyleBackground(Background v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
         public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
-        public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
         public StyleBackground(StyleKeyword keyword) { m_Value = default(Background); m_Keyword = keyword; }
 
-        public Background value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleBackground(Background v) { return new StyleBackground(v); }
-        public static implicit operator StyleBackground(Texture2D v) { return new StyleBackground(v); }
-        public static implicit operator StyleBackground(StyleKeyword k) { return new StyleBackground(k); }
-        public static bool operator ==(StyleBackground a, StyleBackground b) { return a.Equals(b); }
-        public static bool operator !=(StyleBackground a, StyleBackground b) { return !a.Equals(b); }
         public bool Equals(StyleBackground o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleBackground s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -163,13 +147,8 @@ namespace UnityEngine.UIElements
         public StyleFont(Font v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
         public StyleFont(StyleKeyword keyword) { m_Value = null; m_Keyword = keyword; }
 
-        public Font value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
-        public static implicit operator StyleFont(Font v) { return new StyleFont(v); }
-        public static implicit operator StyleFont(StyleKeyword k) { return new StyleFont(k); }
-        public static bool operator ==(StyleFont a, StyleFont b) { return a.Equals(b); }
-        public static bool operator !=(StyleFont a, StyleFont b) { return !a.Equals(b); }
         public bool Equals(StyleFont o) { return m_Keyword == o.m_Keyword && ReferenceEquals(m_Value, o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleFont s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -197,11 +176,8 @@ namespace UnityEngine.UIElements
         public StyleFontDefinition(FontDefinition v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
         public StyleFontDefinition(StyleKeyword keyword) { m_Value = default(FontDefinition); m_Keyword = keyword; }
 
-        public FontDefinition value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
-        public static implicit operator StyleFontDefinition(FontDefinition v) { return new StyleFontDefinition(v); }
-        public static implicit operator StyleFontDefinition(StyleKeyword k) { return new StyleFontDefinition(k); }
         public bool Equals(StyleFontDefinition o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleFontDefinition s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -214,9 +190,6 @@ namespace UnityEngine.UIElements
 
         public Angle(float value) : this(value, AngleUnit.Degree) { }
         public Angle(float value, AngleUnit unit) { m_Value = value; m_Unit = unit; }
-
-        public float value { get { return m_Value; } set { m_Value = value; } }
-        public AngleUnit unit { get { return m_Unit; } set { m_Unit = value; } }
 
         public static Angle Degrees(float value) { return new Angle(value, AngleUnit.Degree); }
 
@@ -234,11 +207,6 @@ namespace UnityEngine.UIElements
         private Vector3 m_Axis;
 
         public Rotate(Angle angle) { m_Angle = angle; m_Axis = new Vector3(0f, 0f, 1f); }
-        public Rotate(Angle angle, Vector3 axis) { m_Angle = angle; m_Axis = axis; }
-
-        public Angle angle { get { return m_Angle; } set { m_Angle = value; } }
-        public Vector3 axis { get { return m_Axis; } set { m_Axis = value; } }
-        public static Rotate None() { return new Rotate(new Angle(0f)); }
 
         public bool Equals(Rotate o) { return m_Angle == o.m_Angle && m_Axis.Equals(o.m_Axis); }
         public override bool Equals(object obj) { return obj is Rotate r && Equals(r); }
@@ -253,11 +221,9 @@ namespace UnityEngine.UIElements
         public StyleRotate(Rotate v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
         public StyleRotate(StyleKeyword keyword) { m_Value = default(Rotate); m_Keyword = keyword; }
 
-        public Rotate value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleRotate(Rotate v) { return new StyleRotate(v); }
-        public static implicit operator StyleRotate(StyleKeyword k) { return new StyleRotate(k); }
         public bool Equals(StyleRotate o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleRotate s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -274,7 +240,6 @@ namespace UnityEngine.UIElements
 
         public Length x { get { return m_X; } set { m_X = value; } }
         public Length y { get { return m_Y; } set { m_Y = value; } }
-        public float z { get { return m_Z; } set { m_Z = value; } }
         public static Translate None() { return new Translate(0f, 0f, 0f); }
 
         public bool Equals(Translate o) { return m_X == o.m_X && m_Y == o.m_Y && m_Z == o.m_Z; }
@@ -294,7 +259,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleTranslate(Translate v) { return new StyleTranslate(v); }
-        public static implicit operator StyleTranslate(StyleKeyword k) { return new StyleTranslate(k); }
         public bool Equals(StyleTranslate o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleTranslate s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -305,10 +269,6 @@ namespace UnityEngine.UIElements
         private Vector3 m_Scale;
 
         public Scale(Vector2 scale) { m_Scale = new Vector3(scale.x, scale.y, 1f); }
-        public Scale(Vector3 scale) { m_Scale = scale; }
-
-        public Vector3 value { get { return m_Scale; } set { m_Scale = value; } }
-        public static Scale None() { return new Scale(new Vector3(1f, 1f, 1f)); }
 
         public bool Equals(Scale o) { return m_Scale.Equals(o.m_Scale); }
         public override bool Equals(object obj) { return obj is Scale s && Equals(s); }
@@ -321,15 +281,11 @@ namespace UnityEngine.UIElements
         private StyleKeyword m_Keyword;
 
         public StyleScale(Scale v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
-        public StyleScale(Vector2 v) : this(new Scale(v)) { }
         public StyleScale(StyleKeyword keyword) { m_Value = default(Scale); m_Keyword = keyword; }
 
-        public Scale value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleScale(Scale v) { return new StyleScale(v); }
-        public static implicit operator StyleScale(Vector2 v) { return new StyleScale(v); }
-        public static implicit operator StyleScale(StyleKeyword k) { return new StyleScale(k); }
         public bool Equals(StyleScale o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleScale s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -344,11 +300,6 @@ namespace UnityEngine.UIElements
         public TransformOrigin(Length x, Length y) : this(x, y, 0f) { }
         public TransformOrigin(Length x, Length y, float z) { m_X = x; m_Y = y; m_Z = z; }
 
-        public Length x { get { return m_X; } set { m_X = value; } }
-        public Length y { get { return m_Y; } set { m_Y = value; } }
-        public float z { get { return m_Z; } set { m_Z = value; } }
-        public static TransformOrigin Initial() { return new TransformOrigin(Length.Percent(50f), Length.Percent(50f), 0f); }
-
         public bool Equals(TransformOrigin o) { return m_X == o.m_X && m_Y == o.m_Y && m_Z == o.m_Z; }
         public override bool Equals(object obj) { return obj is TransformOrigin t && Equals(t); }
         public override int GetHashCode() { return HashCode.Combine(m_X, m_Y, m_Z); }
@@ -362,11 +313,9 @@ namespace UnityEngine.UIElements
         public StyleTransformOrigin(TransformOrigin v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
         public StyleTransformOrigin(StyleKeyword keyword) { m_Value = default(TransformOrigin); m_Keyword = keyword; }
 
-        public TransformOrigin value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleTransformOrigin(TransformOrigin v) { return new StyleTransformOrigin(v); }
-        public static implicit operator StyleTransformOrigin(StyleKeyword k) { return new StyleTransformOrigin(k); }
         public bool Equals(StyleTransformOrigin o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleTransformOrigin s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }
@@ -391,11 +340,9 @@ namespace UnityEngine.UIElements
         public StyleTextShadow(TextShadow v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
         public StyleTextShadow(StyleKeyword keyword) { m_Value = default(TextShadow); m_Keyword = keyword; }
 
-        public TextShadow value { get { return m_Value; } set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get { return m_Keyword; } set { m_Keyword = value; } }
 
         public static implicit operator StyleTextShadow(TextShadow v) { return new StyleTextShadow(v); }
-        public static implicit operator StyleTextShadow(StyleKeyword k) { return new StyleTextShadow(k); }
         public bool Equals(StyleTextShadow o) { return m_Keyword == o.m_Keyword && m_Value.Equals(o.m_Value); }
         public override bool Equals(object obj) { return obj is StyleTextShadow s && Equals(s); }
         public override int GetHashCode() { return HashCode.Combine(m_Value, m_Keyword); }

@@ -1,13 +1,10 @@
-// Stand-in for UnityEngine.UIElements.TextField and TextInputBaseField<T> (text value, maxLength, isDelayed; the inner input holds the text).
+// Stand-in for UnityEngine.UIElements.TextField and TextInputBaseField<T> (text value, maxLength; the inner input holds the text).
 using System;
 
 namespace UnityEngine.UIElements
 {
     public interface ITextEdition
     {
-        bool isReadOnly { get; set; }
-        int maxLength { get; set; }
-        bool isDelayed { get; set; }
         string placeholder { get; set; }
         bool hidePlaceholderOnFocus { get; set; }
     }
@@ -38,9 +35,6 @@ namespace UnityEngine.UIElements
         {
             private readonly TextInputBaseField<TValueType> m_Field;
             public Edition(TextInputBaseField<TValueType> field) { m_Field = field; }
-            public bool isReadOnly { get { return m_Field.isReadOnly; } set { m_Field.isReadOnly = value; } }
-            public int maxLength { get { return m_Field.maxLength; } set { m_Field.maxLength = value; } }
-            public bool isDelayed { get { return m_Field.isDelayed; } set { m_Field.isDelayed = value; } }
             public string placeholder { get; set; } = string.Empty;
             public bool hidePlaceholderOnFocus { get; set; }
         }
@@ -60,7 +54,6 @@ namespace UnityEngine.UIElements
         internal TextInput textInput { get { return (TextInput)visualInput; } }
 
         public ITextEdition textEdition { get { return m_Edition; } }
-        public bool isDelayed { get; set; }
         public int maxLength { get; set; }
         public bool isReadOnly { get; set; }
         public bool isPasswordField { get; set; }
@@ -85,7 +78,6 @@ namespace UnityEngine.UIElements
 
         public TextField() : this(null) { }
         public TextField(string label) : this(label, -1, false, false, '*') { }
-        public TextField(int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(null, maxLength, multiline, isPasswordField, maskChar) { }
 
         public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar) : base(label, maxLength, maskChar)
         {

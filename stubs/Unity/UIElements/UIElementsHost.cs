@@ -88,18 +88,6 @@ namespace UnityEngine.UIElements
             return e is Button || e.HasCallback<ClickEvent>() || e.HasCallback<PointerDownEvent>() || e.HasCallback<PointerUpEvent>() || e.HasCallback<MouseDownEvent>();
         }
 
-        /// <summary>Shown, enabled, clickable elements whose text (or a shown descendant's) matches, in tree order, top panel first.
-        /// Exact matches come before case-insensitive substring matches.</summary>
-        public static List<VisualElement> FindAllClickable(string text)
-        {
-            var exact = new List<VisualElement>();
-            var partial = new List<VisualElement>();
-            string want = (text ?? string.Empty).Trim();
-            foreach (var root in Roots) Collect(root, want, exact, partial);
-            exact.AddRange(partial);
-            return exact;
-        }
-
         /// <summary>The innermost match: of the exact matches (else the partial ones), the first in tree order,
         /// top panel first, with no other such match inside it. A window's scrim that has a press callback
         /// and holds all of the window's text then loses to the button inside it.</summary>
@@ -238,31 +226,11 @@ namespace UnityEngine.UIElements
             return true;
         }
 
-        /// <summary>Clicks the innermost clickable element with this text (see FindClickable); false if none is found.</summary>
-        public static bool Click(string text)
-        {
-            return Click(FindClickable(text));
-        }
-
         private static Focusable Focused()
         {
             foreach (var p in Panels)
                 if (p.focusController.focusedElement != null) return p.focusController.focusedElement;
             return null;
-        }
-
-        /// <summary>Types into the focused text field, else the first shown one: sets its value and, if submit, sends Return.</summary>
-        public static bool Type(string text, bool submit = true)
-        {
-            var field = (Focused() as VisualElement)?.GetFirstAncestorOfType<TextField>() ?? Focused() as TextField;
-            if (field == null)
-                foreach (var root in Roots)
-                {
-                    foreach (var f in root.Query<TextField>().ToList())
-                        if (IsShown(f) && f.enabledInHierarchy && !f.isReadOnly) { field = f; break; }
-                    if (field != null) break;
-                }
-            return Type(field, text, submit);
         }
 
         public static bool Type(TextField field, string text, bool submit = true)

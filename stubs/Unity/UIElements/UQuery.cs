@@ -44,8 +44,6 @@ namespace UnityEngine.UIElements
             return list;
         }
 
-        public void ToList(List<T> results) { results.AddRange(ToList()); }
-
         public T First()
         {
             var list = new List<T>();
@@ -53,8 +51,6 @@ namespace UnityEngine.UIElements
             return list.Count > 0 ? list[0] : null;
         }
 
-        public T Last() { var l = ToList(); return l.Count > 0 ? l[l.Count - 1] : null; }
-        public T AtIndex(int index) { var l = ToList(); return index >= 0 && index < l.Count ? l[index] : null; }
         public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
     }
 
@@ -73,11 +69,6 @@ namespace UnityEngine.UIElements
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
         {
             return new UQueryBuilder<T>(e, name, classes);
-        }
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, params string[] classes)
-        {
-            return new UQueryBuilder<VisualElement>(e, name, classes);
         }
     }
 }

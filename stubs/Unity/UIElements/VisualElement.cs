@@ -59,18 +59,6 @@ namespace UnityEngine.UIElements
             if (c == this) hierarchy.Insert(index, element); else c.Insert(index, element);
         }
 
-        public void Remove(VisualElement element)
-        {
-            var c = contentContainer;
-            if (c == this) hierarchy.Remove(element); else c.Remove(element);
-        }
-
-        public void RemoveAt(int index)
-        {
-            var c = contentContainer;
-            if (c == this) hierarchy.RemoveAt(index); else c.RemoveAt(index);
-        }
-
         public void Clear()
         {
             var c = contentContainer;
@@ -85,7 +73,6 @@ namespace UnityEngine.UIElements
         public int childCount { get { var c = contentContainer; return c == this ? m_Children.Count : c.childCount; } }
         public VisualElement this[int key] { get { return ElementAt(key); } }
         public VisualElement ElementAt(int index) { var c = contentContainer; return c == this ? m_Children[index] : c.ElementAt(index); }
-        public int IndexOf(VisualElement element) { var c = contentContainer; return c == this ? m_Children.IndexOf(element) : c.IndexOf(element); }
         public IEnumerable<VisualElement> Children() { var c = contentContainer; return c == this ? m_Children.ToArray() : c.Children(); }
         public bool Contains(VisualElement child)
         {
@@ -163,27 +150,6 @@ namespace UnityEngine.UIElements
             {
                 while (m_Owner.m_Children.Count > 0) RemoveAt(m_Owner.m_Children.Count - 1);
             }
-
-            public VisualElement ElementAt(int index) { return m_Owner.m_Children[index]; }
-            public int IndexOf(VisualElement element) { return m_Owner.m_Children.IndexOf(element); }
-            public IEnumerable<VisualElement> Children() { return m_Owner.m_Children.ToArray(); }
-
-            public void Sort(Comparison<VisualElement> comp)
-            {
-                var children = m_Owner.m_Children;
-                var sorted = new List<VisualElement>(children);
-                // Stable, as Unity's insertion sort is.
-                sorted.Sort((a, b) => { int c = comp(a, b); return c != 0 ? c : children.IndexOf(a).CompareTo(children.IndexOf(b)); });
-                m_Owner.m_Children.Clear();
-                m_Owner.m_Children.AddRange(sorted);
-                m_Owner.MarkLayoutDirty();
-            }
-        }
-
-        public void Sort(Comparison<VisualElement> comp)
-        {
-            var c = contentContainer;
-            if (c == this) hierarchy.Sort(comp); else c.Sort(comp);
         }
 
         private void SetPanel(BaseVisualElementPanel p)
@@ -236,15 +202,8 @@ namespace UnityEngine.UIElements
             if (m_Panel != null) m_Panel.layoutDirty = true;
         }
 
-        public bool visible
-        {
-            get { return resolvedStyle.visibility == Visibility.Visible; }
-            set { style.visibility = value ? Visibility.Visible : Visibility.Hidden; }
-        }
-
         // ---- classes ----
 
-        public IEnumerable<string> GetClasses() { return m_Classes.ToArray(); }
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !m_Classes.Contains(className)) m_Classes.Add(className); }
         public void RemoveFromClassList(string className) { m_Classes.Remove(className); }
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
