@@ -1,6 +1,5 @@
 // Stand-in for Unity's Component (belongs to one GameObject; forwards name/GetComponent to it).
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 

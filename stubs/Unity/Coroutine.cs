@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -11,18 +10,11 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour m_Owner;
-        internal IEnumerator m_Root;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
-        internal float m_WaitUntil;
         internal int m_WaitFrame;
         internal bool m_Done;
         internal Coroutine() { }
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
@@ -47,7 +39,7 @@ namespace UnityEngine
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { m_Owner = owner, m_Root = routine };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Push(routine);
             s_Running.Add(co);
             Step(co);
@@ -87,7 +79,6 @@ namespace UnityEngine
                 if (cur is IEnumerator nested) { co.m_Stack.Push(nested); continue; }
                 co.m_Wait = cur;
                 co.m_WaitFrame = Time.frameCount;
-                if (cur is WaitForSeconds w) co.m_WaitUntil = Time.time + w.m_Seconds;
                 return;
             }
         }
@@ -113,7 +104,6 @@ namespace UnityEngine
             switch (w)
             {
                 case null: return true;
-                case WaitForSeconds _: return Time.time >= co.m_WaitUntil;
                 case Coroutine other: return other.m_Done;
                 case AsyncOperation op: return op.isDone;
                 case CustomYieldInstruction c: return !c.keepWaiting;

@@ -1,6 +1,4 @@
 // Stand-in for Unity's Graphics and RenderParams (draw calls draw nothing; CopyTexture copies texels between readable textures).
-using System.Collections.Generic;
-using Unity.Collections;
 using UnityEngine.Rendering;
 
 namespace UnityEngine

@@ -1,8 +1,6 @@
 // Stand-in for Unity's GraphicsBuffer (a byte store of count x stride that keeps what SetData writes; no GPU).
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using Unity.Collections;
 
 namespace UnityEngine
 {

@@ -4,12 +4,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         private Mesh shared;
-        private bool owned;
 
         public Mesh sharedMesh
         {
             get { return shared; }
-            set { shared = value; owned = false; }
+            set { shared = value; }
         }
     }
 }

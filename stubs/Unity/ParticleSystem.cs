@@ -12,7 +12,7 @@ namespace UnityEngine
         {
             private ParticleSystemCurveMode m_Mode;
             private float m_Min, m_Max, m_Mult;
-            private AnimationCurve m_CurveMin, m_CurveMax;
+            private AnimationCurve m_CurveMax;
 
             public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_Min = m_Max = constant; m_Mult = 1f; }
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_Min = min; m_Max = max; m_Mult = 1f; }
@@ -25,12 +25,9 @@ namespace UnityEngine
             {
                 switch (m_Mode)
                 {
-                    case ParticleSystemCurveMode.Constant: return m_Max;
                     case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(m_Min, m_Max, lerpFactor);
                     case ParticleSystemCurveMode.Curve: return (m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f) * m_Mult;
-                    default:
-                        float a = m_CurveMin != null ? m_CurveMin.Evaluate(time) : 0f, b = m_CurveMax != null ? m_CurveMax.Evaluate(time) : 0f;
-                        return Mathf.Lerp(a, b, lerpFactor) * m_Mult;
+                    default: return m_Max; // Constant
                 }
             }
 
@@ -39,11 +36,9 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            private ParticleSystemGradientMode m_Mode;
-            private Color m_Min, m_Max;
-
-            public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_Min = m_Max = color; }
-            public MinMaxGradient(Color min, Color max) : this() { m_Mode = ParticleSystemGradientMode.TwoColors; m_Min = min; m_Max = max; }
+            // Nothing reads a start colour back here, so none is kept.
+            public MinMaxGradient(Color color) : this() { }
+            public MinMaxGradient(Color min, Color max) : this() { }
 
             public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
         }
@@ -209,8 +204,6 @@ namespace UnityEngine
 
         // ---------- playback ----------
 
-        private bool m_Playing, m_Emitting, m_Paused;
-        private float m_StartTime;
         /// <summary>Death times (Time.time) of the particles made by Emit.</summary>
         private readonly List<float> m_Deaths = new List<float>();
 
@@ -231,23 +224,14 @@ namespace UnityEngine
             foreach (var ps in gameObject.GetComponentsInChildren<ParticleSystem>(true)) yield return ps;
         }
 
+        /// <summary>Nothing is simulated, so playing changes nothing here (Emit counts particles either way).</summary>
         public void Play() { Play(true); }
-        public void Play(bool withChildren)
-        {
-            foreach (var ps in Systems(withChildren))
-            {
-                if (!ps.m_Playing) ps.m_StartTime = Time.time;
-                ps.m_Playing = true; ps.m_Emitting = true; ps.m_Paused = false;
-            }
-        }
+        public void Play(bool withChildren) { }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var ps in Systems(withChildren))
-            {
-                ps.m_Playing = false; ps.m_Emitting = false; ps.m_Paused = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.m_Deaths.Clear();
-            }
         }
 
         public void Clear(bool withChildren)

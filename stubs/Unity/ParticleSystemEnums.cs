@@ -18,6 +18,4 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0 }
 
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
-
-    public enum ParticleSystemGradientMode { Color = 0, TwoColors = 2 }
 }

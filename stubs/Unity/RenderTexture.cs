@@ -11,8 +11,6 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        private bool m_Created;
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
             : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
 
@@ -35,7 +33,7 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
 
-        public bool Create() { m_Created = true; return true; }
-        public void Release() { m_Created = false; }
+        public bool Create() { return true; }
+        public void Release() { }
     }
 }

@@ -6,7 +6,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private Color[] pixels;
-        private readonly bool mipChain;
         private static Texture2D white;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -16,7 +15,6 @@ namespace UnityEngine
             base.width = width;
             base.height = height;
             format = textureFormat;
-            this.mipChain = mipChain;
             pixels = new Color[Math.Max(0, width * height)];
         }
 

@@ -1,6 +1,4 @@
 // Stand-in for Unity's Scene (a handle to a loaded scene, and its name).
-using System.Collections.Generic;
-
 namespace UnityEngine.SceneManagement
 {
     public struct Scene

@@ -10,7 +10,6 @@ namespace UnityEngine.SceneManagement
         sealed class SceneInfo
         {
             public string Name;
-            public int BuildIndex;
             public bool Loaded;
         }
 
@@ -56,7 +55,7 @@ namespace UnityEngine.SceneManagement
                 if (s_DontDestroy.m_Handle == 0)
                 {
                     s_DontDestroy = new Scene(s_NextHandle++);
-                    s_Scenes[s_DontDestroy.m_Handle] = new SceneInfo { Name = "DontDestroyOnLoad", BuildIndex = -1, Loaded = true };
+                    s_Scenes[s_DontDestroy.m_Handle] = new SceneInfo { Name = "DontDestroyOnLoad", Loaded = true };
                 }
                 return s_DontDestroy;
             }
@@ -122,7 +121,7 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
                 foreach (int h in s_LoadedOrder.ToArray()) Unload(new Scene(h));
             var s = new Scene(s_NextHandle++);
-            s_Scenes[s.m_Handle] = new SceneInfo { Name = name, BuildIndex = BuildIndexOf(name), Loaded = true };
+            s_Scenes[s.m_Handle] = new SceneInfo { Name = name, Loaded = true };
             s_LoadedOrder.Add(s.m_Handle);
             if (mode == LoadSceneMode.Single || s_Active.m_Handle == 0)
             {

@@ -33,8 +33,6 @@ namespace UnityEngine.UIElements
 
         private sealed class Edition : ITextEdition
         {
-            private readonly TextInputBaseField<TValueType> m_Field;
-            public Edition(TextInputBaseField<TValueType> field) { m_Field = field; }
             public string placeholder { get; set; } = string.Empty;
             public bool hidePlaceholderOnFocus { get; set; }
         }
@@ -46,7 +44,7 @@ namespace UnityEngine.UIElements
             AddToClassList(ussClassName);
             this.maxLength = maxLength;
             this.maskChar = maskChar;
-            m_Edition = new Edition(this);
+            m_Edition = new Edition();
             // Focus goes to the inner input, as in Unity.
             delegatesFocus = true;
         }
