@@ -223,12 +223,12 @@ namespace FenleZo.Tests
             gr.Sim.Weather = new WeatherState { Kind = WeatherKind.Rain, Intensity = 0.8f, Remaining = 1f };
             Frames(2 * 60);   // the rain sets in over 7 s
             Assert.Equal(WeatherKind.Rain, gr.Sim.Weather.Kind);
-            Assert.InRange(Shader.GetGlobalFloat(WeatherRoot.PROP_RAIN_INTENSITY), 0.01f, 0.8f);
+            Assert.InRange(Shader.GetGlobalFloat(Shader.PropertyToID(WeatherRoot.PROP_RAIN_INTENSITY)), 0.01f, 0.8f);
             Assert.Equal(185f - 0.8f * 35f, RenderSettings.fogEndDistance, 3);
 
             gr.Sim.Weather = new WeatherState { Kind = WeatherKind.Clear };
             Frames(2);
-            Assert.Equal(0f, Shader.GetGlobalFloat(WeatherRoot.PROP_RAIN_INTENSITY));
+            Assert.Equal(0f, Shader.GetGlobalFloat(Shader.PropertyToID(WeatherRoot.PROP_RAIN_INTENSITY)));
             Assert.Equal(clearFog, RenderSettings.fogEndDistance);
         }
 
