@@ -180,15 +180,7 @@ namespace UnityPlayer
         void Press(int button, string arg)
         {
             List<Key> mods = TakeWords(ref arg, ref button);
-            if (!TryAt(arg, out Vector2 at)) return;
-            SetKeys(mods, true);
-            Mouse.current.SetPosition(at);
-            Frames(1);
-            Mouse.current.SetButton(button, true);
-            Frames(1);
-            Mouse.current.SetButton(button, false);
-            Frames(1);
-            SetKeys(mods, false);
+            Stroke(button, mods, new List<string> { arg }, 0);
         }
 
         /// <summary>
@@ -209,6 +201,15 @@ namespace UnityPlayer
                 for (int i = 0; i + 1 < n.Length; i += 2) points.Add(n[i] + " " + n[i + 1]);
             }
             if (points.Count < 2) { Error("drag X1 Y1 X2 Y2 [... N] or drag AT > AT"); return; }
+            Stroke(button, mods, points, steps);
+        }
+
+        /// <summary>
+        /// Moves to the first point (one frame), holds the button (one frame), moves along each later
+        /// leg in steps frames, lets go at the last point (one frame); the mods are held around it all.
+        /// </summary>
+        void Stroke(int button, List<Key> mods, List<string> points, int steps)
+        {
             if (!TryAt(points[0], out Vector2 from)) return;
             SetKeys(mods, true);
             Mouse.current.SetPosition(from);
