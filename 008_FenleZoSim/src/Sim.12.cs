@@ -190,8 +190,8 @@ namespace FenleZo.Sim
             else if (itemId == "pick_wood") { P.PickPower = Mathf.Max(P.PickPower, 8f + 7f); P.PickTier = Math.Max(P.PickTier, 2); }
             else if (itemId == "axe_stone") { P.AxePower = Mathf.Max(P.AxePower, 25f); }
             else if (itemId == "pick_stone") { P.PickPower = Mathf.Max(P.PickPower, 25f); P.PickTier = Math.Max(P.PickTier, 3); }
-            else if (itemId == "leather_armor") { if (P.EquipDef < 4f) { P.EquipDef = 4f; P.EquipName = "가죽 갑옷"; Progression.DeriveStats(P); } }
-            else if (itemId == "copper_armor") { if (P.EquipDef < 8f) { P.EquipDef = 8f; P.EquipName = "구리 갑옷"; Progression.DeriveStats(P); } }
+            else if (itemId == "leather_armor") { if (P.EquipDef < 4f) { P.EquipDef = 4f; P.EquipName = "가죽 갑옷"; Progression.DeriveStats(P); ApplyPassives(); } }
+            else if (itemId == "copper_armor") { if (P.EquipDef < 8f) { P.EquipDef = 8f; P.EquipName = "구리 갑옷"; Progression.DeriveStats(P); ApplyPassives(); } }
         }
 
         /// <summary>재료명 소재 계열(건설 떠오름 톤 분기).</summary>

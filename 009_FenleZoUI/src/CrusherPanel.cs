@@ -889,7 +889,7 @@ namespace FenleZo.UI
             {
                 QuickItem cur = p.Quickslots[p.ActiveSlot];
                 p.EquippedWeapon = !cur.IsEmpty && WeaponItems.WEAPON_ITEMS.ContainsKey(cur.Key) ? cur.Key : null;
-                Progression.DeriveStats(p);
+                _sim.ApplyPassiveTree();
             }
 
             // Bumping the base version signals that storage contents changed.

@@ -93,6 +93,21 @@ namespace FenleZo.Tests
             sim.SyncEquipFromSlots();
             Assert.Equal(learned, p.MaxHp);
 
+            // Crafting armour (what collecting it from the anvil applies) keeps them too...
+            sim.ApplyToolBonus("leather_armor");
+            Assert.Equal(learned, p.MaxHp);
+            // ...and so does crushing the last copy of the equipped weapon in the 분쇄기.
+            p.Inventory[SimDefs.FISHING_ROD] = 1;
+            Assert.True(sim.EquipToSlot(EquipSlotId.MainHand, SimDefs.FISHING_ROD));
+            p.Inventory[SimDefs.FISHING_ROD] = 1;
+            var crusher = UIRoot.I.Get<CrusherPanel>();
+            crusher.Open(sim, null);
+            Click("낚싯대");
+            Click("분쇄");
+            crusher.Close();
+            Assert.NotEqual(SimDefs.FISHING_ROD, p.EquippedWeapon);
+            Assert.Equal(learned, p.MaxHp);
+
             // 4. Offline, with no runner yet (a later session: the menu made none), the autosave ticks.
             LocalStore.WipeForTests();
             NetMode.GoOffline();
