@@ -154,7 +154,7 @@ public partial class Sim {
 
   uint _baseOilSeed;
   readonly Dictionary<string,int> _fenceSegCost=new Dictionary<string,int>();
-  static readonly Dictionary<RC.BiomeType,IslandRewardItem[]> _cavBiomeRewards = IslandRewardItem.BIOME_REWARDS;
+  static readonly Dictionary<RC.BiomeType,IslandRewardItem[]> _cavBiomeRewards;
   static readonly Dictionary<RC.BiomeType,string> _cavBiomeName;
   readonly HashSet<int> _cmbGset=new HashSet<int>();
   readonly List<FenleZo.Build.Part> _cmbGrp=new List<FenleZo.Build.Part>();
@@ -215,7 +215,7 @@ public partial class Sim {
   const float GRAVE_LOOT_RANGE=2.2f;
   static readonly int[] _fxLeafColors, _fxWindLeafColors, _fxFallLeafColors;
   readonly List<Monster> _eqpVictims=new List<Monster>();
-  public static readonly EquipSlotDef[] EQUIP_SLOTS = EquipSlotDef.SLOTS;
+  public static readonly EquipSlotDef[] EQUIP_SLOTS;
   public const int EXPED_MIN_POP=4, EXPED_MIN_PARTY=2, EXPED_MAX_PARTY=4;
   public const float EXPED_MAX_FRACTION=0.6f, EXPED_BASE_SEC=240f, EXPED_SEC_PER_TILE=1.6f;
   public float ExpeditionLeft, ExpeditionTotal; public int ExpeditionCx, ExpeditionCy;

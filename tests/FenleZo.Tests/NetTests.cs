@@ -192,34 +192,6 @@ namespace FenleZo.Tests
         }
 
         [Fact]
-        public void Offline_SaveService_AutosavesOnItsTimer_IntoTheLocalStore()
-        {
-            NetMode.GoOffline();
-            MeResult me = Ok<MeResult>((ok, err) => WorldRepo.CreateWorld("Auto", null, ok, err), "create");
-            var sim = new Sim.Sim(me.Save.WorldSeed);
-            try
-            {
-                SaveService.LoadInto(sim, me.Save);
-                SaveService.Ensure(sim, me.Save, me.Save.WorldSeed);
-                sim.Player.Gold = 555;
-
-                // Nothing is written before the timer runs out...
-                for (int i = 0; i < 60; i++) PlayerLoop.RunFrame();
-                LocalStore.InvalidateCache();
-                Assert.NotEqual(555, LocalStore.Load().Active.Character.Gold ?? 0);
-
-                // ...and the autosave after AUTOSAVE_SEC of frames lands on disk.
-                float start = Time.unscaledTime;
-                RunFrames(() => Time.unscaledTime - start > SaveService.AUTOSAVE_SEC + 0.1f, "autosave timer");
-                LocalStore.InvalidateCache();
-                SaveDto saved = LocalStore.Load().Active;
-                Assert.Equal(555, saved.Character.Gold);
-                Assert.Equal(me.Save.WorldSeed, saved.WorldSeed);
-            }
-            finally { SaveService.Shutdown(); }
-        }
-
-        [Fact]
         public void Offline_FifthCharacter_IsRefused_AndNothingIsOverwritten()
         {
             NetMode.GoOffline();

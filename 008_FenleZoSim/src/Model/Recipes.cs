@@ -27,7 +27,8 @@ namespace FenleZo.Sim
         {
             var list = new List<Recipe>
             {
-                R("axe_starter", "간이 도끼", 1, 5f, "wood", 6),
+                // 첫 도끼(CraftMenuPanel 안내) — 나무 6개로 나무 도끼
+                new Recipe { Id = "axe_starter", Name = "간이 도끼", Result = new CatalogRecipeResult("axe_wood", 1), Time = 5f, Inputs = { new CatalogRecipeInput("wood", 6, null) } },
                 R("axe_wood", "나무 도끼", 1, 6f, "plank", 3, "stick", 1),
                 R("pick_wood", "나무 곡괭이", 1, 6f, "plank", 3, "stick", 1),
                 R("axe_stone", "돌 도끼", 1, 8f, "stick", 2, "stone", 4),
@@ -35,7 +36,6 @@ namespace FenleZo.Sim
                 R("leather_armor", "가죽 갑옷", 1, 12f, "cloth", 4, "rope", 1),
                 R("copper_armor", "구리 갑옷", 1, 16f, "ingot_T1", 6, "hide", 2),
             };
-            list[0].Result = new CatalogRecipeResult("axe_wood", 1);   // 첫 도끼(CraftMenuPanel 안내) — 나무 6개로 나무 도끼
             foreach (var cr in ItemCatalog.CATALOG_RECIPES)
             {
                 var r = new Recipe { Id = cr.Id, Name = cr.Name, Result = cr.Result != null ? new CatalogRecipeResult(cr.Result.Item, cr.Result.Qty) : new CatalogRecipeResult(cr.Id, 1) };

@@ -19,6 +19,28 @@ namespace FenleZo.Sim
                 [BiomeType.IceRidge] = "빙정 능선", [BiomeType.Caldera] = "칼데라", [BiomeType.Fungalis] = "포자 숲",
                 [BiomeType.Ruins] = "고대 유적",
             };
+            // ...and what it grants there: gold and that land's specialty.
+            _cavBiomeRewards = new Dictionary<BiomeType, IslandRewardItem[]>
+            {
+                [BiomeType.BreadLand] = new[] { new IslandRewardItem("gold", 40), new IslandRewardItem("spec_grain", 6) },
+                [BiomeType.Sapwood] = new[] { new IslandRewardItem("gold", 40), new IslandRewardItem("spec_sap", 6) },
+                [BiomeType.GlassDune] = new[] { new IslandRewardItem("gold", 50), new IslandRewardItem("spec_glass", 6) },
+                [BiomeType.IceRidge] = new[] { new IslandRewardItem("gold", 60), new IslandRewardItem("spec_ice", 5) },
+                [BiomeType.Caldera] = new[] { new IslandRewardItem("gold", 70), new IslandRewardItem("spec_obsidian", 5) },
+                [BiomeType.Fungalis] = new[] { new IslandRewardItem("gold", 60), new IslandRewardItem("spec_spore", 5) },
+                [BiomeType.Ruins] = new[] { new IslandRewardItem("gold", 80), new IslandRewardItem("spec_relic", 3) },
+            };
+
+            // Sim.13 EquipDisplay: the equipment window's slots, in EquipSlotId order.
+            EQUIP_SLOTS = new[]
+            {
+                new EquipSlotDef(EquipSlotId.MainHand, "주무기", "검·활·단검·마법봉"),
+                new EquipSlotDef(EquipSlotId.OffHand, "보조", "방패·횃불"),
+                new EquipSlotDef(EquipSlotId.Axe, "도끼", "나무 베기"),
+                new EquipSlotDef(EquipSlotId.Pick, "곡괭이", "바위·광석 캐기"),
+                new EquipSlotDef(EquipSlotId.Shovel, "삽", "밭 파기"),
+                new EquipSlotDef(EquipSlotId.Armor, "갑옷", "방어력"),
+            };
 
             // Sim.Loot: essence blocks any elite may drop, the four orbs (Elite/Boss, index 0..3) and
             // the three boss legends (index 0..2); all are keys of FenleZo.Build.Materials.
