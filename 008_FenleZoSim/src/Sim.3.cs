@@ -351,7 +351,7 @@ namespace FenleZo.Sim
             var bom = (bp.Bom != null && bp.Bom.Count > 0) ? bp.Bom : BlueprintStats.BomOf(bp);
             bool consumeCrafting = !consumeInventory && bom.Count > 0;
             if (consumeCrafting)
-                foreach (var kv in bom) if ((inv.TryGetValue(kv.Key, out int ic) ? ic : 0) < kv.Value) { consumeCrafting = false; break; }
+                consumeCrafting = BaseSystem.HaveCost(inv, Base.Storage, bom);
             if (!consumeInventory && !consumeCrafting)
             {
                 Notice = "재료가 부족합니다";
@@ -383,17 +383,7 @@ namespace FenleZo.Sim
                     inv[itemId] = inv[itemId] - 1;
                     if (inv[itemId] <= 0) inv.Remove(itemId);
                 }
-                else
-                {
-                    foreach (var kv in bom)
-                    {
-                        int cur = inv.TryGetValue(kv.Key, out int cc) ? cc : 0;
-                        // Entries that reach zero or below are removed rather than left as zero
-                        // counts.
-                        inv[kv.Key] = cur - kv.Value;
-                        if (inv[kv.Key] <= 0) inv.Remove(kv.Key);
-                    }
-                }
+                else BaseSystem.PayCost(inv, Base.Storage, bom);
                 PushOutOfBuilding(PlaceX, PlaceY, size);
                 PlaceBlueprintId = null;
                 Placing = false;

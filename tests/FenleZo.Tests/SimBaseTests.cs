@@ -112,6 +112,27 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void SeedHouse_PaidFromStorage_GivesTwoBedsAndASurvivorOffer()
+        {
+            var sim = SimWithBase(new Dictionary<string, int> { ["wood"] = 4, ["stone"] = 2 });
+            var bp = SeedBuildings.All.Find(b => b.Id == "seed_house_s");   // 오두막
+            SkinRegistry.AddBlueprint(bp);                                 // as GameRoot registers the seed blueprints
+            foreach (var kv in bp.Bom) sim.Base.Storage[kv.Key] = kv.Value;
+            sim.Base.Storage["berry"] = 10;                                // food enough to take people in
+
+            sim.PlaceBlueprintId = bp.Id;
+            sim.SetPlaceHover(13f, 10f);
+            Assert.True(sim.PlaceBlueprintBuilding(), sim.Notice);
+            foreach (var k in bp.Bom.Keys) Assert.False(sim.Base.Storage.ContainsKey(k), k);
+
+            var house = sim.Base.Buildings[sim.Base.Buildings.Count - 1];
+            for (int i = 0; i < 3000 && !BaseDefs.IsBuilt(house); i++) sim.Update(0.1f);
+            Assert.Equal(2, sim.ShelterCapacity());
+            for (int i = 0; i < 100 && sim.PendingOffer == null; i++) sim.Update(0.1f);
+            Assert.NotNull(sim.PendingOffer);
+        }
+
+        [Fact]
         public void CampfireCooking_QueuesTicksAndCollects()
         {
             var sim = SimWithBase(new Dictionary<string, int> { ["wood"] = 4, ["stone"] = 2, ["meat"] = 3 });

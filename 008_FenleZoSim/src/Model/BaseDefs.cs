@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using FenleZo.Core;
+using FenleZo.Build;
 
 namespace FenleZo.Sim
 {
@@ -83,7 +84,11 @@ namespace FenleZo.Sim
         public static int BuildingBeds(Building b)
         {
             if (b == null) return 0;
-            switch (b.Type)
+            // A seed house measured with no room inside counts the beds of the type it stands for
+            // (seed_house_s as house_s); a house from the 3D builder keeps its measured capacity.
+            string t = b.Type == "house" && b.Capacity == 0 && b.BlueprintId != null && b.BlueprintId.StartsWith(SeedBuildings.ID_PREFIX)
+                ? b.BlueprintId.Substring(SeedBuildings.ID_PREFIX.Length) : b.Type;
+            switch (t)
             {
                 case "house_s": return 2;
                 case "house_m": return 4;
