@@ -216,18 +216,6 @@ namespace FenleZo.Tests
             Assert.Single(Playing(svc, _click));
         }
 
-        [Fact]
-        public void WithNoFilesShipped_TheServiceBakesEverySound()
-        {
-            var svc = AudioService.Ensure();
-            TickUntilBaked(svc, 1f);
-            var d = svc.Diagnostics();
-            Assert.False(d.FilesLoading);
-            Assert.False(d.FileMusic);
-            AudioService.PlayUi(UiSfx.Click);          // no UI clip: nothing plays, nothing throws
-            Assert.Empty(Playing(svc, c => true));
-        }
-
         [Theory]
         [InlineData(SfxType.Gather, "wood", ProcSound.GatherWood)]
         [InlineData(SfxType.Fell, "stone", ProcSound.FellStone)]

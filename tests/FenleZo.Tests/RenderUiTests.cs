@@ -202,21 +202,20 @@ namespace FenleZo.Tests
         [Fact]
         public void Placement_AClickThatDragsPansInsteadOfPlacing()
         {
-            int before = _sim.Base.Buildings.Count;
+            int bases = _sim.Base.Bases.Count;
             Press(Key.B);
             Click("모닥불");
             Frames(60);
-            Vector2 c = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
-            Mouse.current.SetPosition(c);
-            PlayerLoop.RunFrame();
-            Mouse.current.SetButton(0, true);
-            PlayerLoop.RunFrame();
-            Mouse.current.SetPosition(c + new Vector2(40f, 0f));
-            PlayerLoop.RunFrame();
-            Mouse.current.SetButton(0, false);
-            PlayerLoop.RunFrame();
+            // From the spot where a click places the camp (the test above).
+            Vector2 at = ScreenOfTile(Mathf.Round(_sim.Player.X) + 2f, Mathf.Round(_sim.Player.Y));
+            var cam = FollowCamera.I;
+            Vector2 look = new Vector2(cam.FreeTx, cam.FreeTz);
+            MouseDrag(at, at + new Vector2(40f, 0f));
             NoErrors();
-            Assert.Equal(before, _sim.Base.Buildings.Count);
+            Assert.Equal(bases, _sim.Base.Bases.Count);
+            Assert.Equal(20, _sim.Player.Inventory["wood"]);
+            float moved = (new Vector2(cam.FreeTx, cam.FreeTz) - look).magnitude;
+            Assert.True(moved > 0.5f, "the camera panned " + moved + " tiles");
             Assert.True(_sim.Placing);
         }
 
