@@ -102,6 +102,7 @@ namespace FenleZo.Tests
             NetMode.ResetForTests();
             AuthSession.Clear();
             Api.ResumeSaves();
+            SaveService.Shutdown();   // a game another test started leaves its autosave hooked
         }
 
         public virtual void Dispose()
@@ -463,6 +464,7 @@ namespace FenleZo.Tests
             SaveService.OnConflict += onConflict;
             try
             {
+                SaveService.LoadInto(sim, save);   // as GameRoot does: a fresh load clears the latch
                 SaveService.Ensure(sim, save, save.WorldSeed);
                 SaveService.SaveNow();
                 RunFrames(() => conflict != null, "conflict");
@@ -492,6 +494,7 @@ namespace FenleZo.Tests
             var sim = new Sim.Sim(save.WorldSeed);
             try
             {
+                SaveService.LoadInto(sim, save);   // as GameRoot does: a fresh load clears the latch
                 SaveService.Ensure(sim, save, save.WorldSeed);
                 sim.Player.Gold = 777;
                 sim.Player.Inventory["fish"] = 2;
