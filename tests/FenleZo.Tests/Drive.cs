@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using FenleZo.Net;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -24,6 +25,16 @@ namespace FenleZo.Tests
                 PlayerLoop.RunFrame();
                 Thread.Sleep(1);
             }
+        }
+
+        /// <summary>Runs one Api call to its answer and fails on an error.</summary>
+        public static T Call<T>(Func<Action<T>, Action<ApiError>, ApiHandle> call, string what)
+        {
+            bool done = false; T res = default(T); ApiError err = null;
+            call(r => { res = r; done = true; }, e => { err = e; done = true; });
+            RunFrames(() => done, what, 30_000);
+            Assert.True(err == null, what + ": " + err);
+            return res;
         }
 
         public static void Frames(int n) { for (int i = 0; i < n; i++) PlayerLoop.RunFrame(); }

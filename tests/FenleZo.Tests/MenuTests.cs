@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using FenleZo.Core;
 using FenleZo.Net;
 using FenleZo.Net.Save;
@@ -224,22 +222,6 @@ namespace FenleZo.Tests
         }
 
         static string NewEmail() => "m" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
-
-        /// <summary>Runs one Api call to its answer; the menu is not up yet.</summary>
-        static T Call<T>(Func<Action<T>, Action<ApiError>, ApiHandle> call, string what)
-        {
-            bool done = false; T res = default(T); ApiError err = null;
-            call(r => { res = r; done = true; }, e => { err = e; done = true; });
-            var sw = Stopwatch.StartNew();
-            while (!done)
-            {
-                if (sw.ElapsedMilliseconds > 30_000) throw new TimeoutException(what);
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
-            Assert.True(err == null, what + ": " + err);
-            return res;
-        }
 
         static void NewAccountWithWorld(string email, string nick, int days, int kills)
         {

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using FenleZo.Audio;
 using FenleZo.Build;
 using FenleZo.Core;
@@ -257,16 +255,6 @@ namespace FenleZo.Tests
                 NetMode.ResetForTests();
                 SceneManager.RegisterBuildScene("10_Game", s => new GameObject("GameRoot").AddComponent<GameRoot>());
             }
-        }
-
-        /// <summary>Runs one Api call to its answer.</summary>
-        static T Call<T>(Func<Action<T>, Action<ApiError>, ApiHandle> call, string what)
-        {
-            bool done = false; T res = default(T); ApiError err = null;
-            call(r => { res = r; done = true; }, e => { err = e; done = true; });
-            RunFrames(() => done, what, 30_000);
-            Assert.True(err == null, what + ": " + err);
-            return res;
         }
     }
 }
