@@ -138,7 +138,10 @@ namespace UnityPlayer
             return Enum.TryParse(name, true, out key) && key != Key.None && (int)key < Keyboard.KeyCount;
         }
 
-        /// <summary>Holds a key, or keys joined by + (ctrl+f), for n frames, then lets go (released in the next frame).</summary>
+        /// <summary>
+        /// Holds a key, or keys joined by + (ctrl+f), for n frames, then lets go (released in the next
+        /// frame): a chord's last key first, the keys before it a frame later, as a hand lets go.
+        /// </summary>
         void Hold(string name, int frames)
         {
             var keys = new List<Key>();
@@ -150,8 +153,9 @@ namespace UnityPlayer
             foreach (Key k in keys) Keyboard.current.SetKey(k, true);
             SendKeyToFocusedUi(keys[keys.Count - 1]);
             Frames(frames);
-            foreach (Key k in keys) Keyboard.current.SetKey(k, false);
+            Keyboard.current.SetKey(keys[keys.Count - 1], false);
             Frames(1);
+            SetKeys(keys.GetRange(0, keys.Count - 1), false);
         }
 
         /// <summary>Leading words of a pointer command: ctrl, shift, alt (keys held around it) and right, middle (the button).</summary>

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using FenleZo.Build;
+using FenleZo.Core;
 using FenleZo.Render;
 using FenleZo.Render.Builder3D;
 using FenleZo.Sim;
@@ -217,6 +218,37 @@ namespace FenleZo.Tests
             float moved = (new Vector2(cam.FreeTx, cam.FreeTz) - look).magnitude;
             Assert.True(moved > 0.5f, "the camera panned " + moved + " tiles");
             Assert.True(_sim.Placing);
+        }
+
+        [Fact]
+        public void CtrlF_WithTheMouseOnAnAnimal_OrdersTheCharacterToHuntIt()
+        {
+            var p = _sim.Player;
+            // No gather node in reach, so F is not taken by a node's prompt.
+            _sim.Nodes.RemoveAll(n => (n.X - p.X) * (n.X - p.X) + (n.Y - p.Y) * (n.Y - p.Y) < 9f);
+            // A tile beside the player that the mouse aims at with nothing else on it (no building).
+            float tx = 0f, ty = 0f;
+            bool clear = false;
+            foreach (var o in new[] { new Vector2(3, 0), new Vector2(-3, 0), new Vector2(0, 3), new Vector2(0, -3) })
+            {
+                tx = Mathf.Round(p.X) + o.x; ty = Mathf.Round(p.Y) + o.y;
+                MouseTo(ScreenOfTile(tx, ty));
+                InteractTarget aim = InteractPrompt.I.Aim;
+                if (aim.Kind == InteractKind.None && Mathf.Round(aim.Gx) == tx && Mathf.Round(aim.Gy) == ty) { clear = true; break; }
+            }
+            Assert.True(clear, "no clear tile beside the player");
+            var rng = Rng.Mulberry(7);
+            Animal deer = Animals.MakeAnimal(ref rng, AnimalSpecies.Deer, tx, ty, "wild");
+            _sim.Animals.Add(deer);
+            Press(Key.F);
+            Assert.NotEqual(CmdType.Attack, p.Cmd);
+            // Ctrl is held while F goes down and up, as a hand lets go of F first.
+            Keyboard.current.SetKey(Key.LeftCtrl, true);
+            Press(Key.F);
+            Keyboard.current.SetKey(Key.LeftCtrl, false);
+            NoErrors();
+            Assert.Equal(CmdType.Attack, p.Cmd);
+            Assert.Equal(deer.Id, p.CmdAnimalId);
         }
 
         [Fact]
