@@ -49,11 +49,12 @@ namespace Beldato.PolyActors
             CharacterMaterial[] materials=Resources.LoadAll<CharacterMaterial>("Materials/");
             foreach (CharacterMaterial mat in materials)
             {
-                // A duplicate SaveID is logged here, but the Add below still throws, so Init stops
-                // at the first duplicate.
+                // A duplicate SaveID is logged here and skipped, so the first asset with that ID
+                // is kept.
                 if (MaterialLookup.ContainsKey(mat.SaveID))
                 {
                     Debug.LogError($"CharacterMaterial SaveID {mat.SaveID} alredy exist. You can change ID by selecting Set Random ID in contex menu (three dots at top right corner).");
+                    continue;
                 }
 
                 MaterialLookup.Add(mat.SaveID, mat);
@@ -66,6 +67,7 @@ namespace Beldato.PolyActors
                 if (PartCategoryLookup.ContainsKey(category.SaveID))
                 {
                     Debug.LogError($"Part Category SaveID {category.SaveID} alredy exist. You can change ID by selecting Set Random ID in contex menu (three dots at top right corner).");
+                    continue;
                 }
                 PartCategoryLookup.Add(category.SaveID, category);
                 // Parts are registered only through their category, so a part that no category
@@ -75,6 +77,7 @@ namespace Beldato.PolyActors
                     if (ModularPartLookup.ContainsKey(part.SaveID))
                     {
                         Debug.LogError($"Modular Part SaveID {part.SaveID} alredy exist. You can change ID by selecting Set Random ID in contex menu (three dots at top right corner).");
+                        continue;
                     }
 
                     ModularPartLookup.Add(part.SaveID, part);
@@ -87,6 +90,7 @@ namespace Beldato.PolyActors
                 if (ItemCategoryLookup.ContainsKey(category.SaveID))
                 {
                     Debug.LogError($"Item Category SaveID {category.SaveID} alredy exist. You can change ID by selecting Set Random ID in contex menu (three dots at top right corner).");
+                    continue;
                 }
                 ItemCategoryLookup.Add(category.SaveID, category);
                 foreach (EquippableItem item in category.Items)
@@ -94,6 +98,7 @@ namespace Beldato.PolyActors
                     if (ItemLookup.ContainsKey(item.SaveID))
                     {
                         Debug.LogError($"Item SaveID {item.SaveID} alredy exist. You can change ID by selecting Set Random ID in contex menu (three dots at top right corner).");
+                        continue;
                     }
                     ItemLookup.Add(item.SaveID, item);
                 }
