@@ -706,14 +706,14 @@ namespace FenleZo.Audio
             {
                 var live = _bgm[_bgmCur];
                 // When a one-shot day track ends, the state returns to None and the day index
-                // advances, so the next day pick alternates Day1 and Day2.
+                // advances, so the next day pick alternates Day0 and Day1.
                 if (live.clip != null && !live.isPlaying) { _bgmTrack = BgmTrack.None; _bgmDayIdx++; }
             }
 
             BgmTrack desired; bool desiredLoop;
             if (raid) { desired = BgmTrack.Raid; desiredLoop = true; }
             else if (night) { desired = BgmTrack.Night; desiredLoop = true; }
-            else if (_bgmTrack == BgmTrack.None || _bgmTrack == BgmTrack.Day1)
+            else if (_bgmTrack == BgmTrack.Day0 || _bgmTrack == BgmTrack.Day1)
             { desired = _bgmTrack; desiredLoop = false; }
             else { desired = _bgmDayIdx % 2 == 0 ? BgmTrack.Day0 : BgmTrack.Day1; desiredLoop = false; }
 
