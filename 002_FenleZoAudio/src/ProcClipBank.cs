@@ -74,9 +74,10 @@ namespace FenleZo.Audio
                 _gain[i] = new float[n];
             }
             RunBake(ORDER);
+            if (PadsRequested) RunBake(PADS);
         }
 
-        public void BakePads() { if (!PadsRequested) { PadsRequested = true; RunBake(PADS); } }
+        public void BakePads() { if (!PadsRequested) { PadsRequested = true; if (_started) RunBake(PADS); } }
 
         void RunBake(ProcSound[] order)
         {
