@@ -310,9 +310,11 @@ namespace FenleZo.Audio
             double f = freq * Math.Pow(2.0, detuneCents / 1200.0);
             int parts = PartialsFor(f, sr);
             float[] tbl = type == OscType.Sine ? null : Table(type, parts);
-            // Phase always restarts at 0 for each call, so separate chunks of the same voice do
-            // not continue one another's phase.
-            double phase = 0, inv = 1.0 / sr;
+            // Phase starts at the value the voice has at sample 'from', so separate chunks of the
+            // same voice continue one another's phase.
+            double inv = 1.0 / sr;
+            double phase = f * from * inv;
+            phase -= Math.Floor(phase);
             int end = Math.Min(buf.Length, from + count);
             for (int i = from; i < end; i++)
             {
