@@ -658,6 +658,7 @@ namespace FenleZo.Build
                 if (Ax(sz, u) < 0.6 || Ax(sz, v) < 0.6) continue;
                 // Vertical is always y. The wall keeps y on a face axis only when its thin axis is
                 // not y.
+                if (thin == 1) continue;
                 int longAx = u == 1 ? 1 : v == 1 ? 1 : 1;
                 int wideAx = u == 1 ? v : v == 1 ? u : u;
                 double lenLong = Ax(sz, longAx), lenWide = Ax(sz, wideAx);
