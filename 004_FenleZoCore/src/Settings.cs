@@ -59,6 +59,9 @@ namespace FenleZo.Core
                     d.ViewDistance = Clamp(loaded.ViewDistance, 0.6f, 1.6f, 1f);
                     d.GrassDensity = Clamp(loaded.GrassDensity, 0f, 1.4f, 1f);
                     d.Shadows = loaded.Shadows;
+                    d.ScreenW = loaded.ScreenW;
+                    d.ScreenH = loaded.ScreenH;
+                    d.Fullscreen = loaded.Fullscreen;
                 }
             }
             catch {}                              // 손상 저장값 → 기본값
