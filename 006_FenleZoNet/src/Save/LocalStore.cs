@@ -81,6 +81,7 @@ namespace FenleZo.Net.Save
             catch (Exception e)
             {
                 Debug.LogWarning("[LocalStore] 오프라인 세이브 읽기 실패: " + e.Message);
+                TryQuarantine();
                 return null;
             }
         }
