@@ -287,8 +287,8 @@ namespace FenleZo.Render.Ambient
                     float flap = Mathf.Sin(b.Phase) * CALM_ALOFT;
 
                     // rotate local offset by yaw into world
-                    float ox = b.Off.x * cy - b.Off.z * sy;
-                    float oz = b.Off.x * sy + b.Off.z * cy;
+                    float ox = b.Off.x * sy + b.Off.z * cy;
+                    float oz = b.Off.x * cy - b.Off.z * sy;
                     // Birds past MAX_INST still advance but are not drawn this frame.
                     if (count < MAX_INST)
                     {
