@@ -483,7 +483,7 @@ namespace FenleZo.Render.Builder3D
             go.transform.SetParent(_root, false);
             go.AddComponent<MeshFilter>().sharedMesh = buf.ToMesh();
             MeshRenderer mr = go.AddComponent<MeshRenderer>();
-            // Each rebuild makes a new material instance that is never destroyed here.
+            // Each rebuild makes a new material instance; ClearWirePreview destroys it.
             var mm = new Material(_lineMat) { hideFlags = HideFlags.DontSave };
             mm.SetColor("_Color", Lin(0xFFB84A));
             mm.SetFloat("_Opacity", 1f); // 진한 주황 실선
@@ -494,7 +494,13 @@ namespace FenleZo.Render.Builder3D
 
         private void ClearWirePreview()
         {
-            if (_wirePreview != null) { UnityEngine.Object.Destroy(_wirePreview.gameObject); _wirePreview = null; }
+            if (_wirePreview != null)
+            {
+                UnityEngine.Object.Destroy(_wirePreview.GetComponent<MeshFilter>().sharedMesh);
+                UnityEngine.Object.Destroy(_wirePreview.GetComponent<MeshRenderer>().sharedMaterial);
+                UnityEngine.Object.Destroy(_wirePreview.gameObject);
+                _wirePreview = null;
+            }
         }
 
         /// <summary>
