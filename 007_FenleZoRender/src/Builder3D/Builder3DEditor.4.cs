@@ -153,6 +153,8 @@ namespace FenleZo.Render.Builder3D
         {
             if (_cutLine != null)
             {
+                UnityEngine.Object.Destroy(_cutLine.GetComponent<MeshFilter>().sharedMesh);
+                UnityEngine.Object.Destroy(_cutLine.GetComponent<MeshRenderer>().sharedMaterial);
                 UnityEngine.Object.Destroy(_cutLine.gameObject);
                 _cutLine = null;
             }
