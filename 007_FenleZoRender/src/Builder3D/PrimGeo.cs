@@ -341,8 +341,8 @@ namespace FenleZo.Render.Builder3D
                     int d = a + ws + 1;
                     // Rows touching the poles drop one triangle, because every vertex of a pole
                     // ring sits at the same point.
-                    if (y != 0) g.Tri(a, b, d);
-                    if (y != hs - 1) g.Tri(b, c, d);
+                    if (y != 0 || thetaStart > 0) g.Tri(a, b, d);
+                    if (y != hs - 1 || thetaStart + thetaLength < Math.PI) g.Tri(b, c, d);
                 }
             }
             return g;
@@ -501,6 +501,7 @@ namespace FenleZo.Render.Builder3D
                 return g;
             }
 
+            outer = Ccw(outer);
             List<Vector2> flat = new List<Vector2>();
             List<int> tris = Triangulate(outer, holes, flat);
 
@@ -542,7 +543,7 @@ namespace FenleZo.Render.Builder3D
             {
                 foreach (IList<Vector2> hole in holes)
                 {
-                    AddWalls(g, hole, z0, z1, true);
+                    AddWalls(g, Ccw(hole), z0, z1, true);
                 }
             }
 
@@ -555,6 +556,14 @@ namespace FenleZo.Render.Builder3D
                 AddBevelRing(g, innerRing, outer, capZ1, (float)(z1));
             }
             return g;
+        }
+
+        static IList<Vector2> Ccw(IList<Vector2> ring)
+        {
+            if (Area(ring) >= 0) return ring;
+            List<Vector2> r = new List<Vector2>(ring);
+            r.Reverse();
+            return r;
         }
 
         static void AddCap(MeshBuf g, List<Vector2> pts, List<int> tris, float z, bool front)
