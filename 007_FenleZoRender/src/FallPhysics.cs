@@ -238,7 +238,7 @@ namespace FenleZo.Render
             b.Rb.angularDamping = 0.25f;
             // Rolls along dir at 2.4 with a matching spin about the perpendicular horizontal axis.
             b.Rb.linearVelocity = new Vector3(Mathf.Cos(dir) * 2.4f, 0f, Mathf.Sin(dir) * 2.4f);
-            b.Rb.angularVelocity = new Vector3(-Mathf.Sin(dir) * 5f, 0f, Mathf.Cos(dir) * 5f);
+            b.Rb.angularVelocity = new Vector3(Mathf.Sin(dir) * 5f, 0f, -Mathf.Cos(dir) * 5f);
             SetProxyBox(b, Vector3.zero, s, s, s, color);
             prop.FollowGround = true;
             prop.PadHalf = PAD_HALF_BIG;
