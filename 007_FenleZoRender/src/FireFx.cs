@@ -172,15 +172,20 @@ namespace FenleZo.Render
             float wk = 0f;
             if (WindSystem.I != null) { wdir = WindSystem.I.Dir; wk = WindSystem.I.Strength; }
 
+            for (int di = 0; di < _sites.Count; di++)
+            {
+                Site d = _sites[di];
+                // Site is a struct, so the changed copy must be written back to the list.
+                d.D2 = (d.Pos - cp).sqrMagnitude;
+                _sites[di] = d;
+            }
+
             _inst.Begin();
             float minX = float.MaxValue, minY = float.MaxValue, minZ = float.MaxValue;
             float maxX = float.MinValue, maxY = float.MinValue, maxZ = float.MinValue;
             for (int si = 0; si < _sites.Count; si++)
             {
                 Site s = _sites[si];
-                // Site is a struct, so the changed copy must be written back to the list.
-                s.D2 = (s.Pos - cp).sqrMagnitude;
-                _sites[si] = s;
                 // Blob count scales with strength. For example, strength 0.5 gives 13 blobs, and
                 // 0.05 rounds to 1 but is raised to 3.
                 int n = Mathf.Clamp(Mathf.RoundToInt(BLOBS * s.Strength), 3, BLOBS);
