@@ -634,13 +634,13 @@ namespace FenleZo.Render
         static bool _PlayerInWater()
         {
             var root = GameRoot.I;
-            return root != null && root.Ready && root.Sim.LocalPlayer.InWater;
+            return root != null && root.Ready && root.Sim?.LocalPlayer != null && root.Sim.LocalPlayer.InWater;
         }
 
         static float _PlayerDive()
         {
             var root = GameRoot.I;
-            return (root != null && root.Ready) ? root.Sim.LocalPlayer.DiveDepth : 0f;
+            return (root != null && root.Ready && root.Sim?.LocalPlayer != null) ? root.Sim.LocalPlayer.DiveDepth : 0f;
         }
 
         // Floor under the camera's own position: the terrain height, never below 0.355 above
