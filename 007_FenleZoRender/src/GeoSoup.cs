@@ -104,6 +104,8 @@ namespace FenleZo.Render
         /// own HasColor — merging an unpainted soup reads as white.</summary>
         public void Append(GeoSoup other)
         {
+            // Existing unpainted vertices read as white so colors stay aligned with positions.
+            while (Col.Count < Pos.Count) Col.Add(Color.white);
             for (int i = 0; i < other.Pos.Count; i++)
             {
                 Pos.Add(other.Pos[i]);
