@@ -392,7 +392,7 @@ public sealed class PlacementGhost : MonoBehaviour
                     float ox = v.X - g0, oz = v.Y - g0;
                     // Rotates the voxel offset by PlaceFacing in the XZ plane, matching the cube
                     // rotation passed with each instance.
-                    float wx = ox * ct - oz * st, wz = ox * st + oz * ct;
+                    float wx = ox * ct + oz * st, wz = -ox * st + oz * ct;
                     PutBoxRot(tx + wx * cs, yBase + (v.Z + 0.5f) * cs, ty + wz * cs,
                         cs, cs, cs, cubeQ);
                 }
