@@ -77,8 +77,8 @@ namespace FenleZo.Render
         }
 
         /// <summary>
-        /// Dead players are skipped entirely, so their views are swept this frame rather than kept
-        /// for a death clip.
+        /// Dead players that already have a view keep it for the death clip while they stay
+        /// listed; dead players without a view are skipped.
         /// </summary>
         public void Sync(Sim.Sim sim, float alpha, int seed)
         {
@@ -90,7 +90,7 @@ namespace FenleZo.Render
             for (int i = 0; i < players.Count; i++)
             {
                 var c = players[i];
-                if (c.Dead) continue;
+                if (c.Dead && !_live.ContainsKey(c)) continue;
                 _seen.Add(c);
                 if (!_live.TryGetValue(c, out var e))
                 {
