@@ -21,7 +21,7 @@ namespace FenleZo.Render
     /// 3) DRAW — 원본 파츠의 로컬 좌표가 그대로 미니어처의 로컬 좌표가 된다.
     ///    모델 밑면이 수면/지면에 놓인다. 모델의 가장 높은 발판 파츠 윗면을 deck 기준으로 측정한다.
     ///
-    /// 캐시 키는 Blueprint.Id — 같은 id라도 Blueprint 참조가 바뀌면 다시 굽는다.
+    /// 캐시 키는 Blueprint.Id와 Blueprint 참조 — 같은 id라도 Blueprint 참조가 바뀌면 다시 굽는다.
     /// </summary>
     public sealed class RideView
     {
@@ -127,7 +127,7 @@ namespace FenleZo.Render
 
         // ───────────────────────────────────── BUILD ─────────────────────────────────────
 
-        /// <summary>Blueprint.Id → 구운 탈것 뷰.</summary>
+        /// <summary>Blueprint.Id + "#" + 참조 해시 → 구운 탈것 뷰.</summary>
         static readonly Dictionary<string, Baked> _cache = new Dictionary<string, Baked>(8);
         /// <summary>
         /// Starts at -1 so the first Get always clears and adopts the current epoch.
@@ -151,13 +151,14 @@ namespace FenleZo.Render
             // A skin epoch change makes every baked mesh out of date, so the whole cache is
             // dropped before the lookup.
             if (epo != _cacheEpoch) { _cacheEpoch = epo; ClearCache(); }
-            // A null id shares the empty-string slot with any other null-id blueprint.
-            string key = bp.Id ?? string.Empty;
+            // Each Blueprint reference gets its own slot, so blueprints sharing an id (or a null id)
+            // keep separate meshes.
+            string key = (bp.Id ?? string.Empty) + "#" + System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(bp);
             if (_cache.TryGetValue(key, out Baked b) && ReferenceEquals(b.Src, bp)) return b;   // 같은 id·같은 내용이면 구운 메쉬 재사용
             // Replacing an existing key does not grow the cache, so the cap check only runs when a
             // new key is about to be added.
             if (b != null) Destroy(b);                         // 내용(source)이 바뀌었으면 옛 메쉬 폐기 후 구워 넣는다
-            else if (_cache.Count >= CACHE_CAP) ClearCache();  // 예산 상한 — 꽉 차면 통째로 비우고 다시 쌓는다(근원적 유출 가드)
+            else if (_cache.Count >= CACHE_CAP) EvictUnshown();  // 예산 상한 — 꽉 차면 어떤 뷰에도 보이지 않는 것만 비운다(근원적 유출 가드)
             // Baked entries may come back with a null Mesh. They are still cached, so an empty
             // blueprint is not rebaked every frame.
             b = bp.IsPartsBlueprint() ? BakeParts(bp) : BakeVoxels(bp);
@@ -166,7 +167,7 @@ namespace FenleZo.Render
             return b;
         }
 
-        /// <summary>캐시 전부 폐기(스킨 갈아끼우기 epoch / 예산 상한)</summary>
+        /// <summary>캐시 전부 폐기(스킨 갈아끼우기 epoch)</summary>
         static void ClearCache()
         {
             _evict.Clear();
@@ -175,7 +176,23 @@ namespace FenleZo.Render
             _evict.Clear();
         }
 
-        /// <summary>공유 캐시 엔트리 폐기(ClearCache·내용 갈음)</summary>
+        /// <summary>예산 상한 — 어떤 뷰에도 걸려 있지 않은 캐시 엔트리만 폐기</summary>
+        static void EvictUnshown()
+        {
+            _evict.Clear();
+            foreach (KeyValuePair<string, Baked> kv in _cache)
+            {
+                bool shown = false;
+                if (_inst != null)
+                    foreach (Entry en in _inst._live.Values)
+                        if (ReferenceEquals(en.Shown, kv.Value)) { shown = true; break; }
+                if (!shown) { Destroy(kv.Value); _evict.Add(kv.Key); }
+            }
+            for (int i = 0; i < _evict.Count; i++) _cache.Remove(_evict[i]);
+            _evict.Clear();
+        }
+
+        /// <summary>공유 캐시 엔트리 폐기(ClearCache·EvictUnshown·내용 갈음)</summary>
         static void Destroy(Baked b)
         {
             if (b == null || b.Mesh == null) return;
