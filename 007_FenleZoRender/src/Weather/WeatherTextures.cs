@@ -134,7 +134,7 @@ namespace FenleZo.Render.Weather
                 float e = dx * dx + dy * dy;
                 // Alpha stays full while e is below 0.75 and drops smoothly to 0 at the ellipse
                 // edge, where e is 1.
-                float alpha = 1f - Mathf.SmoothStep(0.75f, 1f, e);   // 타원 가장자리에서 흐려짐
+                float alpha = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.75f, 1f, e));   // 타원 가장자리에서 흐려짐
 
                 c.a *= alpha;
                 px[y * SIZE + x] = c;
