@@ -173,7 +173,8 @@ namespace FenleZo.Render
             {
                 // Reuses a driver already on the GameObject so repeated enables never stack two
                 // drivers that would each send every event.
-                _inputDriver = Go.GetComponent<WorldCardInputDriver>() ?? Go.AddComponent<WorldCardInputDriver>();
+                _inputDriver = Go.GetComponent<WorldCardInputDriver>();
+                if (_inputDriver == null) _inputDriver = Go.AddComponent<WorldCardInputDriver>();
             }
             _inputDriver.Configure(this, plate, camGetter);
         }
