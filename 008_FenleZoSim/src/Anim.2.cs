@@ -46,7 +46,7 @@ namespace FenleZo.Sim
             // Double modulo keeps looped time in [0, len) even for negative time: len 2, time -0.5
             // gives ((-0.5 % 2) + 2) % 2 = 1.5; non-looping clips clamp to [0, len].
             float t = clip.Loop ? ((time % len) + len) % len : Mathf.Max(0f, Mathf.Min(time, len));
-            int i = 0;
+            int i = (clip.Loop && t < ks[0].T) ? ks.Count - 1 : 0;
             // Picks the last key at or before t; this early break relies on PutKey keeping the
             // track sorted by time.
             for (int n = 0; n < ks.Count; n++) { if (ks[n].T <= t) i = n; else break; }
@@ -59,9 +59,9 @@ namespace FenleZo.Sim
             // first key: len 2, last key at 1.5, first at 0.2 gives span 0.7.
             float span = wrap ? (len - A.T + B.T) : (B.T - A.T);
             float f = span > 1e-6f ? (t - A.T) / span : 0f;
-            // Looped time before the first key still selects the last key, so the blend is held at
-            // that key's pose rather than going negative.
-            if (wrap && t < A.T) f = 0f;
+            // Looped time before the first key selects the last key, so the blend is measured
+            // across the clip end from that key.
+            if (wrap && t < A.T) f = span > 1e-6f ? (t + len - A.T) / span : 0f;
             f = Mathf.Max(0f, Mathf.Min(1f, f));
             return new BoneTransform(new Vector3(Lerp(A.Rot.x, B.Rot.x, f), Lerp(A.Rot.y, B.Rot.y, f), Lerp(A.Rot.z, B.Rot.z, f)),
                                      new Vector3(Lerp(A.Pos.x, B.Pos.x, f), Lerp(A.Pos.y, B.Pos.y, f), Lerp(A.Pos.z, B.Pos.z, f)),
