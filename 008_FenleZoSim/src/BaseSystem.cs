@@ -602,7 +602,7 @@ namespace FenleZo.Sim {
                 var rec = new Building {
                     Type = t,
                     Name = (d != null && !String.IsNullOrEmpty(d.Name)) ? d.Name : (!String.IsNullOrEmpty(b.Name) ? b.Name : t),
-                    Gx = b.Gx, Gy = b.Gy, Seed = b.Seed,
+                    Gx = b.Gx, Gy = b.Gy, Seed = b.Seed, Hmul = b.Hmul, Tmul = b.Tmul,
                     SeededAt = String.IsNullOrEmpty(b.Seed) ? (float?)null : 0f,
                 };
                 if (b.Starter) rec.Starter = true;
