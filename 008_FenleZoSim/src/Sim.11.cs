@@ -639,7 +639,7 @@ namespace FenleZo.Sim
             // A new event can start only when it is due and no event is running.
             if (Time.DayFloat < _worldEventNextDay) return;
             if (_worldEventActive != WorldEventKind.None) return;  // still running — hold off
-            var kind = WorldEventKind.HarvestFestival;
+            var kind = SimDefs.Random01() < 0.5f ? WorldEventKind.HarvestFestival : WorldEventKind.MonsterHorde;
             _worldEventActive = kind;
 
             if (kind == WorldEventKind.HarvestFestival)
