@@ -100,9 +100,9 @@ namespace FenleZo.Sim
         void SpawnRivalShelter(int cx, int cy, int tier)
         {
             int id = _rivalId++;
-            // The index can go negative when cx is negative, which is why the name is guarded
-            // instead of indexed directly.
-            int ni = (id + cx) % RIVAL_NAMES.Length;
+            // The remainder can go negative when cx is negative, so it is folded back into
+            // range before indexing.
+            int ni = ((id + cx) % RIVAL_NAMES.Length + RIVAL_NAMES.Length) % RIVAL_NAMES.Length;
             string nm = ni >= 0 ? RIVAL_NAMES[ni] : null;
             float r = 5f + tier;
             int memberCount = 2 + tier;
