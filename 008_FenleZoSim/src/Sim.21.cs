@@ -458,13 +458,14 @@ namespace FenleZo.Sim {
                 bool working = w.State == WorkerState.Gather || w.State == WorkerState.ToNode;
                 if (working && w.Tool == null) {
                     Building best = null; float bestD = float.PositiveInfinity;
-                    // Forges with an empty or missing tool pool are skipped. The nearest stocked
+                    // Forges with no usable tool in their pool are skipped. The nearest stocked
                     // forge lends a tool.
-                    for (int j = 0; j < shops.Count; j++) { var s = shops[j]; if (s.ToolPool == null || s.ToolPool.Count == 0) continue; float d = (s.Gx - w.X) * (s.Gx - w.X) + (s.Gy - w.Y) * (s.Gy - w.Y); if (d < bestD) { bestD = d; best = s; } }
-                    if (best != null && best.ToolPool != null && best.ToolPool.Count > 0) {
+                    for (int j = 0; j < shops.Count; j++) { var s = shops[j]; if (s.ToolPool == null || UsableToolIndex(s.ToolPool) < 0) continue; float d = (s.Gx - w.X) * (s.Gx - w.X) + (s.Gy - w.Y) * (s.Gy - w.Y); if (d < bestD) { bestD = d; best = s; } }
+                    int ti = best != null && best.ToolPool != null ? UsableToolIndex(best.ToolPool) : -1;
+                    if (ti >= 0) {
                         // Tools are lent from the end of the pool, so the most recently returned
-                        // tool goes out first.
-                        var tt = best.ToolPool[best.ToolPool.Count - 1]; best.ToolPool.RemoveAt(best.ToolPool.Count - 1);
+                        // usable tool goes out first.
+                        var tt = best.ToolPool[ti]; best.ToolPool.RemoveAt(ti);
                         w.Tool = new ToolLoan { Key = tt.Key, Dur = tt.Dur, DurMax = tt.DurMax }; w.ToolHomeKey = HouseKey(best);
                     }
                 } else if (!working && w.Tool != null) ReturnSurvivorTool(w);
@@ -474,6 +475,10 @@ namespace FenleZo.Sim {
                     w.Tool.Dur -= dt * SAP_PLANT_RANGE; if (w.Tool.Dur <= 0) { w.Tool.Dur = 0; SpawnFloat(w.X, w.Y, "도구 파손", FloatKind.Dmg, 0xFF8A5A); ReturnSurvivorTool(w); }
                 }
             }
+        }
+        private static int UsableToolIndex(List<ToolItem> pool) {
+            for (int i = pool.Count - 1; i >= 0; i--) if (pool[i].Dur > 0) return i;
+            return -1;
         }
         private void ReturnSurvivorTool(WorkerNpc w) {
             if (w.Tool == null) return;
