@@ -155,9 +155,6 @@ namespace FenleZo.Sim
             var shake = new CameraShake { Amount = crit ? 0.16f : 0.05f };
             Events.Emit(ref shake);
             if (ReferenceEquals(pl, LocalPlayer)) { var landed = new PlayerHitLanded { Kill = m.Hp <= 0f, Crit = crit }; Events.Emit(ref landed); }
-            if (skill != null) SpawnFloat(m.X, m.Y, dmg.ToString(), FloatKind.Skill, skill.Value.Color, skill.Value.Icon);
-            else if (crit) SpawnFloat(m.X, m.Y, dmg.ToString(), FloatKind.Crit, 0xFF5A3C);
-            else SpawnFloat(m.X, m.Y, dmg.ToString(), FloatKind.Dmg, 0xFFE9C0);
             m.Aggro = true; AlertAllies(m);
             pl.Stamina = Mathf.Max(0, pl.Stamina - 6);
             // passive growth per hit: weapon line stat + mastery
