@@ -151,7 +151,7 @@ namespace FenleZo.Sim
                         for (int li = 0; li < animalsArr.Count; li++)
                         {
                             Animal la = animalsArr[li];
-                            if (la.Species != AnimalSpecies.Chicken || la.Stage != AnimalStage.Adult) continue;
+                            if (la == a || la.Species != AnimalSpecies.Chicken || la.Stage != AnimalStage.Adult) continue;
                             float dd = (la.X - a.X) * (la.X - a.X) + (la.Y - a.Y) * (la.Y - a.Y);
                             if (dd < cdd) { cdd = dd; camdy = la; }
                         }
