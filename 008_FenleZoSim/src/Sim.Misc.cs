@@ -292,7 +292,7 @@ namespace FenleZo.Sim {
           if (FenleZo.Sim.Animals.ANIMAL_DEFS[sW].Diet == AnimalDiet.Carnivore) {
             // Without enough prey the group becomes two deer, and the relocation step is skipped.
             if (!HasPreyFor(sW)) { sW = AnimalSpecies.Deer; nW = 2; }
-            else if (NearestHerbivore(bx, by, out double hx, out double hy)) {
+            else if (gbio != BiomeType.Water && NearestHerbivore(bx, by, out double hx, out double hy)) {
               double ex = bx - hx, ey = by - hy;
               double dist = Math.Sqrt(ex * ex + ey * ey);
               // A herbivore at the exact group point would give a zero direction, so a unit vector
