@@ -164,9 +164,9 @@ namespace FenleZo.Sim
                     }
                     else // Radial | Cone | HpScale
                     {
-                        // 표적 중심(표적이 없으면 캐릭터 중심)
-                        float cx = m != null ? m.X : p.X;
-                        float cy = m != null ? m.Y : p.Y;
+                        // 표적 중심(표적이 없거나 회오리면 캐릭터 중심)
+                        float cx = m != null && skillType != "sk_w_whirlwind" ? m.X : p.X;
+                        float cy = m != null && skillType != "sk_w_whirlwind" ? m.Y : p.Y;
                         if (op.Shape == DamageShape.HpScale) p.SpinTimer = 0.6f; // 360° 회전
                         else p.SwingTimer = 0.3f; // Radial=내려찍기, Cone=휘두르기
                         var aoeR2 = op.Radius * op.Radius;
