@@ -357,6 +357,8 @@ namespace FenleZo.UI
                 foreach (var c in def.Cost) if (MatHave(c.Key) < c.Value) { ok = false; break; }
                 if (ok) return true;
             }
+            CollectBlueprintEntries();
+            for (var i = 0; i < _bpCount; ++i) if (_bpEntries[i].Count > 0) return true;
             return false;
         }
 
