@@ -28,10 +28,10 @@ namespace FenleZo.UI.Builder3D
         private readonly TextField[] _xf = new TextField[9]; // [0..2]=위치, [3..5]=회전°, [6..8]=크기
         private readonly float[] _xfCache = new float[9];    // 마지막으로 표시한 값(불필요한 쓰기 방지)
         /// <summary>
-        /// Starts true to match the locked state; if the first selection is unlocked, the size
-        /// fields get enabled on that first RefreshXform.
+        /// Starts false to match the size fields, which are created enabled; if the first selection
+        /// is locked, the size fields get disabled on that first RefreshXform.
         /// </summary>
-        private bool _sizeLockCache = true;
+        private bool _sizeLockCache = false;
         private VisualElement _marquee;
         private VisualElement _modalLayer;
         private Label _flash;
@@ -1434,9 +1434,13 @@ namespace FenleZo.UI.Builder3D
         {
             // A clean document closes at once without asking.
             if (!_h.IsDocDirty(id)) { _h.CloseDoc(id); return; }
+            // Save works on the active document, so the closed tab is made active for it and the
+            // tab that was active is brought back afterwards.
+            var cur = id;
+            foreach (var t in _h.DocTabs) if (t.Active) cur = t.Id;
             OpenConfirm("저장하지 않고 닫을까요?",
                 "\"" + (string.IsNullOrEmpty(name) ? "새 설계도" : name) + "\" 에 저장하지 않은 변경이 있습니다. 닫으면 되돌릴 수 없습니다.",
-                "저장하고 닫기", () => { _h.Save(); _h.CloseDoc(id); },
+                "저장하고 닫기", () => { _h.SwitchDoc(id); _h.Save(); _h.CloseDoc(id); _h.SwitchDoc(cur); },
                 "저장 안 함", () => _h.CloseDoc(id));
         }
 
