@@ -563,6 +563,7 @@ namespace FenleZo.UI
             }
             // 드래그 힌트는 PreviewDrag 구독자가 있을 때만 띄운다
             _hint.style.display = PreviewDrag != null ? DisplayStyle.Flex : DisplayStyle.None;
+            _rand.style.display = RandomizeRequested != null ? DisplayStyle.Flex : DisplayStyle.None;
             _root.style.display = DisplayStyle.Flex;
             AudioService.PlayUi(UiSfx.Open);
             // 패널 레이아웃이 잡혀 있으면 지금 사각형을 알려 준다
