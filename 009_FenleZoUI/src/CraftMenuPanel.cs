@@ -13,7 +13,6 @@ namespace FenleZo.UI {
 // 제작대·공용건설대는 자기 빌더 창으로 넘깁니다.
 public sealed class CraftMenuPanel : UIPanel, IUIWindow {
     const float PROD_REFRESH = 0.5f;
-    const int CAT_MAX = 5;
 
     // ── 상단 헤더: 제작대 열기 / 회수 / 무기 수리 / 전선 회수 ────────────────
     VisualElement _scrim, _menu;
@@ -296,8 +295,8 @@ public sealed class CraftMenuPanel : UIPanel, IUIWindow {
         if (!builder) _recipes.AddRange(Recipes.RecipesFor(bd.Type));
 
         _groups.Clear();
-        // Recipes are grouped by category key in first-seen order. Each group keeps at most
-        // CAT_MAX (5) recipes, and any further recipes in that category never reach a tab.
+        // Recipes are grouped by category key in first-seen order. Each group keeps every
+        // recipe of its category.
         for (int i = 0; i < _recipes.Count; i++) {
             var rc = _recipes[i];
             ControlDefs.RecipeCat(rc.Id, out string key, out string label);
@@ -309,9 +308,9 @@ public sealed class CraftMenuPanel : UIPanel, IUIWindow {
                 grp = new Grp { Key = key, Label = label };
                 _groups.Add(grp);
             }
-            // The cap applies only to the tab groups. The untabbed path shows all of _recipes, so
-            // a category with 7 recipes shows 7 without tabs but only 5 with them.
-            if (grp.Items.Count < CAT_MAX) grp.Items.Add(rc);
+            // The tab groups hold the same recipes as the untabbed path, so a category with 7
+            // recipes shows 7 with or without tabs.
+            grp.Items.Add(rc);
         }
         SortGroups();
 
