@@ -160,9 +160,10 @@ namespace FenleZo.UI
             if (on)
             {
                 WindowStack.CloseExcept(this);
-                // Flipping the flag guarantees it differs from e.Active on the next Tick, so both
-                // boxes get an explicit display value.
-                _shownBusy = !_shownBusy;   // 다음 Tick에서 양쪽 다 갱신
+                // Both boxes are painted to match the flag, so the next Tick swaps them whenever
+                // the flag differs from e.Active.
+                _idleBox.style.display = _shownBusy ? DisplayStyle.None : DisplayStyle.Flex;
+                _busyBox.style.display = _shownBusy ? DisplayStyle.Flex : DisplayStyle.None;
                 _lastPct = int.MinValue; _lastWant = int.MinValue; _lastBlock = "\0";
                 AudioService.PlayUi(UiSfx.Open);
             }
