@@ -25,6 +25,7 @@ namespace FenleZo.UI
         private float _cd;
         private int _lastPct = int.MinValue;
         private bool _lastSeeded;
+        private bool _lastReady;
         private VisualElement _scrim;
         private VisualElement _menu;
         private VisualElement _seedGrid;
@@ -281,11 +282,11 @@ namespace FenleZo.UI
             if (pct < 0) pct = 0;
             else if (pct > 100) pct = 100;
             bool ready = _sim.Base.FarmReady(_anchor);
-            // Ready is read before this early return, but the label only redraws when the rounded
-            // percentage changes; a plot that turns ready without a percentage change keeps its
-            // old text until the next change or reopen.
-            if (_lastPct == pct) return;
+            // Ready is read before this early return, and the label redraws when either the rounded
+            // percentage or the ready state changes.
+            if (_lastPct == pct && _lastReady == ready) return;
             _lastPct = pct;
+            _lastReady = ready;
             CropDef c;
             Crops.CROPS.TryGetValue(_anchor.Seed, out c);
             _sb.Clear();
