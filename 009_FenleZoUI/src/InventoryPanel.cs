@@ -871,7 +871,7 @@ namespace FenleZo.UI
                     // Whatever was in the quick slot goes back into the bag and takes the cell
                     // that was just vacated, so the swap keeps positions. Its count is added to
                     // any stack of that key already in the inventory.
-                    if (!o.IsEmpty)
+                    if (!o.IsEmpty && !o.Key.StartsWith("skill:"))
                     {
                         inv.TryGetValue(o.Key, out int oc);
                         inv[o.Key] = oc + o.Count;
