@@ -334,8 +334,8 @@ namespace FenleZo.UI
             // size.
             _panX = _canvas.resolvedStyle.width * 0.5f;
             _panY = _canvas.resolvedStyle.height * 0.5f;
-            if (_panX <= 1f) _panX = Screen.width * 0.5f;
-            if (_panY <= 1f) _panY = Screen.height * 0.5f;
+            if (!(_panX > 1f)) _panX = Screen.width * 0.5f;
+            if (!(_panY > 1f)) _panY = Screen.height * 0.5f;
             _zoom = 1f;
             ApplyView();
         }
