@@ -47,11 +47,12 @@ namespace FenleZo.UI
         /// <summary>关闭除 except 外所有已开窗口（互斥开门用：先关别人再开自己，保证恰好一个在接键）。</summary>
         public static void CloseExcept(IUIWindow except)
         {
-            // Close is called in the middle of the index loop; a window that unregisters itself
-            // inside Close shifts the list and the next entry is skipped.
-            for (int i = 0; i < Wins.Count; i++)
+            // Close is called while walking a snapshot of the list, so a window that unregisters
+            // itself inside Close does not shift the entries still to be visited.
+            var snapshot = Wins.ToArray();
+            for (int i = 0; i < snapshot.Length; i++)
             {
-                var w = Wins[i];
+                var w = snapshot[i];
                 if (ReferenceEquals(w, except)) continue;
                 if (w.IsOpen) w.Close();
             }
