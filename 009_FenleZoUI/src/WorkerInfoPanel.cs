@@ -312,6 +312,7 @@ namespace FenleZo.UI
             // Rendering before the panel is made visible means a missing worker hides it without a
             // flash.
             Render();
+            if (!_open) return;
             _scrim.style.display = DisplayStyle.Flex;
             Audio.AudioService.PlayUi(Audio.UiSfx.Open);
         }
@@ -421,10 +422,10 @@ namespace FenleZo.UI
                 _hunFill!.style.width = Length.Percent(hun);
                 _hunFill.style.backgroundColor = Theme.Orange;
                 _hunVal!.text = NumStr.Of(hun) + "%";
-                // The warning reads the raw value, so it shows only when hunger is at or below
-                // zero, not when it merely rounds to 0.
-                _hungerWarn!.style.display = w.Hunger <= 0f ? DisplayStyle.Flex : DisplayStyle.None;
             }
+            // The warning reads the raw value, so it shows only when hunger is at or below
+            // zero, not when it merely rounds to 0.
+            _hungerWarn!.style.display = w.Hunger <= 0f ? DisplayStyle.Flex : DisplayStyle.None;
             var sat = Clamp100(w.Satisfaction);
             if (_lastSat != sat)
             {
@@ -476,9 +477,9 @@ namespace FenleZo.UI
                 // redraw even if LifeFocus is unchanged.
                 _lastFocus = (Focus)(-1);
             }
-            // No focus maps to the -1 sentinel. That equals the reset value, so the highlight is
-            // cleared by the trait branch alone.
-            var lifeFocus = w.LifeFocus.HasValue ? w.LifeFocus.Value : (Focus)(-1);
+            // No focus maps to a -2 sentinel. That differs from the -1 reset value, so the
+            // highlight is redrawn after a reset even when no focus is set.
+            var lifeFocus = w.LifeFocus.HasValue ? w.LifeFocus.Value : (Focus)(-2);
             if (_lastFocus != lifeFocus)
             {
                 _lastFocus = lifeFocus;
