@@ -557,6 +557,10 @@ namespace FenleZo.UI
             // when the panel reopens.
             _hasFoodOk = false;
             Render();
+            if (!_open)
+            {
+                return;
+            }
             _scrim.style.display = DisplayStyle.Flex;
             AudioService.PlayUi(UiSfx.Open);
         }
