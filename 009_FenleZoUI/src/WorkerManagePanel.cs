@@ -588,9 +588,9 @@ namespace FenleZo.UI
                 c.LastFocus = (Focus)(-1);
             }
             Focus? lifeFocus = w.LifeFocus;
-            // A missing LifeFocus maps to the same -1 sentinel that LastFocus starts with, so "no
-            // focus" compares equal to itself and does not repaint every tick.
-            var focusKey = lifeFocus.HasValue ? lifeFocus.Value : (Focus)(-1);
+            // A missing LifeFocus maps to a -2 sentinel, so "no focus" compares equal to itself
+            // and does not repaint every tick, yet differs from the -1 reset after a trait change.
+            var focusKey = lifeFocus.HasValue ? lifeFocus.Value : (Focus)(-2);
             if (reuse || c.LastFocus != focusKey)
             {
                 c.LastFocus = focusKey;
