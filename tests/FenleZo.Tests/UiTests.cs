@@ -243,6 +243,43 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void CraftMenu_OnAnAnvil_ItsTabListsEveryRecipe()
+        {
+            var inv = _sim.Player.Inventory;
+            inv["wood"] = 40; inv["stone"] = 40; inv["ingot_T1"] = 4;
+            Building anvil = BuiltAnvil();
+            var craft = _ui.Get<CraftMenuPanel>();
+            craft.Open(anvil);
+            Frames(2);
+
+            // The first tab holds the anvil's seven starter recipes; the last is the copper armour.
+            bool found = false;
+            foreach (var e in craft.Root.Query<VisualElement>().ToList().Where(UIElementsHost.IsShown))
+            {
+                Hover(e);
+                if (TipText().StartsWith("구리 갑옷")) { found = true; break; }
+            }
+            Assert.True(found, "no recipe names 구리 갑옷\n" + Tree());
+        }
+
+        [Fact]
+        public void Bag_AnItemDraggedOntoASkillSlot_PutsNoSkillInTheBag()
+        {
+            var p = _sim.Player;
+            p.Inventory.Clear();
+            p.Inventory["wood"] = 7;
+            string skill = Sim.Sim.SKILL_KEY_PREFIX + FenleZo.Data.SkillNodes.PROC_SKILL_BY_ID.Keys.First();
+            p.Quickslots[0] = new QuickItem(skill, 0);
+            Press(Key.I);
+            Assert.True(_ui.Get<InventoryPanel>().IsOpen);
+
+            MouseDrag(At("#inventory-cell-0"), At("#inventory-quick-0"));
+
+            Assert.Equal(new QuickItem("wood", 7), p.Quickslots[0]);
+            Assert.False(p.Inventory.ContainsKey(skill), string.Join(",", p.Inventory.Keys));
+        }
+
+        [Fact]
         public void SettingsPanel_FromTheSystemMenu_ChangesASetting()
         {
             Assert.NotEqual(144, Settings.Current.FpsLimit);
