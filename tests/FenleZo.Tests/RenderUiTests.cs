@@ -415,6 +415,46 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void PlayerDeath_KeepsTheDeadPlayerOnScreen()
+        {
+            var p = _sim.LocalPlayer;
+            Assert.NotEmpty(PlayerViews.LocalRenderers);
+            _sim.Hazards.Add(new FenleZo.World.Hazard { X = p.X, Y = p.Y, R = 2f, Dps = 100000f, T = 10f, MaxT = 10f });
+            RunFrames(() => p.Dead, "the player died");
+            Frames(2);
+            Assert.True(p.Dead);
+            // The body stays for the death clip until the respawn.
+            Assert.NotEmpty(PlayerViews.LocalRenderers);
+            NoErrors();
+        }
+
+        [Fact]
+        public void Rides_TwoPlayersOnBlueprintsSharingAnId_BothKeepTheirModel()
+        {
+            Blueprint Cart() => new Blueprint { Id = "cart", Name = "수레", Kind = BlueprintKind.Vehicle,
+                Voxels = new List<Voxel> { new Voxel(5, 5, 0, "plank"), new Voxel(6, 5, 0, "plank") } };
+            var other = Entities.MakeCharacter();
+            other.X = other.Px = _sim.LocalPlayer.X + 2f;
+            other.Y = other.Py = _sim.LocalPlayer.Y;
+            _sim.Players.Add(other);
+            _sim.LocalPlayer.RideBp = Cart();
+            other.RideBp = Cart();
+            Frames(3);
+            Assert.True(RideView.DebugState(out int verts, out bool shown, out _), "the local player has no ride view");
+            Assert.True(shown);
+            Assert.True(verts > 0, "the local ride's mesh is gone");
+            NoErrors();
+        }
+
+        [Fact]
+        public void Rain_StreakTexture_KeepsItsColourAlphaInsideTheEllipse()
+        {
+            // Near the streak's centre the colour's own alpha is about 0.84; only the rim fades.
+            Color c = FenleZo.Render.Weather.WeatherTextures.Rain.GetPixel(32, 36);
+            Assert.True(c.a > 0.8f, "alpha " + c.a);
+        }
+
+        [Fact]
         public void Builder3D_SaveWithNoPartsStoresNothing()
         {
             Assert.True(Builder3DLauncher.OpenBuilder());
