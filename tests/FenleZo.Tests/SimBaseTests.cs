@@ -72,6 +72,24 @@ namespace FenleZo.Tests
             Assert.Equal(wood, Count(sim.Player.Inventory, "wood"));
         }
 
+        [Fact]
+        public void RaisedFence_KeepsItsHeightAndThickness_WhenTheSaveLoads()
+        {
+            var sim = SimWithBase(new Dictionary<string, int> { ["wood"] = 40, ["stone"] = 10 });
+            var inv = sim.Player.Inventory;
+            var fence = sim.Base.StartFenceChain(12f, 10f, inv, "fence_wood", sim.Base.Storage);
+            Assert.True(sim.Base.AppendFenceChain(fence, 15f, 10f, inv, sim.Base.Storage));
+            sim.SelectBuilding(fence);
+            Assert.True(sim.AdjustFenceHeight(0.5f));
+            Assert.True(sim.AdjustFenceThickness(0.5f));
+
+            var again = new Sim.Sim(1234);
+            again.Base.LoadBuildings(sim.Base.Buildings);
+            var back = Assert.Single(again.Base.Buildings);
+            Assert.Equal(1.5f, back.Hmul);
+            Assert.Equal(1.5f, back.Tmul);
+        }
+
         static Blueprint TestBlueprint() => new Blueprint
         {
             Id = "simbase_crate", Name = "상자", Kind = BlueprintKind.Building,

@@ -134,6 +134,63 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void LentTool_WornOut_IsNotLentAgainWhileTheWorkerGathers()
+        {
+            var sim = NewSim();
+            sim.Update(DT);
+            LoadChunksAroundPlayer(sim);
+            sim.Player.Gold = Sim.Sim.HIRE_COST;
+            Assert.True(sim.HireWorker(WorkerSpec.Logging, viaTrader: false));
+            var w = sim.Workers[0];
+            sim.SetWorkerJob(w.Id, WorkerJob.Wood);
+            var anvil = new Building { Type = "anvil", Name = "대장간", Gx = sim.Player.X, Gy = sim.Player.Y };
+            sim.Base.Buildings.Add(anvil);
+            sim.Player.Inventory["axe_wood"] = 1;
+            Assert.True(sim.DepositTool(anvil, "axe_wood"));
+            for (int i = 0; i < 300 && w.Tool == null; i++) sim.Update(DT);
+            Assert.NotNull(w.Tool);
+
+            w.Tool.Dur = 0.05f;                         // about to wear out
+            var breaks = new HashSet<int>();
+            for (int i = 0; i < 30; i++)
+            {
+                sim.Update(DT);
+                foreach (var f in sim.FloatTexts) if (f.Text == "도구 파손") breaks.Add(f.Id);
+            }
+            Assert.Single(breaks);
+            Assert.Null(w.Tool);
+            Assert.Equal(0f, Assert.Single(anvil.ToolPool).Dur);   // back in the pool, for repair
+        }
+
+        [Fact]
+        public void WorldEvents_SometimesSendAMonsterHordeToTheBase()
+        {
+            var sim = NewSim();
+            sim.Update(DT);
+            sim.Base.AddBaseAt(MathJs.Round(sim.Player.X), MathJs.Round(sim.Player.Y));
+            bool horde = false;
+            for (int i = 0; i < 20 && !horde; i++)
+            {
+                sim.Time.DayCount += 12;                // past the running event and the next one's day
+                sim.Update(DT);
+                horde = sim.ActiveWorldEvent != null && sim.ActiveWorldEvent.Kind == WorldEventKind.MonsterHorde;
+            }
+            Assert.True(horde);
+            Assert.Contains(sim.Monsters, m => m.ChunkKey == "horde");
+        }
+
+        [Fact]
+        public void RivalShelters_WestOfTheOrigin_HaveNames()
+        {
+            var sim = NewSim();
+            sim.Base.AddBaseAt(-400f, 0f);              // every candidate spot lies at a negative x
+            sim.Time.DayCount = 4;                      // two shelters from day 4
+            sim.Update(DT);
+            Assert.NotEmpty(sim.RivalShelters);
+            foreach (var s in sim.RivalShelters) { Assert.True(s.X < 0f); Assert.False(string.IsNullOrEmpty(s.Name), $"shelter {s.Id} at {s.X}"); }
+        }
+
+        [Fact]
         public void HireWorker_WithoutTheFee_HiresNobodyAndKeepsTheGold()
         {
             var sim = NewSim();
