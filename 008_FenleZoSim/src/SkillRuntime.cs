@@ -134,7 +134,7 @@ namespace FenleZo.Sim
 
             switch (op.Op)
             {
-                case EffectOp.Kind.DealAtk: // swing / aoePulse / reap / verdict
+                case EffectOp.Kind.Damage: // swing / aoePulse / reap / verdict
                 {
                     // Damage is Atk × Pct% × power, for example Atk 40, Pct 150, pow 1 gives 60.
                     var amt = p.Atk * (op.Pct / 100f) * pow;
@@ -187,7 +187,7 @@ namespace FenleZo.Sim
                     _ctx.Say(def.Name + "!");
                     break;
                 }
-                case EffectOp.Kind.Dash: // 대쉬 — 표적 방향으로 최대 Dist 이동 후 타격
+                case EffectOp.Kind.Charge: // 대쉬 — 표적 방향으로 최대 Dist 이동 후 타격
                 {
                     if (m == null) break;
                     var ddx = m.X - p.X; var ddy = m.Y - p.Y;
@@ -211,7 +211,7 @@ namespace FenleZo.Sim
                     _ctx.Say(def.Name + "!");
                     break;
                 }
-                case EffectOp.Kind.Bleed: // 출혈/맹독 — Pct×Atk 를 Dur동안 Tick초마다
+                case EffectOp.Kind.Dot: // 출혈/맹독 — Pct×Atk 를 Dur동안 Tick초마다
                 {
                     if (m == null) break;
                     // Each tick deals at least 1 damage after rounding, so low attack never makes
@@ -280,7 +280,7 @@ namespace FenleZo.Sim
                     _ctx.DealToMonster(m, p.Atk * 1f * pow, vis); // 1타 + 둔화
                     _ctx.Say(def.Name + "!");
                     break;
-                case EffectOp.Kind.Internal: // 시전 중단 + 재시전 잠금
+                case EffectOp.Kind.Interrupt: // 시전 중단 + 재시전 잠금
                     if (m == null) break;
                     // Clearing both the timer and the max cancels any cast in progress; the lock
                     // then blocks a new cast for at least Dur.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FenleZo.Core;
 using FenleZo.Sim;
 using FenleZo.World;
+using UnityEngine;
 using Xunit;
 
 namespace FenleZo.Tests
@@ -131,6 +132,29 @@ namespace FenleZo.Tests
                 if (!sim.Monsters.Contains(m) || m.Hp <= 0f) m = sim.DebugSpawnMonster(MonsterKind.Orc, 1.5f);
             }
             Assert.True(lowest < hp0, $"hp stayed {hp0}");
+        }
+
+        [Fact]
+        public void CastSkillId_Whirlwind_HitsTheMonstersAroundThePlayer()
+        {
+            var sim = NewSim();
+            sim.Update(DT);
+            var p = sim.LocalPlayer;
+            p.Inventory["copper_sword"] = 1;
+            sim.EquipWeaponKey("copper_sword");
+            p.OwnedFragments.Add("sk_w_whirlwind");
+            p.Resources = p.MaxResources;
+            float fx = Mathf.Cos(p.Facing), fy = Mathf.Sin(p.Facing);
+            var far = sim.DebugSpawnMonster(MonsterKind.Orc, 1f);
+            far.X = p.X + fx * 6f; far.Y = p.Y + fy * 6f;
+            var near = sim.DebugSpawnMonster(MonsterKind.Orc, 1f);
+            near.X = p.X - fx * 1.5f; near.Y = p.Y - fy * 1.5f;
+            sim.SetPlayerTarget(far.Id);
+
+            Assert.True(sim.CastSkillId("sk_w_whirlwind"), sim.WarnNotice + sim.Notice);
+
+            Assert.True(near.Hp < near.MaxHp, $"the monster beside the player kept {near.Hp}");
+            Assert.Equal(far.MaxHp, far.Hp);
         }
 
         [Fact]
