@@ -285,5 +285,24 @@ namespace FenleZo.Tests
             Assert.True(src.volume > 0f);
             Assert.Equal(BgmTrack.None, svc.Diagnostics().Bgm);
         }
+
+        [Fact]
+        public void WithTracksShipped_TheDayStartsWithTheFirstDayTrack()
+        {
+            var day0 = AudioClip.Create("The Quiet Meadow", 44100, 1, 44100, false);
+            Resources.Add(AudioPaths.Path(BgmTrack.Day0), day0);
+            try
+            {
+                var svc = AudioService.Ensure();
+                var sim = NewSim();
+                Assert.NotEqual(Phase.Night, sim.Time.CurrentPhase);
+                svc.Tick(sim, DT, sim.Player.X, sim.Player.Y, 1f);    // the file bank finds the track
+                svc.Tick(sim, DT, sim.Player.X, sim.Player.Y, 1f);
+
+                Assert.Equal(BgmTrack.Day0, svc.Diagnostics().Bgm);
+                Assert.Single(Playing(svc, day0));
+            }
+            finally { Resources.Add(AudioPaths.Path(BgmTrack.Day0), null); }
+        }
     }
 }

@@ -76,6 +76,20 @@ namespace FenleZo.Tests
             Assert.Equal(0, Settings.Current.FpsLimit);
             Assert.Contains("\"FpsLimit\":0", savedWhenEmitted);
         }
+
+        [Fact]
+        public void Settings_ScreenSizeAndWindowMode_ComeBackAfterARestart()
+        {
+            Settings.Init(new FileSettingsStorage(_dir));
+            Settings.SetResolution(1920, 1080);   // the size the window already has, so no other test sees it change
+            Settings.SetFullscreen(false);
+
+            Settings.Init(new FileSettingsStorage(_dir));
+
+            Assert.Equal(1920, Settings.Current.ScreenW);
+            Assert.Equal(1080, Settings.Current.ScreenH);
+            Assert.False(Settings.Current.Fullscreen);
+        }
     }
 
     public class FoundationTests

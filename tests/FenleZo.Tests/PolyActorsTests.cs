@@ -180,6 +180,21 @@ namespace FenleZo.Tests
         }
 
         [Fact]
+        public void ACopiedColourKeepingItsId_IsSkipped_AndTheCatalogStillLoads()
+        {
+            Resources.Add("Materials/Skin Copy", UnityEngine.Object.Instantiate(skin));
+            try
+            {
+                CharacterManager.Init();
+                Assert.Same(skin, CharacterManager.MaterialLookup[skin.SaveID]);
+                Assert.Same(head, CharacterManager.PartCategoryLookup[head.SaveID]);
+                Assert.Same(headA, CharacterManager.ModularPartLookup[headA.SaveID]);
+                Assert.Same(rightHand, CharacterManager.ItemCategoryLookup[rightHand.SaveID]);
+            }
+            finally { Resources.Add("Materials/Skin Copy", null); CharacterManager.Init(); }
+        }
+
+        [Fact]
         public void EquippedItem_SitsInItsSocket_AndSetsTheGrip_UntilTakenOff()
         {
             var mc = Spawn();
