@@ -7,6 +7,7 @@ using System.Reflection;
 using FenleZo.Core;
 using FenleZo.Net.Save;
 using FenleZo.Render;
+using FenleZo.Render.Builder3D;
 using FenleZo.Render.Weather;
 using FenleZo.Sim;
 using FenleZo.UI.Menus;
@@ -252,6 +253,50 @@ namespace FenleZo.Tests
             Assert.False(cs.IsLoaded(c0.X - 1, c0.Y));
             Assert.True(cs.IsLoaded(c0.X, c0.Y));
             Assert.True(cs.IsLoaded(c0.X + 5, c0.Y));
+        }
+
+        // More fire sites than the blob batch holds: those past the full batch draw nothing, but
+        // still sort by their own camera distance, so the lights go to the nearest sites.
+        [Fact]
+        public void FireFx_FullBatch_LightsGoToTheNearestSites()
+        {
+            FireFx fx = FireFx.EnsureExists();
+            // Distances are from the main camera, else from the origin.
+            Vector3 cp = Camera.main != null ? Camera.main.transform.position : Vector3.zero;
+            for (int i = 0; i < 200; i++) FireFx.Emit(i + 1, cp + new Vector3(i * 0.25f, 0f, 5f), 0.5f, 1f);
+            Frames(1);
+            Light[] lit = fx.GetComponentsInChildren<Light>().Where(l => l.enabled).ToArray();
+            Assert.Equal(FireFx.MAX_LIGHTS, lit.Length);
+            // The six nearest sites sit at x 0 to 1.25 from the camera.
+            Assert.All(lit, l => Assert.True(l.transform.position.x - cp.x < 1.3f, "light at " + l.transform.position));
+        }
+
+        // A hemisphere's rim row is no pole, so each of its cells keeps both triangles; only the
+        // top pole row drops one per cell.
+        [Fact]
+        public void PrimGeo_Hemisphere_KeepsBothTrianglesAtTheRim()
+        {
+            MeshBuf g = PrimGeo.Sphere(1.0, 14, 5, 0, Math.PI * 2, 0, Math.PI / 2);
+            Assert.Equal(14 * 5 * 2 - 14, g.TriCount);
+        }
+
+        // An outline drawn clockwise extrudes to the same solid as the counter-clockwise one:
+        // its walls face the way its caps do.
+        [Fact]
+        public void PrimGeo_Extrude_ClockwiseOutline_FacesLikeCounterClockwise()
+        {
+            var ccw = new List<Vector2> { new Vector2(-1f, -1f), new Vector2(1f, -1f), new Vector2(1f, 1f), new Vector2(-1f, 1f) };
+            var cw = new List<Vector2>(ccw);
+            cw.Reverse();
+            Assert.Equal(SignedVolume(PrimGeo.Extrude(ccw, null, 1.0)), SignedVolume(PrimGeo.Extrude(cw, null, 1.0)), 4);
+        }
+
+        static float SignedVolume(MeshBuf g)
+        {
+            float v = 0f;
+            for (int i = 0; i + 2 < g.I.Count; i += 3)
+                v += Vector3.Dot(g.V[g.I[i]], Vector3.Cross(g.V[g.I[i + 1]], g.V[g.I[i + 2]])) / 6f;
+            return v;
         }
     }
 }
