@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using FenleZo.Core;
 using FenleZo.Sim;
 using FenleZo.World;
+using UnityEngine;
 using Xunit;
 
 namespace FenleZo.Tests
@@ -131,6 +132,86 @@ namespace FenleZo.Tests
                 if (!sim.Monsters.Contains(m) || m.Hp <= 0f) m = sim.DebugSpawnMonster(MonsterKind.Orc, 1.5f);
             }
             Assert.True(lowest < hp0, $"hp stayed {hp0}");
+        }
+
+        [Fact]
+        public void CastSkillId_Whirlwind_HitsTheMonstersAroundThePlayer()
+        {
+            var sim = NewSim();
+            sim.Update(DT);
+            var p = sim.LocalPlayer;
+            p.Inventory["copper_sword"] = 1;
+            sim.EquipWeaponKey("copper_sword");
+            p.OwnedFragments.Add("sk_w_whirlwind");
+            p.Resources = p.MaxResources;
+            float fx = Mathf.Cos(p.Facing), fy = Mathf.Sin(p.Facing);
+            var far = sim.DebugSpawnMonster(MonsterKind.Orc, 1f);
+            far.X = p.X + fx * 6f; far.Y = p.Y + fy * 6f;
+            var near = sim.DebugSpawnMonster(MonsterKind.Orc, 1f);
+            near.X = p.X - fx * 1.5f; near.Y = p.Y - fy * 1.5f;
+            sim.SetPlayerTarget(far.Id);
+
+            Assert.True(sim.CastSkillId("sk_w_whirlwind"), sim.WarnNotice + sim.Notice);
+
+            Assert.True(near.Hp < near.MaxHp, $"the monster beside the player kept {near.Hp}");
+            Assert.Equal(far.MaxHp, far.Hp);
+        }
+
+        [Fact]
+        public void LentTool_WornOut_IsNotLentAgainWhileTheWorkerGathers()
+        {
+            var sim = NewSim();
+            sim.Update(DT);
+            LoadChunksAroundPlayer(sim);
+            sim.Player.Gold = Sim.Sim.HIRE_COST;
+            Assert.True(sim.HireWorker(WorkerSpec.Logging, viaTrader: false));
+            var w = sim.Workers[0];
+            sim.SetWorkerJob(w.Id, WorkerJob.Wood);
+            var anvil = new Building { Type = "anvil", Name = "대장간", Gx = sim.Player.X, Gy = sim.Player.Y };
+            sim.Base.Buildings.Add(anvil);
+            sim.Player.Inventory["axe_wood"] = 1;
+            Assert.True(sim.DepositTool(anvil, "axe_wood"));
+            for (int i = 0; i < 300 && w.Tool == null; i++) sim.Update(DT);
+            Assert.NotNull(w.Tool);
+
+            w.Tool.Dur = 0.05f;                         // about to wear out
+            var breaks = new HashSet<int>();
+            for (int i = 0; i < 30; i++)
+            {
+                sim.Update(DT);
+                foreach (var f in sim.FloatTexts) if (f.Text == "도구 파손") breaks.Add(f.Id);
+            }
+            Assert.Single(breaks);
+            Assert.Null(w.Tool);
+            Assert.Equal(0f, Assert.Single(anvil.ToolPool).Dur);   // back in the pool, for repair
+        }
+
+        [Fact]
+        public void WorldEvents_SometimesSendAMonsterHordeToTheBase()
+        {
+            var sim = NewSim();
+            sim.Update(DT);
+            sim.Base.AddBaseAt(MathJs.Round(sim.Player.X), MathJs.Round(sim.Player.Y));
+            bool horde = false;
+            for (int i = 0; i < 20 && !horde; i++)
+            {
+                sim.Time.DayCount += 12;                // past the running event and the next one's day
+                sim.Update(DT);
+                horde = sim.ActiveWorldEvent != null && sim.ActiveWorldEvent.Kind == WorldEventKind.MonsterHorde;
+            }
+            Assert.True(horde);
+            Assert.Contains(sim.Monsters, m => m.ChunkKey == "horde");
+        }
+
+        [Fact]
+        public void RivalShelters_WestOfTheOrigin_HaveNames()
+        {
+            var sim = NewSim();
+            sim.Base.AddBaseAt(-400f, 0f);              // every candidate spot lies at a negative x
+            sim.Time.DayCount = 4;                      // two shelters from day 4
+            sim.Update(DT);
+            Assert.NotEmpty(sim.RivalShelters);
+            foreach (var s in sim.RivalShelters) { Assert.True(s.X < 0f); Assert.False(string.IsNullOrEmpty(s.Name), $"shelter {s.Id} at {s.X}"); }
         }
 
         [Fact]
