@@ -111,7 +111,7 @@ namespace FenleZo.UI
             for (int i = 0; i < 4; i++)
             {
                 // Bit 0 and i < 2 together pick a diagonal quadrant for each burst tick. Ticks
-                // where right equals top get +45°, the others get SWING_DEG (-45°).
+                // where right equals top get +45°, the others get -45°.
                 bool right = (i & 1) == 0, top = i < 2;
                 var h = new VisualElement { name = "hit-" + i };
                 h.style.position = Position.Absolute;
@@ -120,7 +120,7 @@ namespace FenleZo.UI
                 h.style.backgroundColor = Theme.Warn;
                 h.style.translate = new Translate(right ? -HIT_GAP_NEAR : HIT_GAP_NEAR,
                                                   top   ? -HIT_GAP_NEAR : HIT_GAP_NEAR);
-                float deg = (right == top) ? 45f : SWING_DEG;
+                float deg = (right == top) ? 45f : -45f;
                 h.style.rotate = new StyleRotate(new Rotate(new Angle(deg, AngleUnit.Degree)));
                 _hitWrap.Add(h);
                 _hits[i] = h;
@@ -211,9 +211,9 @@ namespace FenleZo.UI
 
         private void ApplyGap()
         {
-            // The offset is _gap plus GAP_AIM. At idle, 7 + 3.5 puts the ticks 10.5 px from
+            // The offset is _gap plus 3.5. At idle, 7 + 3.5 puts the ticks 10.5 px from
             // centre. Fully aimed, 3.5 + 3.5 puts them at 7 px.
-            float g = _gap + GAP_AIM;
+            float g = _gap + 3.5f;
             if (_ticks[0] != null) _ticks[0].style.translate = new Translate(0f, -g);
             if (_ticks[1] != null) _ticks[1].style.translate = new Translate(0f,  g);
             if (_ticks[2] != null) _ticks[2].style.translate = new Translate(-g, 0f);
@@ -251,7 +251,7 @@ namespace FenleZo.UI
                 // u runs from 0 to 1 over the swing. If the timer overshoots below zero, the clamp
                 // gives u = 1 and a zero-length streak.
                 float u = 1f - Mathf.Clamp01(_swingT / SWING_SEC); // 0→1 over 200 ms
-                float len = SWING_LEN * Mathf.Pow(Mathf.Sin(u * Mathf.PI), HIT_LEN_END);
+                float len = SWING_LEN * Mathf.Pow(Mathf.Sin(u * Mathf.PI), 0.55f);
                 // The streak slides from +13 px along the -45° axis to -13 px, passing through the
                 // centre at the midpoint.
                 float sign = 1f - 2f * u;                          // crosses 0 at u=0.5
