@@ -28,10 +28,7 @@ namespace FenleZo.UI
         string _lastSig = "";
         float _lastT;
 
-        /// <summary>
-        /// The draw order reuses the row cap of 40 as its value.
-        /// </summary>
-        public override int Z { get { return MAX_ROWS; } }
+        public override int Z { get { return Theme.Z_ACTIONLOG; } }
 
         public override void Build(VisualElement parent)
         {

@@ -50,10 +50,7 @@ namespace FenleZo.UI
 
         public static string DragProbe { get; private set; } = "(호출 안 됨)";
 
-        /// <summary>
-        /// Draw order is set equal to the cell count (50).
-        /// </summary>
-        public override int Z => CELLS;
+        public override int Z => Theme.Z_QUICKBAR;
         public override bool BlocksWorldInput => _open;
 
         // ---------------- 판자(플레이트) 윈도우 — Plated 프로토콜 ----------------
