@@ -58,7 +58,7 @@ namespace FenleZo.UI
         readonly List<Item> _items = new List<Item>(ROWS);
         bool _attached;
 
-        public override int Z => 80;
+        public override int Z => Theme.Z_ANNOUNCE;
 
         public override void Build(VisualElement parent)
         {

@@ -33,7 +33,7 @@ namespace FenleZo.UI
         /// Sorts above ordinary panels. This is separate from Priority, which orders the window
         /// stack.
         /// </summary>
-        public override int Z => 70;        // Layer.Modal — 단일 레이어 풀스크린 모달(= hud.ts openPanel('charinfo'))
+        public override int Z => Theme.Z_CHARINFO; // Layer.Modal — 단일 레이어 풀스크린 모달(= hud.ts openPanel('charinfo'))
 
         // ─── IUIWindow ── 풀스크린 모달(타이틀/게임오버 위에도): depth 48 = CHAR_INFO(z70). ──
         public int Priority => 48;

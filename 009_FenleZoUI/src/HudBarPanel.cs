@@ -27,7 +27,7 @@ public sealed class HudBarPanel : UIPanel
     /// </summary>
     private readonly int[] _lastRes = { int.MinValue, int.MinValue, int.MinValue };
 
-    public override int Z => 45;
+    public override int Z => Theme.Z_HUD;
 
     private static string ResIcon(ResourceType r) => r switch { ResourceType.Blood => "🩸", ResourceType.Aether => "✦", _ => "◆" };
 

@@ -97,7 +97,7 @@ namespace FenleZo.UI
         public HashSet<long> Explored;
         public Action OnInfoClick;
 
-        public override int Z => 25;
+        public override int Z => Theme.Z_MINIMAP;
 
         /// <summary>
         /// Packs a tile coordinate pair into one long. Each axis is offset by 32768 so tiles from
