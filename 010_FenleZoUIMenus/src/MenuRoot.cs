@@ -194,7 +194,7 @@ namespace FenleZo.UI.Menus
             // A 500px column therefore starts 190px above the middle, which places it slightly
             // below centre.
             _colWrap.style.translate = new Translate(0, Length.Percent(-38));
-            _colWrap.style.width = 360;
+            _colWrap.style.width = MenuStyle.COL_W;
             _colWrap.style.maxWidth = Length.Percent(82);
             _colWrap.style.maxHeight = Length.Percent(84);
             // Content taller than 84% of the screen is clipped rather than spilling past the
