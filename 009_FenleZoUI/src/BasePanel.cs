@@ -502,12 +502,12 @@ namespace FenleZo.UI
    for(int i=0;i<_cookRows.Count;i++)
    {
     var r=_cookRows[i];
-    bool cnan=true;
+    bool afford=true;
     for(int k=0;k<r.Rc.Inputs.Count;k++)
     {
      var inp=r.Rc.Inputs[k];
      int have=MatHave(inp.Item);
-     if(have<inp.Qty)cnan=false;
+     if(have<inp.Qty)afford=false;
      // Indexing Mats by input position relies on BuildCookRow having created one MatSpan per
      // recipe input, so recipes must not gain inputs after Build.
      var m=r.Mats[k];
@@ -531,10 +531,10 @@ namespace FenleZo.UI
     }
     // Afford starts true, so a row that is affordable on the first refresh keeps the default
     // opacity without a style write.
-    if(cnan!=r.Afford)
+    if(afford!=r.Afford)
     {
-     r.Afford=cnan;
-     r.Pill.style.opacity=cnan?1f:0.42f;
+     r.Afford=afford;
+     r.Pill.style.opacity=afford?1f:0.42f;
     }
    }
   }

@@ -686,12 +686,12 @@ namespace FenleZo.UI
         private void RefreshType(PickBtn b, ManualDef def, int tier, bool hasWb, Sim.Sim sim, bool needWbHint)
         {
             var need = MinTier(def);
-            var tre = need > tier;                              // 거점 단계 부족(잠김)
-            var ulk = !BuildUnlock.Unlocked(sim, b.Type);        // 도감 잠금(획득 전)
-            var locked = tre || ulk;
+            var tierLocked = need > tier;                       // 거점 단계 부족(잠김)
+            var notUnlocked = !BuildUnlock.Unlocked(sim, b.Type); // 도감 잠금(획득 전)
+            var locked = tierLocked || notUnlocked;
             // 2 = not unlocked yet, 1 = base tier too low, 0 = available. Not being unlocked takes
             // precedence, so its hint text replaces the tier text.
-            var lockKind = ulk ? 2 : (tre ? 1 : 0);
+            var lockKind = notUnlocked ? 2 : (tierLocked ? 1 : 0);
             var sel = b.Type == sim.PlaceType;
             var fresh = b.Dirty;
             b.Dirty = false;
