@@ -234,8 +234,8 @@ namespace FenleZo.UI
                     if (used)
                     {
                         var fi = Dispositions.Info(foci[i]);
-                        ((TextElement)_focusName[i]).text = fi.Name;
-                        ((TextElement)_focusDesc[i]).text = fi.Desc;
+                        _focusName[i].text = fi.Name;
+                        _focusDesc[i].text = fi.Desc;
                     }
                 }
                 // The focus rows were just rewritten for a new trait, so the selection must be
@@ -271,7 +271,7 @@ namespace FenleZo.UI
             if (act != _shownAct)
             {
                 _shownAct = act;
-                ((TextElement)_actLabel).text = ActLabel(act);
+                _actLabel.text = ActLabel(act);
             }
         }
 

@@ -341,7 +341,7 @@ namespace FenleZo.UI
             // The count radius grows with the pen's area and is never below 3. For example, 20
             // tiles gives sqrt 4.47, ceil 5, plus 1, so half = 6 and r2 = 36. Zero tiles gives
             // max(3, 1) = 3.
-            int half = Mathf.Max(3, Mathf.CeilToInt(Mathf.Sqrt((float)_marker.Tiles)) + 1);
+            int half = Mathf.Max(3, Mathf.CeilToInt(Mathf.Sqrt(_marker.Tiles)) + 1);
             float r2 = half * half;
             _counts.Clear();
             List<Animal> all = _sim.Animals;

@@ -263,7 +263,7 @@ namespace FenleZo.UI
             string line = _sb.ToString();
             CraftToast.Show(line + "  ·  거점 → 무역", 3.2f, false); // a11y
             Announce.Say(line);                                      // a11y: screen-reader announcement
-            ((TextElement)_arrivalText).text = line + "\n거점 ⓘ → 「무역」에서 확인";
+            _arrivalText.text = line + "\n거점 ⓘ → 「무역」에서 확인";
             _arrival.style.display = DisplayStyle.Flex;
             if (_offerHint != null) _offerHint.style.display = DisplayStyle.Flex;
         }

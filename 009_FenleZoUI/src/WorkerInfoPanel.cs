@@ -71,7 +71,7 @@ namespace FenleZo.UI
 
         public override void Build(VisualElement parent)
         {
-            _scrim = new VisualElement { name = "worker-info" } as VisualElement;
+            _scrim = new VisualElement { name = "worker-info" };
             Theme.Fill(_scrim);
             _scrim.style.backgroundColor = Theme.ModalScrim;
             _scrim.style.alignItems = Align.Center; _scrim.style.justifyContent = Justify.Center;
@@ -85,7 +85,7 @@ namespace FenleZo.UI
             Theme.Padding(win, 4f, 6f);
             Widgets.Window(win);
             _scrim.Add(win);
-            var body = win.contentContainer as VisualElement;
+            var body = win.contentContainer;
 
             _title = Widgets.Title();
             body!.Add(_title);
