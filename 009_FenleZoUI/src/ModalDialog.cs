@@ -4,9 +4,9 @@ using UnityEngine.UIElements;
 
 namespace FenleZo.UI
 {
-    /// <summary>확인 팝업 + 수량 미니 선택(UI-REQ-042·043). UIRoot.Overlay 위의 스크림+카드.
+    /// <summary>확인 팝업 + 수량 미니 선택. UIRoot.Overlay 위의 스크림+카드.
     /// 닫힘은 예/아니오·Esc·바깥 탭 — 어떤 경로든 콜백 정확히 1회.</summary>
-    public sealed class ModalDialog : IUIWindow, IDecisionPrompt   // UI-REQ-066
+    public sealed class ModalDialog : IUIWindow, IDecisionPrompt
     {
         public const int Z = 62;
 
@@ -31,7 +31,7 @@ namespace FenleZo.UI
         public bool IsOpen { get { return _open; } }
         public void Close() { Finish(false, null); }
 
-        // UI-REQ-066 — 예/아니오 의사결정 창(모드는 Confirm/Quantity 호출로 정해짐, 둘 다 여기로 라우팅)
+        // 예/아니오 의사결정 창(모드는 Confirm/Quantity 호출로 정해짐, 둘 다 여기로 라우팅)
         public bool DecisionOpen { get { return _open; } }
         public int DecisionPriority { get { return Z; } }
         public DecisionScope DecisionScope { get { return DecisionScope.Game; } }
@@ -123,7 +123,7 @@ namespace FenleZo.UI
                 _quickRow.Add(q);
             }
 
-            // 예/아니오 또는 확인/취소 — [아니오] [예](UI-REQ-042)
+            // 예/아니오 또는 확인/취소 — [아니오] [예]
             var confirmRow = new VisualElement();
             confirmRow.style.flexDirection = FlexDirection.Row;
             confirmRow.style.marginTop = 12f;
@@ -143,7 +143,7 @@ namespace FenleZo.UI
 
             // Registering in the constructor means each instance is registered once. Reset drops
             // the cache, but nothing here unregisters the old instance.
-            WindowStack.Register(this);  // UI-REQ-066
+            WindowStack.Register(this);
             DecisionShortcuts.Register(this);
         }
 

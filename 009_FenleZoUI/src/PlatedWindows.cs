@@ -5,7 +5,7 @@ using FenleZo.Sim;
 
 namespace FenleZo.UI
 {
-    /// <summary>중앙 창(어스름 뒤판 스타일) 공용 인프라 — 레지스트리·하나만 열림·오픈 순서로 전면 승격(Q-35).</summary>
+    /// <summary>중앙 창(어스름 뒤판 스타일) 공용 인프라 — 레지스트리·하나만 열림·오픈 순서로 전면 승격.</summary>
     public static class PlatedWindows
     {
         static readonly List<IPlatedWindow> Wins = new List<IPlatedWindow>(4);
@@ -25,7 +25,7 @@ namespace FenleZo.UI
         public static IPlatedWindow At(int i) { return Wins[i]; }
         public static bool AnyOpen() { for (int i = 0; i < Wins.Count; i++) if (Wins[i].IsOpen) return true; return false; }
 
-        /// <summary>동시에 하나만 — 열린 창들 중 가장 최근에 연 하나를 남기고 나머지는 닫는다(Q-35).
+        /// <summary>동시에 하나만 — 열린 창들 중 가장 최근에 연 하나를 남기고 나머지는 닫는다.
         /// 반환: 전면(포커스)인 창. 연 순서는 Register 순이 아니라 닫힘→열림 전이로 잡는다.</summary>
         public static IPlatedWindow Resolve()
         {

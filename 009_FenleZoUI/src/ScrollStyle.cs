@@ -3,7 +3,7 @@ using UnityEngine.UIElements;
 
 namespace FenleZo.UI
 {
-    /// <summary>기능 창 스크롤 공용 스타일(Q-30): 다크톤 우측 스크롤바.
+    /// <summary>기능 창 스크롤 공용 스타일: 다크톤 우측 스크롤바.
     /// 기본 밝은 그레이 트랙·화살표 버튼·가로 스크롤러가 창 톤과 따로 놀던 것을 덮는다.</summary>
     public static class ScrollStyle
     {

@@ -6,7 +6,7 @@ using FenleZo.Sim;
 
 namespace FenleZo.UI
 {
-    /// <summary>Sim View(UI-REQ-096~102) → Sim 연결. 명시 바인딩(Bind)이 없으면 GameRoot 의
+    /// <summary>Sim View → Sim 연결. 명시 바인딩(Bind)이 없으면 GameRoot 의
     /// Sim/Ready 프로퍼티를 리플렉션으로 읽는다.</summary>
     public static class SimBridge
     {
@@ -26,7 +26,7 @@ namespace FenleZo.UI
         public static bool Ready { get { if (_sim == null) Resolve(); return _sim != null && (_ready == null || _ready()); } }
         public static Sim.Sim Sim { get { if (_sim == null) Resolve(); return _sim; } }
 
-        /// <summary>월드 시드(UI-REQ-102): 결정론적 배치용 — Sim 측 상수 SimDefs.HeightCheckSeed.</summary>
+        /// <summary>월드 시드: 결정론적 배치용 — Sim 측 상수 SimDefs.HeightCheckSeed.</summary>
         public static int WorldSeed { get { return FenleZo.Sim.SimDefs.HeightCheckSeed; } }
 
         static void Resolve()

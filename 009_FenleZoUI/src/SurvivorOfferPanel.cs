@@ -9,7 +9,7 @@ namespace FenleZo.UI
 {
     using Sim = FenleZo.Sim.Sim;
 
-    // 생존자 영입 오퍼 (A-3c-UI-3). 방문 생존자 무리의 간청 + 받아들이기/거절 카드.
+    // 생존자 영입 오퍼. 방문 생존자 무리의 간청 + 받아들이기/거절 카드.
     //   - Tick 마다 Sim.PendingOffer 를 *폴링* — 저장 리줌으로 pending 이 살아난 경우에도 자동으로 뜬다.
     //   - 15초 창, 시간이 다하면 Sim 에 Decline 으로 넘긴다 — 카운트다운을 버튼 옆에 드러내 긴박감이 보이게 한다.
     public sealed class SurvivorOfferPanel : UIPanel, IDecisionPrompt

@@ -8,9 +8,9 @@ using UnityEngine.UIElements;
 namespace FenleZo.UI
 {
     /// <summary>
-    /// 튜토리얼 코치(설계 §A31) — UI 툴킷 전용. 단계별 작은 목표를 카드·하이라이트·지시선으로 차례로
+    /// 튜토리얼 코치 — UI 툴킷 전용. 단계별 작은 목표를 카드·하이라이트·지시선으로 차례로
     /// 안내한다. 시각·조작은 전부 여기서 끝나고, 판정은 <see cref="StepDone"/> 가
-    /// 시뮬 상태를 읽어 수행한다(외부가 Tick 을 호출 — UI툴킷은 GO가 아니다 §7).
+    /// 시뮬 상태를 읽어 수행한다(외부가 Tick 을 호출 — UI툴킷은 GO가 아니다).
     /// </summary>
     public sealed class TutorialCoachPanel : UIPanel
     {
@@ -88,7 +88,7 @@ namespace FenleZo.UI
 
         private bool _calloutTop;                          // 지시선을 위쪽 배치
         private readonly bool[] _prevDone = new bool[STEP_COUNT];        // 토스트는 전이(false→true) 때만
-        private readonly bool[] _manualSkip = new bool[STEP_COUNT];      // "다음 ▶"으로 넘긴 행(impl-plan §11·§17)
+        private readonly bool[] _manualSkip = new bool[STEP_COUNT];      // "다음 ▶"으로 넘긴 행
 
         // 변경 감지 캐시 — 텍스트는 바뀐 단계에서만 갱신(스팸 방지).
         // _lastMode: -1 미정, 0 튜토리얼판, 1 빌더판 — 어느 라벨을 그렸는지 구분해 캐시 잠금을 막는다.
@@ -122,7 +122,7 @@ namespace FenleZo.UI
             _ring.style.display = DisplayStyle.None;
             Root.Add(_ring);
 
-            // ---- 지시선 카드(화면 하단) — 정적 자식 구조 1회, 변동은 텍스트만(gotchas §3) ----
+            // ---- 지시선 카드(화면 하단) — 정적 자식 구조 1회, 변동은 텍스트만 ----
             _callout = new VisualElement { name = "tut-callout" };
             _callout.style.position = Position.Absolute;
             // 위치는 PositionCallout 이 top/bottom 을 전환한다.
@@ -170,7 +170,7 @@ namespace FenleZo.UI
             _instr.style.whiteSpace = WhiteSpace.Normal;   // 긴 문장을 카드 폭 안에서 줄바꿈(한 줄 = 화면 폭 너비 버그 방지)
             card.Add(_instr);
 
-            // 완료 토스트(중앙 상단) — 정적 자식 구조 1회, 변동은 텍스트만(gotchas §3)
+            // 완료 토스트(중앙 상단) — 정적 자식 구조 1회, 변동은 텍스트만
             _toast = new VisualElement { name = "tut-toast" };
             _toast.style.position = Position.Absolute;
             _toast.style.left = 0; _toast.style.right = 0; _toast.style.top = 84;
@@ -201,7 +201,7 @@ namespace FenleZo.UI
 
         // ---- 수명 ----
 
-        /// <summary>UI가 새 판에서 부른다 — 첫 단계로 리셋(§A31-6). 지시선·목표는 Tick 이 갱신.</summary>
+        /// <summary>UI가 새 판에서 부른다 — 첫 단계로 리셋. 지시선·목표는 Tick 이 갱신.</summary>
         public void Begin()
         {
             _started = true; _finished = false;
@@ -216,7 +216,7 @@ namespace FenleZo.UI
             Root.style.display = DisplayStyle.Flex;
         }
 
-        /// <summary>튜토리얼 종료(설계 §A31-3) — 오버레이가 닫힌 뒤 UI 에 OnDone 콜백.</summary>
+        /// <summary>튜토리얼 종료 — 오버레이가 닫힌 뒤 UI 에 OnDone 콜백.</summary>
         public void Finish()
         {
             // The marker and hint are cleared before the _finished guard, so a repeated Finish
@@ -274,7 +274,7 @@ namespace FenleZo.UI
             {
                 // This only sets the skip flag. The row counts as passed on the next Tick, and the
                 // real completion check still runs so its toast can fire later.
-                _manualSkip[_mainIdx] = true;                // 현재 행의 완료 판정을 끈다(§17.1)
+                _manualSkip[_mainIdx] = true;                // 현재 행의 완료 판정을 끈다
             }
             _lastInstr = null;                               // 문구 재확인 강제(넘김 행도 갱신)
         }
@@ -320,7 +320,7 @@ namespace FenleZo.UI
             // idempotent on _finished, so calling it here and from the end button is harmless.
             if (mainIdx < 0)
             {
-                Finish();   // 종료 게이트 전원 충족(impl-plan §17.1)
+                Finish();   // 종료 게이트 전원 충족
                 return;
             }
 
