@@ -21,7 +21,7 @@ using static FenleZo.Tests.Drive;
 namespace FenleZo.Tests
 {
     /// <summary>
-    /// Slips of the first commit that play showed giving wrong results (issue 14), each checked in the
+    /// Slips of the first commit that play showed giving wrong results, each checked in the
     /// game scene the player host starts (see RenderUiBoot); the menu against a server stand-in.
     /// </summary>
     [Collection("RenderUi")]
@@ -50,7 +50,7 @@ namespace FenleZo.Tests
         [Fact]
         public void HouseTool_Passives_EquipDuringGathering_AndOfflineAutosave()
         {
-            // 1. The builder's 집 tool makes a building design, offered under 설계 건물.
+            // The builder's 집 tool makes a building design, offered under 설계 건물.
             Assert.True(Builder3DLauncher.OpenBuilder());
             var ed = Builder3DEditor.Instance;
             Click("집");
@@ -60,7 +60,7 @@ namespace FenleZo.Tests
             Blueprint house = SkinRegistry.AllBlueprints().Single(b => b.Name == "네 벽 집");
             Assert.Equal(BlueprintKind.Building, house.Kind);
 
-            // 2. Passives learned as the 단련 panel does stay through a tool swap and a re-derive of
+            // Passives learned as the 단련 panel does stay through a tool swap and a re-derive of
             // the slots (what a load does).
             var sim = GameRoot.I.Sim;
             var p = sim.Player;
@@ -80,7 +80,7 @@ namespace FenleZo.Tests
             RunFrames(() => p.EquippedWeapon == axe, "the axe taken up to gather");
             Assert.Equal(learned, p.MaxHp);
 
-            // 3. A weapon equipped while the axe is borrowed stands when gathering stops.
+            // A weapon equipped while the axe is borrowed stands when gathering stops.
             p.Inventory["copper_sword"] = 1;
             Assert.True(sim.EquipToSlot(EquipSlotId.MainHand, "copper_sword"));
             RunFrames(() => p.EquippedWeapon == axe, "gathering goes on with the axe");
@@ -106,7 +106,7 @@ namespace FenleZo.Tests
             Assert.NotEqual(SimDefs.FISHING_ROD, p.EquippedWeapon);
             Assert.Equal(learned, p.MaxHp);
 
-            // 4. Offline, with no runner yet (a later session: the menu made none), the autosave ticks.
+            // Offline, with no runner yet (the menu made none), the autosave ticks.
             LocalStore.WipeForTests();
             NetMode.GoOffline();
             MeResult me = null;
@@ -132,7 +132,7 @@ namespace FenleZo.Tests
             }
         }
 
-        // 5. "F 길게 · 벌목": F on the prompt's node orders the character to gather it.
+        // "F 길게 · 벌목": F on the prompt's node orders the character to gather it.
         [Fact]
         public void F_OnAPromptTarget_OrdersTheGather()
         {
@@ -144,7 +144,7 @@ namespace FenleZo.Tests
             Assert.Equal(node, p.CmdNodeId);
         }
 
-        // 6. Zoomed in, world sounds are gated off, but placing stays audible: a campfire placed
+        // Zoomed in, world sounds are gated off, but placing stays audible: a campfire placed
         // through the build panel plays its build sound.
         [Fact]
         public void Placing_ABuildingIsHeard_WhenZoomedIn()
@@ -166,7 +166,7 @@ namespace FenleZo.Tests
                 && a.clip.name.StartsWith("proc_Build", StringComparison.Ordinal)), "no build sound");
         }
 
-        // 7. A world made in 월드 생성 as 가파름 · 소형 is that world in the game and in its save.
+        // A world made in 월드 생성 as 가파름 · 소형 is that world in the game and in its save.
         [Fact]
         public void NewWorld_DifficultyAndSize_ReachTheSimAndTheSave()
         {
@@ -192,7 +192,7 @@ namespace FenleZo.Tests
             finally { SaveService.Session.WorldChunkRadius = 2; }
         }
 
-        // 8. Online: sign up, make the world, play (the save moves the days on), back to the menu:
+        // Online: sign up, make the world, play (the save moves the days on), back to the menu:
         // 시작하기 lists the account's world as it is now, not the list fetched before the game.
         [Fact]
         public void Online_BackFromTheGame_시작하기_ListsTheWorldAsItIsNow()
