@@ -354,7 +354,7 @@ namespace FenleZo.Render
             // Rig scale is the root's world Y scale clamped to [0.05, 4]. Lengths, offsets and
             // grip thresholds are all multiplied by it so a scaled character keeps proportionate
             // gear.
-            _rig = _root != null ? Mathf.Clamp(_root.lossyScale.y, GRIP_INSET, 4f) : 1f;
+            _rig = _root != null ? Mathf.Clamp(_root.lossyScale.y, 0.05f, 4f) : 1f;
             // Rebuild only when the weapon key, the skin registry epoch or the rig scale changes.
             // The 0.005 tolerance keeps small scale jitter from rebuilding the mesh every frame.
             if (key == _key && epoch == _skinEpoch && Mathf.Abs(_rig - _rigBaked) < 0.005f) return;
@@ -461,7 +461,7 @@ namespace FenleZo.Render
             switch (line)
             {
                 case WeaponLine.Bow:
-                    Box(g, 0.07f, 0.54f, GRIP_INSET, 0f, 0.14f, 0f, shaftC);
+                    Box(g, 0.07f, 0.54f, 0.05f, 0f, 0.14f, 0f, shaftC);
                     Box(g, 0.10f, 0.14f, 0.09f, 0f, 0.10f, 0f, tipC);
                     break;
                 case WeaponLine.Blunt:
@@ -474,7 +474,7 @@ namespace FenleZo.Render
                     Box(g, 0.18f, 0.18f, 0.18f, 0f, 0.56f, 0f, tipC);
                     break;
                 default:
-                    Box(g, 0.08f, 0.50f, GRIP_INSET, 0f, 0.28f, 0f, shaftC);
+                    Box(g, 0.08f, 0.50f, 0.05f, 0f, 0.28f, 0f, shaftC);
                     Box(g, 0.28f, 0.06f, 0.07f, 0f, 0.02f, 0f, tipC);
                     Box(g, 0.06f, 0.14f, 0.06f, 0f, -0.09f, 0f, tipC);
                     break;

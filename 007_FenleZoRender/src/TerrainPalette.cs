@@ -106,7 +106,7 @@ namespace FenleZo.Render
             }
 
             // The divisor is 0.60, so t reaches 1 at heightNorm 0.6 and wHi peaks at 0.45.
-            float t = saturate(heightNorm / SHORE_ROCK_G);
+            float t = saturate(heightNorm / 0.60f);
             float3 low = new float3(GRASS_DK_R, GRASS_DK_G, GRASS_DK_B);
             float3 mid = new float3(GRASS_LOW_R, GRASS_LOW_G, GRASS_LOW_B);
             float3 hi  = new float3(GRASS_HI_R, GRASS_HI_G, GRASS_HI_B);

@@ -266,7 +266,7 @@ public sealed class WaterFish
             // Acceptance chance grows with surrounding water: g=0 keeps 14%, g=1 keeps every fish.
             // A rejected draw ends the whole call with OnWater false, so the slot stays empty
             // until a later budgeted Place.
-            if ((float)_rng.NextDouble() > SWIM_MIN_DEPTH + (1f - SWIM_MIN_DEPTH) * g)
+            if ((float)_rng.NextDouble() > 0.14f + (1f - 0.14f) * g)
             { f.OnWater = false; return; }
 
             f.X = rx + ((float)_rng.NextDouble() - 0.5f) * 0.6f;
@@ -386,8 +386,8 @@ public sealed class WaterFish
         if (_mat == null || _meshes[SP_FISH] == null) return;
         _surfaceMode = surfaceMode;
         // Clamps dt to 0.05 s so a long frame cannot push a fish past the shore check or skip a
-        // depth retarget; this reuses SIL_LIFT's value.
-        dt = Mathf.Min(dt, SIL_LIFT);
+        // depth retarget.
+        dt = Mathf.Min(dt, 0.05f);
         _t += dt;
         float depth = 2f;   // 수면 흔들림 배율
 
@@ -520,7 +520,7 @@ public sealed class WaterFish
             }
             else
             {
-                sY = DEPTH_SHALLOW_MAX;
+                sY = 0.45f;
                 // 수면과 바닥 사이에 몸이 들어가도록 줄이고 끼운다.
                 float halfH = 0.15f * sc * sY, halfT = 0.11f * sc * sY;
                 // Shrinks the body when its half height plus half thickness exceed 75% of the

@@ -162,7 +162,7 @@ namespace FenleZo.Render
             {
                 float rr = 0.7f + (v == 0 ? 0f : Mathf.PI);   // 서로 반대쪽으로 뻗는 잎 2장
                 float dx = -Mathf.Sin(rr) * 0.03f, dz = Mathf.Cos(rr) * 0.03f;
-                Tri(new Vector3(-dx, 0.02f, -dz), new Vector3(dx, 0.02f, dz), new Vector3(Mathf.Cos(rr) * REED_MAX_DEPTH, 0.19f, Mathf.Sin(rr) * REED_MAX_DEPTH), cA, cA, cA);
+                Tri(new Vector3(-dx, 0.02f, -dz), new Vector3(dx, 0.02f, dz), new Vector3(Mathf.Cos(rr) * 0.15f, 0.19f, Mathf.Sin(rr) * 0.15f), cA, cA, cA);
             }
             float garfTop = 0.6f, garfBot = 0.78f;   // 이삭 높이 0.6m..0.78m
             for (int v = 0; v < 2; v++)

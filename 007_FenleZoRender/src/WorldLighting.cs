@@ -248,7 +248,7 @@ namespace FenleZo.Render
             {
                 _vignette = _profile.Add<Vignette>(true);
                 _vignette.intensity.overrideState = true;  _vignette.intensity.value  = 0.14f;
-                _vignette.smoothness.overrideState = true; _vignette.smoothness.value = KEY_I_NIGHT;
+                _vignette.smoothness.overrideState = true; _vignette.smoothness.value = 0.6f;
             }
 
             // EnableBloom and TgMiniatureDof are read only here; changing them at runtime adds or
@@ -259,7 +259,7 @@ namespace FenleZo.Render
                 // threshold/intensity 는 원본 UnrealBloomPass 값 그대로.
                 bloom.threshold.overrideState = true; bloom.threshold.value = 1.16f;
                 bloom.intensity.overrideState = true; bloom.intensity.value = 0.08f;
-                bloom.scatter.overrideState = true; bloom.scatter.value = GRADE_SAT_NIGHT;
+                bloom.scatter.overrideState = true; bloom.scatter.value = 0.72f;
                 bloom.highQualityFiltering.overrideState = true; bloom.highQualityFiltering.value = false;
                 bloom.clamp.overrideState = true; bloom.clamp.value = 6f;
             }
