@@ -131,10 +131,10 @@ namespace FenleZo.Render
                         // Attack/hit triggers (monsters carry AtkAnim/HitAnim, not events).
                         if (e.Rig.LastAtkAnim >= 0 && m.AtkAnim > e.Rig.LastAtkAnim
                             && e.Rig.HasState(CharAnim.H_ATTACK))
-                            e.Rig.PlayOneShot(CharAnim.H_ATTACK, 0.5f);
+                            e.Rig.PlayOneShot(CharAnim.H_ATTACK, CharAnim.ATTACK_DUR);
                         else if (e.Rig.LastHitAnim >= 0 && m.HitAnim > e.Rig.LastHitAnim
                             && e.Rig.HasState(CharAnim.H_HIT))
-                            e.Rig.PlayOneShot(CharAnim.H_HIT, 0.42f);
+                            e.Rig.PlayOneShot(CharAnim.H_HIT, CharAnim.HIT_REACT_DUR);
                         // Counters are stored even when no clip played, so an increase is only
                         // ever acted on once.
                         e.Rig.LastAtkAnim = m.AtkAnim;

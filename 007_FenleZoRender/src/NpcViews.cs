@@ -181,18 +181,18 @@ namespace FenleZo.Render
                 // Plays only on a drop of more than 0.01 from a positive previous HP; the first
                 // sample after creation (LastHp 0) never triggers a hit.
                 if (e.LastHp > 0f && hp < e.LastHp - 0.01f && e.Rig.HasState(CharAnim.H_HIT))
-                    e.Rig.PlayOneShot(CharAnim.H_HIT, 0.42f);
+                    e.Rig.PlayOneShot(CharAnim.H_HIT, CharAnim.HIT_REACT_DUR);
                 e.LastHp = hp;
             }
             // An attack starts when Swing increases, and only if no one-shot is already playing.
             if (swing > e.Rig.LastSwing + 0.0001f && !e.Rig.Playing)
-                e.Rig.PlayOneShot(CharAnim.H_ATTACK, 0.5f);
+                e.Rig.PlayOneShot(CharAnim.H_ATTACK, CharAnim.ATTACK_DUR);
             e.Rig.LastSwing = swing;
 
             // Per-frame displacement × 30 turns a tick step into units per second, assuming 30
             // ticks per second; e.g. a 0.02 step gives 0.6, which counts as moving.
             float spd = Mathf.Sqrt((x - px) * (x - px) + (y - py) * (y - py)) * 30f;
-            if (spd >= 0.35f)
+            if (spd >= CharAnim.MOVE_MIN)
             {
                 // Moving restarts the idle countdown, so an idle variation needs a full random gap
                 // of stillness.

@@ -206,7 +206,7 @@ namespace FenleZo.Render
             // noise.
             if (c.HitFlash > e.LastHitFlash + 0.0001f)
             {
-                if (hasPoly) poly.Hit(0.42f); else if (rig.HasState(CharAnim.H_HIT)) rig.PlayOneShot(CharAnim.H_HIT, 0.42f);
+                if (hasPoly) poly.Hit(CharAnim.HIT_REACT_DUR); else if (rig.HasState(CharAnim.H_HIT)) rig.PlayOneShot(CharAnim.H_HIT, CharAnim.HIT_REACT_DUR);
             }
             e.LastHitFlash = c.HitFlash;
             // Jump (an active jump suppresses swing and locomotion this frame).
@@ -220,8 +220,8 @@ namespace FenleZo.Render
                 {
                     // Swing edge: BeldaTo attack, or cast/bow one-shots, else the stance combo
                     // (heavy while gathering or two-handed).
-                    if (hasPoly) poly.Attack(line == WeaponLine.Magic ? 0.8f : line == WeaponLine.Bow ? 0.7f : twoHanded ? 0.62f : 0.5f);
-                    else if (line == WeaponLine.Magic) rig.PlayOneShot(CharAnim.H_CAST, 0.8f);
+                    if (hasPoly) poly.Attack(line == WeaponLine.Magic ? CharAnim.MAGIC_DUR : line == WeaponLine.Bow ? 0.7f : twoHanded ? CharAnim.SLASH2H_DUR : 0.5f);
+                    else if (line == WeaponLine.Magic) rig.PlayOneShot(CharAnim.H_CAST, CharAnim.MAGIC_DUR);
                     else if (line == WeaponLine.Bow) rig.PlayOneShot(CharAnim.H_BOW, 0.7f);
                     else
                     {
@@ -237,7 +237,7 @@ namespace FenleZo.Render
                 int ps = c.SkillProcSeq;
                 if (twoHanded && ps > e.LastProcSeq)
                 {
-                    if (hasPoly) poly.Attack(0.9f); else rig.PlayOneShot(CharAnim.H_CAST, 0.9f);
+                    if (hasPoly) poly.Attack(CharAnim.CAST2H_DUR); else rig.PlayOneShot(CharAnim.H_CAST, CharAnim.CAST2H_DUR);
                 }
                 // The proc counter is stored even for one-handed weapons, so switching to a
                 // two-handed weapon does not replay old procs.
@@ -266,13 +266,13 @@ namespace FenleZo.Render
                 // vertical velocity sweeps 0.34 → 0.6 through rise, crest and fall.
                 float np;
                 if (wind > 0f)   // wind-up
-                    np = 0.34f * Mathf.Clamp01(1f - wind / 0.13f);
+                    np = CharAnim.JUMP_CLIP_LIFTOFF * Mathf.Clamp01(1f - wind / 0.13f);
                 else             // airborne: by vertical velocity
                 {
                     // Maps vertical velocity +6 (takeoff) to 0 and -6 (falling) to 1, so a crest
                     // at 0 gives 0.47.
                     float tNorm = Mathf.Clamp01((6f - c.JumpVel) / 12f);
-                    np = 0.34f + (0.6f - 0.34f) * tNorm;
+                    np = CharAnim.JUMP_CLIP_LIFTOFF + (CharAnim.JUMP_CLIP_TOUCHDOWN - CharAnim.JUMP_CLIP_LIFTOFF) * tNorm;
                 }
                 if (e.PolyLoco != null) e.PolyLoco.ScrubJump(np, dt);
                 else if (!e.Airborne) { e.JumpFade = JUMP_XFADE; rig.An.CrossFadeInFixedTime(CharAnim.H_JUMP, JUMP_XFADE, 0, np); }   // takeoff entry
@@ -281,7 +281,7 @@ namespace FenleZo.Render
                 e.Airborne = true;
                 // The landing timer is re-armed on every airborne frame, so the full 0.22 s
                 // landing plays only after touchdown.
-                e.LandT = 0.22f;
+                e.LandT = CharAnim.JUMP_LAND_DUR;
                 return true;
             }
             if (e.Airborne) e.Airborne = false;
@@ -290,8 +290,8 @@ namespace FenleZo.Render
             {
                 e.LandT -= dt;
                 // Clamping LandT at 0 ends the sweep exactly at 0.9 even when dt overshoots.
-                float t = 1f - Mathf.Max(0f, e.LandT) / 0.22f;
-                float np = 0.6f + (0.9f - 0.6f) * t;
+                float t = 1f - Mathf.Max(0f, e.LandT) / CharAnim.JUMP_LAND_DUR;
+                float np = CharAnim.JUMP_CLIP_TOUCHDOWN + (CharAnim.JUMP_CLIP_END - CharAnim.JUMP_CLIP_TOUCHDOWN) * t;
                 if (e.PolyLoco != null) e.PolyLoco.ScrubJump(np, dt);
                 else rig.An.Play(CharAnim.H_JUMP, 0, np);
                 if (e.LandT > 0f) return true;     // still settling
