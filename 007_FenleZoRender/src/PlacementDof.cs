@@ -272,7 +272,7 @@ namespace FenleZo.Render
                 // Underground uses a different height field. Raw heights are scaled by 0.125 into
                 // world units.
                 ground = (float)(rig.Underground ? WorldGen.GroundHeightAt(seed, gx, gy)
-                                                 : WorldGen.HeightAt(seed, gx, gy)) * 0.125f;
+                                                 : WorldGen.HeightAt(seed, gx, gy)) * RenderConst.HEIGHT_UNIT;
             }
             ground += tileH;
 

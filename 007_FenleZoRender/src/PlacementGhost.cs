@@ -277,7 +277,7 @@ public sealed class PlacementGhost : MonoBehaviour
         float h = HeightLayers(gx, gy);
         // Heights are in layers of 1/8 unit (0.125). The pin stands at base height 0.66 plus a
         // 0.05 lift above the terrain.
-        Vector3 p = new Vector3(gx, h * 0.125f + 0.66f + 0.05f, gy); // 핀 기준 높이 0.66 + 띄움 0.05
+        Vector3 p = new Vector3(gx, h * RenderConst.HEIGHT_UNIT + 0.66f + 0.05f, gy); // 핀 기준 높이 0.66 + 띄움 0.05
         Graphics.RenderMesh(_rpPin, GizmoGeo.PlacePin, 0, Matrix4x4.TRS(p, q, Vector3.one * PIN_SCALE));
     }
 
@@ -305,7 +305,7 @@ public sealed class PlacementGhost : MonoBehaviour
             int lx = _lineTiles[i].X, ly = _lineTiles[i].Y;
             // Line tiles can repeat; _seen makes each tile draw its core and arms once.
             if (!_seen.Add(Key(lx, ly))) continue;
-            float h = HeightLayers(lx, ly) * 0.125f + WIRE_Y;
+            float h = HeightLayers(lx, ly) * RenderConst.HEIGHT_UNIT + WIRE_Y;
             PutBox(lx, h, ly, WIRE_CORE, WIRE_TH, WIRE_CORE);
             PutArm(lx, ly, h, 1, 0); PutArm(lx, ly, h, -1, 0); PutArm(lx, ly, h, 0, 1); PutArm(lx, ly, h, 0, -1);
         }
@@ -340,7 +340,7 @@ public sealed class PlacementGhost : MonoBehaviour
             float px = lx + (tx - lx) * t, py = ly + (ty - ly) * t;
             // Height takes the higher of the point and the point half a tile over, so plates do
             // not sink into a step between tiles.
-            float yWorld = Mathf.Max(HeightLayers(px, py), HeightLayers(px + 0.5f, py + 0.5f)) / 8f + ROAD_PLATE_LIFT;
+            float yWorld = Mathf.Max(HeightLayers(px, py), HeightLayers(px + 0.5f, py + 0.5f)) * RenderConst.HEIGHT_UNIT + ROAD_PLATE_LIFT;
             PutBox(px, yWorld, py, ROAD_PLATE, ROAD_PLATE_TH, ROAD_PLATE);
         }
         FlushInstances(FENCE_GHOST);
@@ -355,7 +355,7 @@ public sealed class PlacementGhost : MonoBehaviour
             ? Mathf.Max(HeightLayers(tx, ty), HeightLayers(tx + 0.5f, ty + 0.5f))
             : HeightLayers(tx, ty);
         Color col = valid ? TILE_OK : TILE_BAD;
-        Vector3 center = new Vector3(tx, cy * 0.125f + 0.1f, ty); // TILE_HL_LIFT 0.1
+        Vector3 center = new Vector3(tx, cy * RenderConst.HEIGHT_UNIT + 0.1f, ty); // TILE_HL_LIFT 0.1
         SetColor(ref _rpTile, ref _cTile, col);
         Graphics.RenderMesh(_rpTile, _tileBox, 0, Matrix4x4.TRS(center, Quaternion.identity, Vector3.one));
     }
@@ -363,7 +363,7 @@ public sealed class PlacementGhost : MonoBehaviour
     // ── 건물 고스트 ──
     private void DrawBuildingGhost(FenleZo.Sim.Sim sim, float tx, float ty, bool hasBp)
     {
-        float yBase = HeightLayers(tx, ty) * 0.125f;
+        float yBase = HeightLayers(tx, ty) * RenderConst.HEIGHT_UNIT;
         Color col = sim.PlaceValid ? GHOST_OK : GHOST_BAD;
         if (hasBp)
         {
@@ -465,7 +465,7 @@ public sealed class PlacementGhost : MonoBehaviour
 
     private void Corner(float tx, float ty, float yOffset)
     {
-        _v.Add(new Vector3(tx, HeightLayers(tx, ty) * 0.125f + yOffset, ty));
+        _v.Add(new Vector3(tx, HeightLayers(tx, ty) * RenderConst.HEIGHT_UNIT + yOffset, ty));
     }
 
     // 실질 높이(층 단위). 시드 없으면 0

@@ -59,7 +59,7 @@ namespace FenleZo.Render
                 ? WorldGen.GroundHeightAt(seed, gx, gy)
                 : WorldGen.HeightAt(seed, gx, gy));
             // Heights from WorldGen are scaled by 1/8 into world units.
-            return y * 0.125f;
+            return y * RenderConst.HEIGHT_UNIT;
         }
 
         public struct Column

@@ -193,8 +193,8 @@ namespace FenleZo.Render
             int triCount = _counts[0], waterCount = _counts[1];
             // The index job stores heights scaled by 8, so 0.125 converts back; a stored 40 gives
             // y 5.
-            float minY = _minMaxY[0] * 0.125f;
-            float waterSurf = _minMaxY[1] * 0.125f;
+            float minY = _minMaxY[0] * RenderConst.HEIGHT_UNIT;
+            float waterSurf = _minMaxY[1] * RenderConst.HEIGHT_UNIT;
             hasTerrain = triCount > 0; hasWater = waterCount > 0;
             if (hasTerrain)
             {

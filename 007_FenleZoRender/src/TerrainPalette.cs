@@ -49,7 +49,7 @@ namespace FenleZo.Render
             float ao = (1f - min(0.18f, slope * 0.20f)) * (1f + (1f - min(1f, slope * 2f)) * 0.03f);
 
             // Band counts eighths of my, so my 0.5 gives band 4 and band < 5 means my below 0.625.
-            float band = my / 0.125f;
+            float band = my / RenderConst.HEIGHT_UNIT;
 
             if (band < 5 && shoreHorizM <= tune.x && b != B_TUNDRA && b != B_VOLCANIC)
             {

@@ -252,7 +252,7 @@ namespace FenleZo.Render
                 _leaves[i].X = cx + wx * along + perp_x * across;
                 _leaves[i].Z = cz + wz * along + perp_z * across;
                 // 스폰 높이는 지형 렌더 높이 위로 뽑는다 — RenderHeightAt 직접 호출.
-                float gy = (float)WorldGen.RenderHeightAt(seed, Mathf.Round(_leaves[i].X), Mathf.Round(_leaves[i].Z)) * 0.125f;
+                float gy = (float)WorldGen.RenderHeightAt(seed, Mathf.Round(_leaves[i].X), Mathf.Round(_leaves[i].Z)) * RenderConst.HEIGHT_UNIT;
                 // Starts 0.6 to 3.8 above the ground, so a new leaf never fails the ground test on
                 // its first frame.
                 _leaves[i].Y = gy + 0.6f + Rnd() * 3.2f;
@@ -326,7 +326,7 @@ namespace FenleZo.Render
 
                 // 수명: 플레이어에서 너무 멀어지거나 지면 아래로 내려오면 사라진다.
                 float dxw = (lf.X - px) * wx + (lf.Z - pz) * wz;
-                float gh = (float)WorldGen.RenderHeightAt(seed, Mathf.Round(lf.X), Mathf.Round(lf.Z)) * 0.125f;
+                float gh = (float)WorldGen.RenderHeightAt(seed, Mathf.Round(lf.X), Mathf.Round(lf.Z)) * RenderConst.HEIGHT_UNIT;
                 float ddx = lf.X - px, ddz = lf.Z - pz;
                 // Leaves drop when within 0.04 of the ground, so they vanish rather than rest on
                 // the terrain.

@@ -175,7 +175,7 @@ namespace FenleZo.Render
             if (ws == null) return;
             // 머리 고도를 먼저 정하고 그 고도의 바람 방향으로 줄들을 태운다 — 한 묶음이
             // 한 고도의 같은 질주감으로 읽히게.
-            float gy = (float)WorldGen.RenderHeightAt(seed, Mathf.Round(cx), Mathf.Round(cz)) * 0.125f;
+            float gy = (float)WorldGen.RenderHeightAt(seed, Mathf.Round(cx), Mathf.Round(cz)) * RenderConst.HEIGHT_UNIT;
             // 60% of bundles sit low, 1.1 to 4.7 above ground; the rest sit 5 to 13 up.
             float y0 = Rnd() < 0.6f ? ALT_LOW + Rnd() * 3.6f : Mathf.Lerp(5f, ALT_HIGH, Rnd());
             float zc = gy + y0;
