@@ -12,7 +12,6 @@ namespace FenleZo.Render
     {
         public const int CORN = 131, VERT = 129, QUAD = 128, BIO = 80, HALO = 8, BIOMES = TerrainPalette.BIOME_COUNT;
         public const float SEA_LAYERS = 3f;         // WorldGen's sea level, in height layers
-        public const float WATER_Y = 0.355f;        // drawn water surface (WaterRoot's _RF_WaterY)
         public const int BLEND_R = 4;               // box radius of the biome blend, in tiles
 
         public static float H(NativeArray<float> cornH, int vx, int vy) => cornH[(vy + 1) * CORN + (vx + 1)];
@@ -138,7 +137,7 @@ namespace FenleZo.Render
             if (WaterDeep.y > 0f) a += (WaterDeep.x - a) * math.saturate(depthL / WaterDeep.y);
             WaterVerts[i] = new WaterVertex
             {
-                Pos = new float3(lx, TerrainGrid.WATER_Y, lz),
+                Pos = new float3(lx, WaterSurface.SURFACE_Y, lz),
                 Nor = new float3(0f, 1f, 0f),
                 Tan = new float4(1f, 0f, 0f, 1f),
                 Col = new float4(1f, 1f, 1f, depthL > 0f ? a : 0f),
@@ -190,7 +189,7 @@ namespace FenleZo.Render
             Counts[0] = nt; Counts[1] = nw;
             if (nt == 0) { minH = 0f; maxH = 0f; }
             float top = maxH;
-            if (anyWater) top = math.max(top, TerrainGrid.WATER_Y / RenderConst.HEIGHT_UNIT);
+            if (anyWater) top = math.max(top, WaterSurface.SURFACE_Y / RenderConst.HEIGHT_UNIT);
             MinMaxY[0] = minH;
             MinMaxY[1] = top;
         }

@@ -30,7 +30,6 @@ public sealed class WaterFish
     const float PLACE_MIN_DEPTH = 0.22f;
     const float SWIM_MIN_DEPTH  = 0.14f;
     const float SURFACE_GAP = 0.045f;
-    const float SURFACE_Y   = 0.355f;   // 수면 높이
 
     // 자리가 넓은 물일수록 크게 난다.
     const float SIZE_MIN = 0.42f;
@@ -498,21 +497,21 @@ public sealed class WaterFish
             float fy = WaterTileCache.FloorY(_seed, JsRoundI(f.X), JsRoundI(f.Z));
             // Water column height, kept at least 0.02 so the later divisions and depth cap never
             // reach zero or go negative.
-            float limit = Mathf.Max(0.02f, SURFACE_Y - fy);
+            float limit = Mathf.Max(0.02f, WaterSurface.SURFACE_Y - fy);
             float sc = f.Size;
             // Depth is capped at 88% of the column; e.g. a floor at -1.0 gives a column of 1.355
             // and a cap of about 1.19 m.
             float lift = Mathf.Min(f.DepthM, limit * DEPTH_FLOOR_FRAC);   // 바닥으로 묻힘 방지
-            float posY = SURFACE_Y - lift + Mathf.Sin(f.Phase * 0.4f) * 0.015f;
+            float posY = WaterSurface.SURFACE_Y - lift + Mathf.Sin(f.Phase * 0.4f) * 0.015f;
             // Recomputed after the bob so the fade and sway use the actual depth drawn, never
             // below zero.
-            lift = Mathf.Max(0f, SURFACE_Y - posY);
+            lift = Mathf.Max(0f, WaterSurface.SURFACE_Y - posY);
             float sY;   // 렌더 y 스케일
             float alpha;
             if (_surfaceMode)
             {
                 sY = SIL_YSQ;
-                posY = SURFACE_Y + SIL_LIFT;
+                posY = WaterSurface.SURFACE_Y + SIL_LIFT;
                 // In surface mode every fish sits just above the surface and only its opacity
                 // shows depth; once alpha drops to about zero the fish is skipped and not counted.
                 alpha = DepthAlpha(lift);
@@ -530,7 +529,7 @@ public sealed class WaterFish
                 if (fit < 1f) { sc *= fit; halfH *= fit; halfT *= fit; }
                 // Top clamp runs before the floor clamp, so in very shallow water the floor wins
                 // and the body may touch the surface gap.
-                if (posY + halfH > SURFACE_Y - SURFACE_GAP) posY = SURFACE_Y - SURFACE_GAP - halfH;
+                if (posY + halfH > WaterSurface.SURFACE_Y - SURFACE_GAP) posY = WaterSurface.SURFACE_Y - SURFACE_GAP - halfH;
                 if (posY - halfT < fy + 0.02f) posY = fy + 0.02f + halfT;
                 alpha = 0.5f;
             }
@@ -571,7 +570,7 @@ public sealed class WaterFish
         if (visible == 0) return;
 
         // 카메라 창 전체를 덮는 배치 AABB.
-        var bounds = new Bounds(new Vector3(scx, SURFACE_Y, scz),
+        var bounds = new Bounds(new Vector3(scx, WaterSurface.SURFACE_Y, scz),
                                 new Vector3(72f, 4f, 72f));
         for (int k = 0; k < SPECIES_N; k++)
         {
