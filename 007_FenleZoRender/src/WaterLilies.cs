@@ -121,7 +121,7 @@ namespace FenleZo.Render
                     if (dx * dx + dy * dy > RR) continue;
                     int tx = ctx + dx, ty = cty + dy;
                     if (!WaterTileCache.IsWater(_seed, tx, ty)) continue;
-                    float seDepth = 2.84f - WaterTileCache.HeightAt(_seed, tx, ty);   // 수면 높이 2.84 기준 수심
+                    float seDepth = WaterSurface.SURFACE_LAYERS - WaterTileCache.HeightAt(_seed, tx, ty);   // 수면 높이 2.84 기준 수심
                     uint h = TileHash(tx, ty);
                     // Stream tiles skip the depth gate and keep 1 in 6. Still water needs depth ≤
                     // 1.6 and keeps 1 in 9.
@@ -143,7 +143,7 @@ namespace FenleZo.Render
                     // Only bits 24..26 all zero count as pink, which is 1 in 8.
                     bool pink = ((h >> 24) & 7) == 0;   // 1/8 분홍
                     float px = tx + ox, pz = ty + oz;
-                    _mats[_count] = Matrix4x4.TRS(new Vector3(px, 0.355f + PAD_LIFT, pz), Quaternion.AngleAxis(rot * Mathf.Rad2Deg, Vector3.up), new Vector3(scl, 1f, scl));
+                    _mats[_count] = Matrix4x4.TRS(new Vector3(px, WaterSurface.SURFACE_Y + PAD_LIFT, pz), Quaternion.AngleAxis(rot * Mathf.Rad2Deg, Vector3.up), new Vector3(scl, 1f, scl));
                     if (pink)
                         _tints[_count] = new Vector4(0.92f, 0.55f, 0.72f, 1f);
                     else
@@ -189,11 +189,11 @@ namespace FenleZo.Render
                 var w = _wave[i];
                 // m13 is the Y translation. Overwriting only it keeps the rotation, scale and XZ
                 // baked in by Rebuild.
-                _mats[i].m13 = 0.355f + PAD_LIFT + Wave(w.x, w.y, waterTime) * w.z;
+                _mats[i].m13 = WaterSurface.SURFACE_Y + PAD_LIFT + Wave(w.x, w.y, waterTime) * w.z;
             }
             // A width of 66 covers the 60-wide disk plus the 0.35 jitter and the pad radius.
             // Culling uses this box, not the per-instance positions.
-            _rp.worldBounds = new Bounds(new Vector3(camTx, 0.355f, camTz),
+            _rp.worldBounds = new Bounds(new Vector3(camTx, WaterSurface.SURFACE_Y, camTz),
                 new Vector3(66f, 3f, 66.0f));
             Graphics.RenderMeshInstanced(_rp, _mesh, 0, _mats, _count);
         }

@@ -355,7 +355,7 @@ namespace FenleZo.Render
                 Quaternion rot = Quaternion.AngleAxis(pt.Rot * Mathf.Rad2Deg, Vector3.up)
                                * Quaternion.AngleAxis((-Mathf.PI / 2f + Mathf.Sin(pt.Phase) * 0.08f) * Mathf.Rad2Deg, Vector3.right)
                                * Quaternion.AngleAxis(Mathf.Cos(pt.Phase * 0.8f) * 0.07f * Mathf.Rad2Deg, Vector3.forward);
-                var pos = new Vector3(pt.X, 0.355f + yOff + Mathf.Sin(pt.Phase * 1.3f) * 0.012f, pt.Z);
+                var pos = new Vector3(pt.X, WaterSurface.SURFACE_Y + yOff + Mathf.Sin(pt.Phase * 1.3f) * 0.012f, pt.Z);
                 // Visible plants are packed into slots 0..n-1, so a slot index does not match the
                 // plant index.
                 k.Mats[n] = Matrix4x4.TRS(pos, rot, Vector3.one * pt.Size);
@@ -411,7 +411,7 @@ namespace FenleZo.Render
             if (k.Count == 0) return;
             // Tints are uploaded every draw because the packing order changes each frame.
             k.Mpb.SetVectorArray(ID_PlantTint, k.Tints);
-            k.Rp.worldBounds = new Bounds(new Vector3(cx, 0.355f, cz),
+            k.Rp.worldBounds = new Bounds(new Vector3(cx, WaterSurface.SURFACE_Y, cz),
                 new Vector3(DISK_R * 2.2f, 3f, DISK_R * 2.2f));
             Graphics.RenderMeshInstanced(k.Rp, k.Mesh, 0, k.Mats, k.Count);
         }

@@ -35,7 +35,7 @@ namespace FenleZo.Render
         public void Render(Camera src, float scale, int interval)
         {
             if (src == null || _rendering) return;
-            if (src.transform.position.y <= 0.355f) { Shader.SetGlobalFloat(WaterSurface.ID_ReflAmt, 0f); return; }  // 수면 아래 시점에서는 보이지 않는다
+            if (src.transform.position.y <= WaterSurface.SURFACE_Y) { Shader.SetGlobalFloat(WaterSurface.ID_ReflAmt, 0f); return; }  // 수면 아래 시점에서는 보이지 않는다
             EnsureTarget(src, scale);
             if (_rt == null) return;
 
@@ -50,7 +50,7 @@ namespace FenleZo.Render
             }
 
             EnsureCamera(src);
-            Vector3 pos = new Vector3(0f, 0.355f, 0f);
+            Vector3 pos = new Vector3(0f, WaterSurface.SURFACE_Y, 0f);
             Vector3 normal = Vector3.up;
             // Plane constant for the water plane y = 0.355, lowered by the clip offset. With
             // normal (0,1,0) it is -0.355 - 0.01 = -0.365.

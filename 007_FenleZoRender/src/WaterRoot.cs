@@ -111,7 +111,7 @@ namespace FenleZo.Render
             Shader.SetGlobalFloat(WaterSurface.ID_ReflectPass, 0f);
             Shader.SetGlobalFloat(WaterSurface.ID_WaterTime, 0f);
             Shader.SetGlobalFloat(WaterSurface.ID_DayLight, 1f);
-            Shader.SetGlobalFloat(WaterSurface.ID_WaterY, 0.355f);
+            Shader.SetGlobalFloat(WaterSurface.ID_WaterY, WaterSurface.SURFACE_Y);
             Shader.SetGlobalVector(ID_WaterRipple, Vector4.zero);
             WaterTuning.PublishStatic();
             WaterTuning.PublishSky();
@@ -180,12 +180,12 @@ namespace FenleZo.Render
 
             Shader.SetGlobalFloat(WaterSurface.ID_WaterTime, WaterTime);
             Shader.SetGlobalFloat(WaterSurface.ID_DayLight, DayLight);
-            Shader.SetGlobalFloat(WaterSurface.ID_WaterY, 0.355f);
+            Shader.SetGlobalFloat(WaterSurface.ID_WaterY, WaterSurface.SURFACE_Y);
             if (WaterSurface.UsesTuningRamp) WaterTuning.PublishSky();
 
             // The 0.02 margin keeps a camera sitting right at the surface from counting as
             // submerged.
-            CameraSubmerged = Cam.transform.position.y < 0.355f - 0.02f;
+            CameraSubmerged = Cam.transform.position.y < WaterSurface.SURFACE_Y - 0.02f;
 
             int seed = root.WorldSeed;
             float camTx = Cam.transform.position.x;
@@ -197,8 +197,8 @@ namespace FenleZo.Render
             int pty = Mathf.FloorToInt(root.PlayerTileY);
             // The player counts as in the water only within 0.1 above the surface and on a water
             // tile.
-            bool inWater = player.y < 0.355f + 0.1f && WaterSurface.IsWaterTile(seed, ptx, pty);
-            var rippleHead = new Vector3(player.x, 0.355f, player.z);
+            bool inWater = player.y < WaterSurface.SURFACE_Y + 0.1f && WaterSurface.IsWaterTile(seed, ptx, pty);
+            var rippleHead = new Vector3(player.x, WaterSurface.SURFACE_Y, player.z);
             // When the player is out of the water, or on the first frame, the tail snaps to the
             // head so no trail is drawn from the old spot.
             if (!_rippleTailReady || !inWater)

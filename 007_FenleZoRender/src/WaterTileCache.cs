@@ -36,7 +36,7 @@ namespace FenleZo.Render
         public static float FloorY(int seed, int tx, int ty) => RenderConst.HeightToY(HeightAt(seed, tx, ty));
 
         /// <summary>수면(0.355)에서 지형까지의 깊이 — 얕음/깊음 판정의 기준</summary>
-        public static float DepthW(int seed, int tx, int ty) => 0.355f - FloorY(seed, tx, ty);
+        public static float DepthW(int seed, int tx, int ty) => WaterSurface.SURFACE_Y - FloorY(seed, tx, ty);
 
         /// <summary>
         /// Resets the seed to int.MinValue as well, so the next HeightAt starts from an empty
