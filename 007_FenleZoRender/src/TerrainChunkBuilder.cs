@@ -64,18 +64,18 @@ namespace FenleZo.Render
         {
             // Corner grid is 131 per side: 129 half-tile samples over 64 tiles (0, 0.5 .. 64) plus
             // one halo sample on each side.
-            _cornH = new NativeArray<float>(131 * 131, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _biomeRaw = new NativeArray<byte>(80 * 80, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _cornH = new NativeArray<float>(TerrainGrid.CORN * TerrainGrid.CORN, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _biomeRaw = new NativeArray<byte>(TerrainGrid.BIO * TerrainGrid.BIO, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             // Eight floats per biome cell, matching the 80×80 biome grid; the blend job reads its
             // input from _biomeRaw.
-            _blendW = new NativeArray<float>(80 * 80 * 8, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _blendTmp = new NativeArray<float>(80 * 80 * 8, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _verts = new NativeArray<TerrainVertex>(129 * 129, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _wverts = new NativeArray<WaterVertex>(129 * 129, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _blendW = new NativeArray<float>(TerrainGrid.BIO * TerrainGrid.BIO * TerrainGrid.BIOMES, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _blendTmp = new NativeArray<float>(TerrainGrid.BIO * TerrainGrid.BIO * TerrainGrid.BIOMES, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _verts = new NativeArray<TerrainVertex>(TerrainGrid.VERT * TerrainGrid.VERT, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _wverts = new NativeArray<WaterVertex>(TerrainGrid.VERT * TerrainGrid.VERT, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             // 128×128 quads at two triangles (6 indices) each is the upper bound; the index job
             // writes the real count into _counts.
-            _tris = new NativeArray<int>(128 * 128 * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _wtris = new NativeArray<int>(128 * 128 * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _tris = new NativeArray<int>(TerrainGrid.QUAD * TerrainGrid.QUAD * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _wtris = new NativeArray<int>(TerrainGrid.QUAD * TerrainGrid.QUAD * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             _counts = new NativeArray<int>(2, Allocator.Persistent, NativeArrayOptions.ClearMemory);
             _minMaxY = new NativeArray<float>(2, Allocator.Persistent, NativeArrayOptions.ClearMemory);
         }
@@ -128,7 +128,7 @@ namespace FenleZo.Render
                 double vy = _oy + rowi * 0.5;
                 // Row -1 maps to offset 0, so index = (row+1)*131 + (i+1); for example row 0, i =
                 // 0 gives 132.
-                int dst = (rowi + 1) * 131;
+                int dst = (rowi + 1) * TerrainGrid.CORN;
                 for (int i = -1; i <= 129; i++)
                     _cornH[dst + (i + 1)] = (float)WorldGen.RenderHeightAt(_seed, _ox + i * 0.5, vy);
                 _row++;
@@ -143,14 +143,14 @@ namespace FenleZo.Render
         void StepSampleBiome(Stopwatch sw, double budgetMs)
         {
             double startMs = sw.Elapsed.TotalMilliseconds;
-            while (_row < 80)
+            while (_row < TerrainGrid.BIO)
             {
                 // Row 0 is world tile oy-8, so the 8-tile halo sits before the chunk and 80 rows
                 // reach oy+71.
-                int ty = _oy + _row - 8;
-                int dst = _row * 80;
-                for (int dx = 0; dx < 80; dx++)
-                    _biomeRaw[dst + dx] = (byte)WorldGen.BiomeAt(_seed, _ox + dx - 8, ty);
+                int ty = _oy + _row - TerrainGrid.HALO;
+                int dst = _row * TerrainGrid.BIO;
+                for (int dx = 0; dx < TerrainGrid.BIO; dx++)
+                    _biomeRaw[dst + dx] = (byte)WorldGen.BiomeAt(_seed, _ox + dx - TerrainGrid.HALO, ty);
                 _row++;
                 if (sw.Elapsed.TotalMilliseconds - startMs >= budgetMs) return;
             }
@@ -170,7 +170,7 @@ namespace FenleZo.Render
                 TerrainTune = new float3(TerrainTuning.SandMaxHorizM, TerrainTuning.SnowStart, TerrainTuning.SnowFull),
                 WetBand = new float2(TerrainTuning.WetBandM, TerrainTuning.WetDarken),
                 Verts = _verts, WaterVerts = _wverts,
-            }.Schedule(129 * 129, 256, blend);
+            }.Schedule(TerrainGrid.VERT * TerrainGrid.VERT, 256, blend);
             var idx = new TerrainIndexJob
             {
                 CornH = _cornH, Tris = _tris, WaterTris = _wtris, Counts = _counts, MinMaxY = _minMaxY,
@@ -219,25 +219,25 @@ namespace FenleZo.Render
 
         void UploadTerrain(Mesh m, int triCount, Bounds b)
         {
-            m.SetVertexBufferParams(129 * 129, TERRAIN_LAYOUT);
-            m.SetVertexBufferData(_verts, 0, 0, 129 * 129, 0, FLAGS);
+            m.SetVertexBufferParams(TerrainGrid.VERT * TerrainGrid.VERT, TERRAIN_LAYOUT);
+            m.SetVertexBufferData(_verts, 0, 0, TerrainGrid.VERT * TerrainGrid.VERT, 0, FLAGS);
             // Despite the name, triCount is the number of indices: it sizes the index buffer and
             // the submesh index count.
             m.SetIndexBufferParams(triCount, IndexFormat.UInt32);
             m.SetIndexBufferData(_tris, 0, 0, triCount, FLAGS);
             m.subMeshCount = 1;
-            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = 129 * 129, bounds = b }, FLAGS);
+            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
             m.bounds = b;
         }
 
         void UploadWater(Mesh m, int triCount, Bounds b)
         {
-            m.SetVertexBufferParams(129 * 129, WATER_LAYOUT);
-            m.SetVertexBufferData(_wverts, 0, 0, 129 * 129, 0, FLAGS);
+            m.SetVertexBufferParams(TerrainGrid.VERT * TerrainGrid.VERT, WATER_LAYOUT);
+            m.SetVertexBufferData(_wverts, 0, 0, TerrainGrid.VERT * TerrainGrid.VERT, 0, FLAGS);
             m.SetIndexBufferParams(triCount, IndexFormat.UInt32);
             m.SetIndexBufferData(_wtris, 0, 0, triCount, FLAGS);
             m.subMeshCount = 1;
-            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = 129 * 129, bounds = b }, FLAGS);
+            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
             m.bounds = b;
         }
 
