@@ -141,7 +141,7 @@ namespace FenleZo.Render
                         e.Rig.LastHitAnim = m.HitAnim;
                         // Speed = live displacement, so a monster that stalls on terrain
                         // (water/drop it can't walk) stops playing a run it isn't doing.
-                        float spd = Mathf.Sqrt(moveSq) * 30f;
+                        float spd = Mathf.Sqrt(moveSq) * FixedLoop.TICK_HZ;
                         e.Rig.DriveLoco(spd, 0f, 0f, dt);
                     }
                 }

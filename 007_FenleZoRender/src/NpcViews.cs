@@ -191,7 +191,7 @@ namespace FenleZo.Render
 
             // Per-frame displacement × 30 turns a tick step into units per second, assuming 30
             // ticks per second; e.g. a 0.02 step gives 0.6, which counts as moving.
-            float spd = Mathf.Sqrt((x - px) * (x - px) + (y - py) * (y - py)) * 30f;
+            float spd = Mathf.Sqrt((x - px) * (x - px) + (y - py) * (y - py)) * FixedLoop.TICK_HZ;
             if (spd >= CharAnim.MOVE_MIN)
             {
                 // Moving restarts the idle countdown, so an idle variation needs a full random gap

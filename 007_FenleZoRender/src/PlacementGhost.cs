@@ -355,7 +355,7 @@ public sealed class PlacementGhost : MonoBehaviour
             ? Mathf.Max(HeightLayers(tx, ty), HeightLayers(tx + 0.5f, ty + 0.5f))
             : HeightLayers(tx, ty);
         Color col = valid ? TILE_OK : TILE_BAD;
-        Vector3 center = new Vector3(tx, cy * RenderConst.HEIGHT_UNIT + 0.1f, ty); // TILE_HL_LIFT 0.1
+        Vector3 center = new Vector3(tx, cy * RenderConst.HEIGHT_UNIT + TILE_HL_LIFT, ty);
         SetColor(ref _rpTile, ref _cTile, col);
         Graphics.RenderMesh(_rpTile, _tileBox, 0, Matrix4x4.TRS(center, Quaternion.identity, Vector3.one));
     }

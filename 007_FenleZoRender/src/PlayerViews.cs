@@ -165,7 +165,7 @@ namespace FenleZo.Render
             float sx = c.X - c.Px, sy = c.Y - c.Py;
             // Speed in tiles per second, doubled off a ride and capped at 12; e.g. 0.1 tiles per
             // tick on foot gives min(12, 0.1 * 30 * 2) = 6.
-            float spdTarget = Mathf.Min(12f, Mathf.Sqrt(sx * sx + sy * sy) * 30f * mountBoost);
+            float spdTarget = Mathf.Min(12f, Mathf.Sqrt(sx * sx + sy * sy) * FixedLoop.TICK_HZ * mountBoost);
             // Eases 30% of the way to the target each frame to smooth out per-tick jitter.
             e.Spd += (spdTarget - e.Spd) * 0.3f;
             float strafe = 0f;

@@ -467,7 +467,7 @@ namespace FenleZo.Render
             var rs = RockShapes.RockScale(x, y, rv);
             // Lowers the rock by 0.3312 of its height scale to make up for the mesh origin sitting
             // above its base.
-            float unit = rs.y * 0.3312f;           // 메쉬 원점(어깨)이 지면 아래로 말리는 것을 보정
+            float unit = rs.y * RockShapes.BURY;           // 메쉬 원점(어깨)이 지면 아래로 말리는 것을 보정
             var col = PropPalette.FromHex(PropPalette.ROCK_COLORS[RockColorIndex(rh)]);
             PushProp(_rockBatch[rv],
                 wx + shake, baseY - unit, wz,
@@ -492,7 +492,7 @@ namespace FenleZo.Render
             uint rh = PropPalette.TreeHashU(x, y, 7);
             float yaw = (rh & 0xff) / 255f * Mathf.PI * 2f;
             var os = RockShapes.OreScale(x, y);
-            float unit = os.y * 0.43f;
+            float unit = os.y * RockShapes.ORE_BURY;
             Quaternion rot = Quaternion.Euler(0f, (yaw + shake * 1.8f) * Mathf.Rad2Deg, 0f);
             float px = wx + shake;
             float py = baseY - unit;

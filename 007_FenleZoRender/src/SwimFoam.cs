@@ -144,7 +144,7 @@ namespace FenleZo.Render
                 // Step displacement times 30 becomes the speed measure. For example, 0.04 per step
                 // gives 1.2, and 1.2 / SPEED_REF (1.6) gives a strength of 0.75. Anything at or
                 // above 1.6 clamps to 1.
-                float mag = Mathf.Sqrt(vx * vx + vy * vy) * 30f;
+                float mag = Mathf.Sqrt(vx * vx + vy * vy) * FixedLoop.TICK_HZ;
                 // Moves 18% of the way toward the new speed on each call, so the smoothing depends
                 // on the call rate.
                 e.Spd += (mag - e.Spd) * SMOOTH;

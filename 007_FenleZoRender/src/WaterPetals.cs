@@ -340,9 +340,9 @@ namespace FenleZo.Render
                 pt.Rot += pt.RotSpd * dt;
 
                 float dx = pt.X - cx, dz = pt.Z - cz;
-                // 28 matches DISK_R. A plant beyond it respawns windward, and `continue` skips it
-                // this frame so the visible slots stay packed.
-                if (dx * dx + dz * dz > 28f * 28f) { Place(ref pt, cx, cz, sizeMin, sizeMax, true, edgeOnly, palette, wind); continue; }
+                // A plant beyond DISK_R respawns windward, and `continue` skips it this frame so
+                // the visible slots stay packed.
+                if (dx * dx + dz * dz > DISK_R * DISK_R) { Place(ref pt, cx, cz, sizeMin, sizeMax, true, edgeOnly, palette, wind); continue; }
                 // The sine exceeds 0.985 only near its peaks, so the tile lookup runs on a small
                 // share of frames. Between checks, a plant can drift onto the wrong tile type and
                 // still draw.

@@ -239,8 +239,8 @@ namespace FenleZo.Render
                 if (ok)
                 {
                     // Example: at 14 m, k = 2 (the cap); at 3.5 m, k = 0.5; below 3.15 m it holds
-                    // at 0.45. Here 7 is the same reference distance as CALLOUT_REFERENCE_DIST.
-                    float k = Mathf.Clamp(dist / 7f, 0.45f, 2f);
+                    // at 0.45.
+                    float k = Mathf.Clamp(dist / CALLOUT_REFERENCE_DIST, 0.45f, 2f);
                     scale *= k;
                     arrowK = k;
                 }
