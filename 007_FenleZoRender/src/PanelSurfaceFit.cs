@@ -50,15 +50,15 @@ namespace FenleZo.Render
                 // axes. That is a square test, not a radius.
                 if (Mathf.Abs(cc.X - c.x) > surfaceLatMin || Mathf.Abs(cc.Y - c.y) > surfaceLatMin) continue;
                 float gy = PlacementPick.GroundY(seed, cc.X, cc.Y, underground);
-                float survyFloor = gy + cc.H;
+                float columnTop = gy + cc.H;
                 // A column whose top is below the panel's bottom edge cannot be sunk into, so it
                 // is ignored. Among the rest the tallest top wins, and ties keep the earlier
                 // index.
-                if (pos.y - halfH > survyFloor) continue;
-                if (best < 0 || survyFloor > bestH)
+                if (pos.y - halfH > columnTop) continue;
+                if (best < 0 || columnTop > bestH)
                 {
                     best = i;
-                    bestH = survyFloor;
+                    bestH = columnTop;
                 }
             }
             if (best < 0) return;

@@ -190,18 +190,18 @@ namespace FenleZo.Render
         {
             // Valid only once State is Ready; earlier it reads counts that the jobs may still be
             // writing.
-            int triCount = _counts[0], waterCount = _counts[1];
+            int indexCount = _counts[0], waterIndexCount = _counts[1];
             // The index job stores heights scaled by 8, so 0.125 converts back; a stored 40 gives
             // y 5.
             float minY = _minMaxY[0] * RenderConst.HEIGHT_UNIT;
             float waterSurf = _minMaxY[1] * RenderConst.HEIGHT_UNIT;
-            hasTerrain = triCount > 0; hasWater = waterCount > 0;
+            hasTerrain = indexCount > 0; hasWater = waterIndexCount > 0;
             if (hasTerrain)
             {
                 // Bounds are chunk-local and span 64 units in x and z; the top is kept at least
                 // 0.01 above minY so the box never has zero height.
                 var b = new Bounds(); b.SetMinMax(new Vector3(0, minY, 0), new Vector3(64f, math.max(waterSurf, minY + 0.01f), 64f));
-                UploadTerrain(terrain, triCount, b);
+                UploadTerrain(terrain, indexCount, b);
             }
             else terrain.Clear();
             if (hasWater)
@@ -209,7 +209,7 @@ namespace FenleZo.Render
                 // Water bounds are a fixed thin band from 0.305 to 0.405 and do not use the water
                 // surface value read above.
                 var b = new Bounds(); b.SetMinMax(new Vector3(0, 0.305f, 0), new Vector3(64f, 0.405f, 64f));
-                UploadWater(water, waterCount, b);
+                UploadWater(water, waterIndexCount, b);
             }
             else water.Clear();
             // The builder goes back to Idle after upload so the owner can Begin the next chunk
@@ -217,27 +217,25 @@ namespace FenleZo.Render
             State = Phase.Idle;
         }
 
-        void UploadTerrain(Mesh m, int triCount, Bounds b)
+        void UploadTerrain(Mesh m, int indexCount, Bounds b)
         {
             m.SetVertexBufferParams(TerrainGrid.VERT * TerrainGrid.VERT, TERRAIN_LAYOUT);
             m.SetVertexBufferData(_verts, 0, 0, TerrainGrid.VERT * TerrainGrid.VERT, 0, FLAGS);
-            // Despite the name, triCount is the number of indices: it sizes the index buffer and
-            // the submesh index count.
-            m.SetIndexBufferParams(triCount, IndexFormat.UInt32);
-            m.SetIndexBufferData(_tris, 0, 0, triCount, FLAGS);
+            m.SetIndexBufferParams(indexCount, IndexFormat.UInt32);
+            m.SetIndexBufferData(_tris, 0, 0, indexCount, FLAGS);
             m.subMeshCount = 1;
-            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
+            m.SetSubMesh(0, new SubMeshDescriptor(0, indexCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
             m.bounds = b;
         }
 
-        void UploadWater(Mesh m, int triCount, Bounds b)
+        void UploadWater(Mesh m, int indexCount, Bounds b)
         {
             m.SetVertexBufferParams(TerrainGrid.VERT * TerrainGrid.VERT, WATER_LAYOUT);
             m.SetVertexBufferData(_wverts, 0, 0, TerrainGrid.VERT * TerrainGrid.VERT, 0, FLAGS);
-            m.SetIndexBufferParams(triCount, IndexFormat.UInt32);
-            m.SetIndexBufferData(_wtris, 0, 0, triCount, FLAGS);
+            m.SetIndexBufferParams(indexCount, IndexFormat.UInt32);
+            m.SetIndexBufferData(_wtris, 0, 0, indexCount, FLAGS);
             m.subMeshCount = 1;
-            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
+            m.SetSubMesh(0, new SubMeshDescriptor(0, indexCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
             m.bounds = b;
         }
 

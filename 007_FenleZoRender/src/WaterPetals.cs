@@ -150,11 +150,11 @@ namespace FenleZo.Render
             {
                 float rv = (v == 0) ? 0f : Mathf.PI / 2f;   // 줄기 평면 방향(0° / 90°)
                 float cos0 = Mathf.Cos(rv), sin0 = Mathf.Sin(rv);
-                float WH = 0.022f;
-                Vector3 a = new Vector3(-cos0 * WH, 0f, -sin0 * WH);
-                Vector3 b = new Vector3(cos0 * WH, 0f, sin0 * WH);
-                Vector3 c = new Vector3(cos0 * WH, 0.6f, sin0 * WH);
-                Vector3 d = new Vector3(-cos0 * WH, 0.6f, -sin0 * WH);
+                float stemHalfW = 0.022f;
+                Vector3 a = new Vector3(-cos0 * stemHalfW, 0f, -sin0 * stemHalfW);
+                Vector3 b = new Vector3(cos0 * stemHalfW, 0f, sin0 * stemHalfW);
+                Vector3 c = new Vector3(cos0 * stemHalfW, 0.6f, sin0 * stemHalfW);
+                Vector3 d = new Vector3(-cos0 * stemHalfW, 0.6f, -sin0 * stemHalfW);
                 Tri(a, b, c, cStem, cStem, cStem);
                 Tri(a, c, d, cStem, cStem, cStem);
             }
@@ -164,21 +164,21 @@ namespace FenleZo.Render
                 float dx = -Mathf.Sin(rr) * 0.03f, dz = Mathf.Cos(rr) * 0.03f;
                 Tri(new Vector3(-dx, 0.02f, -dz), new Vector3(dx, 0.02f, dz), new Vector3(Mathf.Cos(rr) * 0.15f, 0.19f, Mathf.Sin(rr) * 0.15f), cA, cA, cA);
             }
-            float garfTop = 0.6f, garfBot = 0.78f;   // 이삭 높이 0.6m..0.78m
+            float spikeLow = 0.6f, spikeHigh = 0.78f;   // 이삭 높이 0.6m..0.78m
             for (int v = 0; v < 2; v++)
             {
                 float rv = (v == 0) ? 0f : Mathf.PI / 2f;
                 float cosG = Mathf.Cos(rv), sinG = Mathf.Sin(rv);
-                float WH2 = 0.1f;
-                Vector3 a = new Vector3(-cosG * WH2, garfTop, -sinG * WH2);
-                Vector3 b = new Vector3(cosG * WH2, garfTop, sinG * WH2);
-                Vector3 c = new Vector3(cosG * WH2, garfBot, sinG * WH2);
-                Vector3 d = new Vector3(-cosG * WH2, garfBot, -sinG * WH2);
+                float spikeHalfW = 0.1f;
+                Vector3 a = new Vector3(-cosG * spikeHalfW, spikeLow, -sinG * spikeHalfW);
+                Vector3 b = new Vector3(cosG * spikeHalfW, spikeLow, sinG * spikeHalfW);
+                Vector3 c = new Vector3(cosG * spikeHalfW, spikeHigh, sinG * spikeHalfW);
+                Vector3 d = new Vector3(-cosG * spikeHalfW, spikeHigh, -sinG * spikeHalfW);
                 Tri(a, b, c, cSpike, cSpike, cTip);
                 Tri(a, c, d, cSpike, cTip, cTip);
             }
-            Tri(new Vector3(-0.1f, garfBot, -0.1f), new Vector3(0.1f, garfBot, -0.1f), new Vector3(0.1f, garfBot, 0.1f), cTip, cTip, cTip);
-            Tri(new Vector3(-0.1f, garfBot, -0.1f), new Vector3(0.1f, garfBot, 0.1f), new Vector3(-0.1f, garfBot, 0.1f), cTip, cTip, cTip);
+            Tri(new Vector3(-0.1f, spikeHigh, -0.1f), new Vector3(0.1f, spikeHigh, -0.1f), new Vector3(0.1f, spikeHigh, 0.1f), cTip, cTip, cTip);
+            Tri(new Vector3(-0.1f, spikeHigh, -0.1f), new Vector3(0.1f, spikeHigh, 0.1f), new Vector3(-0.1f, spikeHigh, 0.1f), cTip, cTip, cTip);
             return Finish("RF_Reed", pos, col);
         }
 
