@@ -125,8 +125,8 @@ namespace FenleZo.Render
                 PropPrimitives.AppendCylinder(br, 0.028f, 0.04f, length, segs);
                 // A zero direction component gives no base tilt on that axis, leaving only the
                 // small random jitter.
-                float tiltZ = MathJs.Sign((float)dirX) * (float)Math.PI * 0.45f + ((float)rng.NextDouble() - 0.5f) * 0.3f;
-                float tiltX = MathJs.Sign((float)dirZ) * (float)Math.PI * 0.45f + ((float)rng.NextDouble() - 0.5f) * 0.3f;
+                float tiltZ = MathJs.Sign(dirX) * (float)Math.PI * 0.45f + ((float)rng.NextDouble() - 0.5f) * 0.3f;
+                float tiltX = MathJs.Sign(dirZ) * (float)Math.PI * 0.45f + ((float)rng.NextDouble() - 0.5f) * 0.3f;
                 // Rotations run around the origin before the offset, so the branch pivots at its
                 // own base.
                 br.RotateTranslate(Quaternion.AngleAxis(tiltZ * Mathf.Rad2Deg, Vector3.forward), Vector3.zero);

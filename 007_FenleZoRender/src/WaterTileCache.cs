@@ -22,7 +22,7 @@ namespace FenleZo.Render
             if (seed != _seed) { _h.Clear(); _seed = seed; }
             long k = Key(tx, ty);
             if (_h.TryGetValue(k, out float v)) return v;
-            v = (float)WorldGen.RenderHeightAt(seed, (double)tx, (double)ty);
+            v = (float)WorldGen.RenderHeightAt(seed, tx, ty);
             // Once the cache holds 24000 entries it is emptied in one go rather than evicting
             // single keys, so the next lookups all miss and refill it.
             if (_h.Count >= MAX_ENTRIES) _h.Clear(); // 상한에 닿으면 통째로 비운다

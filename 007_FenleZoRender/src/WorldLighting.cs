@@ -588,7 +588,7 @@ namespace FenleZo.Render
                 var cLit = new Color(0.42f + warmBump * 0.5f, 0.46f - warmBump * 0.1f, 0.72f + night * 0.2f);
                 float cloudRim = (0.05f + night * 0.22f + glow * 0.1f) * (1f - weatherOvercast * 0.9f);
                 // 날마다 다른 노을 강도(일수 해시).
-                float dayHash = (float)((uint)(tod.DayCount * 2654435761L) % 1000u) / 1000f;
+                float dayHash = ((uint)(tod.DayCount * 2654435761L) % 1000u) / 1000f;
                 // Only days whose hash is above 0.6 (about 40%) get a vivid sunset. At hash 0.8,
                 // vivid is 0.5.
                 float vivid = Mathf.Max(0f, (dayHash - 0.6f) / 0.4f);
