@@ -98,8 +98,7 @@ namespace FenleZo.Render
                 renderQueue = 3200, mainTexture = rt
             };
 
-            var host = new WorldCardHost { Go = go, Rt = rt, Settings = panel, Doc = doc, Root = root, Mat = mat, Quad = BuildQuad() };
-            return host;
+            return new WorldCardHost { Go = go, Rt = rt, Settings = panel, Doc = doc, Root = root, Mat = mat, Quad = BuildQuad() };
         }
 
         static Mesh BuildQuad()
