@@ -40,7 +40,7 @@ namespace FenleZo.Render
         private readonly List<MergedBox> _boxes = new List<MergedBox>(32);
         private string _bpId = "";
 
-        /// <summary>강체가 현재 올라탄 발 치수 — <see cref="Prepare"/>에서 1회. LIF-7-1g.</summary>
+        /// <summary>강체가 현재 올라탄 발 치수 — <see cref="Prepare"/>에서 1회.</summary>
         private bool   _waterOnly;          // Water 종류 — 강체 Y 바닥을 수면으로 묶는다
         /// <summary>
         /// Foot half-extents in tiles. Prepare never lets them drop below 0.35, so FootBlocked
@@ -338,7 +338,7 @@ namespace FenleZo.Render
 
         private static float MassOf(Blueprint bp) => (float)BlueprintStats.MassKg(bp);
 
-        /// <summary>착지 목표 Y — 육상=지형, water_only 종류=max(지형, 해수면)(LIF-7-1g).</summary>
+        /// <summary>착지 목표 Y — 육상=지형, water_only 종류=max(지형, 해수면).</summary>
         public static float SurfaceY(int seed, float wx, float wz, bool waterOnly)
         {
             float gy = PhysGround.GroundY(seed, wx, wz);
