@@ -64,18 +64,18 @@ namespace FenleZo.Render
         {
             // Corner grid is 131 per side: 129 half-tile samples over 64 tiles (0, 0.5 .. 64) plus
             // one halo sample on each side.
-            _cornH = new NativeArray<float>(131 * 131, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _biomeRaw = new NativeArray<byte>(80 * 80, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _cornH = new NativeArray<float>(TerrainGrid.CORN * TerrainGrid.CORN, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _biomeRaw = new NativeArray<byte>(TerrainGrid.BIO * TerrainGrid.BIO, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             // Eight floats per biome cell, matching the 80×80 biome grid; the blend job reads its
             // input from _biomeRaw.
-            _blendW = new NativeArray<float>(80 * 80 * 8, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _blendTmp = new NativeArray<float>(80 * 80 * 8, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _verts = new NativeArray<TerrainVertex>(129 * 129, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _wverts = new NativeArray<WaterVertex>(129 * 129, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _blendW = new NativeArray<float>(TerrainGrid.BIO * TerrainGrid.BIO * TerrainGrid.BIOMES, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _blendTmp = new NativeArray<float>(TerrainGrid.BIO * TerrainGrid.BIO * TerrainGrid.BIOMES, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _verts = new NativeArray<TerrainVertex>(TerrainGrid.VERT * TerrainGrid.VERT, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _wverts = new NativeArray<WaterVertex>(TerrainGrid.VERT * TerrainGrid.VERT, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             // 128×128 quads at two triangles (6 indices) each is the upper bound; the index job
             // writes the real count into _counts.
-            _tris = new NativeArray<int>(128 * 128 * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
-            _wtris = new NativeArray<int>(128 * 128 * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _tris = new NativeArray<int>(TerrainGrid.QUAD * TerrainGrid.QUAD * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
+            _wtris = new NativeArray<int>(TerrainGrid.QUAD * TerrainGrid.QUAD * 6, Allocator.Persistent, NativeArrayOptions.UninitializedMemory);
             _counts = new NativeArray<int>(2, Allocator.Persistent, NativeArrayOptions.ClearMemory);
             _minMaxY = new NativeArray<float>(2, Allocator.Persistent, NativeArrayOptions.ClearMemory);
         }
@@ -128,7 +128,7 @@ namespace FenleZo.Render
                 double vy = _oy + rowi * 0.5;
                 // Row -1 maps to offset 0, so index = (row+1)*131 + (i+1); for example row 0, i =
                 // 0 gives 132.
-                int dst = (rowi + 1) * 131;
+                int dst = (rowi + 1) * TerrainGrid.CORN;
                 for (int i = -1; i <= 129; i++)
                     _cornH[dst + (i + 1)] = (float)WorldGen.RenderHeightAt(_seed, _ox + i * 0.5, vy);
                 _row++;
@@ -143,14 +143,14 @@ namespace FenleZo.Render
         void StepSampleBiome(Stopwatch sw, double budgetMs)
         {
             double startMs = sw.Elapsed.TotalMilliseconds;
-            while (_row < 80)
+            while (_row < TerrainGrid.BIO)
             {
                 // Row 0 is world tile oy-8, so the 8-tile halo sits before the chunk and 80 rows
                 // reach oy+71.
-                int ty = _oy + _row - 8;
-                int dst = _row * 80;
-                for (int dx = 0; dx < 80; dx++)
-                    _biomeRaw[dst + dx] = (byte)WorldGen.BiomeAt(_seed, _ox + dx - 8, ty);
+                int ty = _oy + _row - TerrainGrid.HALO;
+                int dst = _row * TerrainGrid.BIO;
+                for (int dx = 0; dx < TerrainGrid.BIO; dx++)
+                    _biomeRaw[dst + dx] = (byte)WorldGen.BiomeAt(_seed, _ox + dx - TerrainGrid.HALO, ty);
                 _row++;
                 if (sw.Elapsed.TotalMilliseconds - startMs >= budgetMs) return;
             }
@@ -170,7 +170,7 @@ namespace FenleZo.Render
                 TerrainTune = new float3(TerrainTuning.SandMaxHorizM, TerrainTuning.SnowStart, TerrainTuning.SnowFull),
                 WetBand = new float2(TerrainTuning.WetBandM, TerrainTuning.WetDarken),
                 Verts = _verts, WaterVerts = _wverts,
-            }.Schedule(129 * 129, 256, blend);
+            }.Schedule(TerrainGrid.VERT * TerrainGrid.VERT, 256, blend);
             var idx = new TerrainIndexJob
             {
                 CornH = _cornH, Tris = _tris, WaterTris = _wtris, Counts = _counts, MinMaxY = _minMaxY,
@@ -190,18 +190,18 @@ namespace FenleZo.Render
         {
             // Valid only once State is Ready; earlier it reads counts that the jobs may still be
             // writing.
-            int triCount = _counts[0], waterCount = _counts[1];
+            int indexCount = _counts[0], waterIndexCount = _counts[1];
             // The index job stores heights scaled by 8, so 0.125 converts back; a stored 40 gives
             // y 5.
-            float minY = _minMaxY[0] * 0.125f;
-            float waterSurf = _minMaxY[1] * 0.125f;
-            hasTerrain = triCount > 0; hasWater = waterCount > 0;
+            float minY = _minMaxY[0] * RenderConst.HEIGHT_UNIT;
+            float waterSurf = _minMaxY[1] * RenderConst.HEIGHT_UNIT;
+            hasTerrain = indexCount > 0; hasWater = waterIndexCount > 0;
             if (hasTerrain)
             {
                 // Bounds are chunk-local and span 64 units in x and z; the top is kept at least
                 // 0.01 above minY so the box never has zero height.
                 var b = new Bounds(); b.SetMinMax(new Vector3(0, minY, 0), new Vector3(64f, math.max(waterSurf, minY + 0.01f), 64f));
-                UploadTerrain(terrain, triCount, b);
+                UploadTerrain(terrain, indexCount, b);
             }
             else terrain.Clear();
             if (hasWater)
@@ -209,7 +209,7 @@ namespace FenleZo.Render
                 // Water bounds are a fixed thin band from 0.305 to 0.405 and do not use the water
                 // surface value read above.
                 var b = new Bounds(); b.SetMinMax(new Vector3(0, 0.305f, 0), new Vector3(64f, 0.405f, 64f));
-                UploadWater(water, waterCount, b);
+                UploadWater(water, waterIndexCount, b);
             }
             else water.Clear();
             // The builder goes back to Idle after upload so the owner can Begin the next chunk
@@ -217,27 +217,25 @@ namespace FenleZo.Render
             State = Phase.Idle;
         }
 
-        void UploadTerrain(Mesh m, int triCount, Bounds b)
+        void UploadTerrain(Mesh m, int indexCount, Bounds b)
         {
-            m.SetVertexBufferParams(129 * 129, TERRAIN_LAYOUT);
-            m.SetVertexBufferData(_verts, 0, 0, 129 * 129, 0, FLAGS);
-            // Despite the name, triCount is the number of indices: it sizes the index buffer and
-            // the submesh index count.
-            m.SetIndexBufferParams(triCount, IndexFormat.UInt32);
-            m.SetIndexBufferData(_tris, 0, 0, triCount, FLAGS);
+            m.SetVertexBufferParams(TerrainGrid.VERT * TerrainGrid.VERT, TERRAIN_LAYOUT);
+            m.SetVertexBufferData(_verts, 0, 0, TerrainGrid.VERT * TerrainGrid.VERT, 0, FLAGS);
+            m.SetIndexBufferParams(indexCount, IndexFormat.UInt32);
+            m.SetIndexBufferData(_tris, 0, 0, indexCount, FLAGS);
             m.subMeshCount = 1;
-            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = 129 * 129, bounds = b }, FLAGS);
+            m.SetSubMesh(0, new SubMeshDescriptor(0, indexCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
             m.bounds = b;
         }
 
-        void UploadWater(Mesh m, int triCount, Bounds b)
+        void UploadWater(Mesh m, int indexCount, Bounds b)
         {
-            m.SetVertexBufferParams(129 * 129, WATER_LAYOUT);
-            m.SetVertexBufferData(_wverts, 0, 0, 129 * 129, 0, FLAGS);
-            m.SetIndexBufferParams(triCount, IndexFormat.UInt32);
-            m.SetIndexBufferData(_wtris, 0, 0, triCount, FLAGS);
+            m.SetVertexBufferParams(TerrainGrid.VERT * TerrainGrid.VERT, WATER_LAYOUT);
+            m.SetVertexBufferData(_wverts, 0, 0, TerrainGrid.VERT * TerrainGrid.VERT, 0, FLAGS);
+            m.SetIndexBufferParams(indexCount, IndexFormat.UInt32);
+            m.SetIndexBufferData(_wtris, 0, 0, indexCount, FLAGS);
             m.subMeshCount = 1;
-            m.SetSubMesh(0, new SubMeshDescriptor(0, triCount, MeshTopology.Triangles) { vertexCount = 129 * 129, bounds = b }, FLAGS);
+            m.SetSubMesh(0, new SubMeshDescriptor(0, indexCount, MeshTopology.Triangles) { vertexCount = TerrainGrid.VERT * TerrainGrid.VERT, bounds = b }, FLAGS);
             m.bounds = b;
         }
 

@@ -30,7 +30,6 @@ public sealed class WaterFish
     const float PLACE_MIN_DEPTH = 0.22f;
     const float SWIM_MIN_DEPTH  = 0.14f;
     const float SURFACE_GAP = 0.045f;
-    const float SURFACE_Y   = 0.355f;   // 수면 높이
 
     // 자리가 넓은 물일수록 크게 난다.
     const float SIZE_MIN = 0.42f;
@@ -266,7 +265,7 @@ public sealed class WaterFish
             // Acceptance chance grows with surrounding water: g=0 keeps 14%, g=1 keeps every fish.
             // A rejected draw ends the whole call with OnWater false, so the slot stays empty
             // until a later budgeted Place.
-            if ((float)_rng.NextDouble() > SWIM_MIN_DEPTH + (1f - SWIM_MIN_DEPTH) * g)
+            if ((float)_rng.NextDouble() > 0.14f + (1f - 0.14f) * g)
             { f.OnWater = false; return; }
 
             f.X = rx + ((float)_rng.NextDouble() - 0.5f) * 0.6f;
@@ -386,8 +385,8 @@ public sealed class WaterFish
         if (_mat == null || _meshes[SP_FISH] == null) return;
         _surfaceMode = surfaceMode;
         // Clamps dt to 0.05 s so a long frame cannot push a fish past the shore check or skip a
-        // depth retarget; this reuses SIL_LIFT's value.
-        dt = Mathf.Min(dt, SIL_LIFT);
+        // depth retarget.
+        dt = Mathf.Min(dt, 0.05f);
         _t += dt;
         float depth = 2f;   // 수면 흔들림 배율
 
@@ -498,21 +497,21 @@ public sealed class WaterFish
             float fy = WaterTileCache.FloorY(_seed, JsRoundI(f.X), JsRoundI(f.Z));
             // Water column height, kept at least 0.02 so the later divisions and depth cap never
             // reach zero or go negative.
-            float limit = Mathf.Max(0.02f, SURFACE_Y - fy);
+            float limit = Mathf.Max(0.02f, WaterSurface.SURFACE_Y - fy);
             float sc = f.Size;
             // Depth is capped at 88% of the column; e.g. a floor at -1.0 gives a column of 1.355
             // and a cap of about 1.19 m.
             float lift = Mathf.Min(f.DepthM, limit * DEPTH_FLOOR_FRAC);   // 바닥으로 묻힘 방지
-            float posY = SURFACE_Y - lift + Mathf.Sin(f.Phase * 0.4f) * 0.015f;
+            float posY = WaterSurface.SURFACE_Y - lift + Mathf.Sin(f.Phase * 0.4f) * 0.015f;
             // Recomputed after the bob so the fade and sway use the actual depth drawn, never
             // below zero.
-            lift = Mathf.Max(0f, SURFACE_Y - posY);
+            lift = Mathf.Max(0f, WaterSurface.SURFACE_Y - posY);
             float sY;   // 렌더 y 스케일
             float alpha;
             if (_surfaceMode)
             {
                 sY = SIL_YSQ;
-                posY = SURFACE_Y + SIL_LIFT;
+                posY = WaterSurface.SURFACE_Y + SIL_LIFT;
                 // In surface mode every fish sits just above the surface and only its opacity
                 // shows depth; once alpha drops to about zero the fish is skipped and not counted.
                 alpha = DepthAlpha(lift);
@@ -520,7 +519,7 @@ public sealed class WaterFish
             }
             else
             {
-                sY = DEPTH_SHALLOW_MAX;
+                sY = 0.45f;
                 // 수면과 바닥 사이에 몸이 들어가도록 줄이고 끼운다.
                 float halfH = 0.15f * sc * sY, halfT = 0.11f * sc * sY;
                 // Shrinks the body when its half height plus half thickness exceed 75% of the
@@ -530,7 +529,7 @@ public sealed class WaterFish
                 if (fit < 1f) { sc *= fit; halfH *= fit; halfT *= fit; }
                 // Top clamp runs before the floor clamp, so in very shallow water the floor wins
                 // and the body may touch the surface gap.
-                if (posY + halfH > SURFACE_Y - SURFACE_GAP) posY = SURFACE_Y - SURFACE_GAP - halfH;
+                if (posY + halfH > WaterSurface.SURFACE_Y - SURFACE_GAP) posY = WaterSurface.SURFACE_Y - SURFACE_GAP - halfH;
                 if (posY - halfT < fy + 0.02f) posY = fy + 0.02f + halfT;
                 alpha = 0.5f;
             }
@@ -571,7 +570,7 @@ public sealed class WaterFish
         if (visible == 0) return;
 
         // 카메라 창 전체를 덮는 배치 AABB.
-        var bounds = new Bounds(new Vector3(scx, SURFACE_Y, scz),
+        var bounds = new Bounds(new Vector3(scx, WaterSurface.SURFACE_Y, scz),
                                 new Vector3(72f, 4f, 72f));
         for (int k = 0; k < SPECIES_N; k++)
         {

@@ -150,11 +150,11 @@ namespace FenleZo.Render
             {
                 float rv = (v == 0) ? 0f : Mathf.PI / 2f;   // 줄기 평면 방향(0° / 90°)
                 float cos0 = Mathf.Cos(rv), sin0 = Mathf.Sin(rv);
-                float WH = 0.022f;
-                Vector3 a = new Vector3(-cos0 * WH, 0f, -sin0 * WH);
-                Vector3 b = new Vector3(cos0 * WH, 0f, sin0 * WH);
-                Vector3 c = new Vector3(cos0 * WH, 0.6f, sin0 * WH);
-                Vector3 d = new Vector3(-cos0 * WH, 0.6f, -sin0 * WH);
+                float stemHalfW = 0.022f;
+                Vector3 a = new Vector3(-cos0 * stemHalfW, 0f, -sin0 * stemHalfW);
+                Vector3 b = new Vector3(cos0 * stemHalfW, 0f, sin0 * stemHalfW);
+                Vector3 c = new Vector3(cos0 * stemHalfW, 0.6f, sin0 * stemHalfW);
+                Vector3 d = new Vector3(-cos0 * stemHalfW, 0.6f, -sin0 * stemHalfW);
                 Tri(a, b, c, cStem, cStem, cStem);
                 Tri(a, c, d, cStem, cStem, cStem);
             }
@@ -162,23 +162,23 @@ namespace FenleZo.Render
             {
                 float rr = 0.7f + (v == 0 ? 0f : Mathf.PI);   // 서로 반대쪽으로 뻗는 잎 2장
                 float dx = -Mathf.Sin(rr) * 0.03f, dz = Mathf.Cos(rr) * 0.03f;
-                Tri(new Vector3(-dx, 0.02f, -dz), new Vector3(dx, 0.02f, dz), new Vector3(Mathf.Cos(rr) * REED_MAX_DEPTH, 0.19f, Mathf.Sin(rr) * REED_MAX_DEPTH), cA, cA, cA);
+                Tri(new Vector3(-dx, 0.02f, -dz), new Vector3(dx, 0.02f, dz), new Vector3(Mathf.Cos(rr) * 0.15f, 0.19f, Mathf.Sin(rr) * 0.15f), cA, cA, cA);
             }
-            float garfTop = 0.6f, garfBot = 0.78f;   // 이삭 높이 0.6m..0.78m
+            float spikeLow = 0.6f, spikeHigh = 0.78f;   // 이삭 높이 0.6m..0.78m
             for (int v = 0; v < 2; v++)
             {
                 float rv = (v == 0) ? 0f : Mathf.PI / 2f;
                 float cosG = Mathf.Cos(rv), sinG = Mathf.Sin(rv);
-                float WH2 = 0.1f;
-                Vector3 a = new Vector3(-cosG * WH2, garfTop, -sinG * WH2);
-                Vector3 b = new Vector3(cosG * WH2, garfTop, sinG * WH2);
-                Vector3 c = new Vector3(cosG * WH2, garfBot, sinG * WH2);
-                Vector3 d = new Vector3(-cosG * WH2, garfBot, -sinG * WH2);
+                float spikeHalfW = 0.1f;
+                Vector3 a = new Vector3(-cosG * spikeHalfW, spikeLow, -sinG * spikeHalfW);
+                Vector3 b = new Vector3(cosG * spikeHalfW, spikeLow, sinG * spikeHalfW);
+                Vector3 c = new Vector3(cosG * spikeHalfW, spikeHigh, sinG * spikeHalfW);
+                Vector3 d = new Vector3(-cosG * spikeHalfW, spikeHigh, -sinG * spikeHalfW);
                 Tri(a, b, c, cSpike, cSpike, cTip);
                 Tri(a, c, d, cSpike, cTip, cTip);
             }
-            Tri(new Vector3(-0.1f, garfBot, -0.1f), new Vector3(0.1f, garfBot, -0.1f), new Vector3(0.1f, garfBot, 0.1f), cTip, cTip, cTip);
-            Tri(new Vector3(-0.1f, garfBot, -0.1f), new Vector3(0.1f, garfBot, 0.1f), new Vector3(-0.1f, garfBot, 0.1f), cTip, cTip, cTip);
+            Tri(new Vector3(-0.1f, spikeHigh, -0.1f), new Vector3(0.1f, spikeHigh, -0.1f), new Vector3(0.1f, spikeHigh, 0.1f), cTip, cTip, cTip);
+            Tri(new Vector3(-0.1f, spikeHigh, -0.1f), new Vector3(0.1f, spikeHigh, 0.1f), new Vector3(-0.1f, spikeHigh, 0.1f), cTip, cTip, cTip);
             return Finish("RF_Reed", pos, col);
         }
 
@@ -340,9 +340,9 @@ namespace FenleZo.Render
                 pt.Rot += pt.RotSpd * dt;
 
                 float dx = pt.X - cx, dz = pt.Z - cz;
-                // 28 matches DISK_R. A plant beyond it respawns windward, and `continue` skips it
-                // this frame so the visible slots stay packed.
-                if (dx * dx + dz * dz > 28f * 28f) { Place(ref pt, cx, cz, sizeMin, sizeMax, true, edgeOnly, palette, wind); continue; }
+                // A plant beyond DISK_R respawns windward, and `continue` skips it this frame so
+                // the visible slots stay packed.
+                if (dx * dx + dz * dz > DISK_R * DISK_R) { Place(ref pt, cx, cz, sizeMin, sizeMax, true, edgeOnly, palette, wind); continue; }
                 // The sine exceeds 0.985 only near its peaks, so the tile lookup runs on a small
                 // share of frames. Between checks, a plant can drift onto the wrong tile type and
                 // still draw.
@@ -355,7 +355,7 @@ namespace FenleZo.Render
                 Quaternion rot = Quaternion.AngleAxis(pt.Rot * Mathf.Rad2Deg, Vector3.up)
                                * Quaternion.AngleAxis((-Mathf.PI / 2f + Mathf.Sin(pt.Phase) * 0.08f) * Mathf.Rad2Deg, Vector3.right)
                                * Quaternion.AngleAxis(Mathf.Cos(pt.Phase * 0.8f) * 0.07f * Mathf.Rad2Deg, Vector3.forward);
-                var pos = new Vector3(pt.X, 0.355f + yOff + Mathf.Sin(pt.Phase * 1.3f) * 0.012f, pt.Z);
+                var pos = new Vector3(pt.X, WaterSurface.SURFACE_Y + yOff + Mathf.Sin(pt.Phase * 1.3f) * 0.012f, pt.Z);
                 // Visible plants are packed into slots 0..n-1, so a slot index does not match the
                 // plant index.
                 k.Mats[n] = Matrix4x4.TRS(pos, rot, Vector3.one * pt.Size);
@@ -411,7 +411,7 @@ namespace FenleZo.Render
             if (k.Count == 0) return;
             // Tints are uploaded every draw because the packing order changes each frame.
             k.Mpb.SetVectorArray(ID_PlantTint, k.Tints);
-            k.Rp.worldBounds = new Bounds(new Vector3(cx, 0.355f, cz),
+            k.Rp.worldBounds = new Bounds(new Vector3(cx, WaterSurface.SURFACE_Y, cz),
                 new Vector3(DISK_R * 2.2f, 3f, DISK_R * 2.2f));
             Graphics.RenderMeshInstanced(k.Rp, k.Mesh, 0, k.Mats, k.Count);
         }

@@ -22,7 +22,7 @@ namespace FenleZo.Render
             if (seed != _seed) { _h.Clear(); _seed = seed; }
             long k = Key(tx, ty);
             if (_h.TryGetValue(k, out float v)) return v;
-            v = (float)WorldGen.RenderHeightAt(seed, (double)tx, (double)ty);
+            v = (float)WorldGen.RenderHeightAt(seed, tx, ty);
             // Once the cache holds 24000 entries it is emptied in one go rather than evicting
             // single keys, so the next lookups all miss and refill it.
             if (_h.Count >= MAX_ENTRIES) _h.Clear(); // 상한에 닿으면 통째로 비운다
@@ -36,7 +36,7 @@ namespace FenleZo.Render
         public static float FloorY(int seed, int tx, int ty) => RenderConst.HeightToY(HeightAt(seed, tx, ty));
 
         /// <summary>수면(0.355)에서 지형까지의 깊이 — 얕음/깊음 판정의 기준</summary>
-        public static float DepthW(int seed, int tx, int ty) => 0.355f - FloorY(seed, tx, ty);
+        public static float DepthW(int seed, int tx, int ty) => WaterSurface.SURFACE_Y - FloorY(seed, tx, ty);
 
         /// <summary>
         /// Resets the seed to int.MinValue as well, so the next HeightAt starts from an empty

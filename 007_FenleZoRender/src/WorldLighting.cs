@@ -248,7 +248,7 @@ namespace FenleZo.Render
             {
                 _vignette = _profile.Add<Vignette>(true);
                 _vignette.intensity.overrideState = true;  _vignette.intensity.value  = 0.14f;
-                _vignette.smoothness.overrideState = true; _vignette.smoothness.value = KEY_I_NIGHT;
+                _vignette.smoothness.overrideState = true; _vignette.smoothness.value = 0.6f;
             }
 
             // EnableBloom and TgMiniatureDof are read only here; changing them at runtime adds or
@@ -259,7 +259,7 @@ namespace FenleZo.Render
                 // threshold/intensity 는 원본 UnrealBloomPass 값 그대로.
                 bloom.threshold.overrideState = true; bloom.threshold.value = 1.16f;
                 bloom.intensity.overrideState = true; bloom.intensity.value = 0.08f;
-                bloom.scatter.overrideState = true; bloom.scatter.value = GRADE_SAT_NIGHT;
+                bloom.scatter.overrideState = true; bloom.scatter.value = 0.72f;
                 bloom.highQualityFiltering.overrideState = true; bloom.highQualityFiltering.value = false;
                 bloom.clamp.overrideState = true; bloom.clamp.value = 6f;
             }
@@ -588,7 +588,7 @@ namespace FenleZo.Render
                 var cLit = new Color(0.42f + warmBump * 0.5f, 0.46f - warmBump * 0.1f, 0.72f + night * 0.2f);
                 float cloudRim = (0.05f + night * 0.22f + glow * 0.1f) * (1f - weatherOvercast * 0.9f);
                 // 날마다 다른 노을 강도(일수 해시).
-                float dayHash = (float)((uint)(tod.DayCount * 2654435761L) % 1000u) / 1000f;
+                float dayHash = ((uint)(tod.DayCount * 2654435761L) % 1000u) / 1000f;
                 // Only days whose hash is above 0.6 (about 40%) get a vivid sunset. At hash 0.8,
                 // vivid is 0.5.
                 float vivid = Mathf.Max(0f, (dayHash - 0.6f) / 0.4f);
