@@ -261,7 +261,7 @@ namespace FenleZo.Render
             Vector3 v = cam.WorldToViewportPoint(origin);
             if (v.z > 0f)
             {   // 카메라 앞에 있을 때만 갱신
-                if (v.x < BAR_Y) _side = -1f;
+                if (v.x < 0.45f) _side = -1f;
                 else if (v.x > 0.55f) _side = +1f;
             }
             // The side value eases toward ±1 so the panel slides rather than flips. _side holds
@@ -322,7 +322,7 @@ namespace FenleZo.Render
             float amp = HIT_AMP * k * hit * hit;
             float ph = (HIT_SEC - _hitT) * HIT_HZ * Mathf.PI * 2f;
             return _rig + new Vector3(Mathf.Sin(ph) * amp,
-                                      Mathf.Sin(ph * TUNED_FOR_H) * amp * BAR_W,
+                                      Mathf.Sin(ph * 1.7f) * amp * 0.6f,
                                       Mathf.Cos(ph * 0.9f) * amp);
         }
 

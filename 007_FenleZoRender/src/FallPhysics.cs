@@ -101,8 +101,7 @@ namespace FenleZo.Render
             // Hard cap of 24 live props across all kinds; at the cap every spawn is refused.
             if (_order.Count >= 24) return false;
 
-            // The minimum length reuses SETTLE_AGE, so a trunk is never shorter than 0.6.
-            float L = Mathf.Max(SETTLE_AGE, length);
+            float L = Mathf.Max(0.6f, length);
             float r = Mathf.Max(0.1f, radius);
 
             var prop = NewProp(key, PropKind.Tree, true);
@@ -118,7 +117,7 @@ namespace FenleZo.Render
             ConfigurePivot(b, basePos);
             // Spin about a horizontal axis at right angles to dir so the trunk tips over around
             // its base pivot, starting at 0.6 rad/s.
-            b.Rb.angularVelocity = new Vector3(Mathf.Sin(dir) * SETTLE_AGE, 0f, -Mathf.Cos(dir) * SETTLE_AGE);
+            b.Rb.angularVelocity = new Vector3(Mathf.Sin(dir) * 0.6f, 0f, -Mathf.Cos(dir) * 0.6f);
             SetProxyCylinder(b, L, r, color);
             // The trunk proxy stays hidden even when proxy visuals are on.
             if (b.ProxyMr != null) b.ProxyMr.enabled = false;
@@ -212,7 +211,7 @@ namespace FenleZo.Render
                 prop.PadHalf = PAD_HALF_SMALL;
                 // Sinks the pad by 0.6 of the smaller horizontal half-extent so the fallen body
                 // rests partly into the ground.
-                prop.GroundOffset = -Mathf.Min(hx, hz) * SETTLE_AGE;
+                prop.GroundOffset = -Mathf.Min(hx, hz) * 0.6f;
                 PlacePad(prop, basePos);
             }
             if (!PhysWorld.CorpseProxyVisuals && b.ProxyMr != null) b.ProxyMr.enabled = false;
@@ -448,7 +447,7 @@ namespace FenleZo.Render
             PhysGround.Plane(seed, near.x, near.z, out float h, out Vector3 n);
             var rot = Quaternion.FromToRotation(Vector3.up, n);
             var c = new Vector3(near.x, h + p.GroundOffset, near.z) - n * PAD_THICK;
-            p.Pad.Box.size = new Vector3(p.PadHalf * 2f, PAD_HALF_SMALL, p.PadHalf * 2f);
+            p.Pad.Box.size = new Vector3(p.PadHalf * 2f, PAD_THICK * 2f, p.PadHalf * 2f);
             p.Pad.Tr.SetPositionAndRotation(c, rot);
             p.Pad.Rb.position = c;
             p.Pad.Rb.rotation = rot;

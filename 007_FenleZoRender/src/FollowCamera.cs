@@ -381,7 +381,7 @@ namespace FenleZo.Render
             float elevRad = _currentElev * Mathf.Deg2Rad;
             // The sine is floored at 0.2 so that low or negative elevations cannot blow up the
             // vertical drag. This bounds the scale at 5×.
-            float vertScale = 1f / Mathf.Max(CAM_LERP_MOVE_PLACE, Mathf.Sin(elevRad));
+            float vertScale = 1f / Mathf.Max(0.2f, Mathf.Sin(elevRad));
             float worldDragX = dxPx * PAN_GAIN;
             // The result is negated so the ground moves with the finger rather than the pivot.
             float worldDragY = -dyPx * vertScale * PAN_GAIN; // finger-up -> world-away-from-camera
@@ -498,8 +498,7 @@ namespace FenleZo.Render
                 DontDestroyOnLoad(camGo);
             }
             Cam.fieldOfView = CAM_FOV;
-            // The near plane reuses the 0.1 value for close-up poses.
-            Cam.nearClipPlane = TARGET_CHAR_SCREEN_FRAC;
+            Cam.nearClipPlane = 0.1f;
             Cam.farClipPlane = 1000f;
             Cam.orthographic = false;
 
@@ -590,9 +589,9 @@ namespace FenleZo.Render
             float lerpRot = FrameLerp(_flatCam ? CAM_LERP_ROT_PLACE : CAM_LERP_ROT, dt);
             _currentX += (_targetX - _currentX) * lerpMove;
             _currentZ += (_targetZ - _currentZ) * lerpMove;
-            // Zoom always eases at the placement rotation rate, whatever the mode. At 60fps that
+            // Zoom always eases at the zoom rate, whatever the mode. At 60fps that
             // is 18% of the remaining gap each frame.
-            _currentZoom += (_targetZoom - _currentZoom) * FrameLerp(CAM_LERP_ROT_PLACE, dt);
+            _currentZoom += (_targetZoom - _currentZoom) * FrameLerp(CAM_LERP_ZOOM, dt);
             _currentAzim += (_targetAzim - _currentAzim) * lerpRot;
             _currentElev += (_targetElev - _currentElev) * lerpRot;
 

@@ -161,7 +161,7 @@ namespace FenleZo.Render
             for (int p = 0; p < 5; p++)
             {
                 float ang = p / 5f * Mathf.PI * 2f;
-                Vector3 off = new Vector3(Mathf.Cos(ang) * 0.075f, FLOWER_STEM_H, Mathf.Sin(ang) * 0.075f);
+                Vector3 off = new Vector3(Mathf.Cos(ang) * 0.075f, FLOWER_HEAD_Y, Mathf.Sin(ang) * 0.075f);
                 AddSphere(pos, uv, tri, 0.062f, 4, 2, new Vector3(1.05f, 0.5f, 1.05f), off);
             }
             // center head at the top of the stem

@@ -283,8 +283,7 @@ namespace FenleZo.Render.Ambient
                     ref Bird b = ref _birds[baseIdx + i];
                     b.Phase += b.Flap * dt;
                     b.Bob += 2.4f * dt;
-                    // The flap swing of every bird is scaled by CALM_ALOFT.
-                    float flap = Mathf.Sin(b.Phase) * CALM_ALOFT;
+                    float flap = Mathf.Sin(b.Phase) * 0.9f;
 
                     // rotate local offset by yaw into world
                     float ox = b.Off.x * sy + b.Off.z * cy;
@@ -372,7 +371,7 @@ namespace FenleZo.Render.Ambient
         {
             _eagleT += dt;
             _eagleFlapPhase += (_eaglePhase == EaglePhase.Dive ? 4f : 11f) * dt;
-            float flap = (_eaglePhase == EaglePhase.Dive ? 0.25f : CALM_ALOFT) * Mathf.Sin(_eagleFlapPhase);
+            float flap = (_eaglePhase == EaglePhase.Dive ? 0.25f : 0.9f) * Mathf.Sin(_eagleFlapPhase);
 
             // Keep tracking the prey while it lives and is still in the sim; otherwise the eagle
             // dives at its last known position.

@@ -105,9 +105,7 @@ namespace FenleZo.Render.Builder3D
                 // 0.25.
                 Color hue = Color.Lerp(cDawn, cGold, warm * warm);
                 _sun.color = day ? hue : cNight;
-                // At night the intensity reuses the ZOOM_STEP constant instead of a value of its
-                // own.
-                _sun.intensity = day ? Mathf.Lerp(0.35f, 0.95f, arc) : ZOOM_STEP;
+                _sun.intensity = day ? Mathf.Lerp(0.35f, 0.95f, arc) : 0.14f;
             }
             // Ambient brightness goes 0.26→0.40 across the day and is a flat 0.16 at night; the
             // equator and ground colours are scaled down further, to 0.88 and 0.8 of it.
