@@ -12,7 +12,7 @@ namespace FenleZo.Render.Weather
 
         private readonly Material _mat;
         private int _count;
-        private readonly Matrix4x4[] _mats = new Matrix4x4[36];
+        private readonly Matrix4x4[] _mats = new Matrix4x4[WeatherConst.HEAT_MAX];
         private int _lastTx = -9999, _lastTy = -9999;
 
         public HeatHazeFx(Transform root)
@@ -36,7 +36,7 @@ namespace FenleZo.Render.Weather
             // The Manhattan distance of at least 2 tiles means a diagonal step of one tile also
             // triggers a rebuild, while a single straight step does not; the -9999 start value
             // forces a rebuild on the first active frame.
-            if (Mathf.Abs(tx - _lastTx) + Mathf.Abs(ty - _lastTy) >= 2) { Rebuild(tx, ty, seed); _lastTx = tx; _lastTy = ty; }
+            if (Mathf.Abs(tx - _lastTx) + Mathf.Abs(ty - _lastTy) >= WeatherConst.HEAT_REBUILD_DIST) { Rebuild(tx, ty, seed); _lastTx = tx; _lastTy = ty; }
             if (_count == 0) return;
             _mat.SetFloat(_idAlpha, 0.18f);
             Graphics.DrawMeshInstanced(WeatherMeshes.HazeQuad, 0, _mat, _mats, _count, null,
@@ -46,8 +46,8 @@ namespace FenleZo.Render.Weather
         private void Rebuild(int cx, int cy, int seed)
         {
             _count = 0;
-            const int N = 36;
-            const float R = 15f, inner = 2.5f;
+            const int N = WeatherConst.HEAT_MAX;
+            const float R = WeatherConst.HEAT_RADIUS, inner = 2.5f;
             for (int i = 0; i < N; i++)
             {
                 // The small angle jitter from (i*97)%31 is deterministic per index, so the ring

@@ -85,7 +85,7 @@ namespace FenleZo.Render.Weather
                 {
                     // The flash lasts at most 0.5 s, so p falls from at most 1 toward 0; a strike
                     // set with _flashT = 0.175 starts at p = 0.35.
-                    float p = Mathf.Clamp01(_flashT / 0.5f);
+                    float p = Mathf.Clamp01(_flashT / WeatherConst.FLASH_LIFE);
                     // Eight half-waves over the pulse make the flash flicker between 0.44 and 1.0
                     // of its envelope.
                     float burst = 0.72f + 0.28f * Mathf.Sin(p * Mathf.PI * 8f);
@@ -120,7 +120,7 @@ namespace FenleZo.Render.Weather
             // At 95 tiles or beyond, t is 0: the flash uses the shortest duration (0.175 s) and
             // the thunder gain floors at 0.1.
             float t = 1f - Mathf.Clamp01(dTiles / THUNDER_FAR_TILES); // 1 = nah, 0 = fern
-            _flashT = 0.5f * Mathf.Lerp(0.35f, 1f, t);                // fernere Blitze kürzer
+            _flashT = WeatherConst.FLASH_LIFE * Mathf.Lerp(0.35f, 1f, t);                // fernere Blitze kürzer
             var ev = new Thunder
             {
                 Delay = 0.1f + dTiles * THUNDER_SEC_PER_TILE,

@@ -30,14 +30,14 @@ namespace FenleZo.Render.Weather
             _stormMat = WeatherShaders.NewMaterial(ps, "RF_StormMat", WeatherTextures.Storm);
             _snowMat = WeatherShaders.NewMaterial(ps, "RF_SnowMat", WeatherTextures.Snow);
 
-            _rain = BuildSystem(root, "RainPS", 4800, out _rainRend);
+            _rain = BuildSystem(root, "RainPS", WeatherConst.RAIN_MAX, out _rainRend);
             _rainRend.renderMode = ParticleSystemRenderMode.Stretch;
             // With lengthScale 0 the streak length comes only from velocityScale, set each frame
             // in UpdateRain.
             _rainRend.lengthScale = 0f;
             _rainRend.sharedMaterial = _rainMat;
 
-            _snow = BuildSystem(root, "SnowPS", 4800, out _snowRend);
+            _snow = BuildSystem(root, "SnowPS", WeatherConst.RAIN_MAX, out _snowRend);
             _snowRend.renderMode = ParticleSystemRenderMode.Billboard;
             _snowRend.sharedMaterial = _snowMat;
             ParticleSystem.NoiseModule nz = _snow.noise;
@@ -95,15 +95,15 @@ namespace FenleZo.Render.Weather
             float I = Mathf.Clamp(f.Intensity, 0.100f, 1f);
             float ramp = WeatherRoot.RampEase(f.RainRamp); // 0..1
 
-            float rainRateMul = 0.180f + 0.370f * I;
+            float rainRateMul = WeatherConst.RAIN_DENSITY_MIN + (WeatherConst.RAIN_DENSITY_MAX - WeatherConst.RAIN_DENSITY_MIN) * I;
             // The emit box is Reach×2 on each side, so the rate grows with the square of the
             // camera reach.
             float n = f.Reach * 2f;
             // The clamp keeps at least 1 particle/s and no more than maxParticles per second.
-            float rate = Mathf.Clamp(rainRateMul * n * n * ramp, 1f, 4800f);
+            float rate = Mathf.Clamp(rainRateMul * n * n * ramp, 1f, WeatherConst.RAIN_MAX);
 
-            float speed = 26f + 22f * f.Intensity;
-            float life = 0.6f + 1.9999999f * I;
+            float speed = WeatherConst.RAIN_FALL_NORMAL + WeatherConst.RAIN_FALL_STORM_EXTRA * f.Intensity;
+            float life = WeatherConst.RAIN_STREAK_LIGHT + (WeatherConst.RAIN_STREAK_HEAVY - WeatherConst.RAIN_STREAK_LIGHT) * I;
 
             // Wind-Swell: die Drift pulsiert um den Basiswert.
             float v = 1f + 0.45f * Mathf.Sin(_rainT * 0.6f) + 0.18f * Mathf.Sin(_rainT * 1.9f + 1.3f);
@@ -125,8 +125,8 @@ namespace FenleZo.Render.Weather
             float smin = speed * 0.75f, smax = speed;
             // Lifetime is the time the slowest drop needs to fall 13 units from the emitter height
             // to ground level.
-            float stretch = 13f / smin;                       // Lebensdauer bei Mindesttempo
-            float stretchMean = 13f / ((smin + smax) * 0.5f); // mittlere Lebensdauer
+            float stretch = WeatherConst.RAIN_HEIGHT_MAX / smin;                       // Lebensdauer bei Mindesttempo
+            float stretchMean = WeatherConst.RAIN_HEIGHT_MAX / ((smin + smax) * 0.5f); // mittlere Lebensdauer
             // Dividing by the mean lifetime turns the target rate into an emission rate per
             // second.
             float emit = rate / Mathf.Max(0.001f, stretchMean);
@@ -136,7 +136,7 @@ namespace FenleZo.Render.Weather
             mm.startSpeed = new ParticleSystem.MinMaxCurve(smin, smax);
             mm.startSize = new ParticleSystem.MinMaxCurve(0.028f, 0.0455f);
             mm.startColor = new ParticleSystem.MinMaxGradient(new Color(0.201f, 0.257f, 0.34f, 1f), new Color(0.36f, 0.459f, 0.608f, 1f));
-            mm.maxParticles = 4800;
+            mm.maxParticles = WeatherConst.RAIN_MAX;
             ParticleSystem.VelocityOverLifetimeModule vol = _rain.velocityOverLifetime;
             vol.enabled = true;
             vol.space = ParticleSystemSimulationSpace.World;
@@ -152,7 +152,7 @@ namespace FenleZo.Render.Weather
             sm.scale = new Vector3(n, n, 0.5f);
 
             // The emitter sits at height 13, matching the 13 used for lifetime.
-            _rain.transform.position = new Vector3(f.CenterX, 13f, f.CenterZ);
+            _rain.transform.position = new Vector3(f.CenterX, WeatherConst.RAIN_HEIGHT_MAX, f.CenterZ);
             SetRate(_rain, emit);
             _rainRend.enabled = true;
         }
@@ -171,11 +171,11 @@ namespace FenleZo.Render.Weather
             _snowT += f.Dt;
 
             float snowMul = (f.IsStorm ? 1.25f : 1.0f);
-            float flakeMul = 0.22f + 0.67999995f * I;
+            float flakeMul = WeatherConst.SNOW_DENSITY_MIN + (WeatherConst.SNOW_DENSITY_MAX - WeatherConst.SNOW_DENSITY_MIN) * I;
             float rate = flakeMul * snowMul;
             float n = f.Reach * 2f;
             rate = rate * n * n * 2f;                           // wächst mit Kamera-Reichweite
-            rate = Mathf.Clamp(rate, 1f, 4800f);
+            rate = Mathf.Clamp(rate, 1f, WeatherConst.RAIN_MAX);
 
             // The constants look like per-frame values at 60 fps, converted to per-second by ×60.
             float fall = ((f.IsStorm ? 0.055f : 0.025f) + I * (f.IsStorm ? 0.095f : 0.045f)) * 60f;
@@ -188,7 +188,7 @@ namespace FenleZo.Render.Weather
             // Lifetime is the time to fall SNOW_HEIGHT; the 0.5 floor caps it at 18 s.
             float snowLifetimeFactor = SNOW_HEIGHT / Mathf.Max(0.5f, fall);
             float snowCountFactor = rate / Mathf.Max(0.001f, snowLifetimeFactor);
-            float sizeBase = 0.16f * (0.75f + I * (f.IsStorm ? 0.65f : 0.35f));
+            float sizeBase = WeatherConst.SNOW_SIZE * (0.75f + I * (f.IsStorm ? 0.65f : 0.35f));
             float snowBoxMin = sizeBase * 0.7f, snowBoxMax = sizeBase * 1.25f;
 
             ParticleSystem.MainModule mm = _snow.main;
@@ -196,7 +196,7 @@ namespace FenleZo.Render.Weather
             mm.startSpeed = new ParticleSystem.MinMaxCurve(fall * 0.8f, fall * 1.15f);
             mm.startSize = new ParticleSystem.MinMaxCurve(snowBoxMin, snowBoxMax);
             mm.startColor = Color.white;
-            mm.maxParticles = 4800;
+            mm.maxParticles = WeatherConst.RAIN_MAX;
             ParticleSystem.VelocityOverLifetimeModule vol = _snow.velocityOverLifetime;
             vol.enabled = true;
             vol.space = ParticleSystemSimulationSpace.World;

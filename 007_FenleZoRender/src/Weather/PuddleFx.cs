@@ -24,10 +24,10 @@ namespace FenleZo.Render.Weather
         private int _count;
         private float _maxLevel;
 
-        private readonly List<Vector3> _verts = new List<Vector3>(37 * 37 * 4);
-        private readonly List<Vector2> _uvs = new List<Vector2>(37 * 37 * 4);
-        private readonly List<Color32> _cols = new List<Color32>(37 * 37 * 4);
-        private readonly List<int> _tris = new List<int>(37 * 37 * 6);
+        private readonly List<Vector3> _verts = new List<Vector3>(WeatherConst.PUDDLE_MAX * 4);
+        private readonly List<Vector2> _uvs = new List<Vector2>(WeatherConst.PUDDLE_MAX * 4);
+        private readonly List<Color32> _cols = new List<Color32>(WeatherConst.PUDDLE_MAX * 4);
+        private readonly List<int> _tris = new List<int>(WeatherConst.PUDDLE_MAX * 6);
         private int _lastTx = -9999, _lastTy = -9999;
 
         public PuddleFx(Transform root)
@@ -35,7 +35,7 @@ namespace FenleZo.Render.Weather
             _mesh = new Mesh { name = "RF_PuddleMesh", hideFlags = HideFlags.HideAndDontSave };
             _mesh.MarkDynamic();
             _mat = WeatherShaders.NewMaterial(WeatherShaders.Puddle, "RF_PuddleMat");
-            if (_mat != null) { _mat.SetFloat(_idTileScale, 0.82f); _mat.SetFloat(_idOpacity, 0f); _mat.SetFloat(_idFill, 0f); }
+            if (_mat != null) { _mat.SetFloat(_idTileScale, WeatherConst.PUDDLE_TILE_SCALE); _mat.SetFloat(_idOpacity, 0f); _mat.SetFloat(_idFill, 0f); }
 
             _go = new GameObject("Puddles");
             _go.transform.SetParent(root, false); _go.transform.position = Vector3.zero;
@@ -71,10 +71,10 @@ namespace FenleZo.Render.Weather
             if (_count == 0) { _mr.enabled = false; return; }
             // The mesh hides when the strongest puddle would show below 0.08 opacity; example: w =
             // 0.1 with max level 1 gives 0.09, so it still shows.
-            if (Mathf.Min(1f, w * _maxLevel / 0.6f) * 0.54f < 0.08f) { _mr.enabled = false; return; }
+            if (Mathf.Min(1f, w * _maxLevel / 0.6f) * WeatherConst.PUDDLE_OPACITY_MAX < WeatherConst.PUDDLE_THRESHOLD) { _mr.enabled = false; return; }
             // alpha reaches its 0.54 cap at w ≥ 0.667; fill reaches 1 at w ≥ 0.6 and rises fast at
             // first because of the sqrt.
-            float alpha = Mathf.Min(1f, w * 1.5f) * 0.54f;
+            float alpha = Mathf.Min(1f, w * 1.5f) * WeatherConst.PUDDLE_OPACITY_MAX;
             float fill = Mathf.Sqrt(Mathf.Min(1f, w / 0.6f));
             if (_mat != null)
             {
@@ -90,9 +90,9 @@ namespace FenleZo.Render.Weather
             _count = 0; _maxLevel = 0f;
             // Both loop bounds also check the quad cap, so the lists never grow past their
             // preallocated size.
-            for (int dy = -18; dy <= 18 && _count < 37 * 37; dy++)
+            for (int dy = -WeatherConst.PUDDLE_RADIUS; dy <= WeatherConst.PUDDLE_RADIUS && _count < WeatherConst.PUDDLE_MAX; dy++)
             {
-                for (int dx = -18; dx <= 18 && _count < 37 * 37; dx++)
+                for (int dx = -WeatherConst.PUDDLE_RADIUS; dx <= WeatherConst.PUDDLE_RADIUS && _count < WeatherConst.PUDDLE_MAX; dx++)
                 {
                     int tx = cx + dx, ty = cy + dy;
                     float i = sim.PuddleLevelAt(tx, ty);
@@ -107,7 +107,7 @@ namespace FenleZo.Render.Weather
                     if (WorldGen.HeightAt(seed, tx - 1, ty) < 3d) continue;
                     if (WorldGen.HeightAt(seed, tx, ty + 1) < 3d) continue;
                     if (WorldGen.HeightAt(seed, tx, ty - 1) < 3d) continue;
-                    float y = RenderConst.HeightToY((float)WorldGen.RenderHeightAt(seed, tx, ty)) + 0.025f;
+                    float y = RenderConst.HeightToY((float)WorldGen.RenderHeightAt(seed, tx, ty)) + WeatherConst.PUDDLE_Y_OFFSET;
                     // All four corners share the centre position; the ±0.5 UVs are left for the
                     // shader to expand, which is why the bounds are widened afterwards.
                     Vector3 o = new Vector3(tx, y, ty);

@@ -36,9 +36,9 @@ namespace FenleZo.Render.Weather
             main.loop = true;
             main.playOnAwake = true;
             main.simulationSpace = ParticleSystemSimulationSpace.World;
-            main.maxParticles = 1200;
+            main.maxParticles = WeatherConst.SPLASH_MAX;
             main.startSpeed = 0f;                          // 속도는 파티클별 Emit
-            main.startLifetime = 0.45f;
+            main.startLifetime = WeatherConst.SPLASH_LIFE;
             main.startRotation3D = true;
             // PauseAndCatchup lets off-screen chips stop simulating and fast-forward when seen
             // again, so a burst is never lost halfway.
@@ -91,15 +91,15 @@ namespace FenleZo.Render.Weather
             // Spawn radius follows the view but never drops below 18 tiles; spawnScale grows the
             // emission rate with the area. For example, ViewHalf 24 gives an extent of 36 and a
             // scale of 2.
-            float extent = Mathf.Max(18f, f.ViewHalf * 1.5f);
-            float spawnScale = Mathf.Max(1f, extent / 18f);
+            float extent = Mathf.Max(WeatherConst.SPLASH_RADIUS, f.ViewHalf * 1.5f);
+            float spawnScale = Mathf.Max(1f, extent / WeatherConst.SPLASH_RADIUS);
             // The lower clamp keeps a faint drizzle visible instead of emitting almost nothing.
             float inten = Mathf.Clamp(f.Intensity, 0.08f, 1f);
             if (_mat != null) _mat.SetFloat(_idAlpha, Mathf.Min(0.60f, 0.16f + inten * 0.4f));
             float ramp = WeatherRoot.RampEase(f.RainRamp);
             // _acc carries the fractional emission left between frames. At intensity 1, scale 1
             // and full ramp, 340 × 2.0 gives 680 impacts per second, about 11 per 60 fps frame.
-            _acc += (340f * (0.35f + inten * (0.55f + inten * 1.1f)) * spawnScale) * ramp * f.Dt;  // 초당 방출
+            _acc += (WeatherConst.SPLASH_RATE * (0.35f + inten * (0.55f + inten * 1.1f)) * spawnScale) * ramp * f.Dt;  // 초당 방출
             // Adding a random 0..1 before flooring rounds the fraction up with matching
             // probability, so the average rate holds even when a frame owes less than one impact.
             int count = Mathf.FloorToInt((float)_acc + Rand());
@@ -108,7 +108,7 @@ namespace FenleZo.Render.Weather
             // At most 300 chips per frame, counted across all bursts, which bounds the cost after
             // a long dt. Impacts cut off by the cap are still subtracted from _acc and are
             // dropped, not carried over.
-            int cap = 300;
+            int cap = WeatherConst.SPLASH_EMIT_PER_FRAME_MAX;
             while (count-- > 0)
             {
                 if (cap <= 0) break;
@@ -128,10 +128,10 @@ namespace FenleZo.Render.Weather
                     float h = 0.35f + (inten * 0.65f) + (Rand() * (0.9f + (inten * 1.5f)));
                     float o = 1.0f + (inten * 1.4f) + (Rand() * (1.2f + (inten * 2.2f)));
                     // The 0.04 lift keeps the chip from starting inside the ground surface.
-                    _emit.position = new Vector3(px, gy + 0.04f, pz);
+                    _emit.position = new Vector3(px, gy + WeatherConst.SPLASH_Y_OFFSET, pz);
                     _emit.velocity = new Vector3((float)(Mathf.Cos(dirA) * h), o, (float)(Mathf.Sin(dirA) * h));
                     _emit.startSize = 0.38f + inten * 1.05f;
-                    _emit.startLifetime = 0.45f * (0.45f + (inten * 0.45f) + (Rand() * 0.8f));
+                    _emit.startLifetime = WeatherConst.SPLASH_LIFE * (0.45f + (inten * 0.45f) + (Rand() * 0.8f));
                     _emit.startColor = new Color32(255, 255, 255, 255);
                     _emit.rotation3D = new Vector3(Rand() * 360f, Rand() * 360f, Rand() * 360f);
                     _emit.angularVelocity3D = new Vector3(690f, 480f, 340f);
@@ -143,7 +143,7 @@ namespace FenleZo.Render.Weather
             // The particle system scales Physics.gravity, so the modifier is set to give an
             // effective fall of 9.5 whatever the world gravity is. A gravity of zero turns falling
             // off and avoids dividing by zero.
-            main.gravityModifier = new ParticleSystem.MinMaxCurve(g2 > 0.001f ? 9.5f / g2 : 0f);
+            main.gravityModifier = new ParticleSystem.MinMaxCurve(g2 > 0.001f ? WeatherConst.SPLASH_GRAVITY / g2 : 0f);
         }
 
         private float Rand() => (float)_rng.NextDouble();

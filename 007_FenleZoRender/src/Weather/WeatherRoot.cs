@@ -126,8 +126,8 @@ namespace FenleZo.Render.Weather
             float zoom = FollowCamera.I != null ? FollowCamera.I.Zoom : 1f;              // 보는 범위 = 뷰 반경(타일)
             if (zoom <= 0f) zoom = 1f;
             // Zoom is clamped at 0.2, so the view half-width is at most 80 tiles; zoom 1 gives 16.
-            float viewHalf = 16f / Mathf.Max(0.2f, zoom);
-            float rainReach = Mathf.Max(16f, viewHalf * 2.2f);
+            float viewHalf = WeatherConst.VIEW_HALF_BASE / Mathf.Max(0.2f, zoom);
+            float rainReach = Mathf.Max(WeatherConst.VIEW_HALF_BASE, viewHalf * WeatherConst.RAIN_REACH_K);
 
             var w = sim.Weather;
             var biome = WorldGen.BiomeAt(
@@ -145,7 +145,7 @@ namespace FenleZo.Render.Weather
 
             // Rising takes 7 s from 0 to 1 and falling takes 1.4 s. When snow takes over, the rain
             // fades out.
-            _rainRamp = precipActive ? Mathf.Min(1f, _rainRamp + dt * (1f / 7f)) : Mathf.Max(0f, _rainRamp - dt * (1f / 1.4f));
+            _rainRamp = precipActive ? Mathf.Min(1f, _rainRamp + dt * (1f / WeatherConst.RAIN_RAMP_RISE_SEC)) : Mathf.Max(0f, _rainRamp - dt * (1f / WeatherConst.RAIN_RAMP_FALL_SEC));
 
             Vector2 windDir;
             float windStrength;
