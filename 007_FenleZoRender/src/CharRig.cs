@@ -134,20 +134,20 @@ namespace FenleZo.Render
                 _oneShotT -= dt;
                 // When the timer runs out, the gesture layer hands back to the current stance with
                 // the short fade.
-                if (_oneShotT <= 0f) { _oneShot = 0; CrossFadeLoco(0.12f); }
+                if (_oneShotT <= 0f) { _oneShot = 0; CrossFadeLoco(CharAnim.XFADE); }
             }
-            bool moving = speed >= 0.35f;
+            bool moving = speed >= CharAnim.MOVE_MIN;
             float px = 0f, pz = 1f;
             // moveRel is an angle in radians relative to facing. For example, 0 gives (0, 1)
             // forward and π/2 gives (1, 0).
             if (moving) { pz = Mathf.Cos(moveRel); px = Mathf.Sin(moveRel); }
             // At 60 fps k is about 0.2 per frame. Any dt of 1/12 s or more snaps straight to the
             // target.
-            float k = Mathf.Min(1f, dt * 12f);        // smooth the direction pair so strafing reads fluidly
+            float k = Mathf.Min(1f, dt * CharAnim.DIR_SMOOTH);        // smooth the direction pair so strafing reads fluidly
             _dirX += (px - _dirX) * k;
             _dirZ += (pz - _dirZ) * k;
             float tb = (!moving && _oneShot == 0) ? CharAnim.TurnBlend(turnRate) : 0f;   // turn-in-place pivot
-            _turnW += (tb - _turnW) * Mathf.Min(1f, dt * 10f);
+            _turnW += (tb - _turnW) * Mathf.Min(1f, dt * CharAnim.TURN_SMOOTH);
             An.SetFloat(CharAnim.P_SPEED, speed);
             An.SetFloat(CharAnim.P_MOVE_X, _dirX);
             An.SetFloat(CharAnim.P_MOVE_Z, _dirZ);
@@ -162,11 +162,11 @@ namespace FenleZo.Render
             _locoHash = h;
             // During a one-shot only the stance is recorded. The fade into it happens when the
             // one-shot ends.
-            if (_oneShot == 0) CrossFadeLoco(0.2f);
+            if (_oneShot == 0) CrossFadeLoco(CharAnim.STANCE_XFADE);
         }
         /// <summary>Cross-fade the background stance INTO its current state so idle/move/guard/block get a
         /// smooth ease-in. Stance changes pass the longer 0.2s stance fade.</summary>
-        void CrossFadeLoco(float fade = 0.12f)
+        void CrossFadeLoco(float fade = CharAnim.XFADE)
         {
             if (An == null) return;
             if (_locoHash == 0) _locoHash = CharAnim.H_LOCO;   // never CrossFade to hash 0 — that throws
@@ -178,14 +178,14 @@ namespace FenleZo.Render
             _oneShot = stateHash;
             _oneShotT = dur;
             // A start time of 0 restarts the state even if it is already playing.
-            An.CrossFadeInFixedTime(stateHash, 0.12f, 0, 0f);
+            An.CrossFadeInFixedTime(stateHash, CharAnim.XFADE, 0, 0f);
         }
         public void ClearOneShot()
         {
             // Returning early here avoids a needless fade that would restart the stance blend.
             if (_oneShot == 0 && _oneShotT <= 0f) return;
             _oneShot = 0; _oneShotT = 0f;
-            CrossFadeLoco(0.12f);
+            CrossFadeLoco(CharAnim.XFADE);
         }
         /// <summary>Alternate cycled attacks each swing.</summary>
         public void PlayCombo(bool twoHand, float dur)
