@@ -369,7 +369,7 @@ namespace FenleZo.Render
                     Vector3 q = RenderConst.TileToWorld(b.Gx, b.Gy, hm);
                     // The bar height uses the same 0.125 height-to-world factor as the other
                     // ground heights, raised by 0.95.
-                    _bars.Add(new Vector4(q.x, hm * 0.125f + 0.95f, q.z,
+                    _bars.Add(new Vector4(q.x, hm * RenderConst.HEIGHT_UNIT + 0.95f, q.z,
                         Mathf.Clamp01(b.Cprog ?? 0f)));
                 }
                 if (smoke != null && st.Rise >= 1f && InSight(sim, b.Gx, b.Gy))
@@ -381,7 +381,7 @@ namespace FenleZo.Render
                     // site's smoke ribbon stays distinct from a campfire's on the same tile.
                     int lk = (1 << 24) + (MathJs.RoundI(b.Gx) & 8191) * 8192 +
                         (MathJs.RoundI(b.Gy) & 8191);
-                    smoke.Show(lk, q.x, Mathf.Max(0f, hm) * 0.125f + 0.5f,
+                    smoke.Show(lk, q.x, Mathf.Max(0f, hm) * RenderConst.HEIGHT_UNIT + 0.5f,
                         q.z, 5f, 0.3f,
                         0.44f * (1f - 0.12f * darkness), 0xD6D3CA, 1.2f);
                 }
@@ -420,7 +420,7 @@ namespace FenleZo.Render
         private void DrawScaffold(int seed, float gx, float gy, float fp, float yOff)
         {
             float half = fp + 0.32f;
-            float groundY = Mathf.Max(0f, (float)WorldGen.HeightAt(seed, (double)MathJs.Round(gx), (double)MathJs.Round(gy))) * 0.125f + yOff;
+            float groundY = Mathf.Max(0f, (float)WorldGen.HeightAt(seed, (double)MathJs.Round(gx), (double)MathJs.Round(gy))) * RenderConst.HEIGHT_UNIT + yOff;
             int tx = MathJs.RoundI(gx), ty = MathJs.RoundI(gy);
             // Posts are spaced about 0.6 apart with at least 2 per side: footprint 1 gives half
             // 1.32 and 4 posts per side.
@@ -573,7 +573,7 @@ namespace FenleZo.Render
                 if (!_fenceSet.Contains(TileKey(ngx, ngy))) continue;
                 jh = true;
                 float gh = Mathf.Max((float)WorldGen.HeightAt(seed, (double)ngx, (double)ngy),
-                    (float)WorldGen.HeightAt(seed, (double)(ngx + 0.5f), (double)(ngy + 0.5f))) * 0.125f;
+                    (float)WorldGen.HeightAt(seed, (double)(ngx + 0.5f), (double)(ngy + 0.5f))) * RenderConst.HEIGHT_UNIT;
                 float midY = (baseY + gh) * 0.5f;
                 float drop = Mathf.Abs(baseY - gh);
                 // Rails thicken vertically by 0.8 per unit of height drop, to cover the step
@@ -631,7 +631,7 @@ namespace FenleZo.Render
                 // Rocks and ore under a path fence lift it onto the rock top. The post is
                 // lengthened by the same lift, so it still reaches the ground.
                 _fenceRockLift.TryGetValue(TileKey(px, py), out float lift);
-                _wp.Add(new FNode { Gx = px, Gy = py, Wx = v.x, Wy = h * 0.125f + lift, Wz = v.z, Lift = lift });
+                _wp.Add(new FNode { Gx = px, Gy = py, Wx = v.x, Wy = h * RenderConst.HEIGHT_UNIT + lift, Wz = v.z, Lift = lift });
             }
             if (type == "fence_stone") { PutStoneWall(p, hmul, tmul, 0.18f); return; }
             Vector3 fpostC = Hov(in p.PostColor), frailC = Hov(in p.RailColor);
@@ -920,7 +920,7 @@ namespace FenleZo.Render
                     // Tag 3 << 24 sets producing-building smoke apart from sites (1 << 24) and
                     // campfires (1 << 25) on the same tile.
                     int key = (3 << 24) + (MathJs.RoundI(b.Gx) & 8191) * 8192 + (MathJs.RoundI(b.Gy) & 8191);
-                    smoke.Show(key, p.x + 0.28f, h * 0.125f + 1.4f, p.z - 0.28f, 6.8f, 0.34f, 0.66f * (1f - 0.1f * darkness), 0xE0DCCF, 0.62f);
+                    smoke.Show(key, p.x + 0.28f, h * RenderConst.HEIGHT_UNIT + 1.4f, p.z - 0.28f, 6.8f, 0.34f, 0.66f * (1f - 0.1f * darkness), 0xE0DCCF, 0.62f);
                 }
             }
             TickCampfires(sim, seed, smoke, darkness);

@@ -22,7 +22,7 @@ namespace FenleZo.Render
             float hB = (float)WorldGen.RenderHeightAt(seed, tx, ty - r);
             // Converts a height difference over a 2r span into a slope; with r = 0.55 this gives
             // 0.125 / 1.1 ≈ 0.114 per height unit.
-            float invStep = 0.125f / (2f * r * 1f); // HeightStep(0.125)×TILEWH(1)
+            float invStep = RenderConst.HEIGHT_UNIT / (2f * r * RenderConst.TILE_UNIT); // HeightStep(0.125)×TILEWH(1)
             // Each slope is clamped to ±0.9, so the normal tilts at most about 42° per axis on
             // steep terrain.
             float nx = Mathf.Clamp((hR - hL) * invStep, -0.9f, 0.9f);

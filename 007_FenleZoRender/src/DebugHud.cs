@@ -165,9 +165,9 @@ namespace FenleZo.Render
             // This uses a central difference over one tile (±0.5). A height gap of 8 between the
             // two samples gives an x component of -1, so up=(-1,1,0) normalized has y≈0.707, which
             // is a 45° tilt.
-            var up = new Vector3(-(hx1 - hx0) * 0.125f,
+            var up = new Vector3(-(hx1 - hx0) * RenderConst.HEIGHT_UNIT,
                                   1f,
-                                  -(hz1 - hz0) * 0.125f).normalized;
+                                  -(hz1 - hz0) * RenderConst.HEIGHT_UNIT).normalized;
             // The clamp keeps Acos from getting a rounding overshoot above 1, which would give
             // NaN.
             float tilt = Mathf.Acos(Mathf.Clamp(up.y, -1f, 1f)) * Mathf.Rad2Deg;

@@ -89,7 +89,7 @@ namespace FenleZo.Render
                 // the terrain at either sample.
                 float gy = Mathf.Max(H(seed, px, py, under), H(seed, px + 0.5f, py + 0.5f, under));
                 // Height units are scaled by 0.125 into world Y.
-                _hex[i] = Matrix4x4.TRS(new Vector3(px, gy * 0.125f + HEX_LIFT, py),
+                _hex[i] = Matrix4x4.TRS(new Vector3(px, gy * RenderConst.HEIGHT_UNIT + HEX_LIFT, py),
                     qE, Vector3.one * HEX_R);
             }
             Graphics.RenderMeshInstanced(in _rp, GizmoGeo.HexHandle, 0, _hex, t);
@@ -100,7 +100,7 @@ namespace FenleZo.Render
             float ground = H(seed, segX, segY, under);
             float hmulS = sim.EffectiveHmul(sel);
             float topZ = FENCE_TOP * hmulS + ARROW_CLEAR;
-            float baseY = ground * 0.125f + topZ;
+            float baseY = ground * RenderConst.HEIGHT_UNIT + topZ;
             Graphics.RenderMesh(in _rp, GizmoGeo.HeightArrow, 0,
                 Matrix4x4.TRS(new Vector3(segX, baseY, segY), qE, new Vector3(ARROW_SX, ARROW_SY, ARROW_SX)));
             // Handle position sent to the sim is (x, y, height) in tile space, not a Unity world

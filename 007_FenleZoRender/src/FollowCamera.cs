@@ -682,7 +682,7 @@ namespace FenleZo.Render
             double b = h01 + (h11 - h01) * fx;
             // Heights are scaled by 1/8 into Unity units. For example, a blended height of 20
             // gives 2.5.
-            return (float)(a + (b - a) * fz) * 0.125f;
+            return (float)(a + (b - a) * fz) * RenderConst.HEIGHT_UNIT;
         }
 
         // THE AZIMUTH ORBIT. The camera orbits the pivot at the current azimuth/elevation; the pivot

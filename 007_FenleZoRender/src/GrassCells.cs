@@ -368,12 +368,12 @@ namespace FenleZo.Render
                         if (gh < 3f) continue;
                         // Heights scale by 0.125 into world Y. The same factor is used for the
                         // gradient and for the flower Y.
-                        float px = gh * 0.125f;
+                        float px = gh * RenderConst.HEIGHT_UNIT;
                         // Normal from the ±0.5-tile footprint around the tuft.
                         float gx = (HeightAtTile(x - 0.5f, z)
-                                  - HeightAtTile(x + 0.5f, z)) * 0.125f;
+                                  - HeightAtTile(x + 0.5f, z)) * RenderConst.HEIGHT_UNIT;
                         float gz = (HeightAtTile(x, z - 0.5f)
-                                  - HeightAtTile(x, z + 0.5f)) * 0.125f;
+                                  - HeightAtTile(x, z + 0.5f)) * RenderConst.HEIGHT_UNIT;
                         // The gradient is taken over 1 tile and scaled by 0.125, so a 1-tile slope
                         // of Δh=8 tilts the normal by 45°.
                         Vector3 tuftNormal = new Vector3(gx, 1f, gz).normalized;
@@ -454,7 +454,7 @@ namespace FenleZo.Render
 
                     // Flowers skip the water, slope and finite checks that tufts go through. Their
                     // Y is the unclamped height × 0.125.
-                    float fy = HeightAtTile(fx, fz) * 0.125f;
+                    float fy = HeightAtTile(fx, fz) * RenderConst.HEIGHT_UNIT;
                     float fsize = 0.7f + fv1 * 0.4f;
                     float fyaw = fv3 * Mathf.PI * 2f;
                     // The tint argument is fixed at 0.4, so every flower stem in a biome gets the

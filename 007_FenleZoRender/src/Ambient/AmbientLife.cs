@@ -209,7 +209,7 @@ namespace FenleZo.Render.Ambient
         {
             // Heights are floored at 3 before scaling by 0.125, so over water the ground is a flat
             // 0.375.
-            return Mathf.Max((float)WorldGen.RenderHeightAt(_seed, x, y), 3f) * 0.125f;
+            return Mathf.Max((float)WorldGen.RenderHeightAt(_seed, x, y), 3f) * RenderConst.HEIGHT_UNIT;
         }
 
         // Land test: terrain above the water level.
