@@ -642,16 +642,16 @@ namespace FenleZo.Render
             return (root != null && root.Ready && root.Sim?.LocalPlayer != null) ? root.Sim.LocalPlayer.DiveDepth : 0f;
         }
 
-        // Floor under the camera's own position: the terrain height, never below 0.355 above
-        // ground level unless underground or diving.
+        // Floor under the camera's own position: the terrain height, never below the water
+        // surface (0.355) unless underground or diving.
         float _SampleCamFloorY(float tx, float tz)
         {
             float terrainY = _SampleTerrainY(tx, tz);
             if (_underground) return terrainY;
             if (_PlayerDive() > 0.01f) return terrainY; // submerged: ride the swim depth
-            // Above ground the camera floor never drops below 0.355, which keeps the camera out of
-            // low terrain.
-            return Mathf.Max(terrainY, 0.355f);
+            // Above ground the camera floor never drops below the water surface, which keeps the
+            // camera out of low terrain.
+            return Mathf.Max(terrainY, WaterSurface.SURFACE_Y);
         }
 
         // Terrain height at (tx,tz): bilinear between integer tiles of the worldgen height field,
