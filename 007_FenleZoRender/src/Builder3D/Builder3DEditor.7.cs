@@ -563,8 +563,8 @@ public sealed class BuilderPanel3DHost : IDisposable
 		// example, at 16:9, 1600/1.778 = 900.
 		float aspect = ((Screen.height > 0) ? ((float)Screen.width / (float)Screen.height) : cam.aspect);
 		aspect = Mathf.Max(1.25f, aspect);
-		int rtH = Mathf.Clamp(Mathf.RoundToInt(1600f / aspect), 800, 1100);
-		WorldCardHost host = WorldCardHost.Create(parent, "Builder3DHologram", 1600, rtH);
+		int rtH = Mathf.Clamp(Mathf.RoundToInt(RT_WIDTH / aspect), 800, 1100);
+		WorldCardHost host = WorldCardHost.Create(parent, "Builder3DHologram", RT_WIDTH, rtH);
 		if (host == null)
 		{
 			return null;
@@ -585,15 +585,15 @@ public sealed class BuilderPanel3DHost : IDisposable
 		if (!(_cam == null) && !(_plate?.T == null))
 		{
 			Transform camT = _cam.transform;
-			Vector3 center = _cam.ViewportToWorldPoint(new Vector3(0.5f, 0.5f, 1.25f));
-			Vector3 left = _cam.ViewportToWorldPoint(new Vector3(0f, 0.5f, 1.25f));
-			Vector3 right = _cam.ViewportToWorldPoint(new Vector3(1f, 0.5f, 1.25f));
-			Vector3 bottom = _cam.ViewportToWorldPoint(new Vector3(0.5f, 0f, 1.25f));
-			Vector3 top = _cam.ViewportToWorldPoint(new Vector3(0.5f, 1f, 1.25f));
+			Vector3 center = _cam.ViewportToWorldPoint(new Vector3(0.5f, 0.5f, DISTANCE));
+			Vector3 left = _cam.ViewportToWorldPoint(new Vector3(0f, 0.5f, DISTANCE));
+			Vector3 right = _cam.ViewportToWorldPoint(new Vector3(1f, 0.5f, DISTANCE));
+			Vector3 bottom = _cam.ViewportToWorldPoint(new Vector3(0.5f, 0f, DISTANCE));
+			Vector3 top = _cam.ViewportToWorldPoint(new Vector3(0.5f, 1f, DISTANCE));
 			// The plate fills 94% of the view at distance 1.25, keeping the texture's aspect and
 			// shrinking to fit whichever side is tighter.
-			float availW = Vector3.Distance(left, right) * 0.94f;
-			float availH = Vector3.Distance(bottom, top) * 0.94f;
+			float availW = Vector3.Distance(left, right) * VIEW_FIT;
+			float availH = Vector3.Distance(bottom, top) * VIEW_FIT;
 			if (availW >= 0.01f && availH >= 0.01f)
 			{
 				float rtAspect = ((_host.Rt != null && _host.Rt.height > 0) ? ((float)_host.Rt.width / (float)_host.Rt.height) : 1f);
