@@ -102,7 +102,7 @@ namespace FenleZo.Render
                     if (light)
                     {
                         // The distance moved in one tick, scaled by 30, drives the locomotion.
-                        float vload = Mathf.Sqrt((a.X - a.Px) * (a.X - a.Px) + (a.Y - a.Py) * (a.Y - a.Py)) * 30f;
+                        float vload = Mathf.Sqrt((a.X - a.Px) * (a.X - a.Px) + (a.Y - a.Py) * (a.Y - a.Py)) * FixedLoop.TICK_HZ;
                         AnimalBehaviorAnim.Drive(e.Rig, a, def, ref e.Anim, vload, hour);
                         e.Rig.DriveLoco(vload, 0f, 0f, dt);
                     }

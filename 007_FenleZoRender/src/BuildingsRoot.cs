@@ -856,8 +856,8 @@ namespace FenleZo.Render
         }
         private void BuildBatches()
         {
-            _fallback = new Batch(BuildingPrims.Box, 256);
-            _fallbackNoShadow = new Batch(BuildingPrims.Box, 256);
+            _fallback = new Batch(BuildingPrims.Box, FALLBACK_CAP);
+            _fallbackNoShadow = new Batch(BuildingPrims.Box, FALLBACK_CAP);
             _scaffold = new Batch(BuildingPrims.Box, SCAFFOLD_CAP);
             _bar = new Batch(BuildingPrims.Quad, BAR_CAP);
             BuildCampfireBatches();
@@ -1344,11 +1344,11 @@ namespace FenleZo.Render
             {
                 if (slot.Entry.Solid != null)
                 {
-                    slot.Solid = new Batch(slot.Entry.Solid, 256);
-                    slot.SolidNoShadow = new Batch(slot.Entry.Solid, 256);
+                    slot.Solid = new Batch(slot.Entry.Solid, PARTS_CAP);
+                    slot.SolidNoShadow = new Batch(slot.Entry.Solid, PARTS_CAP);
                 }
-                if (slot.Entry.Glow != null) slot.Glow = new Batch(slot.Entry.Glow, 256);
-                if (slot.Entry.Glass != null) slot.Glass = new Batch(slot.Entry.Glass, 256);
+                if (slot.Entry.Glow != null) slot.Glow = new Batch(slot.Entry.Glow, PARTS_CAP);
+                if (slot.Entry.Glass != null) slot.Glass = new Batch(slot.Entry.Glass, PARTS_CAP);
             }
             _allSlots.Add(slot);
             return slot;

@@ -67,14 +67,14 @@ namespace FenleZo.Render
             _soilY = plot1.Size.y * SOIL_FRAC * _packScale;
 
             _plotMesh = new[] { Raw(cat, "plot1"), Raw(cat, "plot2") };
-            _cropMesh = new Mesh[11, 4];
-            _markerMesh = new Mesh[11];
-            _ripeStage = new int[11];
+            _cropMesh = new Mesh[CROP_TYPES + 1, CROP_STAGES];
+            _markerMesh = new Mesh[CROP_TYPES + 1];
+            _ripeStage = new int[CROP_TYPES + 1];
             for (var t = 1; t <= CROP_TYPES; t++)
             {
                 // 유형별 만개 단계: crop{t}_2 메시가 있으면 2, 없으면 3. s3 자리에는 그 단계를 보여준다.
                 _ripeStage[t] = SizeOf(cat, $"crop{t}_2").y > 0.0001f ? 2 : 3;
-                for (var s = 0; s < 4; s++)
+                for (var s = 0; s < CROP_STAGES; s++)
                 {
                     // Slot 3 shows the ripe mesh, so a type without a crop{t}_2 mesh uses
                     // crop{t}_3 there.
@@ -171,7 +171,7 @@ namespace FenleZo.Render
         }
 
         /// <summary>진행도(0~1) → 단계(0~3).</summary>
-        public static int StageOf(float progress) => Mathf.Clamp(Mathf.FloorToInt(progress * 4f), 0, 3);
+        public static int StageOf(float progress) => Mathf.Clamp(Mathf.FloorToInt(progress * CROP_STAGES), 0, CROP_STAGES - 1);
 
         /// <summary>씨앗 id가 데이터의 알려진 작물인가(잘못된 seed 검증).</summary>
         public static bool IsKnownSeed(string seedId) => !string.IsNullOrEmpty(seedId) && Crops.CROPS.ContainsKey(seedId);

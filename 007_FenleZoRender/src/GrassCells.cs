@@ -142,7 +142,7 @@ namespace FenleZo.Render
         /// <summary>
         /// Equal to 0.85 * 1.1. Tuft scale therefore ranges over 10% above the minimum.
         /// </summary>
-        public const float TUFT_SCALE_MAX = 0.93500006f;
+        public const float TUFT_SCALE_MAX = TUFT_SCALE_MIN * 1.1f;
         public const float TUFT_MAX_SLOPE = 45f;  // degrees; steeper ground grows no tuft
         public const int SNOW_STRATA = 4;
 
@@ -324,8 +324,6 @@ namespace FenleZo.Render
             float farmF = ClearingMap.FarmGrassFactor(tx, ty);
             // Groomed meadow: hard zero.
             if (farmF <= 0.001f) return;
-            // 0.85 is TILE_PATH_CUT. FlowerRichnessAt repeats the same literal, so both must
-            // change together.
             if (PathMask.Coverage(tx + 0.5f, ty + 0.5f) > TILE_PATH_CUT) return;
 
             // whole-tile clearing gate, tested at the tile center
@@ -634,7 +632,7 @@ namespace FenleZo.Render
             // with RenderHeightAt at the tile corner, not the cached grid. The result only counts
             // slots and does not check farm thinning or buffer caps.
             if (tv0 <= FLOWER_TV_GATE) return 0;
-            if (PathMask.Coverage(tx + 0.5f, ty + 0.5f) > 0.85f) return 0;
+            if (PathMask.Coverage(tx + 0.5f, ty + 0.5f) > TILE_PATH_CUT) return 0;
             float clearF = ClearingMap.GrassFactor(tx + 0.5f, ty + 0.5f);
             if (clearF <= 0f) return 0;
             if (ClearingMap.FarmGrassFactor(tx, ty) <= 0.001f) return 0;

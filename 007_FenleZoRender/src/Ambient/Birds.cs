@@ -311,9 +311,8 @@ namespace FenleZo.Render.Ambient
                 if (RideWind)
                 {
                     float ddx = fl.Pos.x - camRX, ddz = fl.Pos.z - camRY;
-                    // 115 here equals FLOCK_DESPAWN; a flock that drifts beyond that distance from
-                    // the camera is freed early.
-                    if (ddx * ddx + ddz * ddz > 115f * 115f) fl.Active = false;
+                    // A flock that drifts beyond FLOCK_DESPAWN from the camera is freed early.
+                    if (ddx * ddx + ddz * ddz > FLOCK_DESPAWN * FLOCK_DESPAWN) fl.Active = false;
                 }
             }
             return count;
