@@ -102,9 +102,9 @@ namespace FenleZo.Render
                     if (light)
                     {
                         // The distance moved in one tick, scaled by 30, drives the locomotion.
-                        float vload = Mathf.Sqrt((a.X - a.Px) * (a.X - a.Px) + (a.Y - a.Py) * (a.Y - a.Py)) * FixedLoop.TICK_HZ;
-                        AnimalBehaviorAnim.Drive(e.Rig, a, def, ref e.Anim, vload, hour);
-                        e.Rig.DriveLoco(vload, 0f, 0f, dt);
+                        float speed = Mathf.Sqrt((a.X - a.Px) * (a.X - a.Px) + (a.Y - a.Py) * (a.Y - a.Py)) * FixedLoop.TICK_HZ;
+                        AnimalBehaviorAnim.Drive(e.Rig, a, def, ref e.Anim, speed, hour);
+                        e.Rig.DriveLoco(speed, 0f, 0f, dt);
                     }
                 }
                 else

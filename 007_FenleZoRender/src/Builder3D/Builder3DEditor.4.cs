@@ -321,7 +321,7 @@ namespace FenleZo.Render.Builder3D
 
         // ---------- 저장 go/no-go — 내용 시그니처: 되돌림(히스토리 단일 출처)이 더러움을 자연스럽게 판정 ----------
 
-        private static string SigOf(List<Part> parts, string name, BlueprintKind kind, WeaponLineKind line, WeaponRole role, string brole)
+        private static string SigOf(List<Part> parts, string name, BlueprintKind kind, WeaponLineKind line, WeaponRole role, string buildingRole)
         {
             var rows = new List<string>(parts.Count);
             for (var i = 0; i < parts.Count; i++)
@@ -339,7 +339,7 @@ namespace FenleZo.Render.Builder3D
             // Rows are sorted ordinally, so reordering parts alone never marks a document dirty.
             // The signature depends only on the content.
             rows.Sort(StringComparer.Ordinal);
-            return name + "/" + BlueprintKindUtil.ToKey(kind) + "/" + WeaponLineKindUtil.ToKey(line) + "/" + WeaponRoleUtil.ToKey(role) + "/" + brole + "#" + string.Join("|", rows);
+            return name + "/" + BlueprintKindUtil.ToKey(kind) + "/" + WeaponLineKindUtil.ToKey(line) + "/" + WeaponRoleUtil.ToKey(role) + "/" + buildingRole + "#" + string.Join("|", rows);
         }
 
         private static string F2(double3 v)
@@ -506,11 +506,11 @@ namespace FenleZo.Render.Builder3D
                 : _docKind == BlueprintKind.Weapon ? "내 무기"
                 : _docKind == BlueprintKind.Vehicle ? "내 탈것"
                 : _docKind == BlueprintKind.Ship ? "내 배" : "내 건물";
-            var novName = (_docName ?? "").Trim();
-            if (novName.Length == 0) novName = defName;
+            var newName = (_docName ?? "").Trim();
+            if (newName.Length == 0) newName = defName;
             // Names over 24 characters are cut to the first 24.
-            if (novName.Length > 24) novName = novName.Substring(0, 24);   // 이름 길이 24자 제한
-            _docName = novName;
+            if (newName.Length > 24) newName = newName.Substring(0, 24);   // 이름 길이 24자 제한
+            _docName = newName;
             // 작업중 탭에 id 고정 — 이 설계도에 대한 모든 [Save]가 *제자리 갱신*(create는 첫 [Save]에만)
             var active = _docs.Find(x => x.Id == _activeDocId);
             var bpId = active?.BpId;
@@ -522,7 +522,7 @@ namespace FenleZo.Render.Builder3D
             var bp = new Blueprint
             {
                 Id = bpId,
-                Name = novName,
+                Name = newName,
                 Kind = _docKind,
                 Voxels = new List<Voxel>(),   // 부품 설계도 — 복셀은 비움
                 Parts = parts,
@@ -547,7 +547,7 @@ namespace FenleZo.Render.Builder3D
             _panel?.RefreshDocTabs();
             _panel?.RefreshTopBar();
             var kindName = BlueprintKinds.Map.TryGetValue(_docKind, out var kd0) ? kd0.Name : _docKind.ToString();
-            Flash($"저장됨: {novName} ({kindName})");
+            Flash($"저장됨: {newName} ({kindName})");
         }
 
         /// <summary>다른 이름으로 저장 — 지금 이름이 [불러오기] 시점 이름 그대로면 같은 설계도로 판정되어 제자리 덮어쓰기가
