@@ -138,7 +138,7 @@ namespace FenleZo.Render
             {
                 Camp c = _camps[i];
                 int tier = c.Tier - 1;
-                float h = (float)WorldGen.HeightAt(seed, (double)c.Gx, (double)c.Gy);
+                float h = (float)WorldGen.HeightAt(seed, c.Gx, c.Gy);
                 Vector3 p = RenderConst.TileToWorld(c.Gx, c.Gy, h);
                 float baseY = p.y;
                 if (smoke != null && c.Lit)
@@ -276,7 +276,7 @@ namespace FenleZo.Render
                 // taking a slot, so nF counts only drawn camps.
                 if (ddx * ddx + ddy * ddy > _bldCullR2) continue;
                 int tier = Mathf.Clamp(c.Tier - 1, 0, 2);
-                float h = (float)WorldGen.HeightAt(seed, (double)c.Gx, (double)c.Gy);
+                float h = (float)WorldGen.HeightAt(seed, c.Gx, c.Gy);
                 Vector3 p = RenderConst.TileToWorld(c.Gx, c.Gy, h);
                 float baseY = p.y;
                 if (_cullActive && !SphereInFrustum(p.x, baseY + 1.2f, p.z, 3.2f)) continue;
@@ -365,7 +365,7 @@ namespace FenleZo.Render
                 _drawSites.Add(st);
                 if (InSight(sim, b.Gx, b.Gy))
                 {
-                    float hm = (float)WorldGen.HeightAt(seed, (double)b.Gx, (double)b.Gy);
+                    float hm = (float)WorldGen.HeightAt(seed, b.Gx, b.Gy);
                     Vector3 q = RenderConst.TileToWorld(b.Gx, b.Gy, hm);
                     // The bar height uses the same 0.125 height-to-world factor as the other
                     // ground heights, raised by 0.95.
@@ -375,7 +375,7 @@ namespace FenleZo.Render
                 if (smoke != null && st.Rise >= 1f && InSight(sim, b.Gx, b.Gy))
                 {
                     float hm = (float)WorldGen.HeightAt(
-                        seed, (double)MathJs.Round(b.Gx), (double)MathJs.Round(b.Gy));
+                        seed, MathJs.Round(b.Gx), MathJs.Round(b.Gy));
                     Vector3 q = RenderConst.TileToWorld(b.Gx, b.Gy, hm);
                     // Same 13+13 bit tile packing as campfire smoke but tagged 1 << 24, so a
                     // site's smoke ribbon stays distinct from a campfire's on the same tile.
@@ -420,7 +420,7 @@ namespace FenleZo.Render
         private void DrawScaffold(int seed, float gx, float gy, float fp, float yOff)
         {
             float half = fp + 0.32f;
-            float groundY = Mathf.Max(0f, (float)WorldGen.HeightAt(seed, (double)MathJs.Round(gx), (double)MathJs.Round(gy))) * RenderConst.HEIGHT_UNIT + yOff;
+            float groundY = Mathf.Max(0f, (float)WorldGen.HeightAt(seed, MathJs.Round(gx), MathJs.Round(gy))) * RenderConst.HEIGHT_UNIT + yOff;
             int tx = MathJs.RoundI(gx), ty = MathJs.RoundI(gy);
             // Posts are spaced about 0.6 apart with at least 2 per side: footprint 1 gives half
             // 1.32 and 4 posts per side.
@@ -538,8 +538,8 @@ namespace FenleZo.Render
             FencePool p = GetFencePool(type);
             // The ground is sampled at the tile and at the +0.5 offset, and the higher value is
             // kept, so posts do not sink into the rising side of a slope.
-            float groundH = Mathf.Max((float)WorldGen.HeightAt(seed, (double)gx, (double)gy),
-                (float)WorldGen.HeightAt(seed, (double)(gx + 0.5f), (double)(gy + 0.5f)));
+            float groundH = Mathf.Max((float)WorldGen.HeightAt(seed, gx, gy),
+                (float)WorldGen.HeightAt(seed, gx + 0.5f, gy + 0.5f));
             Vector3 center = RenderConst.TileToWorld(gx, gy, groundH);
             float baseY = center.y;
             if (type == "door") { PutDoor(seed, gx, gy, center.x, center.z, baseY, p, doorAngle); return; }
@@ -572,8 +572,8 @@ namespace FenleZo.Render
                 // free-standing rail pair further down.
                 if (!_fenceSet.Contains(TileKey(ngx, ngy))) continue;
                 jh = true;
-                float gh = Mathf.Max((float)WorldGen.HeightAt(seed, (double)ngx, (double)ngy),
-                    (float)WorldGen.HeightAt(seed, (double)(ngx + 0.5f), (double)(ngy + 0.5f))) * RenderConst.HEIGHT_UNIT;
+                float gh = Mathf.Max((float)WorldGen.HeightAt(seed, ngx, ngy),
+                    (float)WorldGen.HeightAt(seed, ngx + 0.5f, ngy + 0.5f)) * RenderConst.HEIGHT_UNIT;
                 float midY = (baseY + gh) * 0.5f;
                 float drop = Mathf.Abs(baseY - gh);
                 // Rails thicken vertically by 0.8 per unit of height drop, to cover the step
@@ -626,7 +626,7 @@ namespace FenleZo.Render
             for (int i = 0; i < sm.Count; i++)
             {
                 float px = sm[i].X, py = sm[i].Y;
-                float h = (float)WorldGen.HeightAt(seed, (double)px, (double)py);
+                float h = (float)WorldGen.HeightAt(seed, px, py);
                 Vector3 v = RenderConst.TileToWorld(px, py, h);
                 // Rocks and ore under a path fence lift it onto the rock top. The post is
                 // lengthened by the same lift, so it still reaches the ground.
@@ -723,7 +723,7 @@ namespace FenleZo.Render
                     {
                         int cellX = MathJs.RoundI((a.Wx + ux * Mathf.Max(0f, s)) * 4f);
                         int cellZ = MathJs.RoundI((a.Wz + uz * Mathf.Max(0f, s)) * 4f);
-                        int band = course * 23 + (int)Math.Floor((double)((s + 1f) * 6f));
+                        int band = course * 23 + (int)Math.Floor((s + 1f) * 6f);
                         float u = 0.16f + (float)BuildingArt.HashXY(cellX, cellZ, band) * 0.3f;
                         float mU = Mathf.Clamp01((s + u * 0.5f) / segLen);
                         Vector3 v = new Vector3(a.Wx + (n.Wx - a.Wx) * mU, a.Wy + (n.Wy - a.Wy) * mU - floorLift, a.Wz + (n.Wz - a.Wz) * mU);
@@ -915,7 +915,7 @@ namespace FenleZo.Render
                 {
                     Building b = bs[i];
                     if (!BuildingArt.SMOKING_BUILDINGS.Contains(b.Type) || !sim.IsBuildingProducing(b)) continue;
-                    float h = (float)WorldGen.HeightAt(seed, (double)b.Gx, (double)b.Gy);
+                    float h = (float)WorldGen.HeightAt(seed, b.Gx, b.Gy);
                     Vector3 p = RenderConst.TileToWorld(b.Gx, b.Gy, h);
                     // Tag 3 << 24 sets producing-building smoke apart from sites (1 << 24) and
                     // campfires (1 << 25) on the same tile.
@@ -1019,7 +1019,7 @@ namespace FenleZo.Render
                     float inten = Mathf.Clamp01(Mathf.Min(1f, burn * 3.2f) * (1f - Mathf.Max(0f, (burn - 0.75f) / 0.25f)));
                     if (inten > 0.02f)
                     {
-                        float h = (float)WorldGen.HeightAt(seed, (double)b.Gx, (double)b.Gy);
+                        float h = (float)WorldGen.HeightAt(seed, b.Gx, b.Gy);
                         Vector3 p = RenderConst.TileToWorld(b.Gx, b.Gy, h);
                         // Emit key tag 5 << 24 plus the 13-bit tile packing gives each burning
                         // building its own fire emitter.
@@ -1078,7 +1078,7 @@ namespace FenleZo.Render
                 string meshType = lampLit && b.Type == "lamp" ? "lamp_on" : b.Type;
                 if (BuildingGen.PROC_BUILDING_TYPES.Contains(b.Type))
                 {
-                    int variant = BuildingGen.BuildingVariant((double)b.Gx, (double)b.Gy);
+                    int variant = BuildingGen.BuildingVariant(b.Gx, b.Gy);
                     Slot slot = GetProcSlot(meshType, variant);
                     if (slot != null && !slot.Entry.Empty)
                     {
@@ -1111,7 +1111,7 @@ namespace FenleZo.Render
         private void PutParts(Slot slot, int seed, float gx, float gy, float facing, float pop, bool shadow)
         {
             if (slot == null || slot.Entry == null || slot.Entry.Empty) return;
-            float h = (float)WorldGen.HeightAt(seed, (double)gx, (double)gy);
+            float h = (float)WorldGen.HeightAt(seed, gx, gy);
             Vector3 pos = RenderConst.TileToWorld(gx, gy, h);
             // Sphere centred 1.4 above the base with radius 2.6 covers the typical building
             // height. A building taller than that may be culled early near the screen edge.
@@ -1128,7 +1128,7 @@ namespace FenleZo.Render
         private void PutFallback(int seed, string type, float gx, float gy, float pop, float jx, float jy, float jz, bool lampLit, bool shadow)
         {
             BuildingShape shape = BuildingArt.ShapeOf(type);
-            float h = (float)WorldGen.HeightAt(seed, (double)gx, (double)gy);
+            float h = (float)WorldGen.HeightAt(seed, gx, gy);
             Vector3 p = RenderConst.TileToWorld(gx, gy, h);
             float baseY = p.y;
             int color = BuildingArt.ColorOf(type);
@@ -1166,7 +1166,7 @@ namespace FenleZo.Render
             if (skin != null) { PutParts(GetIdSlot(SkinKeyOf(snap.Type), skin), seed, snap.Gx, snap.Gy, snap.Facing, pop, false); return; }
             if (BuildingGen.PROC_BUILDING_TYPES.Contains(snap.Type))
             {
-                int cv = BuildingGen.BuildingVariant((double)snap.Gx, (double)snap.Gy);
+                int cv = BuildingGen.BuildingVariant(snap.Gx, snap.Gy);
                 var slot = GetProcSlot(snap.Type, cv);
                 if (slot != null && !slot.Entry.Empty) { PutParts(slot, seed, snap.Gx, snap.Gy, snap.Facing, pop, false); return; }
             }
@@ -1222,7 +1222,7 @@ namespace FenleZo.Render
                 // within 5 sim seconds of its last hit.
                 if (!b.Hp.HasValue || !b.MaxHp.HasValue || b.Hp.Value >= b.MaxHp.Value) continue;
                 if (!b.HitAt.HasValue || now - b.HitAt.Value > 5f) continue;
-                float h = (float)WorldGen.HeightAt(seed, (double)b.Gx, (double)b.Gy);
+                float h = (float)WorldGen.HeightAt(seed, b.Gx, b.Gy);
                 Vector3 p = RenderConst.TileToWorld(b.Gx, b.Gy, h);
                 float top;
                 if (BuildingArt.IsFenceType(b.Type)) top = 0.62f;
@@ -1315,7 +1315,7 @@ namespace FenleZo.Render
             }
             if (BuildingGen.PROC_BUILDING_TYPES.Contains(type))
             {
-                int v = BuildingGen.BuildingVariant((double)gx, (double)gy);
+                int v = BuildingGen.BuildingVariant(gx, gy);
                 if (_ghostCacheType != type || _ghostCacheVariant != v)
                 {
                     _ghostCacheType = type; _ghostCacheVariant = v;

@@ -77,7 +77,7 @@ namespace FenleZo.Render
                     list.Add(new FarmDeco
                     {
                         Kind = FarmDecoKind.Weed,
-                        Variant = (byte)(h % (uint)WEED_VARIANTS),
+                        Variant = (byte)(h % WEED_VARIANTS),
                         Ox = (Frac(h, 1) - 0.5f) * 0.86f,
                         Oz = (Frac(h, 2) - 0.5f) * 0.86f,
                         Yaw = Frac(h, 3) * 3.14159265f * 2f,
@@ -112,7 +112,7 @@ namespace FenleZo.Render
                 list.Add(new FarmDeco
                 {
                     Kind = FarmDecoKind.Tree,
-                    Variant = (byte)(h % (uint)TREE_VARIANTS),
+                    Variant = (byte)(h % TREE_VARIANTS),
                     Ox = (Frac(h, 1) - 0.5f) * 0.3f,
                     Oz = (Frac(h, 2) - 0.5f) * 0.3f,
                     Yaw = Frac(h, 3) * 3.14159265f * 2f,

@@ -278,7 +278,7 @@ namespace FenleZo.Render
         {
             // Unlike Bin, a depth of 1 lands on 64, which gives full depth its own bin. Bloom 1
             // gives 64, matching the reset value of BloomBin.
-            int b = (int)(depth * (float)BINS);
+            int b = (int)(depth * BINS);
             if (b < 0) return 0;
             if (b > BINS) return BINS;
             return b;

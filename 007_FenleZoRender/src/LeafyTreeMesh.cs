@@ -117,7 +117,7 @@ namespace FenleZo.Render
                 for (int k = 0; k < 3; k++)
                 {
                     // One twig per third of the circle, each jittered by up to 0.28 of a turn.
-                    float ang = ((float)k / 3f + (float)O.NextDouble() * 0.28f) * MathF.PI * 2f;
+                    float ang = (k / 3f + (float)O.NextDouble() * 0.28f) * MathF.PI * 2f;
                     PushTwig(ref O, ax, ay, az, ang, canopyR * 0.6f, colors.Trunk, xRef);
                 }
             }

@@ -379,7 +379,7 @@ namespace FenleZo.Render.Ambient
 
             // Terrain height is sampled at rounded coordinates and scaled by 1/8 like flock
             // altitude, and is never below zero.
-            float gy = Mathf.Max(0f, (float)WorldGen.RenderHeightAt(_seed, (double)MathJs.RoundI(_eagleTx), (double)MathJs.RoundI(_eagleTy))) * RenderConst.HEIGHT_UNIT;
+            float gy = Mathf.Max(0f, (float)WorldGen.RenderHeightAt(_seed, MathJs.RoundI(_eagleTx), MathJs.RoundI(_eagleTy))) * RenderConst.HEIGHT_UNIT;
             var tgt = new Vector3(_eagleTx * 1f, gy + 0.35f, _eagleTy * 1f);
 
             if (_eaglePhase == EaglePhase.Enter)

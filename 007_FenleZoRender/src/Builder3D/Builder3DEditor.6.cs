@@ -255,7 +255,7 @@ namespace FenleZo.Render.Builder3D
                 while (_partPool.Count <= i) _partPool.Add(new Part());
                 var p=_partPool[i]; var pv=_meshes[i]; pv.SyncEuler();
                 p.Kind=pv.Kind; p.Mat=pv.Mat; p.Col=pv.Col; p.Id=pv.Id;
-                p.P=new double3((double)pv.Tr.position.x,(double)pv.Tr.position.y,(double)pv.Tr.position.z);
+                p.P=new double3(pv.Tr.position.x,pv.Tr.position.y,pv.Tr.position.z);
                 // Hidden is stored as null rather than false, and RoofBulge 0 as null, so defaults
                 // stay absent from the saved part.
                 p.S=pv.Size; p.R=pv.EulerRad; p.Parent=pv.Parent; p.Hidden=pv.Hidden? (bool?)true:null; p.MirrorId=pv.MirrorId;

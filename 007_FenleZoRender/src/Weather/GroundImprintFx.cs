@@ -301,7 +301,7 @@ namespace FenleZo.Render.Weather
         static void ShiftRow(byte[] plane, int ny, int oy, int srcX, int dstX, int copyW, int sx)
         {
             int row = ny * RES;
-            if ((uint)oy >= (uint)RES) { System.Array.Clear(plane, row, RES); return; }
+            if ((uint)oy >= RES) { System.Array.Clear(plane, row, RES); return; }
             System.Buffer.BlockCopy(plane, oy * RES + srcX, plane, row + dstX, copyW);
             // Columns left without a source after the horizontal shift are zeroed.
             if (sx > 0) System.Array.Clear(plane, row + copyW, sx);

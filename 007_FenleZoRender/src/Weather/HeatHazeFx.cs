@@ -64,7 +64,7 @@ namespace FenleZo.Render.Weather
                 if (WorldGen.BiomeAt(seed, tx, tz) != BiomeType.Desert) continue; // nur Wüstentiles
                 // Height is clamped at 0 so haze over ground below zero still sits at 0.35 above
                 // that level.
-                float y = Mathf.Max(0f, RenderConst.HeightToY((float)WorldGen.RenderHeightAt(seed, (double)x, (double)z))) + 0.35f;
+                float y = Mathf.Max(0f, RenderConst.HeightToY((float)WorldGen.RenderHeightAt(seed, x, z))) + 0.35f;
                 float rot = ang + Mathf.PI * 0.5f + ((((i * 17) % 11) - 5) * 0.08f);
                 float w = 0.8f + ((i * 23) % 100 / 100f) * 0.8f, h = 0.7f + ((i * 41) % 100 / 100f) * 0.9f;
                 _mats[_count++] = Matrix4x4.TRS(new Vector3(x, y, z), Quaternion.Euler(0f, rot * Mathf.Rad2Deg, 0f),

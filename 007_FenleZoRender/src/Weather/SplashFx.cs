@@ -102,7 +102,7 @@ namespace FenleZo.Render.Weather
             _acc += (WeatherConst.SPLASH_RATE * (0.35f + inten * (0.55f + inten * 1.1f)) * spawnScale) * ramp * f.Dt;  // 초당 방출
             // Adding a random 0..1 before flooring rounds the fraction up with matching
             // probability, so the average rate holds even when a frame owes less than one impact.
-            int count = Mathf.FloorToInt((float)_acc + Rand());
+            int count = Mathf.FloorToInt(_acc + Rand());
             if (count < 0) count = 0;
             _acc -= count;
             // At most 300 chips per frame, counted across all bursts, which bounds the cost after

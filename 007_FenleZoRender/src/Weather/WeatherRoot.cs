@@ -114,7 +114,7 @@ namespace FenleZo.Render.Weather
             // given world. The product wraps when cast to uint.
             if (!_seeded)
             {
-                _rng = Rng.Mulberry((uint)((long)seed * 2654435761L));
+                _rng = Rng.Mulberry((uint)(seed * 2654435761L));
                 _windPhase0 = (float)_rng.NextDouble() * Mathf.PI * 2f;
                 _seeded = true;
             }
