@@ -121,7 +121,7 @@ namespace FenleZo.Render
                     if (entry.WorldChunkRadius != 0) FenleZo.Net.Save.SaveService.Session.WorldChunkRadius = entry.WorldChunkRadius;
                     SetupNewGame();
                 }
-                // 신규/이어하기 전부 같은 계약(이이름 A9) — 핸들과 챕터 표식은
+                // 신규/이어하기 전부 같은 계약 — 핸들과 챕터 표식은
                 // 전역 상태라 "신규 시작 + 이어하기"를 떠돌면 새것이 먼 곳
                 // 캐릭터를 가리킨다. 이어하기도 이 줄을 거쳐 Touch가 최근
                 // 핸들 표식을 잇는다.

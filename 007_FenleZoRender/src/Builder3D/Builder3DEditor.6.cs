@@ -229,7 +229,7 @@ namespace FenleZo.Render.Builder3D
         /// parent or a repeated id, which counts as visible.
         /// </summary>
         void ApplyVis(){ for(int i=0;i<_meshes.Count;i++){ var pv=_meshes[i]; bool vis=!pv.Hidden; int? p=pv.Parent; var seen=new HashSet<int>(); while(vis && p!=null && !seen.Contains(p.Value)){ seen.Add(p.Value); var par=MeshById(p.Value); if(par==null) break; if(par.Hidden) vis=false; p=par.Parent; } pv.Go.SetActive(vis); } }
-        // M3: 핸들 이동 시 선택 매스의 자식이 월드 오프셋을 유지하며 따라간다.
+        // 핸들 이동 시 선택 매스의 자식이 월드 오프셋을 유지하며 따라간다.
         void CaptureCascade(){ if(_sel==null){ _cascKids=null; return; } _cascAnchor=_sel.Tr.position; _cascAnchorQ=_sel.Tr.rotation; var ks=Descendants(_sel); _cascKids=new List<CascKid>(ks.Count); for(int i=0;i<ks.Count;i++) _cascKids.Add(new CascKid{ Mesh=ks[i], Pos0=ks[i].Tr.position, Quat0=ks[i].Tr.rotation }); }
         /// <summary>
         /// With no cascading children, only the transform panel is refreshed.
