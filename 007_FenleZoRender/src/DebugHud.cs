@@ -8,7 +8,7 @@ namespace FenleZo.Render
     /// <summary>
     /// F1 개발용 디버그 HUD.
     ///
-    /// 왜 만든다: Phase 7(청크 스트리밍/격리/지형 블렌딩)을 실행기에서 눈으로 검증하려면
+    /// 왜 만든다: 청크 스트리밍/격리/지형 블렌딩을 실행기에서 눈으로 검증하려면
     /// 플레이어 타일·청크·바이옴이 한눈에 보여야 한다. 스크린샷만 보고는 "여기 진짜 경계냐,
     /// 밋밋해 보일 뿐이냐"를 구분할 수 없다. 그리고 비세이브 불변식 때문에 디버그 표시는
     /// 게임 규칙에 영향을 줘서는 안 된다 — UI 객체일 뿐이고 읽기만 한다.
@@ -165,9 +165,9 @@ namespace FenleZo.Render
             // This uses a central difference over one tile (±0.5). A height gap of 8 between the
             // two samples gives an x component of -1, so up=(-1,1,0) normalized has y≈0.707, which
             // is a 45° tilt.
-            var up = new Vector3(-(hx1 - hx0) * 0.125f,
+            var up = new Vector3(-(hx1 - hx0) * RenderConst.HEIGHT_UNIT,
                                   1f,
-                                  -(hz1 - hz0) * 0.125f).normalized;
+                                  -(hz1 - hz0) * RenderConst.HEIGHT_UNIT).normalized;
             // The clamp keeps Acos from getting a rounding overshoot above 1, which would give
             // NaN.
             float tilt = Mathf.Acos(Mathf.Clamp(up.y, -1f, 1f)) * Mathf.Rad2Deg;

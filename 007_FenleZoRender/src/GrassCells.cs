@@ -142,7 +142,7 @@ namespace FenleZo.Render
         /// <summary>
         /// Equal to 0.85 * 1.1. Tuft scale therefore ranges over 10% above the minimum.
         /// </summary>
-        public const float TUFT_SCALE_MAX = 0.93500006f;
+        public const float TUFT_SCALE_MAX = TUFT_SCALE_MIN * 1.1f;
         public const float TUFT_MAX_SLOPE = 45f;  // degrees; steeper ground grows no tuft
         public const int SNOW_STRATA = 4;
 
@@ -324,8 +324,6 @@ namespace FenleZo.Render
             float farmF = ClearingMap.FarmGrassFactor(tx, ty);
             // Groomed meadow: hard zero.
             if (farmF <= 0.001f) return;
-            // 0.85 is TILE_PATH_CUT. FlowerRichnessAt repeats the same literal, so both must
-            // change together.
             if (PathMask.Coverage(tx + 0.5f, ty + 0.5f) > TILE_PATH_CUT) return;
 
             // whole-tile clearing gate, tested at the tile center
@@ -368,12 +366,12 @@ namespace FenleZo.Render
                         if (gh < 3f) continue;
                         // Heights scale by 0.125 into world Y. The same factor is used for the
                         // gradient and for the flower Y.
-                        float px = gh * 0.125f;
+                        float px = gh * RenderConst.HEIGHT_UNIT;
                         // Normal from the ±0.5-tile footprint around the tuft.
                         float gx = (HeightAtTile(x - 0.5f, z)
-                                  - HeightAtTile(x + 0.5f, z)) * 0.125f;
+                                  - HeightAtTile(x + 0.5f, z)) * RenderConst.HEIGHT_UNIT;
                         float gz = (HeightAtTile(x, z - 0.5f)
-                                  - HeightAtTile(x, z + 0.5f)) * 0.125f;
+                                  - HeightAtTile(x, z + 0.5f)) * RenderConst.HEIGHT_UNIT;
                         // The gradient is taken over 1 tile and scaled by 0.125, so a 1-tile slope
                         // of Δh=8 tilts the normal by 45°.
                         Vector3 tuftNormal = new Vector3(gx, 1f, gz).normalized;
@@ -454,7 +452,7 @@ namespace FenleZo.Render
 
                     // Flowers skip the water, slope and finite checks that tufts go through. Their
                     // Y is the unclamped height × 0.125.
-                    float fy = HeightAtTile(fx, fz) * 0.125f;
+                    float fy = HeightAtTile(fx, fz) * RenderConst.HEIGHT_UNIT;
                     float fsize = 0.7f + fv1 * 0.4f;
                     float fyaw = fv3 * Mathf.PI * 2f;
                     // The tint argument is fixed at 0.4, so every flower stem in a biome gets the
@@ -634,7 +632,7 @@ namespace FenleZo.Render
             // with RenderHeightAt at the tile corner, not the cached grid. The result only counts
             // slots and does not check farm thinning or buffer caps.
             if (tv0 <= FLOWER_TV_GATE) return 0;
-            if (PathMask.Coverage(tx + 0.5f, ty + 0.5f) > 0.85f) return 0;
+            if (PathMask.Coverage(tx + 0.5f, ty + 0.5f) > TILE_PATH_CUT) return 0;
             float clearF = ClearingMap.GrassFactor(tx + 0.5f, ty + 0.5f);
             if (clearF <= 0f) return 0;
             if (ClearingMap.FarmGrassFactor(tx, ty) <= 0.001f) return 0;

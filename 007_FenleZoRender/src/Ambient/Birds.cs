@@ -283,8 +283,7 @@ namespace FenleZo.Render.Ambient
                     ref Bird b = ref _birds[baseIdx + i];
                     b.Phase += b.Flap * dt;
                     b.Bob += 2.4f * dt;
-                    // The flap swing of every bird is scaled by CALM_ALOFT.
-                    float flap = Mathf.Sin(b.Phase) * CALM_ALOFT;
+                    float flap = Mathf.Sin(b.Phase) * 0.9f;
 
                     // rotate local offset by yaw into world
                     float ox = b.Off.x * sy + b.Off.z * cy;
@@ -312,9 +311,8 @@ namespace FenleZo.Render.Ambient
                 if (RideWind)
                 {
                     float ddx = fl.Pos.x - camRX, ddz = fl.Pos.z - camRY;
-                    // 115 here equals FLOCK_DESPAWN; a flock that drifts beyond that distance from
-                    // the camera is freed early.
-                    if (ddx * ddx + ddz * ddz > 115f * 115f) fl.Active = false;
+                    // A flock that drifts beyond FLOCK_DESPAWN from the camera is freed early.
+                    if (ddx * ddx + ddz * ddz > FLOCK_DESPAWN * FLOCK_DESPAWN) fl.Active = false;
                 }
             }
             return count;
@@ -372,7 +370,7 @@ namespace FenleZo.Render.Ambient
         {
             _eagleT += dt;
             _eagleFlapPhase += (_eaglePhase == EaglePhase.Dive ? 4f : 11f) * dt;
-            float flap = (_eaglePhase == EaglePhase.Dive ? 0.25f : CALM_ALOFT) * Mathf.Sin(_eagleFlapPhase);
+            float flap = (_eaglePhase == EaglePhase.Dive ? 0.25f : 0.9f) * Mathf.Sin(_eagleFlapPhase);
 
             // Keep tracking the prey while it lives and is still in the sim; otherwise the eagle
             // dives at its last known position.
@@ -381,7 +379,7 @@ namespace FenleZo.Render.Ambient
 
             // Terrain height is sampled at rounded coordinates and scaled by 1/8 like flock
             // altitude, and is never below zero.
-            float gy = Mathf.Max(0f, (float)WorldGen.RenderHeightAt(_seed, (double)MathJs.RoundI(_eagleTx), (double)MathJs.RoundI(_eagleTy))) * 0.125f;
+            float gy = Mathf.Max(0f, (float)WorldGen.RenderHeightAt(_seed, MathJs.RoundI(_eagleTx), MathJs.RoundI(_eagleTy))) * RenderConst.HEIGHT_UNIT;
             var tgt = new Vector3(_eagleTx * 1f, gy + 0.35f, _eagleTy * 1f);
 
             if (_eaglePhase == EaglePhase.Enter)

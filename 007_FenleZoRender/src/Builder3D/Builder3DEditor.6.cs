@@ -229,7 +229,7 @@ namespace FenleZo.Render.Builder3D
         /// parent or a repeated id, which counts as visible.
         /// </summary>
         void ApplyVis(){ for(int i=0;i<_meshes.Count;i++){ var pv=_meshes[i]; bool vis=!pv.Hidden; int? p=pv.Parent; var seen=new HashSet<int>(); while(vis && p!=null && !seen.Contains(p.Value)){ seen.Add(p.Value); var par=MeshById(p.Value); if(par==null) break; if(par.Hidden) vis=false; p=par.Parent; } pv.Go.SetActive(vis); } }
-        // M3: 핸들 이동 시 선택 매스의 자식이 월드 오프셋을 유지하며 따라간다.
+        // 핸들 이동 시 선택 매스의 자식이 월드 오프셋을 유지하며 따라간다.
         void CaptureCascade(){ if(_sel==null){ _cascKids=null; return; } _cascAnchor=_sel.Tr.position; _cascAnchorQ=_sel.Tr.rotation; var ks=Descendants(_sel); _cascKids=new List<CascKid>(ks.Count); for(int i=0;i<ks.Count;i++) _cascKids.Add(new CascKid{ Mesh=ks[i], Pos0=ks[i].Tr.position, Quat0=ks[i].Tr.rotation }); }
         /// <summary>
         /// With no cascading children, only the transform panel is refreshed.
@@ -255,7 +255,7 @@ namespace FenleZo.Render.Builder3D
                 while (_partPool.Count <= i) _partPool.Add(new Part());
                 var p=_partPool[i]; var pv=_meshes[i]; pv.SyncEuler();
                 p.Kind=pv.Kind; p.Mat=pv.Mat; p.Col=pv.Col; p.Id=pv.Id;
-                p.P=new double3((double)pv.Tr.position.x,(double)pv.Tr.position.y,(double)pv.Tr.position.z);
+                p.P=new double3(pv.Tr.position.x,pv.Tr.position.y,pv.Tr.position.z);
                 // Hidden is stored as null rather than false, and RoofBulge 0 as null, so defaults
                 // stay absent from the saved part.
                 p.S=pv.Size; p.R=pv.EulerRad; p.Parent=pv.Parent; p.Hidden=pv.Hidden? (bool?)true:null; p.MirrorId=pv.MirrorId;
