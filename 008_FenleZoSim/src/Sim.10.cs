@@ -52,9 +52,8 @@ namespace FenleZo.Sim
                         stack.Add(new RF.Int2(nx,ny));
                     }
                 }
-                // An enclosed region is dropped unless it has at least HIRE_SALARY tiles. The
-                // count is compared directly against that constant.
-                if(!closed||inner.Count<HIRE_SALARY)continue;
+                // An enclosed region is dropped unless it has at least PEN_MIN_TILES tiles.
+                if(!closed||inner.Count<SimDefs.PEN_MIN_TILES)continue;
                 // The marker goes on the real tile nearest the mean of the region, not the mean
                 // itself, so it always sits inside the pen. For an L shape the mean can fall
                 // outside it. Example: tiles (0,0),(2,0),(0,2) average (0.67,0.67), and the
@@ -120,10 +119,10 @@ namespace FenleZo.Sim
                 int near=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(o!=t && Math.Abs(o.X-tx)<=2 && Math.Abs(o.Y-ty)<=2) near++; }
                 if (near < 2) continue; // only inside dense clusters
                 // The local density counts the tree itself plus saplings within 3 tiles. Breeding
-                // stops once this reaches HIRE_SALARY.
+                // stops once this reaches TREE_AREA_CAP.
                 int local=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(Math.Abs(o.X-tx)<=3 && Math.Abs(o.Y-ty)<=3) local++; }
                 for(int pi=0;pi<Plantings.Count;pi++){ var p=Plantings[pi]; if(Math.Abs(p.X-tx)<=3 && Math.Abs(p.Y-ty)<=3) local++; }
-                if (local >= HIRE_SALARY) continue;
+                if (local >= SimDefs.TREE_AREA_CAP) continue;
                 if (SimDefs.Random01() > 0.35f) continue;
                 var cands=_gatherCands; cands.Clear();
                 for(int dx=-2;dx<=2;dx++) for(int dy=-2;dy<=2;dy++){

@@ -575,7 +575,7 @@ namespace FenleZo.Sim
                     continue;
                 }
                 // On dry ground a fire grows from 0 to 1 in about 9 seconds. Rain slows it.
-                node.Burning += elapsed / 9f * (1f - wetF * PACK_SHARE);  // 젖지 않았거나 번개 직후면 불길이 자란다
+                node.Burning += elapsed / SimDefs.FIRE_BURN_TIME * (1f - wetF * PACK_SHARE);  // 젖지 않았거나 번개 직후면 불길이 자란다
                 if ((node.X - player.X) * (node.X - player.X) + (node.Y - player.Y) * (node.Y - player.Y) < 900f
                     && SimDefs.Random01() < 0.4f)
                 {

@@ -142,12 +142,12 @@ public partial class Sim {
     // the timer never carries over to new prey.
     if (tgt == null || tgt.Stage == AnimalStage.Hatchling) { tgt = NearestPrey(m); m.EatId = tgt != null ? tgt.Id : (int?)null; m.EatT = 0; }
     if (tgt == null) { m.EatId = null; return false; }
-    // Outside AIM_REACH_PAD the eat timer resets each tick, so eating only counts down while the
+    // Outside MONSTER_EAT_RANGE the eat timer resets each tick, so eating only counts down while the
     // monster stays beside its prey.
-    if (BaseDefs.Hyp(tgt.X - m.X, tgt.Y - m.Y) > AIM_REACH_PAD) { m.EatT = 0; SimDefs.MoveToward(m, tgt.X, tgt.Y, m.Speed * 0.9f, dt); return true; }
+    if (BaseDefs.Hyp(tgt.X - m.X, tgt.Y - m.Y) > Entities.MONSTER_EAT_RANGE) { m.EatT = 0; SimDefs.MoveToward(m, tgt.X, tgt.Y, m.Speed * 0.9f, dt); return true; }
     tgt.Frozen = MIN_IGNITE;   // held still while eaten
     m.EatT += dt;
-    if (m.EatT >= 2.5f) {   // eaten whole: the prey is removed and the monster heals
+    if (m.EatT >= Entities.MONSTER_EAT_TIME) {   // eaten whole: the prey is removed and the monster heals
       int idx = Animals.IndexOf(tgt); if (idx >= 0) Animals.RemoveAt(idx);
       // Heal is the prey species' MaxHp times 2.5, rounded, at least 4, and capped at the
       // monster's missing HP. A prey with MaxHp 3 gives 7.5, rounded to 8; at 2 HP below max the
