@@ -395,7 +395,7 @@ namespace FenleZo.Sim
                     rate += wo.Apt == Aptitude.Build ? 1.8f : 1f;
                 }
                 // The player gets a reach 0.6 larger than the workers'.
-                if (!player.Dead && Near(player.X, player.Y, (rr + 0.6f) * (rr + 0.6f))) rate += SAP_PLANT_RANGE;
+                if (!player.Dead && Near(player.X, player.Y, (rr + 0.6f) * (rr + 0.6f))) rate += 1.5f;
                 // Progress is rate times dt over Ctot, with a null or zero Ctot treated as 8. At
                 // rate 1.5 and 8, the build takes about 5.3 seconds.
                 b.Cprog = Mathf.Min(1f, (b.Cprog ?? 0f) + rate * dt / (b.Ctot != null && b.Ctot != 0 ? b.Ctot.Value : 8f));
@@ -526,7 +526,7 @@ namespace FenleZo.Sim
                     {
                         // Three quarters of the melted snow goes into the water table.
                         WaterTable = Mathf.Min(1f, WaterTable + melt * 0.75f);
-                        GroundWetness = Mathf.Min(1f, GroundWetness + melt * SAP_PLANT_RANGE);
+                        GroundWetness = Mathf.Min(1f, GroundWetness + melt * 1.5f);
                     }
                 }
             }
@@ -669,7 +669,7 @@ namespace FenleZo.Sim
             else
             {
                 // 몬스터 무리 — 6–10마리 applied immediately, then runs down the countdown.
-                _worldEventEndDay = Time.DayFloat + SAP_PLANT_RANGE;
+                _worldEventEndDay = Time.DayFloat + 1.5f;
                 ActiveWorldEvent = new WorldEvent { Kind = kind, EndDay = _worldEventEndDay };
                 var bse = Base.MainBase;
                 if (bse == null) return;
@@ -693,8 +693,8 @@ namespace FenleZo.Sim
                     m.Aggro = true; m.Hx = bsex; m.Hy = bsey;        // 호드는 처음부터 적대 — 거점을 중심으로 움직인다
                     Monsters.Add(m);
                 }
-                _worldEventNextDay = Time.DayFloat + SAP_PLANT_RANGE + 5f + SimDefs.Random01() * 4f;
-                Notice = $"몬스터 무리 출현! {count}마리가 거점으로 몰려옵니다 ({SAP_PLANT_RANGE}일간 강화 무리)";
+                _worldEventNextDay = Time.DayFloat + 1.5f + 5f + SimDefs.Random01() * 4f;
+                Notice = $"몬스터 무리 출현! {count}마리가 거점으로 몰려옵니다 ({1.5f}일간 강화 무리)";
                 LogAction("", $"몬스터 무리 출현 ({count}마리, 강화 +30%)");
             }
         }

@@ -371,7 +371,7 @@ namespace FenleZo.Sim
                 if (f.Smoke) { f.X += (f.Vx + Mathf.Sin(f.Sway) * 0.12f) * dt; f.Y += f.Vy * dt; f.Z += f.Vz * dt; f.Vz *= Mathf.Max(0f, 1f - 0.4f * dt); f.Rot += f.Vr * dt; }
                 else
                 {
-                    float sway = f.Leaf ? WindStr * Mathf.Min(SAP_PLANT_RANGE, 0.4f + f.Z * 0.6f) : 0f;
+                    float sway = f.Leaf ? WindStr * Mathf.Min(1.5f, 0.4f + f.Z * 0.6f) : 0f;
                     f.X += (f.Vx + Mathf.Sin(f.Sway) * 0.3f + WindX * sway * 1.3f) * dt;          // 잎은 바람에 밀림
                     f.Y += (f.Vy + Mathf.Cos(f.Sway * 0.8f) * MIN_IGNITE + WindZ * sway * 1.3f) * dt;
                     f.Z += f.Vz * dt;

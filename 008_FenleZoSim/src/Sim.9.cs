@@ -139,7 +139,7 @@ namespace FenleZo.Sim
                         float cdist = Mathf.Sqrt(chaseD);
                         if (cdist <= def.AttackR + 0.3f)
                         {
-                            if (a.AtkCd <= 0f) { ApplyMonsterDamage(chased, def.Atk * SAP_PLANT_RANGE); a.AtkCd = AIM_REACH_PAD; SpawnHit(chased.X, chased.Y, chased.Color ?? 0x9A9A9A, 4, chased.X - a.X, chased.Y - a.Y, 1.3f); }
+                            if (a.AtkCd <= 0f) { ApplyMonsterDamage(chased, def.Atk * 1.5f); a.AtkCd = AIM_REACH_PAD; SpawnHit(chased.X, chased.Y, chased.Color ?? 0x9A9A9A, 4, chased.X - a.X, chased.Y - a.Y, 1.3f); }
                             a.Tx = a.X; a.Ty = a.Y;
                         }
                         else { a.Tx = chased.X; a.Ty = chased.Y; }
@@ -200,14 +200,14 @@ namespace FenleZo.Sim
                     {
                         // 경계에서의 복귀는 끝까지 — 도중에 다시 추적하지 않음
                         a.Tx = a.HomeX; a.Ty = a.HomeY; a.State = CalmState(a); acted = true;
-                        if (homeDist < SAP_PLANT_RANGE) a.Returning = false;
+                        if (homeDist < 1.5f) a.Returning = false;
                     }
                     else if (!p.Dead && pDist < def.Sight && homeDist < 13f)
                     {
                         a.State = AnimalState.Hunt; acted = true;
                         if (pDist <= def.AttackR + 0.3f)
                         {
-                            if (a.AtkCd <= 0f) { HitPlayer(def.Atk * 2f, null, a.X, a.Y); a.AtkCd = SAP_PLANT_RANGE; SpawnHit(p.X, p.Y, PlayerBodyColor(), 5, p.X - a.X, p.Y - a.Y, EXPED_SEC_PER_TILE); }
+                            if (a.AtkCd <= 0f) { HitPlayer(def.Atk * 2f, null, a.X, a.Y); a.AtkCd = 1.5f; SpawnHit(p.X, p.Y, PlayerBodyColor(), 5, p.X - a.X, p.Y - a.Y, EXPED_SEC_PER_TILE); }
                             a.Tx = a.X; a.Ty = a.Y;
                         }
                         else { a.Tx = p.X; a.Ty = p.Y; }
@@ -315,7 +315,7 @@ namespace FenleZo.Sim
                             float penetrate = 1f - Mathf.Sqrt(bestFD) / 11f; // 가까울수록 더 멀리
                             float far = 8f + penetrate * 10f;
                             a.Tx = a.X + fFx / fl0 * far; a.Ty = a.Y + fFy / fl0 * far;
-                            a.StateT = Mathf.Max(a.StateT, 1f + penetrate * SAP_PLANT_RANGE);
+                            a.StateT = Mathf.Max(a.StateT, 1f + penetrate * 1.5f);
                         }
                     }
                 }
