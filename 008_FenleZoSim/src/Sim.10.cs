@@ -324,7 +324,7 @@ namespace FenleZo.Sim
                         if (w.AttackCd <= 0) { float bonus = w.Apt==Aptitude.Combat ? 1.7f : 1f; ApplyMonsterDamage(wTgt, (4 + SimDefs.Random01()*2) * bonus); w.Swing=0.3f; w.AttackCd = (w.Apt==Aptitude.Combat ? 1f : 1.3f) * rate; SpawnHit(wTgt.X,wTgt.Y, wTgt.Color ?? 0x9a9a9a, 4, wdx, wdy, 1.4f); }
                         // The worker takes 60% of the monster's attack, rounded, with a minimum of
                         // 2. A monster with no attack value counts as 5.
-                        if (wTgt.AttackCd <= 0) { float taken = Math.Max(2, RF.MathJs.Round((wTgt.Atk != 0 ? wTgt.Atk : 5f) * 0.6f)); w.Hp -= taken; wTgt.AttackCd = wTgt.AttackInterval; SpawnHit(w.X,w.Y, 0xff5a5a, (int)taken, -wdx, -wdy, AIM_REACH_PAD); SpawnFloat(w.X,w.Y, ((int)taken).ToString(), FloatKind.Dmg, 0xff5a5a); }
+                        if (wTgt.AttackCd <= 0) { float taken = Math.Max(2, RF.MathJs.Round((wTgt.Atk != 0 ? wTgt.Atk : 5f) * 0.6f)); w.Hp -= taken; wTgt.AttackCd = wTgt.AttackInterval; SpawnHit(w.X,w.Y, 0xff5a5a, (int)taken, -wdx, -wdy, 1.2f); SpawnFloat(w.X,w.Y, ((int)taken).ToString(), FloatKind.Dmg, 0xff5a5a); }
                         continue;
                     }
                 }

@@ -320,7 +320,7 @@ namespace FenleZo.Sim
         {
             _fruitCd -= dt;
             if (_fruitCd > 0f) return;
-            _fruitCd = AIM_REACH_PAD;
+            _fruitCd = 1.2f;
             var player = Player;                          // 멀리 사는 노드는 건드리지 않는다
             float day = Time.DayFloat;
             for (int i = 0; i < Nodes.Count; i++)

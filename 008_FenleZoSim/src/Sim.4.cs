@@ -725,9 +725,7 @@ namespace FenleZo.Sim
                 for (int si = 0; si < 2; si++)
                 {
                     float an = SimDefs.Random01() * Mathf.PI * 2;
-                    // The AIM_REACH_PAD constant is reused as the split offset distance from the
-                    // parent.
-                    float sx = m.X + Mathf.Cos(an) * AIM_REACH_PAD, sy = m.Y + Mathf.Sin(an) * AIM_REACH_PAD; // :1.2f = 분열 오프셋
+                    float sx = m.X + Mathf.Cos(an) * 1.2f, sy = m.Y + Mathf.Sin(an) * 1.2f; // :1.2f = 분열 오프셋
                     // Spawn coordinates are rounded, so children land on whole-tile positions
                     // around the parent and keep its pack id, tier and chunk.
                     var child = Entities.MakeMonster(MathJs.Round(sx), MathJs.Round(sy), m.Tier, m.ChunkKey, MonsterKind.Slime, m.PackId);

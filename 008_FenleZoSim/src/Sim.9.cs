@@ -139,7 +139,7 @@ namespace FenleZo.Sim
                         float cdist = Mathf.Sqrt(chaseD);
                         if (cdist <= def.AttackR + 0.3f)
                         {
-                            if (a.AtkCd <= 0f) { ApplyMonsterDamage(chased, def.Atk * 1.5f); a.AtkCd = AIM_REACH_PAD; SpawnHit(chased.X, chased.Y, chased.Color ?? 0x9A9A9A, 4, chased.X - a.X, chased.Y - a.Y, 1.3f); }
+                            if (a.AtkCd <= 0f) { ApplyMonsterDamage(chased, def.Atk * 1.5f); a.AtkCd = 1.2f; SpawnHit(chased.X, chased.Y, chased.Color ?? 0x9A9A9A, 4, chased.X - a.X, chased.Y - a.Y, 1.3f); }
                             a.Tx = a.X; a.Ty = a.Y;
                         }
                         else { a.Tx = chased.X; a.Ty = chased.Y; }
@@ -292,7 +292,7 @@ namespace FenleZo.Sim
                         a.State = AnimalState.Flee; acted = true;
                         float fl0 = BaseDefs.Hyp(inFx, inFy); if (fl0 == 0f) fl0 = 1f;
                         a.Tx = a.X + inFx / fl0 * 7f; a.Ty = a.Y + inFy / fl0 * 7f;
-                        a.StateT = Mathf.Max(a.StateT, AIM_REACH_PAD);
+                        a.StateT = Mathf.Max(a.StateT, 1.2f);
                     }
                     else if (a.BurnT > 0f) { a.State = AnimalState.Flee; acted = true; a.StateT = Mathf.Max(a.StateT, 0.4f); }
                     else if (_wildFires.Count > 0)
@@ -438,12 +438,12 @@ namespace FenleZo.Sim
                             if ((penned || (hungryDensePair && SimDefs.Random01() < WILD_BREED_PROB && nearCount < WildBreedNearMax(def)))
                                 && animalsArr.Count < ANIMAL_SOFT_CAP)
                             {
-                                Animal egg = MakeAnimal(ref _wsGlobalRng, a.Species, a.X + SimDefs.Random01() * AIM_REACH_PAD - 0.6f, a.Y + SimDefs.Random01() * AIM_REACH_PAD - 0.6f, a.ChunkKey, AnimalStage.Egg, null, dayNow);
+                                Animal egg = MakeAnimal(ref _wsGlobalRng, a.Species, a.X + SimDefs.Random01() * 1.2f - 0.6f, a.Y + SimDefs.Random01() * 1.2f - 0.6f, a.ChunkKey, AnimalStage.Egg, null, dayNow);
                                 egg.Tamed = a.Tamed;
                                 animalsArr.Add(egg);
                                 // The cooldown is the day count scaled by 232, like the other
                                 // cooldowns here; it is shorter for penned hens.
-                                a.BreedCd = (penned ? AIM_REACH_PAD : 6f) * 232f;
+                                a.BreedCd = (penned ? 1.2f : 6f) * 232f;
                                 SpawnFloat(a.X, a.Y, "🥚", FloatKind.Buff, 0xFFF0A0);
                             }
                         }
