@@ -37,7 +37,7 @@ namespace FenleZo.Sim
             if (ShelterFood() < Workers.Count + 3) return;
 
             float roll = SimDefs.Random01();
-            int n = roll < 0.6f ? 1 : (roll < FENCE_BRUSH_STEP ? 2 : 3);
+            int n = roll < 0.6f ? 1 : (roll < 0.9f ? 2 : 3);
             // The roll is clamped to 1 through min(cap, needSettlers). With cap 2, needSettlers 5
             // and a roll of 3, the offer is for 2.
             n = Math.Max(1, Math.Min(n, Math.Min(cap, needSettlers)));
@@ -465,7 +465,7 @@ namespace FenleZo.Sim
             else if (picked == WeatherKind.Rain) intensity = 0.25f + SimDefs.Random01() * 0.5f;
             else intensity = 0.35f + SimDefs.Random01() * 0.45f;
             // 바이옴마다 맑은 날이 머무는 길이가 다르다.
-            float stay = here == FenleZo.Core.BiomeType.Coast ? FENCE_BRUSH_STEP
+            float stay = here == FenleZo.Core.BiomeType.Coast ? 0.9f
                        : here == FenleZo.Core.BiomeType.Forest || here == FenleZo.Core.BiomeType.Taiga ? EXPED_SEC_PER_TILE
                        : here == FenleZo.Core.BiomeType.Desert ? 1.15f
                        : here == FenleZo.Core.BiomeType.Grassland ? 1.25f : 1f;
@@ -505,7 +505,7 @@ namespace FenleZo.Sim
             {
                 float sun = Mathf.Clamp01(Time.Ambient);
                 float heat = w.Kind == WeatherKind.Clear ? 1f : 0.6f;
-                float rateE = WATER_DRY_RATE * (0.6f + FENCE_BRUSH_STEP * sun) * heat;
+                float rateE = WATER_DRY_RATE * (0.6f + 0.9f * sun) * heat;
                 WaterTable = Mathf.Max(0f, WaterTable - rateE * dt);
             }
             if (snow)

@@ -453,9 +453,9 @@ namespace FenleZo.Sim
             }
             if (TryCharge(target, d, dt)) return;
             Say(lockMsg);
-            // The approach point sits FENCE_BRUSH_STEP × attackRange short of the target along the
+            // The approach point sits 0.9 × attackRange short of the target along the
             // line to it.
-            SimDefs.MoveToward(p, target.X - nfX * attackRange * FENCE_BRUSH_STEP, target.Y - nfY * attackRange * FENCE_BRUSH_STEP, p.Speed, dt);
+            SimDefs.MoveToward(p, target.X - nfX * attackRange * 0.9f, target.Y - nfY * attackRange * 0.9f, p.Speed, dt);
         }
 
         // Take every alive enemy within r of (x, y), sorted by distance to that point, at most n.

@@ -377,7 +377,7 @@ namespace FenleZo.Sim
                     f.Z += f.Vz * dt;
                     if (f.Leaf) { f.Vz -= 0.85f * dt; f.Vz += Mathf.Sin(f.Sway * 1.7f) * PACK_SHARE * dt; f.Vz = Mathf.Max(f.Vz, -2f); }
                     else f.Vz -= 3f * dt;
-                    if (f.Z < 0f) { f.Z = 0f; f.Vz = 0f; f.Vx *= FENCE_BRUSH_STEP; f.Vy *= FENCE_BRUSH_STEP; }
+                    if (f.Z < 0f) { f.Z = 0f; f.Vz = 0f; f.Vx *= 0.9f; f.Vy *= 0.9f; }
                     f.Rot += f.Vr * dt; f.Vr *= 0.99f;
                 }
                 if (f.Age >= f.Life) Feathers.RemoveAt(i);
@@ -468,15 +468,15 @@ namespace FenleZo.Sim
                     if (d.Age < 5f) continue;
                 }
                 Character near = NearestPlayerTo(d.X, d.Y);
-                if (near.Dead) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - FENCE_BRUSH_STEP * dt); continue; }
+                if (near.Dead) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - 0.9f * dt); continue; }
                 float dx = near.X - d.X, dy = near.Y - d.Y, dist2 = dx * dx + dy * dy;
                 // 20.25 is 4.5 squared, so pickup attraction only starts within 4.5 units of the
                 // nearest player. Farther drops just sink back to the ground.
-                if (dist2 > 20.25f) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - FENCE_BRUSH_STEP * dt); continue; }
+                if (dist2 > 20.25f) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - 0.9f * dt); continue; }
                 UpdateCarryWeight(near);
                 // Carry weight is refreshed before the overload test so that items picked up
                 // earlier in this same loop count toward the limit.
-                if (IsOverloaded(near)) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - FENCE_BRUSH_STEP * dt); if (near == LocalPlayer) WarnOverloaded(); continue; }   // 과적이면 줍기 거부
+                if (IsOverloaded(near)) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - 0.9f * dt); if (near == LocalPlayer) WarnOverloaded(); continue; }   // 과적이면 줍기 거부
                 float dist = Mathf.Sqrt(dist2);
                 // Guards the direction normalisation below against dividing by zero when the drop
                 // sits exactly on the player.

@@ -260,7 +260,7 @@ namespace FenleZo.Sim
                     else
                     {
                         float ox = m.X, oy = m.Y;
-                        float standoff = Mathf.Max(0.7f, m.Range * FENCE_BRUSH_STEP);
+                        float standoff = Mathf.Max(0.7f, m.Range * 0.9f);
                         // Spreads melee monsters around the player by Id so they surround instead
                         // of stacking.
                         float ang = m.Id * 2.3999631f;

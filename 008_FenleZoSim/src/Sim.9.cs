@@ -120,7 +120,7 @@ namespace FenleZo.Sim
                 {
                     // 친구: 굶주림 0→1 ≈ 928초
                     a.PetHunger = Mathf.Min(1f, (a.PetHunger ?? 0f) + dt / 928f);
-                    float petTarget = a.PetHunger > 0.75f ? FORAGE_RATE : a.PetHunger > 0.45f ? 0.5f : FENCE_BRUSH_STEP;
+                    float petTarget = a.PetHunger > 0.75f ? FORAGE_RATE : a.PetHunger > 0.45f ? 0.5f : 0.9f;
                     // Happiness moves a fraction of the gap toward the target each frame, an
                     // exponential approach, rather than jumping to it.
                     a.Happy = (a.Happy ?? 0.75f) + (petTarget - (a.Happy ?? 0.75f)) * Mathf.Min(1f, dt * FORAGE_MIN);
@@ -234,13 +234,13 @@ namespace FenleZo.Sim
                         if (bi >= 0)
                         {
                             Drop bait = Drops[bi];
-                            if (BaseDefs.Hyp(bait.X - a.X, bait.Y - a.Y) <= FENCE_BRUSH_STEP)
+                            if (BaseDefs.Hyp(bait.X - a.X, bait.Y - a.Y) <= 0.9f)
                             {
                                 // `bi` is still valid here because nothing changes `Drops` between
                                 // the search and this removal.
                                 Drops.RemoveAt(bi);
                                 a.Pet = true; a.Tamed = true; a.State = AnimalState.Wander; a.HomeX = a.X; a.HomeY = a.Y;
-                                a.Hunger = 0f; a.PetHunger = MIN_IGNITE; a.Happy = FENCE_BRUSH_STEP;
+                                a.Hunger = 0f; a.PetHunger = MIN_IGNITE; a.Happy = 0.9f;
                                 SpawnFloat(a.X, a.Y - 0.3f, "💖", FloatKind.Heal, 0xFF7AA8);
                                 Notice = def.Name + "을(를) 길들였어요 — 펫이 되었습니다!"; LogAction("animal", def.Name + " 길들이기 — 펫 등록");
                             }
