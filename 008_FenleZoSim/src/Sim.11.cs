@@ -161,7 +161,7 @@ namespace FenleZo.Sim
                             v.PartnerId = o.Id; o.PartnerId = v.Id;
                             // Both share one duration, so they end the chat on the same tick.
                             v.StateT = o.StateT = dur;
-                            v.EmoteT = MIN_IGNITE; o.EmoteT = 0.5f + SimDefs.Random01() * 0.5f;
+                            v.EmoteT = 0.2f; o.EmoteT = 0.5f + SimDefs.Random01() * 0.5f;
                             // 말풍선은 '엿들었을 때만' 의미가 있으니 첫 발화는 즉시 하지 않는다.
                             v.Activity = o.Activity = "Standing_Talking";
                             v.FaceTarget = Mathf.Atan2(o.Y - v.Y, o.X - v.X);

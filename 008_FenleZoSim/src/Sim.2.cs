@@ -145,7 +145,7 @@ public partial class Sim {
     // Outside MONSTER_EAT_RANGE the eat timer resets each tick, so eating only counts down while the
     // monster stays beside its prey.
     if (BaseDefs.Hyp(tgt.X - m.X, tgt.Y - m.Y) > Entities.MONSTER_EAT_RANGE) { m.EatT = 0; SimDefs.MoveToward(m, tgt.X, tgt.Y, m.Speed * 0.9f, dt); return true; }
-    tgt.Frozen = MIN_IGNITE;   // held still while eaten
+    tgt.Frozen = 0.2f;   // held still while eaten
     m.EatT += dt;
     if (m.EatT >= Entities.MONSTER_EAT_TIME) {   // eaten whole: the prey is removed and the monster heals
       int idx = Animals.IndexOf(tgt); if (idx >= 0) Animals.RemoveAt(idx);
@@ -246,7 +246,7 @@ public partial class Sim {
           a.Hunger = Mathf.Max(0f, a.Hunger - predSated);
           FeedPackAt(a, killX, killY, predSated * PACK_SHARE); // the pack shares the feast
           a.PreyId = 0;
-          SpawnFloat(a.X, a.Y - MIN_IGNITE, "", FloatKind.Heal, 0xC05A4A, null);
+          SpawnFloat(a.X, a.Y - 0.2f, "", FloatKind.Heal, 0xC05A4A, null);
           LogAction("", def.Name + "가 " + preyName + "을(를) 사냥"); } }
       a.Tx = a.X; a.Ty = a.Y;
     } else if (AnimalEthology.PackHunter(a.Species)) { // pack hunters flank the prey instead of piling onto it
@@ -335,7 +335,7 @@ public partial class Sim {
   if (BaseDefs.Hyp(dx, dy) < 1.6f) {
       a.Tx = a.X; a.Ty = a.Y; a.Thirst -= dt * 0.35f;       // at the water's edge: drink
       if (a.Thirst <= 0f) { a.Thirst = 0f; a.Drinking = false; // topping-up ended
-        SpawnFloat(a.X, a.Y - MIN_IGNITE, "", FloatKind.Heal, 0x9FD8FF, null); }
+        SpawnFloat(a.X, a.Y - 0.2f, "", FloatKind.Heal, 0x9FD8FF, null); }
     } else { a.Tx = a.WaterX; a.Ty = a.WaterY; }
     return true;
   }
@@ -386,7 +386,7 @@ public partial class Sim {
     a.State = AnimalState.Hunt; a.Tx = a.X; a.Ty = a.Y;
     a.Hunger = Mathf.Max(0f, a.Hunger - dt * FORAGE_RATE * food);
     ConsumeForage(a.X, a.Y, dt * FenleZo.Sim.Animals.ANIMAL_DEFS[a.Species].Size * BITE_PER_SIZE);
-    if (a.AtkCd <= 0f) { a.AtkCd = 1.4f; SpawnFloat(a.X, a.Y - MIN_IGNITE, "", FloatKind.Heal, 0x8A6AC0, null); }
+    if (a.AtkCd <= 0f) { a.AtkCd = 1.4f; SpawnFloat(a.X, a.Y - 0.2f, "", FloatKind.Heal, 0x8A6AC0, null); }
     if (a.Hunger <= 0f) { a.Grazing = false; if (a.State == AnimalState.Hunt) a.State = CalmState(a); }
     return true;
   }

@@ -373,7 +373,7 @@ namespace FenleZo.Sim
                 {
                     float sway = f.Leaf ? WindStr * Mathf.Min(1.5f, 0.4f + f.Z * 0.6f) : 0f;
                     f.X += (f.Vx + Mathf.Sin(f.Sway) * 0.3f + WindX * sway * 1.3f) * dt;          // 잎은 바람에 밀림
-                    f.Y += (f.Vy + Mathf.Cos(f.Sway * 0.8f) * MIN_IGNITE + WindZ * sway * 1.3f) * dt;
+                    f.Y += (f.Vy + Mathf.Cos(f.Sway * 0.8f) * 0.2f + WindZ * sway * 1.3f) * dt;
                     f.Z += f.Vz * dt;
                     if (f.Leaf) { f.Vz -= 0.85f * dt; f.Vz += Mathf.Sin(f.Sway * 1.7f) * PACK_SHARE * dt; f.Vz = Mathf.Max(f.Vz, -2f); }
                     else f.Vz -= 3f * dt;

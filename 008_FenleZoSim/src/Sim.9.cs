@@ -164,7 +164,7 @@ namespace FenleZo.Sim
                                     // The kill happens inside this pet's tick. The victim is
                                     // removed from the list, which is why the tick stamp check
                                     // above is needed.
-                                    if (camdy.Hp <= 0f) { KillAnimal(camdy); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - PACK_SHARE); SpawnFloat(a.X, a.Y - MIN_IGNITE, "🍗", FloatKind.Heal, 0xC05A4A); } }
+                                    if (camdy.Hp <= 0f) { KillAnimal(camdy); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - PACK_SHARE); SpawnFloat(a.X, a.Y - 0.2f, "🍗", FloatKind.Heal, 0xC05A4A); } }
                                 a.Tx = a.X; a.Ty = a.Y;
                             }
                             else { a.Tx = camdy.X; a.Ty = camdy.Y; }
@@ -240,7 +240,7 @@ namespace FenleZo.Sim
                                 // the search and this removal.
                                 Drops.RemoveAt(bi);
                                 a.Pet = true; a.Tamed = true; a.State = AnimalState.Wander; a.HomeX = a.X; a.HomeY = a.Y;
-                                a.Hunger = 0f; a.PetHunger = MIN_IGNITE; a.Happy = 0.9f;
+                                a.Hunger = 0f; a.PetHunger = 0.2f; a.Happy = 0.9f;
                                 SpawnFloat(a.X, a.Y - 0.3f, "💖", FloatKind.Heal, 0xFF7AA8);
                                 Notice = def.Name + "을(를) 길들였어요 — 펫이 되었습니다!"; LogAction("animal", def.Name + " 길들이기 — 펫 등록");
                             }
