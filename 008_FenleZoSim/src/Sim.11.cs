@@ -94,7 +94,7 @@ namespace FenleZo.Sim
                             VillagerSpeak(v, partner);
                             // The next speech comes after EmoteEvery scaled by a random factor, so
                             // the two speakers drift out of step.
-                            v.EmoteT = pers.EmoteEvery * (PACK_SHARE + SimDefs.Random01() * PACK_SHARE);
+                            v.EmoteT = pers.EmoteEvery * (0.7f + SimDefs.Random01() * 0.7f);
                         }
                         if (v.StateT <= 0f)
                         {
@@ -568,14 +568,13 @@ namespace FenleZo.Sim
                 // lets a struck tree catch even in rain.
                 if (node.LightningHold <= 0f && IsWetAt(cx, cy))
                 {
-                    // Dousing is faster the harder it rains; wet ground with no rain uses
-                    // PACK_SHARE.
-                    node.Burning -= (wetF > 0f ? 0.3f + wetF * 0.6f : PACK_SHARE) * elapsed;
-                    if (node.Burning <= 0f) { node.Burning = null; var steam = new VfxEvent { Name = "steam", X = node.X, Y = node.Y, Scale = PACK_SHARE }; Events.Emit(ref steam); SpawnFloat(node.X, node.Y - 0.3f, "치익…", FloatKind.Skill, 0xAACCFF, ""); NodeVersion++; }
+                    // Dousing is faster the harder it rains; wet ground with no rain uses 0.7.
+                    node.Burning -= (wetF > 0f ? 0.3f + wetF * 0.6f : 0.7f) * elapsed;
+                    if (node.Burning <= 0f) { node.Burning = null; var steam = new VfxEvent { Name = "steam", X = node.X, Y = node.Y, Scale = 0.7f }; Events.Emit(ref steam); SpawnFloat(node.X, node.Y - 0.3f, "치익…", FloatKind.Skill, 0xAACCFF, ""); NodeVersion++; }
                     continue;
                 }
                 // On dry ground a fire grows from 0 to 1 in about 9 seconds. Rain slows it.
-                node.Burning += elapsed / SimDefs.FIRE_BURN_TIME * (1f - wetF * PACK_SHARE);  // 젖지 않았거나 번개 직후면 불길이 자란다
+                node.Burning += elapsed / SimDefs.FIRE_BURN_TIME * (1f - wetF * 0.7f);  // 젖지 않았거나 번개 직후면 불길이 자란다
                 if ((node.X - player.X) * (node.X - player.X) + (node.Y - player.Y) * (node.Y - player.Y) < 900f
                     && SimDefs.Random01() < 0.4f)
                 {

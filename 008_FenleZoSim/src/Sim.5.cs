@@ -193,7 +193,7 @@ namespace FenleZo.Sim
             // the rest take full.
             float n = t.Rank == MonsterRank.Boss ? 0.3f : t.Rank == MonsterRank.Elite ? 0.6f : 1f;
             t.Kbx = dx * 9f * n; t.Kby = dy * 9f * n;
-            t.DownT = PACK_SHARE * n;
+            t.DownT = 0.7f * n;
             // Max keeps a longer stun already on the target from being shortened.
             t.Stun = Mathf.Max(t.Stun, t.DownT);
             float ar = pc.Atk * 1.5f * (WeaponBroken() ? 0.25f : 1f);

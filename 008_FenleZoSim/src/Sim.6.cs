@@ -375,7 +375,7 @@ namespace FenleZo.Sim
                     f.X += (f.Vx + Mathf.Sin(f.Sway) * 0.3f + WindX * sway * 1.3f) * dt;          // 잎은 바람에 밀림
                     f.Y += (f.Vy + Mathf.Cos(f.Sway * 0.8f) * 0.2f + WindZ * sway * 1.3f) * dt;
                     f.Z += f.Vz * dt;
-                    if (f.Leaf) { f.Vz -= 0.85f * dt; f.Vz += Mathf.Sin(f.Sway * 1.7f) * PACK_SHARE * dt; f.Vz = Mathf.Max(f.Vz, -2f); }
+                    if (f.Leaf) { f.Vz -= 0.85f * dt; f.Vz += Mathf.Sin(f.Sway * 1.7f) * 0.7f * dt; f.Vz = Mathf.Max(f.Vz, -2f); }
                     else f.Vz -= 3f * dt;
                     if (f.Z < 0f) { f.Z = 0f; f.Vz = 0f; f.Vx *= 0.9f; f.Vy *= 0.9f; }
                     f.Rot += f.Vr * dt; f.Vr *= 0.99f;
@@ -501,7 +501,7 @@ namespace FenleZo.Sim
                 // distance, so a drop never overshoots the player.
                 float spd = Mathf.Min((6f + (PICK_ATTRACT - dist) * 12f) * dt, dist);
                 d.X += (dx / dist) * spd; d.Y += (dy / dist) * spd;
-                d.Z = Mathf.Min(0.22f, d.Z + PACK_SHARE * dt);
+                d.Z = Mathf.Min(0.22f, d.Z + 0.7f * dt);
             }
             for (int i = 0; i < _pickedKeys.Count; i++) { string key = _pickedKeys[i]; PickAgg pa = _pickedThisFrame[key]; SpawnFloat(pa.X, pa.Y, "+" + pa.N + " " + ItemNameKo.KoItemName(key), FloatKind.Buff, 0xFFD479, null); }
 

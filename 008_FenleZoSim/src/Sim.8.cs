@@ -111,7 +111,7 @@ namespace FenleZo.Sim
 
                 // Hurt eaters (below 70% HP) break off to eat unless they are aggroed
                 // and within a few tiles of their attack range.
-                if (Entities.MonsterEats(m.Kind) && m.Hp < m.MaxHp * PACK_SHARE
+                if (Entities.MonsterEats(m.Kind) && m.Hp < m.MaxHp * 0.7f
                     && (!m.Aggro || pd > m.Range + 3f) && TryMonsterEat(m, dt)) continue;
                 // Not currently eating → drop a stale EatT and fall through to normal behavior.
                 if (m.EatT != 0)
@@ -209,7 +209,7 @@ namespace FenleZo.Sim
                         {
                             // Kites away when closer than 0.6 × kiteR, e.g. Range 6 → kiteR 4.2 →
                             // flees under 2.52 units.
-                            float kiteR = m.Range * PACK_SHARE;
+                            float kiteR = m.Range * 0.7f;
                             if (pd > m.Range) {
                                 float ox = m.X, oy = m.Y; SimDefs.MoveToward(m, player.X, player.Y, m.Speed * moveMul, dt);
                                 // Moving under a quarter of expected distance means something

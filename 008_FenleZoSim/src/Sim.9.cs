@@ -164,7 +164,7 @@ namespace FenleZo.Sim
                                     // The kill happens inside this pet's tick. The victim is
                                     // removed from the list, which is why the tick stamp check
                                     // above is needed.
-                                    if (camdy.Hp <= 0f) { KillAnimal(camdy); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - PACK_SHARE); SpawnFloat(a.X, a.Y - 0.2f, "🍗", FloatKind.Heal, 0xC05A4A); } }
+                                    if (camdy.Hp <= 0f) { KillAnimal(camdy); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - 0.7f); SpawnFloat(a.X, a.Y - 0.2f, "🍗", FloatKind.Heal, 0xC05A4A); } }
                                 a.Tx = a.X; a.Ty = a.Y;
                             }
                             else { a.Tx = camdy.X; a.Ty = camdy.Y; }
@@ -517,7 +517,7 @@ namespace FenleZo.Sim
                 // Calm speed scales from 0.55× at activity 0 to 1× at activity 1. For example,
                 // with `actMul` 0.5 a speed of 2 becomes 2 × 0.775 = 1.55. Fleeing and hunting
                 // ignore the time of day and use `FleeSpeed`.
-                float spd = a.State == AnimalState.Flee || a.State == AnimalState.Hunt ? def.FleeSpeed : def.Speed * (a.Stage == AnimalStage.Baby ? PACK_SHARE : 1f) * (0.55f + 0.45f * actMul); // 야간 둔화
+                float spd = a.State == AnimalState.Flee || a.State == AnimalState.Hunt ? def.FleeSpeed : def.Speed * (a.Stage == AnimalStage.Baby ? 0.7f : 1f) * (0.55f + 0.45f * actMul); // 야간 둔화
                 float dx2 = a.Tx - a.X, dy2 = a.Ty - a.Y;
                 if (BaseDefs.Hyp(dx2, dy2) > 0.02f)
                 {
