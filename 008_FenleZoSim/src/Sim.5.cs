@@ -375,9 +375,9 @@ namespace FenleZo.Sim
             float d = BaseDefs.Hyp(target.X - p.X, target.Y - p.Y);
             bool castable = line == WeaponLine.Ranged || line == WeaponLine.Laser;
             float attackRange = p.Range + (target.Scale != 0f ? target.Scale : 1f) * 0.45f;
-            // Stall tracking runs only beyond attackRange plus FORAGE_RATE. Inside that band the
+            // Stall tracking runs only beyond attackRange plus 0.1. Inside that band the
             // timer and the best distance are reset.
-            if (d > attackRange + FORAGE_RATE)
+            if (d > attackRange + 0.1f)
             {
                 // 도달 못 하는 몬스터를 무한 추격하지 않게: 최소 거리가 줄지 않은 채
                 // 2.5초가 지나면 4초간 그 몬스터를 포기.

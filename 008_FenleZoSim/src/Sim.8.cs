@@ -64,7 +64,7 @@ namespace FenleZo.Sim
                     {
                         b.Acc -= b.Iv;
                         m.Hp -= b.Dmg;
-                        m.HitFlash = FORAGE_RATE;
+                        m.HitFlash = 0.1f;
                         SpawnFloat(m.X, m.Y, b.Dmg.ToString(), FloatKind.Skill, b.Color ?? 0xFF4D6A, b.Icon ?? "");   // hit number; e.g. burn 🔥
                         if (b.Icon == "fire") FireVfx(m.X, m.Y, 1.4f);        // burning → fire sparks
                         // continue after KillMonster because m may no longer be in the list;
@@ -235,7 +235,7 @@ namespace FenleZo.Sim
                                 // Final facing gate: the target must still be within ~55° of where
                                 // the monster was winding up toward. A player that slips to the
                                 // side during the 0.42 s swing takes nothing — the swing whiffs.
-                                bool facingOk = tdist < FORAGE_RATE;   // point-blank, no facing gate
+                                bool facingOk = tdist < 0.1f;   // point-blank, no facing gate
                                 if (!facingOk) {
                                     float nowDeg = Mathf.Atan2(player.Y - m.Y, player.X - m.X) * Mathf.Rad2Deg;
                                     facingOk = Mathf.Abs(Mathf.DeltaAngle(m.WindupDir * Mathf.Rad2Deg, nowDeg)) <= 55f;

@@ -120,7 +120,7 @@ namespace FenleZo.Sim
                 {
                     // 친구: 굶주림 0→1 ≈ 928초
                     a.PetHunger = Mathf.Min(1f, (a.PetHunger ?? 0f) + dt / 928f);
-                    float petTarget = a.PetHunger > 0.75f ? FORAGE_RATE : a.PetHunger > 0.45f ? 0.5f : 0.9f;
+                    float petTarget = a.PetHunger > 0.75f ? 0.1f : a.PetHunger > 0.45f ? 0.5f : 0.9f;
                     // Happiness moves a fraction of the gap toward the target each frame, an
                     // exponential approach, rather than jumping to it.
                     a.Happy = (a.Happy ?? 0.75f) + (petTarget - (a.Happy ?? 0.75f)) * Mathf.Min(1f, dt * FORAGE_MIN);
