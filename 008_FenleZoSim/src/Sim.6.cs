@@ -347,7 +347,7 @@ namespace FenleZo.Sim
                     p.Rx += p.Vrx * dt; p.Ry += p.Vry * dt; p.Rz += p.Vrz * dt;
                     // On touching the ground, a fast fall bounces with 42% of its speed. A slow
                     // landing rolls instead, with rotation derived from horizontal speed, and
-                    // settles for good once that speed drops below FORAGE_MIN.
+                    // settles for good once that speed drops below 0.06.
                     if (p.Z <= 0f)
                     {
                         p.Z = 0f;
@@ -357,7 +357,7 @@ namespace FenleZo.Sim
                             p.Vz = 0f; p.Vx *= (1f - 6f * dt); p.Vy *= (1f - 6f * dt);
                             p.Vrx = p.Vy * 6f; p.Vrz = -p.Vx * 6f; p.Vry *= (1f - 4f * dt);
                             p.Rx += p.Vrx * dt; p.Ry += p.Vry * dt; p.Rz += p.Vrz * dt;
-                            if (Mathf.Sqrt(p.Vx * p.Vx + p.Vy * p.Vy) < FORAGE_MIN) { p.Vx = p.Vy = p.Vrx = p.Vry = p.Vrz = 0f; p.Settled = true; }
+                            if (Mathf.Sqrt(p.Vx * p.Vx + p.Vy * p.Vy) < 0.06f) { p.Vx = p.Vy = p.Vrx = p.Vry = p.Vrz = 0f; p.Settled = true; }
                         }
                     }
                 }

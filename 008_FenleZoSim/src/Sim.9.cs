@@ -123,7 +123,7 @@ namespace FenleZo.Sim
                     float petTarget = a.PetHunger > 0.75f ? 0.1f : a.PetHunger > 0.45f ? 0.5f : 0.9f;
                     // Happiness moves a fraction of the gap toward the target each frame, an
                     // exponential approach, rather than jumping to it.
-                    a.Happy = (a.Happy ?? 0.75f) + (petTarget - (a.Happy ?? 0.75f)) * Mathf.Min(1f, dt * FORAGE_MIN);
+                    a.Happy = (a.Happy ?? 0.75f) + (petTarget - (a.Happy ?? 0.75f)) * Mathf.Min(1f, dt * 0.06f);
                     // The 49 here is a squared distance, so monsters are chased within 7 tiles;
                     // the nearest living one wins.
                     Monster chased = null; float chaseD = 49f; // 7타일 추격 사거리
@@ -228,7 +228,7 @@ namespace FenleZo.Sim
                         {
                             // Only discarded drops lying low to the ground and listed as this
                             // species' bait count.
-                            Drop dr = Drops[dix]; if (!dr.Discarded || dr.Z > FORAGE_MIN || System.Array.IndexOf(tBait, dr.Item) < 0) continue;
+                            Drop dr = Drops[dix]; if (!dr.Discarded || dr.Z > 0.06f || System.Array.IndexOf(tBait, dr.Item) < 0) continue;
                             float dd = BaseDefs.Hyp(dr.X - a.X, dr.Y - a.Y); if (dd < bd) { bd = dd; bi = dix; }
                         }
                         if (bi >= 0)
