@@ -466,12 +466,12 @@ namespace FenleZo.Sim
             else intensity = 0.35f + SimDefs.Random01() * 0.45f;
             // 바이옴마다 맑은 날이 머무는 길이가 다르다.
             float stay = here == FenleZo.Core.BiomeType.Coast ? 0.9f
-                       : here == FenleZo.Core.BiomeType.Forest || here == FenleZo.Core.BiomeType.Taiga ? EXPED_SEC_PER_TILE
+                       : here == FenleZo.Core.BiomeType.Forest || here == FenleZo.Core.BiomeType.Taiga ? 1.6f
                        : here == FenleZo.Core.BiomeType.Desert ? 1.15f
                        : here == FenleZo.Core.BiomeType.Grassland ? 1.25f : 1f;
             // Clear spells last 4–8 days times the biome factor; these durations are in days,
             // since they are compared to DayFloat.
-            float dur = picked == WeatherKind.Clear ? (4f + SimDefs.Random01() * 4f) * stay : 0.8f + SimDefs.Random01() * EXPED_SEC_PER_TILE;
+            float dur = picked == WeatherKind.Clear ? (4f + SimDefs.Random01() * 4f) * stay : 0.8f + SimDefs.Random01() * 1.6f;
             var oldk = Weather.Kind;
             Weather = new WeatherState { Kind = picked, Intensity = intensity, Remaining = dur };
             // The next change is due at the end of this duration.

@@ -243,7 +243,7 @@ namespace FenleZo.Sim
                 SpawnFloat(p.X, p.Y, "회피", FloatKind.Buff, 0x8FE3FF);
                 return;
             }
-            var sr = SimDefs.RollDamage(atk, p.Def, 0.15f, EXPED_SEC_PER_TILE);
+            var sr = SimDefs.RollDamage(atk, p.Def, 0.15f, 1.6f);
             float dmg = sr.Dmg;
             // 장비 속성 저항 감쇄 (PvE 피격)
             if (element != null)

@@ -207,7 +207,7 @@ namespace FenleZo.Sim
                         a.State = AnimalState.Hunt; acted = true;
                         if (pDist <= def.AttackR + 0.3f)
                         {
-                            if (a.AtkCd <= 0f) { HitPlayer(def.Atk * 2f, null, a.X, a.Y); a.AtkCd = 1.5f; SpawnHit(p.X, p.Y, PlayerBodyColor(), 5, p.X - a.X, p.Y - a.Y, EXPED_SEC_PER_TILE); }
+                            if (a.AtkCd <= 0f) { HitPlayer(def.Atk * 2f, null, a.X, a.Y); a.AtkCd = 1.5f; SpawnHit(p.X, p.Y, PlayerBodyColor(), 5, p.X - a.X, p.Y - a.Y, 1.6f); }
                             a.Tx = a.X; a.Ty = a.Y;
                         }
                         else { a.Tx = p.X; a.Ty = p.Y; }
@@ -343,8 +343,8 @@ namespace FenleZo.Sim
                     {
                         cornered = true;
                         a.State = AnimalState.Hunt; a.Tx = a.X - ttx; a.Ty = a.Y - tty; a.StateT = 1f; acted = true;
-                        if (threatD <= EXPED_SEC_PER_TILE && a.AtkCd <= 0f)
-                        { a.AtkCd = EXPED_SEC_PER_TILE; GoreThreat(a, eth.DefendAtk, a.X - ttx, a.Y - tty); } // 접촉 피해
+                        if (threatD <= 1.6f && a.AtkCd <= 0f)
+                        { a.AtkCd = 1.6f; GoreThreat(a, eth.DefendAtk, a.X - ttx, a.Y - tty); } // 접촉 피해
                     }
                     if (!cornered && threatD < float.PositiveInfinity) // ② 위급 → 도망
                     {
