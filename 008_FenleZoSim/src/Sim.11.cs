@@ -383,7 +383,7 @@ namespace FenleZo.Sim
                     return false;
                 }
                 // Footprint defaults to 0.6 when not set.
-                float rr = (b.Footprint ?? 0.6f) + GRAVE_LOOT_RANGE;
+                float rr = (b.Footprint ?? 0.6f) + 2.2f;
                 float r2 = rr * rr;
                 // The site makes 0.5 progress with nobody near. Each worker adds 1, or 1.8 as a
                 // Builder; downed workers add nothing.
