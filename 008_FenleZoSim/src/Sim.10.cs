@@ -149,9 +149,9 @@ namespace FenleZo.Sim
             var main=Base.MainBase; if(main==null)return;
             if (Trader == null) {
                 if (Base.HasStorage() && Time.DayFloat >= TraderNextDay) {
-                    // The trader spawns on a circle of radius SIEGE_GUARD_R around the main base,
+                    // The trader spawns on a circle of radius 16 around the main base,
                     // at a random angle. It aims for the tile two to the right of the base centre.
-                    float ang=SimDefs.Random01()*(float)Math.PI*2; float r=SIEGE_GUARD_R;
+                    float ang=SimDefs.Random01()*(float)Math.PI*2; float r=16f;
                     int tx0=RF.MathJs.RoundI(main.X+(float)Math.Cos(ang)*r);
                     int ty0=RF.MathJs.RoundI(main.Y+(float)Math.Sin(ang)*r);
                     Trader=new Trader{ X=tx0,Y=ty0,Px=tx0,Py=ty0, Tx=RF.MathJs.RoundI(main.X)+2,Ty=RF.MathJs.RoundI(main.Y), State=TraderState.Incoming };

@@ -53,7 +53,7 @@ namespace FenleZo.Sim
             _workerId = 1;
             Farmland = new Dictionary<long, FarmPlot>();
             _recruitCd = 12f;
-            _tidyCd = SIEGE_GUARD_R;
+            _tidyCd = 16f;
             Villagers = new List<VillagerNpc>();
             _villagerId = 1;
             RivalShelters = new List<RivalShelter>();
