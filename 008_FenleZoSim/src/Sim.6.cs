@@ -457,7 +457,7 @@ namespace FenleZo.Sim
                 Drop d = Drops[i];
                 // An airborne drop follows simple gravity and skips pickup until it touches down.
                 // On landing, all velocity is zeroed so it stays where it fell.
-                if (!d.Landed) { if (d.Z > 0f || d.Vz > 0f) { d.Z += d.Vz * dt; d.Vz -= LIGHTNING_HOLD_SECS * dt; d.X += d.Vx * dt; d.Y += d.Vy * dt; if (d.Z <= 0f) { d.Z = 0f; d.Vz = 0f; d.Vx = 0f; d.Vy = 0f; d.Landed = true; } continue; } }
+                if (!d.Landed) { if (d.Z > 0f || d.Vz > 0f) { d.Z += d.Vz * dt; d.Vz -= 14f * dt; d.X += d.Vx * dt; d.Y += d.Vy * dt; if (d.Z <= 0f) { d.Z = 0f; d.Vz = 0f; d.Vx = 0f; d.Vy = 0f; d.Landed = true; } continue; } }
                 if (d.Discarded)
                 {
                     d.Age = (d.Age ?? 0f) + dt;
