@@ -173,10 +173,10 @@ namespace FenleZo.Sim
             } else if (tr.State == TraderState.Trading) { if (TradeOffer!=null) { TradeOffer.Expire -= dt; if (TradeOffer.Expire <= 0) DeclineTrade(); } else tr.State = TraderState.Leaving; }
             else {
                 // On leaving, the trader walks straight away from the base toward a point 22 tiles
-                // out. It is removed once farther than STRUCT_BURN_TIME from the base.
+                // out. It is removed once farther than 18 tiles from the base.
                 float away = (float)Math.Atan2(tr.Y-main.Y, tr.X-main.X);
                 SimDefs.MoveToward(tr, RF.MathJs.RoundI(main.X+(float)Math.Cos(away)*22), RF.MathJs.RoundI(main.Y+(float)Math.Sin(away)*22), 3.2f, dt);
-                if (BaseDefs.Hyp(tr.X-main.X, tr.Y-main.Y) > STRUCT_BURN_TIME) Trader = null;
+                if (BaseDefs.Hyp(tr.X-main.X, tr.Y-main.Y) > 18f) Trader = null;
             }
             } finally { SimDefs.SwimAllowed=false; SimDefs.RideShipMode=false; SimDefs.RideLandMode=false; SimDefs.BfsEnabled=false; }
             if (Trader!=null) Trader.OnWater = SimDefs.CachedBiomeAt(WorldSeed, RF.MathJs.RoundI(Trader.X), RF.MathJs.RoundI(Trader.Y)) == RF.BiomeType.Ocean;

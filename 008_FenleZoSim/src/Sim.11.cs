@@ -682,7 +682,7 @@ namespace FenleZo.Sim
                 {
                     // Monsters are spread evenly around the base, with a small random turn.
                     float ang = (float)j / count * Mathf.PI * 2f + SimDefs.Random01() * 0.5f;
-                    float d = STRUCT_BURN_TIME + SimDefs.Random01() * 6f;
+                    float d = 18f + SimDefs.Random01() * 6f;
                     int x = MathJs.RoundI(bsex + Mathf.Cos(ang) * d);
                     int y = MathJs.RoundI(bsey + Mathf.Sin(ang) * d);
                     var kind2 = PickKindRandom((int)hordeTier);

@@ -164,7 +164,7 @@ namespace FenleZo.Sim
             // The charge is used only between 3 and 11 units. Closer targets are left to melee,
             // and farther ones are approached on foot.
             if (d < 3f || d > 11f) return false;
-            p.ChargeCd = STRUCT_BURN_TIME;
+            p.ChargeCd = 18f;
             float invD = d != 0f ? d : 1f;
             float ux = (target.X - p.X) / invD, uy = (target.Y - p.Y) / invD;
             float attackRange = p.Range + (target.Scale != 0f ? target.Scale : 1f) * 0.45f;
