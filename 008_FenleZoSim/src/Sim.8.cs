@@ -88,7 +88,7 @@ namespace FenleZo.Sim
                 float moveMul = slow * wm.SpeedMul * buff * sizeMul;
                 // Cap every monster's speed against the target's own, so a hurt
                 // one can still be outrun.
-                float moveCap = MonsterSpeedCap(player) / Mathf.Max(WATER_FILL_RATE, m.Speed);
+                float moveCap = MonsterSpeedCap(player) / Mathf.Max(0.01f, m.Speed);
                 if (moveMul > moveCap) moveMul = moveCap;
                 // Stealth drops aggro every tick, overriding the radius check below.
                 if (player.Stealthed) m.Aggro = false;
