@@ -389,9 +389,9 @@ namespace FenleZo.Sim
                     w.State = WorkerState.ToNode; _workerThink(w, thinkVal ?? "move", dt); SimDefs.MoveToward(w, node.X, node.Y, 2.6f * spd, dt);
                     if (!worn) { // unreachable target (water/walls): bail after a stalled spell so the worker finds another job
                         // Progress counts only if the distance shrank by more than
-                        // WILD_BREED_PROB. After 2.5 seconds without progress the node is
+                        // 0.05. After 2.5 seconds without progress the node is
                         // blacklisted for 20 seconds of wall-clock time.
-                        if (dist < (w.StallLastD ?? float.PositiveInfinity) - WILD_BREED_PROB) { w.StallLastD = dist; w.StallT = 0; }
+                        if (dist < (w.StallLastD ?? float.PositiveInfinity) - 0.05f) { w.StallLastD = dist; w.StallT = 0; }
                         else { w.StallT += dt; if (w.StallT > 2.5f) { _unreachNodes[node.Id] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 20000; w.StallT = 0; w.StallLastD = null; w.TargetId = null; } }
                     }
                     continue;

@@ -494,7 +494,7 @@ namespace FenleZo.Sim
             // 지금 젖고 있으면 마지막으로 비가 온 때를 기록한다.
             if (wet) LastRainDayFloat = Time.DayFloat;
             float target = wet ? w.Intensity : 0f;           // how wet the ground should be
-            float delta = target - GroundWetness, rate = delta > 0f ? WILD_BREED_PROB : 0.02f;
+            float delta = target - GroundWetness, rate = delta > 0f ? 0.05f : 0.02f;
             // The ground moves toward the target by at most rate×dt, so it never overshoots.
             // Wetting and drying use different rates.
             GroundWetness += MathJs.Sign(delta) * Mathf.Min(Mathf.Abs(delta), rate * dt);

@@ -45,7 +45,7 @@ namespace FenleZo.Sim
                     // drop under the threshold and are zeroed.
                     m.Kbx *= 0.8f;
                     m.Kby *= 0.8f;
-                    if (Mathf.Abs(m.Kbx) < WILD_BREED_PROB && Mathf.Abs(m.Kby) < WILD_BREED_PROB)
+                    if (Mathf.Abs(m.Kbx) < 0.05f && Mathf.Abs(m.Kby) < 0.05f)
                     {
                         m.Kbx = 0f;
                         m.Kby = 0f;
@@ -323,7 +323,7 @@ namespace FenleZo.Sim
                 {
                     var mo = bp.Motors[mi];
                     float spd = mo.Speed;
-                    if (Mathf.Abs(spd) < WILD_BREED_PROB) continue;
+                    if (Mathf.Abs(spd) < 0.05f) continue;
                     if (mo.Group == null || mo.Group.Count == 0) continue;
                     float reach = 0f, dmg = 0f, splash = 0f;
                     var gset = _cmbGset; gset.Clear();
