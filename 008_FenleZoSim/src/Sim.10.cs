@@ -295,7 +295,7 @@ namespace FenleZo.Sim
                 // more slows movement by another 0.72x and actions by 1.4x.
                 float spd = (w.Hunger <= 0 ? 0.12f : 1f) * (w.Fatigue >= 80 ? 0.72f : 1f);
                 float rate = (w.Hunger <= 0 ? 10f : 1f) * (w.Fatigue >= 80 ? 1.4f : 1f);
-                bool hungry = w.Hunger <= WILD_MATE_R;
+                bool hungry = w.Hunger <= 40f;
 
                 // personality by reaction: cautious PETs skitter back to the seat near a fight; aggressive ones range
                 // further; a raider in the base's territory gets engaged once it's close enough.

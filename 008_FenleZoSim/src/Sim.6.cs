@@ -61,7 +61,7 @@ namespace FenleZo.Sim
             DiscoveredRivals = new HashSet<string>();
             _endgameCd = 3f;
             _rivalState = new Dictionary<string, RivalSaveState>();
-            _rivalWarCd = WILD_MATE_R;
+            _rivalWarCd = 40f;
             _rivalAllyCd = 55f;
             FallenWorkers = new List<FallenWorker>();
             RaidNextDay = 10f + SimDefs.Random01() * 1f;

@@ -101,7 +101,7 @@ namespace FenleZo.Sim
                 {
                     // Only far-from-everyone monsters away from any base are throttled; AiTick
                     // cycles 0–3 and the AI runs only on 0.
-                    if (Base.Bases.Count == 0 || Base.DistToBase(m.X, m.Y) > WILD_MATE_R)
+                    if (Base.Bases.Count == 0 || Base.DistToBase(m.X, m.Y) > 40f)
                     {
                         m.AiTick = (m.AiTick + 1) & 3;
                         if (m.AiTick != 0) continue;       // far from everyone: full AI rate only every 4th tick
