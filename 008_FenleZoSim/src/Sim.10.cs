@@ -330,7 +330,7 @@ namespace FenleZo.Sim
                 }
 
                 // hungry: forage for food only when the base pool has none to eat
-                if (w.Hunger <= MATE_KEEP_R) {
+                if (w.Hunger <= 50f) {
                     var stock = Base.HasStorage() ? Base.Storage : null;
                     bool haveFood = false;
                     if (stock != null) foreach (var fk in Food.FOOD) { int h; if (stock.TryGetValue(fk.Key, out h) && h > 0) { haveFood = true; break; } }
