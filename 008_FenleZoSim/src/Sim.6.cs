@@ -48,7 +48,7 @@ namespace FenleZo.Sim
             AbsorbFx = new List<AbsorbFx>();
             TraderNextDay = 4f + SimDefs.Random01() * 4f;
             QuestNpcs = new List<QuestNpc>();
-            QuestOfferCd = FOOD_FETCH_MAX + SimDefs.Random01() * 20f;
+            QuestOfferCd = 25f + SimDefs.Random01() * 20f;
             Workers = new List<WorkerNpc>();
             _workerId = 1;
             Farmland = new Dictionary<long, FarmPlot>();
