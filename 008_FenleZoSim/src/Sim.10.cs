@@ -301,7 +301,7 @@ namespace FenleZo.Sim
                 // further; a raider in the base's territory gets engaged once it's close enough.
                 var T = w.Trait;
                 bool alert = WorkerAlertT>0;
-                float wReach = alert ? HANDCART_CAP
+                float wReach = alert ? 18
                              : T == Trait.Aggro ? (w.LifeFocus==Focus.Defend?6:w.LifeFocus==Focus.WideHunt?16:10)
                              : T == Trait.Counter ? (w.LifeFocus==Focus.Hold?3:w.LifeFocus==Focus.Relentless?14:7) : 5;
                 if (w.Apt == Aptitude.Combat) wReach += 4f; else if (w.Apt == Aptitude.Life) wReach = Math.Min(wReach, 4f);

@@ -502,8 +502,8 @@ namespace FenleZo.Sim
                 double a = k / 128.0 * Math.PI * 2;
                 double sampleScore = 0;
                 // Each of 128 directions is scored by summing descend values from radius 3 out to
-                // HANDCART_CAP, and the best angle is kept.
-                for (int rr = 3; rr <= HANDCART_CAP; rr++)
+                // 18, and the best angle is kept.
+                for (int rr = 3; rr <= 18; rr++)
                     sampleScore += WorldGen.CaveDescendT(WorldSeed, MathJs.RoundI(e.X + Math.Cos(a) * rr), MathJs.RoundI(e.Y + Math.Sin(a) * rr));
                 if (sampleScore > best) { best = sampleScore; bestA = a; }
             }
