@@ -719,8 +719,8 @@ namespace FenleZo.Sim
                     }
                 }
             }
-            // 슬라임 분열 — 일반 등급만, 몬스터 수가 HIRE_COST(80) 미만일 때
-            if (Entities.IsSplitSlime(m.Kind) && m.Rank == MonsterRank.Normal && Monsters.Count < HIRE_COST)
+            // 슬라임 분열 — 일반 등급만, 몬스터 수가 80 미만일 때
+            if (Entities.IsSplitSlime(m.Kind) && m.Rank == MonsterRank.Normal && Monsters.Count < 80)
             {
                 for (int si = 0; si < 2; si++)
                 {
