@@ -543,7 +543,7 @@ namespace FenleZo.Sim
                 {
                     // The gap scales with intensity from 0.55 to 1.0. It is then jittered by ×0.6
                     // to ×1.4.
-                    float gap = Mathf.Lerp(WORKER_WORK_R, 11f, (Weather.Intensity - 0.55f) / 0.45f);
+                    float gap = Mathf.Lerp(28f, 11f, (Weather.Intensity - 0.55f) / 0.45f);
                     _lightningCd = gap * (0.6f + SimDefs.Random01() * 0.8f);
                     StrikeLightning();
                 }
