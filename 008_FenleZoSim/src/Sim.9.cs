@@ -95,7 +95,7 @@ namespace FenleZo.Sim
                 EthoDef eth = AnimalEthology.Of(a.Species); // §6.9 행동 프로필
                 float actMul = a.Pet || a.Tamed ? 1f : AnimalEthology.Activity(a.Species, hourNow); // §6.9.3 일주기
                 if (eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && a.Stage != AnimalStage.Egg)
-                    a.Thirst = Mathf.Min(1f, a.Thirst + dt * eth.DrinksPerDay / 232f); // §6.9.2
+                    a.Thirst = Mathf.Min(1f, a.Thirst + dt * eth.DrinksPerDay / SimDefs.DAY_SECS); // §6.9.2
                 a.Px = a.X; a.Py = a.Y; if (a.AtkCd > 0f) a.AtkCd -= dt; if (a.HitFlash > 0f) a.HitFlash -= dt;
                 // 포획 구체/광선이 동물을 겨냥하는 동안은 멈칫
                 if (p.Cmd == CmdType.Capture && a.Id == p.CmdAnimalId && p.CaptureT > 0f) continue;
@@ -260,7 +260,7 @@ namespace FenleZo.Sim
                     // it.
                     if (a.Stage != AnimalStage.Adult && carn && NursingAdultNear(a))
                         a.Hunger = Mathf.Max(0f, a.Hunger - dt * NURSE_RATE);
-                    else a.Hunger = Mathf.Min(1f, a.Hunger + dt / (AnimalEthology.StarveDays(a.Species) * 232f));
+                    else a.Hunger = Mathf.Min(1f, a.Hunger + dt / (AnimalEthology.StarveDays(a.Species) * SimDefs.DAY_SECS));
                     if (a.Hunger >= 1f)
                     {
                         // At full hunger, health drains at `MaxHp / STARVE_DEATH_SECS` per second.
@@ -358,7 +358,7 @@ namespace FenleZo.Sim
                 }
                 if (a.Pregnant && dayNow >= a.DueDay)
                 {
-                    a.Pregnant = false; a.State = AnimalState.Wander; a.BreedCd = def.BreedCdDays * 232f;
+                    a.Pregnant = false; a.State = AnimalState.Wander; a.BreedCd = def.BreedCdDays * SimDefs.DAY_SECS;
                     // The hard population cap counts eggs and babies too. When the cap is reached
                     // the birth still shows its float, but no animal is added.
                     if (animalsArr.Count < (Mobile ? 72 : 160)) // ── 개체 수 상한
@@ -402,7 +402,7 @@ namespace FenleZo.Sim
                             {
                                 SpawnFloat((a.X + mate.X) / 2f, (a.Y + mate.Y) / 2f - 0.3f, "💕", FloatKind.Buff, 0xFF7AA8);
                                 a.Pregnant = true; a.State = AnimalState.Pregnant; a.DueDay = dayNow + def.Gestation; a.SireCoat = mate.Coat; a.MateId = -1; // 마블 유전: 수컷 털색
-                                mate.State = AnimalState.Wander; mate.MateId = -1; mate.BreedCd = def.BreedCdDays * 232f;
+                                mate.State = AnimalState.Wander; mate.MateId = -1; mate.BreedCd = def.BreedCdDays * SimDefs.DAY_SECS;
                             }
                         }
                     }
@@ -443,7 +443,7 @@ namespace FenleZo.Sim
                                 animalsArr.Add(egg);
                                 // The cooldown is the day count scaled by 232, like the other
                                 // cooldowns here; it is shorter for penned hens.
-                                a.BreedCd = (penned ? 1.2f : 6f) * 232f;
+                                a.BreedCd = (penned ? 1.2f : 6f) * SimDefs.DAY_SECS;
                                 SpawnFloat(a.X, a.Y, "🥚", FloatKind.Buff, 0xFFF0A0);
                             }
                         }

@@ -23,7 +23,7 @@ public partial class Sim {
   /// fully eaten (Eaten=1) regrows in 2*232=464 seconds at the full rate. In winter it takes four
   /// times as long, and deep snow slows it further.
   /// </summary>
-  const float FORAGE_REGEN_PER_SEC=1f/(FORAGE_REGEN_DAYS*232f);
+  const float FORAGE_REGEN_PER_SEC=1f/(FORAGE_REGEN_DAYS*SimDefs.DAY_SECS);
   public int PlayerHitSeq;
   float _dodgeWarnCd;
   const float WINTER_REGEN_MUL=0.25f, SNOW_REGEN_PENALTY=0.6f;
