@@ -97,20 +97,20 @@ public partial class Sim {
     // vertically. A declined dodge spends nothing.
     if (p.JumpWind > 0 || p.JumpZ > 0.001f || p.JumpVel != 0) return false;
     if (p.Fishing > 0 || p.RecallCast > 0 || p.CaveExitCast > 0) return false;
-    if (p.Stamina < 25f) { WarnNoStamina(); return false; }
+    if (p.Stamina < SimDefs.DODGE_STAMINA) { WarnNoStamina(); return false; }
     float dx = p.InMX, dy = p.InMY;
     float dm = Mathf.Sqrt(dx * dx + dy * dy);
     // With no move input, the dodge goes away from the facing, so a standing player rolls
     // backwards.
     if (dm < 0.001f) { dx = -Mathf.Cos(p.Facing); dy = -Mathf.Sin(p.Facing); }
     else { dx /= dm; dy /= dm; }
-    p.Dash = new Dash { Fx = p.X, Fy = p.Y, Tx = p.X + dx * 2.6f, Ty = p.Y + dy * 2.6f,
-                        T = 0f, Dur = 0.28f, Charge = null };
-    p.DodgeT = 0.34f;
+    p.Dash = new Dash { Fx = p.X, Fy = p.Y, Tx = p.X + dx * SimDefs.DODGE_DIST, Ty = p.Y + dy * SimDefs.DODGE_DIST,
+                        T = 0f, Dur = SimDefs.DODGE_DUR, Charge = null };
+    p.DodgeT = SimDefs.DODGE_IFRAME;
     // Max keeps any longer invulnerability that is already running, so it is never shortened.
-    p.InvulnTimer = Mathf.Max(p.InvulnTimer, 0.34f);
-    p.Stamina = Mathf.Max(0f, p.Stamina - 25f);
-    p.DodgeCd = 0.9f;
+    p.InvulnTimer = Mathf.Max(p.InvulnTimer, SimDefs.DODGE_IFRAME);
+    p.Stamina = Mathf.Max(0f, p.Stamina - SimDefs.DODGE_STAMINA);
+    p.DodgeCd = SimDefs.DODGE_CD;
     // A dodge cancels any cast or capture in progress.
     p.CastTimer = 0; p.CastMax = 0; p.CaptureT = 0;
     SpawnFloat(p.X, p.Y, "\ud68c\ud53c", FloatKind.Buff, 0x9AD8FF, "");
