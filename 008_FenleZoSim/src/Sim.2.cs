@@ -174,7 +174,7 @@ public partial class Sim {
   }
 
   // The speed the player chases a hunted animal at.
-  public float HuntChaseSpeed() => Player == null ? 0f : Player.Speed * 1.35f;
+  public float HuntChaseSpeed() => Player == null ? 0f : Player.Speed * HUNT_SPRINT_MUL;
   // Count down the give-up cooldowns; each key clears itself when its time runs out.
   void TickHuntGiveUp(float dt) {
     if (_huntGiveUp.Count == 0) return;
@@ -209,7 +209,7 @@ public partial class Sim {
   void GiveUpHunt(Animal a, string why) {
     // 45 s before this animal may be hunted again; TickHuntGiveUp clears it when the time runs
     // out.
-    if (a != null) _huntGiveUp[a.Id] = 45f;
+    if (a != null) _huntGiveUp[a.Id] = HUNT_GIVEUP_SEC;
     _huntNoHitT = 0; _huntStallId = -1; _actType = ActType.None;
     if (a != null) LogAction("", FenleZo.Sim.Animals.ANIMAL_DEFS[a.Species].Name + " 놓침 — " + why);
     StartThinking();
@@ -498,8 +498,8 @@ public partial class Sim {
     if (_actType != ActType.Hunt) return;
     _huntNoHitT += dt;
     // After 12 s without getting into reach, the player gives up.
-    if (_huntNoHitT >= 12f) { HuntGiveUpStall++; GiveUpHunt(a, "따라잡지 못함"); return; }
-    if (Base.DistToBase(p.X, p.Y) > RoamFor(p) * 1.35f) { HuntGiveUpLeash++; GiveUpHunt(a, "거점에서 너무 멀어짐"); }
+    if (_huntNoHitT >= HUNT_NOHIT_SEC) { HuntGiveUpStall++; GiveUpHunt(a, "따라잡지 못함"); return; }
+    if (Base.DistToBase(p.X, p.Y) > RoamFor(p) * HUNT_LEASH_MUL) { HuntGiveUpLeash++; GiveUpHunt(a, "거점에서 너무 멀어짐"); }
   }
   // One player hit on an animal: 1 damage, the animal flees away from the player.
   bool StrikeAnimal(Animal a) {
