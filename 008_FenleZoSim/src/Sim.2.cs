@@ -361,7 +361,7 @@ public partial class Sim {
   // Graze when hungry: head for a nearby bush (or another graze spot when the ground here is bare)
   // and eat until the hunger is gone. Returns false when there is nothing to eat.
   bool TryForage(Animal a, float dt) {
-    if (!a.Grazing) { if (a.Hunger < 0.35f) return false; a.Grazing = true; }
+    if (!a.Grazing) { if (a.Hunger < FORAGE_START_HUNGER) return false; a.Grazing = true; }
     // 324 is 18 squared: the bush search radius.
     ResourceNode bush = null; float bd = 324f;
     for (int i = 0; i < Nodes.Count; i++) { var node = Nodes[i];

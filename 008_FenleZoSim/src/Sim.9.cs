@@ -414,9 +414,9 @@ namespace FenleZo.Sim
                     bool penned = PenFor(a) != null || a.Tamed;
                     float breedMax = def.BreedMax;
                     float herdCap = def.HerdCap;
-                    bool hungryDensePair = a.Hunger <= 0.5f
+                    bool hungryDensePair = a.Hunger <= BREED_HUNGER
                         && (carn && !AnimalEthology.Omnivore(a.Species)
-                            || ForageAt(a.X, a.Y, 0f) >= 0.25f);
+                            || ForageAt(a.X, a.Y, 0f) >= BREED_FORAGE_MIN);
                     int nearCount = 0;
                     for (int ni = 0; ni < animalsArr.Count; ni++)
                     {
