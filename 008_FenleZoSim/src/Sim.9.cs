@@ -144,7 +144,7 @@ namespace FenleZo.Sim
                         }
                         else { a.Tx = chased.X; a.Ty = chased.Y; }
                     }
-                    else if (a.PetHunger >= 0.8f)
+                    else if (a.PetHunger >= SimDefs.PET_EAT_HUNGER)
                     {
                         // 굶으면 가까운 성체 닭을 사냥
                         Animal camdy = null; float cdd = 64f;
@@ -219,7 +219,7 @@ namespace FenleZo.Sim
                     }
                     else if (a.Hunger >= HuntThreshNow(a, def, actMul) && TryPredatorHunt(a)) acted = true; // 사냥(가시권=시야)
                     else if (AnimalEthology.Omnivore(a.Species) && TryForage(a, dt)) acted = true; // §6.9.3 잡식 채식(사냥 실패·굶주림)
-                    else if (a.Hunger >= 0.45f && SimDefs.TAME_BAIT.TryGetValue(a.Species, out string[] tBait) && tBait != null)
+                    else if (a.Hunger >= SimDefs.BAIT_HUNGER && SimDefs.TAME_BAIT.TryGetValue(a.Species, out string[] tBait) && tBait != null)
                     {
                         // ── 길들이기: 배고플 때 미끼 식재료를 던져 주면 펫이 된다.
                         // 7타일 안의 드롭을 가까우면 먹고, 멀면 향해 이동.
