@@ -298,7 +298,7 @@ namespace FenleZo.Sim
                     else if (_wildFires.Count > 0)
                     {
                         // 멀리서: 11타일 안의 가장 가까운 야생 화재에서 도주
-                        float bestFD = 11f * 11f; float fFx = 0f, fFy = 0f; bool fFound = false;
+                        float bestFD = WILDFIRE_FEAR_R * WILDFIRE_FEAR_R; float fFx = 0f, fFy = 0f; bool fFound = false;
                         for (int fi = 0; fi < _wildFires.Count; fi++)
                         {
                             Vec2 fv = _wildFires[fi]; float fdx = a.X - fv.X, fdy = a.Y - fv.Y;
@@ -312,7 +312,7 @@ namespace FenleZo.Sim
                             // Example: a fire 5.5 tiles away gives `penetrate` = 1 − 5.5/11 = 0.5,
                             // so the animal runs 8 + 5 = 13 tiles. A fire right next to it sends
                             // it up to 18 tiles.
-                            float penetrate = 1f - Mathf.Sqrt(bestFD) / 11f; // 가까울수록 더 멀리
+                            float penetrate = 1f - Mathf.Sqrt(bestFD) / WILDFIRE_FEAR_R; // 가까울수록 더 멀리
                             float far = 8f + penetrate * 10f;
                             a.Tx = a.X + fFx / fl0 * far; a.Ty = a.Y + fFy / fl0 * far;
                             a.StateT = Mathf.Max(a.StateT, 1f + penetrate * 1.5f);
