@@ -617,7 +617,7 @@ namespace FenleZo.Sim
             float growSecs = def.GrowSecs;
             // 120 seconds of growth count as one day. For example, GrowSecs 240 is 2 days, so a
             // plot seeded on day 3 reads 0.5 on day 4.
-            float growDays = growSecs / 120f;
+            float growDays = growSecs / FARM_GROW_DAY_DIV;
             // The divisor is at least 0.05 day, which avoids dividing by zero for instant crops.
             // The result is clamped to 0..1.
             return Mathf.Max(0f, Mathf.Min(1f, (Time.DayFloat - start) / Mathf.Max(0.05f, growDays)));
