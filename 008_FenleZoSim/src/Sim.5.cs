@@ -84,7 +84,7 @@ namespace FenleZo.Sim
                     if (!icOk) { WarnNotFacing(); return; }
                     p.CastMagic = line == WeaponLine.Laser;
                     p.CastAttr = p.CastMagic ? PlayerMagicAttr() : null;
-                    p.CastMax = p.CastMagic ? 0.85f : 0.34f;
+                    p.CastMax = p.CastMagic ? SimDefs.MAGIC_CAST_TIME : SimDefs.BOW_DRAW_TIME;
                     p.CastTimer = p.CastMax;
                     p.CastTick = _tick;
                 }
@@ -121,7 +121,7 @@ namespace FenleZo.Sim
         /// The stealth multiplier is taken when the hit is scheduled, not when it lands after the
         /// delay. Every scheduled hit also holds CombatT at 5 s.
         /// </summary>
-        private void ScheduleHit(Monster target, float rawAtk, float delay = 0.13f, SkillVisual? skill = null)
+        private void ScheduleHit(Monster target, float rawAtk, float delay = SimDefs.MELEE_HIT_DELAY, SkillVisual? skill = null)
         { Player.CombatT = 5f; _pendingHits.Add(new PendingHit { Target = target, RawAtk = rawAtk * StealthStrikeMul(), Delay = delay, Skill = skill }); }
 
         // ---------- 돌진(차지) ----------
@@ -417,7 +417,7 @@ namespace FenleZo.Sim
                     if (p.AttackCd <= 0f)
                     {
                         p.CastMagic = line == WeaponLine.Laser; p.CastAttr = p.CastMagic ? PlayerMagicAttr() : null;
-                        p.CastMax = p.CastMagic ? 0.85f : 0.34f; p.CastTimer = p.CastMax; p.CastTick = _tick;
+                        p.CastMax = p.CastMagic ? SimDefs.MAGIC_CAST_TIME : SimDefs.BOW_DRAW_TIME; p.CastTimer = p.CastMax; p.CastTick = _tick;
                     }
                     Say(lockMsg);
                 }
