@@ -238,9 +238,9 @@ namespace FenleZo.Sim
                                 bool facingOk = tdist < 0.1f;   // point-blank, no facing gate
                                 if (!facingOk) {
                                     float nowDeg = Mathf.Atan2(player.Y - m.Y, player.X - m.X) * Mathf.Rad2Deg;
-                                    facingOk = Mathf.Abs(Mathf.DeltaAngle(m.WindupDir * Mathf.Rad2Deg, nowDeg)) <= 55f;
+                                    facingOk = Mathf.Abs(Mathf.DeltaAngle(m.WindupDir * Mathf.Rad2Deg, nowDeg)) <= SimDefs.MON_WINDUP_HALF_ANGLE;
                                 }
-                                if (tdist <= m.Range + 0.55f && facingOk)
+                                if (tdist <= m.Range + SimDefs.MELEE_WHIFF_TOLERANCE && facingOk)
                                 {
                                     HitPlayer(atk, SimDefs.MKindElement(m.Kind), m.X, m.Y, m);
                                     m.AtkAnim = m.AtkAnim + 1;     // attack-flip a swing that connects
