@@ -416,9 +416,9 @@ namespace FenleZo.Sim
             var p = Player;
             // A cast in progress, an active cooldown or having no base all block recall.
             if (p.Dead || p.RecallCast > 0f || p.RecallCd > 0f || Base.Bases.Count == 0) return;
-            p.RecallCast = 10f; // :10f = 귀환 10초(2026-06-21)
+            p.RecallCast = RECALL_CAST;
             // JS `if (p === localPlayer() || !ctx.characters)` — 활성 캐릭터가 없어도 Notice 출력
-            if (_active == LocalPlayer || _active == null) Notice = "거점 귀환 시전… (" + 10 + "초 · 피격·이동 시 취소)"; // :10f = 귀환 10초(2026-06-21)
+            if (_active == LocalPlayer || _active == null) Notice = "거점 귀환 시전… (" + RECALL_CAST + "초 · 피격·이동 시 취소)";
         }
 
         public void CancelRecall(string reason)
@@ -432,7 +432,7 @@ namespace FenleZo.Sim
         public RecallState RecallStateOf()
         {
             var p = LocalPlayer;
-            return new RecallState { Casting = p.RecallCast, CastMax = 10f, Cd = p.RecallCd, CdMax = RECALL_CD }; // :10f = 귀환 10초(2026-06-21)
+            return new RecallState { Casting = p.RecallCast, CastMax = RECALL_CAST, Cd = p.RecallCd, CdMax = RECALL_CD };
         }
 
         // === 동굴 진입/퇴장(C-41, 2026-06-06) ===
@@ -441,7 +441,7 @@ namespace FenleZo.Sim
         {
             var p = Player;
             if (p.Dead || !p.Underground || p.CaveExitCast > 0f) return;
-            p.CaveExitCast = 3f;
+            p.CaveExitCast = CAVE_EXIT_CAST;
             if (_active == LocalPlayer || _active == null) Notice = "입구로 순간이동 시전…";
         }
 
@@ -456,7 +456,7 @@ namespace FenleZo.Sim
         public CaveExitState CaveExitStateOf()
         {
             var p = LocalPlayer;
-            return new CaveExitState { Casting = p.CaveExitCast, CastMax = 3f };
+            return new CaveExitState { Casting = p.CaveExitCast, CastMax = CAVE_EXIT_CAST };
         }
 
         /// <summary>동굴 계단 타일 근처(±1)인지.</summary>
