@@ -43,7 +43,7 @@ namespace FenleZo.Sim
                     // A region past 260 tiles is treated as open ground that leaked out of the
                     // fence, and the scan stops early. Those tiles stay in seen, so no other start
                     // tile rescans them.
-                    if(inner.Count>260){ closed=false; break; }
+                    if(inner.Count>SimDefs.PEN_MAX_TILES){ closed=false; break; }
                     // Only the first four entries of DIRS8 are used, so the flood spreads
                     // orthogonally; a fence gap that is only diagonal still counts as closed.
                     for(int di=0;di<4;di++){ int nx=t.X+SimDefs.DIRS8[di].X, ny=t.Y+SimDefs.DIRS8[di].Y;
