@@ -104,11 +104,11 @@ namespace FenleZo.Sim
             if (_treeBreedCd > 0) return;
             // Breeding runs at most once every 8 seconds of sim time. Each pass checks up to six
             // trees, taken round-robin through the current tree list.
-            _treeBreedCd = 8f;
+            _treeBreedCd = SimDefs.TREE_BREED_INTERVAL;
             var trees=_gatherTrees; trees.Clear();
             for(int ti=0;ti<Nodes.Count;ti++) if (Nodes[ti].Type == RF.ResourceNodeType.Tree) trees.Add(Nodes[ti]);
             int tc = trees.Count; if (tc == 0) return;
-            int clusters = Math.Min(6, tc);
+            int clusters = Math.Min(SimDefs.TREE_BREED_SAMPLE, tc);
             for (int c = 0; c < clusters; c++){
                 // The shared index wraps with the current tree count, so it stays in range when
                 // trees are added or cut between passes.
@@ -116,14 +116,14 @@ namespace FenleZo.Sim
                 float tx=t.X, ty=t.Y;
                 // A tree breeds only if at least two other trees lie within 2 tiles on each axis,
                 // a Chebyshev box.
-                int near=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(o!=t && Math.Abs(o.X-tx)<=2 && Math.Abs(o.Y-ty)<=2) near++; }
-                if (near < 2) continue; // only inside dense clusters
+                int near=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(o!=t && Math.Abs(o.X-tx)<=SimDefs.TREE_NEIGHBOR_RANGE && Math.Abs(o.Y-ty)<=SimDefs.TREE_NEIGHBOR_RANGE) near++; }
+                if (near < SimDefs.TREE_NEIGHBOR_MIN) continue; // only inside dense clusters
                 // The local density counts the tree itself plus saplings within 3 tiles. Breeding
                 // stops once this reaches TREE_AREA_CAP.
-                int local=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(Math.Abs(o.X-tx)<=3 && Math.Abs(o.Y-ty)<=3) local++; }
-                for(int pi=0;pi<Plantings.Count;pi++){ var p=Plantings[pi]; if(Math.Abs(p.X-tx)<=3 && Math.Abs(p.Y-ty)<=3) local++; }
+                int local=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(Math.Abs(o.X-tx)<=SimDefs.TREE_AREA_RADIUS && Math.Abs(o.Y-ty)<=SimDefs.TREE_AREA_RADIUS) local++; }
+                for(int pi=0;pi<Plantings.Count;pi++){ var p=Plantings[pi]; if(Math.Abs(p.X-tx)<=SimDefs.TREE_AREA_RADIUS && Math.Abs(p.Y-ty)<=SimDefs.TREE_AREA_RADIUS) local++; }
                 if (local >= SimDefs.TREE_AREA_CAP) continue;
-                if (SimDefs.Random01() > 0.35f) continue;
+                if (SimDefs.Random01() > SimDefs.TREE_SPROUT_PROB) continue;
                 var cands=_gatherCands; cands.Clear();
                 for(int dx=-2;dx<=2;dx++) for(int dy=-2;dy<=2;dy++){
                     if(dx==0&&dy==0)continue;
