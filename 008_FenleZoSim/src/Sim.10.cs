@@ -139,7 +139,7 @@ namespace FenleZo.Sim
                 float now = Time.DayFloat;
                 // The new sapling matures five game days after planting. Bumping NodeVersion tells
                 // readers of the node and planting lists that they changed.
-                Plantings.Add(new Planting{ Id=_nextPlantId++, X=pick.X, Y=pick.Y, Kind=PlantingKind.Tree, PlantedDay=now, MatureDay=now+5f });
+                Plantings.Add(new Planting{ Id=_nextPlantId++, X=pick.X, Y=pick.Y, Kind=PlantingKind.Tree, PlantedDay=now, MatureDay=now+SimDefs.GROW_DAYS });
                 NodeVersion++;
             }
         }
