@@ -13,8 +13,8 @@ namespace FenleZo.Sim
     /// </summary>
     public partial class Sim
     {
-        // === M1b 누적 필드 — GameSession이 갖던 자리(세션 필드) ===
-        /// <summary>M1 동료 계승 감지 — 내가 직접 친 몬스터 처치 시 1씩 증가.</summary>
+        // === 누적 필드 — GameSession이 갖던 자리(세션 필드) ===
+        /// <summary>동료 계승 감지 — 내가 직접 친 몬스터 처치 시 1씩 증가.</summary>
         public int PlayerKillSeq;
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace FenleZo.Sim
             return b == null ? false : Base.ResizeFenceThickness(b, (b.Tmul ?? 1f) + delta, Player.Inventory, Base.Storage);
         }
 
-        /// <summary>C-79 선택 울타리 전체 이동 시작 — 미리보기 오프셋을 0으로 둔다.</summary>
+        /// <summary>선택 울타리 전체 이동 시작 — 미리보기 오프셋을 0으로 둔다.</summary>
         public void BeginFenceMoveDrag() => FenceMoveDrag = new FenceMoveDrag { Dx = 0f, Dy = 0f };
 
         public void UpdateFenceMoveDrag(float dx, float dy)
@@ -165,7 +165,7 @@ namespace FenleZo.Sim
             Base.Version++;
         }
 
-        /// <summary>C-79 펜스 높이 드래그 시작 — 미리보기값 기록만.</summary>
+        /// <summary>펜스 높이 드래그 시작 — 미리보기값 기록만.</summary>
         public void BeginFenceHeightDrag()
         {
             var b = SelectedBuilding;
@@ -192,7 +192,7 @@ namespace FenleZo.Sim
             Base.ResizeFenceHeight(b, d.Preview, Player.Inventory, Base.Storage);
         }
 
-        /// <summary>선택+드래그 중일 때만 dragPreview, 그 외엔 b.hmul(plan §4 Invariant #8).</summary>
+        /// <summary>선택+드래그 중일 때만 dragPreview, 그 외엔 b.hmul.</summary>
         public float EffectiveHmul(Building b)
         {
             return !(FenceHeightDrag == null || SelectedBuilding != b) ? FenceHeightDrag.Preview : (b.Hmul ?? 1f);
@@ -360,7 +360,7 @@ namespace FenleZo.Sim
             {
                 var w = MakeWorker(WorkerSpec.Logging, false, 0, 0f, Aptitude.Farm);   // 농사 적성 일꾼
                 w.X = w.Px = bx; w.Y = w.Py = by - 3;
-                AssignHome(w); // 12d-07b: 거점 캐시 충전(프로덕션은 Tick 시작 IndexBases가 봉인)
+                AssignHome(w); // 거점 캐시 충전(프로덕션은 Tick 시작 IndexBases가 봉인)
                 Workers.Add(w);
                 SurvivorsJoined++;
             }
@@ -410,7 +410,7 @@ namespace FenleZo.Sim
             LogAction(null, "거점 파괴 — 게임오버");
         }
 
-        /// <summary>귀환 시작 — 사망/시전중/쿨/거점없음 체크 후 시전(plan §C1).</summary>
+        /// <summary>귀환 시작 — 사망/시전중/쿨/거점없음 체크 후 시전.</summary>
         public void StartRecall()
         {
             var p = Player;
@@ -435,8 +435,8 @@ namespace FenleZo.Sim
             return new RecallState { Casting = p.RecallCast, CastMax = RECALL_CAST, Cd = p.RecallCd, CdMax = RECALL_CD };
         }
 
-        // === 동굴 진입/퇴장(C-41, 2026-06-06) ===
-        /// <summary>3초 시전 — 동굴 안에서만(밖이면 no-op). 귀환과 별도 쿨/시전 없음(plan §6).</summary>
+        // === 동굴 진입/퇴장 ===
+        /// <summary>3초 시전 — 동굴 안에서만(밖이면 no-op). 귀환과 별도 쿨/시전 없음.</summary>
         public void StartCaveExit()
         {
             var p = Player;
@@ -477,7 +477,7 @@ namespace FenleZo.Sim
             return WorldGen.CaveSwitchTile(WorldSeed, tx, ty);
         }
 
-        /// <summary>발견 기록 — 입구는 수동 입장 때만(2026-06-07).</summary>
+        /// <summary>발견 기록 — 입구는 수동 입장 때만.</summary>
         private void NoteCaveDiscovery(int tx, int ty)
         {
             var cs = WorldGen.CaveSystemAt(WorldSeed, tx, ty);
@@ -515,7 +515,7 @@ namespace FenleZo.Sim
             };
         }
 
-        /// <summary>던전 램프 입구로 워프 — 경사 표면을 걸어 내려가면 동굴로(2026-06-07. JS game.js debugWarpToDungeon 미러).</summary>
+        /// <summary>던전 램프 입구로 워프 — 경사 표면을 걸어 내려가면 동굴로(JS game.js debugWarpToDungeon 미러).</summary>
         public void DebugWarpToDungeon()
         {
             var info = DebugDungeonInfo();
@@ -529,7 +529,7 @@ namespace FenleZo.Sim
             Notice = "테스트 던전 램프 입구 (" + info.Value.Ent.X + ", " + info.Value.Ent.Y + ") — 경사를 걸어 내려가면 동굴로";
         }
 
-        /// <summary>12b-6c-2 C-78b(plan §1) — 최초 탐험 보상 지급. 골드는 직접, 재료는 창고(없으면 가방)로.</summary>
+        /// <summary>최초 탐험 보상 지급. 골드는 직접, 재료는 창고(없으면 가방)로.</summary>
         private void GrantIslandReward(BiomeType biome, float wx, float wy)
         {
             var p = Player;
@@ -586,7 +586,7 @@ namespace FenleZo.Sim
             LogAction(null, biomeName + " 섬 최초 탐험");
         }
 
-        // 몬스터 처치 — 보상·라스트히트 M1 구분. 헤드리스 killMonster() + main.js killMonster() 의 보상부(updateMastery/grantGrowth)를 병합.
+        // 몬스터 처치 — 보상·라스트히트 구분. 헤드리스 killMonster() + main.js killMonster() 의 보상부(updateMastery/grantGrowth)를 병합.
         private void KillMonster(Monster m, int idx)
         {
             // The removal below must target this exact instance; a stale idx is accepted only if
@@ -597,8 +597,8 @@ namespace FenleZo.Sim
             var p = Player;
             var line = Progression.WeaponLineOf(p);
             p.Kills++;
-            PlayerKillSeq++; // M1 동료 계승 감지(플레이어 직접 처치만)
-            if (m.BossType != null || m.Rank == MonsterRank.Boss) BossKills++; // 12b-6c-4a 보스 처치(§5 B-32 평화 게이트 소스)
+            PlayerKillSeq++; // 동료 계승 감지(플레이어 직접 처치만)
+            if (m.BossType != null || m.Rank == MonsterRank.Boss) BossKills++; // 보스 처치(평화 게이트 소스)
             UpdateKillQuest();
             // For example, tier 2 gives (2 + 1) × 5 = 15 experience.
             int exp = ((int)m.Tier + 1) * 5;   // T0=5, T1=10, T2=15, T3=20 XP per kill
@@ -618,10 +618,10 @@ namespace FenleZo.Sim
             }
             var gained = new MasteryGained { Line = line, Amount = exp };
             Events.Emit(ref gained);
-            // 드롭 (main.js dropLoot + applyLoot 병합, 2026-05-26 렌더/인바운드 연결)
+            // 드롭 (main.js dropLoot + applyLoot 병합, 렌더/인바운드 연결)
             DropLoot(m);
 
-            // 시각 시체(M5.3 미-4 main.js:2126 — 이펙트 전용, killMonster 공통 경로)
+            // 시각 시체(main.js:2126 — 이펙트 전용, killMonster 공통 경로)
             if (Corpses.Count < 40)
             {
                 float ms = m.Scale != 0 ? m.Scale : 1f;
@@ -652,7 +652,7 @@ namespace FenleZo.Sim
             int i = idx >= 0 && idx < Monsters.Count && Monsters[idx] == m ? idx : Monsters.IndexOf(m);
             if (i >= 0) Monsters.RemoveAt(i);
 
-            // 12b-6 적대 거점 격퇴 — packId 8000~8998 방어원만(일반 몬스터 팩 불가침). 방어원이 전멸하면 격퇴, 격퇴 3회에 항복. plan §1 RivalShelter.
+            // 적대 거점 격퇴 — packId 8000~8998 방어원만(일반 몬스터 팩 불가침). 방어원이 전멸하면 격퇴, 격퇴 3회에 항복.
             int packId = m.PackId;
             if (packId >= 8000 && packId < 8999)
             {
