@@ -19,7 +19,7 @@ namespace FenleZo.Sim
             // These are shared movement flags, so they must be set before any `MoveToward` call in
             // this method; otherwise a previous caller's settings would leak into animal movement.
             SimDefs.NavUnderground = false;
-            SimDefs.BfsEnabled = false; // §6.9.1 동물 이동은 직진만
+            SimDefs.BfsEnabled = false; // 동물 이동은 직진만
             if (AnimalGraves.Count > 0)
                 for (int gi = AnimalGraves.Count - 1; gi >= 0; gi--)
                 {
@@ -79,7 +79,7 @@ namespace FenleZo.Sim
             // breeding is checked at most every 2 seconds.
             bool doPenCache = (_animalBreedCd = _animalBreedCd - dt) <= 0f;
             if (doPenCache) { _animalBreedCd = 2f; _penCache.Clear(); }
-            _animalTick++; // §6.9.4 스태거용 프레임
+            _animalTick++; // 스태거용 프레임
             // The loop runs backwards because animals are removed at `ai` mid-loop, which leaves
             // the unvisited lower indices in place. Babies and eggs appended during the loop sit
             // past the start index, so they are not processed until the next frame.
@@ -92,10 +92,10 @@ namespace FenleZo.Sim
                 if (a.TickStamp == _animalTick) continue;
                 a.TickStamp = _animalTick;
                 AnimalDef def = ANIMAL_DEFS[a.Species];
-                EthoDef eth = AnimalEthology.Of(a.Species); // §6.9 행동 프로필
-                float actMul = a.Pet || a.Tamed ? 1f : AnimalEthology.Activity(a.Species, hourNow); // §6.9.3 일주기
+                EthoDef eth = AnimalEthology.Of(a.Species); // 행동 프로필
+                float actMul = a.Pet || a.Tamed ? 1f : AnimalEthology.Activity(a.Species, hourNow); // 일주기
                 if (eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && a.Stage != AnimalStage.Egg)
-                    a.Thirst = Mathf.Min(1f, a.Thirst + dt * eth.DrinksPerDay / SimDefs.DAY_SECS); // §6.9.2
+                    a.Thirst = Mathf.Min(1f, a.Thirst + dt * eth.DrinksPerDay / SimDefs.DAY_SECS);
                 a.Px = a.X; a.Py = a.Y; if (a.AtkCd > 0f) a.AtkCd -= dt; if (a.HitFlash > 0f) a.HitFlash -= dt;
                 // 포획 구체/광선이 동물을 겨냥하는 동안은 멈칫
                 if (p.Cmd == CmdType.Capture && a.Id == p.CmdAnimalId && p.CaptureT > 0f) continue;
@@ -218,7 +218,7 @@ namespace FenleZo.Sim
                         a.Returning = true; a.Tx = a.HomeX; a.Ty = a.HomeY; acted = true;
                     }
                     else if (a.Hunger >= HuntThreshNow(a, def, actMul) && TryPredatorHunt(a)) acted = true; // 사냥(가시권=시야)
-                    else if (AnimalEthology.Omnivore(a.Species) && TryForage(a, dt)) acted = true; // §6.9.3 잡식 채식(사냥 실패·굶주림)
+                    else if (AnimalEthology.Omnivore(a.Species) && TryForage(a, dt)) acted = true; // 잡식 채식(사냥 실패·굶주림)
                     else if (a.Hunger >= SimDefs.BAIT_HUNGER && SimDefs.TAME_BAIT.TryGetValue(a.Species, out string[] tBait) && tBait != null)
                     {
                         // ── 길들이기: 배고플 때 미끼 식재료를 던져 주면 펫이 된다.
@@ -365,7 +365,7 @@ namespace FenleZo.Sim
                     {
                         Animal baby = MakeAnimal(ref _wsGlobalRng, a.Species, a.X + SimDefs.Random01() * 2 - 1, a.Y + SimDefs.Random01() * 2 - 1, a.ChunkKey, def.LayEgg ? AnimalStage.Egg : AnimalStage.Baby, null, dayNow);
                         baby.Tamed = a.Tamed; // 길들임 상태를 물려받음
-                        baby.Coat = a.Coat; // ── OGA — 부모에게서 털색을 물려받는다
+                        baby.Coat = a.Coat; // ── 부모에게서 털색을 물려받는다
                         // A marbled coat only appears when the sire's coat differs from the
                         // mother's.
                         if (a.SireCoat != null && a.SireCoat.Value != a.Coat) { baby.MarbleCoat = a.SireCoat; baby.MarbleMix = SimDefs.Random01(); } // ── 마블 유전
@@ -464,7 +464,7 @@ namespace FenleZo.Sim
                                 if (m.Sex != AnimalSex.F && m.Stage == AnimalStage.Adult && m.State == AnimalState.Wander && m.MateId < 0 && d < bestMD) { bestMD = d; mate = m; }
                             }
                             if (mate != null)
-                            { // ── OGA Meet→Court→Mate: 만남 → 교감 구애 5초 → 임신
+                            { // ── Meet→Court→Mate: 만남 → 교감 구애 5초 → 임신
                                 a.State = AnimalState.Courting; a.CourtT = 5f; a.MateId = mate.Id; a.Tx = a.X; a.Ty = a.Y;
                                 mate.State = AnimalState.Courting; mate.CourtT = 5f; mate.MateId = a.Id; mate.Tx = mate.X; mate.Ty = mate.Y;
                                 a.StateT = 120f; mate.StateT = 120f; // 교감 제한 시간(120초)
@@ -485,8 +485,8 @@ namespace FenleZo.Sim
                         if (rdx * rdx + rdy * rdy > 1.5f * 1.5f) { a.Tx = a.HomeX; a.Ty = a.HomeY; roostReturn = true; } // 해질녘 둥지로
                         else { a.Tx = a.X; a.Ty = a.Y; } // 둥지에서 밤을 보냄
                     }
-                    bool drank = !roostReturn && eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && TryDrink(a, dt); // §6.9.2 물가 음수
-                    bool grazed = !roostReturn && !drank && !carn && !a.Pet && TryGraze(a, def, dt); // §6.9.3 초식이 풀 위에서 뜯는 동안 정지
+                    bool drank = !roostReturn && eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && TryDrink(a, dt); // 물가 음수
+                    bool grazed = !roostReturn && !drank && !carn && !a.Pet && TryGraze(a, def, dt); // 초식이 풀 위에서 뜯는 동안 정지
                     // A new wander target is only picked once the current one is reached (within
                     // 0.3 tiles) and the rest timer has run out.
                     if (!roostReturn && !drank && !grazed && BaseDefs.Hyp(a.Tx - a.X, a.Ty - a.Y) < 0.3f)
