@@ -441,11 +441,11 @@ namespace FenleZo.Sim
             // The current kind is forced to match the local climate phase every tick, even before
             // its time runs out.
             if (curPhase != Weather.Kind) Weather.Kind = curPhase;    // 기후 위상에 맞지 않는 날씨는 머물지 않는다
-            bool curlv = Weather.Kind == WeatherKind.Clear;
-            if (!curlv) foreach (var e in pool) { if (e.K == Weather.Kind) { curlv = true; break; } }
+            bool inPool = Weather.Kind == WeatherKind.Clear;
+            if (!inPool) foreach (var e in pool) { if (e.K == Weather.Kind) { inPool = true; break; } }
             // Weather holds until due, unless the kind is neither Clear nor in this biome's pool;
             // then it is re-rolled at once.
-            if (Time.DayFloat < _weatherNextDay && curlv) return;
+            if (Time.DayFloat < _weatherNextDay && inPool) return;
             float total = 0f; var season = Climate.SeasonAt(day);
             for (int i = 0; i < pool.Length; i++) total += FilteredWeight(pool[i], here, season);
             // This is a weighted pick. If every weight is zero, the result stays Clear.

@@ -52,8 +52,8 @@ namespace FenleZo.Sim
             wildFires.Clear();
             for (int pfi = 0; pfi < Base.Bases.Count; pfi++)
             {
-                Base orb = Base.Bases[pfi];
-                petFires.Add(new Vec2(orb.X, orb.Y));
+                Base b = Base.Bases[pfi];
+                petFires.Add(new Vec2(b.X, b.Y));
             }
             for (int fni = 0; fni < Nodes.Count; fni++)
             {
@@ -147,27 +147,27 @@ namespace FenleZo.Sim
                     else if (a.PetHunger >= SimDefs.PET_EAT_HUNGER)
                     {
                         // 굶으면 가까운 성체 닭을 사냥
-                        Animal camdy = null; float cdd = 64f;
+                        Animal prey = null; float preyD2 = 64f;
                         for (int li = 0; li < animalsArr.Count; li++)
                         {
                             Animal la = animalsArr[li];
                             if (la == a || la.Species != AnimalSpecies.Chicken || la.Stage != AnimalStage.Adult) continue;
                             float dd = (la.X - a.X) * (la.X - a.X) + (la.Y - a.Y) * (la.Y - a.Y);
-                            if (dd < cdd) { cdd = dd; camdy = la; }
+                            if (dd < preyD2) { preyD2 = dd; prey = la; }
                         }
-                        if (camdy != null)
+                        if (prey != null)
                         {
                             a.State = AnimalState.Hunt; acted = true;
-                            if (Mathf.Sqrt(cdd) <= def.AttackR + 0.3f)
+                            if (Mathf.Sqrt(preyD2) <= def.AttackR + 0.3f)
                             {
-                                if (a.AtkCd <= 0f) { camdy.Hp -= 6f; camdy.HitFlash = 0.12f; a.AtkCd = 1f;
+                                if (a.AtkCd <= 0f) { prey.Hp -= 6f; prey.HitFlash = 0.12f; a.AtkCd = 1f;
                                     // The kill happens inside this pet's tick. The victim is
                                     // removed from the list, which is why the tick stamp check
                                     // above is needed.
-                                    if (camdy.Hp <= 0f) { KillAnimal(camdy); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - 0.7f); SpawnFloat(a.X, a.Y - 0.2f, "🍗", FloatKind.Heal, 0xC05A4A); } }
+                                    if (prey.Hp <= 0f) { KillAnimal(prey); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - 0.7f); SpawnFloat(a.X, a.Y - 0.2f, "🍗", FloatKind.Heal, 0xC05A4A); } }
                                 a.Tx = a.X; a.Ty = a.Y;
                             }
-                            else { a.Tx = camdy.X; a.Ty = camdy.Y; }
+                            else { a.Tx = prey.X; a.Ty = prey.Y; }
                         }
                     }
                     if (!acted && PenFor(a) == null && !p.Dead)
