@@ -140,7 +140,7 @@ public partial class Sim {
       for (int i = 0; i < Animals.Count; i++) if (Animals[i].Id == m.EatId) { tgt = Animals[i]; break; }
     // A lost target, or one that is now a hatchling, restarts the search and resets the timer, so
     // the timer never carries over to new prey.
-    if (tgt == null || tgt.Stage == AnimalStage.Hatchling) { tgt = NearestPrey(m); m.EatId = tgt != null ? tgt.Id : (int?)null; m.EatT = 0; }
+    if (tgt == null || tgt.Stage == AnimalStage.Hatchling) { tgt = NearestPrey(m); m.EatId = tgt != null ? tgt.Id : null; m.EatT = 0; }
     if (tgt == null) { m.EatId = null; return false; }
     // Outside MONSTER_EAT_RANGE the eat timer resets each tick, so eating only counts down while the
     // monster stays beside its prey.

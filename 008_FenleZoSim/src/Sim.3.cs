@@ -98,7 +98,7 @@ namespace FenleZo.Sim
             string pbid = PlaceBlueprintId;
             PlaceType = act.Type; PlaceX = act.X; PlaceY = act.Y;
             PlaceFacing = act.Facing ?? 0; PlaceBlueprintId = act.PlaceBpId;
-            LineAnchor = (act.Ax.HasValue && act.Ay.HasValue) ? (Vec2?)new Vec2(act.Ax.Value, act.Ay.Value) : null;
+            LineAnchor = (act.Ax.HasValue && act.Ay.HasValue) ? new Vec2(act.Ax.Value, act.Ay.Value) : null;
             // Each network player keeps a separate active fence chain. A player with no stored
             // entry starts with no chain.
             ActiveFence = _netFence.TryGetValue(pid, out Building f) ? f : null;
@@ -433,8 +433,8 @@ namespace FenleZo.Sim
                 var anchor = LineAnchor;
                 NetActionSink(new NetAction { A = NetActionKind.Place, Mode = PlaceActionMode.Line,
                     Type = PlaceType, X = PlaceX, Y = PlaceY, Facing = PlaceFacing,
-                    Ax = anchor.HasValue ? (float?)anchor.Value.X : null,
-                    Ay = anchor.HasValue ? (float?)anchor.Value.Y : null });
+                    Ax = anchor.HasValue ? anchor.Value.X : null,
+                    Ay = anchor.HasValue ? anchor.Value.Y : null });
                 // The anchor is advanced locally right away, so consecutive line clicks chain
                 // before the host replies.
                 LineAnchor = new Vec2(PlaceX, PlaceY);

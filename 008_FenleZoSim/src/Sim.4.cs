@@ -641,7 +641,7 @@ namespace FenleZo.Sim
                     Id = m.Id, Monster = true, Species = AnimalSpecies.Pig, Kind = m.Kind, Stage = AnimalStage.Adult,
                     X = m.X, Y = m.Y, Facing = kbDirRot, Dir = SimDefs.Random01() * Mathf.PI * 2, Coat = 0, Color = m.Color,
                     SizeH = Mathf.Max(0.16f, 0.42f * ms), SizeR = Mathf.Max(0.14f, 0.32f * ms), GrowScale = ms,
-                    T = 0f, Dur = 1.35f, Kbx = (float?)(adx / al * kbStrength), Kbz = (float?)(ady / al * kbStrength),
+                    T = 0f, Dur = 1.35f, Kbx = adx / al * kbStrength, Kbz = ady / al * kbStrength,
                 });
             }
             // 몬스터 사망 파편 폭발 — 넉백 시각은 Corpse.Kbx/Kbz(기존 EntityView 렌더가 읽음)

@@ -20,7 +20,7 @@ namespace FenleZo.Sim
                 for (int k = 0; k < Nodes.Count; k++)
                 { ResourceNode n = Nodes[k]; if (n.Type == ResourceNodeType.Oil && (n.X - b.X) * (n.X - b.X) + (n.Y - b.Y) * (n.Y - b.Y) <= 12 * 12) { has = true; break; } }
                 if (has) continue;
-                _baseOilSeed = (uint)((int)WorldSeed ^ ((int)MathJs.RoundI(b.X) * 73856093) ^ ((int)MathJs.RoundI(b.Y) * 19349663));
+                _baseOilSeed = (uint)(WorldSeed ^ (MathJs.RoundI(b.X) * 73856093) ^ (MathJs.RoundI(b.Y) * 19349663));
                 int spawned = 0, tries = 0;
                 while (spawned < 1 && tries++ < 80)
                 {

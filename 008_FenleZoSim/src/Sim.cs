@@ -440,7 +440,7 @@ public partial class Sim {
       var all=Animals; float bestD2=PRED_ROAM_SIGHT*PRED_ROAM_SIGHT, px=0f, py=0f; bool found=false;
       for(int i=0;i<all.Count;i++){
         var prey=all[i];
-        if((object)prey==(object)a||prey.Stage!=AnimalStage.Adult||prey.Pet) continue;
+        if(prey==a||prey.Stage!=AnimalStage.Adult||prey.Pet) continue;
         if(FenleZo.Sim.Animals.ANIMAL_DEFS[prey.Species].Diet==AnimalDiet.Carnivore||!AnimalEthology.CanHunt(a.Species,prey.Species)) continue;
         float dx=prey.X-a.X, dy=prey.Y-a.Y, d2=dx*dx+dy*dy;
         if(d2<bestD2){ bestD2=d2; px=prey.X; py=prey.Y; found=true; }
