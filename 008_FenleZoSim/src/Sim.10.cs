@@ -43,7 +43,7 @@ namespace FenleZo.Sim
                     // A region past 260 tiles is treated as open ground that leaked out of the
                     // fence, and the scan stops early. Those tiles stay in seen, so no other start
                     // tile rescans them.
-                    if(inner.Count>260){ closed=false; break; }
+                    if(inner.Count>SimDefs.PEN_MAX_TILES){ closed=false; break; }
                     // Only the first four entries of DIRS8 are used, so the flood spreads
                     // orthogonally; a fence gap that is only diagonal still counts as closed.
                     for(int di=0;di<4;di++){ int nx=t.X+SimDefs.DIRS8[di].X, ny=t.Y+SimDefs.DIRS8[di].Y;
@@ -52,9 +52,8 @@ namespace FenleZo.Sim
                         stack.Add(new RF.Int2(nx,ny));
                     }
                 }
-                // An enclosed region is dropped unless it has at least HIRE_SALARY tiles. The
-                // count is compared directly against that constant.
-                if(!closed||inner.Count<HIRE_SALARY)continue;
+                // An enclosed region is dropped unless it has at least PEN_MIN_TILES tiles.
+                if(!closed||inner.Count<SimDefs.PEN_MIN_TILES)continue;
                 // The marker goes on the real tile nearest the mean of the region, not the mean
                 // itself, so it always sits inside the pen. For an L shape the mean can fall
                 // outside it. Example: tiles (0,0),(2,0),(0,2) average (0.67,0.67), and the
@@ -105,11 +104,11 @@ namespace FenleZo.Sim
             if (_treeBreedCd > 0) return;
             // Breeding runs at most once every 8 seconds of sim time. Each pass checks up to six
             // trees, taken round-robin through the current tree list.
-            _treeBreedCd = 8f;
+            _treeBreedCd = SimDefs.TREE_BREED_INTERVAL;
             var trees=_gatherTrees; trees.Clear();
             for(int ti=0;ti<Nodes.Count;ti++) if (Nodes[ti].Type == RF.ResourceNodeType.Tree) trees.Add(Nodes[ti]);
             int tc = trees.Count; if (tc == 0) return;
-            int clusters = Math.Min(6, tc);
+            int clusters = Math.Min(SimDefs.TREE_BREED_SAMPLE, tc);
             for (int c = 0; c < clusters; c++){
                 // The shared index wraps with the current tree count, so it stays in range when
                 // trees are added or cut between passes.
@@ -117,14 +116,14 @@ namespace FenleZo.Sim
                 float tx=t.X, ty=t.Y;
                 // A tree breeds only if at least two other trees lie within 2 tiles on each axis,
                 // a Chebyshev box.
-                int near=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(o!=t && Math.Abs(o.X-tx)<=2 && Math.Abs(o.Y-ty)<=2) near++; }
-                if (near < 2) continue; // only inside dense clusters
+                int near=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(o!=t && Math.Abs(o.X-tx)<=SimDefs.TREE_NEIGHBOR_RANGE && Math.Abs(o.Y-ty)<=SimDefs.TREE_NEIGHBOR_RANGE) near++; }
+                if (near < SimDefs.TREE_NEIGHBOR_MIN) continue; // only inside dense clusters
                 // The local density counts the tree itself plus saplings within 3 tiles. Breeding
-                // stops once this reaches HIRE_SALARY.
-                int local=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(Math.Abs(o.X-tx)<=3 && Math.Abs(o.Y-ty)<=3) local++; }
-                for(int pi=0;pi<Plantings.Count;pi++){ var p=Plantings[pi]; if(Math.Abs(p.X-tx)<=3 && Math.Abs(p.Y-ty)<=3) local++; }
-                if (local >= HIRE_SALARY) continue;
-                if (SimDefs.Random01() > 0.35f) continue;
+                // stops once this reaches TREE_AREA_CAP.
+                int local=0; for(int ti=0;ti<trees.Count;ti++){ var o=trees[ti]; if(Math.Abs(o.X-tx)<=SimDefs.TREE_AREA_RADIUS && Math.Abs(o.Y-ty)<=SimDefs.TREE_AREA_RADIUS) local++; }
+                for(int pi=0;pi<Plantings.Count;pi++){ var p=Plantings[pi]; if(Math.Abs(p.X-tx)<=SimDefs.TREE_AREA_RADIUS && Math.Abs(p.Y-ty)<=SimDefs.TREE_AREA_RADIUS) local++; }
+                if (local >= SimDefs.TREE_AREA_CAP) continue;
+                if (SimDefs.Random01() > SimDefs.TREE_SPROUT_PROB) continue;
                 var cands=_gatherCands; cands.Clear();
                 for(int dx=-2;dx<=2;dx++) for(int dy=-2;dy<=2;dy++){
                     if(dx==0&&dy==0)continue;
@@ -140,7 +139,7 @@ namespace FenleZo.Sim
                 float now = Time.DayFloat;
                 // The new sapling matures five game days after planting. Bumping NodeVersion tells
                 // readers of the node and planting lists that they changed.
-                Plantings.Add(new Planting{ Id=_nextPlantId++, X=pick.X, Y=pick.Y, Kind=PlantingKind.Tree, PlantedDay=now, MatureDay=now+5f });
+                Plantings.Add(new Planting{ Id=_nextPlantId++, X=pick.X, Y=pick.Y, Kind=PlantingKind.Tree, PlantedDay=now, MatureDay=now+SimDefs.GROW_DAYS });
                 NodeVersion++;
             }
         }
@@ -150,9 +149,9 @@ namespace FenleZo.Sim
             var main=Base.MainBase; if(main==null)return;
             if (Trader == null) {
                 if (Base.HasStorage() && Time.DayFloat >= TraderNextDay) {
-                    // The trader spawns on a circle of radius SIEGE_GUARD_R around the main base,
+                    // The trader spawns on a circle of radius 16 around the main base,
                     // at a random angle. It aims for the tile two to the right of the base centre.
-                    float ang=SimDefs.Random01()*(float)Math.PI*2; float r=SIEGE_GUARD_R;
+                    float ang=SimDefs.Random01()*(float)Math.PI*2; float r=16f;
                     int tx0=RF.MathJs.RoundI(main.X+(float)Math.Cos(ang)*r);
                     int ty0=RF.MathJs.RoundI(main.Y+(float)Math.Sin(ang)*r);
                     Trader=new Trader{ X=tx0,Y=ty0,Px=tx0,Py=ty0, Tx=RF.MathJs.RoundI(main.X)+2,Ty=RF.MathJs.RoundI(main.Y), State=TraderState.Incoming };
@@ -174,10 +173,10 @@ namespace FenleZo.Sim
             } else if (tr.State == TraderState.Trading) { if (TradeOffer!=null) { TradeOffer.Expire -= dt; if (TradeOffer.Expire <= 0) DeclineTrade(); } else tr.State = TraderState.Leaving; }
             else {
                 // On leaving, the trader walks straight away from the base toward a point 22 tiles
-                // out. It is removed once farther than STRUCT_BURN_TIME from the base.
+                // out. It is removed once farther than 18 tiles from the base.
                 float away = (float)Math.Atan2(tr.Y-main.Y, tr.X-main.X);
                 SimDefs.MoveToward(tr, RF.MathJs.RoundI(main.X+(float)Math.Cos(away)*22), RF.MathJs.RoundI(main.Y+(float)Math.Sin(away)*22), 3.2f, dt);
-                if (BaseDefs.Hyp(tr.X-main.X, tr.Y-main.Y) > STRUCT_BURN_TIME) Trader = null;
+                if (BaseDefs.Hyp(tr.X-main.X, tr.Y-main.Y) > 18f) Trader = null;
             }
             } finally { SimDefs.SwimAllowed=false; SimDefs.RideShipMode=false; SimDefs.RideLandMode=false; SimDefs.BfsEnabled=false; }
             if (Trader!=null) Trader.OnWater = SimDefs.CachedBiomeAt(WorldSeed, RF.MathJs.RoundI(Trader.X), RF.MathJs.RoundI(Trader.Y)) == RF.BiomeType.Ocean;
@@ -296,13 +295,13 @@ namespace FenleZo.Sim
                 // more slows movement by another 0.72x and actions by 1.4x.
                 float spd = (w.Hunger <= 0 ? 0.12f : 1f) * (w.Fatigue >= 80 ? 0.72f : 1f);
                 float rate = (w.Hunger <= 0 ? 10f : 1f) * (w.Fatigue >= 80 ? 1.4f : 1f);
-                bool hungry = w.Hunger <= WILD_MATE_R;
+                bool hungry = w.Hunger <= 40f;
 
                 // personality by reaction: cautious PETs skitter back to the seat near a fight; aggressive ones range
                 // further; a raider in the base's territory gets engaged once it's close enough.
                 var T = w.Trait;
                 bool alert = WorkerAlertT>0;
-                float wReach = alert ? HANDCART_CAP
+                float wReach = alert ? 18
                              : T == Trait.Aggro ? (w.LifeFocus==Focus.Defend?6:w.LifeFocus==Focus.WideHunt?16:10)
                              : T == Trait.Counter ? (w.LifeFocus==Focus.Hold?3:w.LifeFocus==Focus.Relentless?14:7) : 5;
                 if (w.Apt == Aptitude.Combat) wReach += 4f; else if (w.Apt == Aptitude.Life) wReach = Math.Min(wReach, 4f);
@@ -325,13 +324,13 @@ namespace FenleZo.Sim
                         if (w.AttackCd <= 0) { float bonus = w.Apt==Aptitude.Combat ? 1.7f : 1f; ApplyMonsterDamage(wTgt, (4 + SimDefs.Random01()*2) * bonus); w.Swing=0.3f; w.AttackCd = (w.Apt==Aptitude.Combat ? 1f : 1.3f) * rate; SpawnHit(wTgt.X,wTgt.Y, wTgt.Color ?? 0x9a9a9a, 4, wdx, wdy, 1.4f); }
                         // The worker takes 60% of the monster's attack, rounded, with a minimum of
                         // 2. A monster with no attack value counts as 5.
-                        if (wTgt.AttackCd <= 0) { float taken = Math.Max(2, RF.MathJs.Round((wTgt.Atk != 0 ? wTgt.Atk : 5f) * 0.6f)); w.Hp -= taken; wTgt.AttackCd = wTgt.AttackInterval; SpawnHit(w.X,w.Y, 0xff5a5a, (int)taken, -wdx, -wdy, AIM_REACH_PAD); SpawnFloat(w.X,w.Y, ((int)taken).ToString(), FloatKind.Dmg, 0xff5a5a); }
+                        if (wTgt.AttackCd <= 0) { float taken = Math.Max(2, RF.MathJs.Round((wTgt.Atk != 0 ? wTgt.Atk : 5f) * 0.6f)); w.Hp -= taken; wTgt.AttackCd = wTgt.AttackInterval; SpawnHit(w.X,w.Y, 0xff5a5a, (int)taken, -wdx, -wdy, 1.2f); SpawnFloat(w.X,w.Y, ((int)taken).ToString(), FloatKind.Dmg, 0xff5a5a); }
                         continue;
                     }
                 }
 
                 // hungry: forage for food only when the base pool has none to eat
-                if (w.Hunger <= MATE_KEEP_R) {
+                if (w.Hunger <= 50f) {
                     var stock = Base.HasStorage() ? Base.Storage : null;
                     bool haveFood = false;
                     if (stock != null) foreach (var fk in Food.FOOD) { int h; if (stock.TryGetValue(fk.Key, out h) && h > 0) { haveFood = true; break; } }
@@ -390,9 +389,9 @@ namespace FenleZo.Sim
                     w.State = WorkerState.ToNode; _workerThink(w, thinkVal ?? "move", dt); SimDefs.MoveToward(w, node.X, node.Y, 2.6f * spd, dt);
                     if (!worn) { // unreachable target (water/walls): bail after a stalled spell so the worker finds another job
                         // Progress counts only if the distance shrank by more than
-                        // WILD_BREED_PROB. After 2.5 seconds without progress the node is
+                        // 0.05. After 2.5 seconds without progress the node is
                         // blacklisted for 20 seconds of wall-clock time.
-                        if (dist < (w.StallLastD ?? float.PositiveInfinity) - WILD_BREED_PROB) { w.StallLastD = dist; w.StallT = 0; }
+                        if (dist < (w.StallLastD ?? float.PositiveInfinity) - 0.05f) { w.StallLastD = dist; w.StallT = 0; }
                         else { w.StallT += dt; if (w.StallT > 2.5f) { _unreachNodes[node.Id] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 20000; w.StallT = 0; w.StallLastD = null; w.TargetId = null; } }
                     }
                     continue;

@@ -37,7 +37,7 @@ namespace FenleZo.Sim
             if (ShelterFood() < Workers.Count + 3) return;
 
             float roll = SimDefs.Random01();
-            int n = roll < 0.6f ? 1 : (roll < FENCE_BRUSH_STEP ? 2 : 3);
+            int n = roll < 0.6f ? 1 : (roll < 0.9f ? 2 : 3);
             // The roll is clamped to 1 through min(cap, needSettlers). With cap 2, needSettlers 5
             // and a roll of 3, the offer is for 2.
             n = Math.Max(1, Math.Min(n, Math.Min(cap, needSettlers)));
@@ -94,7 +94,7 @@ namespace FenleZo.Sim
                             VillagerSpeak(v, partner);
                             // The next speech comes after EmoteEvery scaled by a random factor, so
                             // the two speakers drift out of step.
-                            v.EmoteT = pers.EmoteEvery * (PACK_SHARE + SimDefs.Random01() * PACK_SHARE);
+                            v.EmoteT = pers.EmoteEvery * (0.7f + SimDefs.Random01() * 0.7f);
                         }
                         if (v.StateT <= 0f)
                         {
@@ -161,7 +161,7 @@ namespace FenleZo.Sim
                             v.PartnerId = o.Id; o.PartnerId = v.Id;
                             // Both share one duration, so they end the chat on the same tick.
                             v.StateT = o.StateT = dur;
-                            v.EmoteT = MIN_IGNITE; o.EmoteT = 0.5f + SimDefs.Random01() * 0.5f;
+                            v.EmoteT = 0.2f; o.EmoteT = 0.5f + SimDefs.Random01() * 0.5f;
                             // 말풍선은 '엿들었을 때만' 의미가 있으니 첫 발화는 즉시 하지 않는다.
                             v.Activity = o.Activity = "Standing_Talking";
                             v.FaceTarget = Mathf.Atan2(o.Y - v.Y, o.X - v.X);
@@ -320,7 +320,7 @@ namespace FenleZo.Sim
         {
             _fruitCd -= dt;
             if (_fruitCd > 0f) return;
-            _fruitCd = AIM_REACH_PAD;
+            _fruitCd = 1.2f;
             var player = Player;                          // 멀리 사는 노드는 건드리지 않는다
             float day = Time.DayFloat;
             for (int i = 0; i < Nodes.Count; i++)
@@ -383,7 +383,7 @@ namespace FenleZo.Sim
                     return false;
                 }
                 // Footprint defaults to 0.6 when not set.
-                float rr = (b.Footprint ?? 0.6f) + GRAVE_LOOT_RANGE;
+                float rr = (b.Footprint ?? 0.6f) + 2.2f;
                 float r2 = rr * rr;
                 // The site makes 0.5 progress with nobody near. Each worker adds 1, or 1.8 as a
                 // Builder; downed workers add nothing.
@@ -395,7 +395,7 @@ namespace FenleZo.Sim
                     rate += wo.Apt == Aptitude.Build ? 1.8f : 1f;
                 }
                 // The player gets a reach 0.6 larger than the workers'.
-                if (!player.Dead && Near(player.X, player.Y, (rr + 0.6f) * (rr + 0.6f))) rate += SAP_PLANT_RANGE;
+                if (!player.Dead && Near(player.X, player.Y, (rr + 0.6f) * (rr + 0.6f))) rate += 1.5f;
                 // Progress is rate times dt over Ctot, with a null or zero Ctot treated as 8. At
                 // rate 1.5 and 8, the build takes about 5.3 seconds.
                 b.Cprog = Mathf.Min(1f, (b.Cprog ?? 0f) + rate * dt / (b.Ctot != null && b.Ctot != 0 ? b.Ctot.Value : 8f));
@@ -441,11 +441,11 @@ namespace FenleZo.Sim
             // The current kind is forced to match the local climate phase every tick, even before
             // its time runs out.
             if (curPhase != Weather.Kind) Weather.Kind = curPhase;    // 기후 위상에 맞지 않는 날씨는 머물지 않는다
-            bool curlv = Weather.Kind == WeatherKind.Clear;
-            if (!curlv) foreach (var e in pool) { if (e.K == Weather.Kind) { curlv = true; break; } }
+            bool inPool = Weather.Kind == WeatherKind.Clear;
+            if (!inPool) foreach (var e in pool) { if (e.K == Weather.Kind) { inPool = true; break; } }
             // Weather holds until due, unless the kind is neither Clear nor in this biome's pool;
             // then it is re-rolled at once.
-            if (Time.DayFloat < _weatherNextDay && curlv) return;
+            if (Time.DayFloat < _weatherNextDay && inPool) return;
             float total = 0f; var season = Climate.SeasonAt(day);
             for (int i = 0; i < pool.Length; i++) total += FilteredWeight(pool[i], here, season);
             // This is a weighted pick. If every weight is zero, the result stays Clear.
@@ -465,13 +465,13 @@ namespace FenleZo.Sim
             else if (picked == WeatherKind.Rain) intensity = 0.25f + SimDefs.Random01() * 0.5f;
             else intensity = 0.35f + SimDefs.Random01() * 0.45f;
             // 바이옴마다 맑은 날이 머무는 길이가 다르다.
-            float stay = here == FenleZo.Core.BiomeType.Coast ? FENCE_BRUSH_STEP
-                       : here == FenleZo.Core.BiomeType.Forest || here == FenleZo.Core.BiomeType.Taiga ? EXPED_SEC_PER_TILE
+            float stay = here == FenleZo.Core.BiomeType.Coast ? 0.9f
+                       : here == FenleZo.Core.BiomeType.Forest || here == FenleZo.Core.BiomeType.Taiga ? 1.6f
                        : here == FenleZo.Core.BiomeType.Desert ? 1.15f
                        : here == FenleZo.Core.BiomeType.Grassland ? 1.25f : 1f;
             // Clear spells last 4–8 days times the biome factor; these durations are in days,
             // since they are compared to DayFloat.
-            float dur = picked == WeatherKind.Clear ? (4f + SimDefs.Random01() * 4f) * stay : 0.8f + SimDefs.Random01() * EXPED_SEC_PER_TILE;
+            float dur = picked == WeatherKind.Clear ? (4f + SimDefs.Random01() * 4f) * stay : 0.8f + SimDefs.Random01() * 1.6f;
             var oldk = Weather.Kind;
             Weather = new WeatherState { Kind = picked, Intensity = intensity, Remaining = dur };
             // The next change is due at the end of this duration.
@@ -494,7 +494,7 @@ namespace FenleZo.Sim
             // 지금 젖고 있으면 마지막으로 비가 온 때를 기록한다.
             if (wet) LastRainDayFloat = Time.DayFloat;
             float target = wet ? w.Intensity : 0f;           // how wet the ground should be
-            float delta = target - GroundWetness, rate = delta > 0f ? WILD_BREED_PROB : 0.02f;
+            float delta = target - GroundWetness, rate = delta > 0f ? 0.05f : 0.02f;
             // The ground moves toward the target by at most rate×dt, so it never overshoots.
             // Wetting and drying use different rates.
             GroundWetness += MathJs.Sign(delta) * Mathf.Min(Mathf.Abs(delta), rate * dt);
@@ -505,7 +505,7 @@ namespace FenleZo.Sim
             {
                 float sun = Mathf.Clamp01(Time.Ambient);
                 float heat = w.Kind == WeatherKind.Clear ? 1f : 0.6f;
-                float rateE = WATER_DRY_RATE * (0.6f + FENCE_BRUSH_STEP * sun) * heat;
+                float rateE = WATER_DRY_RATE * (0.6f + 0.9f * sun) * heat;
                 WaterTable = Mathf.Max(0f, WaterTable - rateE * dt);
             }
             if (snow)
@@ -526,7 +526,7 @@ namespace FenleZo.Sim
                     {
                         // Three quarters of the melted snow goes into the water table.
                         WaterTable = Mathf.Min(1f, WaterTable + melt * 0.75f);
-                        GroundWetness = Mathf.Min(1f, GroundWetness + melt * SAP_PLANT_RANGE);
+                        GroundWetness = Mathf.Min(1f, GroundWetness + melt * 1.5f);
                     }
                 }
             }
@@ -543,7 +543,7 @@ namespace FenleZo.Sim
                 {
                     // The gap scales with intensity from 0.55 to 1.0. It is then jittered by ×0.6
                     // to ×1.4.
-                    float gap = Mathf.Lerp(WORKER_WORK_R, 11f, (Weather.Intensity - 0.55f) / 0.45f);
+                    float gap = Mathf.Lerp(28f, 11f, (Weather.Intensity - 0.55f) / 0.45f);
                     _lightningCd = gap * (0.6f + SimDefs.Random01() * 0.8f);
                     StrikeLightning();
                 }
@@ -568,14 +568,13 @@ namespace FenleZo.Sim
                 // lets a struck tree catch even in rain.
                 if (node.LightningHold <= 0f && IsWetAt(cx, cy))
                 {
-                    // Dousing is faster the harder it rains; wet ground with no rain uses
-                    // PACK_SHARE.
-                    node.Burning -= (wetF > 0f ? 0.3f + wetF * 0.6f : PACK_SHARE) * elapsed;
-                    if (node.Burning <= 0f) { node.Burning = null; var steam = new VfxEvent { Name = "steam", X = node.X, Y = node.Y, Scale = PACK_SHARE }; Events.Emit(ref steam); SpawnFloat(node.X, node.Y - 0.3f, "치익…", FloatKind.Skill, 0xAACCFF, ""); NodeVersion++; }
+                    // Dousing is faster the harder it rains; wet ground with no rain uses 0.7.
+                    node.Burning -= (wetF > 0f ? 0.3f + wetF * 0.6f : 0.7f) * elapsed;
+                    if (node.Burning <= 0f) { node.Burning = null; var steam = new VfxEvent { Name = "steam", X = node.X, Y = node.Y, Scale = 0.7f }; Events.Emit(ref steam); SpawnFloat(node.X, node.Y - 0.3f, "치익…", FloatKind.Skill, 0xAACCFF, ""); NodeVersion++; }
                     continue;
                 }
                 // On dry ground a fire grows from 0 to 1 in about 9 seconds. Rain slows it.
-                node.Burning += elapsed / 9f * (1f - wetF * PACK_SHARE);  // 젖지 않았거나 번개 직후면 불길이 자란다
+                node.Burning += elapsed / SimDefs.FIRE_BURN_TIME * (1f - wetF * 0.7f);  // 젖지 않았거나 번개 직후면 불길이 자란다
                 if ((node.X - player.X) * (node.X - player.X) + (node.Y - player.Y) * (node.Y - player.Y) < 900f
                     && SimDefs.Random01() < 0.4f)
                 {
@@ -669,7 +668,7 @@ namespace FenleZo.Sim
             else
             {
                 // 몬스터 무리 — 6–10마리 applied immediately, then runs down the countdown.
-                _worldEventEndDay = Time.DayFloat + SAP_PLANT_RANGE;
+                _worldEventEndDay = Time.DayFloat + 1.5f;
                 ActiveWorldEvent = new WorldEvent { Kind = kind, EndDay = _worldEventEndDay };
                 var bse = Base.MainBase;
                 if (bse == null) return;
@@ -683,7 +682,7 @@ namespace FenleZo.Sim
                 {
                     // Monsters are spread evenly around the base, with a small random turn.
                     float ang = (float)j / count * Mathf.PI * 2f + SimDefs.Random01() * 0.5f;
-                    float d = STRUCT_BURN_TIME + SimDefs.Random01() * 6f;
+                    float d = 18f + SimDefs.Random01() * 6f;
                     int x = MathJs.RoundI(bsex + Mathf.Cos(ang) * d);
                     int y = MathJs.RoundI(bsey + Mathf.Sin(ang) * d);
                     var kind2 = PickKindRandom((int)hordeTier);
@@ -693,8 +692,8 @@ namespace FenleZo.Sim
                     m.Aggro = true; m.Hx = bsex; m.Hy = bsey;        // 호드는 처음부터 적대 — 거점을 중심으로 움직인다
                     Monsters.Add(m);
                 }
-                _worldEventNextDay = Time.DayFloat + SAP_PLANT_RANGE + 5f + SimDefs.Random01() * 4f;
-                Notice = $"몬스터 무리 출현! {count}마리가 거점으로 몰려옵니다 ({SAP_PLANT_RANGE}일간 강화 무리)";
+                _worldEventNextDay = Time.DayFloat + 1.5f + 5f + SimDefs.Random01() * 4f;
+                Notice = $"몬스터 무리 출현! {count}마리가 거점으로 몰려옵니다 ({1.5f}일간 강화 무리)";
                 LogAction("", $"몬스터 무리 출현 ({count}마리, 강화 +30%)");
             }
         }

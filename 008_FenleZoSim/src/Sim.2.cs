@@ -97,20 +97,20 @@ public partial class Sim {
     // vertically. A declined dodge spends nothing.
     if (p.JumpWind > 0 || p.JumpZ > 0.001f || p.JumpVel != 0) return false;
     if (p.Fishing > 0 || p.RecallCast > 0 || p.CaveExitCast > 0) return false;
-    if (p.Stamina < 25f) { WarnNoStamina(); return false; }
+    if (p.Stamina < SimDefs.DODGE_STAMINA) { WarnNoStamina(); return false; }
     float dx = p.InMX, dy = p.InMY;
     float dm = Mathf.Sqrt(dx * dx + dy * dy);
     // With no move input, the dodge goes away from the facing, so a standing player rolls
     // backwards.
     if (dm < 0.001f) { dx = -Mathf.Cos(p.Facing); dy = -Mathf.Sin(p.Facing); }
     else { dx /= dm; dy /= dm; }
-    p.Dash = new Dash { Fx = p.X, Fy = p.Y, Tx = p.X + dx * 2.6f, Ty = p.Y + dy * 2.6f,
-                        T = 0f, Dur = 0.28f, Charge = null };
-    p.DodgeT = 0.34f;
+    p.Dash = new Dash { Fx = p.X, Fy = p.Y, Tx = p.X + dx * SimDefs.DODGE_DIST, Ty = p.Y + dy * SimDefs.DODGE_DIST,
+                        T = 0f, Dur = SimDefs.DODGE_DUR, Charge = null };
+    p.DodgeT = SimDefs.DODGE_IFRAME;
     // Max keeps any longer invulnerability that is already running, so it is never shortened.
-    p.InvulnTimer = Mathf.Max(p.InvulnTimer, 0.34f);
-    p.Stamina = Mathf.Max(0f, p.Stamina - 25f);
-    p.DodgeCd = 0.9f;
+    p.InvulnTimer = Mathf.Max(p.InvulnTimer, SimDefs.DODGE_IFRAME);
+    p.Stamina = Mathf.Max(0f, p.Stamina - SimDefs.DODGE_STAMINA);
+    p.DodgeCd = SimDefs.DODGE_CD;
     // A dodge cancels any cast or capture in progress.
     p.CastTimer = 0; p.CastMax = 0; p.CaptureT = 0;
     SpawnFloat(p.X, p.Y, "\ud68c\ud53c", FloatKind.Buff, 0x9AD8FF, "");
@@ -140,14 +140,14 @@ public partial class Sim {
       for (int i = 0; i < Animals.Count; i++) if (Animals[i].Id == m.EatId) { tgt = Animals[i]; break; }
     // A lost target, or one that is now a hatchling, restarts the search and resets the timer, so
     // the timer never carries over to new prey.
-    if (tgt == null || tgt.Stage == AnimalStage.Hatchling) { tgt = NearestPrey(m); m.EatId = tgt != null ? tgt.Id : (int?)null; m.EatT = 0; }
+    if (tgt == null || tgt.Stage == AnimalStage.Hatchling) { tgt = NearestPrey(m); m.EatId = tgt != null ? tgt.Id : null; m.EatT = 0; }
     if (tgt == null) { m.EatId = null; return false; }
-    // Outside AIM_REACH_PAD the eat timer resets each tick, so eating only counts down while the
+    // Outside MONSTER_EAT_RANGE the eat timer resets each tick, so eating only counts down while the
     // monster stays beside its prey.
-    if (BaseDefs.Hyp(tgt.X - m.X, tgt.Y - m.Y) > AIM_REACH_PAD) { m.EatT = 0; SimDefs.MoveToward(m, tgt.X, tgt.Y, m.Speed * 0.9f, dt); return true; }
-    tgt.Frozen = MIN_IGNITE;   // held still while eaten
+    if (BaseDefs.Hyp(tgt.X - m.X, tgt.Y - m.Y) > Entities.MONSTER_EAT_RANGE) { m.EatT = 0; SimDefs.MoveToward(m, tgt.X, tgt.Y, m.Speed * 0.9f, dt); return true; }
+    tgt.Frozen = 0.2f;   // held still while eaten
     m.EatT += dt;
-    if (m.EatT >= 2.5f) {   // eaten whole: the prey is removed and the monster heals
+    if (m.EatT >= Entities.MONSTER_EAT_TIME) {   // eaten whole: the prey is removed and the monster heals
       int idx = Animals.IndexOf(tgt); if (idx >= 0) Animals.RemoveAt(idx);
       // Heal is the prey species' MaxHp times 2.5, rounded, at least 4, and capped at the
       // monster's missing HP. A prey with MaxHp 3 gives 7.5, rounded to 8; at 2 HP below max the
@@ -174,7 +174,7 @@ public partial class Sim {
   }
 
   // The speed the player chases a hunted animal at.
-  public float HuntChaseSpeed() => Player == null ? 0f : Player.Speed * 1.35f;
+  public float HuntChaseSpeed() => Player == null ? 0f : Player.Speed * HUNT_SPRINT_MUL;
   // Count down the give-up cooldowns; each key clears itself when its time runs out.
   void TickHuntGiveUp(float dt) {
     if (_huntGiveUp.Count == 0) return;
@@ -209,7 +209,7 @@ public partial class Sim {
   void GiveUpHunt(Animal a, string why) {
     // 45 s before this animal may be hunted again; TickHuntGiveUp clears it when the time runs
     // out.
-    if (a != null) _huntGiveUp[a.Id] = 45f;
+    if (a != null) _huntGiveUp[a.Id] = HUNT_GIVEUP_SEC;
     _huntNoHitT = 0; _huntStallId = -1; _actType = ActType.None;
     if (a != null) LogAction("", FenleZo.Sim.Animals.ANIMAL_DEFS[a.Species].Name + " 놓침 — " + why);
     StartThinking();
@@ -246,7 +246,7 @@ public partial class Sim {
           a.Hunger = Mathf.Max(0f, a.Hunger - predSated);
           FeedPackAt(a, killX, killY, predSated * PACK_SHARE); // the pack shares the feast
           a.PreyId = 0;
-          SpawnFloat(a.X, a.Y - MIN_IGNITE, "", FloatKind.Heal, 0xC05A4A, null);
+          SpawnFloat(a.X, a.Y - 0.2f, "", FloatKind.Heal, 0xC05A4A, null);
           LogAction("", def.Name + "가 " + preyName + "을(를) 사냥"); } }
       a.Tx = a.X; a.Ty = a.Y;
     } else if (AnimalEthology.PackHunter(a.Species)) { // pack hunters flank the prey instead of piling onto it
@@ -335,7 +335,7 @@ public partial class Sim {
   if (BaseDefs.Hyp(dx, dy) < 1.6f) {
       a.Tx = a.X; a.Ty = a.Y; a.Thirst -= dt * 0.35f;       // at the water's edge: drink
       if (a.Thirst <= 0f) { a.Thirst = 0f; a.Drinking = false; // topping-up ended
-        SpawnFloat(a.X, a.Y - MIN_IGNITE, "", FloatKind.Heal, 0x9FD8FF, null); }
+        SpawnFloat(a.X, a.Y - 0.2f, "", FloatKind.Heal, 0x9FD8FF, null); }
     } else { a.Tx = a.WaterX; a.Ty = a.WaterY; }
     return true;
   }
@@ -361,7 +361,7 @@ public partial class Sim {
   // Graze when hungry: head for a nearby bush (or another graze spot when the ground here is bare)
   // and eat until the hunger is gone. Returns false when there is nothing to eat.
   bool TryForage(Animal a, float dt) {
-    if (!a.Grazing) { if (a.Hunger < 0.35f) return false; a.Grazing = true; }
+    if (!a.Grazing) { if (a.Hunger < FORAGE_START_HUNGER) return false; a.Grazing = true; }
     // 324 is 18 squared: the bush search radius.
     ResourceNode bush = null; float bd = 324f;
     for (int i = 0; i < Nodes.Count; i++) { var node = Nodes[i];
@@ -386,7 +386,7 @@ public partial class Sim {
     a.State = AnimalState.Hunt; a.Tx = a.X; a.Ty = a.Y;
     a.Hunger = Mathf.Max(0f, a.Hunger - dt * FORAGE_RATE * food);
     ConsumeForage(a.X, a.Y, dt * FenleZo.Sim.Animals.ANIMAL_DEFS[a.Species].Size * BITE_PER_SIZE);
-    if (a.AtkCd <= 0f) { a.AtkCd = 1.4f; SpawnFloat(a.X, a.Y - MIN_IGNITE, "", FloatKind.Heal, 0x8A6AC0, null); }
+    if (a.AtkCd <= 0f) { a.AtkCd = 1.4f; SpawnFloat(a.X, a.Y - 0.2f, "", FloatKind.Heal, 0x8A6AC0, null); }
     if (a.Hunger <= 0f) { a.Grazing = false; if (a.State == AnimalState.Hunt) a.State = CalmState(a); }
     return true;
   }
@@ -498,8 +498,8 @@ public partial class Sim {
     if (_actType != ActType.Hunt) return;
     _huntNoHitT += dt;
     // After 12 s without getting into reach, the player gives up.
-    if (_huntNoHitT >= 12f) { HuntGiveUpStall++; GiveUpHunt(a, "따라잡지 못함"); return; }
-    if (Base.DistToBase(p.X, p.Y) > RoamFor(p) * 1.35f) { HuntGiveUpLeash++; GiveUpHunt(a, "거점에서 너무 멀어짐"); }
+    if (_huntNoHitT >= HUNT_NOHIT_SEC) { HuntGiveUpStall++; GiveUpHunt(a, "따라잡지 못함"); return; }
+    if (Base.DistToBase(p.X, p.Y) > RoamFor(p) * HUNT_LEASH_MUL) { HuntGiveUpLeash++; GiveUpHunt(a, "거점에서 너무 멀어짐"); }
   }
   // One player hit on an animal: 1 damage, the animal flees away from the player.
   bool StrikeAnimal(Animal a) {

@@ -84,7 +84,7 @@ namespace FenleZo.Sim
                     if (!icOk) { WarnNotFacing(); return; }
                     p.CastMagic = line == WeaponLine.Laser;
                     p.CastAttr = p.CastMagic ? PlayerMagicAttr() : null;
-                    p.CastMax = p.CastMagic ? 0.85f : 0.34f;
+                    p.CastMax = p.CastMagic ? SimDefs.MAGIC_CAST_TIME : SimDefs.BOW_DRAW_TIME;
                     p.CastTimer = p.CastMax;
                     p.CastTick = _tick;
                 }
@@ -121,7 +121,7 @@ namespace FenleZo.Sim
         /// The stealth multiplier is taken when the hit is scheduled, not when it lands after the
         /// delay. Every scheduled hit also holds CombatT at 5 s.
         /// </summary>
-        private void ScheduleHit(Monster target, float rawAtk, float delay = 0.13f, SkillVisual? skill = null)
+        private void ScheduleHit(Monster target, float rawAtk, float delay = SimDefs.MELEE_HIT_DELAY, SkillVisual? skill = null)
         { Player.CombatT = 5f; _pendingHits.Add(new PendingHit { Target = target, RawAtk = rawAtk * StealthStrikeMul(), Delay = delay, Skill = skill }); }
 
         // ---------- 돌진(차지) ----------
@@ -164,7 +164,7 @@ namespace FenleZo.Sim
             // The charge is used only between 3 and 11 units. Closer targets are left to melee,
             // and farther ones are approached on foot.
             if (d < 3f || d > 11f) return false;
-            p.ChargeCd = STRUCT_BURN_TIME;
+            p.ChargeCd = 18f;
             float invD = d != 0f ? d : 1f;
             float ux = (target.X - p.X) / invD, uy = (target.Y - p.Y) / invD;
             float attackRange = p.Range + (target.Scale != 0f ? target.Scale : 1f) * 0.45f;
@@ -193,7 +193,7 @@ namespace FenleZo.Sim
             // the rest take full.
             float n = t.Rank == MonsterRank.Boss ? 0.3f : t.Rank == MonsterRank.Elite ? 0.6f : 1f;
             t.Kbx = dx * 9f * n; t.Kby = dy * 9f * n;
-            t.DownT = PACK_SHARE * n;
+            t.DownT = 0.7f * n;
             // Max keeps a longer stun already on the target from being shortened.
             t.Stun = Mathf.Max(t.Stun, t.DownT);
             float ar = pc.Atk * 1.5f * (WeaponBroken() ? 0.25f : 1f);
@@ -243,7 +243,7 @@ namespace FenleZo.Sim
                 SpawnFloat(p.X, p.Y, "회피", FloatKind.Buff, 0x8FE3FF);
                 return;
             }
-            var sr = SimDefs.RollDamage(atk, p.Def, 0.15f, EXPED_SEC_PER_TILE);
+            var sr = SimDefs.RollDamage(atk, p.Def, 0.15f, 1.6f);
             float dmg = sr.Dmg;
             // 장비 속성 저항 감쇄 (PvE 피격)
             if (element != null)
@@ -375,9 +375,9 @@ namespace FenleZo.Sim
             float d = BaseDefs.Hyp(target.X - p.X, target.Y - p.Y);
             bool castable = line == WeaponLine.Ranged || line == WeaponLine.Laser;
             float attackRange = p.Range + (target.Scale != 0f ? target.Scale : 1f) * 0.45f;
-            // Stall tracking runs only beyond attackRange plus FORAGE_RATE. Inside that band the
+            // Stall tracking runs only beyond attackRange plus 0.1. Inside that band the
             // timer and the best distance are reset.
-            if (d > attackRange + FORAGE_RATE)
+            if (d > attackRange + 0.1f)
             {
                 // 도달 못 하는 몬스터를 무한 추격하지 않게: 최소 거리가 줄지 않은 채
                 // 2.5초가 지나면 4초간 그 몬스터를 포기.
@@ -417,7 +417,7 @@ namespace FenleZo.Sim
                     if (p.AttackCd <= 0f)
                     {
                         p.CastMagic = line == WeaponLine.Laser; p.CastAttr = p.CastMagic ? PlayerMagicAttr() : null;
-                        p.CastMax = p.CastMagic ? 0.85f : 0.34f; p.CastTimer = p.CastMax; p.CastTick = _tick;
+                        p.CastMax = p.CastMagic ? SimDefs.MAGIC_CAST_TIME : SimDefs.BOW_DRAW_TIME; p.CastTimer = p.CastMax; p.CastTick = _tick;
                     }
                     Say(lockMsg);
                 }
@@ -453,9 +453,9 @@ namespace FenleZo.Sim
             }
             if (TryCharge(target, d, dt)) return;
             Say(lockMsg);
-            // The approach point sits FENCE_BRUSH_STEP × attackRange short of the target along the
+            // The approach point sits 0.9 × attackRange short of the target along the
             // line to it.
-            SimDefs.MoveToward(p, target.X - nfX * attackRange * FENCE_BRUSH_STEP, target.Y - nfY * attackRange * FENCE_BRUSH_STEP, p.Speed, dt);
+            SimDefs.MoveToward(p, target.X - nfX * attackRange * 0.9f, target.Y - nfY * attackRange * 0.9f, p.Speed, dt);
         }
 
         // Take every alive enemy within r of (x, y), sorted by distance to that point, at most n.

@@ -48,12 +48,12 @@ namespace FenleZo.Sim
             AbsorbFx = new List<AbsorbFx>();
             TraderNextDay = 4f + SimDefs.Random01() * 4f;
             QuestNpcs = new List<QuestNpc>();
-            QuestOfferCd = FOOD_FETCH_MAX + SimDefs.Random01() * 20f;
+            QuestOfferCd = 25f + SimDefs.Random01() * 20f;
             Workers = new List<WorkerNpc>();
             _workerId = 1;
             Farmland = new Dictionary<long, FarmPlot>();
             _recruitCd = 12f;
-            _tidyCd = SIEGE_GUARD_R;
+            _tidyCd = 16f;
             Villagers = new List<VillagerNpc>();
             _villagerId = 1;
             RivalShelters = new List<RivalShelter>();
@@ -61,7 +61,7 @@ namespace FenleZo.Sim
             DiscoveredRivals = new HashSet<string>();
             _endgameCd = 3f;
             _rivalState = new Dictionary<string, RivalSaveState>();
-            _rivalWarCd = WILD_MATE_R;
+            _rivalWarCd = 40f;
             _rivalAllyCd = 55f;
             FallenWorkers = new List<FallenWorker>();
             RaidNextDay = 10f + SimDefs.Random01() * 1f;
@@ -347,7 +347,7 @@ namespace FenleZo.Sim
                     p.Rx += p.Vrx * dt; p.Ry += p.Vry * dt; p.Rz += p.Vrz * dt;
                     // On touching the ground, a fast fall bounces with 42% of its speed. A slow
                     // landing rolls instead, with rotation derived from horizontal speed, and
-                    // settles for good once that speed drops below FORAGE_MIN.
+                    // settles for good once that speed drops below 0.06.
                     if (p.Z <= 0f)
                     {
                         p.Z = 0f;
@@ -357,7 +357,7 @@ namespace FenleZo.Sim
                             p.Vz = 0f; p.Vx *= (1f - 6f * dt); p.Vy *= (1f - 6f * dt);
                             p.Vrx = p.Vy * 6f; p.Vrz = -p.Vx * 6f; p.Vry *= (1f - 4f * dt);
                             p.Rx += p.Vrx * dt; p.Ry += p.Vry * dt; p.Rz += p.Vrz * dt;
-                            if (Mathf.Sqrt(p.Vx * p.Vx + p.Vy * p.Vy) < FORAGE_MIN) { p.Vx = p.Vy = p.Vrx = p.Vry = p.Vrz = 0f; p.Settled = true; }
+                            if (Mathf.Sqrt(p.Vx * p.Vx + p.Vy * p.Vy) < 0.06f) { p.Vx = p.Vy = p.Vrx = p.Vry = p.Vrz = 0f; p.Settled = true; }
                         }
                     }
                 }
@@ -371,13 +371,13 @@ namespace FenleZo.Sim
                 if (f.Smoke) { f.X += (f.Vx + Mathf.Sin(f.Sway) * 0.12f) * dt; f.Y += f.Vy * dt; f.Z += f.Vz * dt; f.Vz *= Mathf.Max(0f, 1f - 0.4f * dt); f.Rot += f.Vr * dt; }
                 else
                 {
-                    float sway = f.Leaf ? WindStr * Mathf.Min(SAP_PLANT_RANGE, 0.4f + f.Z * 0.6f) : 0f;
+                    float sway = f.Leaf ? WindStr * Mathf.Min(1.5f, 0.4f + f.Z * 0.6f) : 0f;
                     f.X += (f.Vx + Mathf.Sin(f.Sway) * 0.3f + WindX * sway * 1.3f) * dt;          // 잎은 바람에 밀림
-                    f.Y += (f.Vy + Mathf.Cos(f.Sway * 0.8f) * MIN_IGNITE + WindZ * sway * 1.3f) * dt;
+                    f.Y += (f.Vy + Mathf.Cos(f.Sway * 0.8f) * 0.2f + WindZ * sway * 1.3f) * dt;
                     f.Z += f.Vz * dt;
-                    if (f.Leaf) { f.Vz -= 0.85f * dt; f.Vz += Mathf.Sin(f.Sway * 1.7f) * PACK_SHARE * dt; f.Vz = Mathf.Max(f.Vz, -2f); }
+                    if (f.Leaf) { f.Vz -= 0.85f * dt; f.Vz += Mathf.Sin(f.Sway * 1.7f) * 0.7f * dt; f.Vz = Mathf.Max(f.Vz, -2f); }
                     else f.Vz -= 3f * dt;
-                    if (f.Z < 0f) { f.Z = 0f; f.Vz = 0f; f.Vx *= FENCE_BRUSH_STEP; f.Vy *= FENCE_BRUSH_STEP; }
+                    if (f.Z < 0f) { f.Z = 0f; f.Vz = 0f; f.Vx *= 0.9f; f.Vy *= 0.9f; }
                     f.Rot += f.Vr * dt; f.Vr *= 0.99f;
                 }
                 if (f.Age >= f.Life) Feathers.RemoveAt(i);
@@ -457,7 +457,7 @@ namespace FenleZo.Sim
                 Drop d = Drops[i];
                 // An airborne drop follows simple gravity and skips pickup until it touches down.
                 // On landing, all velocity is zeroed so it stays where it fell.
-                if (!d.Landed) { if (d.Z > 0f || d.Vz > 0f) { d.Z += d.Vz * dt; d.Vz -= LIGHTNING_HOLD_SECS * dt; d.X += d.Vx * dt; d.Y += d.Vy * dt; if (d.Z <= 0f) { d.Z = 0f; d.Vz = 0f; d.Vx = 0f; d.Vy = 0f; d.Landed = true; } continue; } }
+                if (!d.Landed) { if (d.Z > 0f || d.Vz > 0f) { d.Z += d.Vz * dt; d.Vz -= 14f * dt; d.X += d.Vx * dt; d.Y += d.Vy * dt; if (d.Z <= 0f) { d.Z = 0f; d.Vz = 0f; d.Vx = 0f; d.Vy = 0f; d.Landed = true; } continue; } }
                 if (d.Discarded)
                 {
                     d.Age = (d.Age ?? 0f) + dt;
@@ -468,15 +468,15 @@ namespace FenleZo.Sim
                     if (d.Age < 5f) continue;
                 }
                 Character near = NearestPlayerTo(d.X, d.Y);
-                if (near.Dead) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - FENCE_BRUSH_STEP * dt); continue; }
+                if (near.Dead) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - 0.9f * dt); continue; }
                 float dx = near.X - d.X, dy = near.Y - d.Y, dist2 = dx * dx + dy * dy;
                 // 20.25 is 4.5 squared, so pickup attraction only starts within 4.5 units of the
                 // nearest player. Farther drops just sink back to the ground.
-                if (dist2 > 20.25f) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - FENCE_BRUSH_STEP * dt); continue; }
+                if (dist2 > 20.25f) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - 0.9f * dt); continue; }
                 UpdateCarryWeight(near);
                 // Carry weight is refreshed before the overload test so that items picked up
                 // earlier in this same loop count toward the limit.
-                if (IsOverloaded(near)) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - FENCE_BRUSH_STEP * dt); if (near == LocalPlayer) WarnOverloaded(); continue; }   // 과적이면 줍기 거부
+                if (IsOverloaded(near)) { if (d.Z > 0f) d.Z = Mathf.Max(0f, d.Z - 0.9f * dt); if (near == LocalPlayer) WarnOverloaded(); continue; }   // 과적이면 줍기 거부
                 float dist = Mathf.Sqrt(dist2);
                 // Guards the direction normalisation below against dividing by zero when the drop
                 // sits exactly on the player.
@@ -501,7 +501,7 @@ namespace FenleZo.Sim
                 // distance, so a drop never overshoots the player.
                 float spd = Mathf.Min((6f + (PICK_ATTRACT - dist) * 12f) * dt, dist);
                 d.X += (dx / dist) * spd; d.Y += (dy / dist) * spd;
-                d.Z = Mathf.Min(0.22f, d.Z + PACK_SHARE * dt);
+                d.Z = Mathf.Min(0.22f, d.Z + 0.7f * dt);
             }
             for (int i = 0; i < _pickedKeys.Count; i++) { string key = _pickedKeys[i]; PickAgg pa = _pickedThisFrame[key]; SpawnFloat(pa.X, pa.Y, "+" + pa.N + " " + ItemNameKo.KoItemName(key), FloatKind.Buff, 0xFFD479, null); }
 

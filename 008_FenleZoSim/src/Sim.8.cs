@@ -45,7 +45,7 @@ namespace FenleZo.Sim
                     // drop under the threshold and are zeroed.
                     m.Kbx *= 0.8f;
                     m.Kby *= 0.8f;
-                    if (Mathf.Abs(m.Kbx) < WILD_BREED_PROB && Mathf.Abs(m.Kby) < WILD_BREED_PROB)
+                    if (Mathf.Abs(m.Kbx) < 0.05f && Mathf.Abs(m.Kby) < 0.05f)
                     {
                         m.Kbx = 0f;
                         m.Kby = 0f;
@@ -64,7 +64,7 @@ namespace FenleZo.Sim
                     {
                         b.Acc -= b.Iv;
                         m.Hp -= b.Dmg;
-                        m.HitFlash = FORAGE_RATE;
+                        m.HitFlash = 0.1f;
                         SpawnFloat(m.X, m.Y, b.Dmg.ToString(), FloatKind.Skill, b.Color ?? 0xFF4D6A, b.Icon ?? "");   // hit number; e.g. burn 🔥
                         if (b.Icon == "fire") FireVfx(m.X, m.Y, 1.4f);        // burning → fire sparks
                         // continue after KillMonster because m may no longer be in the list;
@@ -88,7 +88,7 @@ namespace FenleZo.Sim
                 float moveMul = slow * wm.SpeedMul * buff * sizeMul;
                 // Cap every monster's speed against the target's own, so a hurt
                 // one can still be outrun.
-                float moveCap = MonsterSpeedCap(player) / Mathf.Max(WATER_FILL_RATE, m.Speed);
+                float moveCap = MonsterSpeedCap(player) / Mathf.Max(0.01f, m.Speed);
                 if (moveMul > moveCap) moveMul = moveCap;
                 // Stealth drops aggro every tick, overriding the radius check below.
                 if (player.Stealthed) m.Aggro = false;
@@ -101,7 +101,7 @@ namespace FenleZo.Sim
                 {
                     // Only far-from-everyone monsters away from any base are throttled; AiTick
                     // cycles 0–3 and the AI runs only on 0.
-                    if (Base.Bases.Count == 0 || Base.DistToBase(m.X, m.Y) > WILD_MATE_R)
+                    if (Base.Bases.Count == 0 || Base.DistToBase(m.X, m.Y) > 40f)
                     {
                         m.AiTick = (m.AiTick + 1) & 3;
                         if (m.AiTick != 0) continue;       // far from everyone: full AI rate only every 4th tick
@@ -111,7 +111,7 @@ namespace FenleZo.Sim
 
                 // Hurt eaters (below 70% HP) break off to eat unless they are aggroed
                 // and within a few tiles of their attack range.
-                if (Entities.MonsterEats(m.Kind) && m.Hp < m.MaxHp * PACK_SHARE
+                if (Entities.MonsterEats(m.Kind) && m.Hp < m.MaxHp * 0.7f
                     && (!m.Aggro || pd > m.Range + 3f) && TryMonsterEat(m, dt)) continue;
                 // Not currently eating → drop a stale EatT and fall through to normal behavior.
                 if (m.EatT != 0)
@@ -209,7 +209,7 @@ namespace FenleZo.Sim
                         {
                             // Kites away when closer than 0.6 × kiteR, e.g. Range 6 → kiteR 4.2 →
                             // flees under 2.52 units.
-                            float kiteR = m.Range * PACK_SHARE;
+                            float kiteR = m.Range * 0.7f;
                             if (pd > m.Range) {
                                 float ox = m.X, oy = m.Y; SimDefs.MoveToward(m, player.X, player.Y, m.Speed * moveMul, dt);
                                 // Moving under a quarter of expected distance means something
@@ -235,12 +235,12 @@ namespace FenleZo.Sim
                                 // Final facing gate: the target must still be within ~55° of where
                                 // the monster was winding up toward. A player that slips to the
                                 // side during the 0.42 s swing takes nothing — the swing whiffs.
-                                bool facingOk = tdist < FORAGE_RATE;   // point-blank, no facing gate
+                                bool facingOk = tdist < 0.1f;   // point-blank, no facing gate
                                 if (!facingOk) {
                                     float nowDeg = Mathf.Atan2(player.Y - m.Y, player.X - m.X) * Mathf.Rad2Deg;
-                                    facingOk = Mathf.Abs(Mathf.DeltaAngle(m.WindupDir * Mathf.Rad2Deg, nowDeg)) <= 55f;
+                                    facingOk = Mathf.Abs(Mathf.DeltaAngle(m.WindupDir * Mathf.Rad2Deg, nowDeg)) <= SimDefs.MON_WINDUP_HALF_ANGLE;
                                 }
-                                if (tdist <= m.Range + 0.55f && facingOk)
+                                if (tdist <= m.Range + SimDefs.MELEE_WHIFF_TOLERANCE && facingOk)
                                 {
                                     HitPlayer(atk, SimDefs.MKindElement(m.Kind), m.X, m.Y, m);
                                     m.AtkAnim = m.AtkAnim + 1;     // attack-flip a swing that connects
@@ -260,7 +260,7 @@ namespace FenleZo.Sim
                     else
                     {
                         float ox = m.X, oy = m.Y;
-                        float standoff = Mathf.Max(0.7f, m.Range * FENCE_BRUSH_STEP);
+                        float standoff = Mathf.Max(0.7f, m.Range * 0.9f);
                         // Spreads melee monsters around the player by Id so they surround instead
                         // of stacking.
                         float ang = m.Id * 2.3999631f;
@@ -323,7 +323,7 @@ namespace FenleZo.Sim
                 {
                     var mo = bp.Motors[mi];
                     float spd = mo.Speed;
-                    if (Mathf.Abs(spd) < WILD_BREED_PROB) continue;
+                    if (Mathf.Abs(spd) < 0.05f) continue;
                     if (mo.Group == null || mo.Group.Count == 0) continue;
                     float reach = 0f, dmg = 0f, splash = 0f;
                     var gset = _cmbGset; gset.Clear();

@@ -19,7 +19,7 @@ namespace FenleZo.Sim
             // These are shared movement flags, so they must be set before any `MoveToward` call in
             // this method; otherwise a previous caller's settings would leak into animal movement.
             SimDefs.NavUnderground = false;
-            SimDefs.BfsEnabled = false; // §6.9.1 동물 이동은 직진만
+            SimDefs.BfsEnabled = false; // 동물 이동은 직진만
             if (AnimalGraves.Count > 0)
                 for (int gi = AnimalGraves.Count - 1; gi >= 0; gi--)
                 {
@@ -52,8 +52,8 @@ namespace FenleZo.Sim
             wildFires.Clear();
             for (int pfi = 0; pfi < Base.Bases.Count; pfi++)
             {
-                Base orb = Base.Bases[pfi];
-                petFires.Add(new Vec2(orb.X, orb.Y));
+                Base b = Base.Bases[pfi];
+                petFires.Add(new Vec2(b.X, b.Y));
             }
             for (int fni = 0; fni < Nodes.Count; fni++)
             {
@@ -79,7 +79,7 @@ namespace FenleZo.Sim
             // breeding is checked at most every 2 seconds.
             bool doPenCache = (_animalBreedCd = _animalBreedCd - dt) <= 0f;
             if (doPenCache) { _animalBreedCd = 2f; _penCache.Clear(); }
-            _animalTick++; // §6.9.4 스태거용 프레임
+            _animalTick++; // 스태거용 프레임
             // The loop runs backwards because animals are removed at `ai` mid-loop, which leaves
             // the unvisited lower indices in place. Babies and eggs appended during the loop sit
             // past the start index, so they are not processed until the next frame.
@@ -92,10 +92,10 @@ namespace FenleZo.Sim
                 if (a.TickStamp == _animalTick) continue;
                 a.TickStamp = _animalTick;
                 AnimalDef def = ANIMAL_DEFS[a.Species];
-                EthoDef eth = AnimalEthology.Of(a.Species); // §6.9 행동 프로필
-                float actMul = a.Pet || a.Tamed ? 1f : AnimalEthology.Activity(a.Species, hourNow); // §6.9.3 일주기
+                EthoDef eth = AnimalEthology.Of(a.Species); // 행동 프로필
+                float actMul = a.Pet || a.Tamed ? 1f : AnimalEthology.Activity(a.Species, hourNow); // 일주기
                 if (eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && a.Stage != AnimalStage.Egg)
-                    a.Thirst = Mathf.Min(1f, a.Thirst + dt * eth.DrinksPerDay / 232f); // §6.9.2
+                    a.Thirst = Mathf.Min(1f, a.Thirst + dt * eth.DrinksPerDay / SimDefs.DAY_SECS);
                 a.Px = a.X; a.Py = a.Y; if (a.AtkCd > 0f) a.AtkCd -= dt; if (a.HitFlash > 0f) a.HitFlash -= dt;
                 // 포획 구체/광선이 동물을 겨냥하는 동안은 멈칫
                 if (p.Cmd == CmdType.Capture && a.Id == p.CmdAnimalId && p.CaptureT > 0f) continue;
@@ -120,10 +120,10 @@ namespace FenleZo.Sim
                 {
                     // 친구: 굶주림 0→1 ≈ 928초
                     a.PetHunger = Mathf.Min(1f, (a.PetHunger ?? 0f) + dt / 928f);
-                    float petTarget = a.PetHunger > 0.75f ? FORAGE_RATE : a.PetHunger > 0.45f ? 0.5f : FENCE_BRUSH_STEP;
+                    float petTarget = a.PetHunger > 0.75f ? 0.1f : a.PetHunger > 0.45f ? 0.5f : 0.9f;
                     // Happiness moves a fraction of the gap toward the target each frame, an
                     // exponential approach, rather than jumping to it.
-                    a.Happy = (a.Happy ?? 0.75f) + (petTarget - (a.Happy ?? 0.75f)) * Mathf.Min(1f, dt * FORAGE_MIN);
+                    a.Happy = (a.Happy ?? 0.75f) + (petTarget - (a.Happy ?? 0.75f)) * Mathf.Min(1f, dt * 0.06f);
                     // The 49 here is a squared distance, so monsters are chased within 7 tiles;
                     // the nearest living one wins.
                     Monster chased = null; float chaseD = 49f; // 7타일 추격 사거리
@@ -139,35 +139,35 @@ namespace FenleZo.Sim
                         float cdist = Mathf.Sqrt(chaseD);
                         if (cdist <= def.AttackR + 0.3f)
                         {
-                            if (a.AtkCd <= 0f) { ApplyMonsterDamage(chased, def.Atk * SAP_PLANT_RANGE); a.AtkCd = AIM_REACH_PAD; SpawnHit(chased.X, chased.Y, chased.Color ?? 0x9A9A9A, 4, chased.X - a.X, chased.Y - a.Y, 1.3f); }
+                            if (a.AtkCd <= 0f) { ApplyMonsterDamage(chased, def.Atk * 1.5f); a.AtkCd = 1.2f; SpawnHit(chased.X, chased.Y, chased.Color ?? 0x9A9A9A, 4, chased.X - a.X, chased.Y - a.Y, 1.3f); }
                             a.Tx = a.X; a.Ty = a.Y;
                         }
                         else { a.Tx = chased.X; a.Ty = chased.Y; }
                     }
-                    else if (a.PetHunger >= 0.8f)
+                    else if (a.PetHunger >= SimDefs.PET_EAT_HUNGER)
                     {
                         // 굶으면 가까운 성체 닭을 사냥
-                        Animal camdy = null; float cdd = 64f;
+                        Animal prey = null; float preyD2 = 64f;
                         for (int li = 0; li < animalsArr.Count; li++)
                         {
                             Animal la = animalsArr[li];
                             if (la == a || la.Species != AnimalSpecies.Chicken || la.Stage != AnimalStage.Adult) continue;
                             float dd = (la.X - a.X) * (la.X - a.X) + (la.Y - a.Y) * (la.Y - a.Y);
-                            if (dd < cdd) { cdd = dd; camdy = la; }
+                            if (dd < preyD2) { preyD2 = dd; prey = la; }
                         }
-                        if (camdy != null)
+                        if (prey != null)
                         {
                             a.State = AnimalState.Hunt; acted = true;
-                            if (Mathf.Sqrt(cdd) <= def.AttackR + 0.3f)
+                            if (Mathf.Sqrt(preyD2) <= def.AttackR + 0.3f)
                             {
-                                if (a.AtkCd <= 0f) { camdy.Hp -= 6f; camdy.HitFlash = 0.12f; a.AtkCd = 1f;
+                                if (a.AtkCd <= 0f) { prey.Hp -= 6f; prey.HitFlash = 0.12f; a.AtkCd = 1f;
                                     // The kill happens inside this pet's tick. The victim is
                                     // removed from the list, which is why the tick stamp check
                                     // above is needed.
-                                    if (camdy.Hp <= 0f) { KillAnimal(camdy); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - PACK_SHARE); SpawnFloat(a.X, a.Y - MIN_IGNITE, "🍗", FloatKind.Heal, 0xC05A4A); } }
+                                    if (prey.Hp <= 0f) { KillAnimal(prey); a.PetHunger = Mathf.Max(0f, a.PetHunger.Value - 0.7f); SpawnFloat(a.X, a.Y - 0.2f, "🍗", FloatKind.Heal, 0xC05A4A); } }
                                 a.Tx = a.X; a.Ty = a.Y;
                             }
-                            else { a.Tx = camdy.X; a.Ty = camdy.Y; }
+                            else { a.Tx = prey.X; a.Ty = prey.Y; }
                         }
                     }
                     if (!acted && PenFor(a) == null && !p.Dead)
@@ -200,14 +200,14 @@ namespace FenleZo.Sim
                     {
                         // 경계에서의 복귀는 끝까지 — 도중에 다시 추적하지 않음
                         a.Tx = a.HomeX; a.Ty = a.HomeY; a.State = CalmState(a); acted = true;
-                        if (homeDist < SAP_PLANT_RANGE) a.Returning = false;
+                        if (homeDist < 1.5f) a.Returning = false;
                     }
                     else if (!p.Dead && pDist < def.Sight && homeDist < 13f)
                     {
                         a.State = AnimalState.Hunt; acted = true;
                         if (pDist <= def.AttackR + 0.3f)
                         {
-                            if (a.AtkCd <= 0f) { HitPlayer(def.Atk * 2f, null, a.X, a.Y); a.AtkCd = SAP_PLANT_RANGE; SpawnHit(p.X, p.Y, PlayerBodyColor(), 5, p.X - a.X, p.Y - a.Y, EXPED_SEC_PER_TILE); }
+                            if (a.AtkCd <= 0f) { HitPlayer(def.Atk * 2f, null, a.X, a.Y); a.AtkCd = 1.5f; SpawnHit(p.X, p.Y, PlayerBodyColor(), 5, p.X - a.X, p.Y - a.Y, 1.6f); }
                             a.Tx = a.X; a.Ty = a.Y;
                         }
                         else { a.Tx = p.X; a.Ty = p.Y; }
@@ -218,8 +218,8 @@ namespace FenleZo.Sim
                         a.Returning = true; a.Tx = a.HomeX; a.Ty = a.HomeY; acted = true;
                     }
                     else if (a.Hunger >= HuntThreshNow(a, def, actMul) && TryPredatorHunt(a)) acted = true; // 사냥(가시권=시야)
-                    else if (AnimalEthology.Omnivore(a.Species) && TryForage(a, dt)) acted = true; // §6.9.3 잡식 채식(사냥 실패·굶주림)
-                    else if (a.Hunger >= 0.45f && SimDefs.TAME_BAIT.TryGetValue(a.Species, out string[] tBait) && tBait != null)
+                    else if (AnimalEthology.Omnivore(a.Species) && TryForage(a, dt)) acted = true; // 잡식 채식(사냥 실패·굶주림)
+                    else if (a.Hunger >= SimDefs.BAIT_HUNGER && SimDefs.TAME_BAIT.TryGetValue(a.Species, out string[] tBait) && tBait != null)
                     {
                         // ── 길들이기: 배고플 때 미끼 식재료를 던져 주면 펫이 된다.
                         // 7타일 안의 드롭을 가까우면 먹고, 멀면 향해 이동.
@@ -228,19 +228,19 @@ namespace FenleZo.Sim
                         {
                             // Only discarded drops lying low to the ground and listed as this
                             // species' bait count.
-                            Drop dr = Drops[dix]; if (!dr.Discarded || dr.Z > FORAGE_MIN || System.Array.IndexOf(tBait, dr.Item) < 0) continue;
+                            Drop dr = Drops[dix]; if (!dr.Discarded || dr.Z > 0.06f || System.Array.IndexOf(tBait, dr.Item) < 0) continue;
                             float dd = BaseDefs.Hyp(dr.X - a.X, dr.Y - a.Y); if (dd < bd) { bd = dd; bi = dix; }
                         }
                         if (bi >= 0)
                         {
                             Drop bait = Drops[bi];
-                            if (BaseDefs.Hyp(bait.X - a.X, bait.Y - a.Y) <= FENCE_BRUSH_STEP)
+                            if (BaseDefs.Hyp(bait.X - a.X, bait.Y - a.Y) <= 0.9f)
                             {
                                 // `bi` is still valid here because nothing changes `Drops` between
                                 // the search and this removal.
                                 Drops.RemoveAt(bi);
                                 a.Pet = true; a.Tamed = true; a.State = AnimalState.Wander; a.HomeX = a.X; a.HomeY = a.Y;
-                                a.Hunger = 0f; a.PetHunger = MIN_IGNITE; a.Happy = FENCE_BRUSH_STEP;
+                                a.Hunger = 0f; a.PetHunger = 0.2f; a.Happy = 0.9f;
                                 SpawnFloat(a.X, a.Y - 0.3f, "💖", FloatKind.Heal, 0xFF7AA8);
                                 Notice = def.Name + "을(를) 길들였어요 — 펫이 되었습니다!"; LogAction("animal", def.Name + " 길들이기 — 펫 등록");
                             }
@@ -260,7 +260,7 @@ namespace FenleZo.Sim
                     // it.
                     if (a.Stage != AnimalStage.Adult && carn && NursingAdultNear(a))
                         a.Hunger = Mathf.Max(0f, a.Hunger - dt * NURSE_RATE);
-                    else a.Hunger = Mathf.Min(1f, a.Hunger + dt / (AnimalEthology.StarveDays(a.Species) * 232f));
+                    else a.Hunger = Mathf.Min(1f, a.Hunger + dt / (AnimalEthology.StarveDays(a.Species) * SimDefs.DAY_SECS));
                     if (a.Hunger >= 1f)
                     {
                         // At full hunger, health drains at `MaxHp / STARVE_DEATH_SECS` per second.
@@ -292,13 +292,13 @@ namespace FenleZo.Sim
                         a.State = AnimalState.Flee; acted = true;
                         float fl0 = BaseDefs.Hyp(inFx, inFy); if (fl0 == 0f) fl0 = 1f;
                         a.Tx = a.X + inFx / fl0 * 7f; a.Ty = a.Y + inFy / fl0 * 7f;
-                        a.StateT = Mathf.Max(a.StateT, AIM_REACH_PAD);
+                        a.StateT = Mathf.Max(a.StateT, 1.2f);
                     }
                     else if (a.BurnT > 0f) { a.State = AnimalState.Flee; acted = true; a.StateT = Mathf.Max(a.StateT, 0.4f); }
                     else if (_wildFires.Count > 0)
                     {
                         // 멀리서: 11타일 안의 가장 가까운 야생 화재에서 도주
-                        float bestFD = 11f * 11f; float fFx = 0f, fFy = 0f; bool fFound = false;
+                        float bestFD = WILDFIRE_FEAR_R * WILDFIRE_FEAR_R; float fFx = 0f, fFy = 0f; bool fFound = false;
                         for (int fi = 0; fi < _wildFires.Count; fi++)
                         {
                             Vec2 fv = _wildFires[fi]; float fdx = a.X - fv.X, fdy = a.Y - fv.Y;
@@ -312,10 +312,10 @@ namespace FenleZo.Sim
                             // Example: a fire 5.5 tiles away gives `penetrate` = 1 − 5.5/11 = 0.5,
                             // so the animal runs 8 + 5 = 13 tiles. A fire right next to it sends
                             // it up to 18 tiles.
-                            float penetrate = 1f - Mathf.Sqrt(bestFD) / 11f; // 가까울수록 더 멀리
+                            float penetrate = 1f - Mathf.Sqrt(bestFD) / WILDFIRE_FEAR_R; // 가까울수록 더 멀리
                             float far = 8f + penetrate * 10f;
                             a.Tx = a.X + fFx / fl0 * far; a.Ty = a.Y + fFy / fl0 * far;
-                            a.StateT = Mathf.Max(a.StateT, 1f + penetrate * SAP_PLANT_RANGE);
+                            a.StateT = Mathf.Max(a.StateT, 1f + penetrate * 1.5f);
                         }
                     }
                 }
@@ -343,8 +343,8 @@ namespace FenleZo.Sim
                     {
                         cornered = true;
                         a.State = AnimalState.Hunt; a.Tx = a.X - ttx; a.Ty = a.Y - tty; a.StateT = 1f; acted = true;
-                        if (threatD <= EXPED_SEC_PER_TILE && a.AtkCd <= 0f)
-                        { a.AtkCd = EXPED_SEC_PER_TILE; GoreThreat(a, eth.DefendAtk, a.X - ttx, a.Y - tty); } // 접촉 피해
+                        if (threatD <= 1.6f && a.AtkCd <= 0f)
+                        { a.AtkCd = 1.6f; GoreThreat(a, eth.DefendAtk, a.X - ttx, a.Y - tty); } // 접촉 피해
                     }
                     if (!cornered && threatD < float.PositiveInfinity) // ② 위급 → 도망
                     {
@@ -358,14 +358,14 @@ namespace FenleZo.Sim
                 }
                 if (a.Pregnant && dayNow >= a.DueDay)
                 {
-                    a.Pregnant = false; a.State = AnimalState.Wander; a.BreedCd = def.BreedCdDays * 232f;
+                    a.Pregnant = false; a.State = AnimalState.Wander; a.BreedCd = def.BreedCdDays * SimDefs.DAY_SECS;
                     // The hard population cap counts eggs and babies too. When the cap is reached
                     // the birth still shows its float, but no animal is added.
                     if (animalsArr.Count < (Mobile ? 72 : 160)) // ── 개체 수 상한
                     {
                         Animal baby = MakeAnimal(ref _wsGlobalRng, a.Species, a.X + SimDefs.Random01() * 2 - 1, a.Y + SimDefs.Random01() * 2 - 1, a.ChunkKey, def.LayEgg ? AnimalStage.Egg : AnimalStage.Baby, null, dayNow);
                         baby.Tamed = a.Tamed; // 길들임 상태를 물려받음
-                        baby.Coat = a.Coat; // ── OGA — 부모에게서 털색을 물려받는다
+                        baby.Coat = a.Coat; // ── 부모에게서 털색을 물려받는다
                         // A marbled coat only appears when the sire's coat differs from the
                         // mother's.
                         if (a.SireCoat != null && a.SireCoat.Value != a.Coat) { baby.MarbleCoat = a.SireCoat; baby.MarbleMix = SimDefs.Random01(); } // ── 마블 유전
@@ -402,7 +402,7 @@ namespace FenleZo.Sim
                             {
                                 SpawnFloat((a.X + mate.X) / 2f, (a.Y + mate.Y) / 2f - 0.3f, "💕", FloatKind.Buff, 0xFF7AA8);
                                 a.Pregnant = true; a.State = AnimalState.Pregnant; a.DueDay = dayNow + def.Gestation; a.SireCoat = mate.Coat; a.MateId = -1; // 마블 유전: 수컷 털색
-                                mate.State = AnimalState.Wander; mate.MateId = -1; mate.BreedCd = def.BreedCdDays * 232f;
+                                mate.State = AnimalState.Wander; mate.MateId = -1; mate.BreedCd = def.BreedCdDays * SimDefs.DAY_SECS;
                             }
                         }
                     }
@@ -414,9 +414,9 @@ namespace FenleZo.Sim
                     bool penned = PenFor(a) != null || a.Tamed;
                     float breedMax = def.BreedMax;
                     float herdCap = def.HerdCap;
-                    bool hungryDensePair = a.Hunger <= 0.5f
+                    bool hungryDensePair = a.Hunger <= BREED_HUNGER
                         && (carn && !AnimalEthology.Omnivore(a.Species)
-                            || ForageAt(a.X, a.Y, 0f) >= 0.25f);
+                            || ForageAt(a.X, a.Y, 0f) >= BREED_FORAGE_MIN);
                     int nearCount = 0;
                     for (int ni = 0; ni < animalsArr.Count; ni++)
                     {
@@ -438,12 +438,12 @@ namespace FenleZo.Sim
                             if ((penned || (hungryDensePair && SimDefs.Random01() < WILD_BREED_PROB && nearCount < WildBreedNearMax(def)))
                                 && animalsArr.Count < ANIMAL_SOFT_CAP)
                             {
-                                Animal egg = MakeAnimal(ref _wsGlobalRng, a.Species, a.X + SimDefs.Random01() * AIM_REACH_PAD - 0.6f, a.Y + SimDefs.Random01() * AIM_REACH_PAD - 0.6f, a.ChunkKey, AnimalStage.Egg, null, dayNow);
+                                Animal egg = MakeAnimal(ref _wsGlobalRng, a.Species, a.X + SimDefs.Random01() * 1.2f - 0.6f, a.Y + SimDefs.Random01() * 1.2f - 0.6f, a.ChunkKey, AnimalStage.Egg, null, dayNow);
                                 egg.Tamed = a.Tamed;
                                 animalsArr.Add(egg);
                                 // The cooldown is the day count scaled by 232, like the other
                                 // cooldowns here; it is shorter for penned hens.
-                                a.BreedCd = (penned ? AIM_REACH_PAD : 6f) * 232f;
+                                a.BreedCd = (penned ? 1.2f : 6f) * SimDefs.DAY_SECS;
                                 SpawnFloat(a.X, a.Y, "🥚", FloatKind.Buff, 0xFFF0A0);
                             }
                         }
@@ -464,7 +464,7 @@ namespace FenleZo.Sim
                                 if (m.Sex != AnimalSex.F && m.Stage == AnimalStage.Adult && m.State == AnimalState.Wander && m.MateId < 0 && d < bestMD) { bestMD = d; mate = m; }
                             }
                             if (mate != null)
-                            { // ── OGA Meet→Court→Mate: 만남 → 교감 구애 5초 → 임신
+                            { // ── Meet→Court→Mate: 만남 → 교감 구애 5초 → 임신
                                 a.State = AnimalState.Courting; a.CourtT = 5f; a.MateId = mate.Id; a.Tx = a.X; a.Ty = a.Y;
                                 mate.State = AnimalState.Courting; mate.CourtT = 5f; mate.MateId = a.Id; mate.Tx = mate.X; mate.Ty = mate.Y;
                                 a.StateT = 120f; mate.StateT = 120f; // 교감 제한 시간(120초)
@@ -485,8 +485,8 @@ namespace FenleZo.Sim
                         if (rdx * rdx + rdy * rdy > 1.5f * 1.5f) { a.Tx = a.HomeX; a.Ty = a.HomeY; roostReturn = true; } // 해질녘 둥지로
                         else { a.Tx = a.X; a.Ty = a.Y; } // 둥지에서 밤을 보냄
                     }
-                    bool drank = !roostReturn && eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && TryDrink(a, dt); // §6.9.2 물가 음수
-                    bool grazed = !roostReturn && !drank && !carn && !a.Pet && TryGraze(a, def, dt); // §6.9.3 초식이 풀 위에서 뜯는 동안 정지
+                    bool drank = !roostReturn && eth.DrinksPerDay > 0f && !a.Pet && !a.Tamed && TryDrink(a, dt); // 물가 음수
+                    bool grazed = !roostReturn && !drank && !carn && !a.Pet && TryGraze(a, def, dt); // 초식이 풀 위에서 뜯는 동안 정지
                     // A new wander target is only picked once the current one is reached (within
                     // 0.3 tiles) and the rest timer has run out.
                     if (!roostReturn && !drank && !grazed && BaseDefs.Hyp(a.Tx - a.X, a.Ty - a.Y) < 0.3f)
@@ -517,7 +517,7 @@ namespace FenleZo.Sim
                 // Calm speed scales from 0.55× at activity 0 to 1× at activity 1. For example,
                 // with `actMul` 0.5 a speed of 2 becomes 2 × 0.775 = 1.55. Fleeing and hunting
                 // ignore the time of day and use `FleeSpeed`.
-                float spd = a.State == AnimalState.Flee || a.State == AnimalState.Hunt ? def.FleeSpeed : def.Speed * (a.Stage == AnimalStage.Baby ? PACK_SHARE : 1f) * (0.55f + 0.45f * actMul); // 야간 둔화
+                float spd = a.State == AnimalState.Flee || a.State == AnimalState.Hunt ? def.FleeSpeed : def.Speed * (a.Stage == AnimalStage.Baby ? 0.7f : 1f) * (0.55f + 0.45f * actMul); // 야간 둔화
                 float dx2 = a.Tx - a.X, dy2 = a.Ty - a.Y;
                 if (BaseDefs.Hyp(dx2, dy2) > 0.02f)
                 {
