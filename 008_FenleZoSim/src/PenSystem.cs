@@ -223,7 +223,7 @@ namespace FenleZo.Sim
                 if (!_farmActive) return false;
             }
             Say(_cs("이 땅에 나무를 심자", "Plant the patch."));
-            if (SimDefs.MoveToward(p, _farmTX, _farmTY, p.Speed, dt) < AIM_REACH_PAD)
+            if (SimDefs.MoveToward(p, _farmTX, _farmTY, p.Speed, dt) < 1.2f)
             {
                 if (PlantSapling(_farmTX, _farmTY, false))
                 {

@@ -496,7 +496,7 @@ namespace FenleZo.Sim
             p.GatherTool = GatherToolFor(node);
             EquipGatherTool(node);
             float d = (float)Math.Sqrt((node.X - p.X) * (node.X - p.X) + (node.Y - p.Y) * (node.Y - p.Y));
-            bool inReach = d <= AIM_REACH_PAD;
+            bool inReach = d <= SimDefs.GATHER_RANGE;
             if (inReach)
             {
                 _gatherStallT = 0f; _gatherLastD = float.PositiveInfinity;
@@ -548,7 +548,7 @@ namespace FenleZo.Sim
                 if (!HasTool(GatherTool.Pick) || node.Tier > p.PickTier) return 0f;
                 return Mathf.Max(2f, p.PickPower * 0.3f) * breakMul;
             }
-            if (ToolMatched(GatherTool.Pick)) return Mathf.Max(SAP_PLANT_RANGE, p.PickPower * 0.33f) * breakMul;
+            if (ToolMatched(GatherTool.Pick)) return Mathf.Max(1.5f, p.PickPower * 0.33f) * breakMul;
             if (!HasTool(GatherTool.Pick)) return 0f;
             return Mathf.Max(1f, p.PickPower * 0.12f) * breakMul;
         }

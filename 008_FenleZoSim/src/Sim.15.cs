@@ -255,7 +255,7 @@ namespace FenleZo.Sim
             {
                 X = node.X, Y = node.Y,
                 Vx = Mathf.Cos(a) * sp, Vy = Mathf.Sin(a) * sp,
-                Vz = PICK_ATTRACT + SimDefs.Random01() * SAP_PLANT_RANGE,
+                Vz = PICK_ATTRACT + SimDefs.Random01() * 1.5f,
                 Item = node.Charred ? "charcoal" : SimDefs.ItemKey(node.Type, node.Tier),
                 NodeId = node.Id,      // 원본 node.chunk/node.id — 같은 채집의 팝핑 묶음
             });

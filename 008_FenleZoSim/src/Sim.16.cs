@@ -211,7 +211,7 @@ namespace FenleZo.Sim
             }
             else
             {
-                float gain = Mathf.Min(4f, AIM_REACH_PAD + (tempC - 10) * FORAGE_RATE);
+                float gain = Mathf.Min(4f, 1.2f + (tempC - 10) * FORAGE_RATE);
                 p.Warmth = Mathf.Min(100, p.Warmth + gain * dt);
             }
             AutoFeed(p, dt);
@@ -227,7 +227,7 @@ namespace FenleZo.Sim
             // Starvation, cold and dehydration damage never drop HP below 1, so the survival needs
             // alone cannot kill the player.
             if (p.Hunger < 10) p.Hp = Mathf.Max(1, p.Hp - 2 * dt);
-            if (p.Warmth < 15) p.Hp = Mathf.Max(1, p.Hp - SAP_PLANT_RANGE * dt);
+            if (p.Warmth < 15) p.Hp = Mathf.Max(1, p.Hp - 1.5f * dt);
             if (p.Thirst < 10) p.Hp = Mathf.Max(1, p.Hp - 2.5f * dt);
         }
 
@@ -253,9 +253,9 @@ namespace FenleZo.Sim
             if (p == null || p.CarryCap <= 0 || p.CarryKg <= p.CarryCap)
                 return 1;
             // Speed drops to 0.6 as soon as weight is over capacity, and to 0.35 at
-            // SAP_PLANT_RANGE times capacity. A capacity of zero or less means weight is never
+            // OVERLOAD_HARD_RATIO times capacity. A capacity of zero or less means weight is never
             // limited.
-            return p.CarryKg >= p.CarryCap * SAP_PLANT_RANGE ? 0.35f : 0.6f;
+            return p.CarryKg >= p.CarryCap * SimDefs.OVERLOAD_HARD_RATIO ? SimDefs.OVERLOAD_SLOW_HARD : SimDefs.OVERLOAD_SLOW;
         }
 
         public static bool IsOverloaded(Character p)

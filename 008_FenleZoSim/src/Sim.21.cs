@@ -19,9 +19,9 @@ namespace FenleZo.Sim {
         private void SpawnWorkersIfNeeded() { }
         public WorkerNpc MakeWorker(WorkerSpec spec, bool hired, int salary = 0, float days = 0f, Aptitude? apt = null) {
             var h = WorkerHome();
-            // Spawn point lies on a ring around the home base, 2 to 2 + SAP_PLANT_RANGE units out,
+            // Spawn point lies on a ring around the home base, 2 to 2 + 1.5 units out,
             // at a random angle that also becomes the initial facing.
-            float fa = SimDefs.Random01() * Mathf.PI * 2, R = 2 + SimDefs.Random01() * SAP_PLANT_RANGE;
+            float fa = SimDefs.Random01() * Mathf.PI * 2, R = 2 + SimDefs.Random01() * 1.5f;
             float px = h.X + Mathf.Cos(fa) * R, py = h.Y + Mathf.Sin(fa) * R;
             // The id is taken before anything else, so every worker made here gets a distinct id
             // even if the offer is later declined and the worker is dropped.
@@ -470,9 +470,9 @@ namespace FenleZo.Sim {
                     }
                 } else if (!working && w.Tool != null) ReturnSurvivorTool(w);
                 if (w.Tool != null && w.State == WorkerState.Gather) {
-                    // Durability drains at SAP_PLANT_RANGE per second only while actually
+                    // Durability drains at 1.5 per second only while actually
                     // gathering. At zero it is clamped and the tool is returned at 0 durability.
-                    w.Tool.Dur -= dt * SAP_PLANT_RANGE; if (w.Tool.Dur <= 0) { w.Tool.Dur = 0; SpawnFloat(w.X, w.Y, "도구 파손", FloatKind.Dmg, 0xFF8A5A); ReturnSurvivorTool(w); }
+                    w.Tool.Dur -= dt * 1.5f; if (w.Tool.Dur <= 0) { w.Tool.Dur = 0; SpawnFloat(w.X, w.Y, "도구 파손", FloatKind.Dmg, 0xFF8A5A); ReturnSurvivorTool(w); }
                 }
             }
         }

@@ -46,7 +46,7 @@ namespace FenleZo.Sim
         VillagerNpc MakeVillager()
         {
             var h = WorkerHome();
-            float ang = SimDefs.Random01() * (float)(Math.PI * 2.0), rr = SAP_PLANT_RANGE + SimDefs.Random01() * 4f;
+            float ang = SimDefs.Random01() * (float)(Math.PI * 2.0), rr = 1.5f + SimDefs.Random01() * 4f;
             float x = h.X + Mathf.Cos(ang) * rr, y = h.Y + Mathf.Sin(ang) * rr;
             int id = _villagerId++;
             Personality p = SimDefs.VILLAGER_PERS_KEYS[(int)Mathf.Floor(SimDefs.Random01() * SimDefs.VILLAGER_PERS_KEYS.Length)];
@@ -392,7 +392,7 @@ namespace FenleZo.Sim
             BiomeClimate cl = Climate.Of(biome);
             // Snow turns to rain in biomes that forbid snow or when it is too warm. Rain and storm
             // always pass through unchanged.
-            if (chosen == WeatherKind.Snow) return cl.AllowSnow && t <= SAP_PLANT_RANGE ? chosen : WeatherKind.Rain;
+            if (chosen == WeatherKind.Snow) return cl.AllowSnow && t <= 1.5f ? chosen : WeatherKind.Rain;
             return chosen;
         }
 
@@ -507,7 +507,7 @@ namespace FenleZo.Sim
                 best.Hp -= dmg;
                 m.SurvCd = m.AttackInterval;
                 WorkerAlertT = Mathf.Max(WorkerAlertT, 3f);
-                SpawnHit(best.X, best.Y, 0xFF5A5A, (int)dmg, best.X - m.X, best.Y - m.Y, AIM_REACH_PAD);
+                SpawnHit(best.X, best.Y, 0xFF5A5A, (int)dmg, best.X - m.X, best.Y - m.Y, 1.2f);
                 BumpSatisfaction(best, -1.0f);
                 best.Thought = "";
             }

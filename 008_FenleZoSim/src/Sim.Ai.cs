@@ -94,7 +94,7 @@ namespace FenleZo.Sim {
                     p.Cmd = CmdType.Auto; AimSapling = false; return;
                 }
                 Say("");
-                if (SimDefs.MoveToward(p, p.CmdX, p.CmdY, p.Speed, dt) < AIM_REACH_PAD) {
+                if (SimDefs.MoveToward(p, p.CmdX, p.CmdY, p.Speed, dt) < 1.2f) {
                     // One sapling is used up only when planting succeeds; a failed plant still
                     // ends the order, so the character does not keep retrying the spot.
                     if (PlantSapling(p.CmdX, p.CmdY, qi.Key == "fruit_sapling")) {
@@ -120,7 +120,7 @@ namespace FenleZo.Sim {
                     float gfx = gsn.X - p.X, gfy = gsn.Y - p.Y;
                     // Swings happen only within reach and when GatherCd has run out, so the swing
                     // rate is set by the value it is reset to, not by the frame rate.
-                    if (Mathf.Sqrt(gfx * gfx + gfy * gfy) <= AIM_REACH_PAD) {
+                    if (Mathf.Sqrt(gfx * gfx + gfy * gfy) <= SimDefs.GATHER_RANGE) {
                         Say(gsn.Type == ResourceNodeType.Tree ? "" : gsn.Type == ResourceNodeType.IronRock ? "" : "");
                         if (p.GatherCd <= 0f) { SwingGather(gsn); p.GatherCd = FENCE_BRUSH_STEP; }
                     } else { Say(""); SimDefs.MoveToward(p, gsn.X, gsn.Y, p.Speed, dt); }
@@ -275,7 +275,7 @@ namespace FenleZo.Sim {
             float patkM = atkM != null ? Mathf.Sqrt((atkM.X - p.X) * (atkM.X - p.X) + (atkM.Y - p.Y) * (atkM.Y - p.Y)) : float.PositiveInfinity;
             float pmonDist = pmon != null ? Mathf.Sqrt((pmon.X - p.X) * (pmon.X - p.X) + (pmon.Y - p.Y) * (pmon.Y - p.Y)) : float.PositiveInfinity;
             bool pnearMon = pmonDist <= Mathf.Max(p.Range, GRAVE_LOOT_RANGE);
-            bool psapClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + SAP_PLANT_RANGE;
+            bool psapClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + 1.5f;
             // Retreat on low HP (below 28%) happens only when no fight is already locked in and
             // nobody is attacking; at the base it steps directly away from the monster.
             if (pmon != null && p.Hp < p.MaxHp * 0.28f && !p.CombatTargetId.HasValue && atkM == null) {
@@ -491,7 +491,7 @@ namespace FenleZo.Sim {
                         // each 45 degrees apart.
                         _heading = Mathf.Floor(SimDefs.Random01() * 8f) * (Mathf.PI / 4f);
                     }
-                    _exploreTimer = AIM_REACH_PAD + SimDefs.Random01() * 2f;
+                    _exploreTimer = 1.2f + SimDefs.Random01() * 2f;
                     _exploreTX = p.X + Mathf.Cos(_heading) * 6f; _exploreTY = p.Y + Mathf.Sin(_heading) * 6f;
                     Say(""); SimDefs.MoveToward(p, _exploreTX, _exploreTY, p.Speed, dt);
                 }

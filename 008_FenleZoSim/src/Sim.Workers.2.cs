@@ -77,7 +77,7 @@ namespace FenleZo.Sim
             if (haveHarv && hPlot != null) { var harvest = hPlot;
                 float dist = BaseDefs.Hyp(hx - w.X, hy - w.Y);
                 w.FaceTarget = Mathf.Atan2(hy - w.Y, hx - w.X);
-                if (dist > AIM_REACH_PAD) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, hx, hy, 2.6f * sMul, dt); return true; }
+                if (dist > 1.2f) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, hx, hy, 2.6f * sMul, dt); return true; }
                 w.State = WorkerState.Gather; w.Swing = 0.36f;
                 if (w.GatherCd > 0) return true;
                 w.GatherCd = 0.8f * wMul; _workerThink(w, "gather", dt);
@@ -98,7 +98,7 @@ namespace FenleZo.Sim
             if (haveRep) {
                 float dist = BaseDefs.Hyp(rx - w.X, ry - w.Y);
                 w.FaceTarget = Mathf.Atan2(ry - w.Y, rx - w.X);
-                if (dist > AIM_REACH_PAD) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, rx, ry, 2.6f * sMul, dt); return true; }
+                if (dist > 1.2f) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, rx, ry, 2.6f * sMul, dt); return true; }
                 w.State = WorkerState.Gather; w.Swing = 0.34f;
                 if (w.GatherCd > 0) return true;
                 w.GatherCd = FENCE_BRUSH_STEP * wMul; _workerThink(w, "gather", dt);
@@ -127,7 +127,7 @@ namespace FenleZo.Sim
             float dx = aimX - w.X, dy = aimY - w.Y; float dist = BaseDefs.Hyp(dx, dy); w.FaceTarget = Mathf.Atan2(dy, dx);
             // A site without a footprint is treated as 0.6 tiles wide when working out arrival
             // distance.
-            float reach = (site.Footprint ?? 0.6f) + SAP_PLANT_RANGE;
+            float reach = (site.Footprint ?? 0.6f) + 1.5f;
             if (dist > reach) { w.State = WorkerState.ToNode; _workerThink(w, exhausted ? "down" : "move", dt); SimDefs.MoveToward(w, aimX, aimY, 2.6f * sMul, dt); return; }
             w.State = WorkerState.Gather; _workerThink(w, "build", dt);
             // This only swings and resets the cooldown; build progress itself is applied elsewhere
@@ -184,16 +184,16 @@ namespace FenleZo.Sim
                 float ax = adult.X - w.X, ay = adult.Y - w.Y; w.FaceTarget = Mathf.Atan2(ay, ax);
                 float ad = BaseDefs.Hyp(ax, ay);
                 _workerThink(w, "hunt", dt);
-                if (ad > AIM_REACH_PAD) { w.State = WorkerState.ToNode; SimDefs.MoveToward(w, adult.X, adult.Y, 2.6f * sMul, dt); }
+                if (ad > 1.2f) { w.State = WorkerState.ToNode; SimDefs.MoveToward(w, adult.X, adult.Y, 2.6f * sMul, dt); }
                 else {
                     w.State = WorkerState.Gather;
                     if (w.AttackCd <= 0) {
                         // Each strike deals 6 to 9 damage and sends the animal fleeing.
                         adult.Hp -= 6f + SimDefs.Random01() * 3f; adult.HitFlash = 0.12f;
-                        adult.State = AnimalState.Flee; adult.StateT = AIM_REACH_PAD;
+                        adult.State = AnimalState.Flee; adult.StateT = 1.2f;
                         w.Swing = 0.34f;
                         w.AttackCd = 1f * wMul;
-                        SpawnHit(adult.X, adult.Y, 0xC09A7A, 4, ax, ay, AIM_REACH_PAD);
+                        SpawnHit(adult.X, adult.Y, 0xC09A7A, 4, ax, ay, 1.2f);
                         if (adult.Hp <= 0) {
                             // The species definition is read before removal, since it supplies the
                             // meat amount and the log name.
