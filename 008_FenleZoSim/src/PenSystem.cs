@@ -349,7 +349,7 @@ namespace FenleZo.Sim
             var p = Player;
             float ang = SimDefs.Random01() * Mathf.PI * 2f;
             // Released animals land in a ring starting 0.6 tiles from the player.
-            float rr = 0.6f + SimDefs.Random01() * PACK_SHARE;
+            float rr = 0.6f + SimDefs.Random01() * 0.7f;
             var a = FenleZo.Sim.Animals.MakeAnimal(ref _wsGlobalRng, c.Species, p.X + Mathf.Cos(ang) * rr, p.Y + Mathf.Sin(ang) * rr,
                 "base", c.Stage, c.Sex, Time.DayFloat);
             a.Tamed = c.Tamed;

@@ -126,7 +126,7 @@ namespace FenleZo.Sim
                     if (IsWetAt(bgx, bgy))
                     {
                         // 젖은 곳에서는 불이 서서히 꺼진다.
-                        bd.Burning = bd.Burning.Value - (rain > 0f ? 0.3f + rain * 0.6f : PACK_SHARE) * fdt;
+                        bd.Burning = bd.Burning.Value - (rain > 0f ? 0.3f + rain * 0.6f : 0.7f) * fdt;
                         if (bd.Burning <= 0f)
                         {
                             bd.Burning = null;
@@ -141,7 +141,7 @@ namespace FenleZo.Sim
                     // MIN_IGNITE so that a building of very low flammability never divides by zero
                     // or gets an unbounded burn time.
                     float burnDur = STRUCT_BURN_TIME / Mathf.Max(MIN_IGNITE, flam);
-                    bd.Burning = bd.Burning.Value + fdt / burnDur * (1f - rain * PACK_SHARE);
+                    bd.Burning = bd.Burning.Value + fdt / burnDur * (1f - rain * 0.7f);
                     // DamageBuilding with 0 damage is called only to get Hp and MaxHp filled in
                     // before MaxHp is read below; the 40 fallback applies only if MaxHp stays
                     // null.
@@ -259,7 +259,7 @@ namespace FenleZo.Sim
                 if (m.Hp <= 0f) continue;
                 float dx = m.X - fx, dy = m.Y - fy;
                 if (dx * dx + dy * dy >= r2) continue;
-                m.Hp -= 7f * dt; m.HitFlash = FORAGE_RATE;
+                m.Hp -= 7f * dt; m.HitFlash = 0.1f;
                 // KillMonster is passed the current index; the loop then moves on to i + 1, on the
                 // assumption that the list order is as this pass expects.
                 if (m.Hp <= 0f) KillMonster(m, Monsters.IndexOf(m));
@@ -287,14 +287,14 @@ namespace FenleZo.Sim
         void FireProjectile(Monster target, WeaponLine line)
         {
             var p = Player;
-            p.SwingTimer = FORAGE_RATE * 3f; // 0.3초 들어올리기
+            p.SwingTimer = 0.3f; // 0.3초 들어올리기
             bool isArrow = line != WeaponLine.Weathercraft;
             float flySpeed = isArrow ? 14f : 16f;
             float dDist = (float)Math.Sqrt((target.X - p.X) * (target.X - p.X) + (target.Y - p.Y) * (target.Y - p.Y));
-            // Flight time is distance / speed, clamped to at least MIN_IGNITE and at most
-            // FENCE_BRUSH_STEP; the hit is scheduled for that same delay, so the damage lands as
+            // Flight time is distance / speed, clamped to at least PROJ_LIFE_MIN and at most
+            // PROJ_LIFE_MAX; the hit is scheduled for that same delay, so the damage lands as
             // the projectile arrives.
-            float life = Mathf.Min(FENCE_BRUSH_STEP, Mathf.Max(MIN_IGNITE, dDist / flySpeed));
+            float life = Mathf.Min(SimDefs.PROJ_LIFE_MAX, Mathf.Max(SimDefs.PROJ_LIFE_MIN, dDist / flySpeed));
             Projectiles.Add(new Projectile { X0 = p.X, Y0 = p.Y, Tx = target.X, Ty = target.Y, Age = 0f, Life = life, Kind = isArrow ? ProjKind.Axe : ProjKind.Grenade, FlySpeed = flySpeed });
             // 주력(표적) + 강화 추가타(Multishot/Pierce/Bounce).
             float mainD = p.Atk * (WeaponBroken() ? 0.25f : 1f);
@@ -320,7 +320,7 @@ namespace FenleZo.Sim
             for (int i = 0; i < near.Count; i++) { var e = near[i]; excl.Add(e); FireExtraShot(e, dmg * 0.85f, isArrow, flySpeed); }
             // 관통: 표적 방향 일직선 위의 적
             var lineT = LineTargets(p.X, p.Y, target.X, target.Y, excl, (int)(wi.Pierce ?? 0));
-            for (int i = 0; i < lineT.Count; i++) { var e = lineT[i]; excl.Add(e); FireExtraShot(e, dmg * FENCE_BRUSH_STEP, isArrow, flySpeed); }
+            for (int i = 0; i < lineT.Count; i++) { var e = lineT[i]; excl.Add(e); FireExtraShot(e, dmg * 0.9f, isArrow, flySpeed); }
             // 도약: 직전 표적 근처 다음 대상으로 이어 붙는다
             var at = target;
             int bounce = (int)(wi.Bounce ?? 0);
@@ -331,7 +331,7 @@ namespace FenleZo.Sim
                 var nx = NearAlive(at.X, at.Y, 5f, excl, 1);
                 if (nx.Count == 0) break;
                 var t = nx[0]; excl.Add(t);
-                FireExtraShot(t, dmg * PACK_SHARE, isArrow, flySpeed);
+                FireExtraShot(t, dmg * 0.7f, isArrow, flySpeed);
                 at = t;
             }
         }
@@ -340,7 +340,7 @@ namespace FenleZo.Sim
         {
             var p = Player;
             float dDist = (float)Math.Sqrt((t.X - p.X) * (t.X - p.X) + (t.Y - p.Y) * (t.Y - p.Y));
-            float life = Mathf.Min(FENCE_BRUSH_STEP, Mathf.Max(MIN_IGNITE, dDist / flySpeed));
+            float life = Mathf.Min(SimDefs.PROJ_LIFE_MAX, Mathf.Max(SimDefs.PROJ_LIFE_MIN, dDist / flySpeed));
             Projectiles.Add(new Projectile { X0 = p.X, Y0 = p.Y, Tx = t.X, Ty = t.Y, Age = 0f, Life = life, Kind = isArrow ? ProjKind.Axe : ProjKind.Grenade, FlySpeed = flySpeed });
             ScheduleHit(t, d, life);
             t.Aggro = true;
@@ -501,7 +501,7 @@ namespace FenleZo.Sim
             {
                 _gatherStallT = 0f; _gatherLastD = float.PositiveInfinity;
                 Say(node.Type == ResourceNodeType.Tree ? "유유히, 기초적인 곤충을 주워 모아야겠군…." : node.Type == ResourceNodeType.Rock ? "낫질, 낫질…" : "가진 연장으로 돌깎이 — 광석은 직접 못 캐…");
-                if (p.GatherCd <= 0f) { SwingGather(node); p.GatherCd = FENCE_BRUSH_STEP; }
+                if (p.GatherCd <= 0f) { SwingGather(node); p.GatherCd = SimDefs.GATHER_SWING; }
             }
             else
             {
@@ -537,7 +537,7 @@ namespace FenleZo.Sim
                 // swings whatever the tool.
                 float m1 = node.MaxHp / 5f;
                 if (ToolMatched(GatherTool.Axe)) return Mathf.Min(m1, Mathf.Max(2f, p.AxePower * 0.85f) * breakMul);
-                return Mathf.Min(m1, (HasTool(GatherTool.Axe) ? Mathf.Max(2f, p.AxePower * 0.3f) : PACK_SHARE) * breakMul);
+                return Mathf.Min(m1, (HasTool(GatherTool.Axe) ? Mathf.Max(2f, p.AxePower * 0.3f) : SimDefs.BARE_TREE_DMG) * breakMul);
             }
             if (node.Type == ResourceNodeType.Rock)
             {

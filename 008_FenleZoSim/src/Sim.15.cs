@@ -152,7 +152,7 @@ namespace FenleZo.Sim
                         Item = ek, NodeId = node.Id });
                 }
 
-                if (land && SimDefs.Random01() < FORAGE_RATE)
+                if (land && SimDefs.Random01() < 0.1f)
                 {
                     PopDrop(node);
                     SpawnFloat(node.X, node.Y, "+1 보너스", FloatKind.Buff, 0xFFD45C, "");

@@ -192,7 +192,7 @@ namespace FenleZo.Sim
             // Thirst drains faster when it is hot. The multiplier rises from 1 to 2 linearly over
             // 22 degrees above WORKER_WORK_R.
             float work = 1 + Mathf.Clamp01((tempC - WORKER_WORK_R) / 22);
-            p.Thirst = Mathf.Max(0, p.Thirst - (PACK_SHARE * ThirstRateMul) * work * dt);
+            p.Thirst = Mathf.Max(0, p.Thirst - (SimDefs.THIRST_DRAIN * ThirstRateMul) * work * dt);
             p.Stamina = Mathf.Min(100, p.Stamina + 12 * dt);
 
             if (p.WeakenTimer > 0) p.WeakenTimer -= dt;
@@ -204,14 +204,14 @@ namespace FenleZo.Sim
             else if (tempC < 10)
             {
                 p.EquipResist.TryGetValue("fire", out float fr);
-                float heatLoss = Mathf.Min(PICK_ATTRACT, (10 - tempC) * FORAGE_RATE);
+                float heatLoss = Mathf.Min(PICK_ATTRACT, (10 - tempC) * 0.1f);
                 // The fire resistance value fr is used as a fraction; 1 or more stops cold heat
                 // loss entirely. Heat loss is proportional to degrees below 10 and is capped.
                 p.Warmth = Mathf.Max(0, p.Warmth - heatLoss * dt * (1 - fr));
             }
             else
             {
-                float gain = Mathf.Min(4f, 1.2f + (tempC - 10) * FORAGE_RATE);
+                float gain = Mathf.Min(4f, 1.2f + (tempC - 10) * 0.1f);
                 p.Warmth = Mathf.Min(100, p.Warmth + gain * dt);
             }
             AutoFeed(p, dt);

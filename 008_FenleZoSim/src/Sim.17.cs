@@ -189,7 +189,7 @@ namespace FenleZo.Sim
             _ridePhys = rb; p.X = rb.X; p.Y = rb.Y; p.StepX = rb.X; p.StepY = rb.Y;
             // Facing only follows the heading above this speed, so a stopped vehicle keeps the
             // player's last facing.
-            if (Mathf.Sqrt(rb.Vx * rb.Vx + rb.Vy * rb.Vy) > FORAGE_RATE) p.Facing = rb.Heading;
+            if (Mathf.Sqrt(rb.Vx * rb.Vx + rb.Vy * rb.Vy) > 0.1f) p.Facing = rb.Heading;
         }
 
         // 중심에서 가장 가까운 깊은 수심(주위 8칸 모두 수면) 타일—해변 근접 판정.

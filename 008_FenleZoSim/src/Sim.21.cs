@@ -191,13 +191,13 @@ namespace FenleZo.Sim {
                 w.State = WorkerState.Idle; w.TargetId = null;
                 _workerThink(w, "rest", dt);
                 // Rest ends when its timer runs out or when fatigue reaches 6, whichever comes
-                // first. The worker is then placed FENCE_BRUSH_STEP off the house on Y, so it does
+                // first. The worker is then placed 0.9 off the house on Y, so it does
                 // not stay on the house spot.
                 if (w.RestT <= 0 || w.Fatigue <= 6f) {
                     w.Resting = false; w.RestT = 0;
                     w.RestCd = WILD_MATE_R + SimDefs.Random01() * WILD_MATE_R;
                     var hp = SurvivorHomePos(w);
-                    w.X = hp.X; w.Y = hp.Y + FENCE_BRUSH_STEP; w.Px = w.X; w.Py = w.Y;
+                    w.X = hp.X; w.Y = hp.Y + 0.9f; w.Px = w.X; w.Py = w.Y;
                 }
                 return true;
             }
@@ -206,10 +206,10 @@ namespace FenleZo.Sim {
             if (w.Fatigue < 78f || !w.HomeBuildingId.HasValue || w.RestCd > 0) return false;
             var home = SurvivorHomePos(w);
             float dx = home.X - w.X, dy = home.Y - w.Y;
-            // The worker walks until it is within FENCE_BRUSH_STEP of home, then snaps onto the
+            // The worker walks until it is within 0.9 of home, then snaps onto the
             // house position and starts a rest of SIEGE_GUARD_R plus up to LIGHTNING_HOLD_SECS
             // seconds.
-            if (BaseDefs.Hyp(dx, dy) > FENCE_BRUSH_STEP) {
+            if (BaseDefs.Hyp(dx, dy) > 0.9f) {
                 w.FaceTarget = Mathf.Atan2(dy, dx);
                 w.State = WorkerState.ToHome; w.TargetId = null;
                 _workerThink(w, "rest", dt);
@@ -361,7 +361,7 @@ namespace FenleZo.Sim {
                         w.FaceTarget = Mathf.Atan2(partner.Y - w.Y, partner.X - w.X);
                         w.Activity = "Standing_Talking";
                         w.SocT -= dt; w.SocEmoteT -= dt;
-                        if (w.SocEmoteT <= 0) { SurvivorSpeak(w, partner); w.SocEmoteT = pers.EmoteEvery * (PACK_SHARE + SimDefs.Random01() * PACK_SHARE); }
+                        if (w.SocEmoteT <= 0) { SurvivorSpeak(w, partner); w.SocEmoteT = pers.EmoteEvery * (0.7f + SimDefs.Random01() * 0.7f); }
                         if (w.SocT <= 0) {           // 친한 사이(45 이상)는 다시 말을 거는 주기가 절반으로 짧아진다
                             // Relations rise by 9 per started chat, so the 45 threshold is reached
                             // after the fifth chat with the same partner.
@@ -412,10 +412,10 @@ namespace FenleZo.Sim {
                                 // Pairs at relation 45 or more talk 1.4 times longer.
                                 float dur = (pers.ChatDurMin + SimDefs.Random01() * (pers.ChatDurMax - pers.ChatDurMin)) * (besties ? 1.4f : 1f);
                                 w.Soc = o.Soc = SocState.Chat; w.SocPartner = o.Id; o.SocPartner = w.Id;
-                                // The initiator's first emote fires after MIN_IGNITE. The
+                                // The initiator's first emote fires after 0.2 s. The
                                 // partner's first comes after 0.5–1 s, so they do not speak
                                 // together.
-                                w.SocT = o.SocT = dur; w.SocEmoteT = MIN_IGNITE; o.SocEmoteT = 0.5f + SimDefs.Random01() * 0.5f;
+                                w.SocT = o.SocT = dur; w.SocEmoteT = 0.2f; o.SocEmoteT = 0.5f + SimDefs.Random01() * 0.5f;
                                 w.Activity = o.Activity = "Standing_Talking";
                                 w.FaceTarget = fac; o.FaceTarget = fac + Mathf.PI;
                                 SpawnFloat((w.X + o.X) / 2, (w.Y + o.Y) / 2 + 0.4f, besties ? "💛" : "", FloatKind.Buff, besties ? 0xFF9AB0 : 0xBFE3FF);

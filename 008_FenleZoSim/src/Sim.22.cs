@@ -224,7 +224,7 @@ namespace FenleZo.Sim
                     if (dToP > 7f) return false;
                     SpawnFloat(m.X, m.Y, "대지 강타!", FloatKind.Dmg, new int?(0xd6a040), ""); SpawnHit(m.X, m.Y, 0xd6a040, 24, 0, 0, (float)(Math.PI * 2));
                     { VfxEvent ev0 = default; ev0.Name = "shock"; ev0.X = c.X; ev0.Y = c.Y; ev0.Scale = PICK_ATTRACT; Events.Emit(ref ev0); }
-                    { CameraShake sh = default; sh.Amount = FENCE_BRUSH_STEP; Events.Emit(ref sh); }
+                    { CameraShake sh = default; sh.Amount = 0.9f; Events.Emit(ref sh); }
                     if (dToP <= PICK_ATTRACT) { HitPlayer(m.Atk * 1.3f, bossEl, m.X, m.Y, m); KnockdownPlayer(m.X, m.Y, EXPED_SEC_PER_TILE, true); }
                     return true;
                 default: return false;
@@ -422,7 +422,7 @@ namespace FenleZo.Sim
                 // Rain overrides drought: it triples growth even when dry days would otherwise
                 // slow it.
                 if (Weather.Kind == WeatherKind.Rain || Weather.Kind == WeatherKind.Storm) return 3f;
-                return Mathf.Lerp(1f, MIN_IGNITE, DroughtT);
+                return Mathf.Lerp(1f, 0.2f, DroughtT);
             }
         }
         /// <summary>Port of sim.thirstRateMul — the thirst bar calls for a drink sooner in a drought.</summary>

@@ -122,7 +122,7 @@ namespace FenleZo.Sim {
                     // rate is set by the value it is reset to, not by the frame rate.
                     if (Mathf.Sqrt(gfx * gfx + gfy * gfy) <= SimDefs.GATHER_RANGE) {
                         Say(gsn.Type == ResourceNodeType.Tree ? "" : gsn.Type == ResourceNodeType.IronRock ? "" : "");
-                        if (p.GatherCd <= 0f) { SwingGather(gsn); p.GatherCd = FENCE_BRUSH_STEP; }
+                        if (p.GatherCd <= 0f) { SwingGather(gsn); p.GatherCd = SimDefs.GATHER_SWING; }
                     } else { Say(""); SimDefs.MoveToward(p, gsn.X, gsn.Y, p.Speed, dt); }
                     return;
                 }
@@ -216,14 +216,14 @@ namespace FenleZo.Sim {
                         p.CaptureT = 0f;
                         Say("");
                         // 멀면 도주 속도 이상으로 따라붙는다.
-                        float capSpd = Mathf.Max(p.Speed, d.FleeSpeed + PACK_SHARE);
+                        float capSpd = Mathf.Max(p.Speed, d.FleeSpeed + 0.7f);
                         SimDefs.MoveToward(p, pc.X, pc.Y, capSpd, dt);
                         return;
                     }
                     p.Facing = Mathf.Atan2(pc.Y - p.Y, pc.X - p.X);
                     if (carn) {
                         // 맹수 포획 중 체력이 떨어지면 포기한다.
-                        if (p.Hp < p.MaxHp * MIN_IGNITE) {
+                        if (p.Hp < p.MaxHp * 0.2f) {
                             p.Cmd = CmdType.Auto; p.CaptureT = 0f;
                             SpawnFloat(p.X, p.Y, "포기!", FloatKind.Dmg, 0xFF9090, null);
                             return;
@@ -481,9 +481,9 @@ namespace FenleZo.Sim {
                     _actType = ActType.Explore;
                     _actDrop = null;
                     // 생활 반경 바깥쪽이면 베이스 쪽으로 치우쳐 탐험한다
-                    if (pdh > roamR * PACK_SHARE) {
+                    if (pdh > roamR * 0.7f) {
                         Base pb2 = Base.NearestBase(p.X, p.Y);
-                        // Past the PACK_SHARE fraction of the roam radius, the heading points
+                        // Past the 0.7 fraction of the roam radius, the heading points
                         // toward base within plus or minus 45 degrees.
                         _heading = Mathf.Atan2(pb2.Y - p.Y, pb2.X - p.X) + (SimDefs.Random01() - 0.5f) * (Mathf.PI / 2f);
                     } else {

@@ -93,10 +93,10 @@ namespace FenleZo.Sim {
       bool killed = target.Hp > 0f && target.Hp - fd.Dmg <= 0f;
       float d = BaseDefs.Hyp(target.X - p.X, target.Y - p.Y);
       float spd = kind == ProjKind.Lightning ? LIGHTNING_HOLD_SECS : SIEGE_GUARD_R; // per-kind projectile speed
-      // Flight time is distance over speed, clamped between MIN_IGNITE and FENCE_BRUSH_STEP, and
+      // Flight time is distance over speed, clamped between PROJ_LIFE_MIN and PROJ_LIFE_MAX, and
       // the same value is both the projectile's life and the hit delay so the impact lines up with
       // the visual.
-      float flight = Mathf.Min(FENCE_BRUSH_STEP, Mathf.Max(MIN_IGNITE, d / spd));
+      float flight = Mathf.Min(SimDefs.PROJ_LIFE_MAX, Mathf.Max(SimDefs.PROJ_LIFE_MIN, d / spd));
       Projectiles.Add(new Projectile { X0 = p.X, Y0 = p.Y, Tx = target.X, Ty = target.Y,
         Age = 0f, Life = flight, Kind = kind, FlySpeed = spd });
       // The hit carries the pre-rolled FixedDamage so the kill verdict returned below stays

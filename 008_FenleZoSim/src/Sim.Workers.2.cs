@@ -34,7 +34,7 @@ namespace FenleZo.Sim
             if (dist > 1.3f) { w.State = WorkerState.ToNode; _workerThink(w,"move",dt); SimDefs.MoveToward(w, best.X, best.Y, 2.6f * sMul, dt); return true; }
             w.State = WorkerState.Gather; w.Swing = 0.34f;
             if (w.GatherCd > 0) return true;
-            w.GatherCd = FENCE_BRUSH_STEP * wMul; _workerThink(w,"gather",dt);
+            w.GatherCd = SimDefs.GATHER_SWING * wMul; _workerThink(w,"gather",dt);
             // A load holds one item kind; a load of anything else is hauled away before fruit is
             // picked, and an empty load of another kind is replaced.
             if (w.Load == null || w.Load.Item != "fruit") { if (w.Load != null && w.Load.N > 0) return _haulToStorage(w, dt, sMul); w.Load = new CarryLoad { Item = "fruit", N = 0 }; }
@@ -101,7 +101,7 @@ namespace FenleZo.Sim
                 if (dist > 1.2f) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, rx, ry, 2.6f * sMul, dt); return true; }
                 w.State = WorkerState.Gather; w.Swing = 0.34f;
                 if (w.GatherCd > 0) return true;
-                w.GatherCd = FENCE_BRUSH_STEP * wMul; _workerThink(w, "gather", dt);
+                w.GatherCd = SimDefs.GATHER_SWING * wMul; _workerThink(w, "gather", dt);
                 // The crop is chosen from the plot position plus the tick, so neighbouring plots
                 // and repeat plantings vary. Example: rx = 2, ry = 3 gives 2*7 + 3*13 = 53, plus
                 // _tick, modulo CROP_IDS.Length. Math.Abs keeps the index non-negative for
@@ -317,7 +317,7 @@ namespace FenleZo.Sim
             // A worker whose spec matches the node and one with gather aptitude both deal more
             // damage; the two bonuses multiply.
             float dmg = (n.Type == ResourceNodeType.Tree ? GRAVE_LOOT_RANGE : 2f) * (match ? EXPED_SEC_PER_TILE : 1f) * (w.Apt == Aptitude.Gather ? 1.35f : 1f);
-            n.Hp -= dmg; n.Shake = 0.3f; n.HitFlash = FORAGE_RATE; AnyNodeShaking = true;
+            n.Hp -= dmg; n.Shake = 0.3f; n.HitFlash = 0.1f; AnyNodeShaking = true;
             if (n.Type == ResourceNodeType.Tree) SpawnLeaves(n.X, n.Y, 2);
             SpawnGatherDebris(n, false);
             string kind = n.Type == ResourceNodeType.Tree ? "wood" : (n.Type == ResourceNodeType.Ore ? "ore" : "stone");

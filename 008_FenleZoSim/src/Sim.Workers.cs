@@ -689,8 +689,8 @@ namespace FenleZo.Sim
                 var dx = b.X - a.X; var dy = b.Y - a.Y;
                 var len = Mathf.Sqrt(dx * dx + dy * dy);
                 // Erase points are spaced at most half the radius apart, but never closer than
-                // MIN_IGNITE, so the erased discs overlap along the segment.
-                var n = 1 + (int)(len / Mathf.Max(MIN_IGNITE, r * 0.5f));
+                // 0.2, so the erased discs overlap along the segment.
+                var n = 1 + (int)(len / Mathf.Max(0.2f, r * 0.5f));
                 for (var k = 1; k <= n; k++) _trails.Erase(a.X + dx * k / n, a.Y + dy * k / n, r);
             }
         }
