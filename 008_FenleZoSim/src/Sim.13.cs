@@ -258,15 +258,15 @@ namespace FenleZo.Sim {
             float pow = wp.AttrPow.Value;
             if (wp.Attr == AttrKind.Heat) {
                 m.Bleed = new Bleed { Dmg = Mathf.Max(1f, MathJs.Round(pow * 0.5f)), T = 3f, Iv = 1f, Acc = 0f, Color = Materials.AttrDefs[AttrKind.Heat].Color, Icon = "fire" };
-                IgniteTreesNear(m.X, m.Y, GRAVE_LOOT_RANGE); FireVfx(m.X, m.Y, 1.5f);
+                IgniteTreesNear(m.X, m.Y, 2.2f); FireVfx(m.X, m.Y, 1.5f);
             } else if (wp.Attr == AttrKind.Toxic) { m.Bleed = new Bleed { Dmg = Mathf.Max(1f, MathJs.Round(pow * 0.4f)), T = 4f, Iv = 1f, Acc = 0f, Color = Materials.AttrDefs[AttrKind.Toxic].Color, Icon = "poison" };
             } else if (wp.Attr == AttrKind.Wind) { m.Slow = Mathf.Max(m.Slow, 2f); m.SlowMul = 0.5f; SpawnFloat(m.X, m.Y, "둔화", FloatKind.Skill, Materials.AttrDefs[AttrKind.Wind].Color);
             } else if (wp.Attr == AttrKind.Aura) { float pd = Mathf.Max(1f, MathJs.Round(pow * 1.2f)); m.Hp -= pd; m.HitFlash = 0.12f; SpawnFloat(m.X, m.Y, ((int)pd).ToString(), FloatKind.Skill, Materials.AttrDefs[AttrKind.Aura].Color); SpawnHit(m.X, m.Y, m.Color ?? Materials.AttrDefs[AttrKind.Aura].Color, 5); VfxEvent ev = new VfxEvent { Name = "lightning", X = m.X, Y = m.Y, Scale = 6.2831855f }; Events.Emit(ref ev);
-            } else if (wp.Attr == AttrKind.Arcane) { float pd = Mathf.Max(1f, MathJs.Round(pow * 6.2831855f)); m.Hp -= pd; m.HitFlash = 0.12f; SpawnFloat(m.X, m.Y, ((int)pd).ToString(), FloatKind.Skill, Materials.AttrDefs[AttrKind.Arcane].Color); SpawnHit(m.X, m.Y, m.Color ?? Materials.AttrDefs[AttrKind.Arcane].Color, 5); VfxEvent ev = new VfxEvent { Name = "lightning", X = m.X, Y = m.Y, Scale = EXPED_SEC_PER_TILE }; Events.Emit(ref ev);
+            } else if (wp.Attr == AttrKind.Arcane) { float pd = Mathf.Max(1f, MathJs.Round(pow * 6.2831855f)); m.Hp -= pd; m.HitFlash = 0.12f; SpawnFloat(m.X, m.Y, ((int)pd).ToString(), FloatKind.Skill, Materials.AttrDefs[AttrKind.Arcane].Color); SpawnHit(m.X, m.Y, m.Color ?? Materials.AttrDefs[AttrKind.Arcane].Color, 5); VfxEvent ev = new VfxEvent { Name = "lightning", X = m.X, Y = m.Y, Scale = 1.6f }; Events.Emit(ref ev);
             } else if (wp.Attr == AttrKind.Force) { float pd = Mathf.Max(1f, MathJs.Round(pow * 0.8f)); var victims = _eqpVictims; victims.Clear(); for (int _i = 0; _i < Monsters.Count; _i++) { Monster n = Monsters[_i]; if (n == m || n.Hp <= 0f) continue; if (BaseDefs.Hyp(n.X - m.X, n.Y - m.Y) <= 1.8f) { victims.Add(n); if (victims.Count >= 8) break; } } for (int _i = 0; _i < victims.Count; _i++) { Monster n = victims[_i]; n.Hp -= pd; n.HitFlash = 0.1f; n.Aggro = true; SpawnFloat(n.X, n.Y, ((int)pd).ToString(), FloatKind.Dmg, Materials.AttrDefs[AttrKind.Force].Color); if (n.Hp <= 0f) KillMonster(n, Monsters.IndexOf(n)); } victims.Clear(); SpawnHit(m.X, m.Y, m.Color ?? Materials.AttrDefs[AttrKind.Force].Color, 8); VfxEvent ev = new VfxEvent { Name = "boom", X = m.X, Y = m.Y, Scale = 1.8f }; Events.Emit(ref ev);
             } else if (wp.Attr == AttrKind.Poison) { m.Bleed = new Bleed { Dmg = Mathf.Max(1f, MathJs.Round(pow * 0.7f)), T = 4f, Iv = 1f, Acc = 0f, Color = Materials.AttrDefs[AttrKind.Poison].Color, Icon = "bleed" };
             } else if (wp.Attr == AttrKind.Corrode) { m.CorrodeT = Mathf.Max(m.CorrodeT, 4f); SpawnFloat(m.X, m.Y, "부식", FloatKind.Skill, Materials.AttrDefs[AttrKind.Corrode].Color);
-            } else if (wp.Attr == AttrKind.Shock) { m.Stun = Mathf.Max(m.Stun, 1f); float pd = Mathf.Max(1f, MathJs.Round(pow * 1.2f)); m.Hp -= pd; m.HitFlash = 0.12f; SpawnFloat(m.X, m.Y, ((int)pd).ToString(), FloatKind.Skill, Materials.AttrDefs[AttrKind.Shock].Color); SpawnHit(m.X, m.Y, m.Color ?? Materials.AttrDefs[AttrKind.Shock].Color, 5); VfxEvent ev = new VfxEvent { Name = "lightning", X = m.X, Y = m.Y, Scale = EXPED_SEC_PER_TILE }; Events.Emit(ref ev);
+            } else if (wp.Attr == AttrKind.Shock) { m.Stun = Mathf.Max(m.Stun, 1f); float pd = Mathf.Max(1f, MathJs.Round(pow * 1.2f)); m.Hp -= pd; m.HitFlash = 0.12f; SpawnFloat(m.X, m.Y, ((int)pd).ToString(), FloatKind.Skill, Materials.AttrDefs[AttrKind.Shock].Color); SpawnHit(m.X, m.Y, m.Color ?? Materials.AttrDefs[AttrKind.Shock].Color, 5); VfxEvent ev = new VfxEvent { Name = "lightning", X = m.X, Y = m.Y, Scale = 1.6f }; Events.Emit(ref ev);
             }
         }
         public ExpeditionState Expedition() {
@@ -362,10 +362,10 @@ namespace FenleZo.Sim {
             float threat = 3f + dist / WILD_MATE_R;
             float strength = 0f;
             // Each worker counts 1, or 2 with Combat aptitude, scaled by its current health
-            // fraction. The health scaling only applies when MaxHp exceeds WATER_FILL_RATE;
+            // fraction. The health scaling only applies when MaxHp exceeds 0.01;
             // otherwise the worker counts at full weight, which also avoids dividing by a zero
             // MaxHp.
-            for (int i = 0; i < _expPick.Count; i++) { WorkerNpc w = _expPick[i]; float hf = w.MaxHp > WATER_FILL_RATE ? Mathf.Clamp01(w.Hp / w.MaxHp) : 1f; strength += (w.Apt == Aptitude.Combat ? 2f : 1f) * hf; }
+            for (int i = 0; i < _expPick.Count; i++) { WorkerNpc w = _expPick[i]; float hf = w.MaxHp > 0.01f ? Mathf.Clamp01(w.Hp / w.MaxHp) : 1f; strength += (w.Apt == Aptitude.Combat ? 2f : 1f) * hf; }
             // Success chance is strength over strength plus threat, clamped to 0.15..0.95.
             // Example: three healthy workers, one with Combat aptitude, give strength 4; with
             // threat 4 that is p = 0.5, so no party is ever certain to win or to lose.
@@ -380,9 +380,9 @@ namespace FenleZo.Sim {
             // _expPick is a separate list, so its indices stay valid either way.
             for (int i = _expPick.Count - 1; i >= 0; i--) {
                 WorkerNpc w = _expPick[i];
-                float fatal = success ? STRUCT_TO_TREE_CHANCE : 0.45f;
+                float fatal = success ? 0.18f : 0.45f;
                 // Each member rolls on its own for a hit. On failure the chance is 0.45; on
-                // success it is STRUCT_TO_TREE_CHANCE. The hit costs 35% of MaxHp on success or
+                // success it is 0.18. The hit costs 35% of MaxHp on success or
                 // 60% on failure.
                 if (SimDefs.Random01() >= fatal) continue;
                 float dmg = w.MaxHp * (success ? 0.35f : 0.6f);

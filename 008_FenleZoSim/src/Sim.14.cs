@@ -505,10 +505,10 @@ namespace FenleZo.Sim
             }
             else
             {
-                // Counts as progress only when the distance shrinks by more than WILD_BREED_PROB;
+                // Counts as progress only when the distance shrinks by more than 0.05;
                 // after 2.5 s with no progress the node is marked unreachable for 20 s of
                 // wall-clock time.
-                if (d < _gatherLastD - WILD_BREED_PROB) { _gatherLastD = d; _gatherStallT = 0f; }
+                if (d < _gatherLastD - 0.05f) { _gatherLastD = d; _gatherStallT = 0f; }
                 else _gatherStallT += dt;
                 if (_gatherStallT > 2.5f) { _unreachNodes[node.Id] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 20000L; _gatherStallT = 0f; _gatherLastD = float.PositiveInfinity; StartThinking(); }
                 else

@@ -160,7 +160,7 @@ namespace FenleZo.Sim
 
                 // 원본: node.lastHitAngle = 주인공이 있는 쪽(–0.3~+0.3rad 흔들림) → destroyNode의 dirPush.
                 // 원본: Math.atan2(node.y-player.y, node.x-player.x)
-                if (node.Type == ResourceNodeType.Tree && FallingTrees.Count < WATER_SEEK_R)    // 원본 12 상한
+                if (node.Type == ResourceNodeType.Tree && FallingTrees.Count < 24)    // 원본 12 상한
                 {
                     float angle = Mathf.Atan2(node.Y - Player.Y, node.X - Player.X);
                     // A NaN or infinite angle falls back to a random direction, so the fall
@@ -255,7 +255,7 @@ namespace FenleZo.Sim
             {
                 X = node.X, Y = node.Y,
                 Vx = Mathf.Cos(a) * sp, Vy = Mathf.Sin(a) * sp,
-                Vz = PICK_ATTRACT + SimDefs.Random01() * 1.5f,
+                Vz = 4.5f + SimDefs.Random01() * 1.5f,
                 Item = node.Charred ? "charcoal" : SimDefs.ItemKey(node.Type, node.Tier),
                 NodeId = node.Id,      // 원본 node.chunk/node.id — 같은 채집의 팝핑 묶음
             });
@@ -648,7 +648,7 @@ namespace FenleZo.Sim
             // Missing hunger counts as 0, and hunger never goes below 0.
             a.PetHunger = Mathf.Max(0f, (a.PetHunger ?? 0f) - 0.6f);
             // Missing happiness counts as 0.75, and the result is capped at 1.
-            a.Happy = Mathf.Min(1f, (a.Happy ?? 0.75f) + STRUCT_TO_TREE_CHANCE);
+            a.Happy = Mathf.Min(1f, (a.Happy ?? 0.75f) + 0.18f);
             SpawnFloat(a.X, a.Y - 0.3f, "🍖", FloatKind.Heal, 0xFFAE5A);
         }
 

@@ -204,7 +204,7 @@ namespace FenleZo.Sim
             else if (tempC < 10)
             {
                 p.EquipResist.TryGetValue("fire", out float fr);
-                float heatLoss = Mathf.Min(PICK_ATTRACT, (10 - tempC) * 0.1f);
+                float heatLoss = Mathf.Min(4.5f, (10 - tempC) * 0.1f);
                 // The fire resistance value fr is used as a fraction; 1 or more stops cold heat
                 // loss entirely. Heat loss is proportional to degrees below 10 and is capped.
                 p.Warmth = Mathf.Max(0, p.Warmth - heatLoss * dt * (1 - fr));
@@ -838,7 +838,7 @@ namespace FenleZo.Sim
             // plus a fixed margin. Example: at height -5, depth is 1.0 and maxDive is 0.38 minus
             // the margin, floored at 0.
             float depth = (3 - hH) * 0.125f;
-            float maxDive = Mathf.Max(0, depth - 0.62f - STRUCT_TO_TREE_CHANCE);
+            float maxDive = Mathf.Max(0, depth - 0.62f - SimDefs.DIVE_FLOOR_CLEAR);
             // Moving down (negative InMZ) increases DiveDepth, moving up decreases it, both at
             // 1.15 per second at full input. The 0.001 deadzone keeps a tiny stick drift from
             // cancelling buoyancy.

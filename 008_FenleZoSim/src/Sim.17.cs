@@ -107,14 +107,14 @@ namespace FenleZo.Sim
 
         // 추진에서 휠 차량 스펙 유도(최고 속도 = 기본 + 추진 비례, 가산 상한 8).
         static VehicleSpec SpecFromThrust(float thrust, float baseP = 3f)
-        { float maxSpd = baseP + Mathf.Min(8f, thrust * 0.6f); return new VehicleSpec { Accel = maxSpd * GRAVE_LOOT_RANGE, MaxSpeed = maxSpd, LinDrag = 1.8f, TurnRate = 3.2f, AngDrag = 5f }; }
+        { float maxSpd = baseP + Mathf.Min(8f, thrust * 0.6f); return new VehicleSpec { Accel = maxSpd * 2.2f, MaxSpeed = maxSpd, LinDrag = 1.8f, TurnRate = 3.2f, AngDrag = 5f }; }
         // 휠 차량 — 목표점으로 선회 + 가속 + 감쇠, 발밑 타일 충돌.
         void StepVehicle(ref PhysBody b, in VehicleSpec spec, float tx, float ty, float throttle, float fhx, float fhy, float dt)
         {
             float dx = tx - b.X, dy = ty - b.Y, dist = Mathf.Sqrt(dx * dx + dy * dy);
             // Steering only updates when the target is farther than this threshold, so the heading
             // does not jitter when sitting on the target.
-            if (dist > WILD_BREED_PROB)
+            if (dist > 0.05f)
             {
                 float des = Mathf.Atan2(dy, dx);
                 // Wraps the heading error into (-pi, pi] so the vehicle always turns the short way

@@ -141,10 +141,10 @@ namespace FenleZo.Sim {
             for (int i = 0; i < offer.Members.Count; i++) {
                 var w = offer.Members[i];
                 float ang = SimDefs.Random01() * Mathf.PI * 2;
-                // The search walks inward from SIEGE_GUARD_R in steps of 2 down to 3, along one
+                // The search walks inward from 16 in steps of 2 down to 3, along one
                 // random angle. If no step lands in territory, the worker keeps the spot chosen in
                 // MakeWorker.
-                for (float r = SIEGE_GUARD_R; r >= 3f; r -= 2f) {
+                for (float r = 16f; r >= 3f; r -= 2f) {
                     float px = h.X + Mathf.Cos(ang) * r, py = h.Y + Mathf.Sin(ang) * r;
                     if (Base.InTerritory(px, py)) { w.X = w.Px = w.SocGoalX = px; w.Y = w.Py = w.SocGoalY = py; break; }
                 }
@@ -207,7 +207,7 @@ namespace FenleZo.Sim {
             var home = SurvivorHomePos(w);
             float dx = home.X - w.X, dy = home.Y - w.Y;
             // The worker walks until it is within 0.9 of home, then snaps onto the
-            // house position and starts a rest of SIEGE_GUARD_R plus up to LIGHTNING_HOLD_SECS
+            // house position and starts a rest of 16 plus up to 14
             // seconds.
             if (BaseDefs.Hyp(dx, dy) > 0.9f) {
                 w.FaceTarget = Mathf.Atan2(dy, dx);
@@ -216,7 +216,7 @@ namespace FenleZo.Sim {
                 SimDefs.MoveToward(w, home.X, home.Y, 3f * sMul, dt);
             } else {
                 w.Resting = true;
-                w.RestT = SIEGE_GUARD_R + SimDefs.Random01() * LIGHTNING_HOLD_SECS;
+                w.RestT = 16f + SimDefs.Random01() * 14f;
                 w.X = home.X; w.Y = home.Y; w.Px = w.X; w.Py = w.Y;
                 w.State = WorkerState.Idle;
             }
@@ -238,7 +238,7 @@ namespace FenleZo.Sim {
             // The cooldown is reset before the idle check, so with no idle workers a new search
             // still waits a full interval.
             if (_tidyCd > 0) { _tidyCd -= dt; return; }
-            _tidyCd = LIGHTNING_HOLD_SECS + SimDefs.Random01() * SIEGE_GUARD_R;
+            _tidyCd = 14f + SimDefs.Random01() * 16f;
             if (idle.Count == 0) return;
             // Only one tidy job runs at a time among idle workers. If any idle worker already
             // holds one, no new job is handed out.

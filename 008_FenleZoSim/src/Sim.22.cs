@@ -94,7 +94,7 @@ namespace FenleZo.Sim
             if (roll < 0.5f)
             {
                 string txt = chatty && SimDefs.Random01() < 0.4f ? "" : p.Emotes[(int)Mathf.Floor(SimDefs.Random01() * p.Emotes.Length)];
-                v.Thought = txt; v.ThoughtT = EXPED_SEC_PER_TILE;
+                v.Thought = txt; v.ThoughtT = 1.6f;
                 SpawnFloat(v.X, v.Y, txt, FloatKind.Buff, new int?(0xFFE08A), null);
                 return;
             }
@@ -190,7 +190,7 @@ namespace FenleZo.Sim
             switch (skill)
             {
                 case BossSkill.AcidPool:
-                    Hazards.Add(new Hazard { X = c.X, Y = c.Y, R = 2.4f, Dps = Mathf.Max(4f, m.Atk * 0.5f), Slow = 0.45f, T = EXPED_SEC_PER_TILE * 4f, MaxT = EXPED_SEC_PER_TILE * 4f, Color = 0x6ef5a2 });
+                    Hazards.Add(new Hazard { X = c.X, Y = c.Y, R = 2.4f, Dps = Mathf.Max(4f, m.Atk * 0.5f), Slow = 0.45f, T = 1.6f * 4f, MaxT = 1.6f * 4f, Color = 0x6ef5a2 });
                     SpawnFloat(c.X, c.Y, "산성 장판!", FloatKind.Dmg, new int?(0x6ef5a2), ""); return true;
                 case BossSkill.SummonDead:
                     BossSummon(m, SimDefs.Random01() < 0.5f ? MonsterKind.Skeleton : MonsterKind.Ghost, 3);
@@ -208,7 +208,7 @@ namespace FenleZo.Sim
                     for (int i = 0; i < Monsters.Count; i++)
                     {
                         Monster ally = Monsters[i]; if (ally == m || ally.Hp <= 0 || ally.BossType != null || BaseDefs.Hyp(ally.X - m.X, ally.Y - m.Y) >= 11f) continue;
-                        ally.BuffMul = 1.4f; ally.BuffT = EXPED_SEC_PER_TILE * 3.75f; ally.Aggro = true; allies++;
+                        ally.BuffMul = 1.4f; ally.BuffT = 1.6f * 3.75f; ally.Aggro = true; allies++;
                     }
                     // With no nearby ally to buff, the cry is skipped and its cooldown is not
                     // used.
@@ -223,9 +223,9 @@ namespace FenleZo.Sim
                 case BossSkill.EarthSlam:
                     if (dToP > 7f) return false;
                     SpawnFloat(m.X, m.Y, "대지 강타!", FloatKind.Dmg, new int?(0xd6a040), ""); SpawnHit(m.X, m.Y, 0xd6a040, 24, 0, 0, (float)(Math.PI * 2));
-                    { VfxEvent ev0 = default; ev0.Name = "shock"; ev0.X = c.X; ev0.Y = c.Y; ev0.Scale = PICK_ATTRACT; Events.Emit(ref ev0); }
+                    { VfxEvent ev0 = default; ev0.Name = "shock"; ev0.X = c.X; ev0.Y = c.Y; ev0.Scale = 4.5f; Events.Emit(ref ev0); }
                     { CameraShake sh = default; sh.Amount = 0.9f; Events.Emit(ref sh); }
-                    if (dToP <= PICK_ATTRACT) { HitPlayer(m.Atk * 1.3f, bossEl, m.X, m.Y, m); KnockdownPlayer(m.X, m.Y, EXPED_SEC_PER_TILE, true); }
+                    if (dToP <= 4.5f) { HitPlayer(m.Atk * 1.3f, bossEl, m.X, m.Y, m); KnockdownPlayer(m.X, m.Y, 1.6f, true); }
                     return true;
                 default: return false;
             }
@@ -413,7 +413,7 @@ namespace FenleZo.Sim
         /// <summary>Port of sim.mud — derived from WaterTable.</summary>
         public float Mud { get { return Mathf.Clamp01(WaterTable * (2 - WaterTable)); } }
         /// <summary>Port of sim.mudSpeedMul — walking-speed scale while standing on wet ground.</summary>
-        public float MudSpeedMul { get { return 1f - STRUCT_TO_TREE_CHANCE * Mud; } }
+        public float MudSpeedMul { get { return 1f - 0.18f * Mud; } }
         /// <summary>Port of sim.growthRateMul — rain surge, otherwise slowed by drought.</summary>
         public float GrowthRateMul
         {

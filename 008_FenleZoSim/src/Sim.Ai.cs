@@ -274,7 +274,7 @@ namespace FenleZo.Sim {
             // fails on its own without extra null checks.
             float patkM = atkM != null ? Mathf.Sqrt((atkM.X - p.X) * (atkM.X - p.X) + (atkM.Y - p.Y) * (atkM.Y - p.Y)) : float.PositiveInfinity;
             float pmonDist = pmon != null ? Mathf.Sqrt((pmon.X - p.X) * (pmon.X - p.X) + (pmon.Y - p.Y) * (pmon.Y - p.Y)) : float.PositiveInfinity;
-            bool pnearMon = pmonDist <= Mathf.Max(p.Range, GRAVE_LOOT_RANGE);
+            bool pnearMon = pmonDist <= Mathf.Max(p.Range, 2.2f);
             bool psapClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + 1.5f;
             // Retreat on low HP (below 28%) happens only when no fight is already locked in and
             // nobody is attacking; at the base it steps directly away from the monster.

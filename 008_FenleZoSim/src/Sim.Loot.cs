@@ -137,7 +137,7 @@ namespace FenleZo.Sim
 
         /// <summary>
         /// Every drop starts at the monster's position with a random horizontal direction at speed
-        /// 0.4 to 0.9, plus an upward Vz of PICK_ATTRACT to PICK_ATTRACT+1.6, so a batch of drops
+        /// 0.4 to 0.9, plus an upward Vz of 4.5 to 6.1, so a batch of drops
         /// scatters instead of stacking. NodeId -1 marks it as not tied to a node.
         /// </summary>
         private void SpawnLoot(Monster m, string item)
@@ -150,7 +150,7 @@ namespace FenleZo.Sim
                 Y = m.Y,
                 Vx = MathF.Cos(ang) * v,
                 Vy = MathF.Sin(ang) * v,
-                Vz = PICK_ATTRACT + Random01() * 1.6f,
+                Vz = 4.5f + Random01() * 1.6f,
                 Z = 0,
                 Item = item,
                 NodeId = -1,

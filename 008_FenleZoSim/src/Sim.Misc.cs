@@ -87,12 +87,12 @@ namespace FenleZo.Sim {
       p.CombatT = 5f;
       float wm = p.WeakenTimer > 0 ? .8f : 1f;
       FixedDamage fd = SimDefs.RollDamage(rawAtk * wm * StealthStrikeMul(), target.Def,
-        .15f + p.CritBonus, Sim.EXPED_SEC_PER_TILE + p.CritDmgBonus + p.WeaponCritDmg);
+        .15f + p.CritBonus, 1.6f + p.CritDmgBonus + p.WeaponCritDmg);
       // The kill verdict is decided here because the damage is applied only when the pending hit
       // lands after the flight; a target already at zero hp never counts as killed.
       bool killed = target.Hp > 0f && target.Hp - fd.Dmg <= 0f;
       float d = BaseDefs.Hyp(target.X - p.X, target.Y - p.Y);
-      float spd = kind == ProjKind.Lightning ? LIGHTNING_HOLD_SECS : SIEGE_GUARD_R; // per-kind projectile speed
+      float spd = kind == ProjKind.Lightning ? 14f : SimDefs.BOLT_FLY_SPEED; // per-kind projectile speed
       // Flight time is distance over speed, clamped between PROJ_LIFE_MIN and PROJ_LIFE_MAX, and
       // the same value is both the projectile's life and the hit delay so the impact lines up with
       // the visual.
@@ -116,7 +116,7 @@ namespace FenleZo.Sim {
         float ddx = a.X - cx, ddy = a.Y - cy;
         if (ddx * ddx + ddy * ddy > r2) continue;
         // Each animal rolls its own damage with zero defence and a 15 percent crit chance.
-        float d = SimDefs.RollDamage(rawAtk, 0f, .15f, Sim.EXPED_SEC_PER_TILE).Dmg;
+        float d = SimDefs.RollDamage(rawAtk, 0f, .15f, 1.6f).Dmg;
         a.Hp -= d;
         a.State = AnimalState.Flee; a.StateT = 1f;
         SpawnFloat(a.X, a.Y, d.ToString(), FloatKind.Dmg, 0xFFE9C0);
@@ -337,7 +337,7 @@ namespace FenleZo.Sim {
         // deep pool and may roll an elite.
         var wrng = Rng.ChunkRng(WorldSeed ^ 0xCA7E, cx, cy);
         int want = Mobile ? 6 : 9, placed = 0;
-        for (int tries = 0; tries < WATER_SEEK_R && placed < want; tries++) {
+        for (int tries = 0; tries < 24 && placed < want; tries++) {
           int tx = origin.X + (int)Math.Floor(wrng.NextDouble() * 64);
           int ty = origin.Y + (int)Math.Floor(wrng.NextDouble() * 64);
           if (!WorldGen.IsTunnelAt(WorldSeed, tx, ty)) continue;

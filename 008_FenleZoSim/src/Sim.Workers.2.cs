@@ -41,7 +41,7 @@ namespace FenleZo.Sim
             best.Fruit = (best.Fruit ?? 0) - 1;
             // FruitDay records the pick time on the node for later fruit timing.
             best.FruitDay = Time.DayFloat;
-            best.Shake = STRUCT_TO_TREE_CHANCE; AnyNodeShaking = true;
+            best.Shake = 0.18f; AnyNodeShaking = true;
             w.Load.N += 1; SpawnFloat(best.X, best.Y, "", FloatKind.Buff, (int)0xE2402F, null);
             return true;
         }
@@ -316,7 +316,7 @@ namespace FenleZo.Sim
             bool match = WorkerSpecMatch(w, n);
             // A worker whose spec matches the node and one with gather aptitude both deal more
             // damage; the two bonuses multiply.
-            float dmg = (n.Type == ResourceNodeType.Tree ? GRAVE_LOOT_RANGE : 2f) * (match ? EXPED_SEC_PER_TILE : 1f) * (w.Apt == Aptitude.Gather ? 1.35f : 1f);
+            float dmg = (n.Type == ResourceNodeType.Tree ? 2.2f : 2f) * (match ? 1.6f : 1f) * (w.Apt == Aptitude.Gather ? 1.35f : 1f);
             n.Hp -= dmg; n.Shake = 0.3f; n.HitFlash = 0.1f; AnyNodeShaking = true;
             if (n.Type == ResourceNodeType.Tree) SpawnLeaves(n.X, n.Y, 2);
             SpawnGatherDebris(n, false);
