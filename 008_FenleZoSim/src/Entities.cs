@@ -114,18 +114,18 @@ namespace FenleZo.Sim
         public static readonly KindStat[] MONSTER_KINDS =
         {
             new KindStat { Hp = 28, Atk = 6, Def = 2, Speed = 3.4f, Range = 1.10f, Aggro = 6.0f, Interval = 1.10f, Ranged = false },
-            new KindStat { Hp = 24, Atk = 7, Def = 2, Speed = 3.8f, Range = MONSTER_EAT_RANGE, Aggro = 6.5f, Interval = 1.00f, Ranged = false },
-            new KindStat { Hp = 46, Atk = 9, Def = 4, Speed = MONSTER_EAT_TIME, Range = 1.35f, Aggro = 6.0f, Interval = 1.30f, Ranged = false },
+            new KindStat { Hp = 24, Atk = 7, Def = 2, Speed = 3.8f, Range = 1.2f, Aggro = 6.5f, Interval = 1.00f, Ranged = false },
+            new KindStat { Hp = 46, Atk = 9, Def = 4, Speed = 2.5f, Range = 1.35f, Aggro = 6.0f, Interval = 1.30f, Ranged = false },
             new KindStat { Hp = 20, Atk = 6, Def = 1, Speed = 3.2f, Range = 6.0f, Aggro = 8.5f, Interval = 1.50f, Ranged = true  },
-            new KindStat { Hp = 32, Atk = 8, Def = 3, Speed = MONSTER_EAT_TIME, Range = 6.5f, Aggro = 9.0f, Interval = 1.60f, Ranged = true  },
+            new KindStat { Hp = 32, Atk = 8, Def = 3, Speed = 2.5f, Range = 6.5f, Aggro = 9.0f, Interval = 1.60f, Ranged = true  },
             new KindStat { Hp = 30, Atk = 12, Def = 2, Speed = 2.4f, Range = 5.5f, Aggro = 9.0f, Interval = 1.90f, Ranged = true },
             new KindStat { Hp = 80, Atk = 14, Def = 7, Speed = 1.8f, Range = 1.5f, Aggro = 5.5f, Interval = 1.80f, Ranged = false },
             new KindStat { Hp = 44, Atk = 7, Def = 3, Speed = 2.9f, Range = 1.10f, Aggro = 6.5f, Interval = 1.00f, Ranged = false },
-            new KindStat { Hp = 55, Atk = 10, Def = 1, Speed = MONSTER_EAT_TIME, Range = 6.5f, Aggro = 9.5f, Interval = 2.20f, Ranged = true },
+            new KindStat { Hp = 55, Atk = 10, Def = 1, Speed = 2.5f, Range = 6.5f, Aggro = 9.5f, Interval = 2.20f, Ranged = true },
             new KindStat { Hp = 14, Atk = 4, Def = 0, Speed = 4.2f, Range = 0.9f, Aggro = 7.0f, Interval = 0.80f, Ranged = false },
             new KindStat { Hp = 18, Atk = 5, Def = 1, Speed = 4.6f, Range = 0.9f, Aggro = 7.5f, Interval = 0.90f, Ranged = false },
             new KindStat { Hp = 30, Atk = 9, Def = 3, Speed = 3.4f, Range = 1.10f, Aggro = 6.5f, Interval = 1.10f, Ranged = false },
-            new KindStat { Hp = 34, Atk = 10, Def = 4, Speed = 3.2f, Range = 1.25f, Aggro = 7.0f, Interval = MONSTER_EAT_RANGE, Ranged = false },
+            new KindStat { Hp = 34, Atk = 10, Def = 4, Speed = 3.2f, Range = 1.25f, Aggro = 7.0f, Interval = 1.2f, Ranged = false },
             new KindStat { Hp = 22, Atk = 8, Def = 0, Speed = 3.9f, Range = 1.10f, Aggro = 7.5f, Interval = 1.00f, Ranged = false },   // 유령 (리치가 부른다)
         };
         public static readonly BossKind[] BOSS_KINDS = { BossKind.SlimeKing, BossKind.BoneLord, BossKind.OrcWarlord, BossKind.Lich, BossKind.AncientGiant };
@@ -138,10 +138,6 @@ namespace FenleZo.Sim
             [BossKind.Lich] = new BossDef { Name = "리치", Family = MonsterKind.OrcMage, Scale = 2.4f, HpMul = 7f, AtkMul = 2.6f, Color = 0xC08BFF, Ranged = true, Skills = new[] { BossSkill.ArcaneBarrage, BossSkill.NecroShield } },
             [BossKind.AncientGiant] = new BossDef { Name = "고대 거인", Family = MonsterKind.Troll, Scale = 3.3f, HpMul = 15f, AtkMul = 2.2f, Color = 0xD6A46A, Ranged = false, Skills = new[] { BossSkill.EarthSlam, BossSkill.Enrage } },
         };
-        /// <summary>
-        /// These constants also feed MONSTER_KINDS: several Speed values use 2.5 and two
-        /// Range/Interval values use 1.2, so changing them changes those kinds' stats.
-        /// </summary>
         public const float MONSTER_EAT_TIME = 2.5f;     // 먹기 소요 시간
         public const float MONSTER_EAT_RANGE = 1.2f;    // 먹기 거리
         public const float MONSTER_EAT_SEEK = 7.0f;     // 먹이 탐색 거리

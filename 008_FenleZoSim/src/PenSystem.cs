@@ -262,7 +262,7 @@ namespace FenleZo.Sim
             // Eight carried animals is the limit, matching the checks in CaptureAnimal and
             // OrderCapture.
             if (Caught.Count >= 8) return false;
-            float range = roamR + (p.LifeFocus == Focus.Ranch ? WORKER_REVIVE_COST : 16);
+            float range = roamR + (p.LifeFocus == Focus.Ranch ? 30 : 16);
             Animal want = null; float wantScore = float.PositiveInfinity;
             for (int fi = 0; fi < pens.Count; fi++)
             {

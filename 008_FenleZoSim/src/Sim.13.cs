@@ -358,8 +358,8 @@ namespace FenleZo.Sim {
             if (_expPick.Count == 0) { ClearExpeditionMarks(); return; }
             float dist = Mathf.Sqrt((ExpeditionCx - Base.Campfire.X) * (ExpeditionCx - Base.Campfire.X) + (ExpeditionCy - Base.Campfire.Y) * (ExpeditionCy - Base.Campfire.Y));
             // Threat starts at 3 and grows with distance from the campfire in units of
-            // WILD_MATE_R, so farther caves are both slower to reach and harder to win.
-            float threat = 3f + dist / WILD_MATE_R;
+            // 40, so farther caves are both slower to reach and harder to win.
+            float threat = 3f + dist / 40f;
             float strength = 0f;
             // Each worker counts 1, or 2 with Combat aptitude, scaled by its current health
             // fraction. The health scaling only applies when MaxHp exceeds 0.01;

@@ -412,17 +412,17 @@ namespace FenleZo.Sim
 
         int ShoreDistance(int tx, int ty)
         {
-            for (int r = 1; r <= HANDCART_CAP; r++)
+            for (int r = 1; r <= 18; r++)
                 for (int dy = -r; dy <= r; dy++)
                     for (int dx = -r; dx <= r; dx++)
                     {
                         // Checks only the ring at Chebyshev radius r, so the first tile found that
                         // is not water gives the nearest shore distance in square rings. If none
-                        // is found within HANDCART_CAP, the result is HANDCART_CAP.
+                        // is found within 18, the result is 18.
                         if (Math.Max(Math.Abs(dx), Math.Abs(dy)) != r) continue;
                         if (SimDefs.CachedBiomeAt(WorldSeed, tx + dx, ty + dy) != BiomeType.Water) return r;
                     }
-            return HANDCART_CAP;
+            return 18;
         }
 
         // ---- 낚시 ----

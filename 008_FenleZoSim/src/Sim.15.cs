@@ -384,7 +384,7 @@ namespace FenleZo.Sim
         // 원본 JS ensureMonsterDps 폴백값: base.speed×1.75 — monster.speed가 없는 던전 적의 HUNT 공식 입력 (QUESTS.md 롤백).
         private float MonsterSpeedCap(Character p)
         {
-            return (p.Speed * 1.75f) * 0.5f * HUNT_CATCH_MARGIN;
+            return (p.Speed * SimDefs.RUN_SPEED_MUL) * SimDefs.PLAYER_MOVE_SPEED_MUL * SimDefs.MONSTER_SPEED_VS_PLAYER_RUN;
         }
 
         public void ApplyInput(QueuedCmd qc, bool force, int pid = -1)

@@ -128,8 +128,8 @@ namespace FenleZo.Sim
                 N = 1
             });
 
-            // The log is trimmed from the oldest end, keeping at most HIRE_COST entries.
-            while (ActionLog.Count > HIRE_COST)
+            // The log is trimmed from the oldest end, keeping at most 80 entries.
+            while (ActionLog.Count > 80)
                 ActionLog.RemoveAt(ActionLog.Count - 1);
         }
 
@@ -190,8 +190,8 @@ namespace FenleZo.Sim
             p.Hunger = Mathf.Max(0, p.Hunger - 0.5f * dt);
             float tempC = TemperatureC;
             // Thirst drains faster when it is hot. The multiplier rises from 1 to 2 linearly over
-            // 22 degrees above WORKER_WORK_R.
-            float work = 1 + Mathf.Clamp01((tempC - WORKER_WORK_R) / 22);
+            // 22 degrees above 28.
+            float work = 1 + Mathf.Clamp01((tempC - 28f) / 22);
             p.Thirst = Mathf.Max(0, p.Thirst - (SimDefs.THIRST_DRAIN * ThirstRateMul) * work * dt);
             p.Stamina = Mathf.Min(100, p.Stamina + 12 * dt);
 

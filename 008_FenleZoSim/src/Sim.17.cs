@@ -528,7 +528,7 @@ namespace FenleZo.Sim
                 // seconds.
                 r.RaidCd = (r.RaidCd != 0f ? r.RaidCd : 55f + SimDefs.Random01() * 35f) - dt;   // 첫 습격은 ~1–1.5분 후(전쟁 체감)
                 if (r.RaidCd > 0f) continue;
-                r.RaidCd = 100f + SimDefs.Random01() * WORKER_WORK_R_FAR;
+                r.RaidCd = 100f + SimDefs.Random01() * 70f;
                 SpawnRivalRaid(r);
             }
         }
@@ -586,7 +586,7 @@ namespace FenleZo.Sim
             var pick = cands[(int)(SimDefs.Random01() * cands.Count)];
             // The lower the trust, the higher the demand: 12 gold for each point of trust below
             // 22.
-            int demand = HIRE_COST + pick.Tier * 70 + (int)MathJs.Round((22d - pick.Trust) * 12d);
+            int demand = 80 + pick.Tier * 70 + (int)MathJs.Round((22d - pick.Trust) * 12d);
             PendingRivalWar = new PendingRivalWar { ShelterId = pick.Id, Name = pick.Name, Demand = demand, T = 22f, Dur = 22f };
             WarnNotice = pick.Name + "가 싸움을 걸어옵니다!";
             LogAction("", pick.Name + "의 최후통첩");

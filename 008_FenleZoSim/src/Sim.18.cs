@@ -120,7 +120,7 @@ namespace FenleZo.Sim
                 Disposition = RivalDisposition.Neutral,
                 Power = power, Hp = maxHp, MaxHp = maxHp,
                 Biome = biomeHere,
-                Trust = MATE_KEEP_R,
+                Trust = 50f,
                 Leader = leader, Members = members
             };
             rS.Discovered = DiscoveredRivals.Contains(RivKey(cx, cy));
@@ -317,7 +317,7 @@ namespace FenleZo.Sim
         public float RivalTrust(int id)
         {
             RivalShelter s = FindRival(id);
-            return s != null ? s.Trust : MATE_KEEP_R;
+            return s != null ? s.Trust : 50f;
         }
 
         void BumpTrust(RivalShelter s, float d)
@@ -592,7 +592,7 @@ namespace FenleZo.Sim
             if (pick == null) return;
             pick.Discovered = true;
             pick.Disposition = RivalDisposition.Neutral;
-            pick.Trust = MATE_KEEP_R + 35f;
+            pick.Trust = 50f + 35f;
             PendingRivalAlliance = new PendingRivalAlliance
             {
                 ShelterId = pick.Id, Name = pick.Name, T = 20f, Dur = 20f
@@ -621,7 +621,7 @@ namespace FenleZo.Sim
             DiscoveredRivals.Add(RivKey(MathJs.RoundI(pick.X), MathJs.RoundI(pick.Y)));
             pick.Trust = 8f;
             // Trust was just set to 8, so the trust term is always (22-8)*12 = 168 here.
-            int demand = HIRE_COST + pick.Tier * 70 + (int)MathJs.Round((22.0 - pick.Trust) * 12.0);
+            int demand = 80 + pick.Tier * 70 + (int)MathJs.Round((22.0 - pick.Trust) * 12.0);
             PendingRivalWar = new PendingRivalWar
             {
                 ShelterId = pick.Id, Name = pick.Name,

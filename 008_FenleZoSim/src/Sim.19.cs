@@ -213,7 +213,7 @@ namespace FenleZo.Sim {
                 string key = $"{MathJs.RoundI(x.X)},{MathJs.RoundI(x.Y)}";
                 var rs = new RivalSaveState
                 {
-                    D = x.D ?? "neutral", T = x.T ?? MATE_KEEP_R, P = x.P ?? 30f,
+                    D = x.D ?? "neutral", T = x.T ?? 50f, P = x.P ?? 30f,
                     H = x.H ?? 100f,
                     Mh = x.Mh ?? 100f,
                     St = x.St ?? new Dictionary<string, int>(),
@@ -263,7 +263,7 @@ namespace FenleZo.Sim {
                 if (d.Fc != null) w.LifeFocus = FocusUtil.Parse(d.Fc);
                 w.HelpBuild = d.Hb != 0;
                 w.Hunger = d.Hu ?? 100f; w.Hp = d.Hp ?? w.Hp;
-                w.Satisfaction = d.St ?? WORKER_WORK_R_FAR;
+                w.Satisfaction = d.St ?? 70f;
                 if (d.Ag.HasValue) w.Age = d.Ag.Value;
                 if (d.Gd == "m" || d.Gd == "f") w.Gender = GenderUtil.Parse(d.Gd);
                 if (d.Ps.HasValue && Array.IndexOf(SimDefs.VILLAGER_PERS_KEYS, d.Ps.Value) >= 0) w.Personality = d.Ps.Value;

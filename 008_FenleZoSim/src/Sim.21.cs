@@ -39,13 +39,13 @@ namespace FenleZo.Sim {
                 Id = id, Name = WORKER_NAMES[nameIx], X = px, Y = py, Px = px, Py = py, HomeX = h.X, HomeY = h.Y,
                 Facing = fa, FaceTarget = fa, Spec = spec, Apt = a, Job = WorkerJob.Auto, Trait = t, LifeFocus = lf,
                 HelpBuild = a == Aptitude.Build, State = WorkerState.Idle,
-                GatherCd = 0f, Swing = 0, Carry = 0, Hp = WILD_MATE_R, MaxHp = WILD_MATE_R,
+                GatherCd = 0f, Swing = 0, Carry = 0, Hp = 40f, MaxHp = 40f,
                 Hunger = 100, Fatigue = 0, AttackCd = 0,
                 Hired = hired, ContractDays = days, Salary = salary,
-                Satisfaction = WORKER_WORK_R_FAR,
+                Satisfaction = 70f,
                 FeedT = 0f,
                 R = 0.34f,
-                Age = 16 + (int)System.Math.Floor(SimDefs.Random01() * WILD_MATE_R),
+                Age = 16 + (int)System.Math.Floor(SimDefs.Random01() * 40f),
                 Gender = SimDefs.Random01() < 0.5f ? Gender.Male : Gender.Female,
                 Personality = pers,
                 ModelIdx = (int)(id * 7 + System.Math.Floor(SimDefs.Random01() * 100)),
@@ -195,7 +195,7 @@ namespace FenleZo.Sim {
                 // not stay on the house spot.
                 if (w.RestT <= 0 || w.Fatigue <= 6f) {
                     w.Resting = false; w.RestT = 0;
-                    w.RestCd = WILD_MATE_R + SimDefs.Random01() * WILD_MATE_R;
+                    w.RestCd = 40f + SimDefs.Random01() * 40f;
                     var hp = SurvivorHomePos(w);
                     w.X = hp.X; w.Y = hp.Y + 0.9f; w.Px = w.X; w.Py = w.Y;
                 }

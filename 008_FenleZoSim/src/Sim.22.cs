@@ -309,7 +309,7 @@ namespace FenleZo.Sim
                 // Pack members are alerted at any distance. Other monsters are alerted only within
                 // range, and the range is compared as a squared distance.
                 if (src.PackId >= 0 && o.PackId == src.PackId) { o.Aggro = true; continue; }
-                float dx = o.X - src.X, dy = o.Y - src.Y; if (dx * dx + dy * dy < FOOD_FETCH_MAX) o.Aggro = true;
+                float dx = o.X - src.X, dy = o.Y - src.Y; if (dx * dx + dy * dy < 25f) o.Aggro = true;
             }
         }
         /// <summary>Port of Sim.pickKind at the default strength (=1) — random WHAT within POOLS[clampedTier].</summary>

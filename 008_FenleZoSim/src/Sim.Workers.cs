@@ -23,10 +23,10 @@ namespace FenleZo.Sim
             // going negative.
             if ((inv.TryGetValue(key, out var have) ? have : 0) < 1) return false;
             var durMax = WeaponItems.WEAPON_ITEMS.TryGetValue(key, out var item) && item.DurMax.HasValue ? item.DurMax.Value : 0;
-            // Durability falls back to WORKER_REVIVE_COST when the item has no DurMax or its
+            // Durability falls back to 30 when the item has no DurMax or its
             // DurMax is 0. Mathf.Max keeps the result at 1 or more, so a deposited tool never
             // starts with zero durability.
-            float dur = Mathf.Max(1, durMax != 0 ? durMax : WORKER_REVIVE_COST);
+            float dur = Mathf.Max(1, durMax != 0 ? durMax : 30);
             inv[key] = inv[key] - 1;
             // Entries that reach zero are removed so the inventory never holds a key with a zero
             // count.
@@ -108,9 +108,9 @@ namespace FenleZo.Sim
                 ? new SatisfactionSource("", "집에 입주", 4f)
                 : new SatisfactionSource("", "집이 없음(노숙)", -12f));
             var h = w.Hunger;
-            // The "well fed" cutoff reuses MATE_KEEP_R. Below 20 counts as starving, and anything
+            // The "well fed" cutoff is 50. Below 20 counts as starving, and anything
             // in between as hungry.
-            list.Add(h >= MATE_KEEP_R ? new SatisfactionSource("", "배부름", 3f)
+            list.Add(h >= 50f ? new SatisfactionSource("", "배부름", 3f)
                 : h < 20 ? new SatisfactionSource("", "굶주림", -10f)
                 : new SatisfactionSource("", "허기짐", -2f));
             list.Add(w.Fatigue <= 60 ? new SatisfactionSource("", "충분한 휴식", 2f)
@@ -178,10 +178,10 @@ namespace FenleZo.Sim
                 // single arrow for the day.
                 for (var s = 0; s < srcs.Count; s++) bd += srcs[s].Delta;
                 BumpSatisfaction(w, bd);
-                // 8 or below means leaving. Between that and FOOD_FETCH_MAX the worker only shows
+                // 8 or below means leaving. Between that and 25 the worker only shows
                 // a discontent marker.
                 if (w.Satisfaction <= 8f) { leave.Add(w.Id); SpawnFloat(w.X, w.Y, "불만족 — 쉘터를 떠납니다", FloatKind.Dmg, 0xFF6A5A); }
-                else if (w.Satisfaction <= FOOD_FETCH_MAX)
+                else if (w.Satisfaction <= 25f)
                     SpawnFloat(w.X, w.Y, "불만", FloatKind.Buff, 0xFFAE5A);
             }
             for (var i = 0; i < leave.Count; i++) DismissWorker(leave[i]);
