@@ -228,7 +228,7 @@ namespace FenleZo.Sim
             // alone cannot kill the player.
             if (p.Hunger < 10) p.Hp = Mathf.Max(1, p.Hp - 2 * dt);
             if (p.Warmth < 15) p.Hp = Mathf.Max(1, p.Hp - 1.5f * dt);
-            if (p.Thirst < 10) p.Hp = Mathf.Max(1, p.Hp - 2.5f * dt);
+            if (p.Thirst < 10) p.Hp = Mathf.Max(1, p.Hp - SimDefs.THIRST_HP_DRAIN * dt);
         }
 
         private void UpdateCarryWeight(Character p)
@@ -317,12 +317,12 @@ namespace FenleZo.Sim
                 else p.Inventory["water"] = have;
             }
 
-            p.Thirst = Mathf.Min(100, p.Thirst + 35);
+            p.Thirst = Mathf.Min(100, p.Thirst + SimDefs.DRINK_RECOVER);
 
             SpawnFloat(
                 p.X,
                 p.Y,
-                "+" + MathJs.RoundI(35).ToString(),
+                "+" + MathJs.RoundI(SimDefs.DRINK_RECOVER).ToString(),
                 FloatKind.Heal,
                 0x5AD0E0,
                 ""
@@ -343,17 +343,17 @@ namespace FenleZo.Sim
             if (_autoEatCd > 0) _autoEatCd -= dt;
             if (_autoDrinkCd > 0) _autoDrinkCd -= dt;
 
-            if (p.Thirst < 55 && _autoDrinkCd <= 0)
+            if (p.Thirst < AUTO_FEED_AT && _autoDrinkCd <= 0)
             {
                 p.Inventory.TryGetValue("water", out int have);
 
                 if (have > 0 && DrinkWater())
                 {
-                    _autoDrinkCd = 2.5f;
+                    _autoDrinkCd = AUTO_FEED_CD;
                 }
             }
 
-            if (p.Hunger < 55 && _autoEatCd <= 0)
+            if (p.Hunger < AUTO_FEED_AT && _autoEatCd <= 0)
             {
                 string best = null;
                 float bestH = float.PositiveInfinity;
@@ -400,7 +400,7 @@ namespace FenleZo.Sim
                             null
                         );
 
-                        _autoEatCd = 2.5f;
+                        _autoEatCd = AUTO_FEED_CD;
                         return;
                     }
                 }
@@ -416,7 +416,7 @@ namespace FenleZo.Sim
                         null
                     );
 
-                    _autoEatCd = 2.5f;
+                    _autoEatCd = AUTO_FEED_CD;
                 }
             }
         }
