@@ -750,8 +750,8 @@ namespace FenleZo.Sim
             float dx = x - p.X;
             float dy = y - p.Y;
 
-            // 2.25 is 1.5 squared, so planting is allowed within 1.5 units of the player.
-            return dx * dx + dy * dy <= 2.25f;
+            // Planting is allowed within SAP_PLANT_RANGE (1.5 units) of the player.
+            return dx * dx + dy * dy <= SAP_PLANT_RANGE * SAP_PLANT_RANGE;
         }
 
         public void BeginSaplingAim()
@@ -837,14 +837,14 @@ namespace FenleZo.Sim
             // Each height unit below 3 gives 0.125 of sea depth, and the limit shrinks by 0.62
             // plus a fixed margin. Example: at height -5, depth is 1.0 and maxDive is 0.38 minus
             // the margin, floored at 0.
-            float depth = (3 - hH) * 0.125f;
+            float depth = (3 - hH) * SimDefs.LAYER_M;
             float maxDive = Mathf.Max(0, depth - 0.62f - SimDefs.DIVE_FLOOR_CLEAR);
             // Moving down (negative InMZ) increases DiveDepth, moving up decreases it, both at
             // 1.15 per second at full input. The 0.001 deadzone keeps a tiny stick drift from
             // cancelling buoyancy.
-            if (p.InMZ < -0.001f) p.DiveDepth += -p.InMZ * 1.15f * dt;
-            else if (p.InMZ > 0.001f) p.DiveDepth -= p.InMZ * 1.15f * dt;
-            else p.DiveDepth -= 0.55f * dt;            // 부력: 아무 입력 없으면 천천히 떠오름
+            if (p.InMZ < -0.001f) p.DiveDepth += -p.InMZ * SimDefs.DIVE_SPEED * dt;
+            else if (p.InMZ > 0.001f) p.DiveDepth -= p.InMZ * SimDefs.DIVE_SPEED * dt;
+            else p.DiveDepth -= SimDefs.DIVE_RISE_SPEED * dt;            // 부력: 아무 입력 없으면 천천히 떠오름
             p.DiveDepth = Mathf.Clamp(p.DiveDepth, 0, maxDive);
             // Underwater is set from the clamped depth, so it turns false as soon as the diver is
             // within the head-under threshold of the surface.
@@ -869,7 +869,7 @@ namespace FenleZo.Sim
             // A jump starts only when grounded, not rising or falling, not already winding up, and
             // alive. This blocks double jumps.
             if (p.JumpZ <= 0.001f && p.JumpVel == 0 && p.JumpWind <= 0 && !p.Dead)
-                p.JumpWind = 0.13f;
+                p.JumpWind = SimDefs.JUMP_WINDUP;
         }
 
         /// <summary>Z — 걷기/뛰기 토글.</summary>
@@ -883,8 +883,6 @@ namespace FenleZo.Sim
 
         private void UpdateJump(Character p, float dt)
         {
-            const float g = 22f;
-            const float vy = 6f;
             if (p.JumpWind > 0)
             {
                 p.JumpWind -= dt;
@@ -893,14 +891,14 @@ namespace FenleZo.Sim
                 if (p.JumpWind <= 0)
                 {
                     p.JumpWind = 0;
-                    p.JumpVel = vy;
+                    p.JumpVel = SimDefs.JUMP_V0;
                 }
                 // 윈드업 중 JumpZ 는 0 유지
                 return;
             }
             if (p.JumpVel == 0 && p.JumpZ <= 0) return;
             p.JumpZ = p.JumpZ + p.JumpVel * dt;
-            p.JumpVel = p.JumpVel - g * dt;
+            p.JumpVel = p.JumpVel - SimDefs.JUMP_GRAV * dt;
             // Landing snaps both height and velocity to zero, so line 834 then skips further
             // integration until the next jump.
             if (p.JumpZ <= 0)
@@ -948,7 +946,7 @@ namespace FenleZo.Sim
                 p.Speed = baseSpd * (kindBoost + propBonus);
             }
             else if (p.Swimming) p.Speed = baseSpd * 0.4f;
-            else p.Speed = baseSpd * (p.Walking ? 0.62f : 1.75f);
+            else p.Speed = baseSpd * (p.Walking ? SimDefs.WALK_SPEED_MUL : SimDefs.RUN_SPEED_MUL);
 
             if (PlayerSlowMul < 1) p.Speed *= PlayerSlowMul;
             p.Speed *= MudSpeedMul;
@@ -956,7 +954,7 @@ namespace FenleZo.Sim
 
             // On foot every speed is halved after the other multipliers. Example: running gives
             // 1.75 × 0.5 = 0.875 of base speed, walking gives 0.62 × 0.5 = 0.31.
-            if (rideBp == null) p.Speed *= 0.5f;
+            if (rideBp == null) p.Speed *= SimDefs.PLAYER_MOVE_SPEED_MUL;
 
             try
             {
