@@ -289,7 +289,7 @@ namespace FenleZo.Sim
             var p = Player;
             p.SwingTimer = 0.3f; // 0.3초 들어올리기
             bool isArrow = line != WeaponLine.Weathercraft;
-            float flySpeed = isArrow ? 14f : 16f;
+            float flySpeed = isArrow ? SimDefs.ARROW_FLY_SPEED : SimDefs.BOLT_FLY_SPEED;
             float dDist = (float)Math.Sqrt((target.X - p.X) * (target.X - p.X) + (target.Y - p.Y) * (target.Y - p.Y));
             // Flight time is distance / speed, clamped to at least PROJ_LIFE_MIN and at most
             // PROJ_LIFE_MAX; the hit is scheduled for that same delay, so the damage lands as

@@ -528,7 +528,7 @@ namespace FenleZo.Sim {
             if (c > 0f && p.Resources[res] < c) { WarnNotice = _sklResKo(res) + "이 부족합니다"; return false; }
             if (c > 0f) p.Resources[res] = MathF.Max(0, p.Resources[res] - c);
             // The global cooldown is started even when chargeResource is false.
-            p.GcdTimer = 1.1f;
+            p.GcdTimer = GCD;
             return true;
         }
         static string _sklResKo(ResourceType res) => SkillGraphData.RESOURCE_KO.TryGetValue(res, out string s) ? s : "자원";

@@ -30,7 +30,7 @@ namespace FenleZo.Sim
                 if (!TryCastStealth()) return false;
                 // A zero cooldown in the skill data falls back to 1s.
                 p.LoadoutCd[slot] = meta.Cooldown != 0 ? meta.Cooldown : 1f;
-                p.GcdTimer = 1.1f;
+                p.GcdTimer = GCD;
                 return true;
             }
 
@@ -213,7 +213,7 @@ namespace FenleZo.Sim
             return new SkillCdState { Cd = cd, CdMax = meta != null ? meta.Cooldown : 0f };
         }
 
-        public GcdState GcdStateOf() => new GcdState { T = LocalPlayer.GcdTimer, Max = 1.1f };
+        public GcdState GcdStateOf() => new GcdState { T = LocalPlayer.GcdTimer, Max = GCD };
         public SkillBarCost SkillBarCostOf(string id)
         {
             var p = LocalPlayer; SkillNodes.PROC_SKILL_BY_ID.TryGetValue(id, out var meta);
@@ -264,7 +264,7 @@ namespace FenleZo.Sim
                 if (!TryCastStealth()) return false;
                 if (p.SkillCd == null) p.SkillCd = new Dictionary<string, float>();
                 p.SkillCd[id] = meta.Cooldown != 0 ? meta.Cooldown : 1f;
-                p.GcdTimer = 1.1f;
+                p.GcdTimer = GCD;
                 return true;
             }
 
@@ -412,10 +412,9 @@ namespace FenleZo.Sim
         {
             var p = Player; p.CombatT = 5f;
             float dist = BaseDefs.Hyp(target.X - p.X, target.Y - p.Y);
-            const float bSpeed = 16f, minT = 0.2f;
             // Flight time is distance / 16, limited to between 0.2 and 0.9s; for example 8 units
             // gives 0.5s, and 20 units is capped at 0.9s.
-            float t = UnityEngine.Mathf.Min(0.9f, UnityEngine.Mathf.Max(minT, dist / bSpeed));
+            float t = UnityEngine.Mathf.Min(SimDefs.PROJ_LIFE_MAX, UnityEngine.Mathf.Max(SimDefs.PROJ_LIFE_MIN, dist / SimDefs.BOLT_FLY_SPEED));
             Projectiles.Add(new Projectile
             {
                 X0 = p.X,
@@ -425,7 +424,7 @@ namespace FenleZo.Sim
                 Age = 0,
                 Life = t,
                 Kind = ProjKind.Bolt,
-                FlySpeed = bSpeed,
+                FlySpeed = SimDefs.BOLT_FLY_SPEED,
             });
             // The proc delay equals the projectile life, so the effect fires when the bolt
             // visually lands.

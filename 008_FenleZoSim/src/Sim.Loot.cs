@@ -379,7 +379,7 @@ namespace FenleZo.Sim
                 float dist = MathF.Sqrt(best);
                 // Flight time is distance/14 clamped to 0.2..0.9 s. Damage lands through
                 // ScheduleHit after that delay, even if the arrow misses visually.
-                float life = MathF.Min(0.9f, MathF.Max(0.2f, dist / 14f));
+                float life = MathF.Min(PROJ_LIFE_MAX, MathF.Max(PROJ_LIFE_MIN, dist / ARROW_FLY_SPEED));
                 Projectiles.Add(new Projectile
                 {
                     X0 = pwx,
@@ -389,7 +389,7 @@ namespace FenleZo.Sim
                     Age = 0f,
                     Life = life,
                     Kind = ProjKind.Arrow,
-                    FlySpeed = 14f,
+                    FlySpeed = ARROW_FLY_SPEED,
                 });
                 float dmg = Math.Max(3f, 3f + groupAtk * 0.9f);
                 ScheduleHit(foe, dmg, life);
