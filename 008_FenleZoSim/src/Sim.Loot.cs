@@ -198,7 +198,7 @@ namespace FenleZo.Sim
                 bool crit = r.Crit;
                 w.Hp -= dmg;
                 w.HitFlash = 0.12f;
-                w.MixerCd = 0.45f;
+                w.MixerCd = MIXER_HIT_CD;
                 w.Aggro = true;
                 float d = BaseDefs.Hyp(dx, dy);
                 // Guards the knockback division when the monster sits exactly on the pivot; it is
@@ -219,7 +219,7 @@ namespace FenleZo.Sim
                     // BombCd is shared by the whole building, so at most one splash every 0.6 s
                     // across all of its motor groups. It counts down in
                     // UpdateBuildingWeaponsParts.
-                    b.BombCd = 0.6f;
+                    b.BombCd = STRUCT_BOMB_CD;
                     // Splash damage ignores defence and is at least 2. The 1.9 radius is measured
                     // from the struck monster, not from the pivot.
                     float splash = Math.Max(2f, Core.MathJs.Round(bombPow * 1.0f));
@@ -256,14 +256,14 @@ namespace FenleZo.Sim
             if (b.TeslaCd > 0) return;
             // Fires once every 1.1 s. The timer is reset rather than carried over, so overshoot
             // from a large dt is dropped.
-            b.TeslaCd = 1.1f;
+            b.TeslaCd = TESLA_CD;
             int lightningCol = Materials.AttrDefs[AttrKind.Lightning].Color;
             var list = _cmbTesla;
             list.Clear();
             for (int mi = 0; mi < Monsters.Count; mi++)
             {
                 Monster m = Monsters[mi];
-                if (m.Hp > 0 && BaseDefs.Hyp(m.X - b.Gx, m.Y - b.Gy) <= 5f)
+                if (m.Hp > 0 && BaseDefs.Hyp(m.X - b.Gx, m.Y - b.Gy) <= TESLA_RANGE)
                 {
                     list.Add(m);
                 }
@@ -275,7 +275,7 @@ namespace FenleZo.Sim
             _cmbSortY = b.Gy;
             if (_cmbByDist == null) _cmbByDist = CmbByDist;
             list.Sort(_cmbByDist);
-            if (list.Count > 3) list.RemoveRange(3, list.Count - 3);
+            if (list.Count > TESLA_MAX_TARGETS) list.RemoveRange(TESLA_MAX_TARGETS, list.Count - TESLA_MAX_TARGETS);
             for (int si = 0; si < list.Count; si++)
             {
                 Monster q = list[si];
