@@ -225,8 +225,8 @@ namespace FenleZo.Sim
             if (node.Type == ResourceNodeType.Tree)
             {
                 SimDefs.TreeColor tcol = SimDefs.GATHER_TREE_COLORS[(int)SimDefs.CachedBiomeAt(WorldSeed, MathJs.RoundI(node.X), MathJs.RoundI(node.Y))];
-                SpawnHit(node.X, node.Y, tcol.Leaf, fell ? 5 : 2, 0f, 0f, 6.2831855f);   // 원본 TAU(6.2831853) — `hitEdge`
-                SpawnHit(node.X, node.Y, tcol.Trunk, fell ? 2 : 1, 0f, 0f, 6.2831855f);
+                SpawnHit(node.X, node.Y, tcol.Leaf, fell ? 5 : 2);   // 원본 TAU(6.2831853) — `hitEdge`
+                SpawnHit(node.X, node.Y, tcol.Trunk, fell ? 2 : 1);
             }
             else
             {

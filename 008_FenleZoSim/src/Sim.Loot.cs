@@ -208,7 +208,7 @@ namespace FenleZo.Sim
                 w.Kbx = dx / d * kb;
                 w.Kby = dy / d * kb;
                 w.HitStun = Math.Max(w.HitStun, 0.12f);
-                SpawnHit(w.X, w.Y, w.Color ?? 0xff8a3c, crit ? 7 : 4, 0, 0, 6.2831855f);
+                SpawnHit(w.X, w.Y, w.Color ?? 0xff8a3c, crit ? 7 : 4);
                 SpawnFloat(w.X, w.Y, dmg.ToString(), crit ? FloatKind.Crit : FloatKind.Dmg, crit ? 0xff5a3c : 0xffce6a);
                 // Killing happens before the battery check, so a dead monster can still be the
                 // centre of the splash.
@@ -240,7 +240,7 @@ namespace FenleZo.Sim
                         SpawnFloat(o.X, o.Y, splash.ToString(), FloatKind.Dmg, fire, "");
                         if (o.Hp <= 0) KillMonster(o, Monsters.IndexOf(o));
                     }
-                    SpawnHit(w.X, w.Y, fire, 12, 0, 0, 6.2831855f);
+                    SpawnHit(w.X, w.Y, fire, 12);
                     VfxEvent fxHit = new VfxEvent { Name = "boom", X = w.X, Y = w.Y, Scale = 2f };
                     Events.Emit(ref fxHit);
                 }
@@ -287,7 +287,7 @@ namespace FenleZo.Sim
                 q.Aggro = true;
                 Projectiles.Add(new Projectile { X0 = b.Gx, Y0 = b.Gy, Tx = q.X, Ty = q.Y, Age = 0f, Life = 0.12f, Kind = ProjKind.Bolt });
                 SpawnFloat(q.X, q.Y, dmg.ToString(), FloatKind.Skill, lightningCol, "");
-                SpawnHit(q.X, q.Y, q.Color ?? lightningCol, 5, 0, 0, 6.2831855f);
+                SpawnHit(q.X, q.Y, q.Color ?? lightningCol, 5);
                 VfxEvent fx = new VfxEvent { Name = "lightning", X = q.X, Y = q.Y, Scale = 1.4f };
                 Events.Emit(ref fx);
                 if (q.Hp <= 0) KillMonster(q, Monsters.IndexOf(q));
