@@ -247,7 +247,7 @@ namespace FenleZo.Sim
 
         Building FindConstructSite(WorkerNpc w)
         {
-            Vec2 home = WorkerHome(); const float rr = 28 * 28;
+            Vec2 home = WorkerHome(); const float rr = WORKER_WORK_R * WORKER_WORK_R;
             Building best = null; float bestD = float.PositiveInfinity;
             for (int i = 0; i < Base.Buildings.Count; i++)
             {
@@ -290,7 +290,7 @@ namespace FenleZo.Sim
         ResourceNode WorkerFindNode(WorkerNpc w, HashSet<int> claimed = null)
         {
             Vec2 home = WorkerHome();
-            const float homeRR = 28 * 28, roamRR = 70 * 70; // within 28 tiles of base; else a 70-tile roam range
+            const float homeRR = WORKER_WORK_R * WORKER_WORK_R, roamRR = WORKER_WORK_R_FAR * WORKER_WORK_R_FAR; // within 28 tiles of base; else a 70-tile roam range
             // Workers with no Woodcutting or Mining spec default to Stone as their preferred type.
             ResourceNodeType specType = w.Spec == WorkerSpec.Woodcutting ? ResourceNodeType.Tree : (w.Spec == WorkerSpec.Mining ? ResourceNodeType.Ore : ResourceNodeType.Stone);
             ResourceNode Nearest(bool specOnly, float radius) { ResourceNode b = null; float bd = float.PositiveInfinity;

@@ -216,7 +216,7 @@ namespace FenleZo.Sim
             // Without a spec, a random offer is picked. Random01 is assumed below 1 so the index
             // stays inside OFFER_SPECS.
             var s = spec ?? OFFER_SPECS[(int)Math.Floor(Random01() * OFFER_SPECS.Length)];
-            var w = MakeWorker(s, true, HIRE_SALARY, 7);
+            var w = MakeWorker(s, true, HIRE_SALARY, HIRE_DAYS);
             Workers.Add(w);
             SpawnFloat(w.X, w.Y, "고용!", FloatKind.Buff, 0x7CFF8A);
             return true;
