@@ -80,8 +80,8 @@ namespace FenleZo.Sim
             return v;
         }
 
-        private static readonly Dictionary<int, float> _heightCache = new Dictionary<int, float>(512);
-        private static readonly Queue<int> _heightCacheOrder = new Queue<int>(512);
+        private static readonly Dictionary<int, float> _heightCache = new Dictionary<int, float>(HEIGHT_CACHE_MAX);
+        private static readonly Queue<int> _heightCacheOrder = new Queue<int>(HEIGHT_CACHE_MAX);
 
         public static float CachedHeightAt(int seed, int tx, int ty)
         {
@@ -91,9 +91,7 @@ namespace FenleZo.Sim
             // WorldGen's height is narrowed to float before caching, so repeated lookups see the
             // reduced precision.
             h = (float)WorldGen.HeightAt(seed, tx, ty);
-            // This limit is the literal 512, not HEIGHT_CACHE_MAX. Both must be changed together
-            // to keep the limit consistent.
-            if (_heightCache.Count >= 512)
+            if (_heightCache.Count >= HEIGHT_CACHE_MAX)
                 _heightCache.Remove(_heightCacheOrder.Dequeue());
             _heightCache[key] = h;
             _heightCacheOrder.Enqueue(key);
