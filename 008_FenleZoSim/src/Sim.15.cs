@@ -40,7 +40,7 @@ namespace FenleZo.Sim
                     sfx.Kind = "wood";
                     Events.Emit(ref sfx);
                 }
-                // 과일 따기는 채집 라인에 정산 X (QUESTS.md 롤백): questAccrue('gather') OFF.
+                // 과일 따기는 채집 라인에 정산 X: questAccrue('gather') OFF.
                 p.SwingTimer = 0.30f;
                 return;
             }
@@ -66,9 +66,9 @@ namespace FenleZo.Sim
             // Riding a land-only blueprint halves the stamina cost, 2 instead of 4. The same flag
             // enables the forage bonus drop when the node breaks.
             bool land = p.RideBp != null && BlueprintKinds.Map[p.RideBp.Kind].LandOnly;
-            p.Stamina = Mathf.Max(0f, p.Stamina - (land ? 2 : 4)); // 원본: 곡기 채집 2/4 (QUESTS.md 롤백)
+            p.Stamina = Mathf.Max(0f, p.Stamina - (land ? 2 : 4)); // 원본: 곡기 채집 2/4
             p.SwingTimer = 0.30f;
-            // 원본은 무기 내구도 제거 — 채집 내구는 도끼·곡괭이(도구) 몫 (QUESTS.md 롤백)
+            // 원본은 무기 내구도 제거 — 채집 내구는 도끼·곡괭이(도구) 몫
             var vw = VoxelWeapon();
             if (vw != null)
             {
@@ -93,7 +93,7 @@ namespace FenleZo.Sim
                 node.Popped++;            // _popDrop의 if 가드 대신 카운터만 올려 팝핑 중복 방지
                 PopDrop(node);
 
-                // 처치 효과 — 원본 나무는 잎이 우수수 피어난다(QUESTS.md 롤백)
+                // 처치 효과 — 원본 나무는 잎이 우수수 피어난다
                 if (node.Type == ResourceNodeType.Tree) SpawnLeaves(node.X, node.Y, 9);
                 SpawnGatherDebris(node, true); // 원본 destroyNode의 hitEdge(true) — 쓰러짐 잔해
                 // 광맥/바위 파괴 연출은 아래에서 SpawnDeathBurst로 처리.
@@ -172,7 +172,7 @@ namespace FenleZo.Sim
                 }
                 else if (node.Type == ResourceNodeType.Rock || node.Type == ResourceNodeType.Mineral)
                 {
-                    // 원본 destroyNode: 광맥/바위 파괴 — 그 자리 폭발+하강 (QUESTS.md 롤백)
+                    // 원본 destroyNode: 광맥/바위 파괴 — 그 자리 폭발+하강
                     int cc = node.Type == ResourceNodeType.Mineral
                         ? (node.Tier >= 0 && node.Tier < SimDefs.GATHER_ORE_COLORS.Length ? SimDefs.GATHER_ORE_COLORS[node.Tier] : 0xB0B0B0)
                         : SimDefs.ROCK_DUST_COLORS[((node.Id * 9301) & 0xFFFF) % SimDefs.ROCK_DUST_COLORS.Length];
@@ -381,7 +381,7 @@ namespace FenleZo.Sim
             if (_recentGatherTypes.Count > 6) _recentGatherTypes.RemoveAt(0);
         }
 
-        // 원본 JS ensureMonsterDps 폴백값: base.speed×1.75 — monster.speed가 없는 던전 적의 HUNT 공식 입력 (QUESTS.md 롤백).
+        // 원본 JS ensureMonsterDps 폴백값: base.speed×1.75 — monster.speed가 없는 던전 적의 HUNT 공식 입력.
         private float MonsterSpeedCap(Character p)
         {
             return (p.Speed * SimDefs.RUN_SPEED_MUL) * SimDefs.PLAYER_MOVE_SPEED_MUL * SimDefs.MONSTER_SPEED_VS_PLAYER_RUN;

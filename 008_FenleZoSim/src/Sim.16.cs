@@ -899,7 +899,7 @@ namespace FenleZo.Sim
             if (p.JumpVel == 0 && p.JumpZ <= 0) return;
             p.JumpZ = p.JumpZ + p.JumpVel * dt;
             p.JumpVel = p.JumpVel - SimDefs.JUMP_GRAV * dt;
-            // Landing snaps both height and velocity to zero, so line 834 then skips further
+            // Landing snaps both height and velocity to zero, so the check above then skips further
             // integration until the next jump.
             if (p.JumpZ <= 0)
             {

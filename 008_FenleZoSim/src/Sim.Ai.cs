@@ -255,7 +255,7 @@ namespace FenleZo.Sim {
             Trait ptt = p.Trait;
             Focus pfo = p.LifeFocus;
             float pdh = Base.DistToBase(p.X, p.Y);
-            float roamR = RoamFor(p);   // 생활 반경(D-S11)
+            float roamR = RoamFor(p);   // 생활 반경
             bool InRoam(float x, float y) { return Base.DistToBase(x, y) <= roamR; }
             Monster atkM = null;
             if (p.AggroT > 0f && p.LastAttacker.HasValue) {
@@ -290,7 +290,7 @@ namespace FenleZo.Sim {
             if (p.HasWeapon && ptt != Trait.Passive && p.CombatTargetId.HasValue) {
                 Monster ld = null;
                 for (int i = 0; i < Monsters.Count; i++) { if (Monsters[i].Id == p.CombatTargetId.Value && Monsters[i].Hp > 0f) { ld = Monsters[i]; break; } }
-                // [ad82] 영주 래치 유지 거리 = 시야+4m
+                // 영주 래치 유지 거리 = 시야+4m
                 if (ld != null && Mathf.Sqrt((ld.X - p.X) * (ld.X - p.X) + (ld.Y - p.Y) * (ld.Y - p.Y)) <= p.Sight + 4f) { AttackTarget(ld, dt); return; }
                 p.CombatTargetId = null;
             }
