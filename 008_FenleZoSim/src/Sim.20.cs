@@ -535,13 +535,13 @@ namespace FenleZo.Sim
         {
             var p = Player;
             PassiveAura auras = CollectAuras();
-            var z = _sklSpecDict;
-            z[SkillClass.Conn] = p.Spec[SkillClass.Conn];
-            z[SkillClass.Str] = p.Spec[SkillClass.Str];
-            z[SkillClass.Agi] = p.Spec[SkillClass.Agi];
-            z[SkillClass.Magic] = p.Spec[SkillClass.Magic];
-            z[SkillClass.Vital] = p.Spec[SkillClass.Vital];
-            var derived = SkillGraphData.DeriveMaxResources(z);
+            var spec = _sklSpecDict;
+            spec[SkillClass.Conn] = p.Spec[SkillClass.Conn];
+            spec[SkillClass.Str] = p.Spec[SkillClass.Str];
+            spec[SkillClass.Agi] = p.Spec[SkillClass.Agi];
+            spec[SkillClass.Magic] = p.Spec[SkillClass.Magic];
+            spec[SkillClass.Vital] = p.Spec[SkillClass.Vital];
+            var derived = SkillGraphData.DeriveMaxResources(spec);
             // The passive MaxResPct bonus applies only to Energy and is rounded; for example 100
             // at +15% gives 115.
             derived[ResourceType.Energy] = MathJs.Round(derived[ResourceType.Energy] * (1f + (auras.MaxResPct ?? 0f) / 100f));

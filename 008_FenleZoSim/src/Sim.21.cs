@@ -64,8 +64,8 @@ namespace FenleZo.Sim {
             int gx = MathJs.RoundI(b.Gx * 16), gy = MathJs.RoundI(b.Gy * 16);
             // The offset moves negative grid values into the non-negative range before packing x
             // into the high part and y into the low part.
-            const int OFF = 32768, SHIFT = 65536;
-            return (gx + OFF) * SHIFT + (gy + OFF);
+            const int OFF = 32768, STRIDE = 65536;
+            return (gx + OFF) * STRIDE + (gy + OFF);
         }
         /// <summary>판 위 완공 집 전체의 잠자리 수 합 = 생존자 숙소 수.</summary>
         public int ShelterCapacity() {

@@ -272,10 +272,10 @@ namespace FenleZo.Sim {
             Monster pmon = atkM != null ? atkM : plocalMon;
             // Both distances are infinite when there is no monster, so every range test below
             // fails on its own without extra null checks.
-            float patkM = atkM != null ? Mathf.Sqrt((atkM.X - p.X) * (atkM.X - p.X) + (atkM.Y - p.Y) * (atkM.Y - p.Y)) : float.PositiveInfinity;
+            float patkDist = atkM != null ? Mathf.Sqrt((atkM.X - p.X) * (atkM.X - p.X) + (atkM.Y - p.Y) * (atkM.Y - p.Y)) : float.PositiveInfinity;
             float pmonDist = pmon != null ? Mathf.Sqrt((pmon.X - p.X) * (pmon.X - p.X) + (pmon.Y - p.Y) * (pmon.Y - p.Y)) : float.PositiveInfinity;
             bool pnearMon = pmonDist <= Mathf.Max(p.Range, 2.2f);
-            bool psapClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + 1.5f;
+            bool pmonClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + 1.5f;
             // Retreat on low HP (below 28%) happens only when no fight is already locked in and
             // nobody is attacking; at the base it steps directly away from the monster.
             if (pmon != null && p.Hp < p.MaxHp * 0.28f && !p.CombatTargetId.HasValue && atkM == null) {
@@ -296,7 +296,7 @@ namespace FenleZo.Sim {
             }
             // Resting and fetching water or food are skipped while a monster is close enough to
             // matter.
-            if (!psapClose && UpdateEgenRest(dt)) return;
+            if (!pmonClose && UpdateEgenRest(dt)) return;
             Monster atkTarget = null;
             bool hasCombatWeapon = p.HasWeapon && ptt != Trait.Passive;
             Monster combatNM = hasCombatWeapon ? NearestMonster(p.X, p.Y, p.Range + AIM_REACH_PAD, true) : null;
@@ -315,7 +315,7 @@ namespace FenleZo.Sim {
                     if (pbAccept) atkTarget = pmon;
                 } else if (ptt == Trait.Counter) {
                     if (atkM != null) {
-                        if (pfo == Focus.Hold) { if (patkM <= Mathf.Max(p.Range, 2.6f)) atkTarget = atkM; }
+                        if (pfo == Focus.Hold) { if (patkDist <= Mathf.Max(p.Range, 2.6f)) atkTarget = atkM; }
                         else if (pfo == Focus.Relentless) atkTarget = atkM;
                         else { if (Base.DistToBase(atkM.X, atkM.Y) <= roamR + 6f) atkTarget = atkM; }
                     } else if (pnearMon && plocalMon != null) atkTarget = plocalMon;
@@ -347,17 +347,17 @@ namespace FenleZo.Sim {
             // character does not flip between states near one threshold.
             if (p.Warmth < 20f) _coldRetreat = true;
             else if (p.Warmth >= 60f) _coldRetreat = false;
-            if (_coldRetreat && !psapClose) {
+            if (_coldRetreat && !pmonClose) {
                 if (!NearCampfire(p)) { Say(""); SimDefs.MoveToward(p, Base.Campfire.X, Base.Campfire.Y, p.Speed, dt); return; }
                 Say(""); return;
             }
             // 무덤이 있으면 유품을 회수하러 간다.
             if (Tombstone != null) {
-                float pxxd = SimDefs.MoveToward(p, Tombstone.X, Tombstone.Y, p.Speed, dt); Say("");
-                if (pxxd < 1f) {
+                float left = SimDefs.MoveToward(p, Tombstone.X, Tombstone.Y, p.Speed, dt); Say("");
+                if (left < 1f) {
                     // Every item from the grave is added to the current inventory counts before
                     // the grave is cleared, so nothing is lost when stacks merge.
-                    foreach (KeyValuePair<string, int> kv in Tombstone.Items) { int cep; p.Inventory.TryGetValue(kv.Key, out cep); p.Inventory[kv.Key] = cep + kv.Value; }
+                    foreach (KeyValuePair<string, int> kv in Tombstone.Items) { int have; p.Inventory.TryGetValue(kv.Key, out have); p.Inventory[kv.Key] = have + kv.Value; }
                     Tombstone = null; Say(""); LogAction("", "유품 회수");
                 }
                 return;

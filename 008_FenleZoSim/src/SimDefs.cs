@@ -42,7 +42,7 @@ namespace FenleZo.Sim
         private const int BIOME_CACHE_MAX = 512;
         private static readonly Dictionary<int, BiomeType> _biomeCache = new Dictionary<int, BiomeType>(BIOME_CACHE_MAX);
         private static readonly Queue<int> _biomeCacheOrder = new Queue<int>(BIOME_CACHE_MAX);
-        private const int _TILE_KEY_SHIFT = 16384;
+        private const int _TILE_KEY_OFFSET = 16384;
         private const int _TILE_KEY_STRIDE = 32768;
         private static int _worldCacheSeed;
         private const int HEIGHT_CACHE_MAX = 512;
@@ -67,7 +67,7 @@ namespace FenleZo.Sim
             // scaled by 32768, so keys stay unique for coordinates from -16384 to 16383. Example:
             // tile (0,0) gives 16384*32768+16384. Tiles outside that range can collide or
             // overflow.
-            int key = (tx + _TILE_KEY_SHIFT) * _TILE_KEY_STRIDE + (ty + _TILE_KEY_SHIFT);
+            int key = (tx + _TILE_KEY_OFFSET) * _TILE_KEY_STRIDE + (ty + _TILE_KEY_OFFSET);
             if (_biomeCache.TryGetValue(key, out var v)) return v;
             v = WorldGen.BiomeAt(seed, tx, ty);
             // This is FIFO eviction. When the cache is full, the oldest inserted key is dropped,
@@ -86,7 +86,7 @@ namespace FenleZo.Sim
         public static float CachedHeightAt(int seed, int tx, int ty)
         {
             EnsureWorldCacheSeed(seed);
-            int key = (tx + _TILE_KEY_SHIFT) * _TILE_KEY_STRIDE + (ty + _TILE_KEY_SHIFT);
+            int key = (tx + _TILE_KEY_OFFSET) * _TILE_KEY_STRIDE + (ty + _TILE_KEY_OFFSET);
             if (_heightCache.TryGetValue(key, out var h)) return h;
             // WorldGen's height is narrowed to float before caching, so repeated lookups see the
             // reduced precision.
