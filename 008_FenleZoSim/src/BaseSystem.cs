@@ -603,7 +603,7 @@ namespace FenleZo.Sim {
                     Type = t,
                     Name = (d != null && !String.IsNullOrEmpty(d.Name)) ? d.Name : (!String.IsNullOrEmpty(b.Name) ? b.Name : t),
                     Gx = b.Gx, Gy = b.Gy, Seed = b.Seed, Hmul = b.Hmul, Tmul = b.Tmul,
-                    SeededAt = String.IsNullOrEmpty(b.Seed) ? (float?)null : 0f,
+                    SeededAt = String.IsNullOrEmpty(b.Seed) ? null : 0f,
                 };
                 if (b.Starter) rec.Starter = true;
                 if (b.Capacity != null) rec.Capacity = b.Capacity;

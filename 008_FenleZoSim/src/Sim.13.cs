@@ -110,7 +110,7 @@ namespace FenleZo.Sim {
             Character p = Player;
             p.EquippedWeapon = key;
             WeaponItem w = null; if (!string.IsNullOrEmpty(key)) WeaponItems.WEAPON_ITEMS.TryGetValue(key, out w);
-            float max = (w != null) ? (float)w.DurMax.GetValueOrDefault() : 0f;
+            float max = (w != null) ? w.DurMax.GetValueOrDefault() : 0f;
             // Saved durability is restored only when it belongs to this same key. Otherwise
             // durability comes from the per-key cache, or from full DurMax. A null key is stored
             // as "".

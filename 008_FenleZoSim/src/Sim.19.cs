@@ -239,7 +239,7 @@ namespace FenleZo.Sim {
                     Hd = w.Hired, Cd = w.ContractDays, Sl = w.Salary,
                     St = w.Satisfaction, Ag = w.Age, Gd = GenderUtil.ToKey(w.Gender),
                     Ps = w.Personality, Mi = w.ModelIdx, Rel = w.Relations,
-                    Ex = w.ExpT > 0f ? (float?)w.ExpT : null
+                    Ex = w.ExpT > 0f ? w.ExpT : null
                 });
             }
             return outp;
@@ -329,9 +329,9 @@ namespace FenleZo.Sim {
                     X = MathJs.Round(a.X * 100f) / 100f, Y = MathJs.Round(a.Y * 100f) / 100f,
                     Hx = a.HomeX, Hy = a.HomeY,
                     Tamed = a.Tamed, Pet = a.Pet ? 1 : 0,
-                    Ph = a.Pet ? MathJs.Round((a.PetHunger ?? 0) * 100f) / 100f : (float?)null,
-                    Hpy = a.Pet ? MathJs.Round((a.Happy ?? 0.75f) * 100f) / 100f : (float?)null,
-                    Ct = a.Coat, Mc = a.MarbleCoat, Mm = a.MarbleMix != null ? MathJs.Round(a.MarbleMix.Value * 100f) / 100f : (float?)null,
+                    Ph = a.Pet ? MathJs.Round((a.PetHunger ?? 0) * 100f) / 100f : null,
+                    Hpy = a.Pet ? MathJs.Round((a.Happy ?? 0.75f) * 100f) / 100f : null,
+                    Ct = a.Coat, Mc = a.MarbleCoat, Mm = a.MarbleMix != null ? MathJs.Round(a.MarbleMix.Value * 100f) / 100f : null,
                     Rl = MathJs.Round((a.DieDay - dayF) * 100f) / 100f,
                     Hg = MathJs.Round(a.Hunger * 100f) / 100f, Th = MathJs.Round(a.Thirst * 100f) / 100f,
                     Pg = a.Pregnant,

@@ -366,7 +366,7 @@ namespace FenleZo.Sim
             // 시전 완료 — 일부 스킬은 투사체로 전달해 착탄 시 효과를 발동한다.
             float pow = 1f + p.ProcPowerBonus;
             SkillNodes.NODE_BY_TYPE.TryGetValue(sc.Id, out var node);
-            FenleZo.Data.EffectOp.Kind? op = node != null && node.Effect != null ? (FenleZo.Data.EffectOp.Kind?)node.Effect.Op : null;
+            FenleZo.Data.EffectOp.Kind? op = node != null && node.Effect != null ? node.Effect.Op : null;
             // These effect kinds travel as a bolt and apply through a pending proc when it arrives
             // instead of at once.
             if (op == FenleZo.Data.EffectOp.Kind.BurnField || op == FenleZo.Data.EffectOp.Kind.Freeze

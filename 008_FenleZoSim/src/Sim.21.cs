@@ -31,7 +31,7 @@ namespace FenleZo.Sim {
             // aptitude gives Diligent.
             Trait t = a == Aptitude.Life ? Trait.Steadfast : (a == Aptitude.Combat ? Trait.Brave : Trait.Diligent);
             // Only Farm and Gather aptitudes get a life focus; all others leave it null.
-            Focus? lf = a == Aptitude.Farm ? Focus.Farm : (a == Aptitude.Gather ? Focus.Gather : (Focus?)null);
+            Focus? lf = a == Aptitude.Farm ? Focus.Farm : (a == Aptitude.Gather ? Focus.Gather : null);
             // The name is chosen by id plus spec key length. Example: id 5 with a 6-character key
             // and 10 names gives index 1, so repeated specs still cycle through names.
             int nameIx = (id + WorkerSpecUtil.ToKey(spec).Length) % WORKER_NAMES.Length;

@@ -234,10 +234,7 @@ namespace FenleZo.Sim {
                             // While being captured, a carnivore hits back for 2.4 times its attack
                             // every 1.1 seconds, even though the capture keeps going.
                             float hdm = d.Atk * 2.4f;
-                            System.Nullable<AttrKind> acat = (AttrKind?)null;
-                            System.Nullable<float> aelv = (float?)null;
-                            System.Nullable<float> awl = (float?)null;
-                            HitPlayer(hdm, acat, aelv, awl, null);
+                            HitPlayer(hdm);
                             pc.AtkCd = 1.1f;
                             SpawnHit(p.X, p.Y, PlayerBodyColor(), 4, 0f, 0f, Mathf.PI * 2f);
                         }

@@ -42,7 +42,7 @@ namespace FenleZo.Sim
             // FruitDay records the pick time on the node for later fruit timing.
             best.FruitDay = Time.DayFloat;
             best.Shake = 0.18f; AnyNodeShaking = true;
-            w.Load.N += 1; SpawnFloat(best.X, best.Y, "", FloatKind.Buff, (int)0xE2402F, null);
+            w.Load.N += 1; SpawnFloat(best.X, best.Y, "", FloatKind.Buff, 0xE2402F, null);
             return true;
         }
 
@@ -59,7 +59,7 @@ namespace FenleZo.Sim
             FarmPlot hPlot = null; float hx = 0, hy = 0;
             // priority 2 (no harvest exists): empty plot → replant.
             float best2 = float.PositiveInfinity; bool haveRep = false; long repKey = 0; float rx = 0, ry = 0;
-            int tx = 0, ty = 0;
+            int tx, ty;
             foreach (var kv in Farmland)
             {
                 // Farmland keys pack tile coordinates; UnKey2 recovers them so distances can be
@@ -92,7 +92,7 @@ namespace FenleZo.Sim
                 // CropItem ids carry a "crop_" prefix that the CROPS table keys lack, so it is
                 // stripped for the icon lookup; an unknown crop gets no icon.
                 Data.CropDef c; string hIco = Data.Crops.CROPS.TryGetValue(item.Replace("crop_",""), out c) && c != null ? c.Icon : "";
-                SpawnFloat(hx, hy, hIco, FloatKind.Buff, (int)0x9ED46A, null);
+                SpawnFloat(hx, hy, hIco, FloatKind.Buff, 0x9ED46A, null);
                 return true;
             }
             if (haveRep) {
@@ -159,7 +159,7 @@ namespace FenleZo.Sim
                     int idx = Animals.IndexOf(chicken);
                     if (idx >= 0) Animals.RemoveAt(idx);
                     WorkerDeposit("egg", 1);
-                    SpawnFloat(chicken.X, chicken.Y, "+1", FloatKind.Buff, (int)0xFFF0A0, "");
+                    SpawnFloat(chicken.X, chicken.Y, "+1", FloatKind.Buff, 0xFFF0A0, "");
                     _workerThink(w, "egg", dt);
                     w.State = WorkerState.Gather; w.Swing = 0.30f;
                 } else {
@@ -206,7 +206,7 @@ namespace FenleZo.Sim
                             SpawnGrave(adult);
                             // At least 1 meat is always deposited, even for a species with Meat 0.
                             WorkerDeposit("meat", (int)Mathf.Max(1, ad2.Meat));
-                            SpawnFloat(adult.X, adult.Y, "", FloatKind.Buff, (int)0xFFAE5A, null);
+                            SpawnFloat(adult.X, adult.Y, "", FloatKind.Buff, 0xFFAE5A, null);
                             LogAction("", "일꾼 " + w.Name + "이(가) " + ad2.Name + "을(를) 수렵해 고기를 저장고에 넣었다");
                             // Clearing the target makes the worker choose a new job on its next
                             // update.

@@ -231,8 +231,8 @@ namespace FenleZo.Sim
         // 자취값 오름차순, 같으면 키 오름차순으로 비교한다
         private int CompareByWearThenKey(int a, int b)
         {
-            var ca = default(Cell); _cell.TryGetValue(a, out ca);
-            var cb = default(Cell); _cell.TryGetValue(b, out cb);
+            _cell.TryGetValue(a, out Cell ca);
+            _cell.TryGetValue(b, out Cell cb);
             if (ca.W < cb.W) return -1; if (ca.W > cb.W) return 1;
             return a < b ? -1 : (a > b ? 1 : 0);
         }
