@@ -223,7 +223,7 @@ namespace FenleZo.Sim
                 if (!_farmActive) return false;
             }
             Say(_cs("이 땅에 나무를 심자", "Plant the patch."));
-            if (SimDefs.MoveToward(p, _farmTX, _farmTY, p.Speed, dt) < AIM_REACH_PAD)
+            if (SimDefs.MoveToward(p, _farmTX, _farmTY, p.Speed, dt) < 1.2f)
             {
                 if (PlantSapling(_farmTX, _farmTY, false))
                 {
@@ -262,7 +262,7 @@ namespace FenleZo.Sim
             // Eight carried animals is the limit, matching the checks in CaptureAnimal and
             // OrderCapture.
             if (Caught.Count >= 8) return false;
-            float range = roamR + (p.LifeFocus == Focus.Ranch ? WORKER_REVIVE_COST : 16);
+            float range = roamR + (p.LifeFocus == Focus.Ranch ? 30 : 16);
             Animal want = null; float wantScore = float.PositiveInfinity;
             for (int fi = 0; fi < pens.Count; fi++)
             {
@@ -349,7 +349,7 @@ namespace FenleZo.Sim
             var p = Player;
             float ang = SimDefs.Random01() * Mathf.PI * 2f;
             // Released animals land in a ring starting 0.6 tiles from the player.
-            float rr = 0.6f + SimDefs.Random01() * PACK_SHARE;
+            float rr = 0.6f + SimDefs.Random01() * 0.7f;
             var a = FenleZo.Sim.Animals.MakeAnimal(ref _wsGlobalRng, c.Species, p.X + Mathf.Cos(ang) * rr, p.Y + Mathf.Sin(ang) * rr,
                 "base", c.Stage, c.Sex, Time.DayFloat);
             a.Tamed = c.Tamed;

@@ -40,7 +40,7 @@ namespace FenleZo.Sim
                     sfx.Kind = "wood";
                     Events.Emit(ref sfx);
                 }
-                // 과일 따기는 채집 라인에 정산 X (QUESTS.md 롤백): questAccrue('gather') OFF.
+                // 과일 따기는 채집 라인에 정산 X: questAccrue('gather') OFF.
                 p.SwingTimer = 0.30f;
                 return;
             }
@@ -66,9 +66,9 @@ namespace FenleZo.Sim
             // Riding a land-only blueprint halves the stamina cost, 2 instead of 4. The same flag
             // enables the forage bonus drop when the node breaks.
             bool land = p.RideBp != null && BlueprintKinds.Map[p.RideBp.Kind].LandOnly;
-            p.Stamina = Mathf.Max(0f, p.Stamina - (land ? 2 : 4)); // 원본: 곡기 채집 2/4 (QUESTS.md 롤백)
+            p.Stamina = Mathf.Max(0f, p.Stamina - (land ? 2 : 4)); // 원본: 곡기 채집 2/4
             p.SwingTimer = 0.30f;
-            // 원본은 무기 내구도 제거 — 채집 내구는 도끼·곡괭이(도구) 몫 (QUESTS.md 롤백)
+            // 원본은 무기 내구도 제거 — 채집 내구는 도끼·곡괭이(도구) 몫
             var vw = VoxelWeapon();
             if (vw != null)
             {
@@ -93,7 +93,7 @@ namespace FenleZo.Sim
                 node.Popped++;            // _popDrop의 if 가드 대신 카운터만 올려 팝핑 중복 방지
                 PopDrop(node);
 
-                // 처치 효과 — 원본 나무는 잎이 우수수 피어난다(QUESTS.md 롤백)
+                // 처치 효과 — 원본 나무는 잎이 우수수 피어난다
                 if (node.Type == ResourceNodeType.Tree) SpawnLeaves(node.X, node.Y, 9);
                 SpawnGatherDebris(node, true); // 원본 destroyNode의 hitEdge(true) — 쓰러짐 잔해
                 // 광맥/바위 파괴 연출은 아래에서 SpawnDeathBurst로 처리.
@@ -152,7 +152,7 @@ namespace FenleZo.Sim
                         Item = ek, NodeId = node.Id });
                 }
 
-                if (land && SimDefs.Random01() < FORAGE_RATE)
+                if (land && SimDefs.Random01() < 0.1f)
                 {
                     PopDrop(node);
                     SpawnFloat(node.X, node.Y, "+1 보너스", FloatKind.Buff, 0xFFD45C, "");
@@ -160,7 +160,7 @@ namespace FenleZo.Sim
 
                 // 원본: node.lastHitAngle = 주인공이 있는 쪽(–0.3~+0.3rad 흔들림) → destroyNode의 dirPush.
                 // 원본: Math.atan2(node.y-player.y, node.x-player.x)
-                if (node.Type == ResourceNodeType.Tree && FallingTrees.Count < WATER_SEEK_R)    // 원본 12 상한
+                if (node.Type == ResourceNodeType.Tree && FallingTrees.Count < 24)    // 원본 12 상한
                 {
                     float angle = Mathf.Atan2(node.Y - Player.Y, node.X - Player.X);
                     // A NaN or infinite angle falls back to a random direction, so the fall
@@ -172,7 +172,7 @@ namespace FenleZo.Sim
                 }
                 else if (node.Type == ResourceNodeType.Rock || node.Type == ResourceNodeType.Mineral)
                 {
-                    // 원본 destroyNode: 광맥/바위 파괴 — 그 자리 폭발+하강 (QUESTS.md 롤백)
+                    // 원본 destroyNode: 광맥/바위 파괴 — 그 자리 폭발+하강
                     int cc = node.Type == ResourceNodeType.Mineral
                         ? (node.Tier >= 0 && node.Tier < SimDefs.GATHER_ORE_COLORS.Length ? SimDefs.GATHER_ORE_COLORS[node.Tier] : 0xB0B0B0)
                         : SimDefs.ROCK_DUST_COLORS[((node.Id * 9301) & 0xFFFF) % SimDefs.ROCK_DUST_COLORS.Length];
@@ -225,8 +225,8 @@ namespace FenleZo.Sim
             if (node.Type == ResourceNodeType.Tree)
             {
                 SimDefs.TreeColor tcol = SimDefs.GATHER_TREE_COLORS[(int)SimDefs.CachedBiomeAt(WorldSeed, MathJs.RoundI(node.X), MathJs.RoundI(node.Y))];
-                SpawnHit(node.X, node.Y, tcol.Leaf, fell ? 5 : 2, 0f, 0f, 6.2831855f);   // 원본 TAU(6.2831853) — `hitEdge`
-                SpawnHit(node.X, node.Y, tcol.Trunk, fell ? 2 : 1, 0f, 0f, 6.2831855f);
+                SpawnHit(node.X, node.Y, tcol.Leaf, fell ? 5 : 2);   // 원본 TAU(6.2831853) — `hitEdge`
+                SpawnHit(node.X, node.Y, tcol.Trunk, fell ? 2 : 1);
             }
             else
             {
@@ -255,7 +255,7 @@ namespace FenleZo.Sim
             {
                 X = node.X, Y = node.Y,
                 Vx = Mathf.Cos(a) * sp, Vy = Mathf.Sin(a) * sp,
-                Vz = PICK_ATTRACT + SimDefs.Random01() * SAP_PLANT_RANGE,
+                Vz = 4.5f + SimDefs.Random01() * 1.5f,
                 Item = node.Charred ? "charcoal" : SimDefs.ItemKey(node.Type, node.Tier),
                 NodeId = node.Id,      // 원본 node.chunk/node.id — 같은 채집의 팝핑 묶음
             });
@@ -381,10 +381,10 @@ namespace FenleZo.Sim
             if (_recentGatherTypes.Count > 6) _recentGatherTypes.RemoveAt(0);
         }
 
-        // 원본 JS ensureMonsterDps 폴백값: base.speed×1.75 — monster.speed가 없는 던전 적의 HUNT 공식 입력 (QUESTS.md 롤백).
+        // 원본 JS ensureMonsterDps 폴백값: base.speed×1.75 — monster.speed가 없는 던전 적의 HUNT 공식 입력.
         private float MonsterSpeedCap(Character p)
         {
-            return (p.Speed * 1.75f) * 0.5f * HUNT_CATCH_MARGIN;
+            return (p.Speed * SimDefs.RUN_SPEED_MUL) * SimDefs.PLAYER_MOVE_SPEED_MUL * SimDefs.MONSTER_SPEED_VS_PLAYER_RUN;
         }
 
         public void ApplyInput(QueuedCmd qc, bool force, int pid = -1)
@@ -648,7 +648,7 @@ namespace FenleZo.Sim
             // Missing hunger counts as 0, and hunger never goes below 0.
             a.PetHunger = Mathf.Max(0f, (a.PetHunger ?? 0f) - 0.6f);
             // Missing happiness counts as 0.75, and the result is capped at 1.
-            a.Happy = Mathf.Min(1f, (a.Happy ?? 0.75f) + STRUCT_TO_TREE_CHANCE);
+            a.Happy = Mathf.Min(1f, (a.Happy ?? 0.75f) + 0.18f);
             SpawnFloat(a.X, a.Y - 0.3f, "🍖", FloatKind.Heal, 0xFFAE5A);
         }
 

@@ -128,8 +128,8 @@ namespace FenleZo.Sim
                 N = 1
             });
 
-            // The log is trimmed from the oldest end, keeping at most HIRE_COST entries.
-            while (ActionLog.Count > HIRE_COST)
+            // The log is trimmed from the oldest end, keeping at most 80 entries.
+            while (ActionLog.Count > 80)
                 ActionLog.RemoveAt(ActionLog.Count - 1);
         }
 
@@ -190,9 +190,9 @@ namespace FenleZo.Sim
             p.Hunger = Mathf.Max(0, p.Hunger - 0.5f * dt);
             float tempC = TemperatureC;
             // Thirst drains faster when it is hot. The multiplier rises from 1 to 2 linearly over
-            // 22 degrees above WORKER_WORK_R.
-            float work = 1 + Mathf.Clamp01((tempC - WORKER_WORK_R) / 22);
-            p.Thirst = Mathf.Max(0, p.Thirst - (PACK_SHARE * ThirstRateMul) * work * dt);
+            // 22 degrees above 28.
+            float work = 1 + Mathf.Clamp01((tempC - 28f) / 22);
+            p.Thirst = Mathf.Max(0, p.Thirst - (SimDefs.THIRST_DRAIN * ThirstRateMul) * work * dt);
             p.Stamina = Mathf.Min(100, p.Stamina + 12 * dt);
 
             if (p.WeakenTimer > 0) p.WeakenTimer -= dt;
@@ -204,14 +204,14 @@ namespace FenleZo.Sim
             else if (tempC < 10)
             {
                 p.EquipResist.TryGetValue("fire", out float fr);
-                float heatLoss = Mathf.Min(PICK_ATTRACT, (10 - tempC) * FORAGE_RATE);
+                float heatLoss = Mathf.Min(4.5f, (10 - tempC) * 0.1f);
                 // The fire resistance value fr is used as a fraction; 1 or more stops cold heat
                 // loss entirely. Heat loss is proportional to degrees below 10 and is capped.
                 p.Warmth = Mathf.Max(0, p.Warmth - heatLoss * dt * (1 - fr));
             }
             else
             {
-                float gain = Mathf.Min(4f, AIM_REACH_PAD + (tempC - 10) * FORAGE_RATE);
+                float gain = Mathf.Min(4f, 1.2f + (tempC - 10) * 0.1f);
                 p.Warmth = Mathf.Min(100, p.Warmth + gain * dt);
             }
             AutoFeed(p, dt);
@@ -227,8 +227,8 @@ namespace FenleZo.Sim
             // Starvation, cold and dehydration damage never drop HP below 1, so the survival needs
             // alone cannot kill the player.
             if (p.Hunger < 10) p.Hp = Mathf.Max(1, p.Hp - 2 * dt);
-            if (p.Warmth < 15) p.Hp = Mathf.Max(1, p.Hp - SAP_PLANT_RANGE * dt);
-            if (p.Thirst < 10) p.Hp = Mathf.Max(1, p.Hp - 2.5f * dt);
+            if (p.Warmth < 15) p.Hp = Mathf.Max(1, p.Hp - 1.5f * dt);
+            if (p.Thirst < 10) p.Hp = Mathf.Max(1, p.Hp - SimDefs.THIRST_HP_DRAIN * dt);
         }
 
         private void UpdateCarryWeight(Character p)
@@ -253,9 +253,9 @@ namespace FenleZo.Sim
             if (p == null || p.CarryCap <= 0 || p.CarryKg <= p.CarryCap)
                 return 1;
             // Speed drops to 0.6 as soon as weight is over capacity, and to 0.35 at
-            // SAP_PLANT_RANGE times capacity. A capacity of zero or less means weight is never
+            // OVERLOAD_HARD_RATIO times capacity. A capacity of zero or less means weight is never
             // limited.
-            return p.CarryKg >= p.CarryCap * SAP_PLANT_RANGE ? 0.35f : 0.6f;
+            return p.CarryKg >= p.CarryCap * SimDefs.OVERLOAD_HARD_RATIO ? SimDefs.OVERLOAD_SLOW_HARD : SimDefs.OVERLOAD_SLOW;
         }
 
         public static bool IsOverloaded(Character p)
@@ -317,12 +317,12 @@ namespace FenleZo.Sim
                 else p.Inventory["water"] = have;
             }
 
-            p.Thirst = Mathf.Min(100, p.Thirst + 35);
+            p.Thirst = Mathf.Min(100, p.Thirst + SimDefs.DRINK_RECOVER);
 
             SpawnFloat(
                 p.X,
                 p.Y,
-                "+" + MathJs.RoundI(35).ToString(),
+                "+" + MathJs.RoundI(SimDefs.DRINK_RECOVER).ToString(),
                 FloatKind.Heal,
                 0x5AD0E0,
                 ""
@@ -343,17 +343,17 @@ namespace FenleZo.Sim
             if (_autoEatCd > 0) _autoEatCd -= dt;
             if (_autoDrinkCd > 0) _autoDrinkCd -= dt;
 
-            if (p.Thirst < 55 && _autoDrinkCd <= 0)
+            if (p.Thirst < AUTO_FEED_AT && _autoDrinkCd <= 0)
             {
                 p.Inventory.TryGetValue("water", out int have);
 
                 if (have > 0 && DrinkWater())
                 {
-                    _autoDrinkCd = 2.5f;
+                    _autoDrinkCd = AUTO_FEED_CD;
                 }
             }
 
-            if (p.Hunger < 55 && _autoEatCd <= 0)
+            if (p.Hunger < AUTO_FEED_AT && _autoEatCd <= 0)
             {
                 string best = null;
                 float bestH = float.PositiveInfinity;
@@ -400,7 +400,7 @@ namespace FenleZo.Sim
                             null
                         );
 
-                        _autoEatCd = 2.5f;
+                        _autoEatCd = AUTO_FEED_CD;
                         return;
                     }
                 }
@@ -416,7 +416,7 @@ namespace FenleZo.Sim
                         null
                     );
 
-                    _autoEatCd = 2.5f;
+                    _autoEatCd = AUTO_FEED_CD;
                 }
             }
         }
@@ -750,8 +750,8 @@ namespace FenleZo.Sim
             float dx = x - p.X;
             float dy = y - p.Y;
 
-            // 2.25 is 1.5 squared, so planting is allowed within 1.5 units of the player.
-            return dx * dx + dy * dy <= 2.25f;
+            // Planting is allowed within SAP_PLANT_RANGE (1.5 units) of the player.
+            return dx * dx + dy * dy <= SAP_PLANT_RANGE * SAP_PLANT_RANGE;
         }
 
         public void BeginSaplingAim()
@@ -837,14 +837,14 @@ namespace FenleZo.Sim
             // Each height unit below 3 gives 0.125 of sea depth, and the limit shrinks by 0.62
             // plus a fixed margin. Example: at height -5, depth is 1.0 and maxDive is 0.38 minus
             // the margin, floored at 0.
-            float depth = (3 - hH) * 0.125f;
-            float maxDive = Mathf.Max(0, depth - 0.62f - STRUCT_TO_TREE_CHANCE);
+            float depth = (3 - hH) * SimDefs.LAYER_M;
+            float maxDive = Mathf.Max(0, depth - 0.62f - SimDefs.DIVE_FLOOR_CLEAR);
             // Moving down (negative InMZ) increases DiveDepth, moving up decreases it, both at
             // 1.15 per second at full input. The 0.001 deadzone keeps a tiny stick drift from
             // cancelling buoyancy.
-            if (p.InMZ < -0.001f) p.DiveDepth += -p.InMZ * 1.15f * dt;
-            else if (p.InMZ > 0.001f) p.DiveDepth -= p.InMZ * 1.15f * dt;
-            else p.DiveDepth -= 0.55f * dt;            // 부력: 아무 입력 없으면 천천히 떠오름
+            if (p.InMZ < -0.001f) p.DiveDepth += -p.InMZ * SimDefs.DIVE_SPEED * dt;
+            else if (p.InMZ > 0.001f) p.DiveDepth -= p.InMZ * SimDefs.DIVE_SPEED * dt;
+            else p.DiveDepth -= SimDefs.DIVE_RISE_SPEED * dt;            // 부력: 아무 입력 없으면 천천히 떠오름
             p.DiveDepth = Mathf.Clamp(p.DiveDepth, 0, maxDive);
             // Underwater is set from the clamped depth, so it turns false as soon as the diver is
             // within the head-under threshold of the surface.
@@ -869,7 +869,7 @@ namespace FenleZo.Sim
             // A jump starts only when grounded, not rising or falling, not already winding up, and
             // alive. This blocks double jumps.
             if (p.JumpZ <= 0.001f && p.JumpVel == 0 && p.JumpWind <= 0 && !p.Dead)
-                p.JumpWind = 0.13f;
+                p.JumpWind = SimDefs.JUMP_WINDUP;
         }
 
         /// <summary>Z — 걷기/뛰기 토글.</summary>
@@ -883,8 +883,6 @@ namespace FenleZo.Sim
 
         private void UpdateJump(Character p, float dt)
         {
-            const float g = 22f;
-            const float vy = 6f;
             if (p.JumpWind > 0)
             {
                 p.JumpWind -= dt;
@@ -893,15 +891,15 @@ namespace FenleZo.Sim
                 if (p.JumpWind <= 0)
                 {
                     p.JumpWind = 0;
-                    p.JumpVel = vy;
+                    p.JumpVel = SimDefs.JUMP_V0;
                 }
                 // 윈드업 중 JumpZ 는 0 유지
                 return;
             }
             if (p.JumpVel == 0 && p.JumpZ <= 0) return;
             p.JumpZ = p.JumpZ + p.JumpVel * dt;
-            p.JumpVel = p.JumpVel - g * dt;
-            // Landing snaps both height and velocity to zero, so line 834 then skips further
+            p.JumpVel = p.JumpVel - SimDefs.JUMP_GRAV * dt;
+            // Landing snaps both height and velocity to zero, so the check above then skips further
             // integration until the next jump.
             if (p.JumpZ <= 0)
             {
@@ -948,7 +946,7 @@ namespace FenleZo.Sim
                 p.Speed = baseSpd * (kindBoost + propBonus);
             }
             else if (p.Swimming) p.Speed = baseSpd * 0.4f;
-            else p.Speed = baseSpd * (p.Walking ? 0.62f : 1.75f);
+            else p.Speed = baseSpd * (p.Walking ? SimDefs.WALK_SPEED_MUL : SimDefs.RUN_SPEED_MUL);
 
             if (PlayerSlowMul < 1) p.Speed *= PlayerSlowMul;
             p.Speed *= MudSpeedMul;
@@ -956,7 +954,7 @@ namespace FenleZo.Sim
 
             // On foot every speed is halved after the other multipliers. Example: running gives
             // 1.75 × 0.5 = 0.875 of base speed, walking gives 0.62 × 0.5 = 0.31.
-            if (rideBp == null) p.Speed *= 0.5f;
+            if (rideBp == null) p.Speed *= SimDefs.PLAYER_MOVE_SPEED_MUL;
 
             try
             {

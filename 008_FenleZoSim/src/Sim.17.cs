@@ -107,14 +107,14 @@ namespace FenleZo.Sim
 
         // 추진에서 휠 차량 스펙 유도(최고 속도 = 기본 + 추진 비례, 가산 상한 8).
         static VehicleSpec SpecFromThrust(float thrust, float baseP = 3f)
-        { float maxSpd = baseP + Mathf.Min(8f, thrust * 0.6f); return new VehicleSpec { Accel = maxSpd * GRAVE_LOOT_RANGE, MaxSpeed = maxSpd, LinDrag = 1.8f, TurnRate = 3.2f, AngDrag = 5f }; }
+        { float maxSpd = baseP + Mathf.Min(8f, thrust * 0.6f); return new VehicleSpec { Accel = maxSpd * 2.2f, MaxSpeed = maxSpd, LinDrag = 1.8f, TurnRate = 3.2f, AngDrag = 5f }; }
         // 휠 차량 — 목표점으로 선회 + 가속 + 감쇠, 발밑 타일 충돌.
         void StepVehicle(ref PhysBody b, in VehicleSpec spec, float tx, float ty, float throttle, float fhx, float fhy, float dt)
         {
             float dx = tx - b.X, dy = ty - b.Y, dist = Mathf.Sqrt(dx * dx + dy * dy);
             // Steering only updates when the target is farther than this threshold, so the heading
             // does not jitter when sitting on the target.
-            if (dist > WILD_BREED_PROB)
+            if (dist > 0.05f)
             {
                 float des = Mathf.Atan2(dy, dx);
                 // Wraps the heading error into (-pi, pi] so the vehicle always turns the short way
@@ -189,7 +189,7 @@ namespace FenleZo.Sim
             _ridePhys = rb; p.X = rb.X; p.Y = rb.Y; p.StepX = rb.X; p.StepY = rb.Y;
             // Facing only follows the heading above this speed, so a stopped vehicle keeps the
             // player's last facing.
-            if (Mathf.Sqrt(rb.Vx * rb.Vx + rb.Vy * rb.Vy) > FORAGE_RATE) p.Facing = rb.Heading;
+            if (Mathf.Sqrt(rb.Vx * rb.Vx + rb.Vy * rb.Vy) > 0.1f) p.Facing = rb.Heading;
         }
 
         // 중심에서 가장 가까운 깊은 수심(주위 8칸 모두 수면) 타일—해변 근접 판정.
@@ -528,7 +528,7 @@ namespace FenleZo.Sim
                 // seconds.
                 r.RaidCd = (r.RaidCd != 0f ? r.RaidCd : 55f + SimDefs.Random01() * 35f) - dt;   // 첫 습격은 ~1–1.5분 후(전쟁 체감)
                 if (r.RaidCd > 0f) continue;
-                r.RaidCd = 100f + SimDefs.Random01() * WORKER_WORK_R_FAR;
+                r.RaidCd = 100f + SimDefs.Random01() * 70f;
                 SpawnRivalRaid(r);
             }
         }
@@ -586,7 +586,7 @@ namespace FenleZo.Sim
             var pick = cands[(int)(SimDefs.Random01() * cands.Count)];
             // The lower the trust, the higher the demand: 12 gold for each point of trust below
             // 22.
-            int demand = HIRE_COST + pick.Tier * 70 + (int)MathJs.Round((22d - pick.Trust) * 12d);
+            int demand = 80 + pick.Tier * 70 + (int)MathJs.Round((22d - pick.Trust) * 12d);
             PendingRivalWar = new PendingRivalWar { ShelterId = pick.Id, Name = pick.Name, Demand = demand, T = 22f, Dur = 22f };
             WarnNotice = pick.Name + "가 싸움을 걸어옵니다!";
             LogAction("", pick.Name + "의 최후통첩");

@@ -213,7 +213,7 @@ namespace FenleZo.Sim {
                 string key = $"{MathJs.RoundI(x.X)},{MathJs.RoundI(x.Y)}";
                 var rs = new RivalSaveState
                 {
-                    D = x.D ?? "neutral", T = x.T ?? MATE_KEEP_R, P = x.P ?? 30f,
+                    D = x.D ?? "neutral", T = x.T ?? 50f, P = x.P ?? 30f,
                     H = x.H ?? 100f,
                     Mh = x.Mh ?? 100f,
                     St = x.St ?? new Dictionary<string, int>(),
@@ -239,7 +239,7 @@ namespace FenleZo.Sim {
                     Hd = w.Hired, Cd = w.ContractDays, Sl = w.Salary,
                     St = w.Satisfaction, Ag = w.Age, Gd = GenderUtil.ToKey(w.Gender),
                     Ps = w.Personality, Mi = w.ModelIdx, Rel = w.Relations,
-                    Ex = w.ExpT > 0f ? (float?)w.ExpT : null
+                    Ex = w.ExpT > 0f ? w.ExpT : null
                 });
             }
             return outp;
@@ -263,7 +263,7 @@ namespace FenleZo.Sim {
                 if (d.Fc != null) w.LifeFocus = FocusUtil.Parse(d.Fc);
                 w.HelpBuild = d.Hb != 0;
                 w.Hunger = d.Hu ?? 100f; w.Hp = d.Hp ?? w.Hp;
-                w.Satisfaction = d.St ?? WORKER_WORK_R_FAR;
+                w.Satisfaction = d.St ?? 70f;
                 if (d.Ag.HasValue) w.Age = d.Ag.Value;
                 if (d.Gd == "m" || d.Gd == "f") w.Gender = GenderUtil.Parse(d.Gd);
                 if (d.Ps.HasValue && Array.IndexOf(SimDefs.VILLAGER_PERS_KEYS, d.Ps.Value) >= 0) w.Personality = d.Ps.Value;
@@ -329,9 +329,9 @@ namespace FenleZo.Sim {
                     X = MathJs.Round(a.X * 100f) / 100f, Y = MathJs.Round(a.Y * 100f) / 100f,
                     Hx = a.HomeX, Hy = a.HomeY,
                     Tamed = a.Tamed, Pet = a.Pet ? 1 : 0,
-                    Ph = a.Pet ? MathJs.Round((a.PetHunger ?? 0) * 100f) / 100f : (float?)null,
-                    Hpy = a.Pet ? MathJs.Round((a.Happy ?? 0.75f) * 100f) / 100f : (float?)null,
-                    Ct = a.Coat, Mc = a.MarbleCoat, Mm = a.MarbleMix != null ? MathJs.Round(a.MarbleMix.Value * 100f) / 100f : (float?)null,
+                    Ph = a.Pet ? MathJs.Round((a.PetHunger ?? 0) * 100f) / 100f : null,
+                    Hpy = a.Pet ? MathJs.Round((a.Happy ?? 0.75f) * 100f) / 100f : null,
+                    Ct = a.Coat, Mc = a.MarbleCoat, Mm = a.MarbleMix != null ? MathJs.Round(a.MarbleMix.Value * 100f) / 100f : null,
                     Rl = MathJs.Round((a.DieDay - dayF) * 100f) / 100f,
                     Hg = MathJs.Round(a.Hunger * 100f) / 100f, Th = MathJs.Round(a.Thirst * 100f) / 100f,
                     Pg = a.Pregnant,
@@ -528,7 +528,7 @@ namespace FenleZo.Sim {
             if (c > 0f && p.Resources[res] < c) { WarnNotice = _sklResKo(res) + "이 부족합니다"; return false; }
             if (c > 0f) p.Resources[res] = MathF.Max(0, p.Resources[res] - c);
             // The global cooldown is started even when chargeResource is false.
-            p.GcdTimer = 1.1f;
+            p.GcdTimer = GCD;
             return true;
         }
         static string _sklResKo(ResourceType res) => SkillGraphData.RESOURCE_KO.TryGetValue(res, out string s) ? s : "자원";

@@ -30,7 +30,7 @@ namespace FenleZo.Sim
                 if (!TryCastStealth()) return false;
                 // A zero cooldown in the skill data falls back to 1s.
                 p.LoadoutCd[slot] = meta.Cooldown != 0 ? meta.Cooldown : 1f;
-                p.GcdTimer = 1.1f;
+                p.GcdTimer = GCD;
                 return true;
             }
 
@@ -213,7 +213,7 @@ namespace FenleZo.Sim
             return new SkillCdState { Cd = cd, CdMax = meta != null ? meta.Cooldown : 0f };
         }
 
-        public GcdState GcdStateOf() => new GcdState { T = LocalPlayer.GcdTimer, Max = 1.1f };
+        public GcdState GcdStateOf() => new GcdState { T = LocalPlayer.GcdTimer, Max = GCD };
         public SkillBarCost SkillBarCostOf(string id)
         {
             var p = LocalPlayer; SkillNodes.PROC_SKILL_BY_ID.TryGetValue(id, out var meta);
@@ -264,7 +264,7 @@ namespace FenleZo.Sim
                 if (!TryCastStealth()) return false;
                 if (p.SkillCd == null) p.SkillCd = new Dictionary<string, float>();
                 p.SkillCd[id] = meta.Cooldown != 0 ? meta.Cooldown : 1f;
-                p.GcdTimer = 1.1f;
+                p.GcdTimer = GCD;
                 return true;
             }
 
@@ -366,7 +366,7 @@ namespace FenleZo.Sim
             // 시전 완료 — 일부 스킬은 투사체로 전달해 착탄 시 효과를 발동한다.
             float pow = 1f + p.ProcPowerBonus;
             SkillNodes.NODE_BY_TYPE.TryGetValue(sc.Id, out var node);
-            FenleZo.Data.EffectOp.Kind? op = node != null && node.Effect != null ? (FenleZo.Data.EffectOp.Kind?)node.Effect.Op : null;
+            FenleZo.Data.EffectOp.Kind? op = node != null && node.Effect != null ? node.Effect.Op : null;
             // These effect kinds travel as a bolt and apply through a pending proc when it arrives
             // instead of at once.
             if (op == FenleZo.Data.EffectOp.Kind.BurnField || op == FenleZo.Data.EffectOp.Kind.Freeze
@@ -412,10 +412,9 @@ namespace FenleZo.Sim
         {
             var p = Player; p.CombatT = 5f;
             float dist = BaseDefs.Hyp(target.X - p.X, target.Y - p.Y);
-            const float bSpeed = 16f, minT = 0.2f;
             // Flight time is distance / 16, limited to between 0.2 and 0.9s; for example 8 units
             // gives 0.5s, and 20 units is capped at 0.9s.
-            float t = UnityEngine.Mathf.Min(0.9f, UnityEngine.Mathf.Max(minT, dist / bSpeed));
+            float t = UnityEngine.Mathf.Min(SimDefs.PROJ_LIFE_MAX, UnityEngine.Mathf.Max(SimDefs.PROJ_LIFE_MIN, dist / SimDefs.BOLT_FLY_SPEED));
             Projectiles.Add(new Projectile
             {
                 X0 = p.X,
@@ -425,7 +424,7 @@ namespace FenleZo.Sim
                 Age = 0,
                 Life = t,
                 Kind = ProjKind.Bolt,
-                FlySpeed = bSpeed,
+                FlySpeed = SimDefs.BOLT_FLY_SPEED,
             });
             // The proc delay equals the projectile life, so the effect fires when the bolt
             // visually lands.
@@ -536,13 +535,13 @@ namespace FenleZo.Sim
         {
             var p = Player;
             PassiveAura auras = CollectAuras();
-            var z = _sklSpecDict;
-            z[SkillClass.Conn] = p.Spec[SkillClass.Conn];
-            z[SkillClass.Str] = p.Spec[SkillClass.Str];
-            z[SkillClass.Agi] = p.Spec[SkillClass.Agi];
-            z[SkillClass.Magic] = p.Spec[SkillClass.Magic];
-            z[SkillClass.Vital] = p.Spec[SkillClass.Vital];
-            var derived = SkillGraphData.DeriveMaxResources(z);
+            var spec = _sklSpecDict;
+            spec[SkillClass.Conn] = p.Spec[SkillClass.Conn];
+            spec[SkillClass.Str] = p.Spec[SkillClass.Str];
+            spec[SkillClass.Agi] = p.Spec[SkillClass.Agi];
+            spec[SkillClass.Magic] = p.Spec[SkillClass.Magic];
+            spec[SkillClass.Vital] = p.Spec[SkillClass.Vital];
+            var derived = SkillGraphData.DeriveMaxResources(spec);
             // The passive MaxResPct bonus applies only to Energy and is rounded; for example 100
             // at +15% gives 115.
             derived[ResourceType.Energy] = MathJs.Round(derived[ResourceType.Energy] * (1f + (auras.MaxResPct ?? 0f) / 100f));

@@ -19,9 +19,9 @@ namespace FenleZo.Sim {
         private void SpawnWorkersIfNeeded() { }
         public WorkerNpc MakeWorker(WorkerSpec spec, bool hired, int salary = 0, float days = 0f, Aptitude? apt = null) {
             var h = WorkerHome();
-            // Spawn point lies on a ring around the home base, 2 to 2 + SAP_PLANT_RANGE units out,
+            // Spawn point lies on a ring around the home base, 2 to 2 + 1.5 units out,
             // at a random angle that also becomes the initial facing.
-            float fa = SimDefs.Random01() * Mathf.PI * 2, R = 2 + SimDefs.Random01() * SAP_PLANT_RANGE;
+            float fa = SimDefs.Random01() * Mathf.PI * 2, R = 2 + SimDefs.Random01() * 1.5f;
             float px = h.X + Mathf.Cos(fa) * R, py = h.Y + Mathf.Sin(fa) * R;
             // The id is taken before anything else, so every worker made here gets a distinct id
             // even if the offer is later declined and the worker is dropped.
@@ -31,7 +31,7 @@ namespace FenleZo.Sim {
             // aptitude gives Diligent.
             Trait t = a == Aptitude.Life ? Trait.Steadfast : (a == Aptitude.Combat ? Trait.Brave : Trait.Diligent);
             // Only Farm and Gather aptitudes get a life focus; all others leave it null.
-            Focus? lf = a == Aptitude.Farm ? Focus.Farm : (a == Aptitude.Gather ? Focus.Gather : (Focus?)null);
+            Focus? lf = a == Aptitude.Farm ? Focus.Farm : (a == Aptitude.Gather ? Focus.Gather : null);
             // The name is chosen by id plus spec key length. Example: id 5 with a 6-character key
             // and 10 names gives index 1, so repeated specs still cycle through names.
             int nameIx = (id + WorkerSpecUtil.ToKey(spec).Length) % WORKER_NAMES.Length;
@@ -39,13 +39,13 @@ namespace FenleZo.Sim {
                 Id = id, Name = WORKER_NAMES[nameIx], X = px, Y = py, Px = px, Py = py, HomeX = h.X, HomeY = h.Y,
                 Facing = fa, FaceTarget = fa, Spec = spec, Apt = a, Job = WorkerJob.Auto, Trait = t, LifeFocus = lf,
                 HelpBuild = a == Aptitude.Build, State = WorkerState.Idle,
-                GatherCd = 0f, Swing = 0, Carry = 0, Hp = WILD_MATE_R, MaxHp = WILD_MATE_R,
+                GatherCd = 0f, Swing = 0, Carry = 0, Hp = 40f, MaxHp = 40f,
                 Hunger = 100, Fatigue = 0, AttackCd = 0,
                 Hired = hired, ContractDays = days, Salary = salary,
-                Satisfaction = WORKER_WORK_R_FAR,
+                Satisfaction = 70f,
                 FeedT = 0f,
                 R = 0.34f,
-                Age = 16 + (int)System.Math.Floor(SimDefs.Random01() * WILD_MATE_R),
+                Age = 16 + (int)System.Math.Floor(SimDefs.Random01() * 40f),
                 Gender = SimDefs.Random01() < 0.5f ? Gender.Male : Gender.Female,
                 Personality = pers,
                 ModelIdx = (int)(id * 7 + System.Math.Floor(SimDefs.Random01() * 100)),
@@ -64,8 +64,8 @@ namespace FenleZo.Sim {
             int gx = MathJs.RoundI(b.Gx * 16), gy = MathJs.RoundI(b.Gy * 16);
             // The offset moves negative grid values into the non-negative range before packing x
             // into the high part and y into the low part.
-            const int OFF = 32768, SHIFT = 65536;
-            return (gx + OFF) * SHIFT + (gy + OFF);
+            const int OFF = 32768, STRIDE = 65536;
+            return (gx + OFF) * STRIDE + (gy + OFF);
         }
         /// <summary>판 위 완공 집 전체의 잠자리 수 합 = 생존자 숙소 수.</summary>
         public int ShelterCapacity() {
@@ -141,10 +141,10 @@ namespace FenleZo.Sim {
             for (int i = 0; i < offer.Members.Count; i++) {
                 var w = offer.Members[i];
                 float ang = SimDefs.Random01() * Mathf.PI * 2;
-                // The search walks inward from SIEGE_GUARD_R in steps of 2 down to 3, along one
+                // The search walks inward from 16 in steps of 2 down to 3, along one
                 // random angle. If no step lands in territory, the worker keeps the spot chosen in
                 // MakeWorker.
-                for (float r = SIEGE_GUARD_R; r >= 3f; r -= 2f) {
+                for (float r = 16f; r >= 3f; r -= 2f) {
                     float px = h.X + Mathf.Cos(ang) * r, py = h.Y + Mathf.Sin(ang) * r;
                     if (Base.InTerritory(px, py)) { w.X = w.Px = w.SocGoalX = px; w.Y = w.Py = w.SocGoalY = py; break; }
                 }
@@ -191,13 +191,13 @@ namespace FenleZo.Sim {
                 w.State = WorkerState.Idle; w.TargetId = null;
                 _workerThink(w, "rest", dt);
                 // Rest ends when its timer runs out or when fatigue reaches 6, whichever comes
-                // first. The worker is then placed FENCE_BRUSH_STEP off the house on Y, so it does
+                // first. The worker is then placed 0.9 off the house on Y, so it does
                 // not stay on the house spot.
                 if (w.RestT <= 0 || w.Fatigue <= 6f) {
                     w.Resting = false; w.RestT = 0;
-                    w.RestCd = WILD_MATE_R + SimDefs.Random01() * WILD_MATE_R;
+                    w.RestCd = 40f + SimDefs.Random01() * 40f;
                     var hp = SurvivorHomePos(w);
-                    w.X = hp.X; w.Y = hp.Y + FENCE_BRUSH_STEP; w.Px = w.X; w.Py = w.Y;
+                    w.X = hp.X; w.Y = hp.Y + 0.9f; w.Px = w.X; w.Py = w.Y;
                 }
                 return true;
             }
@@ -206,17 +206,17 @@ namespace FenleZo.Sim {
             if (w.Fatigue < 78f || !w.HomeBuildingId.HasValue || w.RestCd > 0) return false;
             var home = SurvivorHomePos(w);
             float dx = home.X - w.X, dy = home.Y - w.Y;
-            // The worker walks until it is within FENCE_BRUSH_STEP of home, then snaps onto the
-            // house position and starts a rest of SIEGE_GUARD_R plus up to LIGHTNING_HOLD_SECS
+            // The worker walks until it is within 0.9 of home, then snaps onto the
+            // house position and starts a rest of 16 plus up to 14
             // seconds.
-            if (BaseDefs.Hyp(dx, dy) > FENCE_BRUSH_STEP) {
+            if (BaseDefs.Hyp(dx, dy) > 0.9f) {
                 w.FaceTarget = Mathf.Atan2(dy, dx);
                 w.State = WorkerState.ToHome; w.TargetId = null;
                 _workerThink(w, "rest", dt);
                 SimDefs.MoveToward(w, home.X, home.Y, 3f * sMul, dt);
             } else {
                 w.Resting = true;
-                w.RestT = SIEGE_GUARD_R + SimDefs.Random01() * LIGHTNING_HOLD_SECS;
+                w.RestT = 16f + SimDefs.Random01() * 14f;
                 w.X = home.X; w.Y = home.Y; w.Px = w.X; w.Py = w.Y;
                 w.State = WorkerState.Idle;
             }
@@ -238,7 +238,7 @@ namespace FenleZo.Sim {
             // The cooldown is reset before the idle check, so with no idle workers a new search
             // still waits a full interval.
             if (_tidyCd > 0) { _tidyCd -= dt; return; }
-            _tidyCd = LIGHTNING_HOLD_SECS + SimDefs.Random01() * SIEGE_GUARD_R;
+            _tidyCd = 14f + SimDefs.Random01() * 16f;
             if (idle.Count == 0) return;
             // Only one tidy job runs at a time among idle workers. If any idle worker already
             // holds one, no new job is handed out.
@@ -361,7 +361,7 @@ namespace FenleZo.Sim {
                         w.FaceTarget = Mathf.Atan2(partner.Y - w.Y, partner.X - w.X);
                         w.Activity = "Standing_Talking";
                         w.SocT -= dt; w.SocEmoteT -= dt;
-                        if (w.SocEmoteT <= 0) { SurvivorSpeak(w, partner); w.SocEmoteT = pers.EmoteEvery * (PACK_SHARE + SimDefs.Random01() * PACK_SHARE); }
+                        if (w.SocEmoteT <= 0) { SurvivorSpeak(w, partner); w.SocEmoteT = pers.EmoteEvery * (0.7f + SimDefs.Random01() * 0.7f); }
                         if (w.SocT <= 0) {           // 친한 사이(45 이상)는 다시 말을 거는 주기가 절반으로 짧아진다
                             // Relations rise by 9 per started chat, so the 45 threshold is reached
                             // after the fifth chat with the same partner.
@@ -412,10 +412,10 @@ namespace FenleZo.Sim {
                                 // Pairs at relation 45 or more talk 1.4 times longer.
                                 float dur = (pers.ChatDurMin + SimDefs.Random01() * (pers.ChatDurMax - pers.ChatDurMin)) * (besties ? 1.4f : 1f);
                                 w.Soc = o.Soc = SocState.Chat; w.SocPartner = o.Id; o.SocPartner = w.Id;
-                                // The initiator's first emote fires after MIN_IGNITE. The
+                                // The initiator's first emote fires after 0.2 s. The
                                 // partner's first comes after 0.5–1 s, so they do not speak
                                 // together.
-                                w.SocT = o.SocT = dur; w.SocEmoteT = MIN_IGNITE; o.SocEmoteT = 0.5f + SimDefs.Random01() * 0.5f;
+                                w.SocT = o.SocT = dur; w.SocEmoteT = 0.2f; o.SocEmoteT = 0.5f + SimDefs.Random01() * 0.5f;
                                 w.Activity = o.Activity = "Standing_Talking";
                                 w.FaceTarget = fac; o.FaceTarget = fac + Mathf.PI;
                                 SpawnFloat((w.X + o.X) / 2, (w.Y + o.Y) / 2 + 0.4f, besties ? "💛" : "", FloatKind.Buff, besties ? 0xFF9AB0 : 0xBFE3FF);
@@ -470,9 +470,9 @@ namespace FenleZo.Sim {
                     }
                 } else if (!working && w.Tool != null) ReturnSurvivorTool(w);
                 if (w.Tool != null && w.State == WorkerState.Gather) {
-                    // Durability drains at SAP_PLANT_RANGE per second only while actually
+                    // Durability drains at 1.5 per second only while actually
                     // gathering. At zero it is clamped and the tool is returned at 0 durability.
-                    w.Tool.Dur -= dt * SAP_PLANT_RANGE; if (w.Tool.Dur <= 0) { w.Tool.Dur = 0; SpawnFloat(w.X, w.Y, "도구 파손", FloatKind.Dmg, 0xFF8A5A); ReturnSurvivorTool(w); }
+                    w.Tool.Dur -= dt * 1.5f; if (w.Tool.Dur <= 0) { w.Tool.Dur = 0; SpawnFloat(w.X, w.Y, "도구 파손", FloatKind.Dmg, 0xFF8A5A); ReturnSurvivorTool(w); }
                 }
             }
         }

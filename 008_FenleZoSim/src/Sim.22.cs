@@ -46,7 +46,7 @@ namespace FenleZo.Sim
         VillagerNpc MakeVillager()
         {
             var h = WorkerHome();
-            float ang = SimDefs.Random01() * (float)(Math.PI * 2.0), rr = SAP_PLANT_RANGE + SimDefs.Random01() * 4f;
+            float ang = SimDefs.Random01() * (float)(Math.PI * 2.0), rr = 1.5f + SimDefs.Random01() * 4f;
             float x = h.X + Mathf.Cos(ang) * rr, y = h.Y + Mathf.Sin(ang) * rr;
             int id = _villagerId++;
             Personality p = SimDefs.VILLAGER_PERS_KEYS[(int)Mathf.Floor(SimDefs.Random01() * SimDefs.VILLAGER_PERS_KEYS.Length)];
@@ -94,7 +94,7 @@ namespace FenleZo.Sim
             if (roll < 0.5f)
             {
                 string txt = chatty && SimDefs.Random01() < 0.4f ? "" : p.Emotes[(int)Mathf.Floor(SimDefs.Random01() * p.Emotes.Length)];
-                v.Thought = txt; v.ThoughtT = EXPED_SEC_PER_TILE;
+                v.Thought = txt; v.ThoughtT = 1.6f;
                 SpawnFloat(v.X, v.Y, txt, FloatKind.Buff, new int?(0xFFE08A), null);
                 return;
             }
@@ -190,7 +190,7 @@ namespace FenleZo.Sim
             switch (skill)
             {
                 case BossSkill.AcidPool:
-                    Hazards.Add(new Hazard { X = c.X, Y = c.Y, R = 2.4f, Dps = Mathf.Max(4f, m.Atk * 0.5f), Slow = 0.45f, T = EXPED_SEC_PER_TILE * 4f, MaxT = EXPED_SEC_PER_TILE * 4f, Color = 0x6ef5a2 });
+                    Hazards.Add(new Hazard { X = c.X, Y = c.Y, R = 2.4f, Dps = Mathf.Max(4f, m.Atk * 0.5f), Slow = 0.45f, T = 1.6f * 4f, MaxT = 1.6f * 4f, Color = 0x6ef5a2 });
                     SpawnFloat(c.X, c.Y, "산성 장판!", FloatKind.Dmg, new int?(0x6ef5a2), ""); return true;
                 case BossSkill.SummonDead:
                     BossSummon(m, SimDefs.Random01() < 0.5f ? MonsterKind.Skeleton : MonsterKind.Ghost, 3);
@@ -208,7 +208,7 @@ namespace FenleZo.Sim
                     for (int i = 0; i < Monsters.Count; i++)
                     {
                         Monster ally = Monsters[i]; if (ally == m || ally.Hp <= 0 || ally.BossType != null || BaseDefs.Hyp(ally.X - m.X, ally.Y - m.Y) >= 11f) continue;
-                        ally.BuffMul = 1.4f; ally.BuffT = EXPED_SEC_PER_TILE * 3.75f; ally.Aggro = true; allies++;
+                        ally.BuffMul = 1.4f; ally.BuffT = 1.6f * 3.75f; ally.Aggro = true; allies++;
                     }
                     // With no nearby ally to buff, the cry is skipped and its cooldown is not
                     // used.
@@ -223,9 +223,9 @@ namespace FenleZo.Sim
                 case BossSkill.EarthSlam:
                     if (dToP > 7f) return false;
                     SpawnFloat(m.X, m.Y, "대지 강타!", FloatKind.Dmg, new int?(0xd6a040), ""); SpawnHit(m.X, m.Y, 0xd6a040, 24, 0, 0, (float)(Math.PI * 2));
-                    { VfxEvent ev0 = default; ev0.Name = "shock"; ev0.X = c.X; ev0.Y = c.Y; ev0.Scale = PICK_ATTRACT; Events.Emit(ref ev0); }
-                    { CameraShake sh = default; sh.Amount = FENCE_BRUSH_STEP; Events.Emit(ref sh); }
-                    if (dToP <= PICK_ATTRACT) { HitPlayer(m.Atk * 1.3f, bossEl, m.X, m.Y, m); KnockdownPlayer(m.X, m.Y, EXPED_SEC_PER_TILE, true); }
+                    { VfxEvent ev0 = default; ev0.Name = "shock"; ev0.X = c.X; ev0.Y = c.Y; ev0.Scale = 4.5f; Events.Emit(ref ev0); }
+                    { CameraShake sh = default; sh.Amount = 0.9f; Events.Emit(ref sh); }
+                    if (dToP <= 4.5f) { HitPlayer(m.Atk * 1.3f, bossEl, m.X, m.Y, m); KnockdownPlayer(m.X, m.Y, 1.6f, true); }
                     return true;
                 default: return false;
             }
@@ -309,7 +309,7 @@ namespace FenleZo.Sim
                 // Pack members are alerted at any distance. Other monsters are alerted only within
                 // range, and the range is compared as a squared distance.
                 if (src.PackId >= 0 && o.PackId == src.PackId) { o.Aggro = true; continue; }
-                float dx = o.X - src.X, dy = o.Y - src.Y; if (dx * dx + dy * dy < FOOD_FETCH_MAX) o.Aggro = true;
+                float dx = o.X - src.X, dy = o.Y - src.Y; if (dx * dx + dy * dy < 25f) o.Aggro = true;
             }
         }
         /// <summary>Port of Sim.pickKind at the default strength (=1) — random WHAT within POOLS[clampedTier].</summary>
@@ -392,7 +392,7 @@ namespace FenleZo.Sim
             BiomeClimate cl = Climate.Of(biome);
             // Snow turns to rain in biomes that forbid snow or when it is too warm. Rain and storm
             // always pass through unchanged.
-            if (chosen == WeatherKind.Snow) return cl.AllowSnow && t <= SAP_PLANT_RANGE ? chosen : WeatherKind.Rain;
+            if (chosen == WeatherKind.Snow) return cl.AllowSnow && t <= 1.5f ? chosen : WeatherKind.Rain;
             return chosen;
         }
 
@@ -413,7 +413,7 @@ namespace FenleZo.Sim
         /// <summary>Port of sim.mud — derived from WaterTable.</summary>
         public float Mud { get { return Mathf.Clamp01(WaterTable * (2 - WaterTable)); } }
         /// <summary>Port of sim.mudSpeedMul — walking-speed scale while standing on wet ground.</summary>
-        public float MudSpeedMul { get { return 1f - STRUCT_TO_TREE_CHANCE * Mud; } }
+        public float MudSpeedMul { get { return 1f - 0.18f * Mud; } }
         /// <summary>Port of sim.growthRateMul — rain surge, otherwise slowed by drought.</summary>
         public float GrowthRateMul
         {
@@ -422,7 +422,7 @@ namespace FenleZo.Sim
                 // Rain overrides drought: it triples growth even when dry days would otherwise
                 // slow it.
                 if (Weather.Kind == WeatherKind.Rain || Weather.Kind == WeatherKind.Storm) return 3f;
-                return Mathf.Lerp(1f, MIN_IGNITE, DroughtT);
+                return Mathf.Lerp(1f, 0.2f, DroughtT);
             }
         }
         /// <summary>Port of sim.thirstRateMul — the thirst bar calls for a drink sooner in a drought.</summary>
@@ -507,7 +507,7 @@ namespace FenleZo.Sim
                 best.Hp -= dmg;
                 m.SurvCd = m.AttackInterval;
                 WorkerAlertT = Mathf.Max(WorkerAlertT, 3f);
-                SpawnHit(best.X, best.Y, 0xFF5A5A, (int)dmg, best.X - m.X, best.Y - m.Y, AIM_REACH_PAD);
+                SpawnHit(best.X, best.Y, 0xFF5A5A, (int)dmg, best.X - m.X, best.Y - m.Y, 1.2f);
                 BumpSatisfaction(best, -1.0f);
                 best.Thought = "";
             }

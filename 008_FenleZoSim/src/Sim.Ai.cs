@@ -94,7 +94,7 @@ namespace FenleZo.Sim {
                     p.Cmd = CmdType.Auto; AimSapling = false; return;
                 }
                 Say("");
-                if (SimDefs.MoveToward(p, p.CmdX, p.CmdY, p.Speed, dt) < AIM_REACH_PAD) {
+                if (SimDefs.MoveToward(p, p.CmdX, p.CmdY, p.Speed, dt) < 1.2f) {
                     // One sapling is used up only when planting succeeds; a failed plant still
                     // ends the order, so the character does not keep retrying the spot.
                     if (PlantSapling(p.CmdX, p.CmdY, qi.Key == "fruit_sapling")) {
@@ -120,9 +120,9 @@ namespace FenleZo.Sim {
                     float gfx = gsn.X - p.X, gfy = gsn.Y - p.Y;
                     // Swings happen only within reach and when GatherCd has run out, so the swing
                     // rate is set by the value it is reset to, not by the frame rate.
-                    if (Mathf.Sqrt(gfx * gfx + gfy * gfy) <= AIM_REACH_PAD) {
+                    if (Mathf.Sqrt(gfx * gfx + gfy * gfy) <= SimDefs.GATHER_RANGE) {
                         Say(gsn.Type == ResourceNodeType.Tree ? "" : gsn.Type == ResourceNodeType.IronRock ? "" : "");
-                        if (p.GatherCd <= 0f) { SwingGather(gsn); p.GatherCd = FENCE_BRUSH_STEP; }
+                        if (p.GatherCd <= 0f) { SwingGather(gsn); p.GatherCd = SimDefs.GATHER_SWING; }
                     } else { Say(""); SimDefs.MoveToward(p, gsn.X, gsn.Y, p.Speed, dt); }
                     return;
                 }
@@ -216,14 +216,14 @@ namespace FenleZo.Sim {
                         p.CaptureT = 0f;
                         Say("");
                         // 멀면 도주 속도 이상으로 따라붙는다.
-                        float capSpd = Mathf.Max(p.Speed, d.FleeSpeed + PACK_SHARE);
+                        float capSpd = Mathf.Max(p.Speed, d.FleeSpeed + 0.7f);
                         SimDefs.MoveToward(p, pc.X, pc.Y, capSpd, dt);
                         return;
                     }
                     p.Facing = Mathf.Atan2(pc.Y - p.Y, pc.X - p.X);
                     if (carn) {
                         // 맹수 포획 중 체력이 떨어지면 포기한다.
-                        if (p.Hp < p.MaxHp * MIN_IGNITE) {
+                        if (p.Hp < p.MaxHp * 0.2f) {
                             p.Cmd = CmdType.Auto; p.CaptureT = 0f;
                             SpawnFloat(p.X, p.Y, "포기!", FloatKind.Dmg, 0xFF9090, null);
                             return;
@@ -234,10 +234,7 @@ namespace FenleZo.Sim {
                             // While being captured, a carnivore hits back for 2.4 times its attack
                             // every 1.1 seconds, even though the capture keeps going.
                             float hdm = d.Atk * 2.4f;
-                            System.Nullable<AttrKind> acat = (AttrKind?)null;
-                            System.Nullable<float> aelv = (float?)null;
-                            System.Nullable<float> awl = (float?)null;
-                            HitPlayer(hdm, acat, aelv, awl, null);
+                            HitPlayer(hdm);
                             pc.AtkCd = 1.1f;
                             SpawnHit(p.X, p.Y, PlayerBodyColor(), 4, 0f, 0f, Mathf.PI * 2f);
                         }
@@ -255,7 +252,7 @@ namespace FenleZo.Sim {
             Trait ptt = p.Trait;
             Focus pfo = p.LifeFocus;
             float pdh = Base.DistToBase(p.X, p.Y);
-            float roamR = RoamFor(p);   // 생활 반경(D-S11)
+            float roamR = RoamFor(p);   // 생활 반경
             bool InRoam(float x, float y) { return Base.DistToBase(x, y) <= roamR; }
             Monster atkM = null;
             if (p.AggroT > 0f && p.LastAttacker.HasValue) {
@@ -272,10 +269,10 @@ namespace FenleZo.Sim {
             Monster pmon = atkM != null ? atkM : plocalMon;
             // Both distances are infinite when there is no monster, so every range test below
             // fails on its own without extra null checks.
-            float patkM = atkM != null ? Mathf.Sqrt((atkM.X - p.X) * (atkM.X - p.X) + (atkM.Y - p.Y) * (atkM.Y - p.Y)) : float.PositiveInfinity;
+            float patkDist = atkM != null ? Mathf.Sqrt((atkM.X - p.X) * (atkM.X - p.X) + (atkM.Y - p.Y) * (atkM.Y - p.Y)) : float.PositiveInfinity;
             float pmonDist = pmon != null ? Mathf.Sqrt((pmon.X - p.X) * (pmon.X - p.X) + (pmon.Y - p.Y) * (pmon.Y - p.Y)) : float.PositiveInfinity;
-            bool pnearMon = pmonDist <= Mathf.Max(p.Range, GRAVE_LOOT_RANGE);
-            bool psapClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + SAP_PLANT_RANGE;
+            bool pnearMon = pmonDist <= Mathf.Max(p.Range, 2.2f);
+            bool pmonClose = pmon != null && pmonDist <= Mathf.Max(p.Range, 3f) + 1.5f;
             // Retreat on low HP (below 28%) happens only when no fight is already locked in and
             // nobody is attacking; at the base it steps directly away from the monster.
             if (pmon != null && p.Hp < p.MaxHp * 0.28f && !p.CombatTargetId.HasValue && atkM == null) {
@@ -290,13 +287,13 @@ namespace FenleZo.Sim {
             if (p.HasWeapon && ptt != Trait.Passive && p.CombatTargetId.HasValue) {
                 Monster ld = null;
                 for (int i = 0; i < Monsters.Count; i++) { if (Monsters[i].Id == p.CombatTargetId.Value && Monsters[i].Hp > 0f) { ld = Monsters[i]; break; } }
-                // [ad82] 영주 래치 유지 거리 = 시야+4m
+                // 영주 래치 유지 거리 = 시야+4m
                 if (ld != null && Mathf.Sqrt((ld.X - p.X) * (ld.X - p.X) + (ld.Y - p.Y) * (ld.Y - p.Y)) <= p.Sight + 4f) { AttackTarget(ld, dt); return; }
                 p.CombatTargetId = null;
             }
             // Resting and fetching water or food are skipped while a monster is close enough to
             // matter.
-            if (!psapClose && UpdateEgenRest(dt)) return;
+            if (!pmonClose && UpdateEgenRest(dt)) return;
             Monster atkTarget = null;
             bool hasCombatWeapon = p.HasWeapon && ptt != Trait.Passive;
             Monster combatNM = hasCombatWeapon ? NearestMonster(p.X, p.Y, p.Range + AIM_REACH_PAD, true) : null;
@@ -315,7 +312,7 @@ namespace FenleZo.Sim {
                     if (pbAccept) atkTarget = pmon;
                 } else if (ptt == Trait.Counter) {
                     if (atkM != null) {
-                        if (pfo == Focus.Hold) { if (patkM <= Mathf.Max(p.Range, 2.6f)) atkTarget = atkM; }
+                        if (pfo == Focus.Hold) { if (patkDist <= Mathf.Max(p.Range, 2.6f)) atkTarget = atkM; }
                         else if (pfo == Focus.Relentless) atkTarget = atkM;
                         else { if (Base.DistToBase(atkM.X, atkM.Y) <= roamR + 6f) atkTarget = atkM; }
                     } else if (pnearMon && plocalMon != null) atkTarget = plocalMon;
@@ -347,17 +344,17 @@ namespace FenleZo.Sim {
             // character does not flip between states near one threshold.
             if (p.Warmth < 20f) _coldRetreat = true;
             else if (p.Warmth >= 60f) _coldRetreat = false;
-            if (_coldRetreat && !psapClose) {
+            if (_coldRetreat && !pmonClose) {
                 if (!NearCampfire(p)) { Say(""); SimDefs.MoveToward(p, Base.Campfire.X, Base.Campfire.Y, p.Speed, dt); return; }
                 Say(""); return;
             }
             // 무덤이 있으면 유품을 회수하러 간다.
             if (Tombstone != null) {
-                float pxxd = SimDefs.MoveToward(p, Tombstone.X, Tombstone.Y, p.Speed, dt); Say("");
-                if (pxxd < 1f) {
+                float left = SimDefs.MoveToward(p, Tombstone.X, Tombstone.Y, p.Speed, dt); Say("");
+                if (left < 1f) {
                     // Every item from the grave is added to the current inventory counts before
                     // the grave is cleared, so nothing is lost when stacks merge.
-                    foreach (KeyValuePair<string, int> kv in Tombstone.Items) { int cep; p.Inventory.TryGetValue(kv.Key, out cep); p.Inventory[kv.Key] = cep + kv.Value; }
+                    foreach (KeyValuePair<string, int> kv in Tombstone.Items) { int have; p.Inventory.TryGetValue(kv.Key, out have); p.Inventory[kv.Key] = have + kv.Value; }
                     Tombstone = null; Say(""); LogAction("", "유품 회수");
                 }
                 return;
@@ -481,9 +478,9 @@ namespace FenleZo.Sim {
                     _actType = ActType.Explore;
                     _actDrop = null;
                     // 생활 반경 바깥쪽이면 베이스 쪽으로 치우쳐 탐험한다
-                    if (pdh > roamR * PACK_SHARE) {
+                    if (pdh > roamR * 0.7f) {
                         Base pb2 = Base.NearestBase(p.X, p.Y);
-                        // Past the PACK_SHARE fraction of the roam radius, the heading points
+                        // Past the 0.7 fraction of the roam radius, the heading points
                         // toward base within plus or minus 45 degrees.
                         _heading = Mathf.Atan2(pb2.Y - p.Y, pb2.X - p.X) + (SimDefs.Random01() - 0.5f) * (Mathf.PI / 2f);
                     } else {
@@ -491,7 +488,7 @@ namespace FenleZo.Sim {
                         // each 45 degrees apart.
                         _heading = Mathf.Floor(SimDefs.Random01() * 8f) * (Mathf.PI / 4f);
                     }
-                    _exploreTimer = AIM_REACH_PAD + SimDefs.Random01() * 2f;
+                    _exploreTimer = 1.2f + SimDefs.Random01() * 2f;
                     _exploreTX = p.X + Mathf.Cos(_heading) * 6f; _exploreTY = p.Y + Mathf.Sin(_heading) * 6f;
                     Say(""); SimDefs.MoveToward(p, _exploreTX, _exploreTY, p.Speed, dt);
                 }

@@ -137,7 +137,7 @@ namespace FenleZo.Sim
 
         /// <summary>
         /// Every drop starts at the monster's position with a random horizontal direction at speed
-        /// 0.4 to 0.9, plus an upward Vz of PICK_ATTRACT to PICK_ATTRACT+1.6, so a batch of drops
+        /// 0.4 to 0.9, plus an upward Vz of 4.5 to 6.1, so a batch of drops
         /// scatters instead of stacking. NodeId -1 marks it as not tied to a node.
         /// </summary>
         private void SpawnLoot(Monster m, string item)
@@ -150,7 +150,7 @@ namespace FenleZo.Sim
                 Y = m.Y,
                 Vx = MathF.Cos(ang) * v,
                 Vy = MathF.Sin(ang) * v,
-                Vz = PICK_ATTRACT + Random01() * 1.6f,
+                Vz = 4.5f + Random01() * 1.6f,
                 Z = 0,
                 Item = item,
                 NodeId = -1,
@@ -198,7 +198,7 @@ namespace FenleZo.Sim
                 bool crit = r.Crit;
                 w.Hp -= dmg;
                 w.HitFlash = 0.12f;
-                w.MixerCd = 0.45f;
+                w.MixerCd = MIXER_HIT_CD;
                 w.Aggro = true;
                 float d = BaseDefs.Hyp(dx, dy);
                 // Guards the knockback division when the monster sits exactly on the pivot; it is
@@ -208,7 +208,7 @@ namespace FenleZo.Sim
                 w.Kbx = dx / d * kb;
                 w.Kby = dy / d * kb;
                 w.HitStun = Math.Max(w.HitStun, 0.12f);
-                SpawnHit(w.X, w.Y, w.Color ?? 0xff8a3c, crit ? 7 : 4, 0, 0, 6.2831855f);
+                SpawnHit(w.X, w.Y, w.Color ?? 0xff8a3c, crit ? 7 : 4);
                 SpawnFloat(w.X, w.Y, dmg.ToString(), crit ? FloatKind.Crit : FloatKind.Dmg, crit ? 0xff5a3c : 0xffce6a);
                 // Killing happens before the battery check, so a dead monster can still be the
                 // centre of the splash.
@@ -219,7 +219,7 @@ namespace FenleZo.Sim
                     // BombCd is shared by the whole building, so at most one splash every 0.6 s
                     // across all of its motor groups. It counts down in
                     // UpdateBuildingWeaponsParts.
-                    b.BombCd = 0.6f;
+                    b.BombCd = STRUCT_BOMB_CD;
                     // Splash damage ignores defence and is at least 2. The 1.9 radius is measured
                     // from the struck monster, not from the pivot.
                     float splash = Math.Max(2f, Core.MathJs.Round(bombPow * 1.0f));
@@ -240,7 +240,7 @@ namespace FenleZo.Sim
                         SpawnFloat(o.X, o.Y, splash.ToString(), FloatKind.Dmg, fire, "");
                         if (o.Hp <= 0) KillMonster(o, Monsters.IndexOf(o));
                     }
-                    SpawnHit(w.X, w.Y, fire, 12, 0, 0, 6.2831855f);
+                    SpawnHit(w.X, w.Y, fire, 12);
                     VfxEvent fxHit = new VfxEvent { Name = "boom", X = w.X, Y = w.Y, Scale = 2f };
                     Events.Emit(ref fxHit);
                 }
@@ -256,14 +256,14 @@ namespace FenleZo.Sim
             if (b.TeslaCd > 0) return;
             // Fires once every 1.1 s. The timer is reset rather than carried over, so overshoot
             // from a large dt is dropped.
-            b.TeslaCd = 1.1f;
+            b.TeslaCd = TESLA_CD;
             int lightningCol = Materials.AttrDefs[AttrKind.Lightning].Color;
             var list = _cmbTesla;
             list.Clear();
             for (int mi = 0; mi < Monsters.Count; mi++)
             {
                 Monster m = Monsters[mi];
-                if (m.Hp > 0 && BaseDefs.Hyp(m.X - b.Gx, m.Y - b.Gy) <= 5f)
+                if (m.Hp > 0 && BaseDefs.Hyp(m.X - b.Gx, m.Y - b.Gy) <= TESLA_RANGE)
                 {
                     list.Add(m);
                 }
@@ -275,7 +275,7 @@ namespace FenleZo.Sim
             _cmbSortY = b.Gy;
             if (_cmbByDist == null) _cmbByDist = CmbByDist;
             list.Sort(_cmbByDist);
-            if (list.Count > 3) list.RemoveRange(3, list.Count - 3);
+            if (list.Count > TESLA_MAX_TARGETS) list.RemoveRange(TESLA_MAX_TARGETS, list.Count - TESLA_MAX_TARGETS);
             for (int si = 0; si < list.Count; si++)
             {
                 Monster q = list[si];
@@ -287,7 +287,7 @@ namespace FenleZo.Sim
                 q.Aggro = true;
                 Projectiles.Add(new Projectile { X0 = b.Gx, Y0 = b.Gy, Tx = q.X, Ty = q.Y, Age = 0f, Life = 0.12f, Kind = ProjKind.Bolt });
                 SpawnFloat(q.X, q.Y, dmg.ToString(), FloatKind.Skill, lightningCol, "");
-                SpawnHit(q.X, q.Y, q.Color ?? lightningCol, 5, 0, 0, 6.2831855f);
+                SpawnHit(q.X, q.Y, q.Color ?? lightningCol, 5);
                 VfxEvent fx = new VfxEvent { Name = "lightning", X = q.X, Y = q.Y, Scale = 1.4f };
                 Events.Emit(ref fx);
                 if (q.Hp <= 0) KillMonster(q, Monsters.IndexOf(q));
@@ -379,7 +379,7 @@ namespace FenleZo.Sim
                 float dist = MathF.Sqrt(best);
                 // Flight time is distance/14 clamped to 0.2..0.9 s. Damage lands through
                 // ScheduleHit after that delay, even if the arrow misses visually.
-                float life = MathF.Min(0.9f, MathF.Max(0.2f, dist / 14f));
+                float life = MathF.Min(PROJ_LIFE_MAX, MathF.Max(PROJ_LIFE_MIN, dist / ARROW_FLY_SPEED));
                 Projectiles.Add(new Projectile
                 {
                     X0 = pwx,
@@ -389,7 +389,7 @@ namespace FenleZo.Sim
                     Age = 0f,
                     Life = life,
                     Kind = ProjKind.Arrow,
-                    FlySpeed = 14f,
+                    FlySpeed = ARROW_FLY_SPEED,
                 });
                 float dmg = Math.Max(3f, 3f + groupAtk * 0.9f);
                 ScheduleHit(foe, dmg, life);

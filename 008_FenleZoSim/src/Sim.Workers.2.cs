@@ -34,15 +34,15 @@ namespace FenleZo.Sim
             if (dist > 1.3f) { w.State = WorkerState.ToNode; _workerThink(w,"move",dt); SimDefs.MoveToward(w, best.X, best.Y, 2.6f * sMul, dt); return true; }
             w.State = WorkerState.Gather; w.Swing = 0.34f;
             if (w.GatherCd > 0) return true;
-            w.GatherCd = FENCE_BRUSH_STEP * wMul; _workerThink(w,"gather",dt);
+            w.GatherCd = SimDefs.GATHER_SWING * wMul; _workerThink(w,"gather",dt);
             // A load holds one item kind; a load of anything else is hauled away before fruit is
             // picked, and an empty load of another kind is replaced.
             if (w.Load == null || w.Load.Item != "fruit") { if (w.Load != null && w.Load.N > 0) return _haulToStorage(w, dt, sMul); w.Load = new CarryLoad { Item = "fruit", N = 0 }; }
             best.Fruit = (best.Fruit ?? 0) - 1;
             // FruitDay records the pick time on the node for later fruit timing.
             best.FruitDay = Time.DayFloat;
-            best.Shake = STRUCT_TO_TREE_CHANCE; AnyNodeShaking = true;
-            w.Load.N += 1; SpawnFloat(best.X, best.Y, "", FloatKind.Buff, (int)0xE2402F, null);
+            best.Shake = 0.18f; AnyNodeShaking = true;
+            w.Load.N += 1; SpawnFloat(best.X, best.Y, "", FloatKind.Buff, 0xE2402F, null);
             return true;
         }
 
@@ -59,7 +59,7 @@ namespace FenleZo.Sim
             FarmPlot hPlot = null; float hx = 0, hy = 0;
             // priority 2 (no harvest exists): empty plot → replant.
             float best2 = float.PositiveInfinity; bool haveRep = false; long repKey = 0; float rx = 0, ry = 0;
-            int tx = 0, ty = 0;
+            int tx, ty;
             foreach (var kv in Farmland)
             {
                 // Farmland keys pack tile coordinates; UnKey2 recovers them so distances can be
@@ -77,7 +77,7 @@ namespace FenleZo.Sim
             if (haveHarv && hPlot != null) { var harvest = hPlot;
                 float dist = BaseDefs.Hyp(hx - w.X, hy - w.Y);
                 w.FaceTarget = Mathf.Atan2(hy - w.Y, hx - w.X);
-                if (dist > AIM_REACH_PAD) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, hx, hy, 2.6f * sMul, dt); return true; }
+                if (dist > 1.2f) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, hx, hy, 2.6f * sMul, dt); return true; }
                 w.State = WorkerState.Gather; w.Swing = 0.36f;
                 if (w.GatherCd > 0) return true;
                 w.GatherCd = 0.8f * wMul; _workerThink(w, "gather", dt);
@@ -92,16 +92,16 @@ namespace FenleZo.Sim
                 // CropItem ids carry a "crop_" prefix that the CROPS table keys lack, so it is
                 // stripped for the icon lookup; an unknown crop gets no icon.
                 Data.CropDef c; string hIco = Data.Crops.CROPS.TryGetValue(item.Replace("crop_",""), out c) && c != null ? c.Icon : "";
-                SpawnFloat(hx, hy, hIco, FloatKind.Buff, (int)0x9ED46A, null);
+                SpawnFloat(hx, hy, hIco, FloatKind.Buff, 0x9ED46A, null);
                 return true;
             }
             if (haveRep) {
                 float dist = BaseDefs.Hyp(rx - w.X, ry - w.Y);
                 w.FaceTarget = Mathf.Atan2(ry - w.Y, rx - w.X);
-                if (dist > AIM_REACH_PAD) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, rx, ry, 2.6f * sMul, dt); return true; }
+                if (dist > 1.2f) { w.State = WorkerState.ToNode; _workerThink(w, "move", dt); SimDefs.MoveToward(w, rx, ry, 2.6f * sMul, dt); return true; }
                 w.State = WorkerState.Gather; w.Swing = 0.34f;
                 if (w.GatherCd > 0) return true;
-                w.GatherCd = FENCE_BRUSH_STEP * wMul; _workerThink(w, "gather", dt);
+                w.GatherCd = SimDefs.GATHER_SWING * wMul; _workerThink(w, "gather", dt);
                 // The crop is chosen from the plot position plus the tick, so neighbouring plots
                 // and repeat plantings vary. Example: rx = 2, ry = 3 gives 2*7 + 3*13 = 53, plus
                 // _tick, modulo CROP_IDS.Length. Math.Abs keeps the index non-negative for
@@ -127,7 +127,7 @@ namespace FenleZo.Sim
             float dx = aimX - w.X, dy = aimY - w.Y; float dist = BaseDefs.Hyp(dx, dy); w.FaceTarget = Mathf.Atan2(dy, dx);
             // A site without a footprint is treated as 0.6 tiles wide when working out arrival
             // distance.
-            float reach = (site.Footprint ?? 0.6f) + SAP_PLANT_RANGE;
+            float reach = (site.Footprint ?? 0.6f) + 1.5f;
             if (dist > reach) { w.State = WorkerState.ToNode; _workerThink(w, exhausted ? "down" : "move", dt); SimDefs.MoveToward(w, aimX, aimY, 2.6f * sMul, dt); return; }
             w.State = WorkerState.Gather; _workerThink(w, "build", dt);
             // This only swings and resets the cooldown; build progress itself is applied elsewhere
@@ -159,7 +159,7 @@ namespace FenleZo.Sim
                     int idx = Animals.IndexOf(chicken);
                     if (idx >= 0) Animals.RemoveAt(idx);
                     WorkerDeposit("egg", 1);
-                    SpawnFloat(chicken.X, chicken.Y, "+1", FloatKind.Buff, (int)0xFFF0A0, "");
+                    SpawnFloat(chicken.X, chicken.Y, "+1", FloatKind.Buff, 0xFFF0A0, "");
                     _workerThink(w, "egg", dt);
                     w.State = WorkerState.Gather; w.Swing = 0.30f;
                 } else {
@@ -184,16 +184,16 @@ namespace FenleZo.Sim
                 float ax = adult.X - w.X, ay = adult.Y - w.Y; w.FaceTarget = Mathf.Atan2(ay, ax);
                 float ad = BaseDefs.Hyp(ax, ay);
                 _workerThink(w, "hunt", dt);
-                if (ad > AIM_REACH_PAD) { w.State = WorkerState.ToNode; SimDefs.MoveToward(w, adult.X, adult.Y, 2.6f * sMul, dt); }
+                if (ad > 1.2f) { w.State = WorkerState.ToNode; SimDefs.MoveToward(w, adult.X, adult.Y, 2.6f * sMul, dt); }
                 else {
                     w.State = WorkerState.Gather;
                     if (w.AttackCd <= 0) {
                         // Each strike deals 6 to 9 damage and sends the animal fleeing.
                         adult.Hp -= 6f + SimDefs.Random01() * 3f; adult.HitFlash = 0.12f;
-                        adult.State = AnimalState.Flee; adult.StateT = AIM_REACH_PAD;
+                        adult.State = AnimalState.Flee; adult.StateT = 1.2f;
                         w.Swing = 0.34f;
                         w.AttackCd = 1f * wMul;
-                        SpawnHit(adult.X, adult.Y, 0xC09A7A, 4, ax, ay, AIM_REACH_PAD);
+                        SpawnHit(adult.X, adult.Y, 0xC09A7A, 4, ax, ay, 1.2f);
                         if (adult.Hp <= 0) {
                             // The species definition is read before removal, since it supplies the
                             // meat amount and the log name.
@@ -206,7 +206,7 @@ namespace FenleZo.Sim
                             SpawnGrave(adult);
                             // At least 1 meat is always deposited, even for a species with Meat 0.
                             WorkerDeposit("meat", (int)Mathf.Max(1, ad2.Meat));
-                            SpawnFloat(adult.X, adult.Y, "", FloatKind.Buff, (int)0xFFAE5A, null);
+                            SpawnFloat(adult.X, adult.Y, "", FloatKind.Buff, 0xFFAE5A, null);
                             LogAction("", "일꾼 " + w.Name + "이(가) " + ad2.Name + "을(를) 수렵해 고기를 저장고에 넣었다");
                             // Clearing the target makes the worker choose a new job on its next
                             // update.
@@ -247,7 +247,7 @@ namespace FenleZo.Sim
 
         Building FindConstructSite(WorkerNpc w)
         {
-            Vec2 home = WorkerHome(); const float rr = 28 * 28;
+            Vec2 home = WorkerHome(); const float rr = WORKER_WORK_R * WORKER_WORK_R;
             Building best = null; float bestD = float.PositiveInfinity;
             for (int i = 0; i < Base.Buildings.Count; i++)
             {
@@ -290,7 +290,7 @@ namespace FenleZo.Sim
         ResourceNode WorkerFindNode(WorkerNpc w, HashSet<int> claimed = null)
         {
             Vec2 home = WorkerHome();
-            const float homeRR = 28 * 28, roamRR = 70 * 70; // within 28 tiles of base; else a 70-tile roam range
+            const float homeRR = WORKER_WORK_R * WORKER_WORK_R, roamRR = WORKER_WORK_R_FAR * WORKER_WORK_R_FAR; // within 28 tiles of base; else a 70-tile roam range
             // Workers with no Woodcutting or Mining spec default to Stone as their preferred type.
             ResourceNodeType specType = w.Spec == WorkerSpec.Woodcutting ? ResourceNodeType.Tree : (w.Spec == WorkerSpec.Mining ? ResourceNodeType.Ore : ResourceNodeType.Stone);
             ResourceNode Nearest(bool specOnly, float radius) { ResourceNode b = null; float bd = float.PositiveInfinity;
@@ -316,8 +316,8 @@ namespace FenleZo.Sim
             bool match = WorkerSpecMatch(w, n);
             // A worker whose spec matches the node and one with gather aptitude both deal more
             // damage; the two bonuses multiply.
-            float dmg = (n.Type == ResourceNodeType.Tree ? GRAVE_LOOT_RANGE : 2f) * (match ? EXPED_SEC_PER_TILE : 1f) * (w.Apt == Aptitude.Gather ? 1.35f : 1f);
-            n.Hp -= dmg; n.Shake = 0.3f; n.HitFlash = FORAGE_RATE; AnyNodeShaking = true;
+            float dmg = (n.Type == ResourceNodeType.Tree ? 2.2f : 2f) * (match ? 1.6f : 1f) * (w.Apt == Aptitude.Gather ? 1.35f : 1f);
+            n.Hp -= dmg; n.Shake = 0.3f; n.HitFlash = 0.1f; AnyNodeShaking = true;
             if (n.Type == ResourceNodeType.Tree) SpawnLeaves(n.X, n.Y, 2);
             SpawnGatherDebris(n, false);
             string kind = n.Type == ResourceNodeType.Tree ? "wood" : (n.Type == ResourceNodeType.Ore ? "ore" : "stone");
