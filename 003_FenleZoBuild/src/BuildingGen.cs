@@ -98,12 +98,11 @@ namespace FenleZo.Build
             if (wallH > 1.75) { double wy2 = y0 + wallH * 0.84; o.Add(Window(0, w, d, wy2, -w * 0.22)); o.Add(Window(0, w, d, wy2, w * 0.22)); o.Add(Window(1, w, d, wy2, 0)); }
             else { o.Add(Window(1, w, d, wy, 0)); }
             o.Add(GableRoof(w, d, roofH, y0 + wallH));
-            // The chimney goes on a random side, 0.22 inside the wall. Its z depth reuses the
-            // PLINTH value as a factor of d.
-            Chimney(o, (w / 2 - 0.22) * (r.Next() < 0.5 ? -1 : 1), -d * PLINTH, y0 + wallH + roofH * 0.55, r);
+            // The chimney goes on a random side, 0.22 inside the wall.
+            Chimney(o, (w / 2 - 0.22) * (r.Next() < 0.5 ? -1 : 1), -d * 0.16, y0 + wallH + roofH * 0.55, r);
             // porch lintel + doorstep stone
             o.Add(P("woodbeam", "timber", new double3(0, y0 + 0.94, d / 2 + 0.06), new double3(0.72, 0.07, 0.26), new double3(0.34, 0, 0)));
-            o.Add(P("stoneplate", "stone_plate", new double3(0, 0.05, d / 2 + PLINTH), new double3(0.5, 0.1, 0.26)));
+            o.Add(P("stoneplate", "stone_plate", new double3(0, 0.05, d / 2 + 0.16), new double3(0.5, 0.1, 0.26)));
             if (loft)
             {
                 // The loft dormer sits partway up the roof and toward the front, with a small roof
@@ -133,7 +132,7 @@ namespace FenleZo.Build
             }
             for (int k = 0; k < 2; k++) { double sz = k == 0 ? -1 : 1; o.Add(P("woodbeam", "timber", new double3(0, postH - 0.06, sz * pz), new double3(w - 0.1, 0.09, 0.1))); }
             if (backWall) { o.Add(P("plank", "plank", new double3(0, postH * 0.5, -d / 2 + 0.05), new double3(w - 0.06, postH * 0.94, 0.09))); }
-            if (sideWall) { o.Add(P("plank", "plank", new double3(-w / 2 + 0.05, postH * 0.5, 0), new double3(0.09, postH * 0.94, d - PLINTH))); }
+            if (sideWall) { o.Add(P("plank", "plank", new double3(-w / 2 + 0.05, postH * 0.5, 0), new double3(0.09, postH * 0.94, d - 0.16))); }
             // The shed roof rests directly on the posts with a wider overhang of 0.2.
             o.Add(GableRoof(w, d, roofH, postH, "plank", 0.2));
             return o;
@@ -182,17 +181,16 @@ namespace FenleZo.Build
                     o.Add(P("plank", "plank", new double3(w / 2 - 0.05, y0 + wh / 2, 0), new double3(0.1, wh, d - 0.2)));
                     o.Add(P("door", "plank", new double3(0, y0 + 0.06 + 0.38, d / 2 - 0.05), new double3(0.46, 0.76, 0.18)));
                     o.Add(GableRoof(w, d, 0.62, y0 + wh, "plank", 0.18));
-                    Crate(o, -w * 0.32, 0, d * 0.46 + PLINTH, 0.30, 0.3);
-                    // WALL_T is used here only as the barrel radius value.
-                    Barrel(o, w * 0.36, d * 0.46 + 0.2, 0.36, WALL_T);
+                    Crate(o, -w * 0.32, 0, d * 0.46 + 0.16, 0.30, 0.3);
+                    Barrel(o, w * 0.36, d * 0.46 + 0.2, 0.36, 0.13);
                     return o;
                 }
                 case "workbench":
                 {
                     var o = Shed(1.05, 1.0, 1.32, 0.50, seed, true, true);
                     o.Add(Bench(0, 0.12, 0.86, 0.40, 0.78));
-                    o.Add(P("box", "iron_plate", new double3(-0.2, 0.86, 0.12), new double3(PLINTH, 0.08, 0.1)));
-                    o.Add(P("cylinder", "timber", new double3(0.26, 0.86, PLINTH), new double3(0.1, 0.1, 0.1), new double3(0, 0, Math.PI / 2)));
+                    o.Add(P("box", "iron_plate", new double3(-0.2, 0.86, 0.12), new double3(0.16, 0.08, 0.1)));
+                    o.Add(P("cylinder", "timber", new double3(0.26, 0.86, 0.16), new double3(0.1, 0.1, 0.1), new double3(0, 0, Math.PI / 2)));
                     Crate(o, -0.3, 0, -0.28, 0.26);
                     o.Add(P("plank", "plank", new double3(0.3, 0.5, -0.36), new double3(0.06, 0.9, 0.06), new double3(0, 0, 0.12)));
                     return o;
@@ -204,9 +202,9 @@ namespace FenleZo.Build
                     o.Add(P("stoneplate", "stone_plate", new double3(-0.22, 0.34, -0.18), new double3(0.5, 0.44, 0.44)));
                     o.Add(P("arch", "brick", new double3(-0.22, 0.34, 0.06), new double3(0.34, 0.36, 0.2)));
                     Chimney(o, -0.22, -0.3, 1.05, r);
-                    o.Add(P("woodbeam", "timber", new double3(0.3, 0.24, PLINTH), new double3(0.28, 0.24, 0.28)));
-                    o.Add(P("box", "iron_plate", new double3(0.3, 0.42, PLINTH), new double3(0.34, 0.12, PLINTH)));
-                    o.Add(P("wedge", "iron_plate", new double3(0.46, 0.48, PLINTH), new double3(0.14, 0.10, 0.14), new double3(0, Math.PI / 2, 0)));
+                    o.Add(P("woodbeam", "timber", new double3(0.3, 0.24, 0.16), new double3(0.28, 0.24, 0.28)));
+                    o.Add(P("box", "iron_plate", new double3(0.3, 0.42, 0.16), new double3(0.34, 0.12, 0.16)));
+                    o.Add(P("wedge", "iron_plate", new double3(0.46, 0.48, 0.16), new double3(0.14, 0.10, 0.14), new double3(0, Math.PI / 2, 0)));
                     Barrel(o, 0.34, -0.3, 0.30, 0.12);
                     return o;
                 }
@@ -215,8 +213,8 @@ namespace FenleZo.Build
                     var o = Shed(1.10, 1.02, 1.30, 0.48, seed, true, false);
                     o.Add(Bench(0, 0.1, 0.9, 0.34, 0.6));
                     o.Add(P("cylinder", "iron_plate", new double3(0.06, 0.82, 0.1), new double3(0.46, 0.04, 0.46), new double3(Math.PI / 2, 0, 0)));
-                    o.Add(P("box", "iron_plate", new double3(0.06, 0.66, -0.1), new double3(PLINTH, 0.2, PLINTH)));
-                    for (int k = 0; k < 3; k++) o.Add(P("cylinder", "timber", new double3(-0.3 + k * 0.06, 0.12 + k * PLINTH, -0.3), new double3(PLINTH, 0.7, PLINTH), new double3(0, 0, Math.PI / 2)));
+                    o.Add(P("box", "iron_plate", new double3(0.06, 0.66, -0.1), new double3(0.16, 0.2, 0.16)));
+                    for (int k = 0; k < 3; k++) o.Add(P("cylinder", "timber", new double3(-0.3 + k * 0.06, 0.12 + k * 0.16, -0.3), new double3(0.16, 0.7, 0.16), new double3(0, 0, Math.PI / 2)));
                     return o;
                 }
                 case "smelter":
@@ -308,9 +306,9 @@ namespace FenleZo.Build
                     o.Add(P("stoneplate", "stone_plate", new double3(0, 0.05, 0), new double3(0.34, 0.1, 0.34)));
                     o.Add(P("woodpost", "timber", new double3(0, 0.78, 0), new double3(0.11, 1.42, 0.11)));
                     o.Add(P("woodbeam", "timber", new double3(0.09, 1.46, 0), new double3(0.28, 0.07, 0.07)));
-                    o.Add(P("box", "iron_plate", new double3(0.2, 1.38, 0), new double3(PLINTH, 0.04, PLINTH)));
+                    o.Add(P("box", "iron_plate", new double3(0.2, 1.38, 0), new double3(0.16, 0.04, 0.16)));
                     o.Add(P("cone", "iron_plate", new double3(0.2, 1.32, 0), new double3(0.22, 0.12, 0.22)));
-                    o.Add(P("sphere", on ? "lamp_block" : "glass", new double3(0.2, 1.20, 0), new double3(PLINTH, 0.18, PLINTH)));
+                    o.Add(P("sphere", on ? "lamp_block" : "glass", new double3(0.2, 1.20, 0), new double3(0.16, 0.18, 0.16)));
                     return o;
                 }
                 case "ability_editor":
@@ -330,7 +328,7 @@ namespace FenleZo.Build
                 {
                     // Soil rows in a wood-edged plot.
                     var o = new List<Part> { P("dirtblock", "dirt", new double3(0, 0.06, 0), new double3(1.0, 0.12, 1.0)) };
-                    for (int k = 0; k < 3; k++) o.Add(P("dirtblock", "dirt", new double3(0, PLINTH, -0.3 + k * 0.3), new double3(0.96, 0.10, PLINTH)));
+                    for (int k = 0; k < 3; k++) o.Add(P("dirtblock", "dirt", new double3(0, 0.16, -0.3 + k * 0.3), new double3(0.96, 0.10, 0.16)));
                     for (int k = 0; k < 2; k++) { double sx = k == 0 ? -1 : 1; o.Add(P("woodbeam", "timber", new double3(sx * 0.52, 0.08, 0), new double3(0.06, 0.10, 1.04))); }
                     return o;
                 }

@@ -12,11 +12,7 @@ namespace FenleZo.Data
         /// <summary>@brief 소비/부품: 씨앗·화살·힐팩·이벤트 아이템 등 전부 미목록 — JS 기본값 0.5.</summary>
         public const float DEFAULT = 0.5f;
 
-        /// <summary>
-        /// Shared with ore_T8 to ore_T10 below, so changing it also changes the weight of those gem
-        /// ores.
-        /// </summary>
-        private const float FOOD_KG = 0.4f;   // 음식 키(Food.FOOD)와 보석 원석의 무게.
+        private const float FOOD_KG = 0.4f;   // 음식 키(Food.FOOD)의 무게.
 
         /// @brief 방어구 부위별 무게 — 개별 방어구마다 등록하지 않고 부위 기본 무게로 파생한다.
         private static readonly Dictionary<string, float> ARMOR_KG = new Dictionary<string, float>
@@ -56,7 +52,7 @@ namespace FenleZo.Data
             if (key.StartsWith("ingot_")) return 5f;
             // This must come before the general "ore_" rule. The "ore_T1" prefix also matches
             // "ore_T10" and "ore_T11", which is why T10 is checked by name here.
-            if (key.StartsWith("ore_T8") || key.StartsWith("ore_T9") || key.StartsWith("ore_T10")) return FOOD_KG;  // 사파이어·에메랄드·다이아몬드 원석은 가벼운 편.
+            if (key.StartsWith("ore_T8") || key.StartsWith("ore_T9") || key.StartsWith("ore_T10")) return 0.4f;  // 사파이어·에메랄드·다이아몬드 원석은 가벼운 편.
             if (key.StartsWith("ore_")) return 4f;
             if (key.StartsWith("spec_")) return 0.5f;
             if (key.StartsWith("crop_")) return 0.3f;
