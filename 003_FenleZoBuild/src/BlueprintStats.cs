@@ -173,7 +173,7 @@ namespace FenleZo.Build
                 foreach (var kv in attrAcc) if (kv.Value > molPow) { molPow = kv.Value; molAttr = kv.Key; }
                 // Heavier weapons hit harder: weight 5 multiplies attack by 1 + 5 × 0.12 = 1.6 on
                 // top of the 3.6 scale.
-                float atkOut = atk * WEAPON_ATK_SCALE * (1 + weight * 0.12f);
+                float atkOut = atk * WEAPON_ATK_SCALE * (1 + weight * Materials.WEIGHT_ATK_BONUS);
                 return new WeaponStats
                 {
                     Line = line,

@@ -357,9 +357,8 @@ namespace FenleZo.Build
             // product truncated to int first. So neighbouring cells scatter across variants, and
             // the same cell always gives the same variant.
             long h = (int)((long)MathJs.RoundI(gx) * 73856093L) ^ (int)((long)MathJs.RoundI(gy) * 19349663L);
-            // The hash can be negative, so Math.Abs maps it before the modulo, giving a result in
-            // 0..2. The divisor 3 matches BUILDING_VARIANTS and must change with it.
-            return (int)(Math.Abs(h) % 3);
+            // The hash can be negative, so Math.Abs maps it before the modulo, giving 0..2.
+            return (int)(Math.Abs(h) % BUILDING_VARIANTS);
         }
     }
 }

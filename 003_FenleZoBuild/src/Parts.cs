@@ -912,14 +912,14 @@ namespace FenleZo.Build
             {
                 // A bow gains 2.2× the attack contributed by plank and dirt parts, on top of their
                 // normal share.
-                if (plankPower > 0) atk += plankPower * 2.2f;
-                if (power && feated) { auto = true; aSpd += 0.55f; }
+                if (plankPower > 0) atk += plankPower * BlueprintStats.BOW_SYNERGY;
+                if (power && feated) { auto = true; aSpd += BlueprintStats.AUTO_XBOW_ATKSPD; }
             }
 
             double impRate = cnt != 0 ? (double)impur / cnt : 0;
             // Impurity cuts durability by up to 70% when every part is impure. The result is never
             // below 1.
-            int dMax = (int)Math.Max(1, MathJs.Round(dur * (1 - impRate * 0.7) * 2));
+            int dMax = (int)Math.Max(1, MathJs.Round(dur * (1 - impRate * 0.7) * BlueprintStats.WEAPON_DUR_SCALE));
             double spTag = cnt != 0 ? Math.Max(maxX - minX, Math.Max(maxY - minY, maxZ - minZ)) : 0;
             // Each unit of the largest bounding-box extent beyond 1 adds 0.4 range. Example:
             // coreRange 1.5 with a 2.5-long build gives 2.1.
@@ -929,7 +929,7 @@ namespace FenleZo.Build
             // kept.
             foreach (var kv in attrPowers) if (kv.Value > attrPow) { attrPow = kv.Value; attr = kv.Key; }
             // Heavier builds hit harder: each weight unit adds 12% attack.
-            double arq = atk * 3.6f * (1 + weight * 0.12f);
+            double arq = atk * BlueprintStats.WEAPON_ATK_SCALE * (1 + weight * Materials.WEIGHT_ATK_BONUS);
             return new PartsWeaponStats
             {
                 Atk = MathJs.Round(arq * 10) / 10,
