@@ -102,7 +102,7 @@ namespace FenleZo.Audio
         private Mulberry32 _rng = new(0x5EED1234u);
 
         // per-frame cap per procedural sound
-        private readonly int[] _frameCount = new int[25];
+        private readonly int[] _frameCount = new int[(int)ProcSound.Count];
         private int _frameStamp = -1;
 
         // Mute: Settings.Mute is the persisted power switch.
@@ -138,7 +138,7 @@ namespace FenleZo.Audio
             _bgm[1] = MakeDedicated("bgmB", false);
 
             _files.BeginLoad();
-            _proc.BeginBake(44100);
+            _proc.BeginBake(WebAudioDsp.SR);
 
             Events.On<SfxEvent>(OnSfx);
             Events.On<Thunder>(OnThunder);
@@ -357,8 +357,7 @@ namespace FenleZo.Audio
                               float pan, float pitch, bool positional, float tx, float ty)
         {
             // The per-sound counters reset on the first call of each new frame, so the cap of 3
-            // counts calls within one frame only. The array of 25 must cover every ProcSound
-            // value, or the index throws.
+            // counts calls within one frame only.
             if (Time.frameCount != _frameStamp) { Array.Clear(_frameCount, 0, _frameCount.Length); _frameStamp = Time.frameCount; }
             // A fourth request for the same timbre in one frame is dropped, even when a file
             // override would have played it.

@@ -8,14 +8,13 @@ namespace FenleZo.Audio
     public sealed class FileClipBank
     {
         /// <summary>
-        /// Indexed by ClipId; BeginLoad fills exactly four entries, so the enum values in use must
-        /// stay within 0..3.
+        /// Indexed by ClipId.
         /// </summary>
-        readonly AudioClip[] _single = new AudioClip[4];
-        readonly AudioClip[][] _group = new AudioClip[11][];
-        readonly int[] _groupCount = new int[11];
-        readonly AudioClip[] _bgm = new AudioClip[4];
-        readonly AudioClip[] _override = new AudioClip[25];
+        readonly AudioClip[] _single = new AudioClip[(int)ClipId.Count];
+        readonly AudioClip[][] _group = new AudioClip[(int)ClipGroup.Count][];
+        readonly int[] _groupCount = new int[(int)ClipGroup.Count];
+        readonly AudioClip[] _bgm = new AudioClip[(int)BgmTrack.Count];
+        readonly AudioClip[] _override = new AudioClip[(int)ProcSound.Count];
 
         /// <summary>
         /// One entry per outstanding request; empty means every load has finished, successfully or
@@ -40,10 +39,10 @@ namespace FenleZo.Audio
 
         public void BeginLoad()
         {
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < (int)ClipId.Count; i++)
                 Kick(AudioPaths.Path((ClipId)i), 0, i, 0);
 
-            for (int g = 0; g < 11; g++)
+            for (int g = 0; g < (int)ClipGroup.Count; g++)
             {
                 string[] paths = AudioPaths.Paths((ClipGroup)g);
                 // Slots are sized to the path list before any request completes, so Poll can write
@@ -53,10 +52,10 @@ namespace FenleZo.Audio
                     Kick(paths[v], 1, g, v);
             }
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < (int)BgmTrack.Count; i++)
                 Kick(AudioPaths.Path((BgmTrack)i), 2, i, 0);
 
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < (int)ProcSound.Count; i++)
             {
                 string p = AudioPaths.OverridePath((ProcSound)i);
                 // Sounds without an override path are never requested and their slot stays null.

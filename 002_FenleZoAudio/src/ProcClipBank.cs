@@ -31,13 +31,13 @@ namespace FenleZo.Audio
             ProcSound.FireBed, ProcSound.MonsterDrone,
         };
 
-        readonly AudioClip[][] _clips = new AudioClip[25][];
-        readonly float[][]     _gain  = new float[25][];
+        readonly AudioClip[][] _clips = new AudioClip[(int)ProcSound.Count][];
+        readonly float[][]     _gain  = new float[(int)ProcSound.Count][];
         /// <summary>
         /// Number of variants delivered so far; variants arrive in index order per sound, so the
         /// first _have entries are filled.
         /// </summary>
-        readonly int[]         _have  = new int[25];
+        readonly int[]         _have  = new int[(int)ProcSound.Count];
         /// <summary>
         /// Written by the worker task, drained on the main thread in Poll.
         /// </summary>
@@ -57,7 +57,7 @@ namespace FenleZo.Audio
         public bool Ready { get; private set; }
         public bool PadsRequested { get; private set; }
 
-        int _sr = 44100;
+        int _sr = WebAudioDsp.SR;
 
         public void BeginBake(int sampleRate)
         {
@@ -67,7 +67,7 @@ namespace FenleZo.Audio
             _sr = sampleRate;
             // Arrays are sized here, before any bake runs, so Poll can index them without
             // allocation.
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < (int)ProcSound.Count; i++)
             {
                 int n = ProcSynth.VariantCount((ProcSound)i);
                 _clips[i] = new AudioClip[n];
