@@ -60,7 +60,7 @@ namespace FenleZo.Net
                 AuthSession.IsAdmin = res.IsAdmin;
                 AuthSession.TutorialDone = res.TutorialDone;
                 onOk?.Invoke(res);
-            }, onError: onError, timeoutSec: 15, maxRetry: 2);
+            }, onError: onError, timeoutSec: NetConfig.TIMEOUT_SEC, maxRetry: NetConfig.GET_RETRY);
 
         /// <summary>
         /// With a null body PostJson sends "{}"; TutorialDone is set only after a reply that
@@ -94,7 +94,7 @@ namespace FenleZo.Net
                 var env = NetJson.DeserializeOr<RankingEnvelope>(text);
                 onOk?.Invoke(env?.Ranking ?? new List<RankRow>());
             }, onError: e => { onError?.Invoke(e); onOk?.Invoke(new List<RankRow>()); },
-               timeoutSec: 15, maxRetry: 2);
+               timeoutSec: NetConfig.TIMEOUT_SEC, maxRetry: NetConfig.GET_RETRY);
 
         /// <summary>
         /// SessionId is stored even when it is null; SaveProgress later puts it on every save.
@@ -145,7 +145,7 @@ namespace FenleZo.Net
             return PostJson<SaveDto, SaveResult>("/api/save", save, true,
                 onOk: r => { if (r?.Version != null) save.Version = r.Version; onOk?.Invoke(r); },
                 onError: onError,
-                timeoutSec: 45);
+                timeoutSec: NetConfig.TIMEOUT_SAVE_SEC);
         }
 
         /// <summary>
@@ -210,7 +210,7 @@ namespace FenleZo.Net
                 // Like the ranking, a failed fetch still gives onOk an empty map after onError.
                 onOk?.Invoke(env?.Skins ?? new Dictionary<string, ItemSkin>());
             }, onError: e => { onError?.Invoke(e); onOk?.Invoke(new Dictionary<string, ItemSkin>()); },
-               timeoutSec: 15, maxRetry: 2);
+               timeoutSec: NetConfig.TIMEOUT_SEC, maxRetry: NetConfig.GET_RETRY);
 
         public static ApiHandle SaveItemSkins(Dictionary<string, ItemSkin> skins, System.Action<AdminSaveResult> onOk, System.Action<ApiError> onError)
             => PostJson("/api/itemskins", new ItemSkinsRequest { Skins = skins }, true, onOk, onError, timeoutSec: 45);
@@ -224,7 +224,7 @@ namespace FenleZo.Net
                 var env = NetJson.DeserializeOr<CreatureAnimsEnvelope>(text);
                 onOk?.Invoke(env?.Anims ?? new Dictionary<string, JToken>());
             }, onError: e => { onError?.Invoke(e); onOk?.Invoke(new Dictionary<string, JToken>()); },
-               timeoutSec: 15, maxRetry: 2);
+               timeoutSec: NetConfig.TIMEOUT_SEC, maxRetry: NetConfig.GET_RETRY);
 
         public static ApiHandle SaveCreatureAnims(Dictionary<string, JToken> anims, System.Action<AdminSaveResult> onOk, System.Action<ApiError> onError)
             => PostJson("/api/creatureanims", new CreatureAnimsRequest { Anims = anims }, true, onOk, onError, timeoutSec: 45);
@@ -238,7 +238,7 @@ namespace FenleZo.Net
                 onOk?.Invoke(m);
             }, onError: e => { onError?.Invoke(e);
                 onOk?.Invoke(new MarketPrices { Prices = new Dictionary<string, float>() }); },
-               timeoutSec: 15, maxRetry: 2);
+               timeoutSec: NetConfig.TIMEOUT_SEC, maxRetry: NetConfig.GET_RETRY);
 
         /// <summary>
         /// A multiplier of zero or less counts as 1, and the result is never below 1. For example,
@@ -255,14 +255,14 @@ namespace FenleZo.Net
                 if (!NetJson.TryDeserialize<TRes>(text, out var res, out var err) || res == null)
                 { onError?.Invoke(ApiError.Parse(err ?? text)); return; }
                 onOk?.Invoke(res);
-            }, onError: onError, timeoutSec: 15, maxRetry: 2);
+            }, onError: onError, timeoutSec: NetConfig.TIMEOUT_SEC, maxRetry: NetConfig.GET_RETRY);
 
         /// <summary>
         /// Order: adopt updates session state first, then onOk. Both are skipped if the reply does
         /// not parse or is null.
         /// </summary>
         internal static ApiHandle PostJson<TReq, TRes>(string path, TReq body, bool auth, System.Action<TRes> onOk, System.Action<ApiError> onError,
-                                                        System.Action<TRes> adopt = null, int timeoutSec = 15)
+                                                        System.Action<TRes> adopt = null, int timeoutSec = NetConfig.TIMEOUT_SEC)
             where TRes : class
         {
             // A null body is sent as "{}", so the server always gets a JSON object.

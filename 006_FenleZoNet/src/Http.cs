@@ -40,11 +40,11 @@ namespace FenleZo.Net
         internal const string CT_JSON = "application/json";
 
         internal static ApiHandle Get(string path, bool auth,
-            Action<string> onOk, Action<ApiError> onError, int timeoutSec = 15, int maxRetry = 2)
+            Action<string> onOk, Action<ApiError> onError, int timeoutSec = NetConfig.TIMEOUT_SEC, int maxRetry = NetConfig.GET_RETRY)
             => Send("GET", path, null, auth, onOk, onError, timeoutSec, maxRetry);
 
         internal static ApiHandle Post(string path, string json, bool auth,
-            Action<string> onOk, Action<ApiError> onErr, int timeoutSec = 15)
+            Action<string> onOk, Action<ApiError> onErr, int timeoutSec = NetConfig.TIMEOUT_SEC)
             => Send("POST", path, json ?? "{}", auth, onOk, onErr, timeoutSec, 0);
 
         internal static ApiHandle Send(string method, string path, string body, bool auth,
@@ -117,7 +117,7 @@ namespace FenleZo.Net
                 bool transient = err.Kind == ApiErrorKind.Network || err.Kind == ApiErrorKind.Timeout || err.Kind == ApiErrorKind.Server;
                 if (attempt < retries && transient)
                 {
-                    float wait = 0.6f * (attempt + 1);
+                    float wait = NetConfig.RETRY_BACKOFF_SEC * (attempt + 1);
                     float t = 0f;
                     while (t < wait) { t += Time.unscaledDeltaTime; yield return null; }
                     if (h.IsCancelled) { h.IsDone = true; yield break; }

@@ -34,10 +34,10 @@ namespace FenleZo.Net
                 };
                 Net.OnPeerChange = (pid, joined, _) =>
                 {
-                    if (joined) { EnsurePlayer(pid); Net.SendBlueprints("all", GetBlueprints?.Invoke()); }
+                    if (joined) { EnsurePlayer(pid); Net.SendBlueprints(MpProtocol.TO_ALL, GetBlueprints?.Invoke()); }
                     else DropPlayer(pid);
                 };
-                Net.OnBlueprints = (_, bps) => { MergeBlueprints?.Invoke(bps); Net.SendBlueprints("all", GetBlueprints?.Invoke()); };
+                Net.OnBlueprints = (_, bps) => { MergeBlueprints?.Invoke(bps); Net.SendBlueprints(MpProtocol.TO_ALL, GetBlueprints?.Invoke()); };
             }
             else if (Net.IsGuest)
             {

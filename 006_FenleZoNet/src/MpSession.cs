@@ -42,25 +42,25 @@ namespace FenleZo.Net
         public void SendInput(InputCommand input)
         {
             if (_transport == null || Role != NetRole.Guest) return;
-            _transport.Send(0, new NetMessage { T = "input", Input = input });
+            _transport.Send(MpProtocol.HOST_PID, new NetMessage { T = MpProtocol.T_INPUT, Input = input });
         }
 
         public void SendAction(ActionCommand action)
         {
             if (_transport == null || Role != NetRole.Guest) return;
-            _transport.Send(0, new NetMessage { T = "action", Action = action });
+            _transport.Send(MpProtocol.HOST_PID, new NetMessage { T = MpProtocol.T_ACTION, Action = action });
         }
 
         public void BroadcastSnapshot(NetSnapshot snap)
         {
             if (_transport == null || Role != NetRole.Host) return;
-            _transport.Send("all", new NetMessage { T = "snapshot", Snap = snap });
+            _transport.Send(MpProtocol.TO_ALL, new NetMessage { T = MpProtocol.T_SNAPSHOT, Snap = snap });
         }
 
         public void SendBlueprints(object to, List<Blueprint> blueprints)
         {
             if (_transport == null || blueprints == null || blueprints.Count == 0) return;
-            _transport.Send(to, new NetMessage { T = "bps", Blueprints = blueprints });
+            _transport.Send(to, new NetMessage { T = MpProtocol.T_BPS, Blueprints = blueprints });
         }
 
         public void Close() { _transport?.Close(); _transport = null; Peers.Clear(); }
@@ -70,23 +70,23 @@ namespace FenleZo.Net
             if (msg == null || msg.T == null) return;
             switch (msg.T)
             {
-                case "input":
+                case MpProtocol.T_INPUT:
                     if (Role == NetRole.Host && msg.Input != null) OnInput?.Invoke(from, msg.Input);
                     break;
-                case "action":
+                case MpProtocol.T_ACTION:
                     if (Role == NetRole.Host && msg.Action != null) OnAction?.Invoke(from, msg.Action);
                     break;
-                case "snapshot":
+                case MpProtocol.T_SNAPSHOT:
                     if (Role == NetRole.Guest && msg.Snap != null) OnSnapshot?.Invoke(msg.Snap);
                     break;
-                case "peer":
+                case MpProtocol.T_PEER:
                 {
                     int pid = msg.Pid ?? from;
                     if (msg.Joined == true) Peers[pid] = msg.Name ?? ""; else Peers.Remove(pid);
                     OnPeerChange?.Invoke(pid, msg.Joined == true, msg.Name ?? "");
                     break;
                 }
-                case "bps":
+                case MpProtocol.T_BPS:
                     if (msg.Blueprints != null) OnBlueprints?.Invoke(from, msg.Blueprints);
                     break;
             }

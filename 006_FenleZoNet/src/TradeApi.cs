@@ -222,7 +222,7 @@ namespace FenleZo.Net
         /// <summary>
         /// Exact, case-sensitive match on "pending"; any other status counts as not pending.
         /// </summary>
-        public bool IsPending { get { return Status == "pending"; } }
+        public bool IsPending { get { return Status == TradeOfferStatus.Pending; } }
         public int PriceI { get { return Core.MathJs.RoundI(Price); } }  // Price 를 반올림한 정수
     }
 

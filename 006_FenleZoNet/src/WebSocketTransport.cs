@@ -120,7 +120,7 @@ namespace FenleZo.Net
                 {
                     switch ((string)ctrl)
                     {
-                        case "peer": _onPeer?.Invoke((int?)o["pid"] ?? 0, (string)o["name"] ?? "", (bool?)o["joined"] == true); break;
+                        case MpProtocol.T_PEER: _onPeer?.Invoke((int?)o["pid"] ?? 0, (string)o["name"] ?? "", (bool?)o["joined"] == true); break;
                         case "host-left": _onHostLeft?.Invoke(); break;
                         case "local-closed": HandleClosed(); return;
                         case "local-error": Debug.LogWarning("[Mp] 소켓 오류: " + (string)o["reason"]); break;
@@ -198,7 +198,7 @@ namespace FenleZo.Net
             {
                 if (error != null) { try { ws.Abort(); } catch { } onError?.Invoke(error); return; }
                 var ctrl = (string)hand["ctrl"];
-                if (ctrl == "reject")
+                if (ctrl == MpProtocol.T_REJECT)
                 {
                     var reason = (string)hand["reason"];
                     try { ws.Abort(); } catch { }
