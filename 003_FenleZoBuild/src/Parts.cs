@@ -5,7 +5,7 @@ using double3 = Unity.Mathematics.double3;
 
 namespace FenleZo.Build
 {
-    /// <summary>4단계: Blockland식 파츠 빌드 + 부품 합성 스탯.
+    /// <summary>Blockland식 파츠 빌드 + 부품 합성 스탯.
     /// 파츠 조립물의 절차 생성(지붕·열린구간·벽구멍·접합판 등)과 파츠→
     /// 무기/갑옷/건물 스탯.</summary>
     public static class Parts
