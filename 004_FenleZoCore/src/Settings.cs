@@ -126,12 +126,12 @@ namespace FenleZo.Core
         public static void SetDofStrength(float v)  { v = Clamp(v, 0.2f, 2f, 1f);    if (Current.DofStrength == v) return; Current.DofStrength = v; Changed(nameof(Current.DofStrength)); }
         public static void SetRenderScale(float v)  { v = Clamp(v, 0.5f, 1f, 1f);    if (Current.RenderScale == v) return; Current.RenderScale = v; MarkCustom(); Changed(nameof(Current.RenderScale)); }
         public static void SetViewDistance(float v) { v = Clamp(v, 0.6f, 1.6f, 1f);  if (Current.ViewDistance == v) return; Current.ViewDistance = v; MarkCustom(); Changed(nameof(Current.ViewDistance)); }
-        public static void SetGrassDensity(float v) { v = Mathf01(v);                 if (Current.GrassDensity == v) return; Current.GrassDensity = v; MarkCustom(); Changed(nameof(Current.GrassDensity)); }
+        public static void SetGrassDensity(float v) { v = ClampGrassDensity(v);       if (Current.GrassDensity == v) return; Current.GrassDensity = v; MarkCustom(); Changed(nameof(Current.GrassDensity)); }
         public static void SetShadows(RFShadowQuality v) { if (Current.Shadows == v) return; Current.Shadows = v; MarkCustom(); Changed(nameof(Current.Shadows)); }
         /// <summary>
         /// Unlike Clamp, 0 is kept here. NaN becomes 1, and 2 becomes 1.4.
         /// </summary>
-        static float Mathf01(float v) => float.IsNaN(v) ? 1f : (v < 0f ? 0f : (v > 1.4f ? 1.4f : v));   // 초원 하한 0 = 풀 없음 허용
+        static float ClampGrassDensity(float v) => float.IsNaN(v) ? 1f : (v < 0f ? 0f : (v > 1.4f ? 1.4f : v));   // 초원 하한 0 = 풀 없음 허용
         static void MarkCustom() => Current.GfxQuality = GfxQuality.Custom;
         public static void SetFpsLimit(int v)       { v = ClampFps(v); if (Current.FpsLimit == v) return; Current.FpsLimit = v; Changed(nameof(Current.FpsLimit)); }
         /// <summary>
