@@ -99,7 +99,7 @@ namespace FenleZo.Build
                 float atk = 0, dur = 0, hp = 0, def = 0, crit = 0, spd = 0, weight = 0;
                 // 확장 스탯(치명·흡혈·이속·다중 사격·관통·튕김·처형)
                 float cdm = 0, lif = 0, ms = 0, mul = 0, pier = 0, bnc = 0, exh = 0;
-                bool undy = false, nemesis = false;
+                bool undying = false, nemesis = false;
                 var attrAcc = new Dictionary<AttrKind, float>(); int impurities = 0;
                 foreach (var v in bp.Voxels)
                 {
@@ -111,7 +111,7 @@ namespace FenleZo.Build
                     // Execute threshold takes the highest single material value, not a sum, and is
                     // not scaled by voxel volume.
                     if (st.ExecHp.HasValue) exh = Unity.Mathematics.math.max(exh, st.ExecHp.Value); // 처형 역치는 최대값
-                    if (st.Undying) undy = true; if (st.Nemesis) nemesis = true;
+                    if (st.Undying) undying = true; if (st.Nemesis) nemesis = true;
                     weight += Materials.MatWeight(v.Mat) * cv;
                     // 불순물 재료만 속성 강도를 누적한다.
                     if (st.Impurity)
@@ -184,7 +184,7 @@ namespace FenleZo.Build
                     Weight = JsMath.Round(weight * 10) / 10,
                     CritDmg = JsMath.Round(cdm * 100) / 100, Lifesteal = JsMath.Round(lif * 100) / 100, MoveSpd = JsMath.Round(ms * 100) / 100,
                     Multishot = (int)JsMath.Round(mul), Pierce = (int)JsMath.Round(pier), Bounce = (int)JsMath.Round(bnc),
-                    ExecHp = exh, Undying = undy, Nemesis = nemesis,
+                    ExecHp = exh, Undying = undying, Nemesis = nemesis,
                     Attr = molAttr,
                     AttrPow = molPow,
                     Voxels = n,

@@ -870,7 +870,7 @@ namespace FenleZo.Build
             double execHp = 0;
             bool undying = false, nemesis = false;
             double plankPower = 0; // 널빤지·흙 부품의 공격력 합 — 활에서 추가 공격력
-            bool power = false, feated = false; // 모터/엔진 + 피더 → 활 자동 발사
+            bool power = false, feeder = false; // 모터/엔진 + 피더 → 활 자동 발사
             int impur = 0;
             var attrPowers = new Dictionary<AttrKind, double>();
             double minX = double.PositiveInfinity, maxX = double.NegativeInfinity;
@@ -894,7 +894,7 @@ namespace FenleZo.Build
                 if (mst.Undying) undying = true; if (mst.Nemesis) nemesis = true;
                 if (pt.Mat == "plank" || pt.Mat == "dirt") plankPower += (mst.Atk) * vol;
                 else if (pt.Mat == "motor" || pt.Mat == "engine") power = true;
-                else if (pt.Mat == "feeder") feated = true;
+                else if (pt.Mat == "feeder") feeder = true;
                 if (mst.Impurity)
                 {
                     impur++;
@@ -913,28 +913,28 @@ namespace FenleZo.Build
                 // A bow gains 2.2× the attack contributed by plank and dirt parts, on top of their
                 // normal share.
                 if (plankPower > 0) atk += plankPower * BlueprintStats.BOW_SYNERGY;
-                if (power && feated) { auto = true; aSpd += BlueprintStats.AUTO_XBOW_ATKSPD; }
+                if (power && feeder) { auto = true; aSpd += BlueprintStats.AUTO_XBOW_ATKSPD; }
             }
 
             double impRate = cnt != 0 ? (double)impur / cnt : 0;
             // Impurity cuts durability by up to 70% when every part is impure. The result is never
             // below 1.
             int dMax = (int)Math.Max(1, MathJs.Round(dur * (1 - impRate * 0.7) * BlueprintStats.WEAPON_DUR_SCALE));
-            double spTag = cnt != 0 ? Math.Max(maxX - minX, Math.Max(maxY - minY, maxZ - minZ)) : 0;
+            double span = cnt != 0 ? Math.Max(maxX - minX, Math.Max(maxY - minY, maxZ - minZ)) : 0;
             // Each unit of the largest bounding-box extent beyond 1 adds 0.4 range. Example:
             // coreRange 1.5 with a 2.5-long build gives 2.1.
-            double spArq = Math.Round(coreRange + Math.Max(0, spTag - 1) * 0.4, 2, MidpointRounding.AwayFromZero);
+            double range = Math.Round(coreRange + Math.Max(0, span - 1) * 0.4, 2, MidpointRounding.AwayFromZero);
             AttrKind? attr = null; double attrPow = 0;
             // The attribute with the largest summed power wins. On a tie the first one found is
             // kept.
             foreach (var kv in attrPowers) if (kv.Value > attrPow) { attrPow = kv.Value; attr = kv.Key; }
             // Heavier builds hit harder: each weight unit adds 12% attack.
-            double arq = atk * BlueprintStats.WEAPON_ATK_SCALE * (1 + weight * Materials.WEIGHT_ATK_BONUS);
+            double atkOut = atk * BlueprintStats.WEAPON_ATK_SCALE * (1 + weight * Materials.WEIGHT_ATK_BONUS);
             return new PartsWeaponStats
             {
-                Atk = MathJs.Round(arq * 10) / 10,
+                Atk = MathJs.Round(atkOut * 10) / 10,
                 DurMax = dMax,
-                Range = spArq,
+                Range = range,
                 Weight = MathJs.Round(weight * 10) / 10,
                 AtkSpd = MathJs.Round(aSpd * 100) / 100,
                 Attr = attr,
