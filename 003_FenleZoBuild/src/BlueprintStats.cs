@@ -397,13 +397,12 @@ namespace FenleZo.Build
                 var thrustCells = new HashSet<string>(); var engineCells = new HashSet<string>();
                 foreach (var vx in bp.Voxels!)
                 {
-                    var vix = vx;
-                    var vk = vix.X + "," + vix.Y + "," + vix.Z;
+                    var vk = vx.X + "," + vx.Y + "," + vx.Z;
                     // Voxel keys use the raw coordinates while motor group and pivot keys are
                     // truncated to integers; both sides must give the same text for a cell to
                     // match.
-                    if (Materials.ThrustPartKeys.Contains(vix.Mat!)) thrustCells.Add(vk);
-                    if (vix.Mat == "engine") engineCells.Add(vk);
+                    if (Materials.ThrustPartKeys.Contains(vx.Mat!)) thrustCells.Add(vk);
+                    if (vx.Mat == "engine") engineCells.Add(vk);
                 }
                 if (thrustCells.Count > 0)
                     foreach (var m in bp.Motors)

@@ -356,7 +356,7 @@ namespace FenleZo.Build
             // Grid coordinates are rounded, multiplied by two large constants and XORed, with each
             // product truncated to int first. So neighbouring cells scatter across variants, and
             // the same cell always gives the same variant.
-            long h = (int)((long)MathJs.RoundI(gx) * 73856093L) ^ (int)((long)MathJs.RoundI(gy) * 19349663L);
+            long h = (int)(MathJs.RoundI(gx) * 73856093L) ^ (int)(MathJs.RoundI(gy) * 19349663L);
             // The hash can be negative, so Math.Abs maps it before the modulo, giving 0..2.
             return (int)(Math.Abs(h) % BUILDING_VARIANTS);
         }

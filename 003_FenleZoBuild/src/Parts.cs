@@ -574,7 +574,7 @@ namespace FenleZo.Build
             outList.Add(new Part
             {
                 Kind = fmKind, P = pos, S = scale, R = double3.zero, Mat = fmMat,
-                Col = Ap.Mat == "plaster" ? (int?)null : Ap.Col,
+                Col = Ap.Mat == "plaster" ? null : Ap.Col,
             });
         }
 

@@ -207,7 +207,7 @@ public static class VoxelScale
         // An explicit vscale wins over the fine flag.
         if (vscale != null) return vscale;
         // Neither set returns null, which later reads as scale 1.
-        return fine == true ? (float?)0.5f : null;
+        return fine == true ? 0.5f : null;
     }
 }
 
