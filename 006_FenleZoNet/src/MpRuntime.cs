@@ -20,15 +20,13 @@ namespace FenleZo.Net
         {
             if (Net.IsHost)
             {
-                Net.OnInput = (from, input) =>
+                Net.OnInput = (pid, input) =>
                 {
-                    int pid = from;
                     EnsurePlayer(pid);
                     Sim.ApplyInput(input.Cmd, input.Force, pid);
                 };
-                Net.OnAction = (from, action) =>
+                Net.OnAction = (pid, action) =>
                 {
-                    int pid = from;
                     EnsurePlayer(pid);
                     if (action.Act != null) Sim.ApplyAction(action.Act, pid);
                 };

@@ -167,7 +167,7 @@ namespace FenleZo.Net
                 if (j.Type == JTokenType.Object)
                     return new float3((float?)j["x"] ?? 0f, (float?)j["y"] ?? 0f, (float?)j["z"] ?? 0f);
                 // Any other token gives null for the nullable type and the zero vector otherwise.
-                return t == typeof(float3?) ? null : (object)new float3(0f, 0f, 0f);
+                return t == typeof(float3?) ? null : new float3(0f, 0f, 0f);
             }
         }
 
@@ -189,7 +189,7 @@ namespace FenleZo.Net
                     return new double3((double)j[0], (double)j[1], (double)j[2]);
                 if (j.Type == JTokenType.Object)
                     return new double3((double?)j["x"] ?? 0d, (double?)j["y"] ?? 0d, (double?)j["z"] ?? 0d);
-                return t == typeof(double3?) ? null : (object)new double3(0d, 0d, 0d);
+                return t == typeof(double3?) ? null : new double3(0d, 0d, 0d);
             }
         }
     }

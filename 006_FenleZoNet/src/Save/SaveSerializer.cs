@@ -92,26 +92,25 @@ namespace FenleZo.Net.Save
             c.LastSeenTradeTs = sim.LastSeenTradeTs;
             c.BaseChosen = st.BaseChosen;
             c.DiscoveredMats = ToList(sim.DiscoveredMats);
-            CharacterSave cExp = c;
             // Zero or negative time left is stored as null, meaning no expedition is running.
-            cExp.ExpLeft = (
+            c.ExpLeft = (
                 sim.ExpeditionLeft
-                > 0.0 ? (sim.ExpeditionLeft) : ((float?)null)
+                > 0.0 ? (sim.ExpeditionLeft) : null
             );
-            cExp.ExpTotal = (
+            c.ExpTotal = (
                 sim.ExpeditionTotal
-                > 0.0 ? (sim.ExpeditionTotal) : ((float?)null)
+                > 0.0 ? (sim.ExpeditionTotal) : null
             );
             // The chunk coordinates follow ExpeditionLeft, not their own values, so a finished
             // expedition saves all four fields as null together. Restore then reads each null back
             // as 0.
-            cExp.ExpCx = (
+            c.ExpCx = (
                 sim.ExpeditionLeft
-                > 0.0 ? (sim.ExpeditionCx) : ((int?)null)
+                > 0.0 ? (sim.ExpeditionCx) : null
             );
-            cExp.ExpCy = (
+            c.ExpCy = (
                 sim.ExpeditionLeft
-                > 0.0 ? (sim.ExpeditionCy) : ((int?)null)
+                > 0.0 ? (sim.ExpeditionCy) : null
             );
             c.StarterCampfireKitGranted = (
                 sim.StarterCampfireKitGranted
@@ -528,7 +527,7 @@ namespace FenleZo.Net.Save
             // Time is restored only when a day is saved; a missing tick then defaults to 0.
             if (c.TimeDay.HasValue)
                 sim.Time.SetTime(
-                    (float)c.TimeDay.Value,
+                    c.TimeDay.Value,
                     c.TimeT ?? 0
                 );
             // Ground-moisture values are clamped to [0, 1]; an older save
