@@ -581,7 +581,7 @@ namespace FenleZo.Audio
 
         private void RecomputeProx(Sim.Sim sim)
         {
-            float fire = 0, mon = 0;
+            float fire = 0;
             var bs = sim.Base.Bases;
             for (int i = 0; i < bs.Count; i++)
             {

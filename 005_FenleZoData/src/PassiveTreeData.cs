@@ -208,7 +208,7 @@ public static class PassiveTreeData
                     // Twigs default to Minor when no kind is given.
                     var kind = tw.Kind ?? PassiveKind.Minor;
                     float nx = anchor.X + dx, ny = anchor.Y + dy;
-                    var node = Add(tw.Id, tw.Name, AuraDesc(tw.Aura), tw.Icon, spec.Branch, kind, KIND_COST[kind], nx, ny, tw.Aura);
+                    Add(tw.Id, tw.Name, AuraDesc(tw.Aura), tw.Icon, spec.Branch, kind, KIND_COST[kind], nx, ny, tw.Aura);
                     Link(anchor.Id, tw.Id); // 가지(Twig) <-> 몸통(Anchor)
                     // 잎(Leaf)은 가지가 뻗은 방향을 중심으로 부채꼴로 배치.
                     if (tw.Leaves != null && tw.Leaves.Length > 0)
