@@ -99,7 +99,7 @@ namespace FenleZo.Build
                 float atk = 0, dur = 0, hp = 0, def = 0, crit = 0, spd = 0, weight = 0;
                 // 확장 스탯(치명·흡혈·이속·다중 사격·관통·튕김·처형)
                 float cdm = 0, lif = 0, ms = 0, mul = 0, pier = 0, bnc = 0, exh = 0;
-                bool undy = false, nemesis = false;
+                bool undying = false, nemesis = false;
                 var attrAcc = new Dictionary<AttrKind, float>(); int impurities = 0;
                 foreach (var v in bp.Voxels)
                 {
@@ -111,7 +111,7 @@ namespace FenleZo.Build
                     // Execute threshold takes the highest single material value, not a sum, and is
                     // not scaled by voxel volume.
                     if (st.ExecHp.HasValue) exh = Unity.Mathematics.math.max(exh, st.ExecHp.Value); // 처형 역치는 최대값
-                    if (st.Undying) undy = true; if (st.Nemesis) nemesis = true;
+                    if (st.Undying) undying = true; if (st.Nemesis) nemesis = true;
                     weight += Materials.MatWeight(v.Mat) * cv;
                     // 불순물 재료만 속성 강도를 누적한다.
                     if (st.Impurity)
@@ -173,7 +173,7 @@ namespace FenleZo.Build
                 foreach (var kv in attrAcc) if (kv.Value > molPow) { molPow = kv.Value; molAttr = kv.Key; }
                 // Heavier weapons hit harder: weight 5 multiplies attack by 1 + 5 × 0.12 = 1.6 on
                 // top of the 3.6 scale.
-                float atkOut = atk * WEAPON_ATK_SCALE * (1 + weight * 0.12f);
+                float atkOut = atk * WEAPON_ATK_SCALE * (1 + weight * Materials.WEIGHT_ATK_BONUS);
                 return new WeaponStats
                 {
                     Line = line,
@@ -184,7 +184,7 @@ namespace FenleZo.Build
                     Weight = JsMath.Round(weight * 10) / 10,
                     CritDmg = JsMath.Round(cdm * 100) / 100, Lifesteal = JsMath.Round(lif * 100) / 100, MoveSpd = JsMath.Round(ms * 100) / 100,
                     Multishot = (int)JsMath.Round(mul), Pierce = (int)JsMath.Round(pier), Bounce = (int)JsMath.Round(bnc),
-                    ExecHp = exh, Undying = undy, Nemesis = nemesis,
+                    ExecHp = exh, Undying = undying, Nemesis = nemesis,
                     Attr = molAttr,
                     AttrPow = molPow,
                     Voxels = n,
@@ -397,13 +397,12 @@ namespace FenleZo.Build
                 var thrustCells = new HashSet<string>(); var engineCells = new HashSet<string>();
                 foreach (var vx in bp.Voxels!)
                 {
-                    var vix = vx;
-                    var vk = vix.X + "," + vix.Y + "," + vix.Z;
+                    var vk = vx.X + "," + vx.Y + "," + vx.Z;
                     // Voxel keys use the raw coordinates while motor group and pivot keys are
                     // truncated to integers; both sides must give the same text for a cell to
                     // match.
-                    if (Materials.ThrustPartKeys.Contains(vix.Mat!)) thrustCells.Add(vk);
-                    if (vix.Mat == "engine") engineCells.Add(vk);
+                    if (Materials.ThrustPartKeys.Contains(vx.Mat!)) thrustCells.Add(vk);
+                    if (vx.Mat == "engine") engineCells.Add(vk);
                 }
                 if (thrustCells.Count > 0)
                     foreach (var m in bp.Motors)

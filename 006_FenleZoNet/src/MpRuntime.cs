@@ -20,24 +20,22 @@ namespace FenleZo.Net
         {
             if (Net.IsHost)
             {
-                Net.OnInput = (from, input) =>
+                Net.OnInput = (pid, input) =>
                 {
-                    int pid = from;
                     EnsurePlayer(pid);
                     Sim.ApplyInput(input.Cmd, input.Force, pid);
                 };
-                Net.OnAction = (from, action) =>
+                Net.OnAction = (pid, action) =>
                 {
-                    int pid = from;
                     EnsurePlayer(pid);
                     if (action.Act != null) Sim.ApplyAction(action.Act, pid);
                 };
                 Net.OnPeerChange = (pid, joined, _) =>
                 {
-                    if (joined) { EnsurePlayer(pid); Net.SendBlueprints("all", GetBlueprints?.Invoke()); }
+                    if (joined) { EnsurePlayer(pid); Net.SendBlueprints(MpProtocol.TO_ALL, GetBlueprints?.Invoke()); }
                     else DropPlayer(pid);
                 };
-                Net.OnBlueprints = (_, bps) => { MergeBlueprints?.Invoke(bps); Net.SendBlueprints("all", GetBlueprints?.Invoke()); };
+                Net.OnBlueprints = (_, bps) => { MergeBlueprints?.Invoke(bps); Net.SendBlueprints(MpProtocol.TO_ALL, GetBlueprints?.Invoke()); };
             }
             else if (Net.IsGuest)
             {
