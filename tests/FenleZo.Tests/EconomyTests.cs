@@ -20,7 +20,7 @@ namespace FenleZo.Tests
     {
         /// <summary>
         /// What the world hands out with no building: gathering (trees, rocks and ore veins of the
-        /// tiers WorldGen places, the extras a break rolls in Sim.15, each biome's specialty), drops
+        /// tiers WorldGen places, the extras a break rolls in Sim.Gathering.cs, each biome's specialty), drops
         /// (Sim.Loot's bone and hide, slime jelly, hunted meat), eggs, fruit, the farm's crops and
         /// water fetched at the shore.
         /// </summary>

@@ -1,4 +1,4 @@
-// FenleZo.Items: the items namespace that Sim.9 imports; Sim uses none of its types.
+// FenleZo.Items: the items namespace that Sim.AnimalUpdate.cs imports; Sim uses none of its types.
 namespace FenleZo.Items
 {
 }

@@ -3,7 +3,7 @@ using FenleZo.Core;
 
 namespace FenleZo.Sim
 {
-    // Short-lived visual and selection state that Sim ages each tick (Sim.6) and Render draws.
+    // Short-lived visual and selection state that Sim ages each tick (Sim.Update.cs) and Render draws.
 
     /// <summary>A line of the action log; repeats of the head line bump N instead.</summary>
     public class ActionLogEntry

@@ -1,6 +1,6 @@
 namespace FenleZo.Core
 {
-    /// <summary>Shared combat timings and float-text colours (Sim.5 imports it with using static).</summary>
+    /// <summary>Shared combat timings and float-text colours (Sim.Combat.cs imports it with using static).</summary>
     public static class GameConstants
     {
         /// <summary>Default seconds a knockdown keeps the player down.</summary>

@@ -3,7 +3,7 @@ using FenleZo.Core;
 
 namespace FenleZo.Sim
 {
-    /// <summary>A rival shelter on the island (Sim.17, Sim.18): its people, standing and stock.</summary>
+    /// <summary>A rival shelter on the island (Sim.Vehicles.cs, Sim.Rivals.cs): its people, standing and stock.</summary>
     public class RivalShelter
     {
         public int Id;

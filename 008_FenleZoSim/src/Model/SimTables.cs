@@ -9,10 +9,10 @@ namespace FenleZo.Sim
     {
         static Sim()
         {
-            // Sim.18 SpawnRivalShelter: a shelter's name, picked by (id + cx) % Length.
+            // Sim.SpawnRivalShelter: a shelter's name, picked by (id + cx) % Length.
             RIVAL_NAMES = new[] { "붉은 늑대단", "잿빛 매", "강철 도끼", "푸른 돛", "검은 까마귀", "황야 방랑단", "은빛 창", "폭풍 일족" };
 
-            // Sim.4 GrantIslandReward: the name shown for a first visit (keys of the island biomes).
+            // Sim.GrantIslandReward: the name shown for a first visit (keys of the island biomes).
             _cavBiomeName = new Dictionary<BiomeType, string>
             {
                 [BiomeType.BreadLand] = "황금 들판", [BiomeType.Sapwood] = "수액 숲", [BiomeType.GlassDune] = "유리 사구",
@@ -31,7 +31,7 @@ namespace FenleZo.Sim
                 [BiomeType.Ruins] = new[] { new IslandRewardItem("gold", 80), new IslandRewardItem("spec_relic", 3) },
             };
 
-            // Sim.13 EquipDisplay: the equipment window's slots, in EquipSlotId order.
+            // Sim.EquipDisplay: the equipment window's slots, in EquipSlotId order.
             EQUIP_SLOTS = new[]
             {
                 new EquipSlotDef(EquipSlotId.MainHand, "주무기", "검·활·단검·마법봉"),
@@ -48,14 +48,14 @@ namespace FenleZo.Sim
             CMB_ORB_POOL = new[] { "fire_orb", "lightning_orb", "frost_orb", "arcane_orb" };
             CMB_BOSS_LEGEND = new[] { "shadow_execution", "undying_heart", "nemesis_core" };
 
-            // Sim.16 / Sim.18: the focus a trait starts with, indexed by (int)Trait (Peace, Counter,
+            // Sim.Player.cs / Sim.Rivals.cs: the focus a trait starts with, indexed by (int)Trait (Peace, Counter,
             // Aggro; see Dispositions.ALL).
             DEFAULT_FOCUS = new[] { Focus.Gather, Focus.Chase, Focus.Sweep };
 
-            // Sim.12 Depositable: what the auto-deposit leaves in the bag (water, saplings, food).
+            // Sim.Depositable: what the auto-deposit leaves in the bag (water, saplings, food).
             KEEP = new HashSet<string> { "water", "sapling", "meat", "cooked_meat", "bread", "berry", "fruit", "jelly", "fried_egg", "jam", "stew", "rice_ball" };
 
-            // Sim.21 MakeWorker / Sim.18 MakeRivalPerson and Sim.22 MakeVillager.
+            // Sim.MakeWorker / Sim.MakeRivalPerson and Sim.MakeVillager.
             WORKER_NAMES = new[] { "민준", "서연", "도윤", "하은", "지호", "수아", "예준", "지유", "시우", "서윤", "하준", "채원" };
             VILLAGER_NAMES = new[] { "복순", "말숙", "덕배", "순자", "철수", "영희", "만득", "꽃분", "춘식", "옥자" };
 
@@ -69,12 +69,12 @@ namespace FenleZo.Sim
                 [AnimalSpecies.Tiger] = 3, [AnimalSpecies.Lion] = 5, [AnimalSpecies.Boar] = 14,
             };
 
-            // Leaf chips: gathering (Sim.7), wind-blown (Sim.12) and falling-tree (Sim.12) colours.
+            // Leaf chips: gathering (Sim.PlayerTick.cs), wind-blown (Sim.Crafting.cs) and falling-tree (Sim.Crafting.cs) colours.
             _fxLeafColors = new[] { 0x4F9E3A, 0x5DAF45, 0x3F8A32, 0x6FBF4E };
             _fxWindLeafColors = new[] { 0x5DAF45, 0x7CC25A, 0x9AC84A, 0xC8C050 };
             _fxFallLeafColors = new[] { 0x4F9E3A, 0x6FBF4E, 0xD8A040, 0xC86A30 };
 
-            // Sim.13 SendExpedition: fighters first, then the healthiest, then by id.
+            // Sim.SendExpedition: fighters first, then the healthiest, then by id.
             EXP_PICK_ORDER = (a, b) =>
             {
                 int ca = a.Apt == Aptitude.Combat ? 0 : 1, cb = b.Apt == Aptitude.Combat ? 0 : 1;
@@ -84,20 +84,20 @@ namespace FenleZo.Sim
                 return a.Id.CompareTo(b.Id);
             };
 
-            // Sim.14 BuildingFlammability: buildings that hold a fire and so never catch fire.
+            // Sim.BuildingFlammability: buildings that hold a fire and so never catch fire.
             FIRE_SOURCE_BUILDINGS = new HashSet<string> { "campfire", "smelter" };
 
-            // Sim.14 fishing-spot search: the four neighbours of a water tile.
+            // Sim.Fire.cs fishing-spot search: the four neighbours of a water tile.
             _fishAdj4 = new[] { new Int2(1, 0), new Int2(-1, 0), new Int2(0, 1), new Int2(0, -1) };
 
-            // Sim.15 FruitKindsFor: the fruit a tree bears, by biome (PropsRoot colours these kinds).
+            // Sim.FruitKindsFor: the fruit a tree bears, by biome (PropsRoot colours these kinds).
             FRUIT_KINDS_DESERT = new[] { "lemon" };
             FRUIT_KINDS_TUNDRA = new[] { "berry" };
             FRUIT_KINDS_SWAMP = new[] { "berry", "lemon" };
             FRUIT_KINDS_FOREST = new[] { "apple", "berry", "peach" };
             FRUIT_KINDS_DEFAULT = new[] { "apple", "peach" };
 
-            // Sim.17 GenerateQuest: what a gather quest asks for at stages 0..2, and the per-unit
+            // Sim.GenerateQuest: what a gather quest asks for at stages 0..2, and the per-unit
             // value the reward is paid from (4 gold per value point).
             _qstGatherPools = new[]
             {
@@ -110,10 +110,10 @@ namespace FenleZo.Sim
                 ["wood"] = 2f, ["stone"] = 2f, ["flint"] = 3f, ["plank"] = 5f, ["ore_T1"] = 4f, ["ore_T2"] = 11f,
             };
 
-            // Sim.17 rival raid: the raiding party, by member index.
+            // Sim.Vehicles.cs rival raid: the raiding party, by member index.
             RIVAL_RAID_KINDS = new[] { MonsterKind.Raider, MonsterKind.Raider, MonsterKind.OrcArcher };
 
-            // Sim.18 rival trade: goods a rival shelter always sells and buys, and their labels.
+            // Sim.Rivals.cs rival trade: goods a rival shelter always sells and buys, and their labels.
             RIVAL_SELL_KEYS = new[] { "rope", "cloth", "iron_plate" };
             RIVAL_BUY_KEYS = new[] { "wood", "stone", "plank", "meat", "hide" };
             TRADE_LABEL_M = new Dictionary<string, TradeLabel>
@@ -125,17 +125,17 @@ namespace FenleZo.Sim
                 ["iron_plate"] = new TradeLabel("철판", "🔩"),
             };
 
-            // Sim.21 / Sim.Workers: the specialties a new survivor or hire can have.
+            // Sim.Survivors.cs / Sim.Workers.cs: the specialties a new survivor or hire can have.
             OFFER_SPECS = new[] { WorkerSpec.Logging, WorkerSpec.Mining, WorkerSpec.Quarry };
 
-            // Sim.21 FreeAdjacentNonRoad: spots beside a decoration, nearest first.
+            // Sim.FreeAdjacentNonRoad: spots beside a decoration, nearest first.
             TIDY_RING = new[]
             {
                 new Int2(1, 0), new Int2(-1, 0), new Int2(0, 1), new Int2(0, -1),
                 new Int2(1, 1), new Int2(-1, 1), new Int2(1, -1), new Int2(-1, -1),
             };
 
-            // Sim.Workers axe upgrade: success chance per step, shown (percent) and rolled (0..1).
+            // Sim.Workers.cs axe upgrade: success chance per step, shown (percent) and rolled (0..1).
             AXE_RATES_PCT = new[] { 100, 90, 75, 60, 45, 30 };
             AXE_RATES = new float[AXE_RATES_PCT.Length];
             for (int i = 0; i < AXE_RATES.Length; i++) AXE_RATES[i] = AXE_RATES_PCT[i] / 100f;
@@ -143,7 +143,7 @@ namespace FenleZo.Sim
             // Sim.Misc UpdateDiscovery: builder materials known from the start (the basic ones).
             SEED_BUILDER_MATS = new[] { "wood", "plank", "stone_plate", "nail" };
 
-            // Sim.22 WeatherPoolFor: weather weights by biome.
+            // Sim.WeatherPoolFor: weather weights by biome.
             _wthPoolTundra = W(4f, 0.5f, 4f, 1.5f, 0.5f);
             _wthPoolDesert = W(8f, 0.3f, 0f, 0.2f, 1f);
             _wthPoolVolcanic = W(5f, 1f, 0f, 2f, 1.5f);
@@ -151,14 +151,14 @@ namespace FenleZo.Sim
             _wthPoolForest = W(5f, 3f, 0.5f, 1.5f, 1f);
             _wthPoolGrass = W(6f, 2.5f, 0.5f, 1f, 1f);
             _wthPoolDefault = W(6f, 2f, 0.5f, 1f, 1f);
-            // Sim.11: icon and name of each WeatherKind (Clear, Rain, Snow, Fog, Storm).
+            // Sim.WorldUpdate.cs: icon and name of each WeatherKind (Clear, Rain, Snow, Fog, Storm).
             _wthIcons = new[] { "☀️", "🌧️", "❄️", "🌫️", "⛈️" };
             _wthNames = new[] { "맑음", "비", "눈", "안개", "폭풍" };
 
-            // Sim.11 harvest festival: the materials granted (10-20 of one).
+            // Sim.WorldUpdate.cs harvest festival: the materials granted (10-20 of one).
             HARVEST_ITEMS = new[] { "wood", "stone", "plank", "food_crop" };
 
-            // Sim.22 / Sim.Workers.2: crops workers sow (keys of FenleZo.Data.Crops.CROPS).
+            // Sim.Bosses.cs / Sim.WorkerJobs.cs: crops workers sow (keys of FenleZo.Data.Crops.CROPS).
             CROP_IDS = new[] { "rice", "wheat", "corn", "carrot", "potato", "cabbage" };
 
             // Sim.Misc chunk spawns: mixed herds by biome, and cave monsters by depth.

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace FenleZo.Sim
 {
-    /// <summary>The travelling trader who walks to the base, trades and leaves (Sim.10).</summary>
+    /// <summary>The travelling trader who walks to the base, trades and leaves (Sim.WorkerUpdate.cs).</summary>
     public class Trader : Mover
     {
         /// <summary>Tile the trader walks to.</summary>

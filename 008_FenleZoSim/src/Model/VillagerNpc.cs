@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace FenleZo.Sim
 {
-    /// <summary>A villager who wanders, chats and emotes around the base (Sim.11, Sim.22).</summary>
+    /// <summary>A villager who wanders, chats and emotes around the base (Sim.WorldUpdate.cs, Sim.Bosses.cs).</summary>
     public class VillagerNpc : Body
     {
         public int Id;
