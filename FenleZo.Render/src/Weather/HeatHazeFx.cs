@@ -5,7 +5,7 @@ using WorldGen = FenleZo.World.WorldGen;
 
 namespace FenleZo.Render.Weather
 {
-    /// <summary>5.7.2 — Wüstenluft-Schimmer über Wüstentiles.</summary>
+    /// <summary>Wüstenluft-Schimmer über Wüstentiles.</summary>
     public sealed class HeatHazeFx
     {
         private static readonly int _idAlpha = Shader.PropertyToID("_Alpha");

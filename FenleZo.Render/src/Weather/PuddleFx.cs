@@ -8,7 +8,7 @@ using FenleZo.World;
 
 namespace FenleZo.Render.Weather
 {
-    /// <summary>4.8.5/5.7.7 — dynamische Boden-Nässe. Ein Quad je nasser Kachel im 37×37-Bereich
+    /// <summary>Dynamische Boden-Nässe. Ein Quad je nasser Kachel im 37×37-Bereich
     /// um die Kamera, nur wo alle Nachbarn im Abstand 1 und 2 mindestens Höhe 3 haben.
     /// Neuaufbau bei jedem Kachel-Wechsel der Kamera.</summary>
     public sealed class PuddleFx
