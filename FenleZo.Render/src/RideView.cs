@@ -21,7 +21,7 @@ namespace FenleZo.Render
     /// 3) DRAW — 원본 파츠의 로컬 좌표가 그대로 미니어처의 로컬 좌표가 된다.
     ///    모델 밑면이 수면/지면에 놓인다. 모델의 가장 높은 발판 파츠 윗면을 deck 기준으로 측정한다.
     ///
-    /// 캐시 키는 Blueprint.Id와 Blueprint 참조 — 같은 id라도 Blueprint 참조가 바뀌면 다시 굽는다.
+    /// 캐시 키는 Blueprint 참조 — 같은 id라도 Blueprint 참조가 바뀌면 다시 굽는다.
     /// </summary>
     public sealed class RideView
     {
@@ -127,23 +127,23 @@ namespace FenleZo.Render
 
         // ───────────────────────────────────── BUILD ─────────────────────────────────────
 
-        /// <summary>Blueprint.Id + "#" + 참조 해시 → 구운 탈것 뷰.</summary>
-        static readonly Dictionary<string, Baked> _cache = new Dictionary<string, Baked>(8);
+        /// <summary>Blueprint 참조 → 구운 탈것 뷰.</summary>
+        static readonly Dictionary<Blueprint, Baked> _cache = new Dictionary<Blueprint, Baked>(8, ReferenceEqualityComparer.Instance);
         /// <summary>
         /// Starts at -1 so the first Get always clears and adopts the current epoch.
         /// </summary>
         static int _cacheEpoch = -1;
 
-        /// <summary>지울 id 목록 — <see cref="_cache"/>를 열거하며 바로 지우면 InvalidOperation이라.</summary>
-        static readonly List<string> _evict = new List<string>(CACHE_CAP);
+        /// <summary>지울 키 목록 — <see cref="_cache"/>를 열거하며 바로 지우면 InvalidOperation이라.</summary>
+        static readonly List<Blueprint> _evict = new List<Blueprint>(CACHE_CAP);
         const int CACHE_CAP = 8;
 
         /// <summary>디버그 조회용 현재 인스턴스.</summary>
         static RideView _inst;
 
         /// <summary>
-        /// Cache lookup by id. A hit also needs the same Blueprint reference, so an edited
-        /// blueprint that keeps its id is rebaked.
+        /// Cache lookup by Blueprint reference, so blueprints sharing an id (or a null id) keep
+        /// separate meshes and an edited blueprint that keeps its id is rebaked.
         /// </summary>
         static Baked Get(Blueprint bp)
         {
@@ -151,19 +151,12 @@ namespace FenleZo.Render
             // A skin epoch change makes every baked mesh out of date, so the whole cache is
             // dropped before the lookup.
             if (epo != _cacheEpoch) { _cacheEpoch = epo; ClearCache(); }
-            // Each Blueprint reference gets its own slot, so blueprints sharing an id (or a null id)
-            // keep separate meshes.
-            string key = (bp.Id ?? string.Empty) + "#" + System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(bp);
-            if (_cache.TryGetValue(key, out Baked b) && ReferenceEquals(b.Src, bp)) return b;   // 같은 id·같은 내용이면 구운 메쉬 재사용
-            // Replacing an existing key does not grow the cache, so the cap check only runs when a
-            // new key is about to be added.
-            if (b != null) Destroy(b);                         // 내용(source)이 바뀌었으면 옛 메쉬 폐기 후 구워 넣는다
-            else if (_cache.Count >= CACHE_CAP) EvictUnshown();  // 예산 상한 — 꽉 차면 어떤 뷰에도 보이지 않는 것만 비운다(근원적 유출 가드)
+            if (_cache.TryGetValue(bp, out Baked b)) return b;   // 같은 Blueprint면 구운 메쉬 재사용
+            if (_cache.Count >= CACHE_CAP) EvictUnshown();  // 예산 상한 — 꽉 차면 어떤 뷰에도 보이지 않는 것만 비운다(근원적 유출 가드)
             // Baked entries may come back with a null Mesh. They are still cached, so an empty
             // blueprint is not rebaked every frame.
             b = bp.IsPartsBlueprint() ? BakeParts(bp) : BakeVoxels(bp);
-            b.Src = bp;
-            _cache[key] = b;
+            _cache[bp] = b;
             return b;
         }
 
@@ -171,7 +164,7 @@ namespace FenleZo.Render
         static void ClearCache()
         {
             _evict.Clear();
-            foreach (KeyValuePair<string, Baked> kv in _cache) { Destroy(kv.Value); _evict.Add(kv.Key); }
+            foreach (KeyValuePair<Blueprint, Baked> kv in _cache) { Destroy(kv.Value); _evict.Add(kv.Key); }
             for (int i = 0; i < _evict.Count; i++) _cache.Remove(_evict[i]);
             _evict.Clear();
         }
@@ -180,7 +173,7 @@ namespace FenleZo.Render
         static void EvictUnshown()
         {
             _evict.Clear();
-            foreach (KeyValuePair<string, Baked> kv in _cache)
+            foreach (KeyValuePair<Blueprint, Baked> kv in _cache)
             {
                 bool shown = false;
                 if (_inst != null)
@@ -192,7 +185,7 @@ namespace FenleZo.Render
             _evict.Clear();
         }
 
-        /// <summary>공유 캐시 엔트리 폐기(ClearCache·EvictUnshown·내용 갈음)</summary>
+        /// <summary>공유 캐시 엔트리 폐기(ClearCache·EvictUnshown)</summary>
         static void Destroy(Baked b)
         {
             if (b == null || b.Mesh == null) return;
@@ -428,7 +421,6 @@ namespace FenleZo.Render
         {
             public Mesh Mesh;
             public float Deck;
-            public object Src;
         }
 
         sealed class Entry
