@@ -184,7 +184,7 @@ namespace FenleZo.Render
             State = Phase.Scheduled;
         }
 
-        // Mesh upload + bounds from the index job's min height and water surface — main thread, after the jobs complete.
+        // Mesh upload + bounds from the index job's min height and chunk top (highest ground or water surface) — main thread, after the jobs complete.
         // Outputs which renderers to enable.
         public void Apply(Mesh terrain, Mesh water, out bool hasTerrain, out bool hasWater)
         {
@@ -194,20 +194,20 @@ namespace FenleZo.Render
             // The index job stores heights scaled by 8, so 0.125 converts back; a stored 40 gives
             // y 5.
             float minY = _minMaxY[0] * RenderConst.HEIGHT_UNIT;
-            float waterSurf = _minMaxY[1] * RenderConst.HEIGHT_UNIT;
+            float top = _minMaxY[1] * RenderConst.HEIGHT_UNIT;
             hasTerrain = indexCount > 0; hasWater = waterIndexCount > 0;
             if (hasTerrain)
             {
                 // Bounds are chunk-local and span 64 units in x and z; the top is kept at least
                 // 0.01 above minY so the box never has zero height.
-                var b = new Bounds(); b.SetMinMax(new Vector3(0, minY, 0), new Vector3(64f, math.max(waterSurf, minY + 0.01f), 64f));
+                var b = new Bounds(); b.SetMinMax(new Vector3(0, minY, 0), new Vector3(64f, math.max(top, minY + 0.01f), 64f));
                 UploadTerrain(terrain, indexCount, b);
             }
             else terrain.Clear();
             if (hasWater)
             {
-                // Water bounds are a fixed thin band from 0.305 to 0.405 and do not use the water
-                // surface value read above.
+                // Water bounds are a fixed thin band from 0.305 to 0.405 and do not use the chunk
+                // top read above.
                 var b = new Bounds(); b.SetMinMax(new Vector3(0, 0.305f, 0), new Vector3(64f, 0.405f, 64f));
                 UploadWater(water, waterIndexCount, b);
             }

@@ -88,10 +88,11 @@ namespace FenleZo.Sim {
             for (int i = 0; i < snap.Monsters.Count; i++) {
                 var s = snap.Monsters[i];
                 byId.TryGetValue(s.Id, out var ex);
-                // An existing instance is kept only when it is the very same object as the
-                // snapshot entry; otherwise the snapshot object replaces it, so the list ends up
-                // in snapshot order with exactly the snapshot's monsters.
-                nextMonsters.Add(ex != null && ReferenceEquals(ex, s) ? ex : s);
+                // An existing instance with the same Id is kept and takes the snapshot entry's
+                // fields; a new Id adds the snapshot object, so the list ends up in snapshot order
+                // with exactly the snapshot's monsters.
+                if (ex != null && !ReferenceEquals(ex, s)) foreach (var f in _savMonsterFields) f.SetValue(ex, f.GetValue(s));
+                nextMonsters.Add(ex ?? s);
             }
             Monsters.Clear();
             for (int i = 0; i < nextMonsters.Count; i++) Monsters.Add(nextMonsters[i]);

@@ -252,6 +252,7 @@ public partial class Sim {
   readonly System.Text.StringBuilder _savSb=new System.Text.StringBuilder();
   readonly Dictionary<int,Monster> _savById=new Dictionary<int,Monster>();
   readonly List<Monster> _savNextMonsters=new List<Monster>();
+  static readonly System.Reflection.FieldInfo[] _savMonsterFields=typeof(Monster).GetFields(System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.Public);
   readonly HashSet<string> _sklLearned=new HashSet<string>();
   readonly Dictionary<FenleZo.Data.SkillClass,float> _sklSpecDict=new Dictionary<FenleZo.Data.SkillClass,float>();
   RC.Mulberry32 _wkRng;

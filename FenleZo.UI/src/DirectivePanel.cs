@@ -263,7 +263,7 @@ namespace FenleZo.UI
                     Widgets.Select(_huntRows[i], hinfos[i].Policy == hunt);
                 // 실제 보정이 적용되지 않는 조합에서는 문구로 드러낸다.
                 _huntNote.text = hunt == HuntPolicy.Auto ? ""
-                               : trait == Trait.Builder  ? ""
+                               : trait == Trait.Aggro    ? ""
                                : "※ 스스로 사냥에 나서는 것은 '전투 우선'일 때뿐입니다. 지금 성향에서는 이 설정이 쓰이지 않아요.";
             }
 

@@ -656,6 +656,7 @@ namespace FenleZo.Tests
                 hp.X = hp.Px = 123.5f;
                 hp.Gold = 4242;
                 hostSim.Base.Storage["plank"] = 17;
+                var hm = hostSim.DebugSpawnMonster(MonsterKind.Orc, 3f);
                 hostRt.HostTick(1f);
 
                 RunFrames(() => guestSim.Players[0].X == 123.5f, "snapshot");
@@ -663,6 +664,15 @@ namespace FenleZo.Tests
                 Assert.Equal(4242, guestSim.Players[0].Gold);
                 Assert.Equal(17, guestSim.Base.Storage["plank"]);
                 Assert.Equal(hostSim.Time.DayCount, guestSim.Time.DayCount);
+
+                // The next snapshot updates the guest's monster in place: the same object, moved.
+                var gm = guestSim.Monsters.Find(m => m.Id == hm.Id);
+                hm.X += 3f;
+                hp.X = 200f;
+                hostRt.HostTick(1f);
+                RunFrames(() => guestSim.Players[0].X == 200f, "second snapshot");
+                Assert.Same(gm, guestSim.Monsters.Find(m => m.Id == hm.Id));
+                Assert.Equal(hm.X, gm.X);
             }
             finally
             {
